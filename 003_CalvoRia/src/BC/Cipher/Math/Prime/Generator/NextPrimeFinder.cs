@@ -1,0 +1,21 @@
+using System;
+
+namespace CalvoRia.BC.Cipher.Math.Prime.Generator
+{
+    class NextPrimeFinder : SequentialSearchPrimeGeneratorBase
+    {
+        protected override BigInteger GenerateSearchBase(int bits, object Context)
+        {
+            if (Context == null)
+                throw new ArgumentNullException("Context");
+
+            // Context must hold a BigInteger or the cast throws. The loop adds 2 before its first
+            // test, so the odd value built here is never itself returned.
+            BigInteger searchBase = new BigInteger((BigInteger)Context);	// Start at the next number
+
+            searchBase.setBit(0);	// Make it odd
+
+            return searchBase;
+        }
+    }
+}

@@ -1,0 +1,750 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Text;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Bcpg;
+using System.IO;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1;
+using CalvoRia.Pgp.Exceptions;
+
+namespace CalvoRia.Pgp
+{
+	public partial class KeyStore
+	{
+		// Key ring management
+		internal static PgpKeyRingGenerator CreateKeyRingGenerator(bool oldFormat, int keySize, string userId, string keyAlgorithm, string password, string compressionTypes, string hashingAlgorithmTypes, string cypherTypes, bool useUtcTime, long expirationDays, CypherAlgorithm protectionCypher, bool dsa2)
+		{
+			// Stays null only if ThrowArgumentError returns without throwing on an unknown
+			// algorithm.
+			PgpKeyRingGenerator keyRingGenerator = null;
+
+			IList cypherList = PgpHelper.CreateArrayList();
+			String[] array = cypherTypes.Split(',');
+			for (int num = 0; num < array.Length; num++)
+			{
+				// Splitting an empty string gives one empty element, so an empty cypherTypes
+				// leaves the list empty instead of failing as an unknown cypher.
+				if (array.Length == 1 && String.Empty.Equals(array[0]))
+				{
+					break;
+				}
+
+				string text = array[num].Trim();
+				if (StringTable.TripleDES.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.TripleDes);
+				}
+				else if (StringTable.CAST.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Cast5);
+				}
+				else if (StringTable.BlowFish.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Blowfish);
+				}
+				else if (StringTable.AES128.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Aes128);
+				}
+				else if (StringTable.AES192.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Aes192);
+				}
+				else if (StringTable.AES256.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Aes256);
+				}
+				else if (StringTable.TwoFish.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Twofish);
+				}
+				else if (StringTable.DES.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Des);
+				}
+				else if (StringTable.SAFERII.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Safer);
+				}
+				else if (StringTable.IDEA.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				{
+					cypherList.Add(SymmetricKeyAlgorithmTag.Idea);
+				}
+				else
+				{
+					ThrowArgumentError(StringTable.CypherError, text, StringTable.Allowed);
+				}
+			}
+
+			int[] cypherTags = new int[cypherList.Count];
+			for (int num2 = 0; num2 < cypherTags.Length; num2++)
+			{
+				cypherTags[num2] = (int)cypherList[num2];
+			}
+
+			// An empty hash string is skipped as a whole, but an empty entry inside a list such as
+			// "SHA256," is still passed to HashNameToInt.
+			array = hashingAlgorithmTypes.Split(',');
+			IList hashList = PgpHelper.CreateArrayList();
+			if (!String.Empty.Equals(hashingAlgorithmTypes))
+			{
+				for (int num3 = 0; num3 < array.Length; num3++)
+				{
+					string value = array[num3].Trim();
+					hashList.Add(PgpHelper.HashNameToInt(value));
+				}
+			}
+			int[] hashTags = new int[hashList.Count];
+			for (int num4 = 0; num4 < hashTags.Length; num4++)
+			{
+				hashTags[num4] = (int)hashList[num4];
+			}
+
+			array = compressionTypes.Split(',');
+			IList compressionList = PgpHelper.CreateArrayList();
+			if (!String.Empty.Equals(compressionTypes))
+			{
+				for (int num5 = 0; num5 < array.Length; num5++)
+				{
+					string value2 = array[num5].Trim();
+					compressionList.Add(PgpHelper.Name2Int(value2));
+				}
+			}
+
+			// Compression entries are not checked here; what an unknown name yields depends on
+			// PgpHelper.Name2Int.
+			int[] compressionTags = new int[compressionList.Count];
+			for (int num6 = 0; num6 < compressionTags.Length; num6++)
+			{
+				compressionTags[num6] = (int)compressionList[num6];
+			}
+
+			// The key creation time is UTC by default and local time only when useUtcTime is
+			// false; this timestamp goes into both key pairs.
+			DateTime dateTime = DateTime.UtcNow;
+			if (!useUtcTime)
+			{
+				dateTime = DateTime.Now;
+			}
+
+			// DSA and DSA2 share this branch; the dsa2 flag, not the algorithm name, picks the DSA
+			// parameter sizes.
+			if (StringTable.DSA.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase) || StringTable.DSA2.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
+			{
+				DsaParametersGenerator dsaParametersGenerator = new DsaParametersGenerator();
+				if (dsa2)
+				{
+					// With dsa2 set, DSA parameters use a 2048-bit p and a 256-bit q; otherwise
+					// 1024-bit p with certainty 25.
+					dsaParametersGenerator.Init(2048, 256, 80, new SecureRandom());
+				}
+				else
+				{
+					dsaParametersGenerator.Init(1024, 25, new SecureRandom());
+				}
+				DsaKeyGenerationParameters parameters = new DsaKeyGenerationParameters(new SecureRandom(), dsaParametersGenerator.GenerateParameters());
+				DsaKeyPairGenerator dsaKeyPairGenerator = new DsaKeyPairGenerator();
+				dsaKeyPairGenerator.Init(parameters);
+				AsymmetricCipherKeyPair asymmetricCipherKeyPair = dsaKeyPairGenerator.GenerateKeyPair();
+				ElGamalKeyGenerationParameters elGamalKeyGenerationParameters = null;
+				ElGamalParamGenerator elGamalParamGenerator = new ElGamalParamGenerator();
+				// keySize sets only the ElGamal subkey size here; the DSA master key size is fixed
+				// by the dsa2 flag.
+				HexNumber[][] primeAndGenerator = elGamalParamGenerator.getParameters2(keySize);
+				BigInteger generator = new BigInteger(primeAndGenerator[0][1].GetHexString(16), 16);
+				BigInteger p = new BigInteger(primeAndGenerator[0][0].GetHexString(16), 16);
+				ElGamalParameters parameters2 = new ElGamalParameters(p, generator);
+				elGamalKeyGenerationParameters = new ElGamalKeyGenerationParameters(new SecureRandom(), parameters2);
+				ElGamalKeyPairGenerator elGamalKeyPairGenerator = new ElGamalKeyPairGenerator();
+				elGamalKeyPairGenerator.Init(elGamalKeyGenerationParameters);
+				AsymmetricCipherKeyPair asymmetricCipherKeyPair2 = elGamalKeyPairGenerator.GenerateKeyPair();
+				PgpKeyPair masterKey = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa, asymmetricCipherKeyPair, dateTime);
+				PgpKeyPair keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.ElGamalEncrypt, asymmetricCipherKeyPair2, dateTime);
+				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator = new PgpSignatureSubpacketGenerator();
+				if (expirationDays > 0)
+				{
+					// Expiry is given in seconds: 30 days gives 30 * 24 * 60 * 60 = 2,592,000.
+					// Zero or a negative value adds no expiry, so the key never expires.
+					pgpSignatureSubpacketGenerator.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
+				}
+				if (!oldFormat)
+				{
+					// Flag 3 is certify (1) plus sign (2) for the master key. In the old format no
+					// key flags are written.
+					pgpSignatureSubpacketGenerator.SetKeyFlags(isCritical: false, 3);
+				}
+				// A single cypher is not written as a preference; at least two are needed. For
+				// DSA, one hash or one compression entry is still written.
+				if (cypherTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
+				}
+				if (hashTags.Length > 0)
+				{
+					pgpSignatureSubpacketGenerator.SetPreferredHashAlgorithms(isCritical: false, hashTags);
+				}
+				if (compressionTags.Length > 0)
+				{
+					pgpSignatureSubpacketGenerator.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
+				}
+				pgpSignatureSubpacketGenerator.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
+				pgpSignatureSubpacketGenerator.SetTrust(isCritical: false, 1, 255);
+				// sha1Checksum follows the format: the old format protects the secret key with the
+				// simple checksum instead of SHA-1.
+				bool flag = true;
+				if (oldFormat)
+				{
+					flag = false;
+				}
+				// protectionCypher is matched by its enum name, so the enum names must stay valid
+				// for CypherNameToInt.
+				SymmetricKeyAlgorithmTag encAlgorithm = PgpHelper.CypherNameToInt(protectionCypher.ToString());
+				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey, userId, encAlgorithm, password.ToCharArray(), flag, pgpSignatureSubpacketGenerator.Generate(), null, new SecureRandom());
+				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator2 = new PgpSignatureSubpacketGenerator();
+				if (!oldFormat)
+				{
+					// Flag 12 is encrypt communications (4) plus encrypt storage (8); for DSA this
+					// subkey flag is marked critical, unlike in the RSA and EC branches.
+					pgpSignatureSubpacketGenerator2.SetKeyFlags(isCritical: true, 12);
+				}
+				keyRingGenerator.AddSubKey(keyPair, pgpSignatureSubpacketGenerator2.Generate(), null);
+			}
+			else if (StringTable.RSA.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
+			{
+				IAsymmetricCipherKeyPairGenerator keyPairGenerator = GeneratorUtilities.GetKeyPairGenerator(StringTable.RSA);
+				SecureRandom random = new SecureRandom();
+				// Public exponent 65537 and certainty 25; keySize sets the modulus bits for both
+				// master key and subkey.
+				keyPairGenerator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537L), new SecureRandom(), keySize, 25));
+				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator3 = new PgpSignatureSubpacketGenerator();
+				if (expirationDays > 0)
+				{
+					pgpSignatureSubpacketGenerator3.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
+				}
+				pgpSignatureSubpacketGenerator3.SetKeyFlags(isCritical: false, 3);
+				// In the RSA branch every preference list needs at least two entries to be
+				// written.
+				if (cypherTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator3.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
+				}
+				if (hashTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator3.SetPreferredHashAlgorithms(isCritical: false, hashTags);
+				}
+				if (compressionTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator3.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
+				}
+				pgpSignatureSubpacketGenerator3.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
+				pgpSignatureSubpacketGenerator3.SetTrust(isCritical: false, 1, 255);
+				PgpSignatureSubpacketVector hashedPackets = pgpSignatureSubpacketGenerator3.Generate();
+				// Two separate pairs are generated from the same generator, so the master key and
+				// the encryption subkey never share key material.
+				AsymmetricCipherKeyPair asymmetricCipherKeyPair3 = keyPairGenerator.GenerateKeyPair();
+				AsymmetricCipherKeyPair asymmetricCipherKeyPair4 = keyPairGenerator.GenerateKeyPair();
+				PgpKeyPair masterKey2 = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, asymmetricCipherKeyPair3, dateTime);
+				PgpKeyPair keyPair2 = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, asymmetricCipherKeyPair4, dateTime);
+				SymmetricKeyAlgorithmTag encAlgorithm2 = PgpHelper.CypherNameToInt(protectionCypher.ToString());
+				// The RSA branch always uses a SHA-1 checksum and ignores oldFormat, and it always
+				// writes key flags.
+				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey2, userId, encAlgorithm2, password.ToCharArray(), sha1Checksum: true, hashedPackets, null, new SecureRandom());
+				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator4 = new PgpSignatureSubpacketGenerator();
+				pgpSignatureSubpacketGenerator4.SetKeyFlags(isCritical: false, 12);
+				keyRingGenerator.AddSubKey(keyPair2, pgpSignatureSubpacketGenerator4.Generate(), null);
+			}
+			else if (StringTable.EC.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
+			{
+				IAsymmetricCipherKeyPairGenerator keyPairGenerator2 = GeneratorUtilities.GetKeyPairGenerator(StringTable.EC);
+				var secureRandom = new SecureRandom();
+				DerObjectIdentifier derObjectIdentifier = NistNamedCurves.GetOid(StringTable.NISTP256);
+				var curveOid = derObjectIdentifier;
+				// Curve by keySize: up to 256 gives P-256, 257 to 520 gives P-384, 521 or more
+				// gives P-521. So 384 gives P-384 and 1024 gives P-521.
+				if (keySize > 256 && keySize < 521)
+				{
+					curveOid = NistNamedCurves.GetOid(StringTable.NISTP384);
+				}
+				else if (keySize >= 521)
+				{
+					curveOid = NistNamedCurves.GetOid(StringTable.NISTP521);
+				}
+
+				keyPairGenerator2.Init(new ECKeyGenerationParameters(curveOid, secureRandom));
+				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator5 = new PgpSignatureSubpacketGenerator();
+				if (expirationDays > 0)
+				{
+					pgpSignatureSubpacketGenerator5.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
+				}
+				pgpSignatureSubpacketGenerator5.SetKeyFlags(isCritical: false, 3);
+				if (cypherTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator5.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
+				}
+				if (hashTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator5.SetPreferredHashAlgorithms(isCritical: false, hashTags);
+				}
+				if (compressionTags.Length > 1)
+				{
+					pgpSignatureSubpacketGenerator5.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
+				}
+				pgpSignatureSubpacketGenerator5.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
+				pgpSignatureSubpacketGenerator5.SetTrust(isCritical: false, 1, 255);
+				PgpSignatureSubpacketVector hashedPackets2 = pgpSignatureSubpacketGenerator5.Generate();
+				AsymmetricCipherKeyPair asymmetricCipherKeyPair5 = keyPairGenerator2.GenerateKeyPair();
+				AsymmetricCipherKeyPair asymmetricCipherKeyPair6 = keyPairGenerator2.GenerateKeyPair();
+				// The second EC pair is wrapped as an ECDH private key so it can act as an
+				// encryption subkey. The two numbers set the KDF hash and key-wrap cypher, in that
+				// order.
+				ECPrivateKeyParameters eCPrivateKeyParameters =
+					(ECPrivateKeyParameters)asymmetricCipherKeyPair6.Private;
+				ECDHPrivateKeyParameters priv = new ECDHPrivateKeyParameters(
+					StringTable.EC,
+					eCPrivateKeyParameters.D,
+					eCPrivateKeyParameters.PublicKeyParamSet, 9, 10,
+					new Byte[] { });
+				AsymmetricCipherKeyPair keyPair3 = new AsymmetricCipherKeyPair(
+					asymmetricCipherKeyPair6.Public, priv);
+				PgpKeyPair masterKey3 = new PgpKeyPair(
+					PublicKeyAlgorithmTag.ECDsa, asymmetricCipherKeyPair5, dateTime);
+				PgpKeyPair keyPair4 = new PgpKeyPair(
+					PublicKeyAlgorithmTag.ECDH, keyPair3, dateTime);
+				// The EC branch always protects the secret key with AES-256, whatever
+				// protectionCypher is.
+				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey3, userId,
+					SymmetricKeyAlgorithmTag.Aes256, password.ToCharArray(),
+					true, hashedPackets2, null, secureRandom);
+				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator6 = new PgpSignatureSubpacketGenerator();
+				pgpSignatureSubpacketGenerator6.SetKeyFlags(isCritical: false, 12);
+				keyRingGenerator.AddSubKey(keyPair4, pgpSignatureSubpacketGenerator6.Generate(), null);
+			}
+			else
+			{
+				ThrowArgumentError(StringTable.WrongKeyAlgorithm2, keyAlgorithm, StringTable.Correct);
+			}
+			return keyRingGenerator;
+		}
+
+		private void CopyFile(FileInfo source, FileInfo destination)
+		{
+			using (Stream input = source.OpenRead())
+			{
+				using (Stream output = File.Create(destination.FullName))
+				{
+					PgpHelper.CopyStream(input, output);
+				}
+			}
+		}
+
+		internal void ReplacePublicKeyRing(PgpPublicKeyRing publicRing)
+		{
+			bool found = false;
+			long keyId = publicRing.GetPublicKey().KeyId;
+			var keyPairInformation = new KeyPairInformation(defaultComment);
+			// A ring with the same id is removed before the new one is added, since the bundle
+			// will not add a second ring with the same master key id.
+			if (PublicKeyBundle.Contains(keyId))
+			{
+				found = true;
+				this.PublicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(this.PublicKeyBundle, publicRing);
+				this.PublicKeyBundle = PgpPublicKeyRingBundle.AddPublicKeyRing(this.PublicKeyBundle, publicRing);
+				keyPairInformation.PublicRing = publicRing;
+				this.keyPairInfos[publicRing.GetPublicKey().KeyId] =(object)keyPairInformation;
+			}
+			// A matching secret ring gets its public keys swapped for the new ones, so it carries
+			// the same signatures and user ids as the public ring.
+			if (this.SecretKeyBundle.Contains(keyId))
+			{
+				found = true;
+				PgpSecretKeyRing secretKeyRing = this.SecretKeyBundle.GetSecretKeyRing(keyId);
+				secretKeyRing = PgpSecretKeyRing.ReplacePublicKeys(secretKeyRing, publicRing);
+				this.SecretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(this.SecretKeyBundle, secretKeyRing);
+				this.SecretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(this.SecretKeyBundle, secretKeyRing);
+				keyPairInformation.PublicRing = publicRing;
+				keyPairInformation.PrivateRing = secretKeyRing;
+				this.keyPairInfos[publicRing.GetPublicKey().KeyId] = (object)keyPairInformation;
+			}
+			// Fails only when neither bundle holds the master key id. The store is saved only
+			// after one of the bundles has changed.
+			if (!found)
+			{
+				throw new PgpException(StringTable.WrongKeyId);
+			}
+			SaveIfChanged(false);
+		}
+
+		internal void UpdateSecretKeyRing(PgpSecretKeyRing secretRing)
+		{
+			bool found = false;
+			long keyId = secretRing.GetPublicKey().KeyId;
+			// Public ring info is looked up, but keyPairInfos is updated only when a secret ring
+			// with this id already exists. A ring found only in the public bundle is not added to
+			// the secret bundle.
+			var keyPairInformation = new KeyPairInformation(defaultComment);
+			keyPairInformation.AsciiCommentHeader = this.AsciiCommentHeader;
+			if (this.PublicKeyBundle.Contains(keyId))
+			{
+				found = true;
+				PgpPublicKeyRing publicKeyRing =  this.PublicKeyBundle.GetPublicKeyRing(keyId);
+				keyPairInformation.PublicRing = publicKeyRing;
+			}
+			if (this.SecretKeyBundle.Contains(keyId))
+			{
+				found = true;
+				this.SecretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(this.SecretKeyBundle, secretRing);
+				this.SecretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(this.SecretKeyBundle, secretRing);
+				keyPairInformation.PrivateRing = secretRing;
+				this.keyPairInfos[keyId] = keyPairInformation;
+			}
+			if (!found)
+			{
+				throw new PgpException(StringTable.WrongKeyId);
+			}
+			SaveIfChanged(false);
+		}
+
+		internal static String GetAlgorithmName(PublicKeyAlgorithmTag algorithm)
+		{
+			switch (algorithm)
+			{
+				case PublicKeyAlgorithmTag.RsaGeneral:
+				case PublicKeyAlgorithmTag.RsaEncrypt:
+				case PublicKeyAlgorithmTag.RsaSign:
+					return StringTable.RSA;
+				case PublicKeyAlgorithmTag.ElGamalEncrypt:
+				// DSA master keys are reported under the ElGamal name, since this store pairs DSA
+				// with an ElGamal subkey.
+				case PublicKeyAlgorithmTag.Dsa:
+				case PublicKeyAlgorithmTag.ElGamalGeneral:
+				case PublicKeyAlgorithmTag.DiffieHellman:
+					return StringTable.ELGAMAL;
+				case PublicKeyAlgorithmTag.ECDH:
+				case PublicKeyAlgorithmTag.ECDsa:
+					return StringTable.EC;
+				default:
+					return StringTable.Unknown;
+			}
+		}
+
+		internal static KeyAlgorithm GetKeyAlgorithm(PublicKeyAlgorithmTag algorithm)
+		{
+			switch (algorithm)
+			{
+				case PublicKeyAlgorithmTag.RsaGeneral:
+				case PublicKeyAlgorithmTag.RsaEncrypt:
+				case PublicKeyAlgorithmTag.RsaSign:
+					return KeyAlgorithm.RSA;
+				case PublicKeyAlgorithmTag.ElGamalEncrypt:
+				case PublicKeyAlgorithmTag.Dsa:
+					return KeyAlgorithm.ELGAMAL;
+				case PublicKeyAlgorithmTag.ECDH:
+				case PublicKeyAlgorithmTag.ECDsa:
+					return KeyAlgorithm.EC;
+				case PublicKeyAlgorithmTag.ElGamalGeneral:
+				case PublicKeyAlgorithmTag.DiffieHellman:
+					return KeyAlgorithm.ELGAMAL;
+				default:
+					// Unlike GetAlgorithmName, an unknown tag throws here instead of returning a
+					// fallback name.
+					throw new ArgumentException(StringTable.NotFound + algorithm);
+			}
+		}
+
+		/// <summary>
+		/// Writes enum names joined by commas with no spaces, e.g. "Zip,Zlib". An empty array gives
+		/// an empty string, which the creation code reads as no preferences.
+		/// </summary>
+		internal static string JoinCompressionAlgorithms(CompressionAlgorithm[] algorithms)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			for (int i = 0; i < algorithms.Length; i++)
+			{
+				stringBuilder.Append(algorithms[i]);
+				if (i < algorithms.Length - 1)
+				{
+					stringBuilder.Append(',');
+				}
+			}
+			return stringBuilder.ToString();
+		}
+
+		internal static string JoinHashAlgorithms(HashAlgorithm[] algorithms)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			for (int i = 0; i < algorithms.Length; i++)
+			{
+				stringBuilder.Append(algorithms[i]);
+				if (i < algorithms.Length - 1)
+				{
+					stringBuilder.Append(',');
+				}
+			}
+			return stringBuilder.ToString();
+		}
+
+		internal static string JoinCypherAlgorithms(CypherAlgorithm[] algorithms)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			for (int i = 0; i < algorithms.Length; i++)
+			{
+				stringBuilder.Append(algorithms[i]);
+				if (i < algorithms.Length - 1)
+				{
+					stringBuilder.Append(',');
+				}
+			}
+			return stringBuilder.ToString();
+		}
+
+		internal void StoreSecretKeyRing(PgpSecretKeyRing secretRing)
+		{
+			// Adds without removing first, so a ring whose master key id is already in the bundle
+			// is rejected by the bundle.
+			SecretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(SecretKeyBundle, secretRing);
+		}
+
+		// Public keys management
+
+		internal PgpPublicKeyRing FindPublicKeyRing(String userId)
+		{
+			ICollection collection = FindPublicKeyRings(userId);
+			// The handler runs only when nothing is found. It gets a hex key id or a user id,
+			// depending on the pattern, and the search is run once more afterwards.
+			if (collection.Count == 0 && keyNotFoundHandler != null)
+			{
+				KeyNotFoundEventArgs keyNotFoundEventArgs = new KeyNotFoundEventArgs(true);
+				if (keyIdHexPattern.IsMatch(userId))
+				{
+					keyNotFoundEventArgs.hexKeyValue = userId;
+				}
+				else
+				{
+					keyNotFoundEventArgs.userIdValue = userId;
+				}
+				keyNotFoundHandler(this, keyNotFoundEventArgs);
+				collection = FindPublicKeyRings(userId);
+			}
+			// With several matches, the first one wins, in bundle order: public rings come before
+			// rings taken from secret keys.
+			if (collection.Count >= 1)
+			{
+				IEnumerator enumerator = collection.GetEnumerator();
+				enumerator.MoveNext();
+				return (PgpPublicKeyRing)enumerator.Current;
+			}
+			throw new WrongPublicKeyException(StringTable.WrongID + userId);
+		}
+
+		internal void RequirePrivateKey(long keyId)
+		{
+			if (ContainsPrivateKey(keyId))
+			{
+				return;
+			}
+			// Does not throw. If the handler adds nothing, callers must still cope with the key
+			// being absent.
+			if (keyNotFoundHandler != null)
+			{
+				KeyNotFoundEventArgs keyNotFoundEventArgs = new KeyNotFoundEventArgs(false);
+				keyNotFoundEventArgs.KeyId = keyId;
+				keyNotFoundHandler(this, keyNotFoundEventArgs);
+			}
+		}
+
+		internal PgpPublicKeyRing GetPublicKeyRingById(long keyId)
+		{
+			PgpPublicKeyRing pgpPublicKeyRing = GetPublicKeyRingByKeyId(keyId);
+			if (pgpPublicKeyRing == null && keyNotFoundHandler != null)
+			{
+				KeyNotFoundEventArgs keyNotFoundEventArgs = new KeyNotFoundEventArgs(true);
+				keyNotFoundEventArgs.KeyId = keyId;
+				keyNotFoundHandler(this, keyNotFoundEventArgs);
+				pgpPublicKeyRing = GetPublicKeyRingByKeyId(keyId);
+			}
+			if (pgpPublicKeyRing == null)
+			{
+				throw new WrongPublicKeyException(StringTable.WrongID2 + keyId);
+			}
+			return pgpPublicKeyRing;
+		}
+
+		internal ICollection FindPublicKeyRings(String userId)
+		{
+			try
+			{
+				IList list = PgpHelper.CreateArrayList();
+				IList list2 = PgpHelper.CreateArrayList();
+				IEnumerator enumerator = PublicKeyBundle.GetKeyRings(userId, matchPartial, !this.caseSensitive).GetEnumerator();
+				PgpPublicKeyRing pgpPublicKeyRing;
+				while (enumerator.MoveNext())
+				{
+					pgpPublicKeyRing = (PgpPublicKeyRing)enumerator.Current;
+					list2.Add(pgpPublicKeyRing.GetPublicKey().KeyId);
+					list.Add(pgpPublicKeyRing);
+				}
+				IEnumerator enumerator2 = SecretKeyBundle.GetKeyRings(userId, matchPartial, !this.caseSensitive).GetEnumerator();
+				while (enumerator2.MoveNext())
+				{
+					PgpSecretKeyRing pgpSecretKeyRing = (PgpSecretKeyRing)enumerator2.Current;
+					// A secret ring is only reported when no public ring with the same master id
+					// was found, so a key held in both bundles appears once.
+					if (!list2.Contains(pgpSecretKeyRing.GetPublicKey().KeyId))
+					{
+						MemoryStream memoryStream = new MemoryStream();
+						IEnumerator enumerator3 = pgpSecretKeyRing.GetSecretKeys().GetEnumerator();
+						while (enumerator3.MoveNext())
+						{
+							PgpSecretKey pgpSecretKey = (PgpSecretKey)enumerator3.Current;
+							// A public ring is built from the public parts of each secret key in
+							// order, master key first.
+							memoryStream.Write(pgpSecretKey.PublicKey.GetEncoded(), 0, pgpSecretKey.PublicKey.GetEncoded().Length);
+						}
+						list.Add(new PgpPublicKeyRing(memoryStream.ToArray()));
+					}
+				}
+				// When nothing matches by user id and the text looks like a hex key id, a key id
+				// lookup is tried.
+				if (list.Count == 0 && keyIdHexPattern.IsMatch(userId))
+				{
+					string hexId = NormalizeHexId(userId);
+					PgpPublicKeyRing pgpPublicKeyRing2 = GetPublicKeyRingByKeyId(GetKeyIdForKeyIdHex(hexId));
+					if (pgpPublicKeyRing2 != null)
+					{
+						list.Add(pgpPublicKeyRing2);
+					}
+				}
+				return list;
+			}
+			catch (IOException ex)
+			{
+				throw new InvalidOperationException(StringTable.Unsuccessful + ex);
+			}
+			catch (PgpException ex2)
+			{
+				throw new InvalidOperationException(StringTable.Unsuccessful2 + ex2);
+			}
+		}
+
+		internal PgpPublicKeyRing GetPublicKeyRingByKeyId(long keyId)
+		{
+			try
+			{
+				// The public bundle is searched first; a subkey id also finds its whole ring.
+				if (PublicKeyBundle.GetPublicKey(keyId) != null)
+				{
+					return PublicKeyBundle.GetPublicKeyRing(keyId);
+				}
+				if (SecretKeyBundle.GetSecretKey(keyId) != null)
+				{
+					MemoryStream memoryStream = new MemoryStream();
+					IEnumerator enumerator = SecretKeyBundle.GetSecretKeyRing(keyId).GetSecretKeys().GetEnumerator();
+					while (enumerator.MoveNext())
+					{
+						PgpSecretKey pgpSecretKey = (PgpSecretKey)enumerator.Current;
+						memoryStream.Write(pgpSecretKey.PublicKey.GetEncoded(), 0, pgpSecretKey.PublicKey.GetEncoded().Length);
+					}
+					return new PgpPublicKeyRing(memoryStream.ToArray());
+				}
+				// Null, not an exception, means not found. The callers above rely on this to
+				// decide whether to run the handler.
+				return null;
+			}
+			catch (IOException ex)
+			{
+				throw new InvalidOperationException(StringTable.Unsuccessful + ex);
+			}
+			catch (PgpException ex2)
+			{
+				throw new InvalidOperationException(StringTable.Unsuccessful2 + ex2);
+			}
+		}
+
+		public byte[] GetSecretKeysWithUserId(String userId)
+		{
+			PgpSecretKeyRing privateKeyWithUserId = FindSecretKeyRing(userId);
+			return privateKeyWithUserId.GetEncoded();
+		}
+
+		// Private key management
+
+		internal PgpSecretKeyRing FindSecretKeyRing(String userId)
+		{
+			ICollection collection = FindSecretKeyRings(userId);
+			if (collection.Count == 0 && keyNotFoundHandler != null)
+			{
+				KeyNotFoundEventArgs keyNotFoundEventArgs = new KeyNotFoundEventArgs(false);
+				if (keyIdHexPattern.IsMatch(userId))
+				{
+					keyNotFoundEventArgs.hexKeyValue = userId;
+				}
+				else
+				{
+					keyNotFoundEventArgs.userIdValue = userId;
+				}
+				keyNotFoundHandler(this, keyNotFoundEventArgs);
+				collection = FindSecretKeyRings(userId);
+			}
+			if (collection.Count >= 1)
+			{
+				IEnumerator enumerator = collection.GetEnumerator();
+				enumerator.MoveNext();
+				return (PgpSecretKeyRing)enumerator.Current;
+			}
+			throw new WrongPrivateKeyException(StringTable.WrongID3 + userId);
+		}
+
+		public byte[] GetSecretKeyWithKeyId(long keyId)
+		{
+			PgpSecretKeyRing privateKeyWithKeyId = GetSecretKeyRingById(keyId);
+			return privateKeyWithKeyId.GetEncoded();
+		}
+
+		internal PgpSecretKeyRing GetSecretKeyRingById(long keyId)
+		{
+			PgpSecretKeyRing pgpSecretKeyRing = FindSecretKeyRing(keyId);
+			if (pgpSecretKeyRing == null && keyNotFoundHandler != null)
+			{
+				KeyNotFoundEventArgs keyNotFoundEventArgs = new KeyNotFoundEventArgs(false);
+				keyNotFoundEventArgs.KeyId = keyId;
+				keyNotFoundHandler(this, keyNotFoundEventArgs);
+				pgpSecretKeyRing = FindSecretKeyRing(keyId);
+			}
+			if (pgpSecretKeyRing == null)
+			{
+				throw new WrongPrivateKeyException(StringTable.WrongID4 + keyId);
+			}
+			return pgpSecretKeyRing;
+		}
+
+		private ICollection FindSecretKeyRings(String userId)
+		{
+			IList list = PgpHelper.CreateArrayList();
+			IEnumerator enumerator = SecretKeyBundle.GetKeyRings(userId, matchPartial, !this.caseSensitive).GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				PgpSecretKeyRing pgpSecretKeyRing = (PgpSecretKeyRing)enumerator.Current;
+				list.Add(pgpSecretKeyRing);
+			}
+			// Hex ids are tried only when the user id search finds nothing, just as for public
+			// rings.
+			if (list.Count == 0 && keyIdHexPattern.IsMatch(userId))
+			{
+				string hexId = NormalizeHexId(userId);
+				PgpSecretKeyRing pgpSecretKeyRing2 = FindSecretKeyRing(GetKeyIdForKeyIdHex(hexId));
+				if (pgpSecretKeyRing2 != null)
+				{
+					list.Add(pgpSecretKeyRing2);
+				}
+			}
+			return list;
+		}
+	}
+}

@@ -1,0 +1,130 @@
+#region  Using Directives
+
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Collections.Generic;
+using System.Management.Automation;
+
+using CalvoRia.Pgp.PowerShell.Base;
+
+using CalvoRia.Pgp;
+using CalvoRia.Pgp.PowerShell;
+using System.Security.Cryptography.X509Certificates;
+
+#endregion  Using Directives
+
+namespace CalvoRia.Pgp.PowerShell {
+    /// <summary>
+    /// Makes a DH/DSS key pair and saves both the public and the private key to a single file,
+    /// returning that file.
+    /// </summary>
+    [Cmdlet(VerbsCommon.New, "PgpKeyDhDss"), Description("Creates a new PGP key with DH/DSS asymmeric cipher")]
+
+    public class New_PgpKeyDhDss : CalvoRiaBaseCmdlet {
+
+	private int _size;
+
+        [ValidateNotNullOrEmpty]
+	[Parameter(Position = (int)0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+        [Alias("Length")]
+	public int KeyLength {
+	    get { return _size; }
+	    set { _size = value; }
+	}
+	
+        private string _user;
+
+        [Alias("Name")]
+        [ValidateNotNullOrEmpty]
+	[Parameter(Position = (int)1, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	public string KeyName {
+	    get { return _user; }
+	    set { _user = value; }
+	}
+	
+        private string _email;
+
+	[Parameter(Position = (int)2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+        [Alias("Email")]
+	public string KeyEmail {
+	    get { return _email; }
+	    set { _email = value; }
+	}
+	
+        /// <summary>
+        /// An empty password is used when none is given.
+        /// </summary>
+        private string _password = string.Empty;
+
+        /// <summary>
+        /// Shares position 2 with KeyEmail, so a third positional argument cannot reliably reach
+        /// this parameter; pass it by name.
+        /// </summary>
+        [Alias("Password")]
+	[Parameter(Position = (int)2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	public string KeyPassword {
+	    get { return _password; }
+	    set { _password = value; }
+	}
+	
+	/// <summary>
+	/// If NotAfter is not given, DateTime.MinValue is passed on to key generation.
+	/// </summary>
+	private DateTime _expiration;
+
+	[Alias("ExpiresAt")]
+	[Parameter(Position = (int)3, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	public DateTime NotAfter {
+	    get { return _expiration; }
+	    set { _expiration = value; }
+	}
+
+        private string _output;
+
+        [ValidateNotNullOrEmpty]
+	[Parameter(Position = (int)4, Mandatory = true)]
+	public string Output  {
+	    get { return _output; }
+	    set { _output = value; }
+	}
+
+        /// <summary>
+        /// ASCII armoring is on by default.
+        /// </summary>
+        private bool _asciiArmor = true;
+
+	[Parameter(Position = (int)5, Mandatory = false)]
+	public SwitchParameter AsciiOutput {
+	    get { return (bool)_asciiArmor; }
+	    set { _asciiArmor = (bool)value; }
+	}
+
+	protected override void ProcessRecord() {
+
+            string uidString = _user;
+            if (!string.IsNullOrEmpty(_email)) {
+                // Builds a user id in the usual "Name <email>" form; with no email the bare name
+                // is used.
+                uidString = string.Format("{0} <{1}>", _user, _email);
+            }
+
+            // The false argument stops wildcard expansion, since the output file usually does not
+            // exist yet.
+            List<String> paths = ConvertFilePaths(_output, false);
+
+	    KeyStore keyStrore = new KeyStore();
+	    KeyPairInformation result = null;
+	    
+            result = keyStrore.GenerateElgamalKeyPair(_size, uidString,
+						      _password,
+						      _expiration);
+	
+	    // The export uses the id of the key just generated, so only that key pair is written to
+	    // the file.
+	    keyStrore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
+
+	    WriteObject(new System.IO.FileInfo(paths[0]));
+	}
+    }
+}

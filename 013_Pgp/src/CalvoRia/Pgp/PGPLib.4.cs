@@ -1,0 +1,987 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Utilities;
+
+namespace CalvoRia.Pgp
+{
+	public partial class PGPLib
+	{
+		/// <summary>
+		/// Encrypts one or more files for the recipients in the given key files. When there is more
+		/// than one file, they are first packed into a single temporary archive, and that archive
+		/// is what gets encrypted.
+		/// </summary>
+		public void EncryptFiles(FileInfo[] dataFiles, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
+		{
+			// An empty list is rejected here, before any temporary file exists. Further down,
+			// dataFiles[0] would fail on an empty array.
+			if (dataFiles.Length <= 0)
+			{
+				throw new ArgumentException(Messages.LookupString(-1537416071));
+			}
+			// This flag records whether the encrypted payload is an archive rather than the
+			// caller's file. It is passed on to the encryption call and decides the content type
+			// below.
+			bool flag = false;
+			FileInfo fileInfo = dataFiles[0];
+			FileInfo fileInfo2 = null;
+			if (dataFiles.Length > 1)
+			{
+				flag = true;
+				ArchiveWriter archiveWriter = null;
+				// The temporary archive goes in the temp folder and takes its name from the output
+				// file. For example, an output of "report.pgp" gives "report" plus the fixed
+				// suffix. Two calls with the same output base name therefore use the same
+				// temporary path.
+				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + Messages.LookupString(-1537416051));
+				fileInfo2 = new FileInfo(input);
+				FileStream outputStream = fileInfo2.Create();
+				archiveWriter = new ArchiveWriter(outputStream);
+				foreach (FileInfo dataFile in dataFiles)
+				{
+					archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(dataFile));
+				}
+				archiveWriter.CompleteArchive();
+				fileInfo = fileInfo2;
+			}
+			// The current content type is saved so that forcing Binary for an archive does not
+			// outlast this call. The finally block restores it even if encryption throws.
+			ContentDataType contentType = ContentType;
+			try
+			{
+				if (flag)
+				{
+					// An archive is binary data, so the caller's text or other content type
+					// setting must not apply to it.
+					ContentType = ContentDataType.Binary;
+				}
+				EncryptFileForKeyFiles(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, flag);
+			}
+			finally
+			{
+				ContentType = contentType;
+				// The temporary archive is removed whether encryption succeeds or fails. A
+				// single-file call never sets fileInfo2, so the caller's own file is never
+				// deleted.
+				if (fileInfo2 != null)
+				{
+					fileInfo2.Delete();
+				}
+			}
+		}
+
+		/// <summary>
+		/// This overload takes paths instead of FileInfo objects. It converts both lists in their
+		/// original order and delegates, so the empty-list check and the archiving rules are the
+		/// same.
+		/// </summary>
+		public void EncryptFiles(string[] dataFiles, string[] publicKeyFiles, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			IList<FileInfo> list = new List<FileInfo>();
+			foreach (string path in publicKeyFiles)
+			{
+				FileInfo item = new FileInfo(path);
+				list.Add(item);
+			}
+			FileInfo[] publicKeyFiles2 = Enumerable.ToArray(list);
+			IList<FileInfo> list2 = new List<FileInfo>();
+			foreach (string path2 in dataFiles)
+			{
+				list2.Add(new FileInfo(path2));
+			}
+			FileInfo[] dataFiles2 = Enumerable.ToArray(list2);
+			EncryptFiles(dataFiles2, publicKeyFiles2, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}
+
+		/// <summary>
+		/// Recipient keys are looked up in the key store by user id, one per id, in order. Each key
+		/// stream is disposed as soon as its key has been read. The data files are bundled exactly
+		/// as in the FileInfo overload.
+		/// </summary>
+		public void EncryptFiles(string[] dataFiles, KeyStore keyStore, string[] recipientUserIds, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			// This check runs before any key lookup, so an empty data list fails without touching
+			// the key store.
+			if (dataFiles.Length <= 0)
+			{
+				throw new ArgumentException(Messages.LookupString(-1537416071));
+			}
+			IList<PgpPublicKey> list = new List<PgpPublicKey>();
+			string[] array = recipientUserIds;
+			foreach (string userId in array)
+			{
+				Stream publicKeyStream = GetPublicKeyStream(keyStore, userId);
+				try
+				{
+					PgpPublicKey item = ReadPublicKeyFromStream(publicKeyStream);
+					list.Add(item);
+				}
+				finally
+				{
+					if (publicKeyStream != null)
+					{
+						((IDisposable)publicKeyStream).Dispose();
+					}
+				}
+			}
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
+			IList<FileInfo> list2 = new List<FileInfo>();
+			array = dataFiles;
+			foreach (string path in array)
+			{
+				list2.Add(new FileInfo(path));
+			}
+			FileInfo[] dataFiles2 = Enumerable.ToArray(list2);
+			bool flag = false;
+			FileInfo fileInfo = dataFiles2[0];
+			FileInfo fileInfo2 = null;
+			// The archive decision is made on the count of paths given, so even two entries
+			// produce an archive.
+			if (dataFiles.Length > 1)
+			{
+				flag = true;
+				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + Messages.LookupString(-1537416051));
+				fileInfo2 = new FileInfo(input);
+				FileStream outputStream = fileInfo2.Create();
+				ArchiveWriter archiveWriter = new ArchiveWriter(outputStream);
+				FileInfo[] array2 = dataFiles2;
+				foreach (FileInfo dataFile in array2)
+				{
+					archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(dataFile));
+				}
+				archiveWriter.CompleteArchive();
+				fileInfo = fileInfo2;
+			}
+			ContentDataType contentType = ContentType;
+			try
+			{
+				if (flag)
+				{
+					ContentType = ContentDataType.Binary;
+				}
+				FileInfo file = new FileInfo(outputFileName);
+				EncryptFileToOutput(fileInfo, publicKeys, file, asciiArmor, withIntegrityCheck, flag);
+			}
+			finally
+			{
+				ContentType = contentType;
+				if (fileInfo2 != null)
+				{
+					fileInfo2.Delete();
+				}
+			}
+		}
+
+		/// <summary>
+		/// This is the same flow as the user-id overload, except that recipients are found by
+		/// numeric key id.
+		/// </summary>
+		public void EncryptFiles(string[] dataFiles, KeyStore keyStore, long[] recipientKeyIds, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			if (dataFiles.Length <= 0)
+			{
+				throw new ArgumentException(Messages.LookupString(-1537416071));
+			}
+			IList<PgpPublicKey> list = new List<PgpPublicKey>();
+			long[] array = recipientKeyIds;
+			foreach (long keyId in array)
+			{
+				// A failed lookup or read for any one key id stops the whole call before any
+				// output or temporary file is created.
+				Stream publicKeyStream = GetPublicKeyStream(keyStore, keyId);
+				try
+				{
+					PgpPublicKey item = ReadPublicKeyFromStream(publicKeyStream);
+					list.Add(item);
+				}
+				finally
+				{
+					if (publicKeyStream != null)
+					{
+						((IDisposable)publicKeyStream).Dispose();
+					}
+				}
+			}
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
+			IList<FileInfo> list2 = new List<FileInfo>();
+			string[] array2 = dataFiles;
+			foreach (string path in array2)
+			{
+				list2.Add(new FileInfo(path));
+			}
+			FileInfo[] dataFiles2 = Enumerable.ToArray(list2);
+			bool flag = false;
+			FileInfo fileInfo = dataFiles2[0];
+			FileInfo fileInfo2 = null;
+			if (dataFiles.Length > 1)
+			{
+				flag = true;
+				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + Messages.LookupString(-1537416051));
+				fileInfo2 = new FileInfo(input);
+				FileStream outputStream = fileInfo2.Create();
+				ArchiveWriter archiveWriter = new ArchiveWriter(outputStream);
+				FileInfo[] array3 = dataFiles2;
+				foreach (FileInfo dataFile in array3)
+				{
+					archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(dataFile));
+				}
+				archiveWriter.CompleteArchive();
+				fileInfo = fileInfo2;
+			}
+			ContentDataType contentType = ContentType;
+			try
+			{
+				if (flag)
+				{
+					ContentType = ContentDataType.Binary;
+				}
+				FileInfo file = new FileInfo(outputFileName);
+				EncryptFileToOutput(fileInfo, publicKeys, file, asciiArmor, withIntegrityCheck, flag);
+			}
+			finally
+			{
+				ContentType = contentType;
+				if (fileInfo2 != null)
+				{
+					fileInfo2.Delete();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Wraps the paths in FileInfo objects and delegates to the FileInfo overload.
+		/// </summary>
+		public void EncryptFile(string dataFileName, string publicKeyFileName, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			EncryptFile(new FileInfo(dataFileName), new FileInfo(publicKeyFileName), new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}
+
+		/// <summary>
+		/// Integrity protection is off in this overload.
+		/// </summary>
+		public void EncryptFolder(string folderName, string publicKeyFileName, string outputFileName, bool asciiArmor)
+		{
+			EncryptFolder(new FileInfo(folderName), new FileInfo(publicKeyFileName), new FileInfo(outputFileName), asciiArmor, false);
+		}
+
+		public void EncryptFolder(string folderName, string publicKeyFileName, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			EncryptFolder(new FileInfo(folderName), new FileInfo(publicKeyFileName), new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}
+
+		/// <summary>
+		/// Integrity protection is off in this overload.
+		/// </summary>
+		public void EncryptFolder(FileInfo folder, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor)
+		{
+			EncryptFolder(folder, publicKeyFile, outputFile, asciiArmor, false);
+		}
+
+		/// <summary>
+		/// Encrypts either a folder or a single file for one recipient key file. A folder is first
+		/// packed into a temporary archive.
+		/// </summary>
+		public void EncryptFolder(FileInfo folder, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
+		{
+			if (folder == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537416159));
+			}
+			if (publicKeyFile == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537416130));
+			}
+			if (outputFile == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537416181));
+			}
+			bool flag = false;
+			FileInfo fileInfo = folder;
+			// Folders are detected by the directory attribute. Any other path is encrypted as it
+			// is, without an archive.
+			if ((folder.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
+			{
+				flag = true;
+				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + Messages.LookupString(-1537416051));
+				fileInfo = new FileInfo(input);
+				FileStream outputStream = fileInfo.Create();
+				ArchiveWriter archiveWriter = new ArchiveWriter(outputStream);
+				archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(folder));
+				archiveWriter.CompleteArchive();
+			}
+			ContentDataType contentType = ContentType;
+			try
+			{
+				// Unlike EncryptFiles, Binary is forced here even when a plain file is encrypted
+				// directly.
+				ContentType = ContentDataType.Binary;
+				EncryptFileForKeyFiles(fileInfo, new FileInfo[1]
+				{
+					publicKeyFile
+				}, outputFile, asciiArmor, withIntegrityCheck, flag);
+			}
+			finally
+			{
+				ContentType = contentType;
+				// Only a temporary archive is deleted. When fileInfo is still the caller's file,
+				// the flag is false and that file is left in place.
+				if (flag)
+				{
+					fileInfo.Delete();
+				}
+			}
+		}
+
+		/// <summary>
+		/// A single data file is routed through EncryptFiles. With only one entry no archive is
+		/// built, but the file can still be encrypted for several key files.
+		/// </summary>
+		public void EncryptFile(string dataFileName, string[] publicKeyFiles, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			IList<FileInfo> list = new List<FileInfo>();
+			string[] array = publicKeyFiles;
+			foreach (string path in array)
+			{
+				list.Add(new FileInfo(path));
+			}
+			FileInfo[] publicKeyFiles2 = Enumerable.ToArray(list);
+			EncryptFiles(new FileInfo[1]
+			{
+				new FileInfo(dataFileName)
+			}, publicKeyFiles2, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}
+
+		/// <summary>
+		/// Every stream supplies one recipient key, in order. The streams are read but not closed
+		/// here, so closing them stays the caller's job.
+		/// </summary>
+		public void EncryptFile(string dataFileName, Stream[] publicKeysStreams, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			IList<PgpPublicKey> list = new List<PgpPublicKey>();
+			Stream[] array = publicKeysStreams;
+			foreach (Stream inputStream in array)
+			{
+				PgpPublicKey item = ReadPublicKeyFromStream(inputStream);
+				list.Add(item);
+			}
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
+			EncryptDirectoryOrFile(new FileInfo(dataFileName), publicKeys, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}
+
+		public void EncryptFile(string dataFileName, Stream publicKeyStream, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			EncryptDirectoryOrFile(new FileInfo(dataFileName), new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			}, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+		}
+
+		/// <summary>
+		/// The key stream from the store is disposed once encryption finishes, including when it
+		/// throws.
+		/// </summary>
+		public void EncryptFile(string dataFileName, KeyStore keyStore, string userId, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			using (Stream inputStream = GetPublicKeyStream(keyStore, userId))
+			{
+				EncryptFile(dataFileName, inputStream, outputFileName, asciiArmor, withIntegrityCheck);
+			}
+		}
+
+		public void EncryptFile(string dataFileName, KeyStore keyStore, long keyId, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
+			using (Stream inputStream = GetPublicKeyStream(keyStore, keyId))
+			{
+				EncryptFile(dataFileName, inputStream, outputFileName, asciiArmor, withIntegrityCheck);
+			}
+		}
+
+		/// <summary>
+		/// Encrypts text for a single key file and returns the result as a string. The key file is
+		/// closed before returning.
+		/// </summary>
+		public string EncryptString(string stringToEncrypt, FileInfo publicKeyFile)
+		{
+			if (publicKeyFile == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537416192));
+			}
+			PgpPublicKey pgpPublicKey;
+			Stream inputStream;
+			string outputAscii;
+			using (inputStream = publicKeyFile.OpenRead())
+			{
+				pgpPublicKey = ReadPublicKeyFromStream(inputStream);
+				string input = stringToEncrypt;
+				PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+				{
+					pgpPublicKey
+				};
+				outputAscii = EncryptStringForKeys(input, publicKeys);
+			}
+			return outputAscii;
+		}
+
+		public string EncryptString(string stringToEncrypt, FileInfo[] publicKeyFiles)
+		{
+			IList<PgpPublicKey> list = new List<PgpPublicKey>();
+			// num counts entries that have already passed the null check, so the message shows the
+			// zero-based position of the bad entry. For example, if the third file is null, the
+			// message reports 2.
+			int num = 0;
+			foreach (FileInfo current in publicKeyFiles)
+			{
+				if (current == null)
+				{
+					throw new ArgumentNullException(Messages.LookupString(-1537416163) + num + Messages.LookupString(-1537410073));
+				}
+				num++;
+				Stream inputStream = current.OpenRead();
+				try
+				{
+					PgpPublicKey item = ReadPublicKeyFromStream(inputStream);
+					list.Add(item);
+				}
+				finally
+				{
+					if (inputStream != null)
+					{
+						((IDisposable)inputStream).Dispose();
+					}
+				}
+			}
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
+			return EncryptStringForKeys(stringToEncrypt, publicKeys);
+		}
+
+		public string EncryptString(string stringToEncrypt, Stream publicKeyStream)
+		{
+			if (publicKeyStream == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537410049));
+			}
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			string input = stringToEncrypt;
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			return EncryptStringForKeys(input, publicKeys);
+		}
+
+		/// <summary>
+		/// publicKeyAscii is treated as a file path only if a file with that exact name exists.
+		/// Otherwise it is taken as the key text itself.
+		/// </summary>
+		public string EncryptString(string stringToEncrypt, string publicKeyAscii)
+		{
+			if (File.Exists(publicKeyAscii))
+			{
+				return EncryptString(stringToEncrypt, new FileInfo(publicKeyAscii));
+			}
+			Stream inputStream = new MemoryStream(PgpUtilities2.StringToBytes(publicKeyAscii));
+			PgpPublicKey pgpPublicKey;
+			string result;
+			try
+			{
+				pgpPublicKey = ReadPublicKeyFromStream(inputStream);
+				string input = stringToEncrypt;
+				PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+				{
+					pgpPublicKey
+				};
+				result = EncryptStringForKeys(input, publicKeys);
+			}
+			finally
+			{
+				((IDisposable)inputStream).Dispose();
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Encrypts text with a password instead of a public key. The text is encoded as UTF-8, and
+		/// the output is always ASCII-armored, with the final flag set to false.
+		/// </summary>
+		public string EncryptStringPBE(string stringToEncrypt, string encryptionPassword)
+		{
+			Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt));
+			try
+			{
+				// 1048576 bytes (1 MiB) is only the starting capacity. The MemoryStream grows if
+				// the encrypted output is larger.
+				MemoryStream outputStream = new MemoryStream(1048576);
+				try
+				{
+					EncryptStreamPBE(stream, Messages.LookupString(-1537410060), encryptionPassword, outputStream, true, false);
+					return PgpUtilities2.StreamToString(outputStream);
+				}
+				finally
+				{
+					((IDisposable)outputStream).Dispose();
+				}
+			}
+			finally
+			{
+				((IDisposable)stream).Dispose();
+			}
+		}
+
+		/// <summary>
+		/// Encrypts to both a password and the key in publicKeyStream. The data stream created here
+		/// is never passed to Dispose in this method.
+		/// </summary>
+		public string EncryptStringPBE(string stringToEncrypt, Stream publicKeyStream, string encryptionPassword)
+		{
+			Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt));
+			MemoryStream memoryStream = new MemoryStream(1048576);
+			try
+			{
+				EncryptStreamPBE(stream, Messages.LookupString(-1537410060), publicKeyStream, encryptionPassword, memoryStream, true, false);
+				return PgpUtilities2.StreamToString(memoryStream);
+			}
+			finally
+			{
+				((IDisposable)memoryStream).Dispose();
+			}
+		}
+
+		/// <summary>
+		/// This overload reads a whole key ring rather than a single key, and it relies on
+		/// EncryptStringForKeyRings to choose the keys from that ring.
+		/// </summary>
+		public string EncryptString(string stringToEncrypt, KeyStore keyStore, string userId)
+		{
+			Stream inputStream = GetPublicKeyStream(keyStore, userId);
+			PgpPublicKeyRing pgpPublicKeyRing = ReadPublicKeyRingFromStream(inputStream);
+			string input = stringToEncrypt;
+			PgpPublicKeyRing[] publicKeyRings = new PgpPublicKeyRing[1]
+			{
+				pgpPublicKeyRing
+			};
+			return EncryptStringForKeyRings(input, publicKeyRings);
+		}
+
+		/// <summary>
+		/// Unlike the user-id overload, this one gets its stream from OpenPublicKeyStream and reads
+		/// a single key from it.
+		/// </summary>
+		public string EncryptString(string stringToEncrypt, KeyStore keyStore, long keyId)
+		{
+			Stream publicKeyStream = OpenPublicKeyStream(keyStore, keyId);
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			string input = stringToEncrypt;
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			return EncryptStringForKeys(input, publicKeys);
+		}
+
+		/// <summary>
+		/// internalFileName is the name stored inside the encrypted message. Integrity protection
+		/// is off in this overload.
+		/// </summary>
+		public void EncryptStream(Stream dataStream, string internalFileName, FileInfo publicKeyFile, Stream outputStream, bool asciiArmor)
+		{
+			if (publicKeyFile == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537410107));
+			}
+			EncryptStreamForKeyFiles(dataStream, internalFileName, new FileInfo[1]
+			{
+				publicKeyFile
+			}, outputStream, asciiArmor, false, false);
+		}
+
+		/// <summary>
+		/// Uses a fixed stored file name, because the caller supplies none.
+		/// </summary>
+		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
+		public void EncryptStream(Stream dataStream, FileInfo publicKeyFile, Stream outputStream, bool asciiArmor)
+		{
+			EncryptStreamForKeyFiles(dataStream, Messages.LookupString(-1537416022), new FileInfo[1]
+			{
+				publicKeyFile
+			}, outputStream, asciiArmor, false, false);
+		}
+
+		/// <summary>
+		/// Integrity protection is off in this overload.
+		/// </summary>
+		public void EncryptStream(Stream dataStream, string internalFileName, Stream publicKeyStream, Stream outputStream, bool asciiArmor)
+		{
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			Stream stream = dataStream;
+			string internalFileName2 = internalFileName;
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, false, false);
+		}
+
+		public void EncryptStream(Stream dataStream, string internalFileName, Stream publicKeyStream, Stream outputStream, bool asciiArmor, bool withIntegrityCheck)
+		{
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			Stream stream = dataStream;
+			string internalFileName2 = internalFileName;
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
+		}
+
+		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
+		public void EncryptStream(Stream dataStream, Stream publicKeyStream, Stream outputStream, bool asciiArmor)
+		{
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			Stream stream = dataStream;
+			string file = Messages.LookupString(-1537416022);
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			EncryptStreamForKeys(stream, file, publicKeys, outputStream, asciiArmor, false, false);
+		}
+
+		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
+		public void EncryptStream(Stream dataStream, Stream publicKeyStream, Stream outputStream, bool asciiArmor, bool withIntegrityCheck)
+		{
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			Stream stream = dataStream;
+			string file = Messages.LookupString(-1537416022);
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			EncryptStreamForKeys(stream, file, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
+		}
+
+		/// <summary>
+		/// The key stream from the store is not disposed in this method.
+		/// </summary>
+		public void EncryptStream(Stream dataStream, string internalFileName, KeyStore keyStore, string userId, Stream outputStream, bool asciiArmor)
+		{
+			Stream publicKeyStream = GetPublicKeyStream(keyStore, userId);
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			Stream stream = dataStream;
+			string internalFileName2 = internalFileName;
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, false, false);
+		}
+
+		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
+		public void EncryptStream(Stream dataStream, KeyStore keyStore, string userId, Stream outputStream, bool asciiArmor)
+		{
+			EncryptStream(dataStream, Messages.LookupString(-1537416022), keyStore, userId, outputStream, asciiArmor);
+		}
+
+		public void EncryptStream(Stream dataStream, string internalFileName, KeyStore keyStore, long keyId, Stream outputStream, bool asciiArmor)
+		{
+			Stream publicKeyStream = GetPublicKeyStream(keyStore, keyId);
+			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
+			Stream stream = dataStream;
+			string internalFileName2 = internalFileName;
+			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
+			{
+				pgpPublicKey
+			};
+			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, false, false);
+		}
+
+		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
+		public void EncryptStream(Stream dataStream, KeyStore keyStore, long keyId, Stream outputStream, bool asciiArmor)
+		{
+			EncryptStream(dataStream, Messages.LookupString(-1537416022), keyStore, keyId, outputStream, asciiArmor);
+		}
+
+		/// <summary>
+		/// Signs and encrypts a file for one recipient. The output file is created before any work
+		/// is done, so a failure would leave a partial file behind. That is why the catch block
+		/// marks it for deletion.
+		/// </summary>
+		public void SignAndEncryptFile(FileInfo inputFile, FileInfo privateKeyFile, string password, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
+		{
+			bool flag = false;
+			try
+			{
+				using (Stream secretKeyInputStream = privateKeyFile.OpenRead())
+				{
+					using (Stream publicKeyInputStream = publicKeyFile.OpenRead())
+					{
+						using (FileStream outputStream = outputFile.Create())
+						{
+							// The input file's short name becomes the name stored in the message,
+							// and its full path is the one read.
+							SignAndEncryptFile(inputFile.FullName, inputFile.Name, secretKeyInputStream, password, publicKeyInputStream, outputStream, asciiArmor, withIntegrityCheck);
+						}
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				// The flag is set only on failure, so successful output is never deleted. The
+				// exception is rethrown after the flag is set.
+				flag = true;
+				throw ex;
+			}
+			finally
+			{
+				if (flag)
+				{
+					File.Delete(outputFile.FullName);
+				}
+			}
+		}
+
+		/// <summary>
+		/// This variant calls the V3 overload and has no integrity-check parameter. It deletes
+		/// output on failure in the same way.
+		/// </summary>
+		public void SignAndEncryptFileV3(FileInfo inputFile, FileInfo privateKeyFile, string password, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor)
+		{
+			bool flag = false;
+			try
+			{
+				using (Stream secretKeyInputStream = privateKeyFile.OpenRead())
+				{
+					using (Stream publicKeyInputStream = publicKeyFile.OpenRead())
+					{
+						using (FileStream outputStream = outputFile.Create())
+						{
+							SignAndEncryptFileV3(inputFile.FullName, inputFile.Name, secretKeyInputStream, password, publicKeyInputStream, outputStream, asciiArmor);
+						}
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				flag = true;
+				throw ex;
+			}
+			finally
+			{
+				if (flag)
+				{
+					File.Delete(outputFile.FullName);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Both arguments are treated as file paths only when both files exist. If even one is
+		/// missing, both strings are parsed as key text.
+		/// </summary>
+		public string SignAndEncryptString(string inputString, string privateKey, string password, string publicKey)
+		{
+			if (File.Exists(privateKey) && File.Exists(publicKey))
+			{
+				return SignAndEncryptString(inputString, new FileInfo(privateKey), password, new FileInfo(publicKey));
+			}
+			// String signing in these overloads always forces a V3 signature and turns off
+			// integrity protection.
+			bool forceV3Signature = true;
+			bool withIntegrityCheck = false;
+			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream memoryStream2 = new MemoryStream(1048576);
+			Stream stream = new MemoryStream(PgpUtilities2.StringToBytes(privateKey));
+			try
+			{
+				Stream stream2 = new MemoryStream(PgpUtilities2.StringToBytes(publicKey));
+				try
+				{
+					MemoryStream dataStream = memoryStream;
+					string format = Messages.LookupString(-1537410060);
+					Stream secretKeyInputStream = stream;
+					string password2 = password;
+					// An empty subject is passed because a bare string has no subject.
+					string subject = string.Empty;
+					Stream[] publicKeyInputStreams = new Stream[1]
+					{
+						stream2
+					};
+					// DateTime.Now is used as the signing time, so signing the same text twice
+					// gives different output.
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature, withIntegrityCheck);
+				}
+				finally
+				{
+					((IDisposable)stream2).Dispose();
+				}
+			}
+			finally
+			{
+				((IDisposable)stream).Dispose();
+			}
+			return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+		}
+
+		/// <summary>
+		/// Null key files are rejected before any stream is opened.
+		/// </summary>
+		public string SignAndEncryptString(string inputString, FileInfo privateKeyFile, string password, FileInfo publicKeyFile)
+		{
+			if (privateKeyFile == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537410094));
+			}
+			if (publicKeyFile == null)
+			{
+				throw new ArgumentNullException(Messages.LookupString(-1537410129));
+			}
+			bool forceV3Signature = true;
+			bool withIntegrityCheck = false;
+			MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream memoryStream = new MemoryStream(1048576);
+			using (Stream stream = privateKeyFile.OpenRead())
+			{
+				using (Stream stream2 = publicKeyFile.OpenRead())
+				{
+					MemoryStream dataStream2 = dataStream;
+					string format = Messages.LookupString(-1537410060);
+					Stream secretKeyInputStream = stream;
+					string password2 = password;
+					string subject = string.Empty;
+					Stream[] publicKeyInputStreams = new Stream[1]
+					{
+						stream2
+					};
+					SignAndEncryptStreamCore(dataStream2, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream, DateTime.Now, forceV3Signature, withIntegrityCheck);
+				}
+			}
+			return PgpUtilities2.BytesToString(memoryStream.ToArray());
+		}
+
+		/// <summary>
+		/// This overload calls the core method without the integrity argument, so that method's
+		/// default applies.
+		/// </summary>
+		public string SignAndEncryptStringV3(string inputString, FileInfo privateKeyFile, string password, FileInfo publicKeyFile)
+		{
+			bool forceV3Signature = true;
+			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream memoryStream2 = new MemoryStream(1048576);
+			Stream stream = privateKeyFile.OpenRead();
+			try
+			{
+				Stream stream2 = publicKeyFile.OpenRead();
+				try
+				{
+					MemoryStream dataStream = memoryStream;
+					string format = Messages.LookupString(-1537410060);
+					Stream secretKeyInputStream = stream;
+					string password2 = password;
+					string subject = string.Empty;
+					Stream[] publicKeyInputStreams = new Stream[1]
+					{
+						stream2
+					};
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature);
+					return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+				}
+				finally
+				{
+					if (stream2 != null)
+					{
+						((IDisposable)stream2).Dispose();
+					}
+				}
+			}
+			finally
+			{
+				if (stream != null)
+				{
+					((IDisposable)stream).Dispose();
+				}
+			}
+		}
+
+		/// <summary>
+		/// The key streams belong to the caller and are not closed here. Only the in-memory data
+		/// and output streams are disposed.
+		/// </summary>
+		public string SignAndEncryptString(string inputString, Stream privateKeyStream, string password, Stream publicKeyStream)
+		{
+			bool forceV3Signature = true;
+			bool withIntegrityCheck = false;
+			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			try
+			{
+				MemoryStream memoryStream2 = new MemoryStream(1048576);
+				try
+				{
+					MemoryStream dataStream = memoryStream;
+					string format = Messages.LookupString(-1537410060);
+					Stream secretKeyInputStream = privateKeyStream;
+					string password2 = password;
+					string subject = string.Empty;
+					Stream[] publicKeyInputStreams = new Stream[1]
+					{
+						publicKeyStream
+					};
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature, withIntegrityCheck);
+					// The result is read from the output buffer before the finally block disposes
+					// it.
+					return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+				}
+				finally
+				{
+					((IDisposable)memoryStream2).Dispose();
+				}
+			}
+			finally
+			{
+				((IDisposable)memoryStream).Dispose();
+			}
+		}
+
+		/// <summary>
+		/// This matches the Stream overload above, except that the integrity argument is left to
+		/// the core method's default.
+		/// </summary>
+		public string SignAndEncryptStringV3(string inputString, Stream privateKeyStream, string password, Stream publicKeyStream)
+		{
+			bool forceV3Signature = true;
+			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			try
+			{
+				MemoryStream memoryStream2 = new MemoryStream(1048576);
+				try
+				{
+					MemoryStream dataStream = memoryStream;
+					string format = Messages.LookupString(-1537410060);
+					Stream secretKeyInputStream = privateKeyStream;
+					string password2 = password;
+					string subject = string.Empty;
+					Stream[] publicKeyInputStreams = new Stream[1]
+					{
+						publicKeyStream
+					};
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature);
+					return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+				}
+				finally
+				{
+					((IDisposable)memoryStream2).Dispose();
+				}
+			}
+			finally
+			{
+				((IDisposable)memoryStream).Dispose();
+			}
+		}
+	}
+}

@@ -1,0 +1,52 @@
+namespace CalvoRia.Pgp.WinRT
+{
+    /// <summary>
+    /// Windows Runtime class whose only behavior here is a static lookup from an error code to a
+    /// PGPErrorKind; the attributes declare it agile and usable from any threading model.
+    /// </summary>
+    [global::System.Runtime.CompilerServices.SpecialName]
+    [global::Windows.Foundation.Metadata.MarshalingBehaviorAttribute(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
+    [global::Windows.Foundation.Metadata.ThreadingAttribute(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
+    [global::Windows.Foundation.Metadata.VersionAttribute(17760265u)]
+    [global::Windows.Foundation.Metadata.ActivatableAttribute(17760265u)]
+    [global::Windows.Foundation.Metadata.StaticAttribute(typeof(global::CalvoRia.Pgp.WinRT.IPGPErrorStatic), 17760265u)]
+    internal sealed class PgpErrorStatusMapper : global::CalvoRia.Pgp.WinRT.IPGPErrorClass
+    {
+        /// <summary>
+        /// Codes -100 through -109 map one-to-one onto named kinds; any other value, including zero
+        /// and positive codes, yields Unknown, so callers never get an exception for an
+        /// unrecognized code.
+        /// </summary>
+        public static global::CalvoRia.Pgp.WinRT.PGPErrorKind GetStatus([global::System.Runtime.InteropServices.In] int hresult)
+        {
+            switch (hresult)
+            {
+                // -100 is the catch-all PGP failure, distinct from Unknown, which means the code
+                // was outside this table.
+                case -100:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.GeneralPgpError;
+                case -101:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.FileIsEncrypted;
+                case -102:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.FileIsPBEEncrypted;
+                case -103:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.FileIsCorrupted;
+                case -104:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.KeyIsExpired;
+                case -105:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.KeyIsRevoked;
+                case -106:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.NonPGPData;
+                case -107:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.WrongPassword;
+                case -108:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.WrongPrivateKey;
+                case -109:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.WrongPublicKey;
+                // Adding a new code needs its own case above, or it falls through to Unknown.
+                default:
+                    return global::CalvoRia.Pgp.WinRT.PGPErrorKind.Unknown;
+            }
+        }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading.Tasks;
+using Windows.Foundation;
+using Windows.Storage.Streams;
+using Windows.Storage;
+
+namespace CalvoRia.Pgp.WinRT {
+    internal sealed partial class PgpLibrary : IPGPLibRTClass {
+
+        /// <summary>
+        /// Maps the internal content type to the library's own enum; any value without a case,
+        /// including an undefined cast, falls back to Binary.
+        /// </summary>
+        internal static CalvoRia.Pgp.ContentDataType convertContentType(InternalContentDataType comp) {
+            switch (comp) {
+                case InternalContentDataType.Binary:
+                   return CalvoRia.Pgp.ContentDataType.Binary; 
+                case InternalContentDataType.Text :
+                    return CalvoRia.Pgp.ContentDataType.Text;
+                case InternalContentDataType.Utf8 :
+                    return CalvoRia.Pgp.ContentDataType.Utf8;
+            }
+            return Pgp.ContentDataType.Binary;
+        }
+
+        public IAsyncAction EncryptFileAsync(Windows.Storage.StorageFile dataFile, Windows.Storage.StorageFile publicKeyFile, Windows.Storage.StorageFile encryptedFile, bool asciiArmor) {
+
+            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
+                // Cancellation is checked only once, before any file is opened; once encryption
+                // starts it runs to completion and the token is not passed on.
+                if (cancellationToken.IsCancellationRequested) {
+                    return;
+                }
+
+                using (var dataStream = await dataFile.OpenStreamForReadAsync()) {
+                    using (var publicKeyStream = await publicKeyFile.OpenStreamForReadAsync()) {
+                        // All three streams are disposed in reverse order after EncryptStream
+                        // returns, which closes the encrypted file once the output has been
+                        // written.
+                        using (var encryptedStream = await encryptedFile.OpenStreamForWriteAsync()) {
+                            // The data file's name is stored as the file name inside the OpenPGP
+                            // message, unlike the stream overloads, which take a label or use a
+                            // fixed one.
+                            this.pgp.EncryptStream(dataStream, dataFile.Name, publicKeyStream, encryptedStream, asciiArmor, this.withIntegrityCheck);
+                        }
+                    }
+                }
+            }));
+        }
+
+        public IAsyncAction EncryptFileAsync(IInputStream dataStream, IInputStream publicKeyStream, IOutputStream encryptedStream, bool asciiArmor) {
+
+            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
+
+            if (cancellationToken.IsCancellationRequested) {
+                return;
+            }
+
+            await Task.Run(() => {
+                // With no file name supplied, the literal label "_CONSOLE" is written as the file
+                // name in the encrypted output.
+                this.pgp.EncryptStream(dataStream.AsStreamForRead(), "_CONSOLE", publicKeyStream.AsStreamForRead(), encryptedStream.AsStreamForWrite(), asciiArmor, this.withIntegrityCheck);
+            });
+        }));
+
+        }
+
+            public IAsyncAction EncryptFileAsync(IInputStream dataStream, string fileNameLabel, IInputStream publicKeyStream, IOutputStream encryptedStream, 
+                                               bool asciiArmor) {
+
+                 return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
+
+                if (cancellationToken.IsCancellationRequested) {
+                    return;
+                }
+
+                await Task.Run(() => {
+                    this.pgp.EncryptStream(dataStream.AsStreamForRead(), fileNameLabel, publicKeyStream.AsStreamForRead(), encryptedStream.AsStreamForWrite(), asciiArmor, this.withIntegrityCheck);
+                });
+            }));
+        }
+
+        public IAsyncAction EncryptFileAsync(IInputStream dataStream, string fileNameLabel, KeyStoreRT2 keyStore, String userId, 
+                                                   IOutputStream encryptedStream, bool asciiArmor) {
+            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
+
+                if (cancellationToken.IsCancellationRequested) {
+                    return;
+                }
+
+                await Task.Run(() => {
+                    // Key store overloads pass no integrity check flag, unlike the key file and
+                    // key stream overloads, which pass withIntegrityCheck.
+                    this.pgp.EncryptStream(dataStream.AsStreamForRead(), fileNameLabel, keyStore.Storage, userId, encryptedStream.AsStreamForWrite(), asciiArmor);
+                });
+            }));
+        }
+
+
+
+        public IAsyncAction EncryptFileAsync(Windows.Storage.StorageFile dataFile, KeyStoreRT2 keyStore, String userId, Windows.Storage.StorageFile encryptedFile, bool asciiArmor) {
+
+            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
+                if (cancellationToken.IsCancellationRequested) {
+                    return;
+                }
+
+                using (var dataStream = await dataFile.OpenStreamForReadAsync()) {
+                    using (var encryptedStream = await encryptedFile.OpenStreamForWriteAsync()) {
+                        this.pgp.EncryptStream(dataStream, dataFile.Name, keyStore.Storage, userId, encryptedStream, asciiArmor);
+                    }
+                }
+            }));
+        }
+
+        public IAsyncOperation<String> EncryptStringAsync(String message, StorageFile publicKeyFile) {
+
+            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
+                if (cancellationToken.IsCancellationRequested) {
+                    // A request cancelled before it starts returns an empty string, so callers
+                    // cannot tell it apart from a real result by exception.
+                    return String.Empty;
+                }
+
+                using (var publicKeyStream = await publicKeyFile.OpenStreamForReadAsync()) {
+                    // The whole key file is read into a string because EncryptString takes the key
+                    // as text rather than as a stream.
+                    using (var sr = new System.IO.StreamReader(publicKeyStream)) {
+                        var keyContent = await sr.ReadToEndAsync();
+                        return this.pgp.EncryptString(message, keyContent);
+                    }
+                }
+            }));
+        }
+
+        public IAsyncOperation<string> EncryptStringAsync(string message, KeyStoreRT2 keyStore, string userId) {
+            return AsyncInfo.Run((cancellationToken) => Task.Run(() => {
+                if (cancellationToken.IsCancellationRequested) {
+                    return String.Empty;
+                }
+
+                // This runs synchronously inside Task.Run, so there is nothing to await and the
+                // lambda is not async.
+                return this.pgp.EncryptString(message, keyStore.Storage, userId);
+            }));
+        }
+
+    }
+}

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceProcess;
+using PluginHelper;
+using Newtonsoft.Json;
+using System.Management;
+
+namespace Services
+{
+    class Program
+    {
+        static Plugin services = new Plugin()
+            {emptySummary = "No issues found with monitored services"};
+        static string WMI_String = "SELECT StartMode FROM Win32_Service";
+
+        static void Main(string[] args)
+        {
+            try
+            {
+                Logger.Write("INFO", "Testing WMI before starting services plugin");
+                ManagementObjectCollection wmi;
+                // WMI is tested first and its result reused in the loop; a failure here skips
+                // straight to the outer catch and exit.
+                services.TestWMI(out wmi, WMI_String);
+
+                Logger.Write("DEBUG", "Passed WMI test. Gathering list of monitored services");
+                List<PluginHelper.Services> list;
+                try
+                {
+                    list = JsonConvert.DeserializeObject<List<PluginHelper.Services>>(Settings.Load("services", "services"));
+                    // Indexing the first element makes an empty or null list throw here, so both
+                    // fall into the catch and restart from an empty list.
+                    var junk = list[0];
+                }
+                catch (Exception ex) //Start from an empty list so it can still be saved back; with no services nothing is reported
+                {
+                    Logger.Write("WARN", "No service found. This is normal if no service has yet been selected for monitoring from Control Panel. Error: " + ex.Message);
+                    list = new List<PluginHelper.Services>();
+                }
+               
+                if (list.Count > 0)
+                {
+                    foreach (PluginHelper.Services server in list)
+                    {
+                        Logger.Write("DEBUG", "Found the following service: " + server.Name);
+                        if (server.Monitor)
+                        { 
+                            bool notFound = false;
+                            try //Check if service exists, then fill out remaining details
+                            {
+                                Logger.Write("DEBUG", "Finding current status of dynamic parts of service");
+                                ServiceController srvc = new ServiceController(server.Name);
+                                server.DisplayName = srvc.DisplayName;
+                                server.Status = srvc.Status;
+                                foreach (ManagementObject service in wmi)
+                                {
+                                    // The query has no WHERE clause, so every row overwrites
+                                    // Startup and the last service WMI returned wins; a null or
+                                    // blank StartMode gives "No longer exists".
+                                    server.Startup = !string.IsNullOrWhiteSpace((service["StartMode"] ?? string.Empty).ToString()) ? service["StartMode"].ToString() : "No longer exists";
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                // Matching on message text is how a deleted service is told apart
+                                // from other lookup errors; only this case reaches the uninstalled
+                                // branch below.
+                                if (ex.Message.ToUpper().Contains("WAS NOT FOUND ON COMPUTER")) notFound = true; //Allow proper catch if service was deleted
+                                Logger.Write(notFound ? "WARN" : "ERROR", "Error occured while looking for service '" + server.Name + "': " + ex.Message);
+
+                            }
+                            Logger.Write("DEBUG", "Creating metadata for service");
+                            Plugin.Metadata Monitoring = new Plugin.Metadata() {datatype = "array"};
+
+                            // DisplayName is only filled when the ServiceController lookup
+                            // succeeds, so without it the service name stands in as the label.
+                            if (!string.IsNullOrWhiteSpace(server.DisplayName))
+                            {
+                                Monitoring.name = server.DisplayName;
+                                Monitoring.AddChildren("service_object_name", server.Name);
+                            }
+                            else Monitoring.name = server.Name;
+
+                            Monitoring.AddChildren("startup_type", server.Startup);
+                            if (server.Status != null)
+                            {
+                                Monitoring.AddChildren("current_status", server.Status.ToString());
+
+                                switch (server.Status)
+                                {
+                                    case ServiceControllerStatus.Stopped:
+                                    case ServiceControllerStatus.StopPending:
+                                    case ServiceControllerStatus.Paused:
+                                    case ServiceControllerStatus.PausePending:
+                                    {
+                                        // Summary and ExitCode are single values on the plugin, so
+                                        // with several stopped services the last one in the list
+                                        // decides what is reported.
+                                        services.Summary = Monitoring.name + " is currently not running";
+                                        if (server.Critical && !server.Reported)
+                                        {
+                                            // 200 flags a new ticket only once per stop; Reported
+                                            // stays true until the service is seen running again.
+                                            services.ExitCode = 200;
+                                            server.Reported = true;
+                                            Logger.Write("INFO", "Reporting on a newly found, critical, stopped service: " + server.DisplayName);
+                                        }
+                                        else
+                                        {
+                                            // Non-critical stops, and critical ones already
+                                            // reported, give 20, a notice without a new ticket.
+                                            services.ExitCode = 20;
+                                            Logger.Write("INFO", "Found a stopped service but not creating a new ticket. Critical? " + server.Critical + ". Previously reported on? " + server.Reported);
+                                        }
+                                    } break;
+                                    default:
+                                    {
+                                        // Clearing Reported here lets the next stop of a critical
+                                        // service raise 200 again.
+                                        server.Reported = false; //Running, reset reported and continue looping
+                                    } break;
+                                } 
+                            }
+
+                            if (notFound) //To allow unlisting of uninstalled service
+                            {
+                                services.Summary = Monitoring.name + " not found. (Possibly due to being uninstalled)";
+                                // The first run that misses the service raises 200 and later runs
+                                // only 20, because Reported is set true right after.
+                                services.ExitCode = server.Reported ? 20 : 200;
+                                server.Reported = true;
+                            }
+                            else
+                            {
+                                // A service that was not found is left out of the metadata and
+                                // only shows in the summary.
+                                services.metadata.Add(Monitoring);
+                            }
+
+                        }
+                        else
+                        {
+                            Logger.Write("DEBUG", server.Name + " was found in the Json but is set to not be monitored");
+                        }
+                    }
+                }
+                else //No monitored services were found
+                {
+                    services.Summary = "No services are set to be monitored.";
+                    // Exit code 25 means the run exits hidden, with nothing to report.
+                    services.ExitCode = 25;
+                    Logger.Write("INFO", "Exiting hidden as there is no monitored services to report on (exit 25)");
+                }
+                // Saved back every run, even when empty, so the Reported flags carry over to the
+                // next run.
+                Settings.Update("services", "services",JsonConvert.SerializeObject(list));
+            }
+            catch (Exception e)
+            {
+                Logger.Write("ERROR",services.DefaultTraceback(e));
+            }
+            services.Exit();
+        }
+    }
+}

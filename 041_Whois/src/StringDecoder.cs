@@ -1,0 +1,15 @@
+using System.IO;
+using System.Collections.Generic;
+internal static class StringDecoder
+{
+    private static BinaryReader reader;
+    private static byte[] data;
+    private static short key;
+    private static int offset;
+    private static byte[] buffer;
+	
+    /// <summary>
+    /// Decoded strings are kept by integer id; 408 is only the starting capacity.
+    /// </summary>
+    private static readonly Dictionary<int, string> cache = new Dictionary<int, string>(408);
+}

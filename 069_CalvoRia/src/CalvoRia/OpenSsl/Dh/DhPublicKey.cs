@@ -1,0 +1,49 @@
+using LorveNex.BouncyCastle.Crypto;
+using LorveNex.BouncyCastle.Asn1;
+using LorveNex.BouncyCastle.Security;
+using System.Security.Cryptography;
+using LorveNex.BouncyCastle.X509;
+using LorveNex.BouncyCastle.Asn1.Pkcs;
+using CalvoRia.OpenSsl.Exceptions;
+using LorveNex.BouncyCastle.Crypto.Parameters;
+using LorveNex.BouncyCastle.Security.Certificates;
+
+namespace CalvoRia.OpenSsl.Dh
+{
+    /// <summary>
+    /// Wraps Bouncy Castle DH public parameters, exposed internally for agreement.
+    /// </summary>
+    public class DhPublicKey : PublicKey
+    {
+        internal DHPublicKeyParameters dhPublicParameters;
+
+        internal DhPublicKey(DHPublicKeyParameters keyParams)
+        {
+            this.dhPublicParameters = keyParams;
+        }
+
+        internal override AsymmetricKeyParameter ToBouncyCastleKey()
+        {
+            return dhPublicParameters;
+        }
+
+        /// <summary>
+        /// Parses encoded public key bytes and only accepts a DH key.
+        /// </summary>
+        public static DhPublicKey Load(byte[] data)
+        {
+            AsymmetricKeyParameter key = PublicKeyFactory.CreateKey(data);
+
+            if (key is DHPublicKeyParameters)
+            {
+                return new DhPublicKey((DHPublicKeyParameters)key);
+            }
+            else
+            {
+                // The message includes the parsed key so the actual type can be seen.
+                throw new WrongPublicKeyException(StringResolver.ya(-523463939) + key);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,92 @@
+// DSA CLASSES
+using LorveNex.BouncyCastle.Crypto.Parameters;
+using System.Security.Cryptography;
+using CalvoRia.OpenSsl;
+using CalvoRia.OpenSsl.KeyFormat;
+using LorveNex.BouncyCastle.Crypto;
+using CalvoRia.OpenSsl.Exceptions;
+using LorveNex.BouncyCastle.Security;
+
+namespace CalvoRia.OpenSsl.Dsa
+{
+    /// <summary>
+    /// Wraps Bouncy Castle DSA private parameters and can convert them for the Windows crypto API.
+    /// </summary>
+    public class DsaPrivateKey : PrivateKey
+    {
+        internal DsaPrivateKey(DsaPrivateKeyParameters keyParams)
+           : base()
+        {
+			this.dsaPrivateKeyParams = keyParams;
+        }
+
+        private DsaPrivateKeyParameters dsaPrivateKeyParams;
+
+		internal override AsymmetricKeyParameter ToBouncyCastleKey()
+		{
+			return this.dsaPrivateKeyParams;
+		}
+
+        /// <summary>
+        /// Returns a platform DSA object loaded with the private key so it can sign through
+        /// System.Security.Cryptography.
+        /// </summary>
+        public override AsymmetricAlgorithm ToAsymmetricAlgorithm()
+        {
+            DSAParameters dsaParams = ConvertToDsaParameters(this.dsaPrivateKeyParams);
+            DSA dsa = DSA.Create();
+            dsa.ImportParameters(dsaParams);
+            return dsa;
+        }
+
+        /// <summary>
+        /// Converts big integers into the unsigned big-endian byte arrays that DSAParameters
+        /// expects.
+        /// </summary>
+        private static DSAParameters ConvertToDsaParameters(DsaPrivateKeyParameters param)
+        {
+            // Validation parameters are optional; without them Counter is set to 0.
+            DsaValidationParameters validationParams = param.Parameters.ValidationParameters;
+            return new DSAParameters()
+            {
+                X = param.X.ToByteArrayUnsigned(),
+                Q = param.Parameters.Q.ToByteArrayUnsigned(),
+                P = param.Parameters.P.ToByteArrayUnsigned(),
+                G = param.Parameters.G.ToByteArrayUnsigned(),
+                Counter = validationParams != null ? validationParams.Counter : 0
+            };
+        }
+
+        /// <summary>
+        /// Derives the public key as G^X mod P over the same P, Q, G; validation parameters are not
+        /// copied.
+        /// </summary>
+        public override PublicKey GetPublicKey()
+        {
+            DsaParameters dsaParams = new DsaParameters(dsaPrivateKeyParams.Parameters.P, dsaPrivateKeyParams.Parameters.Q, dsaPrivateKeyParams.Parameters.G);
+
+            //code based on http://www.bouncycastle.org/wiki/display/JA1/JCA%2BJCE+Examples#JCAJCEExamples-CreatinganEphemeralAlgorithmParameterSpecandKeyPair
+
+            return new DsaPublicKey(new DsaPublicKeyParameters(dsaPrivateKeyParams.Parameters.G.ModPow(dsaPrivateKeyParams.X, dsaPrivateKeyParams.Parameters.P), dsaParams));
+        }
+
+        /// <summary>
+        /// Parses encoded private key bytes and accepts only DSA keys.
+        /// </summary>
+        public static DsaPrivateKey Load(byte[] data)
+        {
+            AsymmetricKeyParameter key = PrivateKeyFactory.CreateKey(data);
+
+            if (key is DsaPrivateKeyParameters)
+            {
+                return new DsaPrivateKey((DsaPrivateKeyParameters)key);
+            }
+            else
+            {
+                // The parsed key is appended so the unexpected type shows in the message.
+                throw new WrongPrivateKeyException(StringResolver.ya(-523463995) + key);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,35 @@
+using LorveNex.BouncyCastle.Crypto;
+using LorveNex.BouncyCastle.Crypto.Parameters;
+using LorveNex.BouncyCastle.Security;
+using CalvoRia.OpenSsl.Exceptions;
+namespace CalvoRia.OpenSsl.EcDh
+{
+	public class EcDhPublicKey : PublicKey
+	{
+		internal ECPublicKeyParameters dcf;
+
+		internal EcDhPublicKey(ECPublicKeyParameters keyParameters)
+		{
+			this.dcf = keyParameters;
+		}
+
+		internal override AsymmetricKeyParameter __n9f5a5a9c435085dd72041b16()
+		{
+			return this.dcf;
+		}
+
+		public static EcDhPublicKey Load(byte[] data)
+		{
+			AsymmetricKeyParameter asymmetricKeyParameter = PublicKeyFactory.CreateKey(data);
+			// Any EC public key is accepted here, whatever its algorithm name.
+			if (asymmetricKeyParameter is ECPublicKeyParameters)
+			{
+				return new EcDhPublicKey((ECPublicKeyParameters)asymmetricKeyParameter);
+			}
+			string str = "key is not EcDsa, but ";
+			AsymmetricKeyParameter asymmetricKeyParameter2 = asymmetricKeyParameter;
+			// A null parse result still throws, with only the prefix as the message.
+			throw new WrongPublicKeyException(str + ((asymmetricKeyParameter2 != null) ? asymmetricKeyParameter2.ToString() : null));
+		}
+	}
+}
