@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Watchman;
+using WatchmanAPIClient = Watchman.WatchmanAPIClient;
 
 namespace Contact_Menu
 {

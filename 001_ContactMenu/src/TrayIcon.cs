@@ -11,6 +11,9 @@ using System.Web;
 using System.Windows.Forms;
 using PluginHelper;
 using Watchman;
+using Logger = Watchman.Logger;
+using Settings = Watchman.Settings;
+using WatchmanAPIClient = Watchman.WatchmanAPIClient;
 
 namespace Contact_Menu
 {

@@ -45,15 +45,15 @@ namespace PluginHelper
             // runs.
             if (!FailedToRun)
             {
-                string alert_av = Settings.Load(Name, "AlertAV").ToSafeString();
+                string alert_av = PluginHelper.Settings.Load(Name, "AlertAV").ToSafeString();
                 // Alerting stays on unless the setting is exactly "0"; a missing or blank value
                 // means alert. With alerting off, a disabled engine still gives 20 instead of 2.
                 bool alert_antivirus = string.IsNullOrWhiteSpace(alert_av) || alert_av != "0" ? true : false;
 
-                string alert_am = Settings.Load(Name, "AlertAM").ToSafeString();
+                string alert_am = PluginHelper.Settings.Load(Name, "AlertAM").ToSafeString();
                 bool alert_antimalware = string.IsNullOrWhiteSpace(alert_am) || alert_am != "0" ? true : false;
 
-                string alert_fw = Settings.Load(Name, "AlertFW").ToSafeString();
+                string alert_fw = PluginHelper.Settings.Load(Name, "AlertFW").ToSafeString();
                 bool alert_firewall = string.IsNullOrWhiteSpace(alert_fw) || alert_fw != "0" ? true : false;
 
                 // Later checks overwrite ExitCode and Summary, so the last failing check wins:
@@ -104,10 +104,10 @@ namespace PluginHelper
                     else
                     {
                         AddMetadata("days_since_last_scan", DaysSinceLastScan, "integer");
-                        if (DaysSinceLastScan > Settings.ScanWarnInterval)
+                        if (DaysSinceLastScan > PluginHelper.Settings.ScanWarnInterval)
                         {
                             ExitCode = 20;
-                            Summary = Name + " has not run a scan in over " + Settings.ScanWarnInterval + " days";
+                            Summary = Name + " has not run a scan in over " + PluginHelper.Settings.ScanWarnInterval + " days";
                         }
                     }
                 }
@@ -123,10 +123,10 @@ namespace PluginHelper
                     else
                     {
                         AddMetadata("days_since_last_update", DaysSinceLastUpdate, "integer");
-                        if (DaysSinceLastUpdate > Settings.DefinitionWarnInterval)
+                        if (DaysSinceLastUpdate > PluginHelper.Settings.DefinitionWarnInterval)
                         {
                             ExitCode = 20;
-                            Summary = Name + " has not updated in over " + Settings.DefinitionWarnInterval + " days";
+                            Summary = Name + " has not updated in over " + PluginHelper.Settings.DefinitionWarnInterval + " days";
                         }
                     }
                 }

@@ -113,7 +113,7 @@ namespace PluginHelper
         /// <summary>
         /// Joins the items with ", ", e.g. [1,2,3] gives "1, 2, 3". A null or empty list gives "".
         /// </summary>
-        public static string ToMetadataList<T>(List<T> passedList)
+        public static string ToMetadataList<T>(this List<T> passedList)
         {
             StringBuilder ret = new StringBuilder("");
             if(passedList != null && passedList.Count > 0)

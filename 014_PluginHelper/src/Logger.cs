@@ -3,8 +3,15 @@ namespace PluginHelper
     using System;
     using System.IO;
 
+    public enum LogLabel { DEBUG, INFO, WARN, ERROR }
+
     public static class Logger
     {
+        public static void Write(LogLabel label, string data)
+        {
+            Write(label.ToString(), data);
+        }
+
         /// <summary>
         /// The path is relative to the working directory, so Settings must be initialised before
         /// the first log write.

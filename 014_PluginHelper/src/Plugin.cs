@@ -141,6 +141,8 @@ namespace PluginHelper
                 }
             }
         }
+        /// <summary>Named statuses; Critical is the status that ExitCode keeps against all others.</summary>
+        public enum ExitCodes { OK = 0, Critical = 1 }
         public class Expiration
         {
             public string vendor;

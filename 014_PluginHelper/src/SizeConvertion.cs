@@ -2,7 +2,7 @@ using System;
 
 namespace PluginHelper
 {
-  public class SizeConvertion
+  public static class SizeConvertion
   {
         // Accurate sizes
         public static readonly ulong ACC_TB_SIZE = (ulong)Math.Pow(1024, 4);
@@ -128,7 +128,7 @@ namespace PluginHelper
             }
         }
 
-        public static string ReadableSize(long bytes, bool accurate = true)
+        public static string ReadableSize(this long bytes, bool accurate = true)
         {
             if (bytes >= 0)
             {

@@ -206,7 +206,7 @@ namespace SMART
 					// Only events with ID 52 in the System log since the last run are counted.
 					// Each summary overwrites the one before, so the last event's message is what
 					// gets reported.
-					IEnumerable<EventRecord> matches = WindowsLog.GetRecords("System", Settings.LastRunDateTime, "52");
+					var matches = WindowsLog.GetRecords("System", Settings.LastRunDateTime, "52");
 
 					if (matches.Count() > 0)
 					{

@@ -277,7 +277,7 @@ namespace Users
                     {
                         //If there are results, lets look for the LAST result that contains a value or 10 (xml value wants a 10) 
                         //"10" is the value for a remote desktop login: https://msdn.microsoft.com/en-us/library/windows/desktop/ee441964.aspx
-                        EventRecord lastLoggedOnRDPUser = results.Where(e => e.Properties.Any(v => v.ToSafeString() == "10")).Last();
+                        EventRecord lastLoggedOnRDPUser = results.Where(e => e.Properties.Any(v => v.Value.ToSafeString() == "10")).Last();
                         //From the "Security" event log, the following properties are available to XML query on:
                         //[EventData"/[Data='10']]
                         //"SubjectUserSid"     0
@@ -308,7 +308,7 @@ namespace Users
                         //"TargetLinkedLogonId" 25
                         //"ElevatedToken"      26
 
-                        username = lastLoggedOnRDPUser.Properties[1].Value.ToString() + " / " + lastLoggedOnRDPUser.Properties[2].Value.ToString();
+                        username = lastLoggedOnRDPUser.Properties[5].Value.ToString() + " / " + lastLoggedOnRDPUser.Properties[6].Value.ToString();
                     }
                     else
                     {

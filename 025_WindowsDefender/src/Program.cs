@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Management;
 using PluginHelper;
-using PluginHelper.WMI;
+using static PluginHelper.WMI;
 
 namespace Windows_Defender
 {

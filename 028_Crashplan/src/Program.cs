@@ -168,7 +168,7 @@ namespace Crashplan
 						{
 							try
 							{
-								stored.Name = lines[i].Split(' ')[2].Trim();
+								stored.Name = lines[i].Split(' ')[4].Trim();
 							}
 							catch
 							{

@@ -4,7 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Management;
 using System.Text.RegularExpressions;
 using PluginHelper;
-using PluginHelper.WMI;
+using static PluginHelper.WMI;
 
 namespace Activation
 {

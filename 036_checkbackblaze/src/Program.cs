@@ -25,10 +25,8 @@ namespace check_backblaze
                 if (backblaze.Installed)
                 {
                     Plugin.Expiration newExpiration = new Plugin.Expiration { vendor = "Backblaze", renewable = false };
-                    // Writes backblaze.Installed as text ("True"), which does not contain
-                    // "Installed", so this update runs on every installed run and a later removal
-                    // never matches the "Installed" branch.
-                    if (!Installed.ContainsIgnoreCase("Installed")) { Settings.Update("backblaze", "Installed", backblaze.Installed.ToString()); }
+                    // Stores "Installed", so a later removal matches the "Installed" branch.
+                    if (!Installed.ContainsIgnoreCase("Installed")) { Settings.Update("backblaze", "Installed", "Installed"); }
                     Backblaze.AddMetadata("version", backblaze.Version);
 
                     // Empty means the file or attribute could not be read and is not treated as

@@ -18,4 +18,35 @@ internal sealed class ClientSettings
     /// </summary>
     private static SortedList servers = new SortedList();
     private static ClientSettings instance = null;
+
+    /// <summary>
+    /// Returns the one instance, created on first use.
+    /// </summary>
+    public static ClientSettings i() {
+        if (instance == null) {
+            instance = new ClientSettings();
+        }
+        return instance;
+    }
+
+    /// <summary>
+    /// Returns the top-level domain of a domain name: the text after its last dot.
+    /// </summary>
+    public string i(string domain) {
+        return domain.Substring(domain.LastIndexOf('.') + 1);
+    }
+
+    /// <summary>
+    /// Returns the whois server kept for the domain's top-level domain, or null when none is kept.
+    /// </summary>
+    public string j(string domain) {
+        return (string) servers[i(domain)];
+    }
+
+    /// <summary>
+    /// Keeps the whois server found for a top-level domain.
+    /// </summary>
+    public void i(string tld, string server) {
+        servers[tld] = server;
+    }
 }

@@ -141,7 +141,7 @@ namespace WebRoot
                             UInt32.TryParse(webrootValue, out UInt32 lastUpdated);
                             if (lastUpdated != 0)
                             {
-                                webroot.DaysSinceLastScan = (DateTime.Today - unixTime.AddSeconds(lastUpdated).ToLocalTime()).Days;
+                                webroot.DaysSinceLastUpdate = (DateTime.Today - unixTime.AddSeconds(lastUpdated).ToLocalTime()).Days;
                             }
                         }
                         else

@@ -283,8 +283,8 @@ namespace MonitoringAgent
                     string readable = Common.DateSubtractionAsReadable(runTime);
 
                     // The limit is applied only on traceback runs, and only when the readable
-                    // duration text contains "hours".
-                    if (tracebackRun && readable.Contains("hours"))
+                    // duration text has an hour part.
+                    if (tracebackRun && readable.Contains("hour(s)"))
                     {
                         monitoringAgent.ExitCode = 1;
                         monitoringAgent.Summary = "Agent took longer than an hour to run a single report";

@@ -95,7 +95,7 @@ namespace Emsisoft
                     try
                     {
                         DateTime updateTime = unixDateTime.AddSeconds(double.Parse(updatedSearch.Groups[1].Value));
-                        emsisoft.DaysSinceLastScan = (DateTime.Now - updateTime).Days;
+                        emsisoft.DaysSinceLastUpdate = (DateTime.Now - updateTime).Days;
                     }
                     catch (Exception)
                     {

@@ -1,4 +1,5 @@
 using Watchman;
+using Watchman.WatchmanAPIClient;
 using System.ServiceProcess;
 using System;
 

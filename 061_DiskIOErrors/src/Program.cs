@@ -24,7 +24,7 @@ namespace DiskIOErrors
                 if (records.Count() > 0)
                 {
                     diskIO.ExitCode = 20;
-                    List<string> summaries = WindowsLog.GetSummaries(records, verbose: true);
+                    List<string> summaries = WindowsLog.GetSummaries(records, noNewLines: true);
                     foreach (var summary in summaries)
                     {
                         diskIO.Summary = $"{summary}";

@@ -67,9 +67,7 @@ namespace Veeam
                     if (hklm != null)
                     {
                         var t = hklm.OpenSubKey("Veeam Agent for Microsoft Windows");
-                        // This records the subkey's name through ToSafeString, not a registry
-                        // value.
-                        if (t != null) version = t.OpenSubKey("Version").ToSafeString();
+                        if (t != null) version = t.GetValue("Version").ToSafeString();
                         //Allow for setting a log directory path different than % ProgramData % \Veeam\ Endpoint
                         t = hklm.OpenSubKey("Veeam Endpoint Backup");
                         if (t != null)

@@ -84,7 +84,7 @@ namespace Watchman
             {
                 // Write calls this method again, so if the failure persists each error entry tries
                 // another trim first.
-                Watchman.Logger.Write("ERROR","Something went wrong trimming a file.  Logs might get large if this cannot run." + e);
+                Logger.Write("ERROR","Something went wrong trimming a file.  Logs might get large if this cannot run." + e);
             }
         }
     }

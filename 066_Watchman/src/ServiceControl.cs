@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using System.ServiceProcess;
-using PluginHelper.Run;
+using static PluginHelper.Run;
 
 namespace Watchman
 {

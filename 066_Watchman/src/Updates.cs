@@ -114,7 +114,7 @@ namespace Watchman
 
         public static class Plugins
         {
-            private static string url = "https://downloads.example/SubscriberInstallers/";
+            private static string url = Settings.Load("CustomPluginsAddress", "https://downloads.example/SubscriberInstallers/");
 
             private static string newFolder = Settings.WorkingDirectory + "\\customplugins.new";
             private static string oldFolder = Settings.WorkingDirectory + "\\customplugins.old";
@@ -190,21 +190,21 @@ namespace Watchman
 
                     switch (verified)
                     {
-                        case SignatureCheckResult.SignatureVerified:
+                        case var _ when verified == SignatureCheckResult.SignatureVerified:
                             Logger.Write("DEBUG", "Signature on customplugins is correct");
                             return true;
 
-                        case SignatureCheckResult.SignatureBroken:
+                        case var _ when verified == SignatureCheckResult.SignatureBroken:
                             Logger.Write("ERROR",
                                 "Custom plugin signature of the message is either broken or forged");
                             break;
 
-                        case SignatureCheckResult.PublicKeyNotMatching:
+                        case var _ when verified == SignatureCheckResult.PublicKeyNotMatching:
                             Logger.Write("ERROR",
                                 "The provided public key doesn't match the customplugins signature");
                             break;
 
-                        case SignatureCheckResult.NoSignatureFound:
+                        case var _ when verified == SignatureCheckResult.NoSignatureFound:
                             Logger.Write("ERROR", "This customplugins file is not digitally signed");
                             break;
                     }

@@ -29,10 +29,10 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB
 				// Sign given string 
 				OpenSslRsa rsa = new OpenSslRsa();
 				// Signing uses the private key; verifying below uses the matching public key.
-				String signedData = rsa.SignString("Hello world", @"Data\private_key.pem", HashAlgorithm.SHA512, true, true);
+				String signedData = rsa.SignString("Hello world", @"Data\private_key.pem", HashAlgorithm.Sha512, true, true);
     		    					
 				// validate its signature
-				bool isValid = rsa.VerifyString("Hello world", signedData, @"Data\public_key.pem", HashAlgorithm.SHA512);
+				bool isValid = rsa.VerifyString("Hello world", signedData, @"Data\public_key.pem", HashAlgorithm.Sha512);
     		     				
 			}
 		}

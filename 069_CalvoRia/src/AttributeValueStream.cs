@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using LorveNex.MimeKit.Tnef;
+using MimeKit.Tnef;
 
 /// <summary>
 /// Forward-only, read-only view over a TNEF attribute value. Reads stop once reader.StreamOffset

@@ -1,4 +1,4 @@
-using LorveNex.MimeKit.IO.Filters;
+using MimeKit.IO.Filters;
 
 /// <summary>
 /// Passes through only the bytes from the start-marker line to the end-marker line, both included.

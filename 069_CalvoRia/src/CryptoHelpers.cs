@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using CalvoRia.Base64;
 using CalvoRia.OpenSsl;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Security;
 
 internal sealed class CryptoHelpers
 {

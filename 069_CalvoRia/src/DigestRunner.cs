@@ -1,5 +1,5 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Utilities.Encoders;
 
 internal sealed class DigestRunner
 {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-using LorveNex.MimeKit;
-using LorveNex.MimeKit.Utils;
+using MimeKit;
+using MimeKit.Utils;
 
 static partial class EncodingHelper
 {

@@ -1,5 +1,5 @@
-using LorveNex.MimeKit;
-using LorveNex.MimeKit.IO.Filters;
+using MimeKit;
+using MimeKit.IO.Filters;
 
 /// <summary>
 /// Holds state fields shared by derived filters; IsFlushed starts false.

@@ -1,5 +1,5 @@
 using System.Text;
-using LorveNex.MimeKit;
+using MimeKit;
 
 internal static class FoldingExtensions
 {

@@ -1,9 +1,9 @@
 using CalvoRia.Pgp.Exceptions;
 using CalvoRia.Pgp.Inspect;
-using LorveNex.BouncyCastle.Bcpg.OpenPgp;
-using LorveNex.MimeKit;
-using LorveNex.MimeKit.Cryptography;
-using LorveNex.MimeKit.Text;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using MimeKit;
+using MimeKit.Cryptography;
+using MimeKit.Text;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,7 +30,7 @@ namespace CalvoRia.Pgp.Mail
         /// This is the hash for the Sign and SignAndEncrypt overloads that take no hash argument.
         /// The Hash property changes it.
         /// </summary>
-        private HashAlgorithm hashAlgo = HashAlgorithm.Sha1;
+        private HashAlgorithm hashAlgo = HashAlgorithm.SHA1;
 
         /// <summary>
         /// Both flags default to false, so revoked and expired keys are refused when an encryption
@@ -62,12 +62,12 @@ namespace CalvoRia.Pgp.Mail
                 using (var data = new MemoryStream())
                 {
                     mimePart.WriteTo(FormatOptions.Default, data, true); // this way the body is exactly the same as the body that was signed.
-                    return inspectLib.ListSignatures(data);
+                    return inspectLib.ListSignatures(data, (Stream)null, null);
                 }
             }
             else if (message.Body.ContentType.IsMimeType("text", "plain") && message.TextBody.IndexOf("-----BEGIN PGP SIGNED MESSAGE-----") > -1)
             {
-                return inspectLib.ListSignatures(message.TextBody);
+                return inspectLib.ListSignatures(new MemoryStream(Encoding.ASCII.GetBytes(message.TextBody)), (Stream)null, null);
             }
             else
                 return new SignatureItem[0];
@@ -95,7 +95,7 @@ namespace CalvoRia.Pgp.Mail
                 {
                     var mimePart = (message.Body as MultipartEncrypted)[1] as MimePart;
 
-                    mimePart.ContentObject.DecodeTo(encryptedData);
+                    mimePart.Content.DecodeTo(encryptedData);
                     encryptedData.Position = 0;
                     return inspectLib.ListEncryptionKeyIds(encryptedData);
                 }
@@ -146,10 +146,10 @@ namespace CalvoRia.Pgp.Mail
 
             using (var encryptedData = new MemoryStream())
             {
-                mimePart.ContentObject.DecodeTo(encryptedData);
+                mimePart.Content.DecodeTo(encryptedData);
                 encryptedData.Position = 0;
 
-                return inspectLib.ListSignatures(encryptedData);
+                return inspectLib.ListSignatures(encryptedData, (Stream)null, null);
             }
         }
 
@@ -231,7 +231,7 @@ namespace CalvoRia.Pgp.Mail
 
             using (var encryptedData = new MemoryStream())
             {
-                mimePart.ContentObject.DecodeTo(encryptedData);
+                mimePart.Content.DecodeTo(encryptedData);
                 encryptedData.Position = 0;
 
                 return inspectLib.ListSignatures(encryptedData, keyStore, privateKeyPassword);
@@ -271,7 +271,7 @@ namespace CalvoRia.Pgp.Mail
 
             using (var encryptedData = new MemoryStream())
             {
-                mimePart.ContentObject.DecodeTo(encryptedData);
+                mimePart.Content.DecodeTo(encryptedData);
                 encryptedData.Position = 0;
 
                 return inspectLib.ListSignatures(encryptedData, privateKeySource, privateKeyPassword);
@@ -301,10 +301,11 @@ namespace CalvoRia.Pgp.Mail
 
             using (var encryptedData = new MemoryStream())
             {
-                mimePart.ContentObject.DecodeTo(encryptedData);
+                mimePart.Content.DecodeTo(encryptedData);
                 encryptedData.Position = 0;
 
-                return inspectLib.ListSignatures(encryptedData, privateKeyFileName, privateKeyPassword);
+                using (var keyStream = File.OpenRead(privateKeyFileName))
+                    return inspectLib.ListSignatures(encryptedData, keyStream, privateKeyPassword);
             }
         }
 
@@ -363,7 +364,7 @@ namespace CalvoRia.Pgp.Mail
         public byte[] Decrypt(Stream encryptedMessageSource, string privateKeyPath, string privateKeyPassword)
         {
             var ks = new KeyStore();
-            ks.ImportPrivateKey(privateKeyPath);
+            ks.ImportPrivateKey(new MemoryStream(File.ReadAllBytes(privateKeyPath)));
 
             // This overload discards the signature result.
             SignatureCheckResult sigCheck = SignatureCheckResult.NoSignatureFound;
@@ -386,8 +387,8 @@ namespace CalvoRia.Pgp.Mail
 
             // The public key is optional; without a path only the private key is imported.
             if (!string.IsNullOrEmpty(publicKeyPath))
-                ks.ImportPublicKey(publicKeyPath);
-            ks.ImportPrivateKey(privateKeyPath);
+                ks.ImportPublicKey(new MemoryStream(File.ReadAllBytes(publicKeyPath)));
+            ks.ImportPrivateKey(new MemoryStream(File.ReadAllBytes(privateKeyPath)));
 
             return Decrypt(encryptedMessageSource, ks, privateKeyPassword, out signatureCheck);
         }
@@ -423,7 +424,7 @@ namespace CalvoRia.Pgp.Mail
             var keyStore = new KeyStore();
             // An empty path leaves the key store empty.
             if (!string.IsNullOrEmpty(publicKeyFile))
-                keyStore.ImportPublicKey(publicKeyFile);
+                keyStore.ImportPublicKey(new MemoryStream(File.ReadAllBytes(publicKeyFile)));
 
             var mimeMsg = LoadMessage(messageSource);
 
@@ -499,7 +500,7 @@ namespace CalvoRia.Pgp.Mail
                 {
                     // DecodeTo strips the transfer encoding and leaves the stream at its end, so
                     // it must be rewound before it is read.
-                    mimePart.ContentObject.DecodeTo(encryptedData);
+                    mimePart.Content.DecodeTo(encryptedData);
                     encryptedData.Position = 0;
 
                     try
@@ -711,7 +712,7 @@ namespace CalvoRia.Pgp.Mail
         private MimeMessage Encrypt(MimeMessage message, string publicKeyFile)
         {
             var ks = new KeyStore();
-            ks.ImportPublicKey(publicKeyFile);
+            ks.ImportPublicKey(new MemoryStream(File.ReadAllBytes(publicKeyFile)));
 
             // The key file is loaded into a fresh key store, and one encryption key is taken from
             // the first ring that yields one.
@@ -947,28 +948,28 @@ namespace CalvoRia.Pgp.Mail
         {
             switch (hash)
             {
-                case HashAlgorithm.Md2:
+                case HashAlgorithm.MD2:
                     return DigestAlgorithm.MD2;
 
-                case HashAlgorithm.Md5:
+                case HashAlgorithm.MD5:
                     return DigestAlgorithm.MD5;
 
-                case HashAlgorithm.RipeMD160:
+                case HashAlgorithm.RIPEMD160:
                     return DigestAlgorithm.RipeMD160;
 
-                case HashAlgorithm.Sha1:
+                case HashAlgorithm.SHA1:
                     return DigestAlgorithm.Sha1;
 
-                case HashAlgorithm.Sha224:
+                case HashAlgorithm.SHA224:
                     return DigestAlgorithm.Sha224;
 
-                case HashAlgorithm.Sha256:
+                case HashAlgorithm.SHA256:
                     return DigestAlgorithm.Sha256;
 
-                case HashAlgorithm.Sha384:
+                case HashAlgorithm.SHA384:
                     return DigestAlgorithm.Sha384;
 
-                case HashAlgorithm.Sha512:
+                case HashAlgorithm.SHA512:
                     return DigestAlgorithm.Sha512;
 
                 default:
@@ -1305,7 +1306,7 @@ namespace CalvoRia.Pgp.Mail
             }
 
             // Version 3 keys keep their lifetime in days.
-            return key.ValidDays;
+            return (int)(key.GetValidSeconds() / (24 * 60 * 60));
         }
         /// <summary>
         /// Fetches the User Id from the supplied key
@@ -1394,7 +1395,7 @@ namespace CalvoRia.Pgp.Mail
             var mimeMsg = new MimeMessage();
             mimeMsg.From.Add(new MailboxAddress("Me", "me@sender.example"));
             mimeMsg.Subject = "Hello Subject";
-            mimeMsg.To.Add(new MailboxAddress("recipient@recipient.example"));
+            mimeMsg.To.Add(MailboxAddress.Parse("recipient@recipient.example"));
 
             BodyBuilder bldr = new BodyBuilder();
             bldr.TextBody = "Hello World Text";

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Linq;
 using CalvoRia.Pgp.Exceptions;
 using CalvoRia.Pgp.Extra;
 using CalvoRia.Pgp;
@@ -34,6 +35,11 @@ namespace CalvoRia.BC {
             // Wraps the bytes written so far, up to Position, without copying. The new stream
             // shares the source buffer, so later writes to the source show through.
             return new MemoryStream(s.GetBuffer(), 0, (int)s.Position);
+        }
+
+        internal static bool ArrayEquals(byte[] a, byte[] b)
+        {
+            return Org.BouncyCastle.Utilities.Arrays.AreEqual(a, b);
         }
 
         internal static String GetNewLine()
@@ -72,7 +78,8 @@ namespace CalvoRia.BC {
             DateTime keyValidFrom = DateTime.Now;
             DateTime keyExpires = DateTime.MaxValue;
             Org.BouncyCastle.Pkcs.X509CertificateEntry certificateChain = null;
-            Org.BouncyCastle.Pkcs.Pkcs12Store store = new Org.BouncyCastle.Pkcs.Pkcs12Store(p12Stream, password.ToCharArray());
+            Org.BouncyCastle.Pkcs.Pkcs12Store store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+            store.Load(p12Stream, password.ToCharArray());
             IEnumerator aliasEnum = store.Aliases.GetEnumerator();
             Org.BouncyCastle.Pkcs.AsymmetricKeyEntry privateKeyFromKS = null;
             String possibleAlias = string.Empty;
@@ -124,8 +131,8 @@ namespace CalvoRia.BC {
         internal static String CreateAliasFromX509Name(Org.BouncyCastle.Asn1.X509.X509Name name)
         {
             StringBuilder sb = new StringBuilder();
-            IList oidList = name.GetOidList();
-            IList valueList = name.GetValueList();
+            var oidList = name.GetOidList();
+            var valueList = name.GetValueList();
             for (int i = oidList.Count - 1; i >= 0; i--)
             {
                 if (oidList[i] is Org.BouncyCastle.Asn1.DerObjectIdentifier)
@@ -225,7 +232,7 @@ namespace CalvoRia.BC {
             catch (Org.BouncyCastle.Security.Certificates.CertificateException)
             {
             }
-            return new PgpPublicKeyRingBundle(CreateArrayList());
+            return new PgpPublicKeyRingBundle(CreateArrayList().Cast<PgpObject>());
         }
 
         private static PgpPublicKeyRingBundle CreatePgpPublicKeyRingBundleSub(Stream inStream, out bool mustStop)
@@ -256,7 +263,7 @@ namespace CalvoRia.BC {
                 // still returned.
                 mustStop = true;
             }
-            return new PgpPublicKeyRingBundle(keys.Values);
+            return new PgpPublicKeyRingBundle(keys.Values.Cast<PgpObject>());
         }
 
         internal static PgpSecretKeyRingBundle CreatePgpSecretKeyRingBundle(Stream inputStream, String password)
@@ -305,7 +312,7 @@ namespace CalvoRia.BC {
             catch (InvalidCastException)
             {
             }
-            return new PgpSecretKeyRingBundle(CreateArrayList());
+            return new PgpSecretKeyRingBundle(CreateArrayList().Cast<PgpObject>());
         }
 
         private static PgpSecretKeyRingBundle CreatePgpSecretKeyRingBundleSub(Stream inputStream, out bool mustStop)
@@ -328,7 +335,7 @@ namespace CalvoRia.BC {
             {
                 mustStop = true;
             }
-            return new PgpSecretKeyRingBundle(rings);
+            return new PgpSecretKeyRingBundle(rings.Cast<PgpObject>());
         }
 
         internal static Stream CleanAsciiStream(Stream inputStream)

@@ -73,7 +73,7 @@ namespace CalvoRia.Pgp
             new ArmoredOutputStream(new MemoryStream()); // initializes the .version
             // Every instance starts with the library version header; the internal string
             // constructor then replaces it.
-            asciiVersionHeader = ArmoredOutputStream.version;
+            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
         }
 
         internal KeyPairInformation(String asciiHeader) : this()
@@ -254,7 +254,7 @@ namespace CalvoRia.Pgp
             }
 
             // v3 keys store their validity period in days directly in the key packet.
-            return key.ValidDays;
+            return (int)(key.GetValidSeconds() / (24 * 60 * 60));
         }
 
         internal static long GetValidSeconds(PgpPublicKey key)
@@ -301,7 +301,7 @@ namespace CalvoRia.Pgp
             {
                 // 24L forces long arithmetic so the product cannot overflow int; for example, 365
                 // days gives 31536000 seconds.
-                return (key.ValidDays * 24L * 60L * 60L);
+                return key.GetValidSeconds();
             }
 
             // A result of 0 means no expiry, and the rest of the class treats it as valid forever.
@@ -586,12 +586,20 @@ namespace CalvoRia.Pgp
             // A wrong password raises a PgpException from ExtractPrivateKey.
             RsaPrivateCrtKeyParameters PrivKey = (RsaPrivateCrtKeyParameters)privateKeyRing.GetSecretKey().ExtractPrivateKey(privateKeyPassword.ToCharArray()).Key;
 
-            X509CertificateParser parser = new X509CertificateParser();
-            X509Certificate cert = parser.ReadCertificate(new byte[0]);
+            // The certificate is self-signed for the key's first user id and its validity period.
+            X509V3CertificateGenerator certGen = new X509V3CertificateGenerator();
+            Org.BouncyCastle.Asn1.X509.X509Name subject = new Org.BouncyCastle.Asn1.X509.X509Name(new[] { Org.BouncyCastle.Asn1.X509.X509Name.CN }, new[] { UserId });
+            certGen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(KeyId).Abs());
+            certGen.SetIssuerDN(subject);
+            certGen.SetSubjectDN(subject);
+            certGen.SetNotBefore(CreationTime);
+            certGen.SetNotAfter(IsValidForever ? new DateTime(9999, 12, 31) : ExpirationTime);
+            certGen.SetPublicKey(PublicRing.GetPublicKey().GetKey());
+            X509Certificate cert = certGen.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", PrivKey));
 
             X509CertificateEntry certEntry = new X509CertificateEntry(cert);
 
-            Pkcs12Store outStore = new Pkcs12Store();
+            Pkcs12Store outStore = new Pkcs12StoreBuilder().Build();
             outStore.SetKeyEntry("alias", new AsymmetricKeyEntry(PrivKey), new X509CertificateEntry[] { certEntry });
             // A new random source is used for the store's encryption salt on every save.
             outStore.Save(toStream, pkcs12StorePassword.ToCharArray(), new SecureRandom());

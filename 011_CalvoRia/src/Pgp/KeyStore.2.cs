@@ -16,7 +16,6 @@ using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.Bcpg.Sigs;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Asn1.Utilities;
@@ -88,7 +87,7 @@ namespace CalvoRia.Pgp
                         using (Stream armoredOut = new ArmoredOutputStream(outStream))
                         {
                             SetAsciiVersionHeader(armoredOut);                            
-                            keyRing.Encode(armoredOut, true);
+                            keyRing.Encode(armoredOut);
                         }
                     }
                     else
@@ -249,12 +248,12 @@ namespace CalvoRia.Pgp
                     using (Stream armoredOut = new ArmoredOutputStream(outStream))
                     {
                         SetAsciiVersionHeader(armoredOut);                         
-                        keyRing.Encode(armoredOut, true);
+                        keyRing.Encode(armoredOut);
                     }
                 }
                 else
                 {
-                    keyRing.Encode(outStream, true);
+                    keyRing.Encode(outStream);
                 }
 
 
@@ -307,12 +306,12 @@ namespace CalvoRia.Pgp
                     using (Stream armoredOut = new ArmoredOutputStream(outStream))
                     {
                         SetAsciiVersionHeader(armoredOut);                            
-                        keyRing.Encode(armoredOut, true);
+                        keyRing.Encode(armoredOut);
                     }
                 }
                 else
                 {
-                    keyRing.Encode(outStream, true);
+                    keyRing.Encode(outStream);
                 }
             }
         }
@@ -773,7 +772,7 @@ namespace CalvoRia.Pgp
             PgpEncryptedDataGenerator encryptedDataGenerator = new PgpEncryptedDataGenerator(SymmetricKeyAlgorithmTag.Aes256, true);
             try
             {
-                encryptedDataGenerator.AddMethod(keyStorePassword.ToCharArray());
+                encryptedDataGenerator.AddMethod(keyStorePassword.ToCharArray(), HashAlgorithmTag.Sha1);
 
                 using (Stream encryptedDataOut = encryptedDataGenerator.Open(keyStoreStream, new byte[1024]))
                 {
@@ -834,10 +833,21 @@ namespace CalvoRia.Pgp
                 return;
             }
 
-            if (r != null)
+            if (OnSave != null)
             {
-                r(this, new EventArgs());
+                OnSave(this, new EventArgs());
             }
+
+            if (inMemory)
+            {
+                return;
+            }
+
+            if (backupOnSave && File.Exists(keystoreFileName))
+            {
+                File.Copy(keystoreFileName, keystoreFileName + ".backup", true);
+            }
+            SaveToFileProtected(keystoreFileName, keystorePassword);
         }
 
         /// <summary>

@@ -2,9 +2,9 @@ using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.Attr;
 using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
-using CalvoRia.Pgp.interfaces;
 using System;
 using System.Linq;
 using Org.BouncyCastle.Asn1.Oiw;
@@ -12,7 +12,6 @@ using Org.BouncyCastle.Bcpg.Sig;
 using System.Collections;
 using System.Collections.Generic;
 using Org.BouncyCastle.Utilities.IO;
-using CalvoRia.Pgp.utils;
 using CalvoRia.BC;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Asn1.X509;
@@ -509,16 +508,19 @@ namespace CalvoRia.Pgp
 
             bool useSHA1 = true;
 
-            PgpPublicKey pk = new PgpPublicKey(keyPair.PublicKey, null, subkeycertList); //create subkey
+            PgpPublicKey pk = (PgpPublicKey)typeof(PgpPublicKey).GetConstructor(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null,
+                new Type[] { typeof(PgpPublicKey), typeof(TrustPacket), typeof(IList<PgpSignature>) }, null).Invoke(new object[] { keyPair.PublicKey, null, subkeycertList.Cast<PgpSignature>().ToList() }); //create subkey
             // Rewraps the packet as a public subkey packet, keeping its algorithm, creation time
             // and key material. Without this the new key would be stored as a second primary key.
-            pk.publicPk = new PublicSubkeyPacket(pk.publicPk.Algorithm, pk.publicPk.GetTime(), pk.publicPk.Key); //convert to subkey packet
+            PublicKeyPacket publicPk = (PublicKeyPacket)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateField(pk, "publicPk");
+            CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pk, "publicPk", new PublicSubkeyPacket(publicPk.Algorithm, publicPk.GetTime(), publicPk.Key)); //convert to subkey packet
 
             bool useUTF8 = true;
 
             // The new secret subkey is protected with the same password as the primary key, using
             // the store's symmetric algorithm (kekCypher).
-            PgpSecretKey sk = new PgpSecretKey(keyPair.PrivateKey, pk, encAlgorithm, PgpUtilities.EncodePassPhrase(privateKeyPassword.ToCharArray(), useUTF8), false, useSHA1, new SecureRandom(), false);
+            byte[] rawPassPhrase = (byte[])CalvoRia.UtilX.ReflectionUtilsA.CallPrivateStaticMethod(typeof(PgpUtilities), "EncodePassPhrase", privateKeyPassword.ToCharArray(), useUTF8);
+            PgpSecretKey sk = (PgpSecretKey)CalvoRia.UtilX.ReflectionUtilsA.CallConstructor(typeof(PgpSecretKey), keyPair.PrivateKey, pk, encAlgorithm, rawPassPhrase, false, useSHA1, new SecureRandom(), false);
 
             // The secret ring and the public ring are each updated. Both are replaced before Save,
             // so the two stores stay in step.

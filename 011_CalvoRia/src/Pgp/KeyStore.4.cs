@@ -283,11 +283,11 @@ namespace CalvoRia.Pgp
                 subpacketGeneratorExtended.SetKeyFlags(false, hashed.GetKeyFlags());
             }
 
-            if (hashed.GetNotationDataOccurences().Length > 0)
+            if (hashed.GetNotationDataOccurrences().Length > 0)
             {
-                for (int n = 0; n < hashed.GetNotationDataOccurences().Length; n++)
+                for (int n = 0; n < hashed.GetNotationDataOccurrences().Length; n++)
                 {
-                    NotationData data = hashed.GetNotationDataOccurences()[n];
+                    NotationData data = hashed.GetNotationDataOccurrences()[n];
                     subpacketGeneratorExtended.SetNotationData(data.IsCritical(), data.IsHumanReadable, data.GetNotationName(), data.GetNotationValue());
                 }
             }
@@ -363,11 +363,11 @@ namespace CalvoRia.Pgp
                 subpacketGeneratorExtended.SetKeyFlags(false, hashed.GetKeyFlags());
             }
 
-            if (hashed.GetNotationDataOccurences().Length > 0 && SignatureSubpacketTag.NotationData != toExclude)
+            if (hashed.GetNotationDataOccurrences().Length > 0 && SignatureSubpacketTag.NotationData != toExclude)
             {
-                for (int n = 0; n < hashed.GetNotationDataOccurences().Length; n++)
+                for (int n = 0; n < hashed.GetNotationDataOccurrences().Length; n++)
                 {
-                    NotationData data = hashed.GetNotationDataOccurences()[n];
+                    NotationData data = hashed.GetNotationDataOccurrences()[n];
                     subpacketGeneratorExtended.SetNotationData(data.IsCritical(), data.IsHumanReadable, data.GetNotationName(), data.GetNotationValue());
                 }
             }

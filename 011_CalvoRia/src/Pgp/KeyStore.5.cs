@@ -95,12 +95,12 @@ namespace CalvoRia.Pgp {
             PgpPublicKey pubKey = keyRing.GetPublicKey();
             if (trustValue == TrustLevel.Unknown)
             {
-                pubKey.trustPk = null;
+                CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pubKey, "trustPk", null);
             }
             else
             {
                 TrustPacket packet = new TrustPacket((int)trustValue);
-                pubKey.trustPk = packet;
+                CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pubKey, "trustPk", packet);
             }
             keyRing = PgpPublicKeyRing.RemovePublicKey(keyRing, pubKey);
             keyRing = PgpPublicKeyRing.InsertPublicKey(keyRing, pubKey);
@@ -116,7 +116,7 @@ namespace CalvoRia.Pgp {
             PgpPublicKeyRing keyRing = this.FindPublicKeyRing(userId);
             PgpPublicKey pubKey = keyRing.GetPublicKey();
             TrustPacket packet = new TrustPacket((int)trustValue);
-            pubKey.trustPk = packet;
+            CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pubKey, "trustPk", packet);
             keyRing = PgpPublicKeyRing.RemovePublicKey(keyRing, pubKey);
             keyRing = PgpPublicKeyRing.InsertPublicKey(keyRing, pubKey);
             this.ReplacePublicKeyRing(keyRing);
@@ -762,7 +762,7 @@ namespace CalvoRia.Pgp {
             try
             {
                 HashAlgorithmTag hashAlgo = HashAlgorithmTag.Sha1;
-                if (PublicKeyAlgorithmTag.ECDsa == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm || PublicKeyAlgorithmTag.EC == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm)
+                if (PublicKeyAlgorithmTag.ECDsa == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm || PublicKeyAlgorithmTag.ECDH == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm)
                 {
                     hashAlgo = HashAlgorithmTag.Sha512;
                 }

@@ -7,6 +7,7 @@ using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Nist;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.Sig;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -482,7 +483,7 @@ namespace CalvoRia.Pgp
         internal PgpPublicKeyRing FindPublicKeyRing(String userID)
         {
             var list = GetPublicKeyRingCollection(userID);
-            if (list.Count == 0 && v != null)
+            if (list.Count == 0 && OnKeyNotFound != null)
             {
                 KeyNotFoundEventArgs e = new KeyNotFoundEventArgs(true);
                 if (regexHex.IsMatch(userID) || longRegexHex.IsMatch(userID))
@@ -493,7 +494,7 @@ namespace CalvoRia.Pgp
                 {
                     e.userId = userID;
                 }
-                v(this, e);
+                OnKeyNotFound(this, e);
                 list = GetPublicKeyRingCollection(userID);
             }
             // When several rings match, the first one in collection order is returned. Public
@@ -511,11 +512,11 @@ namespace CalvoRia.Pgp
         {
             // No event is raised when the private key is already present.
             if (ContainsPrivateKey(keyId)) { return; }
-            if (v != null)
+            if (OnKeyNotFound != null)
             {
                 KeyNotFoundEventArgs e = new KeyNotFoundEventArgs(false);
                 e.KeyId = keyId;
-                v(this, e);
+                OnKeyNotFound(this, e);
             }
         }
 
@@ -524,11 +525,11 @@ namespace CalvoRia.Pgp
             PgpPublicKeyRing pubRing = GetPublicKeyRing(keyId);
             // This works like the user ID lookup: the handler is asked once, then the lookup is
             // retried, and the method throws if nothing is found.
-            if (pubRing == null && v != null)
+            if (pubRing == null && OnKeyNotFound != null)
             {
                 KeyNotFoundEventArgs e = new KeyNotFoundEventArgs(true);
                 e.KeyId = keyId;
-                v(this, e);
+                OnKeyNotFound(this, e);
                 pubRing = GetPublicKeyRing(keyId);
             }
             if (pubRing == null)

@@ -7,6 +7,7 @@ using CalvoRia.Pgp.Exceptions;
 using CalvoRia.Pgp.Logging;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.Sig;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.Utilities;
 using Org.BouncyCastle.Utilities.Encoders;
@@ -29,9 +30,9 @@ namespace CalvoRia.Pgp
             ICollection keyRings = GetSecretKeyRingCollection(userId);
             if (keyRings.Count == 0)
             {
-                // Handler v is given one chance to supply the key; the lookup is then repeated
+                // Handler OnKeyNotFound is given one chance to supply the key; the lookup is then repeated
                 // once, with no further retry.
-                if ( v != null)
+                if ( OnKeyNotFound != null)
                 {
                     KeyNotFoundEventArgs e = new KeyNotFoundEventArgs(false);
 
@@ -41,7 +42,7 @@ namespace CalvoRia.Pgp
                         e.keyHexId = userId;
                     else
                         e.userId = userId;
-                    v(this, e);
+                    OnKeyNotFound(this, e);
 
                     keyRings = GetSecretKeyRingCollection(userId);
                 }
@@ -71,13 +72,13 @@ namespace CalvoRia.Pgp
 
             if (secKeyRing == null)
             {
-                // Same single-retry rule as the user id lookup: v may add the ring, and the ring
+                // Same single-retry rule as the user id lookup: OnKeyNotFound may add the ring, and the ring
                 // is then looked up again.
-                if ( v != null)
+                if ( OnKeyNotFound != null)
                 {
                     KeyNotFoundEventArgs e = new KeyNotFoundEventArgs(false);
                     e.KeyId = keyId;
-                    v(this, e);
+                    OnKeyNotFound(this, e);
 
                     secKeyRing = GetSecretKeyRing(keyId);
                 }
@@ -152,7 +153,7 @@ namespace CalvoRia.Pgp
 		    PgpSignatureSubpacketGenerator enchashgen = new PgpSignatureSubpacketGenerator();
 		    // Unlike the signing subkey, the encryption subkey is flagged for both communications
 		    // and storage.
-		    enchashgen.SetKeyFlags(false, KeyFlags.EncryptCommunications | KeyFlags.EncryptStorage);	
+		    enchashgen.SetKeyFlags(false, KeyFlags.EncryptComms | KeyFlags.EncryptStorage);	
 		    ringGen.AddSubKey(encKeyPair, enchashgen.Generate(), null);
 	    }
 
@@ -357,7 +358,7 @@ namespace CalvoRia.Pgp
 			    PgpSignatureSubpacketGenerator sGen2 = new PgpSignatureSubpacketGenerator();
 			    // The wrapped RSA key is flagged for signing and both encryption uses, and the
 			    // flags subpacket is marked critical.
-			    sGen2.SetKeyFlags(true, KeyFlags.SignData | KeyFlags.EncryptCommunications | KeyFlags.EncryptStorage);
+			    sGen2.SetKeyFlags(true, KeyFlags.SignData | KeyFlags.EncryptComms | KeyFlags.EncryptStorage);
 			    ringGen.AddSubKey(pair, sGen2.Generate(), null);
 			
 			    ringGen.GenerateSecretKeyRing();
@@ -652,10 +653,10 @@ namespace CalvoRia.Pgp
 
         private void Debug(string message)
         {//for internal logging only
-            if (this.w != null)
+            if (this.LogMessageEvent != null)
             {
                 LogEventArgs e = new LogEventArgs(message);
-                this.w(this, e);
+                this.LogMessageEvent(this, e);
             }
         }
 
@@ -666,10 +667,10 @@ namespace CalvoRia.Pgp
         /// <param name="param"></param>
         private void Debug(string message, string param)
         {//for internal logging only
-            if (this.w != null)
+            if (this.LogMessageEvent != null)
             {
                 LogEventArgs e = new LogEventArgs(string.Format(message, param));
-                this.w(this, e);
+                this.LogMessageEvent(this, e);
             }
         }
 
@@ -680,10 +681,10 @@ namespace CalvoRia.Pgp
         /// <param name="param"></param>
         private void Debug(string message, long param)
         {//for internal logging only
-            if (this.w != null)
+            if (this.LogMessageEvent != null)
             {
                 LogEventArgs e = new LogEventArgs(string.Format(message, CalvoRia.Pgp.KeyPairInformation.KeyIdToHex(param)));
-                this.w(this, e);
+                this.LogMessageEvent(this, e);
             }
         }
         #endregion

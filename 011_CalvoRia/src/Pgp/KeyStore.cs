@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using CalvoRia.Pgp.Exceptions;
 using CalvoRia.Pgp.Logging;
 using Org.BouncyCastle.Bcpg;
@@ -20,11 +21,11 @@ namespace CalvoRia.Pgp
 		/// <summary>
 		/// The pubcollection.
 		/// </summary>
-		internal PgpPublicKeyRingBundle pubCollection = new PgpPublicKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList());
+		internal PgpPublicKeyRingBundle pubCollection = new PgpPublicKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList().Cast<PgpObject>());
 		/// <summary>
 		/// The seccollection.
 		/// </summary>
-		internal PgpSecretKeyRingBundle secCollection = new PgpSecretKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList());
+		internal PgpSecretKeyRingBundle secCollection = new PgpSecretKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList().Cast<PgpObject>());
 		/// <summary>
 		/// The keystore filename.
 		/// </summary>
@@ -468,7 +469,7 @@ namespace CalvoRia.Pgp
 			new ArmoredOutputStream(new MemoryStream());
 			// Every new store begins with the library's armor version string as its Version
 			// header.
-			asciiVersionHeader = ArmoredOutputStream.version;
+			asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
 		}
 
 		/// <summary>
@@ -524,8 +525,8 @@ namespace CalvoRia.Pgp
 			keyHexIds.Clear();
 			keys.Clear();
 			fingerprints.Clear();
-			pubCollection = new PgpPublicKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList());
-			secCollection = new PgpSecretKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList());
+			pubCollection = new PgpPublicKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList().Cast<PgpObject>());
+			secCollection = new PgpSecretKeyRingBundle(CalvoRia.BC.BaseLib.CreateArrayList().Cast<PgpObject>());
 			userIds.Clear();
 			// The emptied state is saved right away, so a file-backed store is also cleared on
 			// disk.
@@ -824,7 +825,7 @@ namespace CalvoRia.Pgp
 					return GetPublicKeyWithKeyId(GetKeyIdForKeyIdHex(userId));
 				}
 			}
-			PgpPublicKeyRingBundle result = new PgpPublicKeyRingBundle(c);
+			PgpPublicKeyRingBundle result = new PgpPublicKeyRingBundle(c.Cast<PgpObject>());
 			return result.GetEncoded();
 		}
 
@@ -1086,7 +1087,7 @@ namespace CalvoRia.Pgp
 				using (Stream outStream = new ArmoredOutputStream(output))
 				{
 					SetAsciiVersionHeader(outStream);
-					pubRing.Encode(outStream, asciiArmored);
+					pubRing.Encode(outStream);
 				}
 				return CalvoRia.BC.BaseLib.AsciiGetString(output);
 			}
@@ -1105,7 +1106,7 @@ namespace CalvoRia.Pgp
 				using (Stream outStream = new ArmoredOutputStream(output))
 				{
 					SetAsciiVersionHeader(outStream);
-					pubRing.Encode(outStream, asciiArmored);
+					pubRing.Encode(outStream);
 				}
 				return CalvoRia.BC.BaseLib.AsciiGetString(output);
 			}
@@ -1224,7 +1225,7 @@ namespace CalvoRia.Pgp
 					// Optional data is written only in the armored form. The binary form uses the
 					// plain encoding.
 					bool withOptionalData = true;
-					pubRing.Encode(outStream, withOptionalData);
+					pubRing.Encode(outStream);
 				}
 			}
 			else

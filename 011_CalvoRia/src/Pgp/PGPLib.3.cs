@@ -174,7 +174,7 @@ namespace CalvoRia.Pgp
                 }
                 // The passphrase is added after the keys. passphrase must not be null here, since
                 // ToCharArray is called on it directly.
-                generator.AddMethod(passphrase.ToCharArray());
+                generator.AddMethod(passphrase.ToCharArray(), HashAlgorithmTag.Sha1);
                 this.Debug("Encrypting with a password");
                 // Each recipient method wraps the same session key, so key holders and the
                 // passphrase holder all decrypt the same body. The 1 MiB buffer (0x100000 bytes)
@@ -280,7 +280,7 @@ namespace CalvoRia.Pgp
                     generator.AddMethod(publicKey);
                     this.Debug("Encrypting for master key Id {0}", KeyPairInformation.KeyIdToHex(publicKey.KeyId));
                 }
-                generator.AddMethod(passphrase.ToCharArray());
+                generator.AddMethod(passphrase.ToCharArray(), HashAlgorithmTag.Sha1);
                 this.Debug("Encrypting with password");
                 using (Stream stream3 = generator.Open(outputStream, new byte[0x100000]))
                 {

@@ -479,7 +479,7 @@ namespace CalvoRia.Pgp
             }
             // Only the file name part is embedded, and any directory is dropped.
             embeddedFileName = Path.GetFileName(embeddedFileName);
-            PgpSecretKey secretKey = this.ReadSigningSecretKey(privateKeyStream, password);
+            PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, password);
             if (this.pgp2Compatible)
             {
                 this.InternalSignAndEncryptStreamV3(inputStream, embeddedFileName, new MemoryStream(secretKey.GetEncoded()), password, string.Empty, publicKeys, outputStream, DateTime.UtcNow, armor);
@@ -520,7 +520,7 @@ namespace CalvoRia.Pgp
             if (pbePassword != null && !string.Empty.Equals(pbePassword))
             {
                 this.Debug("Encrypting with a password (PBE).");
-                cPKG.AddMethod(pbePassword.ToCharArray());
+                cPKG.AddMethod(pbePassword.ToCharArray(), HashAlgorithmTag.Sha1);
             }
             foreach (PgpPublicKey publicKey in publicKeys)
             {

@@ -64,7 +64,7 @@ namespace CalvoRia.Pgp {
                 if (pbePassword != null && !string.Empty.Equals(pbePassword))
                 {
                     Debug("Encrypting with a password (PBE)");
-                    encryptedGenerator.AddMethod(pbePassword.ToCharArray());
+                    encryptedGenerator.AddMethod(pbePassword.ToCharArray(), HashAlgorithmTag.Sha1);
                 }
 
                 foreach (PgpPublicKey publicKey in publicKeys)
@@ -181,14 +181,7 @@ namespace CalvoRia.Pgp {
         /// </param>
         private void FixPartialInputStream(CipherStream crypto)
         {
-            if (crypto.InnerStream is BcpgInputStream)
-            {
-                BcpgInputStream bcpgInputStream = (BcpgInputStream)crypto.InnerStream;
-                if (bcpgInputStream.InnerStream is BcpgInputStream.PartialInputStream)
-                {
-                    ((BcpgInputStream.PartialInputStream)bcpgInputStream.InnerStream).DiscardEndOfStream = true;
-                }
-            }
+            // BouncyCastle 2.x's partial packet stream stops at the end of its packet by itself.
         }
 
         /// <summary>
@@ -201,31 +194,7 @@ namespace CalvoRia.Pgp {
         /// </param>
         private void FixPartialInputStream(BcpgInputStream bcpg)
         {
-            if (bcpg.InnerStream is BcpgInputStream.PartialInputStream)
-            {
-                BcpgInputStream.PartialInputStream pis = (BcpgInputStream.PartialInputStream)bcpg.InnerStream;
-                pis.DiscardEndOfStream = true;
-                if (pis.InnerStream is BcpgInputStream)
-                {
-                    BcpgInputStream innerBcpg = (BcpgInputStream)pis.InnerStream;
-                    if (innerBcpg.InnerStream is CipherStream)
-                    {
-                        FixPartialInputStream((CipherStream)innerBcpg.InnerStream);
-                    }
-                    else if (innerBcpg.InnerStream is ZInputStream)
-                    {
-                        ZInputStream zinput = (ZInputStream)innerBcpg.InnerStream;
-                        if (zinput.InnerStream is BcpgInputStream)
-                        {
-                            FixPartialInputStream((BcpgInputStream)zinput.InnerStream);
-                        }
-                    }
-                }
-            }
-            else if (bcpg.InnerStream is CipherStream)
-            {
-                FixPartialInputStream((CipherStream)bcpg.InnerStream);
-            }
+            // BouncyCastle 2.x's partial packet stream stops at the end of its packet by itself.
         }
 
         private string ParseLiteralData(PgpLiteralData ld, Stream fOut)

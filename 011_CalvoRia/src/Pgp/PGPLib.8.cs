@@ -9,7 +9,6 @@ using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Crypto;
 
 using CalvoRia.BC;
-using CalvoRia.BC.Pgp;
 using CalvoRia.Pgp.Exceptions;
 
 namespace CalvoRia.Pgp

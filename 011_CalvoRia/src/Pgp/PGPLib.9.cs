@@ -6,6 +6,7 @@ using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using CalvoRia.Tar;
 using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.Sig;
 using System.Collections;
 using CalvoRia.BC;
 using CalvoRia.Pgp.Exceptions;
@@ -715,7 +716,7 @@ namespace CalvoRia.Pgp
         /// </summary>
         internal void writeMarker(BcpgOutputStream bcOut) {
             byte[] header = new byte[] { 0x50, 0x47, 0x50 };
-            bcOut.WritePacket(PacketTag.Marker, header, true);
+            bcOut.WritePacket(new MarkerPacket(new BcpgInputStream(new MemoryStream(header))));
         }
 
 
@@ -813,23 +814,23 @@ namespace CalvoRia.Pgp
         }
 
         /// <summary>
-        /// Log messages are built only when a handler is attached to z.
+        /// Log messages are built only when a handler is attached to LogMessageEvent.
         /// </summary>
         private void Debug(string message)
         {
-            if (z != null)
+            if (LogMessageEvent != null)
             {
                 LogEventArgs args = new LogEventArgs(message);
-                z(this, args);
+                LogMessageEvent(this, args);
             }
         }
 
         private void Debug(string message, string param)
         {
-            if (z != null)
+            if (LogMessageEvent != null)
             {
                 LogEventArgs args = new LogEventArgs(string.Format(message, param));
-                z(this, args);
+                LogMessageEvent(this, args);
 
             }
         }
@@ -839,10 +840,10 @@ namespace CalvoRia.Pgp
         /// </summary>
         private void Debug(string message, long param)
         {
-            if (z != null)
+            if (LogMessageEvent != null)
             {
                 LogEventArgs args = new LogEventArgs(string.Format(message, KeyPairInformation.KeyIdToHex(param)));
-                z(this, args);
+                LogMessageEvent(this, args);
 
             }
         }

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using CalvoRia.BC;
-using CalvoRia.Compat;
 using CalvoRia.Pgp.Exceptions;
 using CalvoRia.Tar;
 using Org.BouncyCastle.Bcpg;

@@ -10,7 +10,7 @@ namespace ConsoleExamplesCS.Cms
             OpenSslCms cms = new OpenSslCms();
 
             // We encrypt the file with the given public key (using a X509 certificate). The resulting data is saved in "signed.dat"
-            CmsCipherAlgorithm algorithm = CmsCipherAlgorithm.SymetricKeyAlgorithmID_AES_256_CBC;
+            CmsCipherAlgorithm algorithm = CmsCipherAlgorithm.Aes256;
             // Encrypts for the certificate holder, so only the matching private key can decrypt
             // the output.
             bool keyID = true; // the encrypted data will include an identification (a public key hash) of the recipient

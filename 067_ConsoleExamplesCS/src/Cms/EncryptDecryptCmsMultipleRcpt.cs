@@ -17,7 +17,7 @@ namespace ConsoleExamplesCS.Cms
             // Every certificate in the array becomes a recipient, so either holder can decrypt the
             // file.
             cms.EncryptFile(@"Data\Input.txt", new X509Certificate2[] { cert1, cert2 }, @"Data\enveloped.dat",
-                    CmsCipherAlgorithm.SymetricKeyAlgorithmID_AES_128_CBC, true);
+                    CmsCipherAlgorithm.Aes128, true);
 
             // cert2 alone is enough here because it is one of the recipients.
             cms.DecryptFile(@"Data\enveloped.dat", cert2, @"Data\Output.txt");

@@ -10,7 +10,7 @@ namespace ConsoleExamplesCS.Keys
         /// </summary>
         public static void Demo()
         {
-            KeyPair pair = (KeyPair)(new OpenSslRsa()).GenerateRsaKeyPair(KeyLength.Length_2048);
+            KeyPair pair = (KeyPair)(new OpenSslRsa()).GenerateRsaKeyPair(KeyLength.Length2048);
             pair.Private.Save("private.pem", true);
             pair.Public.Save("public.pem", true);
         }

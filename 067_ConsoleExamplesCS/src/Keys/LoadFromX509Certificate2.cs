@@ -21,7 +21,7 @@ namespace ConsoleExamplesCS.Keys
             // The result is discarded; only the final Console.Write prints the key.
             privKey.ToBase64String(wrapAtChar);
 
-            PublicKey publicKey = PublicKey.Load(cert.PublicKey);
+            CalvoRia.OpenSsl.PublicKey publicKey = CalvoRia.OpenSsl.PublicKey.Load(cert.PublicKey);
 
             KeyPair kp = new KeyPair(cert);
             Console.Write(privKey.ToBase64String(true));

@@ -19,7 +19,7 @@ namespace ConsoleExamplesCS.RSA
             osf.SignString("Hello world", // textual data
                 @"Data\private_key.pem", // private key (should have a password?)
                 "", // password for the private key
-                CalvoRia.OpenSsl.HashAlgorithm.SHA256, // it may be MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
+                CalvoRia.OpenSsl.HashAlgorithm.Sha256, // it may be MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
                 base64, // base64encode the output
                 mime // mime the output
                 );
@@ -28,7 +28,7 @@ namespace ConsoleExamplesCS.RSA
             osf.SignStringRaw("Hello world", // textual data
                 @"Data\private_key.pem", // private key (should have a password?)
                 "", // password for the private key
-                CalvoRia.OpenSsl.HashAlgorithm.SHA256 // it may be MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
+                CalvoRia.OpenSsl.HashAlgorithm.Sha256 // it may be MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
                 );
         }
     }

@@ -17,7 +17,7 @@ namespace ConsoleExamplesCS.RSA
             // sometimes you may need the base64 encoded signature
             string b64Signature = osf.SignString("Hello world", // the string to be signed
                 @"Data\private_key.pem", // your private key used for signing
-                HashAlgorithm.SHA256, // MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
+                HashAlgorithm.Sha256, // MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
                 true, // base64 encode
                 true); // mime encode
 
@@ -25,7 +25,7 @@ namespace ConsoleExamplesCS.RSA
             osf.VerifyString("Hello world", // the string to be checked
                 b64Signature, // signature base64 encoded
                 @"Data\public_key.pem", // public key from the party that "signed" the string
-                HashAlgorithm.SHA256); // it may be MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
+                HashAlgorithm.Sha256); // it may be MD2, MD5, SHA-1, RIPEMD-160, SHA-256, SHA-384, and SHA-512.
 
         }
     }

@@ -18,7 +18,7 @@ namespace ConsoleExamplesCS.Rsa
             OpenSslRsa rsa = new OpenSslRsa(); // the DLL
 
             // generate a 1024 RSA key pair
-            KeyPair kp = rsa.GenerateRsaKeyPair(KeyLength.Length_1024);
+            KeyPair kp = rsa.GenerateRsaKeyPair(KeyLength.Length1024);
 
             // key for the symmetric cipher
             string symmetricKey = "my random symmetric key";
@@ -27,13 +27,13 @@ namespace ConsoleExamplesCS.Rsa
             string encryptedAESKeyB64 = rsa.EncryptString(symmetricKey,     // your string
                 kp.Public, // public key for encryption
                 true, // base64 encode the result or not
-                 OpenSslRsa.Padding.No_Padding); // You MUST use the same Padding when encrypting and decrypting
+                 OpenSslRsa.Padding.Raw); // You MUST use the same Padding when encrypting and decrypting
 
             // intialize AES
             OpenSslCipher aes = new OpenSslCipher();
 
             // encrypt the file using AES and the random symmetric key
-            aes.EncryptFile(CipherAlgorithm.AES256, // use a block cipher, the stream ones (RC4 for example are insecure without HMAC
+            aes.EncryptFile(CipherAlgorithm.Aes_256, // use a block cipher, the stream ones (RC4 for example are insecure without HMAC
                 @"Data\Input.txt", // input file
                 @"Data\Encrypted.bin", // encrypted output
                 symmetricKey, // password 
@@ -43,10 +43,10 @@ namespace ConsoleExamplesCS.Rsa
             // now let see how to decrypt this 
 
             // decrypt the symmetric key
-            string decryptedSymmetricKey = rsa.DecryptString(encryptedAESKeyB64, kp.Private, OpenSslRsa.Padding.No_Padding); 
+            string decryptedSymmetricKey = rsa.DecryptString(encryptedAESKeyB64, kp.Private, OpenSslRsa.Padding.Raw); 
 
             // decrypt the file using AES
-            aes.DecryptFile(CipherAlgorithm.AES256,
+            aes.DecryptFile(CipherAlgorithm.Aes_256,
                 @"Data\Encrypted.bin", // input file
                 @"Data\Decrypted.txt", // decrypted output file
                 decryptedSymmetricKey); // the password, we decrypted it using RSA

@@ -16,7 +16,7 @@ namespace ConsoleExamplesCS.RSA
         {
             OpenSslRsa osf = new OpenSslRsa();
             RsaKeyPair keyPair = RsaKeyPair.GenerateKeyPair(
-                KeyLength.Length_2048);
+                KeyLength.Length2048);
             RsaPublicKey publicKey = keyPair.GetPublicKey();
             RsaPrivateKey privateKey = keyPair.GetPrivateKey();
 

@@ -11,7 +11,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
         public static void Demo()
         {
             // generate private key
-            KeyPair kp = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.RSA, KeyLength.Length_2048);
+            KeyPair kp = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.Rsa, KeyLength.Length2048);
             // save it also
             bool withPemArmor = true;
             // Saved so the certificate issued later for this request has its private key

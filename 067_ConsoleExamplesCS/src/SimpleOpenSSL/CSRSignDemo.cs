@@ -11,8 +11,8 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
         public static void Demo()
         {
             // generate private key
-            KeyPair kp = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.RSA,
-                KeyLength.Length_2048);
+            KeyPair kp = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.Rsa,
+                KeyLength.Length2048);
 
             X509Name subject = new X509Name()
             {

@@ -11,11 +11,11 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
         public void Demo()
         {
             // Generating 4096-bit Diffie-Hellman parameters can take a long time.
-            KeyPair kpClient = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.DiffieHellman, KeyLength.Length_4096);
+            KeyPair kpClient = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.DiffieHellman, KeyLength.Length4096);
             PublicKey clientPublicKey = kpClient.Public;
 
             // server generate a DH key pair
-            KeyPair kpServer = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.DiffieHellman, KeyLength.Length_4096);
+            KeyPair kpServer = OpenSslUtil.GenerateKeyPair(KeyAlgorithm.DiffieHellman, KeyLength.Length4096);
             PublicKey serverPublicKey = kpServer.Public;
 
             // the server can calculate the shared secret 

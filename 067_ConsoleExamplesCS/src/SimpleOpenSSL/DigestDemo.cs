@@ -16,7 +16,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
                 // MD5, SHA-1, SHA-256, etc
                 // choose the algorithm that you wish
                 OpenSslUtil.Digest(new FileInfo(@"Data\Input.txt"), 
-                HashAlgorithm.SHA1)));
+                HashAlgorithm.Sha1)));
         }
     }
 }

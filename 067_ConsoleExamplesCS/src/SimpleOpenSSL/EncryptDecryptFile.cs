@@ -24,12 +24,12 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             // IV, salt and algorithm.
             OpenSslUtil.Encrypt(@"Data\Input.txt",//the input file
                 @"Data\encrypted.dat",//encrypted output file
-                CipherAlgorithm.AES256, // any algorithm, AES128, AES192...
+                CipherAlgorithm.Aes_256, // any algorithm, AES128, AES192...
                 IV,
                 SALT);
             OpenSslUtil.Decrypt(@"Data\encrypted.dat",//file to be decrypted
                 @"Data\output.txt",//output file
-                CipherAlgorithm.AES256, // IV, SALT, Algorithm, password MUST MATCH 
+                CipherAlgorithm.Aes_256, // IV, SALT, Algorithm, password MUST MATCH 
                 IV,
                 SALT);
 
@@ -38,15 +38,15 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             // it can derive the IV and SALT from the password 
             OpenSslUtil.Encrypt(@"Data\Input.txt",//the input file
                 @"Data\encrypted.dat",//encrypted output file
-                CipherAlgorithm.AES256, // any algorithm, AES128, AES192...
+                CipherAlgorithm.Aes_256, // any algorithm, AES128, AES192...
                 password, // using password instead of IV and SALT
-                HashAlgorithm.SHA1); // when using password, you also need to choose key derivation function
+                HashAlgorithm.Sha1); // when using password, you also need to choose key derivation function
 
             OpenSslUtil.Decrypt(@"Data\encrypted.dat",//file to be decrypted
                  @"Data\output.txt",//output file
-                 CipherAlgorithm.AES256,
+                 CipherAlgorithm.Aes_256,
                  password,
-                 HashAlgorithm.SHA1);
+                 HashAlgorithm.Sha1);
         }
     }
 }

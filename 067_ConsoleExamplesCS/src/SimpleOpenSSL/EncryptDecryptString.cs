@@ -19,14 +19,14 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             bool base64EncodeResult = true;
             // IV and SALT
             string encryptedBase64 = OpenSslUtil.EncryptString("Hello world",
-                CipherAlgorithm.AES256, // any algorithm, AES128, AES192...
+                CipherAlgorithm.Aes_256, // any algorithm, AES128, AES192...
                 IV,
                 SALT,
                 base64EncodeResult); // base64Encode the result or not 
 
             // it will decrypted to "Hello world"
             OpenSslUtil.DecryptString(encryptedBase64, // string to be decrypted, 
-                CipherAlgorithm.AES256, // IV, SALT and Algorithm MUST MATCH the ones used for the encryption
+                CipherAlgorithm.Aes_256, // IV, SALT and Algorithm MUST MATCH the ones used for the encryption
                 IV,
                 SALT);
 
@@ -36,16 +36,16 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             // AES256, the password and SHA1 must all match on decryption or a different key is
             // derived.
             string encryptedBase642 = OpenSslUtil.EncryptString("Hello world",
-                CipherAlgorithm.AES256, // any algorithm, AES128, AES192...
+                CipherAlgorithm.Aes_256, // any algorithm, AES128, AES192...
                 password,
-                HashAlgorithm.SHA1, // when using password, you also need to choose key derivation function
+                HashAlgorithm.Sha1, // when using password, you also need to choose key derivation function
                 base64EncodeResult); // base64Encode the result or not 
 
             // it will decrypted to "Hello world"
             OpenSslUtil.DecryptString(encryptedBase642, // string to be decrypted
-                CipherAlgorithm.AES256, // IV, SALT and Algorithm MUST MATCH the ones used for the encryption
+                CipherAlgorithm.Aes_256, // IV, SALT and Algorithm MUST MATCH the ones used for the encryption
                 password, // password MUST MATCH
-                HashAlgorithm.SHA1);
+                HashAlgorithm.Sha1);
 
 
         }

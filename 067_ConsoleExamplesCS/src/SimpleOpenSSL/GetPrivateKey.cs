@@ -11,7 +11,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
         public void Demo()
         {
             // Generate a key pair
-            OpenSslUtil.GenerateKeyPair(KeyAlgorithm.RSA, KeyLength.Length_2048).Private.Save(@"Data\private.key", true);
+            OpenSslUtil.GenerateKeyPair(KeyAlgorithm.Rsa, KeyLength.Length2048).Private.Save(@"Data\private.key", true);
 
             // Null means the key file is not password-protected, which holds for the key saved
             // just above.

@@ -12,7 +12,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
         public void Demo()
         {
             // Generate a key pair
-            OpenSslUtil.GenerateKeyPair(KeyAlgorithm.RSA, KeyLength.Length_2048).Public.Save(@"Data\public.key", true);
+            OpenSslUtil.GenerateKeyPair(KeyAlgorithm.Rsa, KeyLength.Length2048).Public.Save(@"Data\public.key", true);
 
             // extract the public key and print it in Base64
             Console.WriteLine(OpenSslUtil.GetPublicKey(@"Data\public.key")

@@ -1,5 +1,4 @@
 using CalvoRia.OpenSsl; // the DLL
-using CalvoRia.OpenSsl.Pkcs12; // the DLL
 using CalvoRia.OpenSsl.X509; // the DLL
 
 namespace ConsoleExamplesCS.SimpleOpenSSL
@@ -16,7 +15,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             // load private key
             PrivateKey privateKey = PrivateKey.Load(@"Data\private_key.pem");
             // create PKCS12 store
-            Pkcs12Store store = OpenSslUtil.Pkcs12Create(new Certificate[] { certificate }, privateKey);
+            PfxStore store = OpenSslUtil.Pkcs12Create(new Certificate[] { certificate }, privateKey);
             // can save it for future use, encrypted with a password
             store.Save(@"Data\mykeys.p12", "my password");
         }

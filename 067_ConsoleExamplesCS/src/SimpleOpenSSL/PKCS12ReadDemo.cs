@@ -1,7 +1,6 @@
 using System;
 
 using CalvoRia.OpenSsl; // the DLL
-using CalvoRia.OpenSsl.Pkcs12; // the DLL
 
 namespace ConsoleExamplesCS.SimpleOpenSSL
 {
@@ -12,7 +11,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
     {
         public static void Demo()
         {
-            Pkcs12Store store = OpenSslUtil.Pkcs12Read(@"Data\keystore.p12",   // path to p12 / pfx filename
+            PfxStore store = OpenSslUtil.Pkcs12Read(@"Data\keystore.p12",   // path to p12 / pfx filename
                 "password"); // password to open the store
 
             // An empty store prints nothing.

@@ -14,12 +14,12 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             OpenSslUtil.PublicEncrypt(@"Data\Input.txt",// the file to be encrypted
                 @"Data\encrypted.dat", // encrypted output file
                 @"Data\public_key.pem", // the public key for the encryption
-                OpenSslUtil.Padding.Oaep_Padding); // padding method
+                OpenSslUtil.Padding.Oaep); // padding method
 
             OpenSslUtil.PrivateDecrypt(@"Data\encrypted.dat", // the file to decrypt
                 @"Data\output.txt", //decrypted data
                 @"Data\private_key.pem", // the private key for the decryption
-                OpenSslUtil.Padding.Oaep_Padding);// MUST MATCH the padding of encryption
+                OpenSslUtil.Padding.Oaep);// MUST MATCH the padding of encryption
 
 
             // With no padding, raw RSA requires the input to be exactly the key length; the result
@@ -27,7 +27,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             OpenSslUtil.PublicEncryptString("Hello World",   // your string
                 @"Data\public_key.pem", // public key
                 true, // base64 encode the result or not
-                OpenSslUtil.Padding.No_Padding);
+                OpenSslUtil.Padding.Raw);
         }
     }
 }

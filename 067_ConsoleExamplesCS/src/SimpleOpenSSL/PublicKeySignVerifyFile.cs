@@ -15,13 +15,13 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             OpenSslUtil.Sign(@"Data\Input.txt", // file to be signed
                 @"Data\signature.sig", // the path to the result, this file shall contain the signature 
                 @"Data\private_key.pem", //private key
-                HashAlgorithm.SHA256); // you can also use SHA1 or MD5
+                HashAlgorithm.Sha256); // you can also use SHA1 or MD5
 
             // The hash must match the one used for signing, or verification fails.
             OpenSslUtil.Verify(@"Data\Input.txt",// input data path, the one that we signed above
                 @"Data\signature.sig", // signature
                 @"Data\public_key.pem", // public key from the party that "signed" the data
-                HashAlgorithm.SHA256); 
+                HashAlgorithm.Sha256); 
         }
     }
 }

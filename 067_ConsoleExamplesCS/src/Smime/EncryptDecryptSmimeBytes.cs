@@ -17,7 +17,7 @@ namespace ConsoleExamplesCS.Smime
             // bytes you wish to encrypt
             byte[] rawData = new byte[] { 1, 2, 3 };
             // choose a cipher
-            CmsCipherAlgorithm cipher = CmsCipherAlgorithm.AES128_CBC;
+            CmsCipherAlgorithm cipher = CmsCipherAlgorithm.Aes128;
             // smime encrypted string
             byte[] encryptedSmime = smime.EncryptBytes(rawData, CertPath, cipher);
 

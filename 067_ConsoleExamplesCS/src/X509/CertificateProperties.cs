@@ -15,7 +15,7 @@ namespace ConsoleExamplesCS.X509
             Certificate certificate = Certificate.Load("my.cert");
 
             // get basic properties
-            long serialNumber = certificate.SerialNumber;
+            string serialNumber = certificate.SerialNumber;
             string thumbprint = certificate.GetThumbprint();
             string skid = certificate.GetSubjectKeyIdentifier();
             string akid = certificate.GetAuthorityKeyIdentifier();

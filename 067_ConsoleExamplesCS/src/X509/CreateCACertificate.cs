@@ -11,7 +11,7 @@ namespace ConsoleExamplesCS.X509
         public static void Demo()
         {
             // generate a key pair
-            CalvoRia.OpenSsl.KeyPair kp = (new CalvoRia.OpenSsl.Rsa.OpenSslRsa()).GenerateRsaKeyPair(CalvoRia.OpenSsl.KeyLength.Length_2048);
+            CalvoRia.OpenSsl.KeyPair kp = (new CalvoRia.OpenSsl.Rsa.OpenSslRsa()).GenerateRsaKeyPair(CalvoRia.OpenSsl.KeyLength.Length2048);
             // subject parameters
             X509Name subject = new X509Name()
             {

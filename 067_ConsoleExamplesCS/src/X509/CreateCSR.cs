@@ -11,7 +11,7 @@ namespace ConsoleExamplesCS.X509
         {
             // generate private key
             CalvoRia.OpenSsl.KeyPair kp = 
-                (new CalvoRia.OpenSsl.Rsa.OpenSslRsa()).GenerateRsaKeyPair(CalvoRia.OpenSsl.KeyLength.Length_2048);
+                (new CalvoRia.OpenSsl.Rsa.OpenSslRsa()).GenerateRsaKeyPair(CalvoRia.OpenSsl.KeyLength.Length2048);
 
             // create subject of the certificate
             X509Name subject = new X509Name()

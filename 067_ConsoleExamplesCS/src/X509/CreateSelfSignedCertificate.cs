@@ -13,7 +13,7 @@ namespace ConsoleExamplesCS.X509
         public void Demo()
         {
             // generate a key pair
-            KeyPair kp = (new OpenSslRsa()).GenerateRsaKeyPair(KeyLength.Length_2048);
+            KeyPair kp = (new OpenSslRsa()).GenerateRsaKeyPair(KeyLength.Length2048);
             // subject parameters
             X509Name subject = new X509Name()
             {

@@ -26,7 +26,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
             System.Security.Cryptography.X509Certificates.X509Certificate2[] certs = new System.Security.Cryptography.X509Certificates.X509Certificate2[] {  cert1, cert2 };
 
             //The default is OpenSslCms.EncryptionAlgorithm.RC4_40
-            OpenSslCms.EncryptionAlgorithm encryptionAlgorithm = OpenSslCms.EncryptionAlgorithm.RC4_40;
+            OpenSslCms.EncryptionAlgorithm encryptionAlgorithm = OpenSslCms.EncryptionAlgorithm.RC2;
 
             // Passed to EncryptFile only.
             bool useMultipart = true; 

@@ -28,7 +28,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
                     @"Data\public.crt", 
                     @"Data\signed.dat", 
                     false, 
-                HashAlgorithm.SHA1, 
+                HashAlgorithm.Sha1, 
                     produceTextEmailSignature);
 
             //Verify, we just need to pass the signed file and optionally

@@ -30,7 +30,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
                     @"Data\public.crt", 
                     @"Data\signed.dat", 
                     detachedSignature, 
-                HashAlgorithm.SHA1, 
+                HashAlgorithm.Sha1, 
                     produceTextEmailSignature);
 
             //Verify, we just need to pass the file we want to verify, the path to the detached signature as parameter, and optionally

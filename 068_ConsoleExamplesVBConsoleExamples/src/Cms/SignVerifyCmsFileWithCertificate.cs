@@ -34,7 +34,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
                 cert,
                 @"Data\signed.dat", 
                 false, 
-                HashAlgorithm.SHA1,
+                HashAlgorithm.Sha1,
                 produceTextEmailSignature);
 
             //Verify

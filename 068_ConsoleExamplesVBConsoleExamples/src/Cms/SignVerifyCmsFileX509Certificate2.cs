@@ -26,7 +26,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
             bool produceTextEmailSignature = true;
 
             //the digest algorithm
-            HashAlgorithm digest = HashAlgorithm.SHA256;
+            HashAlgorithm digest = HashAlgorithm.Sha256;
 
             //create a detached signature
             bool detachedSignature = true;

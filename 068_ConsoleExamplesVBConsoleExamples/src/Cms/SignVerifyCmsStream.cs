@@ -35,7 +35,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
                                 cert,
                                 fileOutput,
                                 false,
-                                HashAlgorithm.SHA1,
+                                HashAlgorithm.Sha1,
                                 produceTextEmailSignature);
                         }
                     }

@@ -33,7 +33,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cms
             bool produceTextEmailSignature = true;
 
             //Set up the digest to use
-            HashAlgorithm digestAlgorithm = HashAlgorithm.SHA256;
+            HashAlgorithm digestAlgorithm = HashAlgorithm.Sha256;
 
             //Sign the string  - exceptions are not caught in this example
             String signed = cms.SignString(stringToSign, keyString, certString, produceTextEmailSignature, digestAlgorithm);

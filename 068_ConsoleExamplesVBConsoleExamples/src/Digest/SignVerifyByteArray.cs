@@ -24,14 +24,14 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
             byte[] signedBytes = openSsl.SignBytes(
                     sourceBytes,
                 @"Data\private_key.pem",
-                HashAlgorithm.SHA256);
+                HashAlgorithm.Sha256);
 
             //Verify, we supply our original data, the signature that was returned by the SignBytes call,
             //the certificate and the same digest algorithm as we used above          
             bool result = openSsl.VerifyBytes(sourceBytes,
                 signedBytes,
                 @"Data\public.crt",
-                HashAlgorithm.SHA256);
+                HashAlgorithm.Sha256);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
                     @"Data\Input.txt",                    
                     @"Data\private_key.pem",
                     @"Data\signature.sig",
-                HashAlgorithm.SHA256);
+                HashAlgorithm.Sha256);
 
 
             //Verify, we supply our original file, the signature file path, 
@@ -32,7 +32,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
                     @"Data\Input.txt",
                     @"Data\signature.sig",
                     @"Data\public.crt",
-                HashAlgorithm.SHA256);
+                HashAlgorithm.Sha256);
         }
     }
 }

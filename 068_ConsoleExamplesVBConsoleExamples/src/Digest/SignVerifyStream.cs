@@ -25,7 +25,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
                 //Sign using a private key file in Pem format and the SHA256 algorithm
                 signedBytes = openSsl.SignStream(fileInput,
                         @"Data\private_key.pem",
-                    HashAlgorithm.SHA256);
+                    HashAlgorithm.Sha256);
             }
 
             //Verify, we supply our original data, the signature that was returned by the SignStream method,
@@ -36,7 +36,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
                 // signing.
                 bool result = openSsl.VerifyStream(fileInput, signedBytes,
                     @"Data\public.crt",
-                    HashAlgorithm.SHA256);
+                    HashAlgorithm.Sha256);
             }
         }
     }

@@ -24,12 +24,12 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
             //Sign using a private key file in Pem format and the SHA256 algorithm
             //the result is an array of raw signature bytes that is returned so it can be then managed accordingly
             //by the caller
-            byte[] signedBytes = openSsl.SignStringRaw(sourceString, @"Data\private_key.pem", HashAlgorithm.SHA256);
+            byte[] signedBytes = openSsl.SignStringRaw(sourceString, @"Data\private_key.pem", HashAlgorithm.Sha256);
 
             //We can call this method as well. It returns the signature as a string.
             //The fourth and fifth parameters control the encoding of the result
             String result = openSsl.SignString(sourceString, @"Data\private_key.pem",
-                    HashAlgorithm.SHA256,
+                    HashAlgorithm.Sha256,
                     true,
                     true);
 
@@ -39,7 +39,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Digest
             bool boolResult = openSsl.VerifyString(sourceString,
                  signedBytes,
                     @"Data\public.crt",
-                    HashAlgorithm.SHA256);
+                    HashAlgorithm.Sha256);
         }
 
     }

@@ -19,10 +19,10 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.RSA
             OpenSslRsa rsa = new OpenSslRsa();
             // The true argument asks for Base64 output, which DecryptString below takes back as a
             // string.
-            String encryptedString = rsa.EncryptString(originalString, @"Data\public_key.pem", true, OpenSslRsa.Padding.PKCS1_PADDING);
+            String encryptedString = rsa.EncryptString(originalString, @"Data\public_key.pem", true, OpenSslRsa.Padding.Pkcs1);
 
             // Decrypt 
-            String decryptedString = rsa.DecryptString(encryptedString, @"Data\private_key.pem", "", OpenSslRsa.Padding.PKCS1_PADDING);
+            String decryptedString = rsa.DecryptString(encryptedString, @"Data\private_key.pem", "", OpenSslRsa.Padding.Pkcs1);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.RSA
             byte[] privateKey = new byte[0];
             // TWO_K asks for a 2048 bit key pair; both arrays come back filled with the encoded
             // keys.
-            rsa.GenerateRsaKeyPair(KeyLength.TWO_K, out publicKey, out privateKey);
+            rsa.GenerateRsaKeyPair(KeyLength.Length2048, out publicKey, out privateKey);
 
             // We can now save it somewhere or send it to third party
             File.WriteAllBytes(@"c:\Projects\RSAKeys\public_key.pem", publicKey);

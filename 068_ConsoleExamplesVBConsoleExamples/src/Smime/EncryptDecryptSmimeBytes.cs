@@ -21,7 +21,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Smime
             byte[] data = new byte[] { 1, 2, 3 };
 
             // encrypt the byte array
-            CmsCipherAlgorithm cmsCipherAlgorithm = CmsCipherAlgorithm.AES128;
+            CmsCipherAlgorithm cmsCipherAlgorithm = CmsCipherAlgorithm.Aes128;
             // Encryption needs only the recipient certificate; decryption needs the matching
             // private key.
             byte[] encryptedData = smime.EncryptBytes(data, certPath, cmsCipherAlgorithm);

@@ -15,7 +15,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Smime
             OpenSslSmime smime = new OpenSslSmime();
 
             // encrypt the file
-            smime.EncryptFile(@"Data\Input.txt", @"Data\public.crt", @"Data\signed.dat", null, CmsCipherAlgorithm.TripleDES);
+            smime.EncryptFile(@"Data\Input.txt", @"Data\public.crt", @"Data\signed.dat", null, CmsCipherAlgorithm.Des3);
 
             // decrypt the file
             smime.DecryptFile(@"Data\signed.dat", @"Data\private_key.pem", @"Data\Output.txt");

@@ -25,7 +25,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Smime
             X509Certificate2[] recipients = new X509Certificate2[] { receiver1, receiver2 };
             // Each certificate in the array becomes a recipient, so either private key can open
             // enveloped.dat.
-            smime.EncryptFile(@"Data\Input.txt", recipients, @"Data\enveloped.dat", null, CmsCipherAlgorithm.TripleDES);
+            smime.EncryptFile(@"Data\Input.txt", recipients, @"Data\enveloped.dat", null, CmsCipherAlgorithm.Des3);
 
             // decrypt the file
             smime.DecryptFile(@"Data\enveloped.dat", receiver2, @"Data\Output.txt");

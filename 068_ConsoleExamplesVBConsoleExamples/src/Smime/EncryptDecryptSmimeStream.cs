@@ -23,7 +23,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Smime
             {
                 // EncryptStream writes to encryptedMemoryStream and leaves its position at the
                 // end.
-                smime.EncryptStream(sourceStream, @"Data\public.crt", encryptedMemoryStream, null, CmsCipherAlgorithm.TripleDES);
+                smime.EncryptStream(sourceStream, @"Data\public.crt", encryptedMemoryStream, null, CmsCipherAlgorithm.Des3);
             }
 
             // get the encrypted content and decrypt it to another file

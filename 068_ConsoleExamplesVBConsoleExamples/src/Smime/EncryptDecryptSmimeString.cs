@@ -20,7 +20,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Smime
             string originalString = "Hello World";
 
             // encrypt the string
-            string encryptedString = smime.EncryptString(originalString, certPath, null, CmsCipherAlgorithm.TripleDES);
+            string encryptedString = smime.EncryptString(originalString, certPath, null, CmsCipherAlgorithm.Des3);
 
             // decrypt the string
             string decryptedString = smime.DecryptString(encryptedString, privateKeyPath);

@@ -19,7 +19,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Smime
             OpenSslSmime smime = new OpenSslSmime();
 
             // encrypt the file
-            smime.EncryptFile(@"Data\Input.txt", certificate, @"Data\enveloped.dat", null, CmsCipherAlgorithm.TripleDES);
+            smime.EncryptFile(@"Data\Input.txt", certificate, @"Data\enveloped.dat", null, CmsCipherAlgorithm.Des3);
 
             // decrypt the file
             smime.DecryptFile(@"Data\enveloped.dat", certificate, @"Data\Output.txt");

@@ -16,19 +16,19 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.X509
             OpenSslRsa rsa = new OpenSslRsa();
             // The same key pair is both the certificate subject key and the key that signs it,
             // since the CA is a root.
-            KeyPair keys = rsa.GenerateRsaKeyPair(KeyLength.TWO_K);
+            KeyPair keys = rsa.GenerateRsaKeyPair(KeyLength.Length2048);
 
             // define X500 name (could also be for example SAN)
             Properties properties = new Properties();
-            properties.CN = "My CA";
-            properties.C = "US";
-            properties.O = "My CA company";
-            properties.OU = "Certificate Authority";
-            properties.L = "My towm";
+            properties.CommonName = "My CA";
+            properties.Country = "US";
+            properties.Organization = "My CA company";
+            properties.OrganizationalUnit = "Certificate Authority";
+            properties.Locality = "My towm";
             properties.EmailAddress = "office@myca.com";
 
             // optionaly we can define X509 extensions
-            AlternativeName[] extensions = new AlternativeName[] { new AlternativeName(AlternativeNameType.DNSName, "myca.com") };
+            AlternativeName[] extensions = new AlternativeName[] { new AlternativeName(AlternativeNameType.DnsName, "myca.com") };
 
             // create and save CA certifcate
             Certificate ca = Certificate.CreateRootCACertificate(keys.Public, keys.Private, properties);

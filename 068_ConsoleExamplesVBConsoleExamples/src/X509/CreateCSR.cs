@@ -15,15 +15,15 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.X509
             // create RSA keys for the John Doe
             OpenSslRsa rsa = new OpenSslRsa();
             // The requester keeps the private key; only the CSR goes to the CA.
-            KeyPair keys = rsa.GenerateRsaKeyPair(KeyLength.TWO_K);
+            KeyPair keys = rsa.GenerateRsaKeyPair(KeyLength.Length2048);
 
             // define X500 name (could also be for example SAN)
             Properties properties = new Properties();
-            properties.CN = "John Doe";
-            properties.C = "US";
-            properties.O = "Sample Company";
-            properties.OU = "Fringe Devision";
-            properties.L = "Little Rock";
+            properties.CommonName = "John Doe";
+            properties.Country = "US";
+            properties.Organization = "Sample Company";
+            properties.OrganizationalUnit = "Fringe Devision";
+            properties.Locality = "Little Rock";
             properties.EmailAddress = "john.doe@company.example";
 
             // create and save CSR file

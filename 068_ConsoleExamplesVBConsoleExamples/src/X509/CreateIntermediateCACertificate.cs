@@ -36,7 +36,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.X509
             Properties properties = new Properties("My Intermediate CA");
 
             // optionaly we can define X509 extensions
-            AlternativeName[] extensions = new AlternativeName[] { new AlternativeName(AlternativeNameType.DNSName, "myintermca.com") };
+            AlternativeName[] extensions = new AlternativeName[] { new AlternativeName(AlternativeNameType.DnsName, "myintermca.com") };
 
             // pathlen defines how many intermediate CAs can generate other intermediate certificates
             int pathlen = 0;

@@ -16,15 +16,15 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.X509
             OpenSslRsa rsa = new OpenSslRsa();
             // The same key pair is used both for the subject and for signing, which makes the
             // certificate self signed.
-            KeyPair keys = rsa.GenerateRsaKeyPair(KeyLength.TWO_K);
+            KeyPair keys = rsa.GenerateRsaKeyPair(KeyLength.Length2048);
 
             // define X500 name
             Properties properties = new Properties();
-            properties.CN = "John Doe";
-            properties.C = "US";
-            properties.O = "Sample Company";
-            properties.OU = "Fringe Devision";
-            properties.L = "Little Rock";
+            properties.CommonName = "John Doe";
+            properties.Country = "US";
+            properties.Organization = "Sample Company";
+            properties.OrganizationalUnit = "Fringe Devision";
+            properties.Locality = "Little Rock";
             properties.EmailAddress = "john.doe@company.example";
 
             // and then create & save the self signed certificate

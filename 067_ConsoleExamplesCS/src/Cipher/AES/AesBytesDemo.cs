@@ -15,25 +15,25 @@ namespace ConsoleExamplesCS.Cipher.AES
 
             // The iv2 array is the plaintext in every call below; the key and password calls show
             // each way to derive the cipher key.
-            var encrypted = cipher.EncryptBytes(CipherAlgorithm.AesCbc256, iv2, key, false);
+            var encrypted = cipher.EncryptBytes(CipherAlgorithm.Aes_256_Cbc, iv2, key, false);
 
             // When an IV is given explicitly, the same IV must be passed again to decrypt.
-            var encrypted2 = cipher.EncryptBytes(CipherAlgorithm.AesCbc256, iv2, key, iv, false);
+            var encrypted2 = cipher.EncryptBytes(CipherAlgorithm.Aes_256_Cbc, iv2, key, iv, false);
 
             // use a password instead of key / iv
-            var encrypted3 = cipher.EncryptBytes(CipherAlgorithm.AesCbc256, iv2, "my password", HashAlgorithm.Sha256, false);
+            var encrypted3 = cipher.EncryptBytes(CipherAlgorithm.Aes_256_Cbc, iv2, "my password", HashAlgorithm.Sha256, false);
             // The hash used to derive the key from the password must be repeated when decrypting.
-            var encrypted4 = cipher.EncryptBytes(CipherAlgorithm.AesCbc256, iv2, "my password", HashAlgorithm.Sha512, false);
+            var encrypted4 = cipher.EncryptBytes(CipherAlgorithm.Aes_256_Cbc, iv2, "my password", HashAlgorithm.Sha512, false);
 
 
 
             // Each call must use the same key, IV, password and hash as the matching encryption.
-            cipher.DecryptBytes(CipherAlgorithm.AesCbc256, encrypted, key);
-            cipher.DecryptBytes(CipherAlgorithm.AesCbc256, encrypted2, key, iv);
+            cipher.DecryptBytes(CipherAlgorithm.Aes_256_Cbc, encrypted, key);
+            cipher.DecryptBytes(CipherAlgorithm.Aes_256_Cbc, encrypted2, key, iv);
             // No hash is given, matching the encryption above, which also named none.
-            cipher.DecryptBytes(CipherAlgorithm.AesCbc256, encrypted3, "my password");
+            cipher.DecryptBytes(CipherAlgorithm.Aes_256_Cbc, encrypted3, "my password");
             // Sha512 matches encrypted4; using the default hash here would give a different key.
-            cipher.DecryptBytes(CipherAlgorithm.AesCbc256, encrypted4, "my password", HashAlgorithm.Sha512);
+            cipher.DecryptBytes(CipherAlgorithm.Aes_256_Cbc, encrypted4, "my password", HashAlgorithm.Sha512);
 
         }
     }

@@ -14,32 +14,32 @@ namespace ConsoleExamplesCS.Cipher.AES
 
             // Each output file records only the ciphertext, so the key, IV or password must be
             // kept to decrypt it.
-            aes.EncryptFile(CipherAlgorithm.AesCbc128, @"Data\Input.txt", @"Data\Encrypted.dat", key);
+            aes.EncryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\Input.txt", @"Data\Encrypted.dat", key);
 
 
             // pass initialization vector (iv)
-            aes.EncryptFile(CipherAlgorithm.AesCbc128, @"Data\Input.txt", @"Data\EncryptedWithIV.enc", key, iv);
+            aes.EncryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\Input.txt", @"Data\EncryptedWithIV.enc", key, iv);
 
 
             // Derives the key from the pass phrase using the default hash.
-            aes.EncryptFile(CipherAlgorithm.AesCbc128, @"Data\Input.txt", @"Data\EncryptedWithPassword.enc", "pass phrase");
+            aes.EncryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\Input.txt", @"Data\EncryptedWithPassword.enc", "pass phrase");
 
             // use SHA512 to hash the pass phrase
-            aes.EncryptFile(CipherAlgorithm.AesCbc128, @"Data\Input.txt", @"Data\EncryptedWithPassword2.enc", "pass phrase", HashAlgorithm.Sha512);
+            aes.EncryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\Input.txt", @"Data\EncryptedWithPassword2.enc", "pass phrase", HashAlgorithm.Sha512);
 
 
             // Every decryption writes to Output.txt, so each call replaces the previous result.
-            aes.DecryptFile(CipherAlgorithm.AesCbc128, @"Data\Encrypted.dat", @"Data\Output.txt", key);
+            aes.DecryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\Encrypted.dat", @"Data\Output.txt", key);
 
             // The same IV as in the encryption must be given, or the output will not match.
-            aes.DecryptFile(CipherAlgorithm.AesCbc128, @"Data\EncryptedWithIV.enc", @"Data\Output.txt", key, iv);
+            aes.DecryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\EncryptedWithIV.enc", @"Data\Output.txt", key, iv);
 
-            aes.DecryptFile(CipherAlgorithm.AesCbc128, @"Data\EncryptedWithPassword.enc", @"Data\Output.txt", "pass phrase");
+            aes.DecryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\EncryptedWithPassword.enc", @"Data\Output.txt", "pass phrase");
 
-            aes.DecryptFile(CipherAlgorithm.AesCbc128, @"Data\EncryptedWithPassword.enc", @"Data\Output.txt", "pass phrase");
+            aes.DecryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\EncryptedWithPassword.enc", @"Data\Output.txt", "pass phrase");
 
             // Sha512 matches the encryption of EncryptedWithPassword2.enc.
-            aes.DecryptFile(CipherAlgorithm.AesCbc128, @"Data\EncryptedWithPassword2.enc", @"Data\Output.txt", "pass phrase", HashAlgorithm.Sha512);
+            aes.DecryptFile(CipherAlgorithm.Aes_128_Cbc, @"Data\EncryptedWithPassword2.enc", @"Data\Output.txt", "pass phrase", HashAlgorithm.Sha512);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace ConsoleExamplesCS.Cipher.AES
             using (Stream input = File.OpenRead(@"Data\Input.txt"))
             {
                 // Encryption leaves encryptedStream positioned at its end.
-                aes.EncryptStream(CipherAlgorithm.AesCbc256, input, encryptedStream, key, iv);
+                aes.EncryptStream(CipherAlgorithm.Aes_256_Cbc, input, encryptedStream, key, iv);
 
             }
 
@@ -31,7 +31,7 @@ namespace ConsoleExamplesCS.Cipher.AES
 
 
             // The same algorithm, key and IV as in the encryption must be used here.
-            aes.DecryptStream(CipherAlgorithm.AesCbc256, encryptedStream, decryptedStream, key, iv);
+            aes.DecryptStream(CipherAlgorithm.Aes_256_Cbc, encryptedStream, decryptedStream, key, iv);
 
             // after decryption is done we reset the stream position so we can save it or just read from the beginning
             decryptedStream.Position = 0;

@@ -18,26 +18,26 @@ namespace ConsoleExamplesCS.Cipher.AES
             // True returns Base64 text; false with the final true returns hex instead.
             bool toBase64 = true;
             // convert to Base64
-            var encrypted = aes.EncryptString(CipherAlgorithm.AesCbc256, toEncrypt, key, toBase64);
+            var encrypted = aes.EncryptString(CipherAlgorithm.Aes_256_Cbc, toEncrypt, key, toBase64);
 
             // write Hex string - NOT converting to Base64
-            var encryptedHex = aes.EncryptString(CipherAlgorithm.AesCbc256, toEncrypt, key, iv, false, true);
+            var encryptedHex = aes.EncryptString(CipherAlgorithm.Aes_256_Cbc, toEncrypt, key, iv, false, true);
 
             // use password instead of key / iv
-            var encryptedWithPass = aes.EncryptString(CipherAlgorithm.AesCbc256, toEncrypt, "my password", toBase64);
+            var encryptedWithPass = aes.EncryptString(CipherAlgorithm.Aes_256_Cbc, toEncrypt, "my password", toBase64);
 
             // The Sha512 key derivation and the hex output must both be matched when decrypting.
-            var encryptedWithPass2 = aes.EncryptString(CipherAlgorithm.AesCbc256, toEncrypt, "my password", HashAlgorithm.Sha512, false, true);
+            var encryptedWithPass2 = aes.EncryptString(CipherAlgorithm.Aes_256_Cbc, toEncrypt, "my password", HashAlgorithm.Sha512, false, true);
 
 
             // Each decryption must mirror the key, IV, password and hash of its encryption;
             // encoding parameters are not passed.
-            toEncrypt = aes.DecryptString(CipherAlgorithm.AesCbc256, encrypted, key);
-            toEncrypt = aes.DecryptString(CipherAlgorithm.AesCbc256, encryptedHex, key, iv);
-            toEncrypt = aes.DecryptString(CipherAlgorithm.AesCbc256, encryptedWithPass, "my password");
+            toEncrypt = aes.DecryptString(CipherAlgorithm.Aes_256_Cbc, encrypted, key);
+            toEncrypt = aes.DecryptString(CipherAlgorithm.Aes_256_Cbc, encryptedHex, key, iv);
+            toEncrypt = aes.DecryptString(CipherAlgorithm.Aes_256_Cbc, encryptedWithPass, "my password");
 
             // Sha512 must be given again, or the derived key differs.
-            toEncrypt = aes.DecryptString(CipherAlgorithm.AesCbc256, encryptedWithPass2, "my password", HashAlgorithm.Sha512);
+            toEncrypt = aes.DecryptString(CipherAlgorithm.Aes_256_Cbc, encryptedWithPass2, "my password", HashAlgorithm.Sha512);
 
 
 

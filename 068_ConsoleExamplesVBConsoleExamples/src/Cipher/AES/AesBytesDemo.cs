@@ -39,31 +39,31 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
             bool useSalt = false;
 
             // Encrypt using a key and iv
-            byte[] saltedPrefixedEncrypted = cipher.EncryptBytes(CipherAlgorithm.AES_128_CBC, data, key, useSalt);
+            byte[] saltedPrefixedEncrypted = cipher.EncryptBytes(CipherAlgorithm.Aes_128_Cbc, data, key, useSalt);
 
             // This overload takes the IV explicitly, so decrypting its output needs the same iv as
             // well as the key.
-            byte[] saltedPrefixedEncryptedBase64 = cipher.EncryptBytes(CipherAlgorithm.AES_128_CBC, data, key, iv, useSalt);
+            byte[] saltedPrefixedEncryptedBase64 = cipher.EncryptBytes(CipherAlgorithm.Aes_128_Cbc, data, key, iv, useSalt);
 
             //Encrypt using a password
-            byte[] passwordEncryptedBinarySalted = cipher.EncryptBytes(CipherAlgorithm.AES_128_CBC, data, "my password", usePassword);
+            byte[] passwordEncryptedBinarySalted = cipher.EncryptBytes(CipherAlgorithm.Aes_128_Cbc, data, "my password", usePassword);
 
             //explicitly specify the hash for the password
-            byte[] passwordEncryptedBinaryUnsalted = cipher.EncryptBytes(CipherAlgorithm.AES_128_CBC, data, "my password", HashAlgorithm.SHA512, false);
+            byte[] passwordEncryptedBinaryUnsalted = cipher.EncryptBytes(CipherAlgorithm.Aes_128_Cbc, data, "my password", HashAlgorithm.Sha512, false);
 
             // decrypt
-            byte[] decrypted = cipher.DecryptBytes(CipherAlgorithm.AES_128_CBC, saltedPrefixedEncrypted, key);
+            byte[] decrypted = cipher.DecryptBytes(CipherAlgorithm.Aes_128_Cbc, saltedPrefixedEncrypted, key);
 
             // Passes the same key and iv that produced saltedPrefixedEncryptedBase64.
-            decrypted = cipher.DecryptBytes(CipherAlgorithm.AES_128_CBC, saltedPrefixedEncryptedBase64, key, iv);
+            decrypted = cipher.DecryptBytes(CipherAlgorithm.Aes_128_Cbc, saltedPrefixedEncryptedBase64, key, iv);
 
             // No hash is named here, so the password is hashed the same way as in the encrypt call
             // that also named none.
-            decrypted = cipher.DecryptBytes(CipherAlgorithm.AES_128_CBC, passwordEncryptedBinarySalted, "my password");
+            decrypted = cipher.DecryptBytes(CipherAlgorithm.Aes_128_Cbc, passwordEncryptedBinarySalted, "my password");
 
             // SHA512 must be repeated here because the matching encrypt call named it. Leaving it
             // out would derive a different key from "my password".
-            decrypted = cipher.DecryptBytes(CipherAlgorithm.AES_128_CBC, passwordEncryptedBinaryUnsalted, "my password", HashAlgorithm.SHA512);
+            decrypted = cipher.DecryptBytes(CipherAlgorithm.Aes_128_Cbc, passwordEncryptedBinaryUnsalted, "my password", HashAlgorithm.Sha512);
 
         }
     }

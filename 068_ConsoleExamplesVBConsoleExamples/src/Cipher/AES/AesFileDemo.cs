@@ -34,14 +34,14 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
             bool useSalt = true;
 
             // Encrypt with a key
-            cipher.EncryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.EncryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\Input.txt",
                 @"Data\Encrypted.dat",
                 key,
                 false, true);
 
             // with specific IV
-            cipher.EncryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.EncryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\Input.txt",
                 @"Data\EncryptedWithIV.enc",
                 key,
@@ -49,52 +49,52 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
                 false, true);
 
             //alternatively use a password
-            cipher.EncryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.EncryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\Input.txt",
                 @"Data\EncryptedWithPassword.enc",
                 "pass phrase",
                 useSalt, true);
 
             // or explicitly specify the hash for the password
-            cipher.EncryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.EncryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\Input.txt",
                 @"Data\EncryptedWithPassword2.enc",
                 "pass phrase",
-                HashAlgorithm.SHA512,
+                HashAlgorithm.Sha512,
                 false, true);
 
             //decrypt with a key
-            cipher.DecryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.DecryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\Encrypted.dat",
                 @"Data\Output.txt",
                 key);
 
             //decrypt with a key && specific initialization vector
-            cipher.DecryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.DecryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\EncryptedWithIV.enc",
                 @"Data\Output.txt",
                 key,
                 iv);
 
             //decrypt with a password
-            cipher.DecryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.DecryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\EncryptedWithPassword.enc",
                 @"Data\Output.txt",
                 "pass phrase");
 
             //decrypt again with a password
-            cipher.DecryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.DecryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\EncryptedWithPassword.enc",
                 @"Data\Output.txt",
                 "pass phrase");
 
             // SHA512 is repeated because EncryptedWithPassword2.enc was produced with it. The
             // password alone would not decrypt this file.
-            cipher.DecryptFile(CipherAlgorithm.AES_256_CBC,
+            cipher.DecryptFile(CipherAlgorithm.Aes_256_Cbc,
                     @"Data\EncryptedWithPassword2.enc",
                 @"Data\Output.txt",
                 "pass phrase",
-                HashAlgorithm.SHA512);
+                HashAlgorithm.Sha512);
         }
     }
 }

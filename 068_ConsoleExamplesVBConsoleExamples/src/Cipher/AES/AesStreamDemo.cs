@@ -34,7 +34,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
                 using (Stream encryptedOutput = File.Create(@"Data\Encrypted.aes"))
                 {
 
-                    cipher.EncryptStream(CipherAlgorithm.AES_128_CBC,
+                    cipher.EncryptStream(CipherAlgorithm.Aes_128_Cbc,
                             plainInput,
                         encryptedOutput,
                         key,
@@ -48,7 +48,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
             // Decrypt
             using (Stream encryptedInput = File.OpenRead(@"Data\Encrypted.aes"))
             {
-                cipher.DecryptStream(CipherAlgorithm.AES_128_CBC,
+                cipher.DecryptStream(CipherAlgorithm.Aes_128_Cbc,
                         encryptedInput,
                     encrypted,
                     key,

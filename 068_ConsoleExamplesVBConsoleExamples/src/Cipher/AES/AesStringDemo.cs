@@ -35,53 +35,53 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
             // enclose the encrypted data in lines
             bool encloseInLines = true;
             // encrypt using a key
-            String encrypted = cipher.EncryptString(CipherAlgorithm.AES_128_CBC,
+            String encrypted = cipher.EncryptString(CipherAlgorithm.Aes_128_Cbc,
                     message,
                 key,
                     useSalt,
                 encloseInLines);
 
             // encrypt using a key and an explicit IV
-            String encrypt2 = cipher.EncryptString(CipherAlgorithm.AES_128_CBC,
+            String encrypt2 = cipher.EncryptString(CipherAlgorithm.Aes_128_Cbc,
                     message,
                 key,
                 iv,
                     false, encloseInLines);
 
             // encrypt using a password
-            String encrypted3 = cipher.EncryptString(CipherAlgorithm.AES_128_CBC,
+            String encrypted3 = cipher.EncryptString(CipherAlgorithm.Aes_128_Cbc,
                     message,
                     "my password",
                     false, encloseInLines);
 
             // encrypt using a password but specify the hash algorithm explicitly
-            String encrypted4 = cipher.EncryptString(CipherAlgorithm.AES_128_CBC,
+            String encrypted4 = cipher.EncryptString(CipherAlgorithm.Aes_128_Cbc,
                     message,
                     "my password",
-                HashAlgorithm.SHA512,
+                HashAlgorithm.Sha512,
                     false, encloseInLines);
 
             //decrypt using key 	
-            String decrypted = cipher.DecryptString(CipherAlgorithm.AES_128_CBC,
+            String decrypted = cipher.DecryptString(CipherAlgorithm.Aes_128_Cbc,
                 encrypted,
                 key);
 
             // The iv must match the one passed when encrypt2 was produced.
-            decrypted = cipher.DecryptString(CipherAlgorithm.AES_128_CBC,
+            decrypted = cipher.DecryptString(CipherAlgorithm.Aes_128_Cbc,
                 encrypt2,
                 key,
                 iv);
 
             // decrypt using a password
-            decrypted = cipher.DecryptString(CipherAlgorithm.AES_128_CBC,
+            decrypted = cipher.DecryptString(CipherAlgorithm.Aes_128_Cbc,
                 encrypted3,
                 "my password");
 
             // we know that the hash is SHA512 so we specify it explicitly
-            decrypted = cipher.DecryptString(CipherAlgorithm.AES_128_CBC,
+            decrypted = cipher.DecryptString(CipherAlgorithm.Aes_128_Cbc,
                 encrypted4,
                 "my password",
-                HashAlgorithm.SHA512);
+                HashAlgorithm.Sha512);
         }
 
     }

@@ -45,7 +45,7 @@ namespace CalvoRia.OpenSsl
         {
             // Unlike the certificate constructor, this one always assigns both halves, so the
             // algorithm object must hold a private key that can be exported.
-            LorveNex.BouncyCastle.Crypto.AsymmetricCipherKeyPair keyPair = LorveNex.BouncyCastle.Security.DotNetUtilities.GetKeyPair(asymmetricAlg);
+            Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair keyPair = Org.BouncyCastle.Security.DotNetUtilities.GetKeyPair(asymmetricAlg);
 
             this.Public = PublicKey.FromBouncyCastleKey(keyPair.Public);
             this.Private = PrivateKey.FromBouncyCastleKey(keyPair.Private);

@@ -6,8 +6,8 @@ using System.Text;
 using Base64;
 using OpenSsl;
 using OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
 using System.IO;
 using System.Collections.Generic;
 

@@ -2,7 +2,7 @@ using CalvoRia.OpenSsl.Dsa;
 using CalvoRia.OpenSsl.EcDsa;
 using CalvoRia.OpenSsl.Rsa;
 using NCiphers.Hashing;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Security;
 using System;
 using System.IO;
 using System.Text;
@@ -232,7 +232,7 @@ namespace CalvoRia.OpenSsl
 
             // The cast to HashAlgorithms relies on both enums sharing the same underlying values;
             // adding or reordering members in one without the other selects a different algorithm.
-            LorveNex.BouncyCastle.Crypto.IDigest vDigest = HashTools.CreateDigestAlgorithm((HashAlgorithms)hashAlgorithm);
+            Org.BouncyCastle.Crypto.IDigest vDigest = HashTools.CreateDigestAlgorithm((HashAlgorithms)hashAlgorithm);
 
             // The 2-byte buffer means one Read and one BlockUpdate call per two bytes; the digest
             // is the same for any buffer size, so enlarging it changes only speed.

@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.OpenSsl;
-using LorveNex.BouncyCastle.Pkcs;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using CalvoRia.OpenSsl.Exceptions;
 using CalvoRia.OpenSsl.Rsa;
 
@@ -28,19 +28,27 @@ namespace CalvoRia.OpenSsl
 
         #region private static fields
         //ciphers
-        private static OpenSslCipher cipher = new OpenSslCipher();
+        // The licence-checked providers are made on first use: Mono runs a type initializer
+        // at the first call of any member, the CLR (beforefieldinit) only at a field access, so
+        // the helpers that use no provider (PEM, key loading, hex) run here as they do there.
+        private static OpenSslCipher cipherInstance;
+        private static OpenSslCipher cipher { get { return cipherInstance ?? (cipherInstance = new OpenSslCipher()); } }
 
-        private static CalvoRia.OpenSsl.OpenSslDigest digest = new CalvoRia.OpenSsl.OpenSslDigest();
+        private static CalvoRia.OpenSsl.OpenSslDigest digestInstance;
+        private static CalvoRia.OpenSsl.OpenSslDigest digest { get { return digestInstance ?? (digestInstance = new CalvoRia.OpenSsl.OpenSslDigest()); } }
 
-        private static CalvoRia.OpenSsl.Rsa.OpenSslRsa rsaProvider = new CalvoRia.OpenSsl.Rsa.OpenSslRsa();
+        private static CalvoRia.OpenSsl.Rsa.OpenSslRsa rsaInstance;
+        private static CalvoRia.OpenSsl.Rsa.OpenSslRsa rsaProvider { get { return rsaInstance ?? (rsaInstance = new CalvoRia.OpenSsl.Rsa.OpenSslRsa()); } }
 
         private static CalvoRia.OpenSsl.Dh.OpenSslDh dhProvider = new CalvoRia.OpenSsl.Dh.OpenSslDh();
 
         private static CalvoRia.OpenSsl.Dsa.OpenSslDsa dsaProvider = new CalvoRia.OpenSsl.Dsa.OpenSslDsa();
 
-        private static CalvoRia.OpenSsl.Cms.OpenSslCms cmsProvider = new CalvoRia.OpenSsl.Cms.OpenSslCms();
+        private static CalvoRia.OpenSsl.Cms.OpenSslCms cmsInstance;
+        private static CalvoRia.OpenSsl.Cms.OpenSslCms cmsProvider { get { return cmsInstance ?? (cmsInstance = new CalvoRia.OpenSsl.Cms.OpenSslCms()); } }
 
-        private static CalvoRia.OpenSsl.Cms.OpenSslSmime smimeProvider = new CalvoRia.OpenSsl.Cms.OpenSslSmime();
+        private static CalvoRia.OpenSsl.Cms.OpenSslSmime smimeInstance;
+        private static CalvoRia.OpenSsl.Cms.OpenSslSmime smimeProvider { get { return smimeInstance ?? (smimeInstance = new CalvoRia.OpenSsl.Cms.OpenSslSmime()); } }
 
         /// <summary>
         /// If no key usage requirements was set for certificate signing we will use these key usages
@@ -208,7 +216,7 @@ namespace CalvoRia.OpenSsl
                     return ((AsymmetricCipherKeyPair)keyObj).Private;
                 }
             }
-            catch (LorveNex.BouncyCastle.OpenSsl.PemException pe)
+            catch (Org.BouncyCastle.OpenSsl.PemException pe)
             {
                 if (pe.Message.Contains(StringResolver.Resolve(-523465494)))
                     throw new Exceptions.WrongPasswordException(pe.Message, pe);
@@ -245,7 +253,7 @@ namespace CalvoRia.OpenSsl
             {
                 return PrivateKeyFactory.DecryptKey(privateKeyPassword.ToCharArray(), keyBytes);
             }
-            catch (LorveNex.BouncyCastle.Crypto.InvalidCipherTextException ie)
+            catch (Org.BouncyCastle.Crypto.InvalidCipherTextException ie)
             {
                 throw new Exceptions.WrongPasswordException(ie.Message, ie);
             }
@@ -253,13 +261,13 @@ namespace CalvoRia.OpenSsl
             {
                 //try pkcs#12 container with a certificate and a key with the same ID
                 Pkcs12Store pfx;
-                LorveNex.BouncyCastle.Pkcs.AsymmetricKeyEntry privateKey = null;
+                Org.BouncyCastle.Pkcs.AsymmetricKeyEntry privateKey = null;
 
                 using (var stream = new MemoryStream(keyBytes))
                 {
                     try
                     {
-                        pfx = new Pkcs12Store(stream, privateKeyPassword.ToCharArray());
+                        (pfx = new Pkcs12StoreBuilder().Build()).Load(stream, privateKeyPassword.ToCharArray());
                         var iter = pfx.Aliases.GetEnumerator();
                         string alias = string.Empty;
                         while (iter.MoveNext())
@@ -449,15 +457,15 @@ namespace CalvoRia.OpenSsl
 
         private static AsymmetricCipherKeyPair GetAsymmetricCipherKeyPair(System.Security.Cryptography.DSAParameters dp)
         {
-            LorveNex.BouncyCastle.Crypto.Parameters.DsaValidationParameters validationParameters = (dp.Seed != null) ? new LorveNex.BouncyCastle.Crypto.Parameters.DsaValidationParameters(dp.Seed, dp.Counter) : null;
+            Org.BouncyCastle.Crypto.Parameters.DsaValidationParameters validationParameters = (dp.Seed != null) ? new Org.BouncyCastle.Crypto.Parameters.DsaValidationParameters(dp.Seed, dp.Counter) : null;
 
-            LorveNex.BouncyCastle.Crypto.Parameters.DsaParameters parameters = new LorveNex.BouncyCastle.Crypto.Parameters.DsaParameters(new LorveNex.BouncyCastle.Math.BigInteger(1, dp.P), new LorveNex.BouncyCastle.Math.BigInteger(1, dp.Q), new LorveNex.BouncyCastle.Math.BigInteger(1, dp.G), validationParameters);
+            Org.BouncyCastle.Crypto.Parameters.DsaParameters parameters = new Org.BouncyCastle.Crypto.Parameters.DsaParameters(new Org.BouncyCastle.Math.BigInteger(1, dp.P), new Org.BouncyCastle.Math.BigInteger(1, dp.Q), new Org.BouncyCastle.Math.BigInteger(1, dp.G), validationParameters);
 
-            LorveNex.BouncyCastle.Crypto.Parameters.DsaPublicKeyParameters pub = new LorveNex.BouncyCastle.Crypto.Parameters.DsaPublicKeyParameters(new LorveNex.BouncyCastle.Math.BigInteger(1, dp.Y), parameters);
+            Org.BouncyCastle.Crypto.Parameters.DsaPublicKeyParameters pub = new Org.BouncyCastle.Crypto.Parameters.DsaPublicKeyParameters(new Org.BouncyCastle.Math.BigInteger(1, dp.Y), parameters);
 
-            LorveNex.BouncyCastle.Crypto.Parameters.DsaPrivateKeyParameters pri = new LorveNex.BouncyCastle.Crypto.Parameters.DsaPrivateKeyParameters(new LorveNex.BouncyCastle.Math.BigInteger(1, dp.X), parameters);
+            Org.BouncyCastle.Crypto.Parameters.DsaPrivateKeyParameters pri = new Org.BouncyCastle.Crypto.Parameters.DsaPrivateKeyParameters(new Org.BouncyCastle.Math.BigInteger(1, dp.X), parameters);
 
-            return new LorveNex.BouncyCastle.Crypto.AsymmetricCipherKeyPair(pub, pri);
+            return new Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair(pub, pri);
         }
 
         private static AsymmetricCipherKeyPair ConvertRSACryptoServiceProvider(System.Security.Cryptography.RSA rsa)
@@ -467,18 +475,18 @@ namespace CalvoRia.OpenSsl
 
         private static AsymmetricCipherKeyPair GetAsymmetricCipherKeyPair(System.Security.Cryptography.RSAParameters rp)
         {
-            LorveNex.BouncyCastle.Math.BigInteger modulus = new LorveNex.BouncyCastle.Math.BigInteger(1, rp.Modulus);
-            LorveNex.BouncyCastle.Math.BigInteger pubExp = new LorveNex.BouncyCastle.Math.BigInteger(1, rp.Exponent);
+            Org.BouncyCastle.Math.BigInteger modulus = new Org.BouncyCastle.Math.BigInteger(1, rp.Modulus);
+            Org.BouncyCastle.Math.BigInteger pubExp = new Org.BouncyCastle.Math.BigInteger(1, rp.Exponent);
 
-            LorveNex.BouncyCastle.Crypto.Parameters.RsaKeyParameters pub = new LorveNex.BouncyCastle.Crypto.Parameters.RsaKeyParameters(false, modulus, pubExp);
+            Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters pub = new Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters(false, modulus, pubExp);
 
-            LorveNex.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters priv = new LorveNex.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters(
-              modulus, pubExp, new LorveNex.BouncyCastle.Math.BigInteger(1, rp.D),
-              new LorveNex.BouncyCastle.Math.BigInteger(1, rp.P), new LorveNex.BouncyCastle.Math.BigInteger(1, rp.Q),
-              new LorveNex.BouncyCastle.Math.BigInteger(1, rp.DP),
-              new LorveNex.BouncyCastle.Math.BigInteger(1, rp.DQ), new LorveNex.BouncyCastle.Math.BigInteger(1, rp.InverseQ));
+            Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters priv = new Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters(
+              modulus, pubExp, new Org.BouncyCastle.Math.BigInteger(1, rp.D),
+              new Org.BouncyCastle.Math.BigInteger(1, rp.P), new Org.BouncyCastle.Math.BigInteger(1, rp.Q),
+              new Org.BouncyCastle.Math.BigInteger(1, rp.DP),
+              new Org.BouncyCastle.Math.BigInteger(1, rp.DQ), new Org.BouncyCastle.Math.BigInteger(1, rp.InverseQ));
 
-            return new LorveNex.BouncyCastle.Crypto.AsymmetricCipherKeyPair(pub, priv);
+            return new Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair(pub, priv);
         }
         #endregion
 

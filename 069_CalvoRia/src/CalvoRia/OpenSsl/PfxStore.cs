@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using LorveNex.BouncyCastle.Pkcs;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
 using CalvoRia.OpenSsl.Exceptions;
 using CalvoRia.OpenSsl.X509;
 using System.Security;
@@ -458,7 +458,7 @@ namespace CalvoRia.OpenSsl
             try
             {
                 // decrypt the file - if ecrypted 
-                st = new Pkcs12Store(storeStream, (storePassword != null) ? storePassword.ToCharArray() : new char[0] );
+                (st = new Pkcs12StoreBuilder().Build()).Load(storeStream, (storePassword != null) ? storePassword.ToCharArray() : new char[0] );
             }
             catch (IOException e)
             {
@@ -556,7 +556,7 @@ namespace CalvoRia.OpenSsl
         {
             // Certificates are written first, so the key loop below can look up the certificate
             // stored under the same alias and attach it as the key's chain.
-            Pkcs12Store store = new Pkcs12Store();            
+            Pkcs12Store store = new Pkcs12StoreBuilder().Build();            
             
             foreach (KeyValuePair<String, Certificate> kvp in this.certs)
             {

@@ -6,11 +6,11 @@ using CalvoRia.OpenSsl.Exceptions;
 using CalvoRia.OpenSsl.Dh;
 using CalvoRia.OpenSsl.EcDsa;
 using CalvoRia.OpenSsl.EdDsa;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Pkcs;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.IO;
 using CalvoRia.Base64;
 using System.IO;
 

@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Utilities.IO;
-using LorveNex.BouncyCastle.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.X509;
 using CalvoRia.OpenSsl.Rsa;
 using CalvoRia.OpenSsl.Dsa;
 using CalvoRia.OpenSsl.Dh;

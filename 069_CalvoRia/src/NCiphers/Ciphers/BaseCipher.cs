@@ -1,10 +1,11 @@
 using System;
 using System.IO;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Paddings;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Paddings;
 using NCiphers.Exceptions;
 using NCiphers.Hashing;
-using DataLengthException = LorveNex.BouncyCastle.Crypto.DataLengthException;
+using DataLengthException = Org.BouncyCastle.Crypto.DataLengthException;
 
 namespace NCiphers.Ciphers
 {
@@ -233,6 +234,40 @@ namespace NCiphers.Ciphers
         internal abstract IBlockCipher CreateBlockCipher();
 
         /// <summary>
+        /// The Bouncy Castle cipher for this engine in the chosen <see cref="Mode"/> and
+        /// <see cref="Padding"/>, not yet initialised with a key. Stream modes take no padding.
+        /// </summary>
+        internal IBufferedCipher GetCipherInstance(bool forEncryption)
+        {
+            IBlockCipher engine = CreateBlockCipher();
+            int bits = engine.GetBlockSize() * 8;
+            switch (mode)
+            {
+                case CipherBlockMode.CFB: return new BufferedBlockCipher(new CfbBlockCipher(engine, bits));
+                case CipherBlockMode.CFB1: return new BufferedBlockCipher(new CfbBlockCipher(engine, 8));
+                case CipherBlockMode.OFB: return new BufferedBlockCipher(new OfbBlockCipher(engine, bits));
+                case CipherBlockMode.CTR:
+                case CipherBlockMode.SIC: return new BufferedBlockCipher(new SicBlockCipher(engine));
+                case CipherBlockMode.GOFB: return new BufferedBlockCipher(new GOfbBlockCipher(engine));
+                case CipherBlockMode.OPENPGPCFB: return new BufferedBlockCipher(new OpenPgpCfbBlockCipher(engine));
+                case CipherBlockMode.CTS: return new CtsBlockCipher(new CbcBlockCipher(engine));
+            }
+            IBlockCipherMode blockMode = mode == CipherBlockMode.ECB ? (IBlockCipherMode)new EcbBlockCipher(engine) : new CbcBlockCipher(engine);
+            switch (padding)
+            {
+                case CipherPaddingMode.NoPadding: return new BufferedBlockCipher(blockMode);
+                case CipherPaddingMode.ISO10126: return new PaddedBufferedBlockCipher(blockMode, new ISO10126d2Padding());
+                case CipherPaddingMode.ISO7816: return new PaddedBufferedBlockCipher(blockMode, new ISO7816d4Padding());
+                case CipherPaddingMode.Tbc: return new PaddedBufferedBlockCipher(blockMode, new TbcPadding());
+                case CipherPaddingMode.ANSIX923: return new PaddedBufferedBlockCipher(blockMode, new X923Padding());
+                case CipherPaddingMode.ISO9797:
+                case CipherPaddingMode.Zeros: return new PaddedBufferedBlockCipher(blockMode, new ZeroBytePadding());
+                case CipherPaddingMode.CustomPadding: return new PaddedBufferedBlockCipher(blockMode, customPaddingImplementation);
+                default: return new PaddedBufferedBlockCipher(blockMode, new Pkcs7Padding());
+            }
+        }
+
+        /// <summary>
         /// Zeros the IV.
         /// </summary>
         /// <returns></returns>
@@ -368,7 +403,7 @@ namespace NCiphers.Ciphers
             {
                 MemoryStream encrypted = new MemoryStream();
 
-                LorveNex.BouncyCastle.Crypto.IO.CipherStream cStream = new LorveNex.BouncyCastle.Crypto.IO.CipherStream(encrypted, null, cipher);
+                Org.BouncyCastle.Crypto.IO.CipherStream cStream = new Org.BouncyCastle.Crypto.IO.CipherStream(encrypted, null, cipher);
                 using (cStream)
                 {
                     cStream.Write(data, 0, data.Length);
@@ -397,7 +432,7 @@ namespace NCiphers.Ciphers
 
                 MemoryStream decrypted = new MemoryStream();
 
-                LorveNex.BouncyCastle.Crypto.IO.CipherStream cStream = new LorveNex.BouncyCastle.Crypto.IO.CipherStream(decrypted, null, cipher);
+                Org.BouncyCastle.Crypto.IO.CipherStream cStream = new Org.BouncyCastle.Crypto.IO.CipherStream(decrypted, null, cipher);
 
 
                 byte[] buffer = new byte[BaseCipher.DEFAULT_BUFFER_SIZE];
@@ -414,7 +449,7 @@ namespace NCiphers.Ciphers
             {
                 throw new NCiphers.Exceptions.CipherException(ex.Message, ex);
             }
-            catch (LorveNex.BouncyCastle.Crypto.DataLengthException ex)
+            catch (Org.BouncyCastle.Crypto.DataLengthException ex)
             {
                 throw new NCiphers.Exceptions.DataException(ex.Message, ex);
             }

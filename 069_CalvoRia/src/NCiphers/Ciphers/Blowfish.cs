@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Text;
-using LorveNex.BouncyCastle.Crypto.Engines;
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
 using NCiphers.Hashing;
 using System.Linq;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto;
 
 namespace NCiphers.Ciphers
 {
@@ -114,7 +114,7 @@ namespace NCiphers.Ciphers
         ///  properly (invalid key length etc.)</exception>
         public string EncryptString(string message, string password)
         {
-            // Encode to UTF-8 before passing to LorveNex.BouncyCastle.Crypto 
+            // Encode to UTF-8 before passing to Org.BouncyCastle.Crypto 
             byte[] data = Encoding.UTF8.GetBytes(message);
             
             //We need to always hash the password because can be of
@@ -575,7 +575,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, byte[] key)
         {
             byte[] encryptedData = Convert.FromBase64String(encryptedMessage);
-            return DigestState.GetString(this.DecryptBytes(encryptedData, key)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
+            return Encoding.UTF8.GetString(this.DecryptBytes(encryptedData, key)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
         }
 
         /// <summary>
@@ -592,7 +592,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, byte[] key, byte[] IV)
         {
             byte[] encryptedData = Convert.FromBase64String(encryptedMessage);
-            return DigestState.GetString(this.DecryptBytes(encryptedData, key, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
+            return Encoding.UTF8.GetString(this.DecryptBytes(encryptedData, key, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
         }
 
         /// <summary>
@@ -609,7 +609,7 @@ namespace NCiphers.Ciphers
         {
             byte[] encryptedData = Convert.FromBase64String(encryptedMessage);
 
-            return DigestState.GetString(this.DecryptBytes(encryptedData, password)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
+            return Encoding.UTF8.GetString(this.DecryptBytes(encryptedData, password)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
         }
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace NCiphers.Ciphers
         {
             byte[] encryptedData = Convert.FromBase64String(encryptedMessage);
             byte[] saltData = Encoding.UTF8.GetBytes(salt);
-            return DigestState.GetString(this.DecryptBytes(encryptedData, password, saltData)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
+            return Encoding.UTF8.GetString(this.DecryptBytes(encryptedData, password, saltData)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
         }
 
         /// <summary>
@@ -642,7 +642,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, string password, byte[] IV)
         {
             byte[] encryptedData = Convert.FromBase64String(encryptedMessage);
-            return DigestState.GetString(this.DecryptBytes(encryptedData, password, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
+            return Encoding.UTF8.GetString(this.DecryptBytes(encryptedData, password, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, String.Empty);
         }
 
         /// <summary>
@@ -711,7 +711,7 @@ namespace NCiphers.Ciphers
         /// <param name="cipher">The cipher.</param>
         private void EncryptCryptData(Stream original, Stream encrypted, IBufferedCipher cipher)
         {
-            LorveNex.BouncyCastle.Crypto.IO.CipherStream cryptor = new LorveNex.BouncyCastle.Crypto.IO.CipherStream(encrypted, null, cipher);
+            Org.BouncyCastle.Crypto.IO.CipherStream cryptor = new Org.BouncyCastle.Crypto.IO.CipherStream(encrypted, null, cipher);
             using (cryptor)
             {
                 int nRead;
@@ -784,9 +784,9 @@ namespace NCiphers.Ciphers
                 key = this.FitKey(key); 
             }
             IV = this.FitToBlockSize(IV);
-            IBufferedCipher cipher = DigestState.GetCipher(this, forEncryption);
+            IBufferedCipher cipher = GetCipherInstance(forEncryption);
 
-            if (this.Mode == CipherBlockMode.EBC)
+            if (this.Mode == CipherBlockMode.ECB)
                 cipher.Init(forEncryption, new KeyParameter(key));
             else
                 cipher.Init(forEncryption, new ParametersWithIV(new KeyParameter(key), IV));

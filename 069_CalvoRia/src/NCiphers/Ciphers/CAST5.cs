@@ -1,12 +1,12 @@
 namespace NCiphers.Ciphers
 {
 	using System;
-	using LorveNex.BouncyCastle.Crypto;
-	using LorveNex.BouncyCastle.Crypto.Modes;
-	using LorveNex.BouncyCastle.Crypto.Paddings;
-	using LorveNex.BouncyCastle.Crypto.Engines;
-	using LorveNex.BouncyCastle.Crypto.Parameters;
-	using LorveNex.BouncyCastle.Crypto.IO;
+	using Org.BouncyCastle.Crypto;
+	using Org.BouncyCastle.Crypto.Modes;
+	using Org.BouncyCastle.Crypto.Paddings;
+	using Org.BouncyCastle.Crypto.Engines;
+	using Org.BouncyCastle.Crypto.Parameters;
+	using Org.BouncyCastle.Crypto.IO;
 	using System.IO;
 	using System.Text;
 	using NCiphers.Hashing;
@@ -264,25 +264,25 @@ namespace NCiphers.Ciphers
 		public string DecryptString(string encryptedMessage, byte[] key)
 		{
 			byte[] data = Convert.FromBase64String(encryptedMessage);
-			return DigestState.ConvertToString(DecryptBytes(data, key)).Replace("\0", string.Empty);
+			return Encoding.UTF8.GetString(DecryptBytes(data, key)).Replace("\0", string.Empty);
 		}
 
 		public string DecryptString(string encryptedMessage, byte[] key, byte[] IV)
 		{
 			byte[] data = Convert.FromBase64String(encryptedMessage);
-			return DigestState.ConvertToString(DecryptBytes(data, key, IV)).Replace("\0", string.Empty);
+			return Encoding.UTF8.GetString(DecryptBytes(data, key, IV)).Replace("\0", string.Empty);
 		}
 
 		public string DecryptString(string encryptedMessage, string password)
 		{
 			byte[] data = Convert.FromBase64String(encryptedMessage);
-			return DigestState.ConvertToString(DecryptBytes(data, password)).Replace("\0", string.Empty);
+			return Encoding.UTF8.GetString(DecryptBytes(data, password)).Replace("\0", string.Empty);
 		}
 
 		public string DecryptString(string encryptedMessage, string password, byte[] IV)
 		{
 			byte[] data = Convert.FromBase64String(encryptedMessage);
-			return DigestState.ConvertToString(DecryptBytes(data, password, IV)).Replace("\0", string.Empty);
+			return Encoding.UTF8.GetString(DecryptBytes(data, password, IV)).Replace("\0", string.Empty);
 		}
 
 		public override byte[] DecryptBytes(byte[] encryptedData, byte[] key)
@@ -371,7 +371,7 @@ namespace NCiphers.Ciphers
 			}
 
 
-			IBufferedCipher ci = DigestState.CreateBufferedCipher(this, forEncryption);
+			IBufferedCipher ci = GetCipherInstance(forEncryption);
 
 			if (Mode == CipherBlockMode.ECB)
 			{

@@ -2,14 +2,13 @@ using System;
 using System.IO;
 using System.Text;
 
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Engines;
-using LorveNex.BouncyCastle.Crypto.Modes;
-using LorveNex.BouncyCastle.Crypto.Paddings;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Crypto.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Paddings;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.IO;
 
-using NCiphers.Enums;
 using NCiphers.Hashing;
 
 namespace NCiphers.Ciphers

@@ -1,6 +1,6 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Engines;
-using LorveNex.BouncyCastle.Crypto.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.IO;
 using NCiphers.Exceptions;
 using NCiphers.Hashing;
 using System;
@@ -77,7 +77,7 @@ namespace NCiphers.Ciphers
         {
             byte[] data = System.Text.Encoding.UTF8.GetBytes(message);
 
-            byte[] actualKey = LingUp(HashTools.Digest(this.hash, password));
+            byte[] actualKey = FitKey(HashTools.Digest(this.hash, password));
             return Convert.ToBase64String(EncryptBytes(data, actualKey));
         }
 
@@ -92,7 +92,7 @@ namespace NCiphers.Ciphers
         {
             byte[] data = System.Text.Encoding.UTF8.GetBytes(message);
 
-            byte[] actualKey = LingUp(HashTools.Digest(this.hash, password));
+            byte[] actualKey = FitKey(HashTools.Digest(this.hash, password));
             return Convert.ToBase64String(EncryptBytes(data, actualKey, IV));
         }
 
@@ -463,7 +463,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, byte[] key)
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
-            return ToStringUtilities.FromByteBuffer(DecryptBytes(data, key)).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return System.Text.Encoding.UTF8.GetString(DecryptBytes(data, key)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, byte[] key, byte[] IV)
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
-            return ToStringUtilities.FromByteBuffer(DecryptBytes(data, key, IV)).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return System.Text.Encoding.UTF8.GetString(DecryptBytes(data, key, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace NCiphers.Ciphers
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
             byte[] decryptedData = DecryptBytes(data, password);
-            return ToStringUtilities.FromByteBuffer(decryptedData).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return System.Text.Encoding.UTF8.GetString(decryptedData).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace NCiphers.Ciphers
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
             byte[] decryptedData = DecryptBytes(data, password, IV);
-            return ToStringUtilities.FromByteBuffer(decryptedData).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return System.Text.Encoding.UTF8.GetString(decryptedData).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         #endregion
@@ -604,19 +604,19 @@ namespace NCiphers.Ciphers
             // trancate / pad the key
             if (!strictKeys)
             {
-                key = LingUp(key);
+                key = FitKey(key);
             }
 
-            IBufferedCipher cipher = ToStringUtilities.Transform(this, forEncryption);
+            IBufferedCipher cipher = GetCipherInstance(forEncryption);
 
             if (this.Mode == CipherBlockMode.ECB)
             {
-                cipher.Init(forEncryption, new LorveNex.BouncyCastle.Crypto.Parameters.KeyParameter(key));
+                cipher.Init(forEncryption, new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key));
             }
             else
             {
-                cipher.Init(forEncryption, new LorveNex.BouncyCastle.Crypto.Parameters.ParametersWithIV(
-                    new LorveNex.BouncyCastle.Crypto.Parameters.KeyParameter(key), IV));
+                cipher.Init(forEncryption, new Org.BouncyCastle.Crypto.Parameters.ParametersWithIV(
+                    new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key), IV));
             }
 
             return cipher;
@@ -624,7 +624,7 @@ namespace NCiphers.Ciphers
 
         #endregion
 
-        internal override IBlockCipher GetBaseCipher()
+        internal override IBlockCipher CreateBlockCipher()
         {
             return new DesEdeEngine();
         }

@@ -1,6 +1,6 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Engines;
-using LorveNex.BouncyCastle.Crypto.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.IO;
 using NCiphers.Exceptions;
 using NCiphers.Hashing;
 using System;
@@ -85,7 +85,7 @@ namespace NCiphers.Ciphers
         {
             byte[] data = Encoding.UTF8.GetBytes(message);
 
-            byte[] actualKey = LingUp(HashTools.Digest(this.hash, password));
+            byte[] actualKey = FitKey(HashTools.Digest(this.hash, password));
             return Convert.ToBase64String(EncryptBytes(data, actualKey));
         }
 
@@ -100,7 +100,7 @@ namespace NCiphers.Ciphers
         {
             byte[] data = Encoding.UTF8.GetBytes(message);
 
-            byte[] actualKey = LingUp(HashTools.Digest(this.hash, password));
+            byte[] actualKey = FitKey(HashTools.Digest(this.hash, password));
             return Convert.ToBase64String(EncryptBytes(data, actualKey, IV));
         }
 
@@ -470,7 +470,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, byte[] key)
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
-            return ToStringUtilities.FromByteBuffer(DecryptBytes(data, key)).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return Encoding.UTF8.GetString(DecryptBytes(data, key)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         /// <summary>
@@ -483,7 +483,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, byte[] key, byte[] IV)
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
-            return ToStringUtilities.FromByteBuffer(DecryptBytes(data, key, IV)).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return Encoding.UTF8.GetString(DecryptBytes(data, key, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         /// <summary>
@@ -495,7 +495,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, string password)
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
-            return ToStringUtilities.FromByteBuffer(DecryptBytes(data, password)).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return Encoding.UTF8.GetString(DecryptBytes(data, password)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         /// <summary>
@@ -508,7 +508,7 @@ namespace NCiphers.Ciphers
         public string DecryptString(string encryptedMessage, string password, byte[] IV)
         {
             byte[] data = Convert.FromBase64String(encryptedMessage);
-            return ToStringUtilities.FromByteBuffer(DecryptBytes(data, password, IV)).Replace(ToStringUtilities.FromByteBuffer(this.padding), string.Empty);
+            return Encoding.UTF8.GetString(DecryptBytes(data, password, IV)).Replace(StringConstants.BOUNCY_CASTLE_STRING_PADDING, string.Empty);
         }
 
         #endregion
@@ -609,19 +609,19 @@ namespace NCiphers.Ciphers
             // trancate / pad the key
             if (!strictKeys)
             {
-                key = LingUp(key);
+                key = FitKey(key);
             }
 
-            IBufferedCipher cipher = ToStringUtilities.Transform(this, forEncryption);
+            IBufferedCipher cipher = GetCipherInstance(forEncryption);
 
             if (this.Mode == CipherBlockMode.ECB)
             {
-                cipher.Init(forEncryption, new LorveNex.BouncyCastle.Crypto.Parameters.KeyParameter(key));
+                cipher.Init(forEncryption, new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key));
             }
             else
             {
-                cipher.Init(forEncryption, new LorveNex.BouncyCastle.Crypto.Parameters.ParametersWithIV(
-                    new LorveNex.BouncyCastle.Crypto.Parameters.KeyParameter(key), IV));
+                cipher.Init(forEncryption, new Org.BouncyCastle.Crypto.Parameters.ParametersWithIV(
+                    new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key), IV));
             }
 
             return cipher;
@@ -629,7 +629,7 @@ namespace NCiphers.Ciphers
 
         #endregion
 
-        internal override IBlockCipher GetBaseCipher()
+        internal override IBlockCipher CreateBlockCipher()
         {
             return new TwofishEngine();
         }

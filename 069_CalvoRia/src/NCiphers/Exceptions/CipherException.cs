@@ -8,7 +8,7 @@ namespace NCiphers.Exceptions
   /// This can happen rarely due to implementation and/or usage errors but most often it is thrown when
   /// an incorrect decryption attempt is made with a wrong/corrupted key or a password.
   /// </summary>
-   public class CipherException : LorveNex.BouncyCastle.Crypto.InvalidCipherTextException
+   public class CipherException : Org.BouncyCastle.Crypto.InvalidCipherTextException
     {
         public CipherException(string message) : base(message)
         {

@@ -1,4 +1,4 @@
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto;
 using System;
 
 namespace NCiphers.Exceptions

@@ -1,8 +1,8 @@
 using System;
 using System.Text;
-using LorveNex.BouncyCastle.Crypto.Digests;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Utilities.Encoders;
 using System.IO;
 
 namespace NCiphers.Hashing
@@ -64,9 +64,9 @@ namespace NCiphers.Hashing
                 case HashAlgorithms.SHA512:
                     return new Sha512Digest();
                 case HashAlgorithms.Whirlpool:
-                    return new LorveNex.BouncyCastle.Crypto.Digests.WhirlpoolDigest();
+                    return new Org.BouncyCastle.Crypto.Digests.WhirlpoolDigest();
                 case HashAlgorithms.Tiger:
-                    return new LorveNex.BouncyCastle.Crypto.Digests.TigerDigest();
+                    return new Org.BouncyCastle.Crypto.Digests.TigerDigest();
                 default:
                     // Any value without a case ends here, including an integer cast to the enum.
                     // The message is the enum's ToString text, which is the bare number when no
@@ -141,7 +141,7 @@ namespace NCiphers.Hashing
 
         private static byte[] Digest(IDigest a, byte[] input)
         {
-            return DigestRunner.Digest(a, input);
+            return DigestRunner.ComputeDigestOfData(a, input);
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace NCiphers.Hashing
         /// </summary>
         private static byte[] Digest(IDigest a, String input)
         {
-            return DigestRunner.Digest(a, Encoding.UTF8.GetBytes(input));
+            return DigestRunner.ComputeDigestOfData(a, Encoding.UTF8.GetBytes(input));
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace NCiphers.Hashing
                 length = input.Read(buffer, 0, 1024);
             }
             // Runs only after the loop, once every chunk has been fed to the digest.
-            return DigestRunner.Digest(a);
+            return DigestRunner.ComputeDigest(a);
         }
         #endregion        
 
@@ -838,22 +838,22 @@ namespace NCiphers.Hashing
 
         public static byte[] Whirlpool(byte[] data)
         {
-            return Digest(new LorveNex.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), data);
+            return Digest(new Org.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), data);
         }
 
         public static byte[] Whirlpool(String data)
         {
-            return Digest(new LorveNex.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), data);
+            return Digest(new Org.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), data);
         }
 
         public static byte[] Whirlpool(Stream data)
         {
-            return Digest(new LorveNex.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), data);
+            return Digest(new Org.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), data);
         }
 
         public static byte[] Whirlpool(FileInfo file)
         {
-            return Digest(new LorveNex.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), file);
+            return Digest(new Org.BouncyCastle.Crypto.Digests.WhirlpoolDigest(), file);
         }
 
         /// <summary>

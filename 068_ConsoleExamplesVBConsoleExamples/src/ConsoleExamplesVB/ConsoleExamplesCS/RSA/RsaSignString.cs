@@ -20,10 +20,10 @@ namespace ConsoleExamplesVB.ConsoleExamplesCS.RSA
             bool useBase64 = true;
             // The empty string is the key password; SHA512 is hashed before signing, and useBase64
             // returns printable text.
-            String signedData = rsa.SignString("Hello world", @"Data\private_key.pem", "", HashAlgorithm.SHA512, useBase64, true);
+            String signedData = rsa.SignString("Hello world", @"Data\private_key.pem", "", HashAlgorithm.Sha512, useBase64, true);
 
             // Sign with the Raw version, which returns the signature as a byte array
-            byte[] signedBinary = rsa.SignStringRaw("Hello world", @"Data\private_key.pem", "", HashAlgorithm.SHA512);
+            byte[] signedBinary = rsa.SignStringRaw("Hello world", @"Data\private_key.pem", "", HashAlgorithm.Sha512);
         }
     }
 }

@@ -4,23 +4,23 @@ namespace CalvoRia.OpenSsl.Cms
     using System.Collections.Generic;
     using System.Text;
     using System.IO;
-    using LorveNex.BouncyCastle.Cms;
-    using LorveNex.BouncyCastle.Crypto;
-    using LorveNex.BouncyCastle.Crypto.Generators;
-    using LorveNex.BouncyCastle.Crypto.Parameters;
-    using LorveNex.BouncyCastle.OpenSsl;
-    using LorveNex.BouncyCastle.Security;
-    using LorveNex.BouncyCastle.X509.Store;
-    using LorveNex.BouncyCastle.Asn1.X509;
-    using LorveNex.BouncyCastle.Asn1.Nist;
-    using LorveNex.BouncyCastle.Asn1;
-    using LorveNex.BouncyCastle.Utilities.IO;
-    using LorveNex.BouncyCastle.X509;
-    using LorveNex.BouncyCastle.Asn1.Cms;
+    using Org.BouncyCastle.Cms;
+    using Org.BouncyCastle.Crypto;
+    using Org.BouncyCastle.Crypto.Generators;
+    using Org.BouncyCastle.Crypto.Parameters;
+    using Org.BouncyCastle.OpenSsl;
+    using Org.BouncyCastle.Security;
+    using Org.BouncyCastle.X509.Store;
+    using Org.BouncyCastle.Asn1.X509;
+    using Org.BouncyCastle.Asn1.Nist;
+    using Org.BouncyCastle.Asn1;
+    using Org.BouncyCastle.Utilities.IO;
+    using Org.BouncyCastle.X509;
+    using Org.BouncyCastle.Asn1.Cms;
     using System.Security.Cryptography.X509Certificates;
     using CalvoRia.OpenSsl.Exceptions;
-    using LorveNex.BouncyCastle.Math;
-    using global::LorveNex.BouncyCastle.Asn1.Oiw;
+    using Org.BouncyCastle.Math;
+    using global::Org.BouncyCastle.Asn1.Oiw;
 
     /// <summary>
     /// Provides methods for working with PKCS#7 / CMS Structures such as
@@ -125,24 +125,24 @@ namespace CalvoRia.OpenSsl.Cms
 
         #region Helper functions
 
-        private static String GetOid(CalvoRia.OpenSsl.Cms.HashAlgorithm algorithm)
+        private static String GetOid(CalvoRia.OpenSsl.HashAlgorithm algorithm)
         {
-	        CalvoRia.OpenSsl.Cms.HashAlgorithm hash = algorithm;
+	        CalvoRia.OpenSsl.HashAlgorithm hash = algorithm;
 
-            if (hash == CalvoRia.OpenSsl.Cms.HashAlgorithm.Sha1)
+            if (hash == CalvoRia.OpenSsl.HashAlgorithm.Sha1)
             {
                 return AlgorithmNames.Sha1OidName;
             }
-            else if (hash == CalvoRia.OpenSsl.Cms.HashAlgorithm.Sha256)
+            else if (hash == CalvoRia.OpenSsl.HashAlgorithm.Sha256)
             {
                 return NistObjectIdentifiers.IdSha256.Id;
             }
-            else if (hash == CalvoRia.OpenSsl.Cms.HashAlgorithm.Sha384)
+            else if (hash == CalvoRia.OpenSsl.HashAlgorithm.Sha384)
             {
                 return NistObjectIdentifiers.IdSha384.Id;
             }
             
-	        else if (hash == CalvoRia.OpenSsl.Cms.HashAlgorithm.Sha512)
+	        else if (hash == CalvoRia.OpenSsl.HashAlgorithm.Sha512)
             {
                 return NistObjectIdentifiers.IdSha512.Id;
             }
@@ -169,7 +169,7 @@ namespace CalvoRia.OpenSsl.Cms
 
             //convert to BC's cert
 
-            LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
+            Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
             CmsProcessableByteArray data1 = new CmsProcessableByteArray(Encoding.UTF8.GetBytes(data));
@@ -194,7 +194,7 @@ namespace CalvoRia.OpenSsl.Cms
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             foreach (X509Certificate2 c in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
+                Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
                 x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
             }
       
@@ -406,7 +406,7 @@ namespace CalvoRia.OpenSsl.Cms
 
             //convert to BC's cert
 
-            LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
+            Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
 
             this.EncryptFile(fileName, new CalvoRia.OpenSsl.X509.Certificate(bouncyCert), outputFileName, keyAlgorithm, pemFormat);
         }
@@ -428,7 +428,7 @@ namespace CalvoRia.OpenSsl.Cms
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             foreach (X509Certificate2 c in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
+                Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
                 x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
             }
 
@@ -523,7 +523,7 @@ namespace CalvoRia.OpenSsl.Cms
         {
             //convert to BC's cert
 
-            LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
+            Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
 
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
@@ -543,7 +543,7 @@ namespace CalvoRia.OpenSsl.Cms
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             foreach (X509Certificate2 c in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
+                Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
                 x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
             }
             CmsProcessableByteArray data1 = new CmsProcessableByteArray(data);
@@ -737,7 +737,7 @@ namespace CalvoRia.OpenSsl.Cms
         {
             //convert to BC's cert
 
-            LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
+            Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(certificate);
 
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
@@ -767,7 +767,7 @@ namespace CalvoRia.OpenSsl.Cms
             List<CalvoRia.OpenSsl.X509.Certificate> x509Certificates = new List<CalvoRia.OpenSsl.X509.Certificate>();
             foreach (X509Certificate2 c in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
+                Org.BouncyCastle.X509.X509Certificate bouncyCert = DotNetUtilities.FromX509Certificate(c);
                 x509Certificates.Add(new CalvoRia.OpenSsl.X509.Certificate(bouncyCert));
             }
 
@@ -2481,7 +2481,7 @@ namespace CalvoRia.OpenSsl.Cms
 
         private bool Verify(CmsSignedData s, CalvoRia.OpenSsl.X509.Certificate expectedCert)
         {
-            IX509Store certs = s.GetCertificates("Collection");
+            var certs = s.GetCertificates();
             System.Collections.IEnumerator it = s.GetSignerInfos().GetSigners().GetEnumerator();
 
             while (it.MoveNext())
@@ -2492,10 +2492,10 @@ namespace CalvoRia.OpenSsl.Cms
                 {
                     if (expectedCert == null)
                     {
-                        System.Collections.IEnumerator certIt = certs.GetMatches(signer.SignerID).GetEnumerator();
+                        System.Collections.IEnumerator certIt = certs.EnumerateMatches(signer.SignerID).GetEnumerator();
                         while (certIt.MoveNext())
                         {
-                            LorveNex.BouncyCastle.X509.X509Certificate cert = (LorveNex.BouncyCastle.X509.X509Certificate)certIt.Current;
+                            Org.BouncyCastle.X509.X509Certificate cert = (Org.BouncyCastle.X509.X509Certificate)certIt.Current;
 
                             if (signer.Verify(cert.GetPublicKey()))
                             {
@@ -2528,7 +2528,7 @@ namespace CalvoRia.OpenSsl.Cms
 
         #region internal  operation
 
-        internal byte[] SignWithCertificate(LorveNex.BouncyCastle.Cms.CmsProcessable data, X509Certificate2 certificate, X509IncludeOption include, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat)
+        internal byte[] SignWithCertificate(Org.BouncyCastle.Cms.CmsProcessable data, X509Certificate2 certificate, X509IncludeOption include, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat)
         {
             //Check certificate
             if (certificate == null)
@@ -2537,7 +2537,7 @@ namespace CalvoRia.OpenSsl.Cms
             }
 
 
-            LorveNex.BouncyCastle.X509.X509Certificate innerCert = DotNetUtilities.FromX509Certificate(certificate);
+            Org.BouncyCastle.X509.X509Certificate innerCert = DotNetUtilities.FromX509Certificate(certificate);
 
             //Check if certificaite is eligible encrypt
 
@@ -2588,27 +2588,25 @@ namespace CalvoRia.OpenSsl.Cms
         }
 
 
-        internal byte[] SignWithKey(LorveNex.BouncyCastle.Cms.CmsProcessable data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate c, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat)
+        internal byte[] SignWithKey(Org.BouncyCastle.Cms.CmsProcessable data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate c, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat)
         {
             List<CalvoRia.OpenSsl.X509.Certificate> certs = new List<X509.Certificate>();
             certs.Add(c);
             return this.BuildSignedData(data, key, c, certs, detached, hashAlgorithm, pemFormat, Pkcs7Options.None);
 
         }
-        internal byte[] BuildSignedData(LorveNex.BouncyCastle.Cms.CmsProcessable data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate cert, List<CalvoRia.OpenSsl.X509.Certificate> certsAndCrls, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat, Pkcs7Options options)
+        internal byte[] BuildSignedData(Org.BouncyCastle.Cms.CmsProcessable data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate cert, List<CalvoRia.OpenSsl.X509.Certificate> certsAndCrls, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat, Pkcs7Options options)
         {
             CmsSignedDataGenerator gen = new CmsSignedDataGenerator();
 
             //generate inline Store from LorveNex.List
-            List<LorveNex.BouncyCastle.X509.X509Certificate> innerCerts = new List<LorveNex.BouncyCastle.X509.X509Certificate>();
+            List<Org.BouncyCastle.X509.X509Certificate> innerCerts = new List<Org.BouncyCastle.X509.X509Certificate>();
             foreach (CalvoRia.OpenSsl.X509.Certificate c in certsAndCrls)
             {
                 innerCerts.Add(c.GetInnerCertificate());
             }
 
-            X509CollectionStoreParameters parameters = new X509CollectionStoreParameters(innerCerts);
-
-            LorveNex.BouncyCastle.X509.Store.IX509Store certsAndCrlsList = LorveNex.BouncyCastle.X509.Store.X509StoreFactory.Create("Certificate/Collection", parameters);
+            var certsAndCrlsList = Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(innerCerts);
 
             if (!((options & Pkcs7Options.NoCertificates) == Pkcs7Options.NoCertificates))
             {
@@ -2676,7 +2674,7 @@ namespace CalvoRia.OpenSsl.Cms
             }
         }
 
-        internal byte[] EncryptEnvelope(LorveNex.BouncyCastle.Cms.CmsProcessable data, List<CalvoRia.OpenSsl.X509.Certificate> certificates, CmsCipherAlgorithm algorithm, bool pemFormat)
+        internal byte[] EncryptEnvelope(Org.BouncyCastle.Cms.CmsProcessable data, List<CalvoRia.OpenSsl.X509.Certificate> certificates, CmsCipherAlgorithm algorithm, bool pemFormat)
         {
 
             CmsEnvelopedDataGenerator cmsEnvelopedDataGenerator = new CmsEnvelopedDataGenerator();
@@ -2751,7 +2749,7 @@ namespace CalvoRia.OpenSsl.Cms
             }
 
             RecipientInformationStore recipientInformationStore = dataParser.GetRecipientInfos();
-            String encryptionOid = dataParser.EncryptionAlgorithmID;
+            String encryptionOid = dataParser.EncryptionAlgOid;
             foreach (RecipientInformation recipient in recipientInformationStore.GetRecipients())
             {
                 try

@@ -5,23 +5,23 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using CalvoRia.OpenSsl.Exceptions;
 using CalvoRia.OpenSsl.X509;
-using LorveNex.BouncyCastle.Asn1;
-using LorveNex.BouncyCastle.Asn1.Nist;
-using LorveNex.BouncyCastle.Asn1.Oiw;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
-using LorveNex.BouncyCastle.Asn1.X9;
-using LorveNex.BouncyCastle.Asn1.X509;
-using LorveNex.BouncyCastle.Asn1.Eac;
-using LorveNex.BouncyCastle.Cms;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.Oiw;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.Eac;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.IO;
 using CalvoRia.Base64;
-using LorveNex.MimeKit;
-using LorveNex.MimeKit.Cryptography;
-using LorveNex.BouncyCastle.X509;
-using LorveNex.BouncyCastle.Asn1.CryptoPro;
-using LorveNex.BouncyCastle.Asn1.TeleTrust;
-using LorveNex.MimeKit.IO;
+using MimeKit;
+using MimeKit.Cryptography;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.Asn1.CryptoPro;
+using Org.BouncyCastle.Asn1.TeleTrust;
+using MimeKit.IO;
 
 namespace CalvoRia.OpenSsl.Cms
 {
@@ -81,8 +81,8 @@ namespace CalvoRia.OpenSsl.Cms
             signingAlgorithmOidToEncryptionMicalg.Add(CryptoProObjectIdentifiers.GostR3410x94.Id, "gostr3410-94");
             signingAlgorithmOidToEncryptionMicalg.Add(CryptoProObjectIdentifiers.GostR3410x2001.Id, "gostr3410-2001");
 
-            signingAlgorithmOidToEncryptionMicalg.Add(LorveNex.BouncyCastle.Asn1.Rosstandart.RosstandartObjectIdentifiers.id_tc26_signwithdigest_gost3410_12_256.Id, "gostr3410-2001");
-            signingAlgorithmOidToEncryptionMicalg.Add(LorveNex.BouncyCastle.Asn1.Rosstandart.RosstandartObjectIdentifiers.id_tc26_sign_with_digest_gost_3410_12_512.Id, "gostr3410-94");
+            signingAlgorithmOidToEncryptionMicalg.Add(Org.BouncyCastle.Asn1.Rosstandart.RosstandartObjectIdentifiers.id_tc26_signwithdigest_gost_3410_12_256.Id, "gostr3410-2001");
+            signingAlgorithmOidToEncryptionMicalg.Add(Org.BouncyCastle.Asn1.Rosstandart.RosstandartObjectIdentifiers.id_tc26_signwithdigest_gost_3410_12_512.Id, "gostr3410-94");
 
             digestOidToMicalg.Add(PkcsObjectIdentifiers.MD2.Id, "md2");
             digestOidToMicalg.Add(PkcsObjectIdentifiers.MD4.Id, "md4");
@@ -185,7 +185,7 @@ namespace CalvoRia.OpenSsl.Cms
                 {
                     Multipart multipart1 = (Multipart)multipartSigned[0];
 
-                    ((MimePart)multipart1[0]).ContentObject.DecodeTo(contentOutputStream);
+                    ((MimePart)multipart1[0]).Content.DecodeTo(contentOutputStream);
                 }
                 else
                 {
@@ -974,7 +974,7 @@ namespace CalvoRia.OpenSsl.Cms
                     {
                         if (signature is SecureMimeDigitalSignature && ignoreCertificateErrors)
                         {
-                            ((SecureMimeDigitalSignature)signature).ChainException = null;
+                            return signature.Verify(true);
                         }
 
                         return signature.Verify();
@@ -1572,7 +1572,7 @@ namespace CalvoRia.OpenSsl.Cms
             List<Certificate> certs = new List<Certificate>();
             foreach (X509Certificate2 certificate in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
+                Org.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
                 certs.Add(new Certificate(cert));
             }
             EncryptFile(fileName, certs.ToArray(), outputFileName, headers, keyAlgorithm);
@@ -1735,7 +1735,7 @@ namespace CalvoRia.OpenSsl.Cms
 
             foreach (X509Certificate2 certificate in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
+                Org.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
                 certsDotNetVersion.Add(new Certificate(cert));
             }
             EncryptStream(dataStream, certsDotNetVersion.ToArray(), outputStream, headers, keyAlgorithm);
@@ -1879,7 +1879,7 @@ namespace CalvoRia.OpenSsl.Cms
 
             foreach (X509Certificate2 certificate in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
+                Org.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
                 certsDotNetVersion.Add(new Certificate(cert));
             }
 
@@ -1976,7 +1976,7 @@ namespace CalvoRia.OpenSsl.Cms
 
             foreach (X509Certificate2 certificate in certificates)
             {
-                LorveNex.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
+                Org.BouncyCastle.X509.X509Certificate cert = DotNetUtilities.FromX509Certificate(certificate);
                 certsDotNetVersion.Add(new Certificate(cert));
             }
 
@@ -2192,12 +2192,12 @@ namespace CalvoRia.OpenSsl.Cms
                         h = header.Split(':');
                         if (h[0].ToLower().Equals("from") && h.Length > 1)
                         {
-                            data.From.Add(new MailboxAddress(h[1]));
+                            data.From.Add(new MailboxAddress(string.Empty, h[1]));
                             from = true;
                         }
                         else if (h[0].ToLower().Equals("to") && h.Length > 1)
                         {
-                            data.To.Add(new MailboxAddress(h[1]));
+                            data.To.Add(new MailboxAddress(string.Empty, h[1]));
                             to = true;
                         }
                         else if (h[0].ToLower().Equals("subject") && h.Length > 1)
@@ -2209,11 +2209,11 @@ namespace CalvoRia.OpenSsl.Cms
                 }
                 if (!from)
                 {
-                    data.From.Add(new MailboxAddress(string.Empty));
+                    data.From.Add(new MailboxAddress(string.Empty, string.Empty));
                 }
                 if (!to)
                 {
-                    data.To.Add(new MailboxAddress(string.Empty));
+                    data.To.Add(new MailboxAddress(string.Empty, string.Empty));
                 }
                 if (!subject)
                 {
@@ -2349,12 +2349,12 @@ namespace CalvoRia.OpenSsl.Cms
                         h = header.Split(':');
                         if (h[0].ToLower().Equals("from") && h.Length > 1)
                         {
-                            data.From.Add(new MailboxAddress(h[1]));
+                            data.From.Add(new MailboxAddress(string.Empty, h[1]));
                             from = true;
                         }
                         else if (h[0].ToLower().Equals("to") && h.Length > 1)
                         {
-                            data.To.Add(new MailboxAddress(h[1]));
+                            data.To.Add(new MailboxAddress(string.Empty, h[1]));
                             to = true;
                         }
                         else if (h[0].ToLower().Equals("subject") && h.Length > 1)
@@ -2367,11 +2367,11 @@ namespace CalvoRia.OpenSsl.Cms
                 }
                 if (!from)
                 {
-                    data.From.Add(new MailboxAddress(string.Empty));
+                    data.From.Add(new MailboxAddress(string.Empty, string.Empty));
                 }
                 if (!to)
                 {
-                    data.To.Add(new MailboxAddress(string.Empty));
+                    data.To.Add(new MailboxAddress(string.Empty, string.Empty));
                 }
                 if (!subject)
                 {
@@ -2384,7 +2384,7 @@ namespace CalvoRia.OpenSsl.Cms
                 };
             }
 
-            using (DigestResolver ctxt = new DigestResolver())
+            using (TemporarySecureMimeContext ctxt = new TemporarySecureMimeContext())
             {
                 DigestAlgorithm digestAlgorithm = DigestAlgorithm.Sha1;
                 if (hashAlgorithm == HashAlgorithm.None)
@@ -2445,12 +2445,12 @@ namespace CalvoRia.OpenSsl.Cms
                         h = header.Split(':');
                         if (h[0].ToLower().Equals("from") && h.Length > 1)
                         {
-                            message.From.Add(new MailboxAddress(h[1]));
+                            message.From.Add(new MailboxAddress(string.Empty, h[1]));
                             from = true;
                         }
                         else if (h[0].ToLower().Equals("to") && h.Length > 1)
                         {
-                            message.To.Add(new MailboxAddress(h[1]));
+                            message.To.Add(new MailboxAddress(string.Empty, h[1]));
                             to = true;
                         }
                         else if (h[0].ToLower().Equals("subject") && h.Length > 1)
@@ -2462,11 +2462,11 @@ namespace CalvoRia.OpenSsl.Cms
                 }
                 if (!from)
                 {
-                    message.From.Add(new MailboxAddress(string.Empty));
+                    message.From.Add(new MailboxAddress(string.Empty, string.Empty));
                 }
                 if (!to)
                 {
-                    message.To.Add(new MailboxAddress(string.Empty));
+                    message.To.Add(new MailboxAddress(string.Empty, string.Empty));
                 }
                 if (!subject)
                 {
@@ -2528,7 +2528,7 @@ namespace CalvoRia.OpenSsl.Cms
             {
                 if (message.Body is MimePart)
                 {
-                    ((MimePart)message.Body).ContentObject.WriteTo(output);
+                    ((MimePart)message.Body).Content.WriteTo(output);
                 }
                 else
                 {
@@ -2546,6 +2546,14 @@ namespace CalvoRia.OpenSsl.Cms
             internal string ContentTypeParams;
             internal string ContentTransferEncoding;
             internal string Body;
+
+            /// <summary>
+            /// The body's bytes: Base64 is decoded, any other transfer encoding is taken as it is.
+            /// </summary>
+            internal byte[] DecodeBody()
+            {
+                return "base64".Equals(ContentTransferEncoding, StringComparison.OrdinalIgnoreCase) ? Base64Util.Decode(Body) : Encoding.UTF8.GetBytes(Body);
+            }
         }
     }
 }

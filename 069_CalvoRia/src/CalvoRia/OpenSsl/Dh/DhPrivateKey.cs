@@ -1,14 +1,13 @@
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Parameters;
 using CalvoRia.OpenSsl;
-using CalvoRia.OpenSsl.KeyFormat;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Security;
 using System.Security.Cryptography;
-using LorveNex.BouncyCastle.Asn1;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
-using LorveNex.BouncyCastle.Asn1.X509;
-using LorveNex.BouncyCastle.Security.Certificates;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Security.Certificates;
 
 
 namespace CalvoRia.OpenSsl.Dh

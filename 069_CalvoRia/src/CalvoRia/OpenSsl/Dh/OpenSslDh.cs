@@ -1,18 +1,18 @@
 using System.Linq;
 
-using LorveNex.BouncyCastle.Bcpg;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Crypto.Generators;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto.Agreement;
 using CalvoRia.OpenSsl.Exceptions;
 
-using LorveNex.BouncyCastle.Asn1;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
-using LorveNex.BouncyCastle.Asn1.X509;
-using LorveNex.BouncyCastle.Utilities.Collections;
-using LorveNex.BouncyCastle.Math;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Utilities.Collections;
+using Org.BouncyCastle.Math;
 namespace CalvoRia.OpenSsl.Dh
 {
     /// <summary>

@@ -1,11 +1,10 @@
 // DSA CLASSES
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Parameters;
 using System.Security.Cryptography;
 using CalvoRia.OpenSsl;
-using CalvoRia.OpenSsl.KeyFormat;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Security;
 
 namespace CalvoRia.OpenSsl.Dsa
 {

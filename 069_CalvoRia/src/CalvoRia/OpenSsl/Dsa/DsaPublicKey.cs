@@ -1,11 +1,11 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Asn1;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Security;
 using System.Security.Cryptography;
-using LorveNex.BouncyCastle.X509;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.Asn1.Pkcs;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Parameters;
 
 namespace CalvoRia.OpenSsl.Dsa
 {

@@ -1,16 +1,15 @@
 using System;
 using System.Text;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Crypto.Generators;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Crypto;
 using System.IO;
-using LorveNex.BouncyCastle.Crypto.Signers;
-using LorveNex.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Utilities.IO;
 using CalvoRia.OpenSsl.Exceptions;
 using NCiphers.Hashing;
-using CalvoRia.OpenSsl.Base;
 using CalvoRia.Base64;
 
 namespace CalvoRia.OpenSsl.Dsa
@@ -140,7 +139,7 @@ namespace CalvoRia.OpenSsl.Dsa
 
                 return signer.GenerateSignature();
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException ex)
+            catch (Org.BouncyCastle.Security.InvalidKeyException ex)
             {
                 throw new WrongPrivateKeyException(ex.Message, ex);
             }
@@ -328,7 +327,7 @@ namespace CalvoRia.OpenSsl.Dsa
 
                 return signer.VerifySignature(signature);
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException ex)
+            catch (Org.BouncyCastle.Security.InvalidKeyException ex)
             {
                 throw new WrongPublicKeyException(ex.Message, ex);
             }
@@ -434,7 +433,7 @@ namespace CalvoRia.OpenSsl.Dsa
 
                 return signer.GenerateSignature();
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException ex)
+            catch (Org.BouncyCastle.Security.InvalidKeyException ex)
             {
                 throw new WrongPrivateKeyException(ex.Message, ex);
             }
@@ -452,7 +451,7 @@ namespace CalvoRia.OpenSsl.Dsa
 
                 return response;
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException ex)
+            catch (Org.BouncyCastle.Security.InvalidKeyException ex)
             {
                 throw new WrongPublicKeyException(ex.Message, ex);
             }

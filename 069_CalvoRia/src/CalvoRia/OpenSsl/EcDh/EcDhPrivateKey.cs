@@ -1,8 +1,8 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Math.EC.Multiplier;
-using LorveNex.BouncyCastle.Math.EC;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math.EC.Multiplier;
+using Org.BouncyCastle.Math.EC;
+using Org.BouncyCastle.Security;
 using System;
 using CalvoRia.OpenSsl.Exceptions;
 namespace CalvoRia.OpenSsl.EcDh
@@ -16,7 +16,7 @@ namespace CalvoRia.OpenSsl.EcDh
 			this.key = keyParameters;
 		}
 
-		internal override AsymmetricKeyParameter __na7e62f7bd235ecf9ce446a21()
+		internal override AsymmetricKeyParameter ToBouncyCastleKey()
 		{
 			return this.key;
 		}

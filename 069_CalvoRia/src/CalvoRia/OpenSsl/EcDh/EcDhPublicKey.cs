@@ -1,6 +1,6 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 using CalvoRia.OpenSsl.Exceptions;
 namespace CalvoRia.OpenSsl.EcDh
 {
@@ -13,7 +13,7 @@ namespace CalvoRia.OpenSsl.EcDh
 			this.dcf = keyParameters;
 		}
 
-		internal override AsymmetricKeyParameter __n9f5a5a9c435085dd72041b16()
+		internal override AsymmetricKeyParameter ToBouncyCastleKey()
 		{
 			return this.dcf;
 		}

@@ -1,4 +1,3 @@
-using CalvoRia.OpenSsl.Base;
 
 namespace CalvoRia.OpenSsl.EcDsa
 {

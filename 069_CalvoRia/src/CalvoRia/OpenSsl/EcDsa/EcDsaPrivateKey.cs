@@ -1,8 +1,8 @@
 using CalvoRia.OpenSsl.Exceptions;
 using System;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
 
 namespace CalvoRia.OpenSsl.EcDsa
 {
@@ -24,7 +24,7 @@ namespace CalvoRia.OpenSsl.EcDsa
             var domainParameters = privateKeyParameters.Parameters;
             // Public point = D·G. G is the curve's fixed base point, so a fixed-point comb
             // multiplier applies.
-            var publicPoint = new LorveNex.BouncyCastle.Math.EC.Multiplier.FixedPointCombMultiplier()
+            var publicPoint = new Org.BouncyCastle.Math.EC.Multiplier.FixedPointCombMultiplier()
                                 .Multiply(domainParameters.G, privateKeyParameters.D);
             ECPublicKeyParameters publicKeyParameters = null;
             // A named-curve reference is carried over when present, so the derived public key

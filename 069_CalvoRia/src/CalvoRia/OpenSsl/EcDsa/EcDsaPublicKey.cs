@@ -1,8 +1,8 @@
 using CalvoRia.OpenSsl;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace CalvoRia.OpenSsl.EcDsa {
     public class EcDsaPublicKey : PublicKey

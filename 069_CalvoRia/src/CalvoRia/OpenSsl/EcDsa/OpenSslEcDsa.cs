@@ -2,16 +2,16 @@ using System;
 using System.IO;
 using System.Text;
 using CalvoRia.Base64;
-using LorveNex.BouncyCastle.Asn1;
-using LorveNex.BouncyCastle.Asn1.Nist;
-using LorveNex.BouncyCastle.Asn1.TeleTrust;
-using LorveNex.BouncyCastle.Asn1.X9;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Operators;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Crypto.Signers;
-using LorveNex.BouncyCastle.Utilities.IO;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.TeleTrust;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Security;
 
 using NCiphers.Hashing;
 

@@ -1,13 +1,13 @@
 using CalvoRia.Base64;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Utilities.IO;
-using LorveNex.BouncyCastle.Crypto.Generators;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Asn1.Nist;
-using LorveNex.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Crypto.Operators;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Cms;
+using Org.BouncyCastle.Cms;
 
 namespace CalvoRia.OpenSsl.EdDsa
 {

@@ -1,8 +1,8 @@
 using System;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
 
 namespace CalvoRia.OpenSsl.EdDsa
 {

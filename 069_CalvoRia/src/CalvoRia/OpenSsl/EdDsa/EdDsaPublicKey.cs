@@ -1,6 +1,6 @@
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.OpenSsl;
 
 namespace CalvoRia.OpenSsl.EdDsa
 {

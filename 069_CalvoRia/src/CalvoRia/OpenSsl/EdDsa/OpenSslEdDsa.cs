@@ -5,11 +5,11 @@ using System.Text;
 using CalvoRia.Base64;
 using CalvoRia.OpenSsl.Exceptions;
 
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Crypto.Signers;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.IO;
 
 namespace CalvoRia.OpenSsl.EdDsa {
     /// <summary>
@@ -492,8 +492,8 @@ namespace CalvoRia.OpenSsl.EdDsa {
             CryptoHelpers.ThrowIfNull(publicKeyStream, "Public key is NULL");
 
             // The key is read before the signature, though the order has no effect on the result.
-            byte[] publicKeyBytes = LorveNex.BouncyCastle.Utilities.IO.Streams.ReadAll(publicKeyStream);
-            byte[] signature = LorveNex.BouncyCastle.Utilities.IO.Streams.ReadAll(signatureStream);
+            byte[] publicKeyBytes = Org.BouncyCastle.Utilities.IO.Streams.ReadAll(publicKeyStream);
+            byte[] signature = Org.BouncyCastle.Utilities.IO.Streams.ReadAll(signatureStream);
 
             return VerifyStream(inputStream, signature, publicKeyBytes);
         }

@@ -5,15 +5,15 @@ using System.Security.Cryptography;
 using System.Text;
 using CalvoRia.Base64;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Digests;
-using LorveNex.BouncyCastle.Crypto.Encodings;
-using LorveNex.BouncyCastle.Crypto.Engines;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Crypto.Signers;
-using LorveNex.BouncyCastle.Math;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities.IO;
 using NCiphers.Hashing;
 
 
@@ -537,7 +537,7 @@ namespace CalvoRia.OpenSsl.Rsa
             var asymmetricBlockCipher = CreateAsymmetricBlockCipher(paddingMode);
 
             // The key object is converted to a library key on every call.
-            asymmetricBlockCipher.Init(forEncryption: true, param: publicKey.ToBouncyCastleKey());
+            asymmetricBlockCipher.Init(forEncryption: true, parameters: publicKey.ToBouncyCastleKey());
 
             try
             {
@@ -956,7 +956,7 @@ namespace CalvoRia.OpenSsl.Rsa
 
             var asymmetricBlockCipher = CreateAsymmetricBlockCipher(paddingMode);
 
-            asymmetricBlockCipher.Init(forEncryption: false, param: privateKey);
+            asymmetricBlockCipher.Init(forEncryption: false, parameters: privateKey);
 
             try
             {
@@ -1013,7 +1013,7 @@ namespace CalvoRia.OpenSsl.Rsa
 
             var asymmetricBlockCipher = CreateAsymmetricBlockCipher(paddingMode);
 
-            asymmetricBlockCipher.Init(forEncryption: false, param: privateKeyParameter);
+            asymmetricBlockCipher.Init(forEncryption: false, parameters: privateKeyParameter);
 
             try
             {
@@ -1134,7 +1134,7 @@ namespace CalvoRia.OpenSsl.Rsa
 
             // The padding must match the one used to encrypt. Pss takes the PKCS#1 fallback in
             // CreateAsymmetricBlockCipher(Padding).
-            asymmetricBlockCipher.Init(forEncryption: false, param: privateKey.ToBouncyCastleKey());
+            asymmetricBlockCipher.Init(forEncryption: false, parameters: privateKey.ToBouncyCastleKey());
 
             // When the stream looks like Base64, it is read through a decoding wrapper. Output
             // from EncryptStream can therefore be passed in unchanged whether or not base64Encode
@@ -1689,7 +1689,7 @@ namespace CalvoRia.OpenSsl.Rsa
                 // key.
                 return signer.GenerateSignature();
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException e)
+            catch (Org.BouncyCastle.Security.InvalidKeyException e)
             {
                 // A public key passed for signing ends here and is reported as
                 // WrongPrivateKeyException.
@@ -2311,7 +2311,7 @@ namespace CalvoRia.OpenSsl.Rsa
                 // so the digest here must be the one used to sign.
                 return scheme.VerifySignature(signature);
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException ivke)
+            catch (Org.BouncyCastle.Security.InvalidKeyException ivke)
             {
                 // InvalidKeyException, for example from a private key passed for verification, is
                 // reported as WrongPrivateKeyException on this path.
@@ -2506,7 +2506,7 @@ namespace CalvoRia.OpenSsl.Rsa
                 return rsa.ProcessBlock(signature, 0, signature.Length);
 
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException ivke)
+            catch (Org.BouncyCastle.Security.InvalidKeyException ivke)
             {
                 // A key the engine cannot use in this mode is reported as WrongPublicKeyException.
                 throw new WrongPublicKeyException(ivke.Message, ivke);
@@ -2527,7 +2527,7 @@ namespace CalvoRia.OpenSsl.Rsa
             {
                 case Padding.Oaep: encrypter = new OaepEncoding(asymmetricBlockCipher); break;
 
-                case Padding.Pkcs1: encrypter = new LorveNex.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(asymmetricBlockCipher); break;
+                case Padding.Pkcs1: encrypter = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(asymmetricBlockCipher); break;
 
                 // PSS is a signature scheme with no block-encryption form, so there is nothing to
                 // wrap. The signing and verifying paths build a PssSigner for it instead.
@@ -2562,7 +2562,7 @@ namespace CalvoRia.OpenSsl.Rsa
                 // A malformed or wrong-length signature gives false rather than an exception.
                 return verifier.VerifySignature(signature);
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException e)
+            catch (Org.BouncyCastle.Security.InvalidKeyException e)
             {
                 // A private key passed for verification raises InvalidKeyException at Init and is
                 // reported here as WrongPublicKeyException.
@@ -2593,7 +2593,7 @@ namespace CalvoRia.OpenSsl.Rsa
 
                 return verifier.VerifySignature(signature);
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException e)
+            catch (Org.BouncyCastle.Security.InvalidKeyException e)
             {
                 throw new WrongPublicKeyException(e.Message, e);
             }
@@ -2615,7 +2615,7 @@ namespace CalvoRia.OpenSsl.Rsa
 
                 return signer.GenerateSignature();
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException e)
+            catch (Org.BouncyCastle.Security.InvalidKeyException e)
             {
                 // A public key passed for signing raises InvalidKeyException at Init and is
                 // reported here as OpenSslException.
@@ -2643,7 +2643,7 @@ namespace CalvoRia.OpenSsl.Rsa
 
                 return signer.GenerateSignature();
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException e)
+            catch (Org.BouncyCastle.Security.InvalidKeyException e)
             {
                 throw new OpenSslException(e.Message, e);
             }
@@ -2672,7 +2672,7 @@ namespace CalvoRia.OpenSsl.Rsa
                 // engine rejects an input equal to or above the modulus.
                 return signer.ProcessBlock(data, 0, data.Length);
             }
-            catch (LorveNex.BouncyCastle.Security.InvalidKeyException e)
+            catch (Org.BouncyCastle.Security.InvalidKeyException e)
             {
                 // A key the engine cannot use for this operation is reported as
                 // WrongPrivateKeyException.

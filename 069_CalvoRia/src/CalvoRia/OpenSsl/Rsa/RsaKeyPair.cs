@@ -1,10 +1,10 @@
 using System.Linq;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Crypto.Parameters;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Math;
-using LorveNex.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Crypto.Generators;
 
 namespace CalvoRia.OpenSsl.Rsa
 {

@@ -1,14 +1,14 @@
 using System;
 using System.Linq;
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Parameters;
 using System.Security.Cryptography;
-using LorveNex.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Math;
-using LorveNex.BouncyCastle.Crypto.Digests;
-using LorveNex.BouncyCastle.Crypto.Encodings;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.OpenSsl;
 
 namespace CalvoRia.OpenSsl.Rsa
 {

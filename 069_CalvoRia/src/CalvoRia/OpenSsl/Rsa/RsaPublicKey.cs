@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
-using LorveNex.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Parameters;
 using System.Security.Cryptography;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Math;
-using LorveNex.BouncyCastle.Crypto.Digests;
-using LorveNex.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
 
 namespace CalvoRia.OpenSsl.Rsa
 {

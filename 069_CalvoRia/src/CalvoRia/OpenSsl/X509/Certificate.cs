@@ -2,27 +2,27 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using CalvoRia.OpenSsl.Exceptions;
-using LorveNex.BouncyCastle.Asn1;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
-using LorveNex.BouncyCastle.Asn1.X509;
-using LorveNex.BouncyCastle.Asn1.X9;
-using LorveNex.BouncyCastle.Crypto;
-using LorveNex.BouncyCastle.Crypto.Operators;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Math;
-using LorveNex.BouncyCastle.OpenSsl;
-using LorveNex.BouncyCastle.Pkix;
-using LorveNex.BouncyCastle.Security;
-using LorveNex.BouncyCastle.Security.Certificates;
-using LorveNex.BouncyCastle.X509;
-using LorveNex.BouncyCastle.X509.Store;
-using LorveNex.BouncyCastle.Utilities;
-using LorveNex.BouncyCastle.Utilities.Collections;
-using LorveNex.BouncyCastle.Utilities.Encoders;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Pkix;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Security.Certificates;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Store;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Utilities.Collections;
+using Org.BouncyCastle.Utilities.Encoders;
 using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using System.Security;
-using X509Certificate = LorveNex.BouncyCastle.X509.X509Certificate;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace CalvoRia.OpenSsl.X509
 {
@@ -439,7 +439,7 @@ namespace CalvoRia.OpenSsl.X509
         public PublicKey GetPublicKey()
         {
             var publicKeyInfo = this.cert.GetPublicKey();
-            return CalvoRia.OpenSsl.X509.PublicKey.FromBouncyCastleKey(publicKeyInfo);
+            return CalvoRia.OpenSsl.PublicKey.FromBouncyCastleKey(publicKeyInfo);
         }
 
         /// <summary>
@@ -530,7 +530,7 @@ namespace CalvoRia.OpenSsl.X509
         /// </summary>
         internal static BigInteger GenerateRandomSerial()
         {
-            LorveNex.BouncyCastle.Security.SecureRandom random = new LorveNex.BouncyCastle.Security.SecureRandom();
+            Org.BouncyCastle.Security.SecureRandom random = new Org.BouncyCastle.Security.SecureRandom();
             return BigIntegers.CreateRandomInRange(BigInteger.One, BigInteger.ValueOf(0x7fffffffffffffff), random);
         }
 
@@ -994,7 +994,7 @@ namespace CalvoRia.OpenSsl.X509
         /// <returns>True if verification is successful, false otherwise (meaning the certificate is invalid or issuer public key is not correct). </returns>
         public bool Verify(string fileName)
         {
-            var publicKey = CalvoRia.OpenSsl.X509.PublicKey.Load(fileName);
+            var publicKey = CalvoRia.OpenSsl.PublicKey.Load(fileName);
             AsymmetricKeyParameter key = publicKey.ToBouncyCastleKey();
             return this.InternalVerify(key);
         }
@@ -1005,7 +1005,7 @@ namespace CalvoRia.OpenSsl.X509
         /// <returns>True if verification is successful, false otherwise (meaning the certificate is invalid or issuer public key is not correct). </returns>
         public bool Verify(Stream keyStream)
         {
-            var publicKey = CalvoRia.OpenSsl.X509.PublicKey.Load(keyStream);
+            var publicKey = CalvoRia.OpenSsl.PublicKey.Load(keyStream);
             AsymmetricKeyParameter key = publicKey.ToBouncyCastleKey();
             return this.InternalVerify(key);
         }
@@ -1463,7 +1463,7 @@ namespace CalvoRia.OpenSsl.X509
         /// A null key or a null DN leaves that part out of the authority key identifier; the serial
         /// is always included.
         /// </summary>
-        internal static void AddAuthorityKeyIdentifier(X509V3CertificateGenerator generator, LorveNex.BouncyCastle.Asn1.X509.X509Name issuerDN, AsymmetricKeyParameter issuerPublicKey, BigInteger issuerSerialNumber)
+        internal static void AddAuthorityKeyIdentifier(X509V3CertificateGenerator generator, Org.BouncyCastle.Asn1.X509.X509Name issuerDN, AsymmetricKeyParameter issuerPublicKey, BigInteger issuerSerialNumber)
         {
             AuthorityKeyIdentifier keyIdentifier = new AuthorityKeyIdentifier(
                 issuerPublicKey != null ? SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(issuerPublicKey) : null,
@@ -1631,7 +1631,7 @@ namespace CalvoRia.OpenSsl.X509
             var targetConstraints = new X509CertStoreSelector();
             targetConstraints.Certificate = cert.cert;
 
-            var trust = new HashSet();
+            var trust = new HashSet<TrustAnchor>();
             foreach (X509Certificate c in trustAnchors)
             {
                 trust.Add(new TrustAnchor(c, null));
@@ -1645,8 +1645,8 @@ namespace CalvoRia.OpenSsl.X509
 
             // The intermediate store must hold the target as well as the intermediates, because
             // the target selector is matched against the stores.
-            var intermediateStore = X509StoreFactory.Create(StringResolver.ya(-523456457), new X509CollectionStoreParameters(certificateChain));
-            pkixParams.AddStore(intermediateStore);
+            var intermediateStore = Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(certificateChain);
+            pkixParams.AddStoreCert(intermediateStore);
 
             var builder = new PkixCertPathBuilder();
 

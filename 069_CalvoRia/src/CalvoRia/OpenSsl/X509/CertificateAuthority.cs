@@ -3,13 +3,13 @@ using System;
 using System.Linq;
 using System.IO;
 using System.Security.Cryptography;
-using LorveNex.BouncyCastle.X509.Extension;
-using LorveNex.BouncyCastle.Asn1.X9;
-using LorveNex.BouncyCastle.Asn1.Pkcs;
-using LorveNex.BouncyCastle.Crypto.Operators;
-using LorveNex.BouncyCastle.Crypto.Parameters;
-using LorveNex.BouncyCastle.Math;
-using LorveNex.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.X509.Extension;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Asn1.X509;
 
 
 namespace CalvoRia.OpenSsl.X509
@@ -142,21 +142,20 @@ namespace CalvoRia.OpenSsl.X509
         /// Builds a one-entry revocation list that revokes serial crlsn as of now. Its next update
         /// is 100 seconds after this update, and its CRL number is always 1.
         /// </summary>
-        static LorveNex.BouncyCastle.X509.X509Crl CreateCrl(Certificate issuerCert, LorveNex.BouncyCastle.Crypto.AsymmetricKeyParameter issuerPrivKey, LorveNex.BouncyCastle.Math.BigInteger crlsn)
+        static Org.BouncyCastle.X509.X509Crl CreateCrl(Certificate issuerCert, Org.BouncyCastle.Crypto.AsymmetricKeyParameter issuerPrivKey, Org.BouncyCastle.Math.BigInteger crlsn)
         {
-            var crlGen = new LorveNex.BouncyCastle.X509.X509V2CrlGenerator();
+            var crlGen = new Org.BouncyCastle.X509.X509V2CrlGenerator();
             var now = System.DateTime.UtcNow;
-            crlGen.SetIssuerDN(LorveNex.BouncyCastle.X509.PrincipalUtilities.GetSubjectX509Principal(issuerCert.GetInnerCertificate()));
+            crlGen.SetIssuerDN(Org.BouncyCastle.X509.PrincipalUtilities.GetSubjectX509Principal(issuerCert.GetInnerCertificate()));
             crlGen.SetThisUpdate(now);
             crlGen.SetNextUpdate(now.AddSeconds(100)); //"Next CRL update time AFTER this one"
             // The signature is always SHA-256 with RSA, whatever the type of issuerPrivKey.
-            crlGen.SetSignatureAlgorithm("SHA256WithRSA");
             crlGen.AddCrlEntry(crlsn, now, CrlReason.PrivilegeWithdrawn);
             crlGen.AddExtension(X509Extensions.AuthorityKeyIdentifier,
                false, new AuthorityKeyIdentifierStructure(issuerCert.GetInnerCertificate()));
             crlGen.AddExtension(X509Extensions.CrlNumber,
-               false, new LorveNex.BouncyCastle.Asn1.X509.CrlNumber(LorveNex.BouncyCastle.Math.BigInteger.One));
-            return crlGen.Generate(issuerPrivKey);
+               false, new Org.BouncyCastle.Asn1.X509.CrlNumber(Org.BouncyCastle.Math.BigInteger.One));
+            return crlGen.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", issuerPrivKey));
         }
 
 
@@ -208,24 +207,24 @@ namespace CalvoRia.OpenSsl.X509
         /// </summary>
         public Certificate CreateCertificate(CertificateSigningRequest csr, AuthorityKeyIdentifier[] keyIdentifiers, AlternativeName[] subjectAlternativeNames, string hexSerialNumber, DateTime validTo, KeyUsages[] usages)
         {
-            LorveNex.BouncyCastle.X509.X509V3CertificateGenerator certBldr;
-            LorveNex.BouncyCastle.Asn1.X509.X509Name issuerDN;
-            LorveNex.BouncyCastle.Math.BigInteger authorityKeyIdentifierSerialNumber;
-            LorveNex.BouncyCastle.Crypto.ISignatureFactory signatureFactory;
+            Org.BouncyCastle.X509.X509V3CertificateGenerator certBldr;
+            Org.BouncyCastle.Asn1.X509.X509Name issuerDN;
+            Org.BouncyCastle.Math.BigInteger authorityKeyIdentifierSerialNumber;
+            Org.BouncyCastle.Crypto.ISignatureFactory signatureFactory;
 
 
-            LorveNex.BouncyCastle.Asn1.X509.X509Name subjectDN = csr.request.GetCertificationRequestInfo().Subject;
-            LorveNex.BouncyCastle.Crypto.AsymmetricKeyParameter pubKey = csr.request.GetPublicKey();
+            Org.BouncyCastle.Asn1.X509.X509Name subjectDN = csr.request.GetCertificationRequestInfo().Subject;
+            Org.BouncyCastle.Crypto.AsymmetricKeyParameter pubKey = csr.request.GetPublicKey();
 
             // The signature algorithm follows the CA key type: EC keys sign with ECDSA-SHA256 and
             // RSA CRT keys sign with SHA256-RSA. Any other key type throws before anything is
             // built.
-            if (this.CAPrivateKey.ToBouncyCastleKey() is LorveNex.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)
+            if (this.CAPrivateKey.ToBouncyCastleKey() is Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)
             {
                 signatureFactory = new Asn1SignatureFactory(
                          X9ObjectIdentifiers.ECDsaWithSha256.ToString(), this.CAPrivateKey.ToBouncyCastleKey());
             }
-            else if (this.CAPrivateKey.ToBouncyCastleKey() is LorveNex.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
+            else if (this.CAPrivateKey.ToBouncyCastleKey() is Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
             {
                 signatureFactory = new Asn1SignatureFactory(
                          PkcsObjectIdentifiers.Sha256WithRsaEncryption.ToString(), this.CAPrivateKey.ToBouncyCastleKey());
@@ -235,7 +234,7 @@ namespace CalvoRia.OpenSsl.X509
                 throw new System.ArgumentException("Unexpected private key type: " + this.CAPrivateKey.ToBouncyCastleKey());
             }
 
-            certBldr = new LorveNex.BouncyCastle.X509.X509V3CertificateGenerator();
+            certBldr = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
             issuerDN = this.CAProperties.ToBouncyCastle();
 
             certBldr.SetIssuerDN(issuerDN);
@@ -306,7 +305,7 @@ namespace CalvoRia.OpenSsl.X509
             // This must be called before Generate, because extensions added after signing would
             // not appear in the certificate.
             SetCaInfoExtension(certBldr);
-            LorveNex.BouncyCastle.X509.X509Certificate signedCert = certBldr.Generate(signatureFactory);
+            Org.BouncyCastle.X509.X509Certificate signedCert = certBldr.Generate(signatureFactory);
             return new Certificate(signedCert);
         }
 
@@ -481,22 +480,22 @@ namespace CalvoRia.OpenSsl.X509
         /// </summary>
         public Certificate CreateCertificate(CertificateSigningRequest csr, AlternativeName[] subjectAlternativeNames, string hexSerialNumber, DateTime validFrom, DateTime validTo, KeyUsages[] usages)
         {
-            LorveNex.BouncyCastle.X509.X509V3CertificateGenerator certGenerator;
+            Org.BouncyCastle.X509.X509V3CertificateGenerator certGenerator;
 
-            LorveNex.BouncyCastle.Crypto.AsymmetricKeyParameter pubKey;
-            LorveNex.BouncyCastle.Crypto.ISignatureFactory signatureFactory;
-            LorveNex.BouncyCastle.Asn1.X509.X509Name issuerDN;
+            Org.BouncyCastle.Crypto.AsymmetricKeyParameter pubKey;
+            Org.BouncyCastle.Crypto.ISignatureFactory signatureFactory;
+            Org.BouncyCastle.Asn1.X509.X509Name issuerDN;
 
 
-            LorveNex.BouncyCastle.Asn1.X509.X509Name subjectDN = csr.request.GetCertificationRequestInfo().Subject;
+            Org.BouncyCastle.Asn1.X509.X509Name subjectDN = csr.request.GetCertificationRequestInfo().Subject;
             pubKey = csr.request.GetPublicKey();
 
-            if (this.CAPrivateKey.ToBouncyCastleKey() is LorveNex.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)
+            if (this.CAPrivateKey.ToBouncyCastleKey() is Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)
             {
                 signatureFactory = new Asn1SignatureFactory(
                          X9ObjectIdentifiers.ECDsaWithSha256.ToString(), this.CAPrivateKey.ToBouncyCastleKey());
             }
-            else if (this.CAPrivateKey.ToBouncyCastleKey() is LorveNex.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
+            else if (this.CAPrivateKey.ToBouncyCastleKey() is Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)
             {
                 signatureFactory = new Asn1SignatureFactory(
                          PkcsObjectIdentifiers.Sha256WithRsaEncryption.ToString(), this.CAPrivateKey.ToBouncyCastleKey());
@@ -506,7 +505,7 @@ namespace CalvoRia.OpenSsl.X509
                 throw new System.ArgumentException("Unexpected private key type: " + this.CAPrivateKey.ToBouncyCastleKey());
             }
 
-            certGenerator = new LorveNex.BouncyCastle.X509.X509V3CertificateGenerator();
+            certGenerator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
             issuerDN = this.CAProperties.ToBouncyCastle();
 
             certGenerator.SetIssuerDN(issuerDN);
@@ -535,7 +534,7 @@ namespace CalvoRia.OpenSsl.X509
 
 
             SetCaInfoExtension(certGenerator);
-            LorveNex.BouncyCastle.X509.X509Certificate signedCert = certGenerator.Generate(signatureFactory);
+            Org.BouncyCastle.X509.X509Certificate signedCert = certGenerator.Generate(signatureFactory);
 
             return new Certificate(signedCert);
 
@@ -546,21 +545,21 @@ namespace CalvoRia.OpenSsl.X509
         /// Adds authority info access (CA issuers first, then OCSP), a CPS policy and a CRL
         /// distribution point. Each one is left out when its URL is null or empty.
         /// </summary>
-        private void SetCaInfoExtension(LorveNex.BouncyCastle.X509.X509V3CertificateGenerator certGenerator)
+        private void SetCaInfoExtension(Org.BouncyCastle.X509.X509V3CertificateGenerator certGenerator)
         {
 
-            List<LorveNex.BouncyCastle.Asn1.X509.AccessDescription> accessDescription = new List<LorveNex.BouncyCastle.Asn1.X509.AccessDescription>();
+            List<Org.BouncyCastle.Asn1.X509.AccessDescription> accessDescription = new List<Org.BouncyCastle.Asn1.X509.AccessDescription>();
 
             if (!string.IsNullOrEmpty(this.UrlOfCACertificate))
             {
-                accessDescription.Add(new LorveNex.BouncyCastle.Asn1.X509.AccessDescription(
-                    LorveNex.BouncyCastle.Asn1.X509.AccessDescription.IdADCAIssuers,
+                accessDescription.Add(new Org.BouncyCastle.Asn1.X509.AccessDescription(
+                    Org.BouncyCastle.Asn1.X509.AccessDescription.IdADCAIssuers,
                    new GeneralName(GeneralName.UniformResourceIdentifier, this.UrlOfCACertificate)));
             }
             if (!string.IsNullOrEmpty(this.UrlOfOcsp))
             {
-                accessDescription.Add(new LorveNex.BouncyCastle.Asn1.X509.AccessDescription(
-                    LorveNex.BouncyCastle.Asn1.X509.AccessDescription.IdADOcsp,
+                accessDescription.Add(new Org.BouncyCastle.Asn1.X509.AccessDescription(
+                    Org.BouncyCastle.Asn1.X509.AccessDescription.IdADOcsp,
                    new GeneralName(GeneralName.UniformResourceIdentifier, this.UrlOfOcsp)));
             }
 
@@ -568,14 +567,14 @@ namespace CalvoRia.OpenSsl.X509
             // written empty.
             if (accessDescription.Count > 0)
             {
-                certGenerator.AddExtension(X509Extensions.AuthorityInfoAccess, false, new LorveNex.BouncyCastle.Asn1.DerSequence(accessDescription.ToArray()));
+                certGenerator.AddExtension(X509Extensions.AuthorityInfoAccess, false, new Org.BouncyCastle.Asn1.DerSequence(accessDescription.ToArray()));
             }
 
             if (!string.IsNullOrEmpty(this.UrlOfCertificatePolicies))
             {
-                certGenerator.AddExtension(X509Extensions.CertificatePolicies, false, new LorveNex.BouncyCastle.Asn1.X509.CertificatePolicies(
-                    new PolicyInformation(PolicyQualifierID.IdQtCps, new LorveNex.BouncyCastle.Asn1.DerSequence(new LorveNex.BouncyCastle.Asn1.DerSequence(
-                        new LorveNex.BouncyCastle.Asn1.Asn1Encodable[] { PolicyQualifierID.IdQtCps, new LorveNex.BouncyCastle.Asn1.DerUtf8String(this.UrlOfCertificatePolicies) })))));
+                certGenerator.AddExtension(X509Extensions.CertificatePolicies, false, new Org.BouncyCastle.Asn1.X509.CertificatePolicies(
+                    new PolicyInformation(PolicyQualifierID.IdQtCps, new Org.BouncyCastle.Asn1.DerSequence(new Org.BouncyCastle.Asn1.DerSequence(
+                        new Org.BouncyCastle.Asn1.Asn1Encodable[] { PolicyQualifierID.IdQtCps, new Org.BouncyCastle.Asn1.DerUtf8String(this.UrlOfCertificatePolicies) })))));
             }
 
 

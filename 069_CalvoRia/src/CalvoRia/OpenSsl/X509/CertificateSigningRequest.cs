@@ -12,7 +12,7 @@ namespace CalvoRia.OpenSsl.X509
     /// </summary>
     public class CertificateSigningRequest
     {
-        internal LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest request;
+        internal Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest request;
         /// <summary>
         /// Used only by Load, which fills in every field itself.
         /// </summary>
@@ -31,11 +31,11 @@ namespace CalvoRia.OpenSsl.X509
         /// </summary>
         public CertificateSigningRequest(PublicKey publicKey, PrivateKey privateKey, X509Name certificateProperties)
         {
-            LorveNex.BouncyCastle.Asn1.X509.X509Name name = certificateProperties.ToBouncyCastle();
+            Org.BouncyCastle.Asn1.X509.X509Name name = certificateProperties.ToBouncyCastle();
 
             // The request is always signed with SHA-256 with RSA, so privateKey must be an RSA
             // key.
-            LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr = new LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest(LorveNex.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, name, publicKey.ToBouncyCastleKey(), null, privateKey.ToBouncyCastleKey());
+            Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.Sha256WithRsaEncryption.Id, name, publicKey.ToBouncyCastleKey(), null, privateKey.ToBouncyCastleKey());
 
             this.SetSubject(certificateProperties);
             this.SetSubjectPublicKey(publicKey);
@@ -109,29 +109,29 @@ namespace CalvoRia.OpenSsl.X509
                 content = reader.ReadToEnd();
             }
 
-            LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr = null;
+            Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest csr = null;
 
             // Read the CSR file as string. If it has '-----BEGIN CERTIFICATE REQUEST-----' we parse it with PemReader. Otherwise it is raw data
             if (content.Contains("-----BEGIN CERTIFICATE REQUEST-----"))
             {
-                Object obj = new LorveNex.BouncyCastle.OpenSsl.PemReader(new StringReader(content)).ReadObject();
+                Object obj = new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(content)).ReadObject();
 
-                if (obj is LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest)
+                if (obj is Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest)
                 {
-                    csr = obj as LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest;
+                    csr = obj as Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest;
                 }
                 else
                 {
                     // If the PEM text does not produce a request object, the raw bytes are parsed
                     // as DER instead.
                     OpenSslUtil.RewindStream(csrStream);
-                    csr = new LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest(csrStream);
+                    csr = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(csrStream);
                 }
             }
             else
             {
                 OpenSslUtil.RewindStream(csrStream);
-                csr = new LorveNex.BouncyCastle.Pkcs.Pkcs10CertificationRequest(csrStream);
+                csr = new Org.BouncyCastle.Pkcs.Pkcs10CertificationRequest(csrStream);
             }
 
             var props = (X509Name)Properties.FromX509Name(csr.GetCertificationRequestInfo().Subject);

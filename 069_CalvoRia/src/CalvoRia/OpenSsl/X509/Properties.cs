@@ -5,12 +5,12 @@ namespace CalvoRia.OpenSsl.X509
     using System.Collections.Generic;
     using System.Text;
 
-    using LorveNex.BouncyCastle.Asn1;
-    using LorveNex.BouncyCastle.Asn1.X509;
-    using LorveNex.BouncyCastle.Utilities;
-    using LorveNex.BouncyCastle.Utilities.Collections;
-    using LorveNex.BouncyCastle.Security.Certificates;
-    using LorveNex.BouncyCastle.Asn1.Nist;
+    using Org.BouncyCastle.Asn1;
+    using Org.BouncyCastle.Asn1.X509;
+    using Org.BouncyCastle.Utilities;
+    using Org.BouncyCastle.Utilities.Collections;
+    using Org.BouncyCastle.Security.Certificates;
+    using Org.BouncyCastle.Asn1.Nist;
 
     /// <summary>
     /// Holds the attributes of one subject or issuer name as plain strings, one per attribute type.
@@ -94,34 +94,34 @@ namespace CalvoRia.OpenSsl.X509
         /// more than once keeps only its first value. An attribute that is missing becomes
         /// string.Empty, never null. TelephoneNumber is never read here and stays null.
         /// </summary>
-        internal static Properties FromX509Name (X509Name x509Name)
+        internal static Properties FromX509Name (Org.BouncyCastle.Asn1.X509.X509Name x509Name)
         {
             return new Properties
             {
-                Country = getFirst (x509Name.GetValueList (X509Name.C)),
-                Organization = getFirst (x509Name.GetValueList (X509Name.O)),
-                OrganizationalUnit = getFirst (x509Name.GetValueList (X509Name.OU)),
-                Title = getFirst (x509Name.GetValueList (X509Name.T)),
-                CommonName = getFirst (x509Name.GetValueList (X509Name.CN)),
-                Street = getFirst (x509Name.GetValueList (X509Name.Street)),
-                SerialNumber = getFirst (x509Name.GetValueList (X509Name.SerialNumber)),
+                Country = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.C)),
+                Organization = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.O)),
+                OrganizationalUnit = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.OU)),
+                Title = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.T)),
+                CommonName = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.CN)),
+                Street = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.Street)),
+                SerialNumber = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.SerialNumber)),
 
-                Locality = getFirst (x509Name.GetValueList (X509Name.L)),
-                StateOrProvince = getFirst (x509Name.GetValueList (X509Name.ST)),
-                Name = getFirst (x509Name.GetValueList (X509Name.Name)),
-                Surname = getFirst (x509Name.GetValueList (X509Name.Surname)),
-                GivenName = getFirst (x509Name.GetValueList (X509Name.GivenName)),
-                Initials = getFirst (x509Name.GetValueList (X509Name.Initials)),
-                Generation = getFirst (x509Name.GetValueList (X509Name.Generation)),
-                PostalCode = getFirst (x509Name.GetValueList (X509Name.PostalCode)),
-                DateOfBirth = getFirst (x509Name.GetValueList (X509Name.DateOfBirth)),
-                PlaceOfBirth = getFirst (x509Name.GetValueList (X509Name.PlaceOfBirth)),
-                Gender = getFirst (x509Name.GetValueList (X509Name.Gender)),
+                Locality = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.L)),
+                StateOrProvince = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.ST)),
+                Name = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.Name)),
+                Surname = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.Surname)),
+                GivenName = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.GivenName)),
+                Initials = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.Initials)),
+                Generation = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.Generation)),
+                PostalCode = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.PostalCode)),
+                DateOfBirth = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.DateOfBirth)),
+                PlaceOfBirth = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.PlaceOfBirth)),
+                Gender = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.Gender)),
 
-                CountryOfCitizenship = getFirst (x509Name.GetValueList (X509Name.CountryOfCitizenship)),
-                CountryOfResidence = getFirst (x509Name.GetValueList (X509Name.CountryOfResidence)),
-                PostalAddress = getFirst (x509Name.GetValueList (X509Name.PostalAddress)),
-                EmailAddress = getFirst (x509Name.GetValueList (X509Name.EmailAddress))
+                CountryOfCitizenship = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.CountryOfCitizenship)),
+                CountryOfResidence = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.CountryOfResidence)),
+                PostalAddress = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.PostalAddress)),
+                EmailAddress = getFirst (x509Name.GetValueList (Org.BouncyCastle.Asn1.X509.X509Name.EmailAddress))
             };
         }
 
@@ -129,129 +129,129 @@ namespace CalvoRia.OpenSsl.X509
         /// Builds a Bouncy Castle name from the set attributes only. The result always uses this
         /// fixed order (C, O, OU, T, CN, ...), whatever order the attributes were set in.
         /// </summary>
-        internal X509Name ToX509Name ()
+        internal Org.BouncyCastle.Asn1.X509.X509Name ToX509Name ()
         {
             // The two lists run in parallel. Entry i of the OID list names entry i of the value
             // list, so every branch must add to both or to neither.
-            IList propertiesOrder = new List<DerObjectIdentifier> ();
-            IList attributes = new List<string> ();
+            IList<DerObjectIdentifier> propertiesOrder = new List<DerObjectIdentifier> ();
+            IList<string> attributes = new List<string> ();
 
             // Each branch uses IsNullOrEmpty, so an attribute read as string.Empty by FromX509Name
             // is left out again. An empty name round-trips to an empty name.
             if (!string.IsNullOrEmpty (this.Country))
             {
-                propertiesOrder.Add (X509Name.C);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.C);
                 attributes.Add (Country);
             }
             if (!string.IsNullOrEmpty (this.Organization))
             {
-                propertiesOrder.Add (X509Name.O);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.O);
                 attributes.Add (Organization);
             }
             if (!string.IsNullOrEmpty (this.OrganizationalUnit))
             {
-                propertiesOrder.Add (X509Name.OU);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.OU);
                 attributes.Add (OrganizationalUnit);
             }
             if (!string.IsNullOrEmpty (this.Title))
             {
-                propertiesOrder.Add (X509Name.T);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.T);
                 attributes.Add (Title);
             }
             if (!string.IsNullOrEmpty (this.CommonName))
             {
-                propertiesOrder.Add (X509Name.CN);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.CN);
                 attributes.Add (CommonName);
             }
             if (!string.IsNullOrEmpty (this.Street))
             {
-                propertiesOrder.Add (X509Name.Street);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.Street);
                 attributes.Add (Street);
             }
             if (!string.IsNullOrEmpty (this.SerialNumber))
             {
-                propertiesOrder.Add (X509Name.SerialNumber);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.SerialNumber);
                 attributes.Add (SerialNumber);
             }
             if (!string.IsNullOrEmpty (this.Locality))
             {
-                propertiesOrder.Add (X509Name.L);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.L);
                 attributes.Add (Locality);
             }
             if (!string.IsNullOrEmpty (this.StateOrProvince))
             {
-                propertiesOrder.Add (X509Name.ST);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.ST);
                 attributes.Add (StateOrProvince);
             }
             if (!string.IsNullOrEmpty (this.Name))
             {
-                propertiesOrder.Add (X509Name.Name);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.Name);
                 attributes.Add (Name);
             }
             if (!string.IsNullOrEmpty (this.Surname))
             {
-                propertiesOrder.Add (X509Name.Surname);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.Surname);
                 attributes.Add (Surname);
             }
             if (!string.IsNullOrEmpty (this.GivenName))
             {
-                propertiesOrder.Add (X509Name.GivenName);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.GivenName);
                 attributes.Add (GivenName);
             }
             if (!string.IsNullOrEmpty (this.Initials))
             {
-                propertiesOrder.Add (X509Name.Initials);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.Initials);
                 attributes.Add (Initials);
             }
             if (!string.IsNullOrEmpty (this.Generation))
             {
-                propertiesOrder.Add (X509Name.Generation);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.Generation);
                 attributes.Add (Generation);
             }
             if (!string.IsNullOrEmpty (this.PostalCode))
             {
-                propertiesOrder.Add (X509Name.PostalCode);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.PostalCode);
                 attributes.Add (PostalCode);
             }
             if (!string.IsNullOrEmpty (this.DateOfBirth))
             {
-                propertiesOrder.Add (X509Name.DateOfBirth);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.DateOfBirth);
                 attributes.Add (DateOfBirth);
             }
             if (!string.IsNullOrEmpty (this.PlaceOfBirth))
             {
-                propertiesOrder.Add (X509Name.PlaceOfBirth);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.PlaceOfBirth);
                 attributes.Add (PlaceOfBirth);
             }
             if (!string.IsNullOrEmpty (this.Gender))
             {
-                propertiesOrder.Add (X509Name.Gender);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.Gender);
                 attributes.Add (Gender);
             }
             if (!string.IsNullOrEmpty (this.CountryOfCitizenship))
             {
-                propertiesOrder.Add (X509Name.CountryOfCitizenship);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.CountryOfCitizenship);
                 attributes.Add (CountryOfCitizenship);
             }
             if (!string.IsNullOrEmpty (this.CountryOfResidence))
             {
-                propertiesOrder.Add (X509Name.CountryOfResidence);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.CountryOfResidence);
                 attributes.Add (CountryOfResidence);
             }
             if (!string.IsNullOrEmpty (this.PostalAddress))
             {
-                propertiesOrder.Add (X509Name.PostalAddress);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.PostalAddress);
                 attributes.Add (PostalAddress);
             }
             if (!string.IsNullOrEmpty (this.EmailAddress))
             {
-                propertiesOrder.Add (X509Name.EmailAddress);
+                propertiesOrder.Add (Org.BouncyCastle.Asn1.X509.X509Name.EmailAddress);
                 attributes.Add (EmailAddress);
             }
 
             // If no attribute is set, both lists are empty and the name has no components.
             // TelephoneNumber is never written.
-            return new X509Name (propertiesOrder, attributes);
+            return new Org.BouncyCastle.Asn1.X509.X509Name (propertiesOrder, attributes);
         }
 
         /// <summary>
@@ -268,91 +268,91 @@ namespace CalvoRia.OpenSsl.X509
             {
                 // The trailing comma after each pair is removed once at the end. This is why every
                 // branch may end with Append(',').
-                sb.Append(X509Name.C + "=").Append(this.Country).Append(',');
+                sb.Append(StringConstants.C + "=").Append(this.Country).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Organization)))
             {
-                sb.Append(X509Name.O + "=").Append(this.Organization).Append(',');
+                sb.Append(StringConstants.O + "=").Append(this.Organization).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.OrganizationalUnit)))
             {
-                sb.Append(X509Name.OU + "=").Append(this.OrganizationalUnit).Append(',');
+                sb.Append(StringConstants.OU + "=").Append(this.OrganizationalUnit).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Title)))
             {
-                sb.Append(X509Name.T + "=").Append(this.Title).Append(',');
+                sb.Append(StringConstants.T + "=").Append(this.Title).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.CommonName)))
             {
-                sb.Append(X509Name.CN + "=").Append(this.CommonName).Append(',');
+                sb.Append(StringConstants.CN + "=").Append(this.CommonName).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Street)))
             {
-                sb.Append(X509Name.Street + "=").Append(this.Street).Append(',');
+                sb.Append(StringConstants.Street + "=").Append(this.Street).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.SerialNumber)))
             {
-                sb.Append(X509Name.SerialNumber + "=").Append(this.SerialNumber).Append(',');
+                sb.Append(StringConstants.SerialNumber + "=").Append(this.SerialNumber).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Locality)))
             {
-                sb.Append(X509Name.L + "=").Append(this.Locality).Append(',');
+                sb.Append(StringConstants.L + "=").Append(this.Locality).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.StateOrProvince)))
             {
-                sb.Append(X509Name.ST + "=").Append(this.StateOrProvince).Append(',');
+                sb.Append(StringConstants.ST + "=").Append(this.StateOrProvince).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Name)))
             {
-                sb.Append(X509Name.Name + "=").Append(this.Name).Append(',');
+                sb.Append(StringConstants.Name + "=").Append(this.Name).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Surname)))
             {
-                sb.Append(X509Name.Surname + "=").Append(this.Surname).Append(',');
+                sb.Append(StringConstants.Surname + "=").Append(this.Surname).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.GivenName)))
             {
-                sb.Append(X509Name.GivenName + "=").Append(this.GivenName).Append(',');
+                sb.Append(StringConstants.GivenName + "=").Append(this.GivenName).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Initials)))
             {
-                sb.Append(X509Name.Initials + "=").Append(this.Initials).Append(',');
+                sb.Append(StringConstants.Initials + "=").Append(this.Initials).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Generation)))
             {
-                sb.Append(X509Name.Generation + "=").Append(this.Generation).Append(',');
+                sb.Append(StringConstants.Generation + "=").Append(this.Generation).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.PostalCode)))
             {
-                sb.Append(X509Name.PostalCode + "=").Append(this.PostalCode).Append(',');
+                sb.Append(StringConstants.PostalCode + "=").Append(this.PostalCode).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.DateOfBirth)))
             {
-                sb.Append(X509Name.DateOfBirth + "=").Append(this.DateOfBirth).Append(',');
+                sb.Append(StringConstants.DateOfBirth + "=").Append(this.DateOfBirth).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.PlaceOfBirth)))
             {
-                sb.Append(X509Name.PlaceOfBirth + "=").Append(this.PlaceOfBirth).Append(',');
+                sb.Append(StringConstants.PlaceOfBirth + "=").Append(this.PlaceOfBirth).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.Gender)))
             {
-                sb.Append(X509Name.Gender + "=").Append(this.Gender).Append(',');
+                sb.Append(StringConstants.Gender + "=").Append(this.Gender).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.CountryOfCitizenship)))
             {
-                sb.Append(X509Name.CountryOfCitizenship + "=").Append(this.CountryOfCitizenship).Append(',');
+                sb.Append(StringConstants.CountryOfCitizenship + "=").Append(this.CountryOfCitizenship).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.CountryOfResidence)))
             {
-                sb.Append(X509Name.CountryOfResidence + "=").Append(this.CountryOfResidence).Append(',');
+                sb.Append(StringConstants.CountryOfResidence + "=").Append(this.CountryOfResidence).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.PostalAddress)))
             {
-                sb.Append(X509Name.PostalAddress + "=").Append(this.PostalAddress).Append(',');
+                sb.Append(StringConstants.PostalAddress + "=").Append(this.PostalAddress).Append(',');
             }
             if (!(string.IsNullOrEmpty(this.EmailAddress)))
             {
-                sb.Append(X509Name.EmailAddress + "=").Append(this.EmailAddress).Append(',');
+                sb.Append(StringConstants.EmailAddress + "=").Append(this.EmailAddress).Append(',');
             }
             // The guard handles the case where nothing is set. That case returns an empty string,
             // and Remove would otherwise throw on length zero.
@@ -445,7 +445,7 @@ namespace CalvoRia.OpenSsl.X509
         /// Returns the first element of a value list, or string.Empty when the list is empty.
         /// Elements are cast to string, so a non-string element throws InvalidCastException.
         /// </summary>
-        private static string getFirst (IList collection)
+        private static string getFirst (IList<string> collection)
         {
             if (collection.Count > 0)
             {

@@ -2,10 +2,11 @@ namespace CalvoRia.OpenSsl.X509
 {
     using System;
 
-    using LorveNex.BouncyCastle.Security;
-    using LorveNex.BouncyCastle.Security.Certificates;
-    using LorveNex.BouncyCastle.Pkix;
+    using Org.BouncyCastle.Security;
+    using Org.BouncyCastle.Security.Certificates;
+    using Org.BouncyCastle.Pkix;
     using System.Security.Cryptography.X509Certificates;
+    using PublicKey = CalvoRia.OpenSsl.PublicKey;
 
     /// <summary>
     /// Bundles one certificate with its public key, optional private key and issuer chain.
@@ -34,7 +35,7 @@ namespace CalvoRia.OpenSsl.X509
                 this.Private = PrivateKey.Load (cert.PrivateKey);
             }
 
-            LorveNex.BouncyCastle.X509.X509Certificate bcCert = LorveNex.BouncyCastle.Security.DotNetUtilities.FromX509Certificate (cert);
+            Org.BouncyCastle.X509.X509Certificate bcCert = Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate (cert);
 
             this.Certificate = new Certificate (bcCert);
 
@@ -48,7 +49,7 @@ namespace CalvoRia.OpenSsl.X509
 
             while (enumerator.MoveNext ())
             {
-                Certificate chainElement = new Certificate (LorveNex.BouncyCastle.Security.DotNetUtilities.FromX509Certificate (enumerator.Current.Certificate));
+                Certificate chainElement = new Certificate (Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate (enumerator.Current.Certificate));
                 this.Certificate.AddCertificateChainItem (chainElement);
             }
         }

@@ -1,4 +1,4 @@
-using LorveNex.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -279,168 +279,168 @@ namespace CalvoRia.OpenSsl.X509
         }
 
         /// <summary>
-        /// Converts an object of class LorveNex.BouncyCastle.Asn1.X509.X509Name to CalvoRia.OpenSsl.X509.X509Name
+        /// Converts an object of class Org.BouncyCastle.Asn1.X509.X509Name to CalvoRia.OpenSsl.X509.X509Name
         /// </summary>
-        internal static X509Name FromBouncyCastle(LorveNex.BouncyCastle.Asn1.X509.X509Name bcSubject)
+        internal static X509Name FromBouncyCastle(Org.BouncyCastle.Asn1.X509.X509Name bcSubject)
         {
             // Each attribute takes only the first value that the BouncyCastle name holds for its
             // identifier. Attributes that are absent become String.Empty rather than null.
             X509Name name = new X509Name()
                 {
-                    CountryCode = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.C)),
-                    Organization = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.O)),
-                    OrganizationUnit = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.OU)),
-                    Title = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.T)),
-                    CommonName = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.CN)),
-                    Street = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.Street)),
-                    SerialNumber = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.SerialNumber)),
-                    Locality = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.L)),
-                    State = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.ST)),
-                    Name = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.Name)),
-                    Surname = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.Surname)),
-                    GivenName = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.GivenName)),
-                    Initials = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.Initials)),
-                    Generation = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.Generation)),
-                    PostalCode = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.PostalCode)),
-                    DateOfBirth = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.DateOfBirth)),
-                    PlaceOfBirth = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.PlaceOfBirth)),
-                    Gender = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.Gender)),
-                    CountryOfCitizenship = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.CountryOfCitizenship)),
-                    CountryOfResidence = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.CountryOfResidence)),
-                    PostalAddress = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.PostalAddress)),
-                    EmailAddress = getValue(bcSubject.GetValueList(LorveNex.BouncyCastle.Asn1.X509.X509Name.EmailAddress))
+                    CountryCode = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.C)),
+                    Organization = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.O)),
+                    OrganizationUnit = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.OU)),
+                    Title = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.T)),
+                    CommonName = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.CN)),
+                    Street = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Street)),
+                    SerialNumber = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.SerialNumber)),
+                    Locality = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.L)),
+                    State = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.ST)),
+                    Name = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Name)),
+                    Surname = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Surname)),
+                    GivenName = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.GivenName)),
+                    Initials = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Initials)),
+                    Generation = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Generation)),
+                    PostalCode = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.PostalCode)),
+                    DateOfBirth = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.DateOfBirth)),
+                    PlaceOfBirth = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.PlaceOfBirth)),
+                    Gender = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.Gender)),
+                    CountryOfCitizenship = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.CountryOfCitizenship)),
+                    CountryOfResidence = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.CountryOfResidence)),
+                    PostalAddress = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.PostalAddress)),
+                    EmailAddress = getValue(bcSubject.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.EmailAddress))
                 };
             return name;
         }
 
         /// <summary>
-        /// Converts an object of class CalvoRia.OpenSsl.X509.X509Name to LorveNex.BouncyCastle.Asn1.X509.X509Name
+        /// Converts an object of class CalvoRia.OpenSsl.X509.X509Name to Org.BouncyCastle.Asn1.X509.X509Name
         /// </summary>
 
-        internal LorveNex.BouncyCastle.Asn1.X509.X509Name ToBouncyCastle()
+        internal Org.BouncyCastle.Asn1.X509.X509Name ToBouncyCastle()
         {
             // Identifiers and values are kept in parallel lists. The value at each index belongs
             // to the identifier at the same index, so every Add to one list must be paired with an
             // Add to the other.
-            IList keys = new List<DerObjectIdentifier>();
-            IList values = new List<String>();
+            IList<DerObjectIdentifier> keys = new List<DerObjectIdentifier>();
+            IList<String> values = new List<String>();
             //add all non empty values
             if (!String.IsNullOrEmpty(CountryCode))
             {
                 // Attributes are added in a fixed order, starting with C, then O, OU, and so on.
                 // The encoded name follows this order, not the order of the text that was parsed.
                 // If every attribute is empty, an empty name is built.
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.C);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.C);
                 values.Add(CountryCode);
             }
             if (!String.IsNullOrEmpty(Organization))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.O);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.O);
                 values.Add(Organization);
             }
             if (!String.IsNullOrEmpty(OrganizationUnit))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.OU);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.OU);
                 values.Add(OrganizationUnit);
             }
             if (!String.IsNullOrEmpty(Title))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.T);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.T);
                 values.Add(Title);
             }
             if (!String.IsNullOrEmpty(CommonName))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.CN);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.CN);
                 values.Add(CommonName);
             }
             if (!String.IsNullOrEmpty(Street))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.Street);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.Street);
                 values.Add(Street);
             }
             if (!String.IsNullOrEmpty(SerialNumber))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.SerialNumber);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.SerialNumber);
                 values.Add(SerialNumber);
             }
             if (!String.IsNullOrEmpty(Locality))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.L);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.L);
                 values.Add(Locality);
             }
             if (!String.IsNullOrEmpty(State))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.ST);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.ST);
                 values.Add(State);
             }
             if (!String.IsNullOrEmpty(Name))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.Name);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.Name);
                 values.Add(Name);
             }
             if (!String.IsNullOrEmpty(Surname))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.Surname);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.Surname);
                 values.Add(Surname);
             }
             if (!String.IsNullOrEmpty(GivenName))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.GivenName);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.GivenName);
                 values.Add(GivenName);
             }
             if (!String.IsNullOrEmpty(Initials))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.Initials);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.Initials);
                 values.Add(Initials);
             }
             if (!String.IsNullOrEmpty(Generation))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.Generation);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.Generation);
                 values.Add(Generation);
             }
             if (!String.IsNullOrEmpty(PostalCode))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.PostalCode);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.PostalCode);
                 values.Add(PostalCode);
             }
             if (!String.IsNullOrEmpty(DateOfBirth))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.DateOfBirth);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.DateOfBirth);
                 values.Add(DateOfBirth);
             }
             if (!String.IsNullOrEmpty(PlaceOfBirth))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.PlaceOfBirth);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.PlaceOfBirth);
                 values.Add(PlaceOfBirth);
             }
             if (!String.IsNullOrEmpty(Gender))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.Gender);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.Gender);
                 values.Add(Gender);
             }
             if (!String.IsNullOrEmpty(CountryOfCitizenship))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.CountryOfCitizenship);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.CountryOfCitizenship);
                 values.Add(CountryOfCitizenship);
             }
             if (!String.IsNullOrEmpty(CountryOfResidence))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.CountryOfResidence);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.CountryOfResidence);
                 values.Add(CountryOfResidence);
             }
             if (!String.IsNullOrEmpty(PostalAddress))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.PostalAddress);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.PostalAddress);
                 values.Add(PostalAddress);
             }
             if (!String.IsNullOrEmpty(EmailAddress))
             {
-                keys.Add(LorveNex.BouncyCastle.Asn1.X509.X509Name.EmailAddress);
+                keys.Add(Org.BouncyCastle.Asn1.X509.X509Name.EmailAddress);
                 values.Add(EmailAddress);
             }
             // The two lists are expected to have the same length and to line up by position, as
             // described above.
-            return new LorveNex.BouncyCastle.Asn1.X509.X509Name(keys, values);
+            return new Org.BouncyCastle.Asn1.X509.X509Name(keys, values);
         }
 
         /// <summary>
@@ -613,7 +613,7 @@ namespace CalvoRia.OpenSsl.X509
         /// Returns the first entry of a BouncyCastle value list, cast to string, or String.Empty
         /// when the list has no entries. Any further values for the same identifier are ignored.
         /// </summary>
-        private static String getValue(IList valueList)
+        private static String getValue(IList<string> valueList)
         {
             if (valueList.Count > 0)
             {

@@ -1,0 +1,17 @@
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+
+namespace CalvoRia.BC
+{
+    /// <summary>
+    /// Subpacket generator that can also write the placeholder subpacket (tag 10), where the
+    /// additional decryption key (ADK) of a key is kept.
+    /// </summary>
+    internal class PgpSignatureSubpacketGeneratorExtended : PgpSignatureSubpacketGenerator
+    {
+        public void SetPlaceholder(bool isCritical, byte[] data)
+        {
+            AddCustomSubpacket((SignatureSubpacket)CalvoRia.UtilX.ReflectionUtilsA.CallConstructor(typeof(SignatureSubpacket), SignatureSubpacketTag.Placeholder, isCritical, false, data));
+        }
+    }
+}

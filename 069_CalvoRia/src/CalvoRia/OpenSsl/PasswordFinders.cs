@@ -1,0 +1,30 @@
+using Org.BouncyCastle.OpenSsl;
+
+namespace CalvoRia.OpenSsl
+{
+    /// <summary>
+    /// Gives the PEM reader the password of an encrypted private key (none when it is null).
+    /// </summary>
+    internal static class PasswordFinders
+    {
+        internal static IPasswordFinder Create(string password)
+        {
+            return new Finder(password);
+        }
+
+        private sealed class Finder : IPasswordFinder
+        {
+            private readonly string password;
+
+            internal Finder(string password)
+            {
+                this.password = password;
+            }
+
+            public char[] GetPassword()
+            {
+                return password == null ? null : password.ToCharArray();
+            }
+        }
+    }
+}

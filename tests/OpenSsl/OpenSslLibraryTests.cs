@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.Text;
+using CalvoRia.Base64;
+using CalvoRia.OpenSsl;
+using CalvoRia.OpenSsl.Dh;
+using CalvoRia.OpenSsl.EcDsa;
+using CalvoRia.OpenSsl.Rsa;
+using CalvoRia.OpenSsl.X509;
+using NCiphers.Ciphers;
+using NCiphers.Hashing;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Xunit;
+
+namespace Security.Tests.OpenSsl
+{
+    public class OpenSslLibraryTests
+    {
+        private static readonly RsaKeyPair CaKeys = RsaKeyPair.GenerateKeyPair(KeyLength.Length2048);
+        private static readonly RsaKeyPair UserKeys = RsaKeyPair.GenerateKeyPair(KeyLength.Length2048);
+
+        [Fact]
+        public void KeyPairsRoundTripThroughPem()
+        {
+            EcDsaKeyPair ec = EcDsaKeyPair.GenerateKeyPair(EcCurve.SecP384r1);
+            foreach (KeyPair pair in new KeyPair[] { UserKeys, ec })
+            {
+                PrivateKey priv = PrivateKey.Load(Encoding.ASCII.GetBytes(pair.Private.ToPemString()));
+                Assert.Equal(pair.Private.GetType(), priv.GetType());
+                Assert.Equal(pair.Private.GetEncoded(), priv.GetEncoded());
+                Assert.Equal(pair.Public.GetEncoded(), PublicKey.Load(Encoding.ASCII.GetBytes(pair.Public.ToPemString())).GetEncoded());
+                Assert.Equal(pair.Public.GetEncoded(), priv.GetPublicKey().GetEncoded());
+            }
+        }
+
+        [Fact]
+        public void CaSignsCsrAndOnlyTheUntamperedCertificateVerifies()
+        {
+            Certificate caCert = Certificate.CreateRootCACertificate(CaKeys.Public, CaKeys.Private, new X509Name { CommonName = "Test CA", CountryCode = "US" });
+            CertificateSigningRequest csr = new CertificateSigningRequest(UserKeys.Public, UserKeys.Private, new X509Name { CommonName = "John Doe", Organization = "Northwind" });
+            Certificate cert = new CertificateAuthority(caCert, CaKeys.Private).CreateCertificate(CertificateSigningRequest.Load(Encoding.ASCII.GetBytes(csr.ToString())), 1000, DateTime.UtcNow.AddYears(1));
+
+            Assert.Equal("John Doe", cert.Subject.CommonName);
+            Assert.Equal("Northwind", cert.Subject.Organization);
+            Assert.Equal("Test CA", cert.Issuer.CommonName);
+            Assert.True(cert.Verify(caCert));
+            Assert.False(cert.Verify(Certificate.CreateRootCACertificate(UserKeys.Public, UserKeys.Private, new X509Name { CommonName = "Test CA" })));
+
+            byte[] der = cert.GetEncoded();
+            der[der.Length - 10] ^= 1;
+            string pem = "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(der, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n";
+            Assert.False(Certificate.Load(Encoding.ASCII.GetBytes(pem)).Verify(caCert));
+        }
+
+        [Fact]
+        public void Pkcs12StoreKeepsKeyAndCertificateAndNeedsItsPassword()
+        {
+            Certificate cert = Certificate.CreateSelfSignedCertificate(UserKeys.Public, UserKeys.Private, new X509Name { CommonName = "Stored" });
+            PfxStore store = new PfxStore();
+            store.AddCertificate("me", cert);
+            store.AddKey("me", UserKeys.Private);
+            MemoryStream saved = new MemoryStream();
+            store.Save(saved, "secret");
+
+            PfxStore read = PfxStore.Load(saved.ToArray(), "secret");
+            Assert.True(read.IsKeyPair("me"));
+            Assert.Equal(UserKeys.Private.GetEncoded(), read.GetPrivateKey("me").GetEncoded());
+            Assert.Equal("Stored", read.GetCertificate("me").Subject.CommonName);
+            Assert.ThrowsAny<Exception>(() => PfxStore.Load(saved.ToArray(), "wrong"));
+        }
+
+        [Fact]
+        public void DigestAndCrc32GiveTheStandardValues()
+        {
+            Assert.Equal("BA-78-16-BF-8F-01-CF-EA-41-41-40-DE-5D-AE-22-23-B0-03-61-A3-96-17-7A-9C-B4-10-FF-61-F2-00-15-AD",
+                BitConverter.ToString(OpenSslDigest.Digest(HashAlgorithm.Sha256, "abc")));
+            Assert.Equal("cbf43926", HashTools.CRC32Hex("123456789").ToLowerInvariant());
+        }
+
+        [Fact]
+        public void DhSharedSecretIsTheSameFromBothSides()
+        {
+            DHKeyPairGenerator generator = new DHKeyPairGenerator();
+            generator.Init(new DHKeyGenerationParameters(new SecureRandom(), DHStandardGroups.rfc3526_2048));
+            var a = generator.GenerateKeyPair();
+            var b = generator.GenerateKeyPair();
+            OpenSslDh dh = new OpenSslDh();
+
+            byte[] s1 = dh.ComputeSharedSecret(PublicKey.Load(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(b.Public).GetDerEncoded()), PrivateKey.Load(PrivateKeyInfoFactory.CreatePrivateKeyInfo(a.Private).GetDerEncoded()));
+            byte[] s2 = dh.ComputeSharedSecret(PublicKey.Load(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(a.Public).GetDerEncoded()), PrivateKey.Load(PrivateKeyInfoFactory.CreatePrivateKeyInfo(b.Private).GetDerEncoded()));
+            Assert.Equal(s1, s2);
+        }
+
+        [Fact]
+        public void AesCipherMatchesTheFrameworkAndRoundTrips()
+        {
+            byte[] key = new byte[32], iv = new byte[16], data = Encoding.UTF8.GetBytes("seventeen bytes!!");
+            new Random(1).NextBytes(key);
+            AES aes = new AES(CipherBlockMode.CBC, 32);
+            byte[] encrypted = aes.EncryptBytes(data, key, iv);
+
+            using (var framework = System.Security.Cryptography.Aes.Create())
+            {
+                Assert.Equal(framework.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length), encrypted);
+            }
+            Assert.Equal(data, aes.DecryptBytes(encrypted, key, iv));
+        }
+
+        [Fact]
+        public void Base64StreamsAndTextAgree()
+        {
+            byte[] data = new byte[100];
+            new Random(2).NextBytes(data);
+            string text = Base64Util.Encode(data, true);
+            Assert.Equal(Convert.ToBase64String(data), text.Replace("\n", ""));
+            Assert.All(text.TrimEnd('\n').Split('\n'), line => Assert.True(line.Length <= 64));
+            Assert.Equal(data, Base64Util.Decode(text));
+
+            MemoryStream decoded = new MemoryStream();
+            new Base64InputStream(new MemoryStream(Encoding.ASCII.GetBytes(text))).CopyTo(decoded);
+            Assert.Equal(data, decoded.ToArray());
+            Assert.True(Base64Util.IsPossiblyBase64(text));
+            Assert.False(Base64Util.IsPossiblyBase64("-----BEGIN PUBLIC KEY-----"));
+        }
+
+        [Fact]
+        public void LicenceCheckedClassesRefuse()
+        {
+            Assert.Throws<OpenSslException>(() => new OpenSslRsa());
+            Assert.Throws<OpenSslException>(() => new OpenSslCipher());
+        }
+    }
+}
