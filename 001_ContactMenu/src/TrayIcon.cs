@@ -25,6 +25,12 @@ namespace Contact_Menu
     {
         #region variables
         public static NotifyIcon contactMenuIcon = new NotifyIcon();
+        /// <summary>
+        /// The thread that created the icon. Under Mono the icon and the menus work only from
+        /// there, so RefreshMenu and HideMenu, called from timer and watcher threads, run there.
+        /// </summary>
+        static readonly Thread iconThread = Thread.CurrentThread;
+        static readonly WindowsFormsSynchronizationContext iconContext = new WindowsFormsSynchronizationContext();
         public static ContextMenuStrip RegularMenuStrip;
         public static ContextMenuStrip RunMenuStrip;
         /// <summary>
@@ -105,7 +111,10 @@ namespace Contact_Menu
         {
             // Invokes NotifyIcon's non-public ShowContextMenu so that a left click opens the menu
             // too. By default only a right click does.
-            typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(contactMenuIcon, null);
+            // Mono's NotifyIcon has no ShowContextMenu: there the strip is shown at the cursor.
+            var showContextMenu = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (showContextMenu != null) showContextMenu.Invoke(contactMenuIcon, null);
+            else contactMenuIcon.ContextMenuStrip.Show(Control.MousePosition);
         }
 
         static void StartTrayIcon()
@@ -132,6 +141,7 @@ namespace Contact_Menu
         /// </summary>
         public static void RefreshMenu()
         {
+            if (Thread.CurrentThread != iconThread) { iconContext.Send(s => RefreshMenu(), null); return; }
             UpdateStatus();
             ShutdownIfNotEnabled();
             RegularMenuStrip = CreateMenu();
@@ -170,6 +180,7 @@ namespace Contact_Menu
         /// </summary>
         public static void HideMenu()
         {
+            if (Thread.CurrentThread != iconThread) { iconContext.Send(s => HideMenu(), null); return; }
             try
             {
                 contactMenuIcon.Visible = false;
@@ -547,7 +558,7 @@ namespace Contact_Menu
                 {
                     // HttpUtility.UrlEncode emits lowercase hex. Turning "%25" and "%2f" back
                     // keeps existing percent-escapes and path separators as they were.
-                    combiner.Append(HttpUtility.UrlEncode(uri.PathAndQuery.Substring(1, uri.PathAndQuery.Length - 1)).Replace("%25", "%").Replace("%2f", "/"));
+                    combiner.Append(HttpUtility.UrlEncode(uri.PathAndQuery).Replace("%25", "%").Replace("%2f", "/"));
                 }
             }
             return combiner.ToString();

@@ -114,7 +114,7 @@ namespace CalvoRia {
 				// FileMode.Create truncates an existing output file. This happens before signing
 				// starts, so a failed signature can leave the output empty or partly written.
 				outputFile = new FileStream(outputFileName, FileMode.Create);
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 				// A negative tag is treated as "no known hash", and the method falls back to
 				// SHA-256. The string overloads pass the parsed tag on unchecked.
 				if ((int)hashAlg < 0)
@@ -123,7 +123,7 @@ namespace CalvoRia {
 				ClearSignedHelper csh = new ClearSignedHelper();
 				// This reads the signing key from the stream built for privateKeyUserId. It is
 				// still read before any signing output is written.
-				PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyCollection);
+				PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyCollection, privateKeyPassword);
 				csh.sign(input, secretKey, privateKeyPassword, hashAlg, outputFile);
 
 			} finally {
@@ -158,14 +158,14 @@ namespace CalvoRia {
 				privateKeyCollection = createPrivateRingStream(keyStore, privateKeyId);
 
 				outputFile = new FileStream(outputFileName, FileMode.Create);
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
 				// A negative tag from ParseHashAlgorithm falls back to SHA-256, the same rule as
 				// the user-id overload.
 				if ((int)hashAlg < 0)
 					hashAlg = HashAlgorithmTag.Sha256;
 
 				ClearSignedHelper csh = new ClearSignedHelper();
-				PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyCollection);
+				PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyCollection, privateKeyPassword);
 
 				csh.sign(input, secretKey, privateKeyPassword, hashAlg, outputFile);
 
@@ -205,10 +205,10 @@ namespace CalvoRia {
 			try {
 				secretKeyOut = new FileStream(privateKeyFileName, FileMode.Open);
 
-				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut);
+				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
 				// Unlike the file overloads, there is no fallback for a negative tag, so whatever
 				// the parser returns goes straight to the signer.
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.sign(stringToSign, pgpSecKey, privateKeyPassword, hashAlg);
@@ -236,8 +236,8 @@ namespace CalvoRia {
 			try {
 				secretKeyOut = createPrivateRingStream(keyStore, privateKeyUserId);
 
-				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut);
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.sign(stringToSign, pgpSecKey, privateKeyPassword, hashAlg);
@@ -265,8 +265,8 @@ namespace CalvoRia {
 			try {
 				secretKeyOut = createPrivateRingStream(keyStore, privateKeyId);
 
-				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut);
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.sign(stringToSign, pgpSecKey, privateKeyPassword, hashAlg);
@@ -296,8 +296,8 @@ namespace CalvoRia {
 				// The file-name V3 overload below uses FileMode.Open instead.
 				secretKeyOut = privateKeyFile.OpenRead();
 
-				PgpSecretKey pgpSecKey = ReadSigningSecretKey( secretKeyOut );
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm( ( (object)hashingAlgorithm ).ToString() );
+				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm( ( (object)hashingAlgorithm ).ToString() );
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				// This uses signV3 rather than sign. It otherwise follows the same steps as
@@ -342,8 +342,8 @@ namespace CalvoRia {
 			try {
 				secretKeyOut = new FileStream( privateKeyFileName, FileMode.Open );
 
-				PgpSecretKey pgpSecKey = ReadSigningSecretKey( secretKeyOut );
-				HashAlgorithmTag hashAlg = CalvoRia.Pgp.PGPLib.ParseHashAlgorithm( (  (object)hashingAlgorithm ).ToString() );
+				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm( (  (object)hashingAlgorithm ).ToString() );
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.signV3( stringToSign, pgpSecKey, privateKeyPassword, hashAlg );

@@ -8,8 +8,6 @@ using System.Security;
 
 
 
-using CalvoRia.Pgp.PowerShell.Base;
-using CalvoRia.Pgp.PowerShell.Exceptions;
 using CalvoRia.Pgp;
 using CalvoRia.Pgp.PowerShell;
 using System.Security.Cryptography.X509Certificates;

@@ -6,7 +6,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Management.Automation;
 
-using CalvoRia.Pgp.PowerShell.Base;
 using CalvoRia.Pgp;
 
 

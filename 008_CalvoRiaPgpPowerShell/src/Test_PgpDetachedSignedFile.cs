@@ -6,8 +6,6 @@ using System.Management.Automation;
 using System.Security.Cryptography;
 
 
-using CalvoRia.Pgp.PowerShell.Base;
-using CalvoRia.Pgp.PowerShell.Exceptions;
 using CalvoRia.Pgp;
 using CalvoRia.Pgp.PowerShell;
 using System.Security.Cryptography.X509Certificates;

@@ -3,11 +3,11 @@ using Org.BouncyCastle.Bcpg;
 
 internal sealed class RevocationKeySubpacket : SignatureSubpacket
 {
-    public RevocationKeySubpacket(bool hasCriticalFlag, byte[] data) : base(SignatureSubpacketTag.RevocationKey, hasCriticalFlag, data)
+    public RevocationKeySubpacket(bool hasCriticalFlag, byte[] data) : base(SignatureSubpacketTag.RevocationKey, hasCriticalFlag, false, data)
     {
     }
 
-    public RevocationKeySubpacket(bool hasCriticalFlag, byte signatureClass, byte keyAlgorithm, byte[] fingerprint) : base(SignatureSubpacketTag.RevocationKey, hasCriticalFlag, BuildData(signatureClass, keyAlgorithm, fingerprint))
+    public RevocationKeySubpacket(bool hasCriticalFlag, byte signatureClass, byte keyAlgorithm, byte[] fingerprint) : base(SignatureSubpacketTag.RevocationKey, hasCriticalFlag, false, BuildData(signatureClass, keyAlgorithm, fingerprint))
     {
     }
 

@@ -4,11 +4,11 @@ using Org.BouncyCastle.Utilities;
 
 internal sealed class RevocationReasonSubpacket : SignatureSubpacket
 {
-    public RevocationReasonSubpacket(bool critical, byte reason, string description) : base(SignatureSubpacketTag.RevocationReason, critical, BuildData(reason, description))
+    public RevocationReasonSubpacket(bool critical, byte reason, string description) : base(SignatureSubpacketTag.RevocationReason, critical, false, BuildData(reason, description))
     {
     }
 
-    public RevocationReasonSubpacket(bool hasCriticalFlag, byte[] data) : base(SignatureSubpacketTag.RevocationReason, hasCriticalFlag, data)
+    public RevocationReasonSubpacket(bool hasCriticalFlag, byte[] data) : base(SignatureSubpacketTag.RevocationReason, hasCriticalFlag, false, data)
     {
     }
 

@@ -66,7 +66,7 @@ namespace PluginHelper
             {
                 try {
                     Process process = new Process();
-                    process.StartInfo.WorkingDirectory = Settings.WorkingDirectory + "\\";
+                    process.StartInfo.WorkingDirectory = Settings.WorkingDirectory;
                     // Doubled backslashes in PATH are collapsed to single ones for the child
                     // process only.
                     process.StartInfo.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH").Replace(@"\\", @"\");

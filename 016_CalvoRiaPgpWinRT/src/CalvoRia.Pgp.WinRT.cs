@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
@@ -21,7 +22,7 @@ namespace CalvoRia.Pgp.WinRT
     [Windows.Foundation.Metadata.Version(17760265u)]
     [Windows.Foundation.Metadata.Activatable(17760265u)]
     [Windows.Foundation.Metadata.Static(typeof(CalvoRia.Pgp.WinRT.IKeyStoreRTStatic), 17760265u)]
-    internal sealed class KeyStoreRT2 : CalvoRia.Pgp.WinRT.IKeyStoreRTClass
+    public sealed class KeyStoreRT2 : CalvoRia.Pgp.WinRT.IKeyStoreRTClass
     {
         /// <summary>
         /// Null unless the instance came from OpenFileAsync. Save reads it only when inMemory is
@@ -209,6 +210,18 @@ namespace CalvoRia.Pgp.WinRT
             get
             {
                 return this.store;
+            }
+        }
+
+        /// <summary>
+        /// The store's public key rings followed by its secret key rings, for the library calls
+        /// that read keys from a stream.
+        /// </summary>
+        internal byte[] Buffer
+        {
+            get
+            {
+                return this.store.GetPublicKeysData().Concat(this.store.GetSecretKeysData()).ToArray();
             }
         }
 
@@ -570,9 +583,9 @@ namespace CalvoRia.Pgp.WinRT
                     // same length and order. The order the caller gives is the order handed to the
                     // store. An empty array gives an empty list, and a null array throws inside
                     // the task, which fails the operation.
-                    CompressionAlgorithm[] comp = new CompressionAlgorithm[compressionTypes.Length];
+                    CalvoRia.Pgp.CompressionAlgorithm[] comp = new CalvoRia.Pgp.CompressionAlgorithm[compressionTypes.Length];
                     CalvoRia.Pgp.HashAlgorithm[] hash = new CalvoRia.Pgp.HashAlgorithm[hashingAlgorithmTypes.Length];
-                    CypherAlgorithm[] cipher = new CypherAlgorithm[cipherTypes.Length];
+                    CalvoRia.Pgp.CypherAlgorithm[] cipher = new CalvoRia.Pgp.CypherAlgorithm[cipherTypes.Length];
                     for (int i = 0; i < compressionTypes.Length; i++)
                     {
                         // The PgpLibrary converters map the Windows Runtime enums to library
@@ -887,9 +900,9 @@ namespace CalvoRia.Pgp.WinRT
                     // generated or saved.
                     if (cancelationToken.IsCancellationRequested) return null;
 
-                    CompressionAlgorithm[] comp = new CompressionAlgorithm[compressionTypes.Length];
+                    CalvoRia.Pgp.CompressionAlgorithm[] comp = new CalvoRia.Pgp.CompressionAlgorithm[compressionTypes.Length];
                     CalvoRia.Pgp.HashAlgorithm[] hash = new CalvoRia.Pgp.HashAlgorithm[hashingAlgorithmTypes.Length];
-                    CypherAlgorithm[] cipher = new CypherAlgorithm[cipherTypes.Length];
+                    CalvoRia.Pgp.CypherAlgorithm[] cipher = new CalvoRia.Pgp.CypherAlgorithm[cipherTypes.Length];
                     for (int i = 0; i < compressionTypes.Length; i++)
                     {
                         comp[i] = PgpLibrary.convertCompression(compressionTypes[i]);
@@ -1075,7 +1088,7 @@ namespace CalvoRia.Pgp.WinRT
                 else
                 {
                     // Mapping to store levels: Unknown stays Unknown, Marginal stays Marginal, and
-                    // Trusted becomes CompletelyTrusted.
+                    // Trusted stays Trusted.
                     if (trustValue.Equals(OwnerTrustLevel.Marginal))
                     {
                         trustResult = CalvoRia.Pgp.TrustLevel.Marginal;
@@ -1084,7 +1097,7 @@ namespace CalvoRia.Pgp.WinRT
                     {
                         if (trustValue.Equals(OwnerTrustLevel.Trusted))
                         {
-                            trustResult = CalvoRia.Pgp.TrustLevel.CompletelyTrusted;
+                            trustResult = CalvoRia.Pgp.TrustLevel.Trusted;
                         }
                         else
                         {
@@ -1110,7 +1123,7 @@ namespace CalvoRia.Pgp.WinRT
         /// </returns>
         public CalvoRia.Pgp.WinRT.OwnerTrustLevel GetTrust(string userId)
         {
-            // Reverse of the mapping in SetTrust: CompletelyTrusted is reported as Trusted.
+            // Reverse of the mapping in SetTrust.
             CalvoRia.Pgp.TrustLevel t = this.store.GetTrust(userId);
             if (t.Equals(CalvoRia.Pgp.TrustLevel.Unknown))
             {
@@ -1127,7 +1140,7 @@ namespace CalvoRia.Pgp.WinRT
                 return OwnerTrustLevel.Marginal;
             }
 
-            if (t.Equals(CalvoRia.Pgp.TrustLevel.CompletelyTrusted))
+            if (t.Equals(CalvoRia.Pgp.TrustLevel.Trusted))
             {
                 return OwnerTrustLevel.Trusted;
             }
@@ -1167,7 +1180,7 @@ namespace CalvoRia.Pgp.WinRT
                 return OwnerTrustLevel.Marginal;
             }
 
-            if (t.Equals(CalvoRia.Pgp.TrustLevel.CompletelyTrusted))
+            if (t.Equals(CalvoRia.Pgp.TrustLevel.Trusted))
             {
                 return OwnerTrustLevel.Trusted;
             }
@@ -1250,32 +1263,32 @@ namespace CalvoRia.Pgp.WinRT
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.Md5;
                     }
 
-                case CalvoRia.Pgp.HashAlgorithm.RipeMD160:
+                case CalvoRia.Pgp.HashAlgorithm.RIPEMD160:
                     {
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.RipeMD160;
                     }
 
-                case CalvoRia.Pgp.HashAlgorithm.Sha1:
+                case CalvoRia.Pgp.HashAlgorithm.SHA1:
                     {
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.Sha1;
                     }
 
-                case CalvoRia.Pgp.HashAlgorithm.Sha224:
+                case CalvoRia.Pgp.HashAlgorithm.SHA224:
                     {
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.Sha224;
                     }
 
-                case CalvoRia.Pgp.HashAlgorithm.Sha256:
+                case CalvoRia.Pgp.HashAlgorithm.SHA256:
                     {
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.Sha256;
                     }
 
-                case CalvoRia.Pgp.HashAlgorithm.Sha384:
+                case CalvoRia.Pgp.HashAlgorithm.SHA384:
                     {
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.Sha384;
                     }
 
-                case CalvoRia.Pgp.HashAlgorithm.Sha512:
+                case CalvoRia.Pgp.HashAlgorithm.SHA512:
                     {
                         return CalvoRia.Pgp.WinRT.InternalHashAlgorithm.Sha512;
                     }
@@ -1296,22 +1309,22 @@ namespace CalvoRia.Pgp.WinRT
         {
             switch (comp)
             {
-                case CalvoRia.Pgp.CompressionAlgorithm.Zip:
+                case CalvoRia.Pgp.CompressionAlgorithm.ZIP:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCompressionAlgorithm.Zip;
                     }
 
-                case CalvoRia.Pgp.CompressionAlgorithm.Zlib:
+                case CalvoRia.Pgp.CompressionAlgorithm.ZLIB:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCompressionAlgorithm.Zlib;
                     }
 
-                case CalvoRia.Pgp.CompressionAlgorithm.Bzip2:
+                case CalvoRia.Pgp.CompressionAlgorithm.BZIP2:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCompressionAlgorithm.Bzip2;
                     }
 
-                case CalvoRia.Pgp.CompressionAlgorithm.Uncompressed:
+                case CalvoRia.Pgp.CompressionAlgorithm.UNCOMPRESSED:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCompressionAlgorithm.Uncompressed;
                     }
@@ -1331,52 +1344,52 @@ namespace CalvoRia.Pgp.WinRT
         {
             switch (comp)
             {
-                case CalvoRia.Pgp.CypherAlgorithm.Aes128:
+                case CalvoRia.Pgp.CypherAlgorithm.AES_128:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Aes128;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Aes192:
+                case CalvoRia.Pgp.CypherAlgorithm.AES_192:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Aes192;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Aes256:
+                case CalvoRia.Pgp.CypherAlgorithm.AES_256:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Aes256;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Blowfish:
+                case CalvoRia.Pgp.CypherAlgorithm.BLOWFISH:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Blowfish;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Cast5:
+                case CalvoRia.Pgp.CypherAlgorithm.CAST5:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Cast5;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Des:
+                case CalvoRia.Pgp.CypherAlgorithm.DES:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Des;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Idea:
+                case CalvoRia.Pgp.CypherAlgorithm.IDEA:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Idea;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Safer:
+                case CalvoRia.Pgp.CypherAlgorithm.SAFER:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Safer;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.TripleDes:
+                case CalvoRia.Pgp.CypherAlgorithm.TRIPLE_DES:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.TripleDes;
                     }
 
-                case CalvoRia.Pgp.CypherAlgorithm.Twofish:
+                case CalvoRia.Pgp.CypherAlgorithm.TWOFISH:
                     {
                         return CalvoRia.Pgp.WinRT.InternalCypherAlgorithm.Twofish;
                     }

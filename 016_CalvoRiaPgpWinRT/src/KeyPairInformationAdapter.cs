@@ -8,7 +8,7 @@ namespace CalvoRia.Pgp.WinRT
     /// <summary>
     /// A WinRT wrapper that contains the key pair information.
     /// </summary>
-    internal sealed class KeyPairInformationAdapter : IKeyPairInformationRTClass
+    public sealed class KeyPairInformationAdapter : IKeyPairInformationRTClass
     {
         /// <summary>
         /// The key info that is the real holder of the information. 
@@ -326,9 +326,9 @@ namespace CalvoRia.Pgp.WinRT
         /// <returns>true if it will be expired, false otherwise</returns>
         public bool IsExpiredOnDate(System.DateTimeOffset date)
         {
-            // The date is passed through as given, offset included, with no conversion to local or
-            // universal time here.
-            return this.key.IsExpiredOnDate(date);
+            // The clock time is passed through as given, with no conversion to local or universal
+            // time here.
+            return this.key.IsExpiredOnDate(date.DateTime);
         }
 
         /// <summary>

@@ -3,11 +3,7 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using CalvoRia.Pgp;
 using Windows.Storage;
 using Windows.Foundation;
-using Windows.System.Threading;
-using Windows.Security.Cryptography;
-using Windows.Security.Cryptography.Core;
 using Windows.Storage.Streams;
-using Buffer = Windows.Storage.Streams.Buffer;
 using CalvoRia.Pgp.WinRT;
 
 #region IWinRTclass help classes
@@ -66,7 +62,7 @@ namespace CalvoRia.Pgp.WinRT
       Utf8
     }
 
-    internal enum InternalCompressionAlgorithm
+    public enum InternalCompressionAlgorithm
     {
       Zlib = 0,
       Zip = 1,
@@ -74,14 +70,14 @@ namespace CalvoRia.Pgp.WinRT
       Uncompressed = 3
     }
 
-    internal enum InternalContentDataType
+    public enum InternalContentDataType
     {
       Binary = 0,
       Text = 1,
       Utf8 = 2
     }
 
-    internal enum InternalCypherAlgorithm
+    public enum InternalCypherAlgorithm
     {
         TripleDes = 0,
         Cast5 = 1,
@@ -95,14 +91,14 @@ namespace CalvoRia.Pgp.WinRT
         Idea = 9
     }
 
-    internal enum EllipticCurve
+    public enum EllipticCurve
     {
       P256 = 0,
       P384 = 1,
       P521 = 2
     }
 
-    internal enum InternalHashAlgorithm
+    public enum InternalHashAlgorithm
     {
         Sha1 = 0,
         Sha224 = 4,
@@ -114,7 +110,7 @@ namespace CalvoRia.Pgp.WinRT
         RipeMD160 = 6
     }
 
-    internal enum InternalKeyAlgorithm
+    public enum InternalKeyAlgorithm
     {
       Rsa = 0,
       ElGamal = 1,
@@ -142,7 +138,7 @@ namespace CalvoRia.Pgp.WinRT
     /// <summary>
     /// Unknown and None share 0, so a 0 value names both; the others rise with trust up to 255.
     /// </summary>
-    internal enum OwnerTrustLevel
+    public enum OwnerTrustLevel
     {
         Unknown = 0,
         None = 0,

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace CalvoRia.Pgp.WinRT
 {
-    internal sealed partial class PgpLibrary: IPGPLibRTClass
+    public sealed partial class PgpLibrary: IPGPLibRTClass
     {
 
         public Task DetachedSignFileAsync(

@@ -13,7 +13,7 @@ namespace CalvoRia.Pgp.WinRT
     /// <summary>
     /// PGPLib API for Windows Store/RT applications.
     /// </summary>
-    internal sealed partial class PgpLibrary : IPGPLibRTClass
+    public sealed partial class PgpLibrary : IPGPLibRTClass
     {
         #region Signing
 
@@ -67,7 +67,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // The input file's name is passed as the internal file name recorded in the signed
                 // output, so the name survives verification or extraction on the other side.
-                pgp.SignStream(dataStream.AsStreamForRead(), dataFile.Name, privateKeyStream.AsStreamForRead(), userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor);
+                pgp.SignStream(dataStream.AsStreamForRead(), dataFile.Name, keyStore.Storage, userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor);
                 
                 dataStream.Dispose();
                 privateKeyStream.Dispose();
@@ -118,7 +118,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // The caller's streams are wrapped but not disposed here. The caller keeps
                 // ownership of dataStream and outputStream and must flush and close them.
-                pgp.SignStream(dataStream.AsStreamForRead(), internalFileName, privateKeyStream.AsStreamForRead(), userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor);
+                pgp.SignStream(dataStream.AsStreamForRead(), internalFileName, keyStore.Storage, userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor);
 
                 privateKeyStream.Dispose();
                 return;
@@ -248,7 +248,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     // This is the same flow as the key-file overload, except that the private key
                     // comes from the key store and is selected by userId.
-                    pgp.SignStream(rasStream.AsStreamForRead(), "Stream.txt", privateKeyStream.AsStreamForRead(), userId, privateKeyPassword, outputStream, true);
+                    pgp.SignStream(rasStream.AsStreamForRead(), "Stream.txt", keyStore.Storage, userId, privateKeyPassword, outputStream, true);
 
                     byte[] bytes = outputStream.ToArray();
                     privateKeyStream.Dispose();
@@ -471,11 +471,12 @@ namespace CalvoRia.Pgp.WinRT
 
                 // The library's string overload is used directly, so no in-memory staging of the
                 // signed text is needed here.
-                VerificationResult res = this.pgp.VerifyString(signedString, publicKeyFileStream.AsStreamForRead());
+                string text;
+                SignatureCheckResult res = this.pgp.VerifyString(signedString, publicKeyFileStream.AsStreamForRead(), out text);
                 publicKeyFileStream.Dispose();
-                // The library's VerificationResult is converted to the Windows Runtime type,
-                // because library types cannot cross the component boundary.
-                SignatureVerificationResult result = SignatureVerificationResult.convert(res);
+                // The library's verdict and text go into the Windows Runtime type, because
+                // library types cannot cross the component boundary.
+                SignatureVerificationResult result = new SignatureVerificationResult(res, text);
                 
                 return result;
             }));
@@ -505,9 +506,10 @@ namespace CalvoRia.Pgp.WinRT
                 // offset 0.
                 IInputStream publicKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
 
-                VerificationResult res = this.pgp.VerifyString(signedString, publicKeyStream.AsStreamForRead());
+                string text;
+                SignatureCheckResult res = this.pgp.VerifyString(signedString, publicKeyStream.AsStreamForRead(), out text);
                 publicKeyStream.Dispose();
-                SignatureVerificationResult result = SignatureVerificationResult.convert(res);
+                SignatureVerificationResult result = new SignatureVerificationResult(res, text);
                 
                 return result;
             }));
@@ -576,7 +578,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     return;
                 }
-                catch (PGPBadPassphraseException badPasswordEx)
+                catch (Exceptions.WrongPasswordException badPasswordEx)
                 {
                     // clean the output file then rethrow the original exception, so the developer could handle it appropriately
                     await outputFile.DeleteAsync();
@@ -634,7 +636,7 @@ namespace CalvoRia.Pgp.WinRT
                 {
                     // senderUserId selects the signing key and recipientUserId the encryption key,
                     // both from the same key store.
-                    this.pgp.SignAndEncryptStreamV3(dataStream.AsStreamForRead(), dataFile.Name, privateKeyStream.AsStreamForRead(), senderUserId, senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), recipientUserId, outputStream.AsStreamForWrite(), asciiArmor: asciiArmor);
+                    this.pgp.SignAndEncryptStreamV3(dataStream.AsStreamForRead(), dataFile.Name, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputStream.AsStreamForWrite(), asciiArmor: asciiArmor);
                     
                     outputStream.AsStreamForWrite().Dispose();
                     dataStream.Dispose();
@@ -647,7 +649,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     return;
                 }
-                catch (PGPBadPassphraseException badPasswordEx)
+                catch (Exceptions.WrongPasswordException badPasswordEx)
                 {
                     // clean the output file then rethrow the original exception, so the developer could handle it appropriately
                     await outputFile.DeleteAsync();
@@ -692,9 +694,8 @@ namespace CalvoRia.Pgp.WinRT
                     IInputStream publicKeyStream = await recipientPublicKeyFile.OpenReadAsync();
                     MemoryStream outputStream = new MemoryStream();
 
-                    // No asciiArmor argument is given here, so the library's default for that
-                    // parameter decides whether the string output is armored.
-                    this.pgp.SignAndEncryptStreamV3(rasStream.AsStreamForRead(), "Stream.txt", keyStream.AsStreamForRead(), senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream);
+                    // The string output is ASCII armored.
+                    this.pgp.SignAndEncryptStreamV3(rasStream.AsStreamForRead(), "Stream.txt", keyStream.AsStreamForRead(), senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream, true);
                     
                     // ToArray copies the whole buffer no matter where the stream's position is, so
                     // no rewind is needed before reading the result.
@@ -750,7 +751,7 @@ namespace CalvoRia.Pgp.WinRT
                     IInputStream publicKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
                     MemoryStream outputStream = new MemoryStream();
                     
-                    pgp.SignAndEncryptStreamV3(rasStream.AsStreamForRead(), "Stream.txt", keyStream.AsStreamForRead(), senderUserId, senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), recipientUserId, outputStream);
+                    pgp.SignAndEncryptStreamV3(rasStream.AsStreamForRead(), "Stream.txt", keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputStream, true);
 
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
@@ -805,7 +806,7 @@ namespace CalvoRia.Pgp.WinRT
                 {
                     // This is the v4 form of the call. Otherwise the steps match the v3 file
                     // overload: dispose the wrapper, flush, then commit.
-                    this.pgp.SignAndEncryptStream(dataStream.AsStreamForRead(), dataFile.Name, privateKeyStream.AsStreamForRead(), senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream.AsStreamForWrite(), asciiArmor: asciiArmor);
+                    this.pgp.SignAndEncryptStream(dataStream.AsStreamForRead(), dataFile.Name, privateKeyStream.AsStreamForRead(), senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream.AsStreamForWrite(), asciiArmor, this.withIntegrityCheck);
                     
                     outputStream.AsStreamForWrite().Dispose();
                     dataStream.Dispose();
@@ -818,7 +819,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     return;
                 }
-                catch (PGPBadPassphraseException badPasswordEx)
+                catch (Exceptions.WrongPasswordException badPasswordEx)
                 {
                     // clean the output file then rethrow the original exception, so the developer could handle it appropriately
                     await outputFile.DeleteAsync();
@@ -875,7 +876,7 @@ namespace CalvoRia.Pgp.WinRT
                 {
                     // asciiArmor is passed by position here, unlike the v3 overload, which names
                     // it.
-                    this.pgp.SignAndEncryptStream(dataStream.AsStreamForRead(), dataFile.Name, privateKeyStream.AsStreamForRead(), senderUserId, senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), recipientUserId, outputStream.AsStreamForWrite(), asciiArmor);
+                    this.pgp.SignAndEncryptStream(dataStream.AsStreamForRead(), dataFile.Name, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputStream.AsStreamForWrite(), asciiArmor, this.withIntegrityCheck);
                     
                     outputStream.AsStreamForWrite().Dispose();
                     dataStream.Dispose();
@@ -888,7 +889,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     return;
                 }
-                catch (PGPBadPassphraseException badPasswordEx)
+                catch (Exceptions.WrongPasswordException badPasswordEx)
                 {
                     // clean the output file then rethrow the original exception, so the developer could handle it appropriately
                     await outputFile.DeleteAsync();
@@ -933,9 +934,8 @@ namespace CalvoRia.Pgp.WinRT
                     IInputStream publicKeyStream = await recipientPublicKeyFile.OpenReadAsync();
                     MemoryStream outputStream = new MemoryStream();
 
-                    // No asciiArmor argument is given, so the library default applies to the
-                    // string result.
-                    this.pgp.SignAndEncryptStream(rasStream.AsStreamForRead(), "Stream.txt", keyStream.AsStreamForRead(), senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream);
+                    // The string result is ASCII armored.
+                    this.pgp.SignAndEncryptStream(rasStream.AsStreamForRead(), "Stream.txt", keyStream.AsStreamForRead(), senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream, true, this.withIntegrityCheck);
                     
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
@@ -946,58 +946,6 @@ namespace CalvoRia.Pgp.WinRT
             }));
         }
 
-        /// <summary>
-        /// Signs and encrypts a string using a keystore. PGPLib will sign the message first with the provided private key and then encrypt it using the other side's public key.
-        /// </summary>
-        /// <param name="message">Input string containing the data to be encrypted</param>
-        /// <param name="keyStore">Xml keystore object, containing the RSA private key (used to sign the message) and the RSA public key (of the message reciever)</param>
-        /// <param name="senderUserId">Input a string representing the private key user identification for the key requested e.g. "name" or "name &lt;email&gt;".
-        /// If multiple keys are available, all keys will be checked until a match is found. If you provide a NULL string or empty string and the keystore
-        /// contains only one key, this key will be used without any userID comparison. If you provide a NULL string, the keystore contains multiple keys and
-		/// one of the keys doesn't have a user name at all, this key will be used without any comparison.</param>
-        /// <param name="senderPrivateKeyPassword">Private key's password</param>
-        /// <param name="recipientUserId">Input a string representing the public key user identification for the key requested e.g. "name" or "name &lt;email&gt;".
-        /// If multiple keys are available, all keys will be checked until a match is found. If you provide a NULL string or empty string and the keystore
-        /// contains only one key, this key will be used without any userID comparison. If you provide a NULL string, the keystore contains multiple keys and
-		/// one of the keys doesn't have a user name at all, this key will be used without any comparison.</param>
-        /// <returns>When the method returns the function result will contain the encrypted string. 
-        /// The operation may fail with multiple errors, for example not able to access file or incorrect password.
-        /// To get a detailed error message check the last PGPException.getMessage().</returns>
-        public IAsyncOperation<string> SignAndEncryptStringAsync(string message, KeyStoreRT2 keyStore, string senderUserId, string senderPrivateKeyPassword, string recipientUserId)
-        {
-            if (keyStore == null)
-                throw new ArgumentNullException("keyStore");
-
-            
-            return AsyncInfo.Run((token) => Task.Run(async () =>
-            {
-                if (token.IsCancellationRequested)
-                    return null;
-
-                using (InMemoryRandomAccessStream rasStream = new InMemoryRandomAccessStream())
-                {
-                    using (DataWriter messageStreamWriter = new DataWriter(rasStream.GetOutputStreamAt(0)))
-                    {
-                        messageStreamWriter.WriteString(message);
-                        await messageStreamWriter.StoreAsync();
-                    }
-
-                    IInputStream privateKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
-                    IInputStream publicKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
-                    MemoryStream outputStream = new MemoryStream();
-                    
-                    // Both key lookups go into the same key store bytes, told apart only by the
-                    // two user ids.
-                    this.pgp.SignAndEncryptStream(rasStream.AsStreamForRead(), "Stream.txt", privateKeyStream.AsStreamForRead(), senderUserId, senderPrivateKeyPassword, publicKeyStream.AsStreamForRead(), recipientUserId, outputStream);
-                    
-                    byte[] bytes = outputStream.ToArray();
-                    privateKeyStream.Dispose();
-                    publicKeyStream.Dispose();
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
-                    return result;
-                }
-            }));
-        }
         #endregion
 
         #region Decrypt And Verify
@@ -1059,7 +1007,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     return result;
                 }
-                catch (PGPBadPassphraseException badPasswordEx)
+                catch (Exceptions.WrongPasswordException badPasswordEx)
                 {
                     // clean the output file then rethrow the original exception, so the developer could handle it appropriately
                     await outputFile.DeleteAsync();
@@ -1121,7 +1069,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     return result;
                 }
-                catch (PGPBadPassphraseException badPasswordEx)
+                catch (Exceptions.WrongPasswordException badPasswordEx)
                 {
                     // clean the output file then rethrow the original exception, so the developer could handle it appropriately
                     await outputFile.DeleteAsync();
@@ -1168,66 +1116,19 @@ namespace CalvoRia.Pgp.WinRT
 
                     // The decrypted bytes are collected in memory and then returned as a UTF-8
                     // string, so binary content will not round-trip through this method.
-                    this.pgp.DecryptAndVerifyStream(rasStream.AsStreamForRead(), privateKeyStream.AsStreamForRead(), privateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream);
+                    SignatureCheckResult res = this.pgp.DecryptAndVerifyStream(rasStream.AsStreamForRead(), privateKeyStream.AsStreamForRead(), privateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream);
                     
                     byte[] bytes = outputStream.ToArray();
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
 
-                    // The decrypted text is wrapped in a VerificationResult through
-                    // makeDecryptSuccessful, then converted for the Windows Runtime boundary.
-                    VerificationResult res = VerificationResult.makeDecryptSuccessful(System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
-                    SignatureVerificationResult result = SignatureVerificationResult.convert(res);
+                    // The library's verdict and the decrypted text go into the Windows Runtime type.
+                    SignatureVerificationResult result = new SignatureVerificationResult(res, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
                     return result;
                 }
             }));
         }
 
-        /// <summary>
-        /// Decrypts and verifies integrity on a given string.
-        /// </summary>
-        /// <param name="message">Encrypted input string</param>
-        /// <param name="keyStore">RSA private key (used to decrypt the message) and the other side's RSA public key. PGPLib will verify the message signature with it, it should match the one used to sign the data.</param>
-        /// <param name="privateKeyPassword">Private key's password</param>
-        /// <returns>When the method returns the function result will contain the decrypted message.
-        /// The operation may fail with multiple errors, for example an invalid signature or incorrect password.
-        /// Errors caused by the signature validation such as SignatureException are not going to be surpressed and VerificationResult.isSilent() will always return FALSE.
-        /// To get a detailed error message call VerificationResult.getMessage().</returns>
-        public IAsyncOperation<SignatureVerificationResult> DecryptAndVerifyStringAsync(string message, KeyStoreRT2 keyStore, string privateKeyPassword)
-        {
-            if (keyStore == null)
-                throw new ArgumentNullException("keyStore");
-
-            return AsyncInfo.Run((token) => Task.Run(async () =>
-            {
-                if (token.IsCancellationRequested)
-                    return null;
-
-                using (InMemoryRandomAccessStream rasStream = new InMemoryRandomAccessStream())
-                {
-                    using (DataWriter messageStreamWriter = new DataWriter(rasStream.GetOutputStreamAt(0)))
-                    {
-                        messageStreamWriter.WriteString(message);
-                        await messageStreamWriter.StoreAsync();
-                    }
-
-                    IInputStream privateKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
-                    IInputStream publicKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
-                    MemoryStream outputStream = new MemoryStream();
-
-                    // The same buffer serves as both the private key ring and the public key ring,
-                    // through separate streams.
-                    this.pgp.DecryptAndVerifyStream(rasStream.AsStreamForRead(), privateKeyStream.AsStreamForRead(), privateKeyPassword, publicKeyStream.AsStreamForRead(), outputStream);
-                    
-                    byte[] bytes = outputStream.ToArray();
-                    privateKeyStream.Dispose();
-
-                    VerificationResult res = VerificationResult.makeDecryptSuccessful(System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
-                    SignatureVerificationResult result = SignatureVerificationResult.convert(res);
-                    return result;
-                }
-            }));
-        }
         #endregion
 
         #region Detached Singnature
@@ -1268,7 +1169,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // Only the signature is written to the output. The input data is read for hashing
                 // but not copied.
-                this.pgp.DetachedSignatureForStream(dataStream.AsStreamForRead(), privateKeyStream.AsStreamForRead(), privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor:asciiArmor);
+                this.pgp.DetachedSignStream(dataStream.AsStreamForRead(), privateKeyStream.AsStreamForRead(), privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor:asciiArmor);
                 
                 dataStream.Dispose();
                 privateKeyStream.Dispose();
@@ -1320,7 +1221,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // userId chooses the signing key in the key store, and the key store stream is
                 // disposed once signing is done.
-                this.pgp.DetachedSignatureForStream(dataStream.AsStreamForRead(), keyStreamStream.AsStreamForRead(), userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor: asciiArmor);
+                this.pgp.DetachedSignStream(dataStream.AsStreamForRead(), keyStore.Storage, userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor: asciiArmor);
                 
                 dataStream.Dispose();
                 keyStreamStream.Dispose();
@@ -1364,9 +1265,8 @@ namespace CalvoRia.Pgp.WinRT
                     IInputStream keyStream = await privateKeyFile.OpenReadAsync();
                     MemoryStream outputStream = new MemoryStream();
 
-                    // No asciiArmor argument is given, so the library default decides the format.
-                    // The result is then decoded as UTF-8 text.
-                    this.pgp.DetachedSignatureForStream(rasStream.AsStreamForRead(), keyStream.AsStreamForRead(), privateKeyPassword, outputStream);
+                    // The signature is ASCII armored, and then decoded as UTF-8 text.
+                    this.pgp.DetachedSignStream(rasStream.AsStreamForRead(), keyStream.AsStreamForRead(), privateKeyPassword, outputStream, true);
 
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
@@ -1413,8 +1313,8 @@ namespace CalvoRia.Pgp.WinRT
                     MemoryStream outputStream = new MemoryStream();
                     
                     // This is the key store form of the string signature. The key is selected by
-                    // userId from the key store bytes.
-                    this.pgp.DetachedSignatureForStream(rasStream.AsStreamForRead(), keyStreamStream.AsStreamForRead(), userId, privateKeyPassword, outputStream);
+                    // userId from the key store, ASCII armored.
+                    this.pgp.DetachedSignStream(rasStream.AsStreamForRead(), keyStore.Storage, userId, privateKeyPassword, outputStream, true);
                     
                     byte[] bytes = outputStream.ToArray();
                                         
@@ -1462,7 +1362,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // Detached verification writes no output. The only result is whether the signature
                 // matches the input and the key.
-                bool result = this.pgp.VerifyDetachedSignature(inputStream.AsStreamForRead(), publicKeyStream.AsStreamForRead(), signatureStream.AsStreamForRead());
+                bool result = this.pgp.DetachedVerifyStream(inputStream.AsStreamForRead(), signatureStream.AsStreamForRead(), publicKeyStream.AsStreamForRead());
 
                 inputStream.Dispose();
                 publicKeyStream.Dispose();
@@ -1503,7 +1403,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // The public key stream is built over the key store buffer, while the signature
                 // comes from a file.
-                bool result = this.pgp.VerifyDetachedSignature(inputStream.AsStreamForRead(), publicKeyStream.AsStreamForRead(), signatureStream.AsStreamForRead());
+                bool result = this.pgp.DetachedVerifyStream(inputStream.AsStreamForRead(), signatureStream.AsStreamForRead(), publicKeyStream.AsStreamForRead());
 
                 inputStream.Dispose();
                 publicKeyStream.Dispose();
@@ -1556,7 +1456,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // Both staged streams are read from position 0. A false result means the signature
                 // did not match the message and key.
-                bool result = this.pgp.VerifyDetachedSignature(messageStream.AsStreamForRead(), publicKeyStream.AsStreamForRead(), signatureStream.AsStreamForRead());
+                bool result = this.pgp.DetachedVerifyStream(messageStream.AsStreamForRead(), signatureStream.AsStreamForRead(), publicKeyStream.AsStreamForRead());
                 
                 signatureStream.Dispose();
                 messageStream.Dispose();
@@ -1604,7 +1504,7 @@ namespace CalvoRia.Pgp.WinRT
 
                 // This is the same verification as the key-file string overload, with the key
                 // store as the public key source.
-                bool result = this.pgp.VerifyDetachedSignature(messageStream.AsStreamForRead(), publicKeyStream.AsStreamForRead(), signatureStream.AsStreamForRead());
+                bool result = this.pgp.DetachedVerifyStream(messageStream.AsStreamForRead(), signatureStream.AsStreamForRead(), publicKeyStream.AsStreamForRead());
                 
                 signatureStream.Dispose();
                 messageStream.Dispose();
@@ -1619,89 +1519,88 @@ namespace CalvoRia.Pgp.WinRT
         /// Maps the component's hash choice to the library's enum. Any value with no case falls
         /// back to SHA1.
         /// </summary>
-        internal static HashAlgorithm convertHash(InternalHashAlgorithm hash)
+        internal static Pgp.HashAlgorithm convertHash(InternalHashAlgorithm hash)
         {
             switch(hash)
             {
                 case InternalHashAlgorithm.Md2:
-                    return HashAlgorithm.MD2;
+                    return Pgp.HashAlgorithm.MD2;
                 case InternalHashAlgorithm.Md5:
-                    return HashAlgorithm.MD5;
+                    return Pgp.HashAlgorithm.MD5;
                 case InternalHashAlgorithm.RipeMD160:
-                    return HashAlgorithm.RIPEMD160;
+                    return Pgp.HashAlgorithm.RIPEMD160;
                 case InternalHashAlgorithm.Sha1:
-                    return HashAlgorithm.SHA1;
+                    return Pgp.HashAlgorithm.SHA1;
                 case InternalHashAlgorithm.Sha224:
-                    return HashAlgorithm.SHA224;
+                    return Pgp.HashAlgorithm.SHA224;
                 case InternalHashAlgorithm.Sha256:
-                    return  HashAlgorithm.SHA256;
+                    return  Pgp.HashAlgorithm.SHA256;
                 case InternalHashAlgorithm.Sha384:
-                    return  HashAlgorithm.SHA384;
+                    return  Pgp.HashAlgorithm.SHA384;
                 case InternalHashAlgorithm.Sha512:
-                    return   HashAlgorithm.SHA512;
+                    return   Pgp.HashAlgorithm.SHA512;
             }
             // This fallback covers values outside the listed cases, for example an out-of-range
             // integer cast to the enum.
-            return HashAlgorithm.SHA1;
+            return Pgp.HashAlgorithm.SHA1;
         }
 
         /// <summary>
         /// Maps the component's compression choice to the library's enum. Unmatched values fall
         /// back to ZIP.
         /// </summary>
-        internal static CompressionAlgorithm convertCompression(InternalCompressionAlgorithm comp)
+        internal static Pgp.CompressionAlgorithm convertCompression(InternalCompressionAlgorithm comp)
         {
             switch(comp)
             {
                 case InternalCompressionAlgorithm.Zip:
-                    return CompressionAlgorithm.ZIP;
+                    return Pgp.CompressionAlgorithm.ZIP;
                 case InternalCompressionAlgorithm.Zlib:
-                    return CompressionAlgorithm.ZLIB;
+                    return Pgp.CompressionAlgorithm.ZLIB;
                 case InternalCompressionAlgorithm.Bzip2:
-                    return CompressionAlgorithm.BZIP2;
+                    return Pgp.CompressionAlgorithm.BZIP2;
                 case InternalCompressionAlgorithm.Uncompressed:
-                    return CompressionAlgorithm.UNCOMPRESSED;
+                    return Pgp.CompressionAlgorithm.UNCOMPRESSED;
             }
             // This default is used only when no case above matched.
-            return CompressionAlgorithm.ZIP;
+            return Pgp.CompressionAlgorithm.ZIP;
         }
 
         /// <summary>
         /// Maps the component's cipher choice to the library's enum. Unmatched values fall back to
         /// CAST5.
         /// </summary>
-        internal static CypherAlgorithm convertCypher(InternalCypherAlgorithm comp)
+        internal static Pgp.CypherAlgorithm convertCypher(InternalCypherAlgorithm comp)
         {
             switch (comp)
             {
                 case InternalCypherAlgorithm.Aes128:
-                    return CypherAlgorithm.AES_128;
+                    return Pgp.CypherAlgorithm.AES_128;
                 case InternalCypherAlgorithm.Aes192:
-                    return CypherAlgorithm.AES_192;
+                    return Pgp.CypherAlgorithm.AES_192;
 				case InternalCypherAlgorithm.Aes256:
-                    return CypherAlgorithm.AES_256;
+                    return Pgp.CypherAlgorithm.AES_256;
                 case InternalCypherAlgorithm.Blowfish:
-                    return CypherAlgorithm.BLOWFISH;
+                    return Pgp.CypherAlgorithm.BLOWFISH;
                 case InternalCypherAlgorithm.Cast5:
-                    return CypherAlgorithm.CAST5;
+                    return Pgp.CypherAlgorithm.CAST5;
                 case InternalCypherAlgorithm.Des:
-                    return CypherAlgorithm.DES;
+                    return Pgp.CypherAlgorithm.DES;
                 case InternalCypherAlgorithm.Idea:
-                    return CypherAlgorithm.IDEA;
+                    return Pgp.CypherAlgorithm.IDEA;
 				case InternalCypherAlgorithm.Safer:
-                    return CypherAlgorithm.SAFER;
+                    return Pgp.CypherAlgorithm.SAFER;
 				case InternalCypherAlgorithm.TripleDes:
-                    return CypherAlgorithm.TRIPLE_DES;
+                    return Pgp.CypherAlgorithm.TRIPLE_DES;
                 case InternalCypherAlgorithm.Twofish:
-                    return CypherAlgorithm.TWOFISH;
+                    return Pgp.CypherAlgorithm.TWOFISH;
             }
             // Any cipher value not listed above becomes CAST5.
-            return CypherAlgorithm.CAST5;
+            return Pgp.CypherAlgorithm.CAST5;
         }
 
         /// <summary>
-        /// Maps the key algorithm. Only RSA and ElGamal have cases, and every other value becomes
-        /// RSA.
+        /// Maps the key algorithm. Any value with no case becomes RSA.
         /// </summary>
         internal static KeyAlgorithm convertKeyAlgorithm(InternalKeyAlgorithm comp)
         {
@@ -1711,8 +1610,9 @@ namespace CalvoRia.Pgp.WinRT
                     return KeyAlgorithm.RSA;
                 case InternalKeyAlgorithm.ElGamal:
                     return KeyAlgorithm.ELGAMAL;
+                case InternalKeyAlgorithm.Ec:
+                    return KeyAlgorithm.EC;
             }
-            // This default is reached for any value besides Rsa and ElGamal.
             return KeyAlgorithm.RSA;
         }
         #endregion

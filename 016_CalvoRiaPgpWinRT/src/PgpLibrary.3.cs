@@ -7,7 +7,7 @@ using Windows.Storage.Streams;
 using Windows.Storage;
 
 namespace CalvoRia.Pgp.WinRT {
-    internal sealed partial class PgpLibrary : IPGPLibRTClass {
+    public sealed partial class PgpLibrary : IPGPLibRTClass {
 
         /// <summary>
         /// Maps the internal content type to the library's own enum; any value without a case,
@@ -99,53 +99,6 @@ namespace CalvoRia.Pgp.WinRT {
         }
 
 
-
-        public IAsyncAction EncryptFileAsync(Windows.Storage.StorageFile dataFile, KeyStoreRT2 keyStore, String userId, Windows.Storage.StorageFile encryptedFile, bool asciiArmor) {
-
-            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
-                if (cancellationToken.IsCancellationRequested) {
-                    return;
-                }
-
-                using (var dataStream = await dataFile.OpenStreamForReadAsync()) {
-                    using (var encryptedStream = await encryptedFile.OpenStreamForWriteAsync()) {
-                        this.pgp.EncryptStream(dataStream, dataFile.Name, keyStore.Storage, userId, encryptedStream, asciiArmor);
-                    }
-                }
-            }));
-        }
-
-        public IAsyncOperation<String> EncryptStringAsync(String message, StorageFile publicKeyFile) {
-
-            return AsyncInfo.Run((cancellationToken) => Task.Run(async () => {
-                if (cancellationToken.IsCancellationRequested) {
-                    // A request cancelled before it starts returns an empty string, so callers
-                    // cannot tell it apart from a real result by exception.
-                    return String.Empty;
-                }
-
-                using (var publicKeyStream = await publicKeyFile.OpenStreamForReadAsync()) {
-                    // The whole key file is read into a string because EncryptString takes the key
-                    // as text rather than as a stream.
-                    using (var sr = new System.IO.StreamReader(publicKeyStream)) {
-                        var keyContent = await sr.ReadToEndAsync();
-                        return this.pgp.EncryptString(message, keyContent);
-                    }
-                }
-            }));
-        }
-
-        public IAsyncOperation<string> EncryptStringAsync(string message, KeyStoreRT2 keyStore, string userId) {
-            return AsyncInfo.Run((cancellationToken) => Task.Run(() => {
-                if (cancellationToken.IsCancellationRequested) {
-                    return String.Empty;
-                }
-
-                // This runs synchronously inside Task.Run, so there is nothing to await and the
-                // lambda is not async.
-                return this.pgp.EncryptString(message, keyStore.Storage, userId);
-            }));
-        }
 
     }
 }

@@ -6,7 +6,7 @@ namespace CalvoRia.Pgp.WinRT {
     using Windows.Foundation;
     using Windows.Storage;
 
-    internal sealed partial class PgpLibrary {
+    public sealed partial class PgpLibrary {
 
         /// <summary>
         /// Wraps the work in an IAsyncAction for Windows Runtime callers. Cancellation is checked

@@ -6,7 +6,7 @@ using Windows.Foundation;
 using Windows.Storage;
 
 namespace CalvoRia.Pgp.WinRT {
-	internal sealed partial class PgpLibrary : IPGPLibRTClass {
+	public sealed partial class PgpLibrary : IPGPLibRTClass {
 		#region Sign And Encrypt methods
 		public IAsyncOperation<string> SignAndEncryptStringWithKey(string message, StorageFile senderPrivateKeyFile, string senderPrivateKeyPassword, StorageFile recipientPublicKeyFile) {
 			// Task.Run moves the blocking PGP work off the caller's thread, and AsyncInfo.Run
@@ -94,10 +94,11 @@ namespace CalvoRia.Pgp.WinRT {
 				}
 
 				using (Stream publicKeyStream = await publicKeyFile.OpenStreamForReadAsync()) {
-					// Item1 is the verification outcome and Item2 the accompanying text, copied
-					// unchanged into the result.
-					System.Tuple<Boolean, String> result = this.pgp.VerifyString(signedString, publicKeyStream);
-					return new SignatureVerificationResult(result.Item1, result.Item2);
+					// The verification outcome and the accompanying text are copied unchanged into
+					// the result.
+					String msg;
+					var result = this.pgp.VerifyString(signedString, publicKeyStream, out msg);
+					return new SignatureVerificationResult(result, msg);
 				}
 			}));
 		}

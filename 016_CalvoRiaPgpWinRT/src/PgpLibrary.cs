@@ -7,7 +7,6 @@ using Windows.Foundation.Metadata;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.ApplicationModel.Core;
 
 
 namespace CalvoRia.Pgp.WinRT
@@ -22,8 +21,8 @@ namespace CalvoRia.Pgp.WinRT
         private PGPLib pgp;
 
         /// <summary>
-        /// This is only read and written by IntegrityProtectArchives. Nothing shown passes it to
-        /// `pgp`.
+        /// Set through IntegrityProtectArchives and passed to `pgp` by the jobs that take an
+        /// integrity-check flag.
         /// </summary>
         private bool withIntegrityCheck;
 
@@ -191,56 +190,6 @@ namespace CalvoRia.Pgp.WinRT
         }
 
 
-        // Encrypt a file using public key - async
-        public IAsyncAction EncryptFileAsync(StorageFile dataFile, StorageFile publicKeyFile, StorageFile encryptedFile, bool asciiArmor)
-        {
-            // Argument checks run synchronously, before AsyncInfo.Run. A null argument throws to
-            // the caller at once instead of faulting the returned action.
-            if (dataFile == null)
-            {
-                throw new ArgumentNullException("dataFile");            
-            }
-
-            if (publicKeyFile == null)
-            {
-                throw new ArgumentNullException("publicKeyFile");
-            }
-
-            if (encryptedFile == null)
-            {
-                throw new ArgumentNullException("encryptedFile");
-            }
-
-            // Cancellation is checked only once, before the library call starts. Once
-            // `pgp.EncryptFile` is running, it runs to completion. If cancellation was already
-            // requested, the action completes without error and without writing anything.
-            return AsyncInfo.Run((cancellationToken) =>
-            {
-                // The lambda has no await, so the whole library call runs synchronously on a
-                // thread-pool thread. This keeps the blocking file I/O and crypto off the caller's
-                // thread.
-                Task task = Task.Run(async () => {
-
-                    // The paths are read inside the task, so the StorageFile objects must stay
-                    // valid until the job actually starts.
-                    string publicKeyPath = publicKeyFile.Path;
-                    string dataFilePath = dataFile.Path;
-                    string outputPath = encryptedFile.Path;
- 
-                    if (!cancellationToken.IsCancellationRequested)
-                    {
-                        pgp.EncryptFile(dataFilePath, publicKeyPath, outputPath, asciiArmor);
-                    }
-
-                });                
-
-                return task;
-            }
-            );
-
-        }
-
-
         // Encrypt a stream using public key
         public IAsyncAction EncryptStreamAsync(IInputStream dataStream, string fileNameLabel, IInputStream publicKeyStream, IOutputStream encryptedStream, bool asciiArmor)
         {
@@ -310,7 +259,7 @@ namespace CalvoRia.Pgp.WinRT
                         // GetNativeObject hands the key store's underlying library object to `pgp`
                         // for the duration of the call.
                         pgp.EncryptStream(WindowsRuntimeStreamExtensions.AsStreamForRead(dataStream), fileNameLabel,
-                        keyStore.GetNativeObject(), userId,
+                        keyStore.Storage, userId,
                         WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream), asciiArmor);
                     }
                 });
@@ -415,7 +364,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     if (!cancellationToken.IsCancellationRequested)
                     {
-                        result = pgp.EncryptString(message, keyStore.GetNativeObject(), userId);
+                        result = pgp.EncryptString(message, keyStore.Storage, userId);
                     }
 
                     return result;
@@ -456,7 +405,7 @@ namespace CalvoRia.Pgp.WinRT
                     {
                         // The key store object is fetched inside the task, at the moment the
                         // encryption starts.
-                        this.pgp.EncryptFile(dataFilePath, keyStore.GetNativeObject(), userId, outputPath, asciiArmor);
+                        this.pgp.EncryptFile(dataFilePath, keyStore.Storage, userId, outputPath, asciiArmor, this.withIntegrityCheck);
                     }
                 });               
 
@@ -497,7 +446,7 @@ namespace CalvoRia.Pgp.WinRT
                         string dataFilePath = dataFile.Path;
                         string outputPath = encryptedFile.Path;
 
-                        pgp.EncryptFilePBE(dataFilePath, publicKeyPath, password, outputPath, asciiArmor);
+                        pgp.EncryptFilePBE(dataFilePath, publicKeyPath, password, outputPath, asciiArmor, this.withIntegrityCheck);
                     }
                 });            
 
@@ -561,7 +510,8 @@ namespace CalvoRia.Pgp.WinRT
                     {                        
                         string publicKeyPath = publicKeyFile.Path;
 
-                        result = this.pgp.EncryptStringPBE(message, publicKeyPath, password);
+                        using (Stream publicKeyStream = File.OpenRead(publicKeyPath))
+                            result = this.pgp.EncryptStringPBE(message, publicKeyStream, password);
                     }
 
                     return result;
@@ -672,7 +622,9 @@ namespace CalvoRia.Pgp.WinRT
 
                         // `userId` selects the signing key in the store and is passed through
                         // unchecked.
-                        pgp.ClearSignFileV3(inputPath, keyStore.GetNativeObject(), userId, privateKeyPassword, convertHash(hashingAlgorithm), outputPath);
+                        using (Stream inputStream = File.OpenRead(inputPath))
+                        using (Stream outputStream = File.Create(outputPath))
+                            pgp.ClearSignStreamV3(inputStream, keyStore.Storage, userId, privateKeyPassword, convertHash(hashingAlgorithm), outputStream);
                     }
                 });                
 
@@ -730,7 +682,7 @@ namespace CalvoRia.Pgp.WinRT
                     string result = string.Empty;
                     if (!cancellationToken.IsCancellationRequested)
                     {
-                        result = pgp.ClearSignStringV3(message, keyStore.GetNativeObject(), userId, privateKeyPassword, convertHash(hashingAlgorithm));
+                        result = pgp.ClearSignStringV3(message, keyStore.Storage, userId, privateKeyPassword, convertHash(hashingAlgorithm));
                     }
                     return result;
                 });
@@ -810,7 +762,7 @@ namespace CalvoRia.Pgp.WinRT
                         string inputPath = dataFile.Path;
                         string outputPath = outputFile.Path;
 
-                        pgp.ClearSignFile(inputPath, keyStore.GetNativeObject(),
+                        pgp.ClearSignFile(inputPath, keyStore.Storage,
                             userId, privateKeyPassword, convertHash(hashingAlgorithm), outputPath);
                     }
                         
@@ -870,7 +822,7 @@ namespace CalvoRia.Pgp.WinRT
                     string result = String.Empty;
                     if (!cancellationToken.IsCancellationRequested)
                     {
-                        result = pgp.ClearSignString(message, keyStore.GetNativeObject(),
+                        result = pgp.ClearSignString(message, keyStore.Storage,
                             userId, privateKeyPassword, convertHash(hashingAlgorithm));
                     }
                     return result;
@@ -962,7 +914,7 @@ namespace CalvoRia.Pgp.WinRT
                         string inputPath = encryptedFile.Path;
                         string outputFilePath = outputFile.Path;
 
-                        resultFile = pgp.DecryptFile(inputPath, keyStore.GetNativeObject(), privateKeyPassword, outputFilePath);
+                        resultFile = pgp.DecryptFile(inputPath, keyStore.Storage, privateKeyPassword, outputFilePath);
                     }
                     return resultFile;
 
@@ -1008,7 +960,7 @@ namespace CalvoRia.Pgp.WinRT
                             // The streams are only wrapped, so the caller must keep them open
                             // until the operation finishes and dispose of them afterwards.
                             resultFile = pgp.DecryptStream(WindowsRuntimeStreamExtensions.AsStreamForRead(encryptedStream),
-                                keyStore.GetNativeObject(), privateKeyPassword,
+                                keyStore.Storage, privateKeyPassword,
                                 WindowsRuntimeStreamExtensions.AsStreamForWrite(outputStream));
                         }
                         return resultFile;
@@ -1092,7 +1044,7 @@ namespace CalvoRia.Pgp.WinRT
                         string inputPath = encryptedFile.Path;
                         string outputFilePath = outputFile.Path;
 
-                        resultFile = pgp.DecryptFile(inputPath, keyStore.GetNativeObject(), privateKeyPassword, outputFilePath);
+                        resultFile = pgp.DecryptFile(inputPath, keyStore.Storage, privateKeyPassword, outputFilePath);
                     }
                     return resultFile;
 
@@ -1152,7 +1104,7 @@ namespace CalvoRia.Pgp.WinRT
                     string result = string.Empty;
                     if (!cancellationToken.IsCancellationRequested)
                     {
-                        result = pgp.DecryptString(encryptedString, keyStore.GetNativeObject(), privateKeyPassword);
+                        result = pgp.DecryptString(encryptedString, keyStore.Storage, privateKeyPassword);
                     }
                     return result;
                 });
@@ -1340,7 +1292,7 @@ namespace CalvoRia.Pgp.WinRT
                         string inputPath = dataFile.Path;
                         string outputPath = outputFile.Path;
 
-                        pgp.SignFileV3(inputPath, keyStore.GetNativeObject(), userId,
+                        pgp.SignFileV3(inputPath, keyStore.Storage, userId,
                             privateKeyPassword, outputPath, asciiArmor);                        
                     }
                 });               
@@ -1396,7 +1348,7 @@ namespace CalvoRia.Pgp.WinRT
                     string result = string.Empty;
                     if (!cancellationToken.IsCancellationRequested)
                     {
-                        result = pgp.SignStringV3(message, keyStore.GetNativeObject(), userId, privateKeyPassword);
+                        result = pgp.SignStringV3(message, keyStore.Storage, userId, privateKeyPassword);
                     }
                     return result;
                 });

@@ -15,7 +15,7 @@ namespace CalvoRia.Pgp.WinRT
   /// <summary>
   /// Immutable pair of verdict and message, set only through the internal constructor.
   /// </summary>
-  internal sealed class SignatureVerificationResult : ISignatureVerificationResultClass
+  public sealed class SignatureVerificationResult : ISignatureVerificationResultClass
   {
     bool valid;
     string message;

@@ -23,7 +23,7 @@ namespace CalvoRia.Pgp.WinRT
     /// Read-only snapshot of one subkey, filled once from the library's subkey object or left at
     /// defaults by the empty constructor.
     /// </summary>
-    internal sealed class SubKeyInfo : IPGPSubKeyPairClass
+    public sealed class SubKeyInfo : IPGPSubKeyPairClass
     {
         internal bool encryptionKey;
         internal bool signingKey;

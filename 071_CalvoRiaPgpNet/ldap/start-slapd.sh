@@ -13,12 +13,13 @@ rm -rf "$dir" && mkdir -p "$dir/db"
 cat > "$dir/slapd.conf" <<CONF
 include /etc/ldap/schema/core.schema
 include $here/pgp.schema
+# Keys are submitted and read anonymously, as on a public key server.
+allow update_anon
 pidfile $dir/slapd.pid
 moduleload back_mdb
 database mdb
 suffix "dc=pgp,dc=test"
 directory $dir/db
-# Keys are submitted and read anonymously, as on a public key server.
 access to * by * write
 CONF
 slapadd -f "$dir/slapd.conf" -l "$here/base.ldif" -q

@@ -258,7 +258,9 @@ using SearchScope = System.DirectoryServices.SearchScope;
                                 newKey.Properties["pgpSubKeyID"].Add(keyInfo.PublicSubKeys[0].KeyID.ToString("X").ToUpper().PadLeft(16, '0'));
                             }
                             newKey.Properties["objectClass"].Add("pgpKeyInfo");
-                            newKey.Properties["pgpKey"].Add(keyBytes);
+                            // The key is stored armored, as the lookups return it (DirectoryEntry under
+                            // Mono writes text values only).
+                            newKey.Properties["pgpKey"].Add(keyInfo.ExportPublicKeyAsString());
                             // Nothing is written to the directory until this call.
                             newKey.CommitChanges();
                             return true;

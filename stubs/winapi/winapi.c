@@ -126,7 +126,8 @@ static void sid_to_text(const uint8_t *sid, char *out, size_t size)
     }
 }
 
-/* The account whose "SID" is the given one, from any class of root\cimv2; the sizes include the
+/* The account (an instance with a "Name") whose "SID" is the given one, from any class of root\cimv2
+ * (Win32_UserProfile has no name and is passed over); the sizes include the
  * terminating zero. SidTypeUser (1) for accounts, SidTypeWellKnownGroup (5) otherwise. */
 int LookupAccountSid(const char *system, const uint8_t *sid, char *name, int *cbName,
                      char *domain, int *cbDomain, int *use)
@@ -138,8 +139,8 @@ int LookupAccountSid(const char *system, const uint8_t *sid, char *name, int *cb
     while (p && (p = strstr(p, "\"SID\""))) {
         char *start = p, *stop = strchr(p, '}');
         while (start > text && *start != '{') start--;
-        if (stop && json_value(start, stop, "SID", value, sizeof value) && strcasecmp(value, text_sid) == 0) {
-            json_value(start, stop, "Name", account, sizeof account);
+        if (stop && json_value(start, stop, "SID", value, sizeof value) && strcasecmp(value, text_sid) == 0
+            && json_value(start, stop, "Name", account, sizeof account) && account[0]) {
             json_value(start, stop, "Domain", dom, sizeof dom);
             *use = strstr(start, "\"LocalAccount\"") && strstr(start, "\"LocalAccount\"") < stop ? 1 : 5;
             found = 1;

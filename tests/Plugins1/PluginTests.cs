@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -127,16 +126,6 @@ namespace Security.Tests.Plugins1
             Assert.Equal("WMI Bitlocker reading not available on this system", ((string)json["Summary"]).Trim());
         }
 
-        /// <summary>Sets a string value under HKEY_USERS (Mono keeps it in registry/Users).</summary>
-        static void UserValue(Machine machine, string key, string name, string value)
-        {
-            var file = Path.Combine(new[] { machine.Root, "registry", "Users" }.Concat(key.ToLowerInvariant().Split('\\')).Concat(new[] { "values.xml" }).ToArray());
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            var doc = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement("values"));
-            doc.Root.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", "string"), value));
-            doc.Save(file);
-        }
-
         [Fact]
         public void OneDriveReportsAnAccountsFolderAndItsSyncBlockingFileNames()
         {
@@ -144,11 +133,11 @@ namespace Security.Tests.Plugins1
             var folder = Path.Combine(machine.Root, "OneDrive - Contoso");
             Write(folder + "/Docs/report.txt", new string('x', 2048));
             Write(folder + "/Docs/Q1 #2 budget.xlsx", "");
-            var key = Sid + @"1001\Software\Microsoft\OneDrive\Accounts";
-            UserValue(machine, key, "LastUpdate", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
-            UserValue(machine, key + @"\Business1", "DisplayName", "Contoso");
-            UserValue(machine, key + @"\Business1", "FirstRun", "1");
-            UserValue(machine, key + @"\Business1", "UserFolder", folder);
+            var key = @"HKEY_USERS\" + Sid + @"1001\Software\Microsoft\OneDrive\Accounts";
+            machine.Registry(key, "LastUpdate", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString())
+                .Registry(key + @"\Business1", "DisplayName", "Contoso")
+                .Registry(key + @"\Business1", "FirstRun", "1")
+                .Registry(key + @"\Business1", "UserFolder", folder);
 
             var (code, json) = Run("OneDrive", machine);
 

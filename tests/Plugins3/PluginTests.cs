@@ -166,13 +166,18 @@ namespace Security.Tests.Plugins3
         }
 
         [Fact]
-        public void Battery_reported_degraded_by_WMI_is_malfunctioning()
+        public void Battery_wear_is_read_from_the_powercfg_report_and_WMI_fills_the_rest()
         {
             var m = new Machine().Wmi("Win32_PortableBattery")
-                .Wmi("Win32_Battery", new { Name = "DELL 4GVMP", Availability = 10, Chemistry = 6, ConfigManagerErrorCode = 0, Status = "Degraded" });
+                .Wmi("Win32_Battery", new { Name = "WMI battery", Availability = 2, Chemistry = 6, Status = "OK" });
+            Write(Path.Combine(m.Root, "tools", "powercfg", "batteryreport.html"), "<p>Information about each currently installed battery</p><table>" +
+                "<tr><td>NAME</td><td>DELL 4GVMP</td></tr><tr><td>CHEMISTRY</td><td></td></tr><tr><td>DESIGN CAPACITY</td><td>50000 mWh</td></tr>" +
+                "<tr><td>FULL CHARGE CAPACITY</td><td>8000 mWh</td></tr><tr><td>CYCLE COUNT</td><td>12</td></tr></table><h2>Recent usage</h2>");
             var (code, o) = Run(m, "Battery");
             Assert.Equal(2, code);
-            Assert.Contains("The battery is malfunctioning.", Summary(o));
+            Assert.Equal("Warning! Degraded Battery.", Summary(o));
+            Assert.Equal("16%", Meta(o, "current_capacity"));
+            Assert.Equal("DELL 4GVMP", Meta(o, "name"));
             Assert.Equal("Lithium-ion", Meta(o, "battery_type"));
         }
 
@@ -253,6 +258,23 @@ namespace Security.Tests.Plugins3
                 Assert.Equal("v17.5.0.123", Meta(o, "version_number"));
                 Assert.Equal("1", Meta(o, "error_count"));
             });
+        }
+
+        [Fact]
+        public void DiskIOErrors_marks_the_drive_behind_repeated_bad_blocks_dirty()
+        {
+            var m = new Machine()
+                .Wmi("Win32_DiskDrive", new { DeviceID = @"\\.\PHYSICALDRIVE0", Model = "Samsung SSD 860 EVO", SerialNumber = "S3Z9" })
+                .Wmi("Win32_DiskPartition", new { DeviceID = "Disk #0, Partition #3" })
+                .Wmi("Win32_DiskDriveToDiskPartition", new { Antecedent = @"Win32_DiskDrive.DeviceID=\\.\PHYSICALDRIVE0", Dependent = "Win32_DiskPartition.DeviceID=Disk #0, Partition #3" })
+                .Registry(Plugins + "SMART", "SMARTDrives", "[{\"Name\":\"Samsung SSD 860 EVO\",\"Serial\":\"S3Z9\"},{\"Name\":\"WDC WD10\",\"Serial\":\"WD-1\"}]");
+            for (int i = 0; i < 2; i++)
+                m.Event("System", 7, "disk", 1, DateTime.Now.AddHours(-1), @"The device, \Device\Harddisk0\DR0, has a bad block.");
+            var (code, o) = Run(m, "DiskIOErrors");
+            Assert.Equal(2, code);
+            Assert.Contains("has a bad block", Summary(o));
+            var drives = JArray.Parse(RegistryValue(m, Plugins + "SMART", "SMARTDrives"));
+            Assert.Equal(new[] { true, false }, drives.Select(d => (bool)d["Dirty"]));
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace Security.Tests
         /// <summary>Sets a registry value, e.g. Registry(@"HKEY_LOCAL_MACHINE\Software\X", "Name", "v") (string or int).</summary>
         public Machine Registry(string key, string name, object value)
         {
-            var hive = key.StartsWith("HKEY_CURRENT_USER") ? Path.Combine(Root, "home", ".mono", "registry", "CurrentUser") : Path.Combine(Root, "registry", "LocalMachine");
+            var hive = key.StartsWith("HKEY_CURRENT_USER") ? Path.Combine(Root, "home", ".mono", "registry", "CurrentUser") : Path.Combine(Root, "registry", key.StartsWith("HKEY_USERS") ? "Users" : "LocalMachine");
             var dir = Path.Combine(new[] { hive }.Concat(key.ToLowerInvariant().Split('\\').Skip(1)).ToArray());
             Directory.CreateDirectory(dir);
             var file = Path.Combine(dir, "values.xml");

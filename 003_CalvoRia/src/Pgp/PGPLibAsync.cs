@@ -5,9 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using CalvoRia.BC;
 using CalvoRia.Pgp.Exceptions;
-using LorveNex.BouncyCastle.Bcpg;
-using LorveNex.BouncyCastle.Bcpg.OpenPgp;
-using LorveNex.BouncyCastle.Security;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Security;
 
 namespace CalvoRia.Pgp
 {
@@ -30,7 +30,7 @@ namespace CalvoRia.Pgp
             {
                 PgpPublicKey[] keys = ReadPublicKeysForEncryption(keyStore, userId);
                 // The string is encrypted as UTF-8 bytes, and the token is checked between chunks.
-                return InternalEncryptString(message, keys, Encoding.UTF8, new AsyncInterrupt(token));
+                return InternalEncryptString(message, keys);
             });
         }
 
@@ -91,8 +91,8 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 // Key reading happens on the pool, so an unreadable key file faults the task.
-                PgpPublicKey[] publicKeys = ReadPublicKeysFromFiles(new string[] { publicKey });
-                InternalEncryptFile(new FileInfo(dataFile), publicKeys, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                PgpPublicKey[] publicKeys = ReadPublicKeysFromFiles(new FileInfo[] { new FileInfo(publicKey) });
+                InternalEncryptFile(new FileInfo(dataFile), publicKeys, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect);
             });
         }
 
@@ -117,8 +117,8 @@ namespace CalvoRia.Pgp
 
             await Task.Run(() =>
             {
-                PgpPublicKey[] keys = ReadPublicKeysFromFiles(publicKeys);
-                InternalEncryptFile(new FileInfo(dataFile), keys, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                PgpPublicKey[] keys = ReadPublicKeysFromFiles(Array.ConvertAll(publicKeys, f => new FileInfo(f)));
+                InternalEncryptFile(new FileInfo(dataFile), keys, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect);
             });
         }
 
@@ -140,7 +140,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, userId);
-                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect);
             });
         }
 
@@ -162,7 +162,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, userIds);
-                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect);
             });
         }
 
@@ -183,7 +183,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, keyIds);
-                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect);
             });
         }
 
@@ -208,7 +208,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, keyId);
-                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFile(new FileInfo(dataFile), pks, new FileInfo(encryptedOutputFile), asciiArmor, integrityProtect);
             });
         }
 
@@ -232,8 +232,8 @@ namespace CalvoRia.Pgp
 
             await Task.Run(() =>
             {
-                PgpPublicKey[] keys = ReadPublicKeysFromFiles(new string[] { publicKey });
-                InternalEncryptFiles(dataFiles, keys, encryptedOutputFile, asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                PgpPublicKey[] keys = ReadPublicKeysFromFiles(new FileInfo[] { new FileInfo(publicKey) });
+                InternalEncryptFiles(dataFiles, keys, encryptedOutputFile, asciiArmor, integrityProtect);
             });
         }
 
@@ -253,8 +253,8 @@ namespace CalvoRia.Pgp
             }
             await Task.Run(() =>
             {
-                PgpPublicKey[] keys = ReadPublicKeysFromFiles(publicKeys);
-                InternalEncryptFiles(dataFiles, keys, encryptedOutputFile, asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                PgpPublicKey[] keys = ReadPublicKeysFromFiles(Array.ConvertAll(publicKeys, f => new FileInfo(f)));
+                InternalEncryptFiles(dataFiles, keys, encryptedOutputFile, asciiArmor, integrityProtect);
             });
         }
 
@@ -276,7 +276,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, userId);
-                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect);
             });
         }
 
@@ -298,7 +298,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, userIds);
-                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect);
             });
         }
 
@@ -320,7 +320,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, keyIds);
-                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect);
             });
         }
 
@@ -345,7 +345,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, keyId);
-                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect, new AsyncInterrupt(token));
+                InternalEncryptFiles(dataFiles, pks, encryptedOutputFile, asciiArmor, integrityProtect);
             });
         }
 
@@ -375,7 +375,7 @@ namespace CalvoRia.Pgp
                 PgpPublicKey key = ReadPublicKeyForEncryption(publicKey);
                 // Without a supplied name, the literal packet is labelled with
                 // defaultFileNameLabel.
-                InternalEncryptStream(dataStream, defaultFileNameLabel, new PgpPublicKey[] { key }, encryptedOutputStream, asciiArmor, integrityProtect, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, defaultFileNameLabel, new PgpPublicKey[] { key }, encryptedOutputStream, asciiArmor, integrityProtect, false);
             });
         }
 
@@ -396,7 +396,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey key = ReadPublicKeyForEncryption(publicKey);
-                InternalEncryptStream(dataStream, internalFileName, new PgpPublicKey[] { key }, encryptedOutputStream, asciiArmor, integrityProtect, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, internalFileName, new PgpPublicKey[] { key }, encryptedOutputStream, asciiArmor, integrityProtect, false);
             });
         }
 
@@ -421,7 +421,7 @@ namespace CalvoRia.Pgp
                 using (Stream publicKeyStream = BaseLib.ReadFileOrAsciiString(publicKey, "publicKey"))
                 {
                     PgpPublicKey key = ReadPublicKeyForEncryption(publicKeyStream);
-                    InternalEncryptStream(dataStream, internalFileName, new PgpPublicKey[] { key }, encryptedOutputStream, asciiArmor, integrityProtect, false, new AsyncInterrupt(token));
+                    InternalEncryptStream(dataStream, internalFileName, new PgpPublicKey[] { key }, encryptedOutputStream, asciiArmor, integrityProtect, false);
                 }
             });
         }
@@ -446,7 +446,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, userId);
-                InternalEncryptStream(dataStream, defaultFileNameLabel, pks, encryptedOutputStream, asciiArmor, withIntegrityCheck, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, defaultFileNameLabel, pks, encryptedOutputStream, asciiArmor, withIntegrityCheck, false);
             });
         }
 
@@ -467,7 +467,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, userId);
-                InternalEncryptStream(dataStream, fileNameLabel, pks, encryptedOutputStream, asciiArmor, withIntegrityCheck, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, fileNameLabel, pks, encryptedOutputStream, asciiArmor, withIntegrityCheck, false);
             });
         }
 
@@ -489,7 +489,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] keys = ReadPublicKeysForEncryption(keyStore, userIds);
-                InternalEncryptStream(dataStream, defaultFileNameLabel, keys, encryptedOutputStream, asciiArmor, withIntegrityCheck, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, defaultFileNameLabel, keys, encryptedOutputStream, asciiArmor, withIntegrityCheck, false);
             });
         }
 
@@ -503,7 +503,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] pks = ReadPublicKeysForEncryption(keyStore, keyId);
-                InternalEncryptStream(dataStream, defaultFileNameLabel, pks, encryptedOutputStream, asciiArmor, withIntegrityCheck, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, defaultFileNameLabel, pks, encryptedOutputStream, asciiArmor, withIntegrityCheck, false);
             });
         }
 
@@ -515,7 +515,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 PgpPublicKey[] keys = ReadPublicKeysForEncryption(keyStore, keyIds);
-                InternalEncryptStream(dataStream, defaultFileNameLabel, keys, encryptedOutputStream, asciiArmor, withIntegrityCheck, false, new AsyncInterrupt(token));
+                InternalEncryptStream(dataStream, defaultFileNameLabel, keys, encryptedOutputStream, asciiArmor, withIntegrityCheck, false);
             });
         }
 
@@ -538,7 +538,7 @@ namespace CalvoRia.Pgp
         {
             return await Task.Run(() =>
             {
-                return EncryptStringWithPassword(message, publicKeyFile, password, Encoding.UTF8);
+                using (Stream publicKeyStream = File.OpenRead(publicKeyFile)) return EncryptStringPBE(message, publicKeyStream, password);
             });
         }
 
@@ -567,7 +567,7 @@ namespace CalvoRia.Pgp
                     // With no public key stream, the data is encrypted only to the password.
                     // Integrity protection follows the instance's IntegrityProtectArchives
                     // setting, not an argument.
-                    InternalEncryptStreamPBE(dataStream, Path.GetFileName(dataFile), null, password, outputStream, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    EncryptStreamPBE(dataStream, Path.GetFileName(dataFile), password, outputStream, asciiArmor, IntegrityProtectArchives);
                 }
             });
         }
@@ -597,7 +597,7 @@ namespace CalvoRia.Pgp
                 {
                     // With a public key stream, both the key holder and anyone with the password
                     // can decrypt the output.
-                    InternalEncryptStreamPBE(dataStream, Path.GetFileName(dataFile), publicKeyStream, password, outputStream, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    EncryptStreamPBE(dataStream, Path.GetFileName(dataFile), publicKeyStream, password, outputStream, asciiArmor, IntegrityProtectArchives);
                 }
             });
         }
@@ -621,7 +621,7 @@ namespace CalvoRia.Pgp
             {
                 // Stream input carries no file name, so the literal packet gets
                 // defaultFileNameLabel.
-                InternalEncryptStreamPBE(dataStream, defaultFileNameLabel, null, password, encryptedOutputStream, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                EncryptStreamPBE(dataStream, defaultFileNameLabel, password, encryptedOutputStream, asciiArmor, IntegrityProtectArchives);
             });
         }
 
@@ -642,7 +642,7 @@ namespace CalvoRia.Pgp
 
             await Task.Run(() =>
             {
-                InternalEncryptStreamPBE(dataStream, defaultFileNameLabel, publicKeyStream, password, encryptedOutputStream, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                EncryptStreamPBE(dataStream, defaultFileNameLabel, publicKeyStream, password, encryptedOutputStream, asciiArmor, IntegrityProtectArchives);
             });
         }
 
@@ -830,7 +830,7 @@ namespace CalvoRia.Pgp
                             Debug("Clear text signed data found");
 
                             ClearSignedHelper csh = new ClearSignedHelper();
-                            csh.simpleExtract(armored, outputStream, new AsyncInterrupt(token));
+                            csh.simpleExtract(armored, outputStream);
                             return String.Empty;
                         }
                     }
@@ -874,12 +874,12 @@ namespace CalvoRia.Pgp
                             // The second argument false asks only for decryption, not
                             // verification. The private key comes from the stream, and the key
                             // store slot is null.
-                            fileName = ParseEncryptedData(encryptedData, false, signatureCheck, null, privateKeyStream, privateKeyPassword, null, outputStream, new AsyncInterrupt(token));
+                            fileName = ParseEncryptedData(encryptedData, false, signatureCheck, null, privateKeyStream, privateKeyPassword, null, outputStream);
                         }
                         else if (message is PgpCompressedData)
                         {
                             PgpCompressedData cData = (PgpCompressedData)message;
-                            fileName = ParseCompressedData(cData, false, signatureCheck, null, null, outputStream, new AsyncInterrupt(token));
+                            fileName = ParseCompressedData(cData, false, signatureCheck, null, null, outputStream);
                         }
                         else if (message is PgpOnePassSignatureList)
                         {
@@ -887,17 +887,17 @@ namespace CalvoRia.Pgp
                             // The signed-data parsers take the factory too, because the literal
                             // packet and the trailing signatures are read from the same packet
                             // sequence that follows the header.
-                            fileName = ParseSignedData(p1, pgpF, null, null, outputStream, signatureCheck, new AsyncInterrupt(token));
+                            fileName = ParseSignedData(p1, pgpF, null, null, outputStream, signatureCheck);
                         }
                         else if (message is PgpSignatureList)
                         {
                             PgpSignatureList p3 = (PgpSignatureList)message;
-                            fileName = ParseSignedDataVersion3(p3, pgpF, null, null, outputStream, signatureCheck, new AsyncInterrupt(token));
+                            fileName = ParseSignedDataVersion3(p3, pgpF, null, null, outputStream, signatureCheck);
                         }
                         else if (message is PgpLiteralData)
                         {
                             PgpLiteralData ld = (PgpLiteralData)message;
-                            fileName = ParseLiteralData(ld, outputStream, new AsyncInterrupt(token));
+                            fileName = ParseLiteralData(ld, outputStream);
                         }
                         else if (message == null)
                         {
@@ -962,7 +962,7 @@ namespace CalvoRia.Pgp
                                 ClearSignedHelper csh = new ClearSignedHelper();
                                 // The clear-text extraction here is passed a null interrupt, so
                                 // this branch cannot be cancelled.
-                                csh.simpleExtract(armored, outputStream, null);
+                                csh.simpleExtract(armored, outputStream);
                                 return String.Empty;
                             }
                         }
@@ -996,27 +996,27 @@ namespace CalvoRia.Pgp
                             PgpEncryptedDataList encryptedData = (PgpEncryptedDataList)message;
                             // Decryption keys are resolved from the key store; the private key
                             // stream slot is null.
-                            fileName = ParseEncryptedData(encryptedData, false, signatureCheck, keyStore, null, privateKeyPassword, null, outputStream, interrupt);
+                            fileName = ParseEncryptedData(encryptedData, false, signatureCheck, keyStore, null, privateKeyPassword, null, outputStream);
                         }
                         else if (message is PgpCompressedData)
                         {
                             PgpCompressedData cData = (PgpCompressedData)message;
-                            fileName = ParseCompressedData(cData, false, signatureCheck, null, null, outputStream, interrupt);
+                            fileName = ParseCompressedData(cData, false, signatureCheck, null, null, outputStream);
                         }
                         else if (message is PgpOnePassSignatureList)
                         {
                             PgpOnePassSignatureList p1 = (PgpOnePassSignatureList)message;
-                            fileName = ParseSignedData(p1, pgpF, null, null, outputStream, signatureCheck, interrupt);
+                            fileName = ParseSignedData(p1, pgpF, null, null, outputStream, signatureCheck);
                         }
                         else if (message is PgpSignatureList)
                         {
                             PgpSignatureList p3 = (PgpSignatureList)message;
-                            fileName = ParseSignedDataVersion3(p3, pgpF, null, null, outputStream, signatureCheck, interrupt);
+                            fileName = ParseSignedDataVersion3(p3, pgpF, null, null, outputStream, signatureCheck);
                         }
                         else if (message is PgpLiteralData)
                         {
                             PgpLiteralData ld = (PgpLiteralData)message;
-                            fileName = ParseLiteralData(ld, outputStream, interrupt);
+                            fileName = ParseLiteralData(ld, outputStream);
                         }
                         else if (message == null)
                         {
@@ -1138,31 +1138,31 @@ namespace CalvoRia.Pgp
                             PgpEncryptedDataList encryptedData = (PgpEncryptedDataList)message;
                             // Both the decryption key and the store for signature lookups come
                             // from the key store.
-                            fileNames = ParseEncryptedDataTo(encryptedData, false, keyStore, null, privateKeyPassword, null, outputFolderLocation, new AsyncInterrupt(token));
+                            fileNames = ParseEncryptedDataTo(encryptedData, false, keyStore, null, privateKeyPassword, null, outputFolderLocation);
                         }
                         else if (message is PgpCompressedData)
                         {
                             PgpCompressedData cData = (PgpCompressedData)message;
-                            fileNames = ParseCompressedDataTo(cData, false, keyStore, null, outputFolderLocation, new AsyncInterrupt(token));
+                            fileNames = ParseCompressedDataTo(cData, false, keyStore, null, outputFolderLocation);
                         }
                         else if (message is PgpOnePassSignatureList)
                         {
                             PgpOnePassSignatureList p1 = (PgpOnePassSignatureList)message;
                             // Each call creates a new signature state. Its result is not returned,
                             // only the names of the files written.
-                            fileNames = ParseSignedDataTo(p1, pgpF, null, null, outputFolderLocation, new SignatureCheck(), new AsyncInterrupt(token));
+                            fileNames = ParseSignedDataTo(p1, pgpF, null, null, outputFolderLocation, new SignatureCheck());
                         }
                         else if (message is PgpSignatureList)
                         {
                             PgpSignatureList p3 = (PgpSignatureList)message;
-                            fileNames = ParseSignedDataVersion3To(p3, pgpF, null, null, outputFolderLocation, new SignatureCheck(), new AsyncInterrupt(token));
+                            fileNames = ParseSignedDataVersion3To(p3, pgpF, null, null, outputFolderLocation, new SignatureCheck());
                         }
                         else if (message is PgpLiteralData)
                         {
                             PgpLiteralData ld = (PgpLiteralData)message;
                             // Literal-only input needs neither keys nor signature state, so both
                             // optional arguments are null.
-                            fileNames = ParseLiteralDataTo(ld, null, outputFolderLocation, new AsyncInterrupt(token));
+                            fileNames = ParseLiteralDataTo(ld, null, outputFolderLocation);
                         }
                         else if (message == null)
                         {
@@ -1226,28 +1226,28 @@ namespace CalvoRia.Pgp
                             PgpEncryptedDataList encryptedData = (PgpEncryptedDataList)message;
                             // The private key stream is passed in the key stream slot, and the key
                             // store slot is null.
-                            fileNames = ParseEncryptedDataTo(encryptedData, false, null, privateKeyStream, privateKeyPassword, null, outputFolderLocation, new AsyncInterrupt(token));
+                            fileNames = ParseEncryptedDataTo(encryptedData, false, null, privateKeyStream, privateKeyPassword, null, outputFolderLocation);
                         }
                         else if (message is PgpCompressedData)
                         {
                             PgpCompressedData cData = (PgpCompressedData)message;
                             // Compressed input needs no private key, so only the folder is passed.
-                            fileNames = ParseCompressedDataTo(cData, false, null, null, outputFolderLocation, new AsyncInterrupt(token));
+                            fileNames = ParseCompressedDataTo(cData, false, null, null, outputFolderLocation);
                         }
                         else if (message is PgpOnePassSignatureList)
                         {
                             PgpOnePassSignatureList p1 = (PgpOnePassSignatureList)message;
-                            fileNames = ParseSignedDataTo(p1, pgpF, null, null, outputFolderLocation, new SignatureCheck(), new AsyncInterrupt(token));
+                            fileNames = ParseSignedDataTo(p1, pgpF, null, null, outputFolderLocation, new SignatureCheck());
                         }
                         else if (message is PgpSignatureList)
                         {
                             PgpSignatureList p3 = (PgpSignatureList)message;
-                            fileNames = ParseSignedDataVersion3To(p3, pgpF, null, null, outputFolderLocation, new SignatureCheck(), new AsyncInterrupt(token));
+                            fileNames = ParseSignedDataVersion3To(p3, pgpF, null, null, outputFolderLocation, new SignatureCheck());
                         }
                         else if (message is PgpLiteralData)
                         {
                             PgpLiteralData ld = (PgpLiteralData)message;
-                            fileNames = ParseLiteralDataTo(ld, null, outputFolderLocation, new AsyncInterrupt(token));
+                            fileNames = ParseLiteralDataTo(ld, null, outputFolderLocation);
                         }
                         else if (message == null)
                         {
@@ -1689,7 +1689,7 @@ namespace CalvoRia.Pgp
             PgpPrivateKey pgpPrivKey = BaseLib.ExtractPrivateKey(pgpSec, privateKeyPassword);
             // The signature algorithm comes from the signing key's public part. The hash comes
             // from the instance-wide Hash setting, not from a per-call argument.
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pgpSec.PublicKey.Algorithm, BaseLib.ParseHashAlgorithmBC(Hash.ToString()));
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pgpSec.PublicKey.Algorithm, BaseLib.ParseHashAlgorithm(Hash.ToString()));
 
             // BinaryDocument means the content is hashed byte for byte, with no line-ending
             // canonicalisation. A verifier must hash the same bytes.
@@ -1709,7 +1709,7 @@ namespace CalvoRia.Pgp
             // The compression algorithm is taken from the key's stated preferences. Uncompressed
             // writes packets straight to the output. Any other choice routes them through the
             // compressor, which must be closed to flush its trailer.
-            CompressionAlgorithmTag cAlgorithm = SelectPreferredCompression(pgpSec.PublicKey);
+            CompressionAlgorithmTag cAlgorithm = PreferredCompression(pgpSec.PublicKey);
             PgpCompressedDataGenerator cGen = new PgpCompressedDataGenerator(cAlgorithm);
             BcpgOutputStream bOut = null;
             if (cAlgorithm.Equals(CompressionAlgorithmTag.Uncompressed))
@@ -1864,7 +1864,7 @@ namespace CalvoRia.Pgp
             {
                 // A negative algorithm tag means the requested hash did not map to a known
                 // algorithm. Those cases fall back to SHA-256.
-                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(hashAlgorithm.ToString());
+                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashAlgorithm.ToString());
 
                 if ((int)hashAlg < 0)
                 {
@@ -1875,12 +1875,12 @@ namespace CalvoRia.Pgp
 
                 // The helper receives the instance's armor version and comment headers, so
                 // clear-signed output carries the same headers as other armored output.
-                ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeaders);
+                ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeader);
 
                 PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
                 Debug("Clear text signing key {0}", KeyPairInformation.KeyIdToHex(secretKey.KeyId));
                 Debug("Clear text signing with hash {0}", hashAlg.ToString());
-                clearSignedHelper.sign(dataStream, secretKey, privateKeyPassword, hashAlg, outputStream, new AsyncInterrupt(token));
+                clearSignedHelper.sign(dataStream, secretKey, privateKeyPassword, hashAlg, outputStream);
             });
         }
 
@@ -1903,7 +1903,7 @@ namespace CalvoRia.Pgp
             }
             await Task.Run(() =>
             {
-                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(hashAlgorithm.ToString());
+                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashAlgorithm.ToString());
 
                 if ((int)hashAlg < 0)
                 {
@@ -1911,14 +1911,14 @@ namespace CalvoRia.Pgp
                 }
 
                 // Headers come from the instance settings, as in the path-based overload.
-                ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeaders);
+                ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeader);
 
                 using (Stream privateKeyStream = createPrivateRingStream(keyStore, keyId))
                 {
                     PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
                     Debug("Clear text signing key {0}", KeyPairInformation.KeyIdToHex(secretKey.KeyId));
                     Debug("Clear text signing with hash {0}", hashAlg.ToString());
-                    clearSignedHelper.sign(dataStream, secretKey, privateKeyPassword, hashAlg, outputStream, new AsyncInterrupt(token));
+                    clearSignedHelper.sign(dataStream, secretKey, privateKeyPassword, hashAlg, outputStream);
                 }
             });
         }
@@ -1942,7 +1942,7 @@ namespace CalvoRia.Pgp
             }
             await Task.Run(() =>
             {
-                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(hashAlgorithm.ToString());
+                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashAlgorithm.ToString());
 
                 if ((int)hashAlg < 0)
                 {
@@ -1951,14 +1951,14 @@ namespace CalvoRia.Pgp
                     hashAlg = HashAlgorithmTag.Sha256;
                 }
 
-                ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeaders);
+                ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeader);
 
                 using (Stream privateKeyStream = createPrivateRingStream(keyStore, userIdOrHexKeyId))
                 {
                     PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
                     Debug("Clear text signing key {0}", KeyPairInformation.KeyIdToHex(secretKey.KeyId));
                     Debug("Clear text signing with hash {0}", hashAlg.ToString());
-                    clearSignedHelper.sign(dataStream, secretKey, privateKeyPassword, hashAlg, outputStream, new AsyncInterrupt(token));
+                    clearSignedHelper.sign(dataStream, secretKey, privateKeyPassword, hashAlg, outputStream);
                 }
             });
         }
@@ -1979,13 +1979,13 @@ namespace CalvoRia.Pgp
                     PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
                     // The string variants have no negative-tag fallback, so the parsed hash is
                     // passed on as it comes.
-                    HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(hashAlgorithm.ToString());
+                    HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashAlgorithm.ToString());
 
-                    ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeaders);
+                    ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeader);
 
                     Debug("Clear text signing with key {0}", KeyPairInformation.KeyIdToHex(secretKey.KeyId));
                     Debug("Clear text signing with hash {0}", hashAlg.ToString());
-                    return clearSignedHelper.sign(message, secretKey, privateKeyPassword, hashAlg, new AsyncInterrupt(token));
+                    return clearSignedHelper.sign(message, secretKey, privateKeyPassword, hashAlg);
                 }
             });
         }
@@ -2006,13 +2006,13 @@ namespace CalvoRia.Pgp
                 using (Stream privateKeyStream = createPrivateRingStream(keyStore, keyId))
                 {
                     PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
-                    HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(hashAlgorithm.ToString());
+                    HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashAlgorithm.ToString());
 
-                    ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeaders);
+                    ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeader);
 
                     Debug("Clear text signing with key {0}", KeyPairInformation.KeyIdToHex(secretKey.KeyId));
                     Debug("Clear text signing with hash {0}", hashAlg.ToString());
-                    return clearSignedHelper.sign(message, secretKey, privateKeyPassword, hashAlg, new AsyncInterrupt(token));
+                    return clearSignedHelper.sign(message, secretKey, privateKeyPassword, hashAlg);
                 }
             });
         }
@@ -2032,13 +2032,13 @@ namespace CalvoRia.Pgp
                 using (Stream privateKeyStream = createPrivateRingStream(keyStore, userIdOrHexKeyId))
                 {
                     PgpSecretKey secretKey = ReadSigningSecretKey(privateKeyStream, privateKeyPassword);
-                    HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(hashAlgorithm.ToString());
+                    HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashAlgorithm.ToString());
 
-                    ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeaders);
+                    ClearSignedHelper clearSignedHelper = new ClearSignedHelper(AsciiVersionHeader, AsciiCommentHeader);
 
                     Debug("Clear text signing with key {0}", KeyPairInformation.KeyIdToHex(secretKey.KeyId));
                     Debug("Clear text signing with hash {0}", hashAlg.ToString());
-                    return clearSignedHelper.sign(message, secretKey, privateKeyPassword, hashAlg, new AsyncInterrupt(token));
+                    return clearSignedHelper.sign(message, secretKey, privateKeyPassword, hashAlg);
                 }
             });
         }
@@ -2065,7 +2065,7 @@ namespace CalvoRia.Pgp
 
             // The hash is round-tripped through the internal parser, so an unrecognised name is
             // normalised before the stream overload maps it.
-            HashAlgorithm hashAlgorithm1 = BaseLib.ParseHashAlgorithmInternal(hashAlgorithm.ToString());
+            HashAlgorithm hashAlgorithm1 = (HashAlgorithm)Enum.Parse(typeof(HashAlgorithm), hashAlgorithm.ToString(), true);
 
             try
             {
@@ -2107,7 +2107,7 @@ namespace CalvoRia.Pgp
             {
                 throw new ArgumentNullException("outputFile");
             }
-            HashAlgorithm hashAlgorithm1 = BaseLib.ParseHashAlgorithmInternal(hashAlgorithm.ToString());
+            HashAlgorithm hashAlgorithm1 = (HashAlgorithm)Enum.Parse(typeof(HashAlgorithm), hashAlgorithm.ToString(), true);
 
             try
             {
@@ -2150,7 +2150,7 @@ namespace CalvoRia.Pgp
                 throw new ArgumentNullException("outputFile");
             }
 
-            HashAlgorithm hashAlgorithm1 = BaseLib.ParseHashAlgorithmInternal(hashAlgorithm.ToString());
+            HashAlgorithm hashAlgorithm1 = (HashAlgorithm)Enum.Parse(typeof(HashAlgorithm), hashAlgorithm.ToString(), true);
 
             try
             {
@@ -2396,7 +2396,7 @@ namespace CalvoRia.Pgp
             {
                 // The null key store and empty string fill parameters that this public-key-stream
                 // path does not use.
-                return InternalVerifyStream(dataStream, publicKeyStream, outputStream, null, String.Empty, new AsyncInterrupt(token));
+                return InternalVerifyStream(dataStream, publicKeyStream, outputStream, null, String.Empty);
             });
         }
 
@@ -2417,7 +2417,7 @@ namespace CalvoRia.Pgp
                 // is held in memory until verification ends.
                 using (Stream outStream = new MemoryStream())
                 {
-                    return InternalVerifyStream(dataStream, publicKeyStream, outStream, null, String.Empty, new AsyncInterrupt(token));
+                    return InternalVerifyStream(dataStream, publicKeyStream, outStream, null, String.Empty);
                 }
             });
         }
@@ -2439,7 +2439,7 @@ namespace CalvoRia.Pgp
             // The empty string fills an argument this key store path does not use.
             return await Task.Run(() =>
             {
-                return InternalVerifyStream(dataStream, keyStore, outputStream, String.Empty, new AsyncInterrupt(token));
+                return InternalVerifyStream(dataStream, keyStore, outputStream, String.Empty);
             });
         }
 
@@ -2459,7 +2459,7 @@ namespace CalvoRia.Pgp
             {
                 using (Stream outStream = new MemoryStream())
                 {
-                    return InternalVerifyStream(dataStream, keyStore, outStream, String.Empty, new AsyncInterrupt(token));
+                    return InternalVerifyStream(dataStream, keyStore, outStream, String.Empty);
                 }
             });
         }
@@ -2816,7 +2816,7 @@ namespace CalvoRia.Pgp
                         // sign-and-encrypt overloads use the current UTC time and
                         // IntegrityProtectArchives.
                         InternalSignAndEncryptStream(dataStream, new FileInfo(dataFile).Name, senderPrivateKey, senderPrivateKeyPassword, string.Empty,
-                            recipientPublicKey, outputStream, System.IO.File.GetLastAccessTime(dataFile), asciiArmor, false, false, new AsyncInterrupt(token));
+                            recipientPublicKey, outputStream, System.IO.File.GetLastAccessTime(dataFile), asciiArmor, false, false);
                     }
                 }
                 catch (Exception ex)
@@ -2870,7 +2870,7 @@ namespace CalvoRia.Pgp
                 // A single recipient stream is wrapped in a one-element array, so every overload
                 // reaches the same multi-recipient routine.
                 InternalSignAndEncryptStream(dataStream, defaultFileNameLabel, senderPrivateKeyStream, senderPrivateKeyPassword, null, new Stream[] { recipientPublicKeyStream },
-                outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
             });
         }
 
@@ -2898,7 +2898,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 InternalSignAndEncryptStream(dataStream, fileNameLabel, senderPrivateKeyStream, senderPrivateKeyPassword, null, new Stream[] { recipientPublicKeyStream },
-                outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
             });
         }
 
@@ -2925,7 +2925,7 @@ namespace CalvoRia.Pgp
             await Task.Run(() =>
             {
                 InternalSignAndEncryptStream(dataStream, fileNameLabel, senderPrivateKeyStream, senderPrivateKeyPassword, null, recipientsPublicKeyStreams,
-                outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
             });
         }
 
@@ -2953,7 +2953,7 @@ namespace CalvoRia.Pgp
                 using (Stream senderPrivateKey = createPrivateRingStream(keyStore, senderPrivateKeyUserIdOrHexKeyId))
                 {
                     InternalSignAndEncryptStream(dataStream, defaultFileNameLabel, senderPrivateKey, senderPrivateKeyPassword, null, recipientPublicKeys,
-                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
                 }
             });
         }
@@ -2980,7 +2980,7 @@ namespace CalvoRia.Pgp
                 using (Stream senderPrivateKey = createPrivateRingStream(keyStore, senderPrivateKeyUserIdOrHexKeyId))
                 {
                     InternalSignAndEncryptStream(dataStream, fileNameLabel, senderPrivateKey, senderPrivateKeyPassword, null, recipientPublicKeys,
-                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
                 }
             });
         }
@@ -3011,7 +3011,7 @@ namespace CalvoRia.Pgp
                 using (Stream senderPrivateKey = createPrivateRingStream(keyStore, senderPrivateKeyUserIdOrHexKeyId))
                 {
                     InternalSignAndEncryptStream(dataStream, fileNameLabel, senderPrivateKey, senderPrivateKeyPassword, null, recipientPublicKeys,
-                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
                 }
             });
         }
@@ -3041,7 +3041,7 @@ namespace CalvoRia.Pgp
                 using (Stream senderPrivateKey = createPrivateRingStream(keyStore, senderPrivateKeyId))
                 {
                     InternalSignAndEncryptStream(dataStream, defaultFileNameLabel, senderPrivateKey, senderPrivateKeyPassword, null, recipientPublicKey,
-                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
                 }
             });
         }
@@ -3070,7 +3070,7 @@ namespace CalvoRia.Pgp
                 using (Stream senderPrivateKey = createPrivateRingStream(keyStore, senderPrivateKeyId))
                 {
                     InternalSignAndEncryptStream(dataStream, fileNameLabel, senderPrivateKey, senderPrivateKeyPassword, null, recipientPublicKey,
-                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false, new AsyncInterrupt(token));
+                    outputStream, DateTime.UtcNow, asciiArmor, IntegrityProtectArchives, false);
                 }
             });
         }
@@ -3366,29 +3366,29 @@ namespace CalvoRia.Pgp
                             PgpEncryptedDataList encryptedData = (PgpEncryptedDataList)message;
                             // The private key and sender key come from streams, and the key store
                             // slot is null.
-                            ParseEncryptedData(encryptedData, true, signatureCheck, null, privateKeyStream, privateKeyPassword, senderPublicKeyStream, outputStream, new AsyncInterrupt(token));
+                            ParseEncryptedData(encryptedData, true, signatureCheck, null, privateKeyStream, privateKeyPassword, senderPublicKeyStream, outputStream);
                         }
                         else if (message is PgpCompressedData)
                         {
                             PgpCompressedData cData = (PgpCompressedData)message;
-                            ParseCompressedData(cData, true, signatureCheck, null, senderPublicKeyStream, outputStream, new AsyncInterrupt(token));
+                            ParseCompressedData(cData, true, signatureCheck, null, senderPublicKeyStream, outputStream);
                         }
                         else if (message is PgpOnePassSignatureList)
                         {
                             PgpOnePassSignatureList p1 = (PgpOnePassSignatureList)message;
-                            ParseSignedData(p1, pgpF, null, senderPublicKeyStream, outputStream, signatureCheck, new AsyncInterrupt(token));
+                            ParseSignedData(p1, pgpF, null, senderPublicKeyStream, outputStream, signatureCheck);
                         }
                         else if (message is PgpSignatureList)
                         {
                             PgpSignatureList p3 = (PgpSignatureList)message;
-                            ParseSignedDataVersion3(p3, pgpF, null, senderPublicKeyStream, outputStream, signatureCheck, new AsyncInterrupt(token));
+                            ParseSignedDataVersion3(p3, pgpF, null, senderPublicKeyStream, outputStream, signatureCheck);
                         }
                         else if (message is PgpLiteralData)
                         {
                             PgpLiteralData ld = (PgpLiteralData)message;
                             // A bare literal packet has no signature, so signatureCheck keeps its
                             // initial result.
-                            ParseLiteralData(ld, outputStream, new AsyncInterrupt(token));
+                            ParseLiteralData(ld, outputStream);
                         }
                         else
                         {
@@ -3467,27 +3467,27 @@ namespace CalvoRia.Pgp
                         {
                             PgpEncryptedDataList encryptedData = (PgpEncryptedDataList)message;
                             // Keys come from the key store for both decryption and verification.
-                            ParseEncryptedData(encryptedData, true, signatureCheck, keyStore, null, privateKeyPassword, null, outputStream, new AsyncInterrupt(token));
+                            ParseEncryptedData(encryptedData, true, signatureCheck, keyStore, null, privateKeyPassword, null, outputStream);
                         }
                         else if (message is PgpCompressedData)
                         {
                             PgpCompressedData cData = (PgpCompressedData)message;
-                            ParseCompressedData(cData, true, signatureCheck, keyStore, null, outputStream, new AsyncInterrupt(token));
+                            ParseCompressedData(cData, true, signatureCheck, keyStore, null, outputStream);
                         }
                         else if (message is PgpOnePassSignatureList)
                         {
                             PgpOnePassSignatureList p1 = (PgpOnePassSignatureList)message;
-                            ParseSignedData(p1, pgpF, keyStore, null, outputStream, signatureCheck, new AsyncInterrupt(token));
+                            ParseSignedData(p1, pgpF, keyStore, null, outputStream, signatureCheck);
                         }
                         else if (message is PgpSignatureList)
                         {
                             PgpSignatureList p3 = (PgpSignatureList)message;
-                            ParseSignedDataVersion3(p3, pgpF, keyStore, null, outputStream, signatureCheck, new AsyncInterrupt(token));
+                            ParseSignedDataVersion3(p3, pgpF, keyStore, null, outputStream, signatureCheck);
                         }
                         else if (message is PgpLiteralData)
                         {
                             PgpLiteralData ld = (PgpLiteralData)message;
-                            ParseLiteralData(ld, outputStream, new AsyncInterrupt(token));
+                            ParseLiteralData(ld, outputStream);
                         }
                         else
                         {
@@ -3830,7 +3830,7 @@ namespace CalvoRia.Pgp
                 Debug("Signing with private key {0}", KeyPairInformation.KeyIdToHex(pgpPrivKey.KeyId));
 
                 Debug("Signature has is {0}", Hash.ToString());
-                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithmBC(Hash.ToString());
+                HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(Hash.ToString());
                 // The V3 generator is used here, unlike the one-pass signing path above, which
                 // uses the current generator.
                 PgpV3SignatureGenerator sGen = new PgpV3SignatureGenerator(pgpSecKey.PublicKey.Algorithm,
@@ -4015,7 +4015,7 @@ namespace CalvoRia.Pgp
             {
                 // The signature stream is first normalised by CleanDetachedSignatureStream and
                 // then decoded, so both armored and binary signatures are accepted.
-                detachedSignatureStream = BaseLib.CleanDetachedSignatureStream(detachedSignatureStream);
+                detachedSignatureStream = BaseLib.CleanAsciiStream(detachedSignatureStream);
                 PgpObjectFactory pgpF = new PgpObjectFactory(BaseLib.GetDecoderStream(detachedSignatureStream));
 
                 Object message = null;
@@ -4123,7 +4123,7 @@ namespace CalvoRia.Pgp
             AsyncInterrupt interrupt = new AsyncInterrupt(token);
             return await Task.Run(() =>
             {
-                detachedSignatureStream = BaseLib.CleanDetachedSignatureStream(detachedSignatureStream);
+                detachedSignatureStream = BaseLib.CleanAsciiStream(detachedSignatureStream);
                 PgpObjectFactory pgpF = new PgpObjectFactory(BaseLib.GetDecoderStream(detachedSignatureStream));
 
                 Object message = null;

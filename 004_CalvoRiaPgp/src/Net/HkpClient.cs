@@ -101,7 +101,9 @@ namespace CalvoRia.Pgp.Net
 
             MemoryStream keyStream = new MemoryStream();
             // The export is armored text because the server expects an ASCII "keytext" form field.
-            keyStore.ExportPublicKey(keyStream, keyInformation[0].KeyId, true);
+            // Keys are encoded for transfer: the key store's trust packets make a key server reject them.
+            using (Stream armored = new Org.BouncyCastle.Bcpg.ArmoredOutputStream(keyStream))
+                foreach (Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey k in keyInformation[0].PublicRing.GetPublicKeys()) k.Encode(armored, true);
 
             #pragma warning disable CS0618
             using (WebClient webClient = this.CreateWebClient())

@@ -409,6 +409,22 @@ namespace CalvoRia.BC {
         {
             LargeMemStream memStream = createMemoryStream(inputStream);
             int starting = 0;
+            // A GnuPG keybox (pubring.kbx) holds its OpenPGP key blocks one after another.
+            if (memStream.Length > 12 && KBX.KBXFirstBlob.IsKbx(memStream))
+            {
+                memStream.Position = 0;
+                memStream.Position = new KBX.KBXFirstBlob(memStream).Length;
+                MemoryStream keyBlocks = new MemoryStream();
+                KBX.KBXDataBlob blob;
+                while (memStream.Position < memStream.Length && (blob = KBX.KBXDataBlob.ReadFromStream(memStream)) != null)
+                {
+                    if (blob.BlobType == KBX.KBXBlobType.OpenPGP)
+                        keyBlocks.Write(blob.Blob, 0, blob.Blob.Length);
+                }
+                keyBlocks.Position = 0;
+                return keyBlocks;
+            }
+            memStream.Position = 0;
             // check for UTF8 preface
             Array.Copy(memStream.ToArray(), BaseLib.bom, Encoding.UTF8.GetPreamble().Length);
 
@@ -620,6 +636,12 @@ namespace CalvoRia.BC {
         /// <summary>
         /// Disposes the stream and swallows only IOException thrown on dispose.
         /// </summary>
+        internal static void CloseStream(Stream s)
+        {
+            if (s != null)
+                s.Close();
+        }
+
         internal static void CloseAsciiStream(Stream s)
         {
             try

@@ -1399,7 +1399,7 @@ namespace CalvoRia.Pgp
         #endregion
 
         #region Internal and private functions
-        private void InternalEncryptFile(FileInfo file, PgpPublicKey[] publicKeys, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
+        internal void InternalEncryptFile(FileInfo file, PgpPublicKey[] publicKeys, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
         {
             bool isDirectory = false;
             FileInfo fileForProcessing = file;
@@ -1422,7 +1422,7 @@ namespace CalvoRia.Pgp
             InternalEncryptFile(file, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isDirectory);
         }
 
-        private void InternalEncryptFile(FileInfo dataFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
+        internal void InternalEncryptFile(FileInfo dataFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
         {
             // All recipient key files are read into public keys before anything is encrypted. A
             // bad key file therefore fails before output is written.

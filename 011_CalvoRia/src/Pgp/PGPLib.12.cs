@@ -46,7 +46,7 @@ namespace CalvoRia.Pgp
 		/// <param name="publicKeys">public keys to encrypt with</param>
 		/// <param name="outputFile">file to store the results in</param>
 		/// <param name="asciiArmor">should the output file be ASCII armored (readable by email, encoding the output with BASE64)</param>
-		private void InternalEncryptFile(FileInfo dataFile, PgpPublicKey[] publicKeys, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
+		internal void InternalEncryptFile(FileInfo dataFile, PgpPublicKey[] publicKeys, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
 		{
 			// PGP 2.x mode takes a separate path, so the compression, cipher, marker and
 			// master-key steps below do not apply to it.
@@ -177,7 +177,7 @@ namespace CalvoRia.Pgp
 			* 
 			*/
 
-		PgpPublicKey[] ReadPublicKeysFromFiles(FileInfo[] publicKeyFiles)
+		internal PgpPublicKey[] ReadPublicKeysFromFiles(FileInfo[] publicKeyFiles)
 		{
 			IList publicKeys = BaseLib.CreateArrayList();
 			foreach (FileInfo publicKeyFile in publicKeyFiles) 

@@ -11,7 +11,7 @@ namespace CalvoRia.Pgp
 {
     public partial class PGPLib
     {
-        private string InternalEncryptString(string stringToEncrypt, PgpPublicKeyRing[] publicKeys)
+        internal string InternalEncryptString(string stringToEncrypt, PgpPublicKeyRing[] publicKeys)
         {
             string result;
             MemoryStream encOut = new MemoryStream();
@@ -110,7 +110,7 @@ namespace CalvoRia.Pgp
         /// This is the same as the key-ring overload, except that the keys are used as given
         /// instead of picking an encryption key from each ring.
         /// </summary>
-        private string InternalEncryptString(string stringToEncrypt, PgpPublicKey[] publicKeys)
+        internal string InternalEncryptString(string stringToEncrypt, PgpPublicKey[] publicKeys)
         {
             string result;
             MemoryStream encOut = new MemoryStream();
@@ -360,7 +360,7 @@ namespace CalvoRia.Pgp
             this.InternalEncryptStream(inputStream, fileName, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
         }
 
-        private void InternalSignAndEncryptStream(Stream inputStream, string embeddedFileName, Stream privateKeyStream, string password, string pbePassword, Stream[] publicKeyStreams, Stream outputStream, DateTime accessTime, bool armor, bool withIntegrityCheck)
+        internal void InternalSignAndEncryptStream(Stream inputStream, string embeddedFileName, Stream privateKeyStream, string password, string pbePassword, Stream[] publicKeyStreams, Stream outputStream, DateTime accessTime, bool armor, bool withIntegrityCheck)
         {
             this.InternalSignAndEncryptStream(inputStream, embeddedFileName, privateKeyStream, password, pbePassword, publicKeyStreams, outputStream, accessTime, armor, withIntegrityCheck, false);
         }
@@ -454,7 +454,7 @@ namespace CalvoRia.Pgp
             }
         }
 
-        private void InternalSignAndEncryptStream(Stream inputStream, string embeddedFileName, Stream privateKeyStream, string password, string pbePassword, Stream[] publicKeyStreams, Stream outputStream, DateTime accessTime, bool armor, bool withIntegrityCheck, bool writePgpMarker)
+        internal void InternalSignAndEncryptStream(Stream inputStream, string embeddedFileName, Stream privateKeyStream, string password, string pbePassword, Stream[] publicKeyStreams, Stream outputStream, DateTime accessTime, bool armor, bool withIntegrityCheck, bool writePgpMarker)
         {
             PgpPublicKey[] Keys = new PgpPublicKey[publicKeyStreams.Length];
             for (int i = 0; i < publicKeyStreams.Length; i++)
@@ -469,7 +469,7 @@ namespace CalvoRia.Pgp
         /// The PGP 2.x check comes before any use of the secret key, so that path reads the private
         /// key stream itself.
         /// </summary>
-        private void InternalSignAndEncryptStream(Stream inputStream, string embeddedFileName, Stream privateKeyStream, string password, string pbePassword, PgpPublicKey[] publicKeys, Stream outputStream, DateTime accessTime, bool armor, bool withIntegrityCheck, bool writePgpMarker)
+        internal void InternalSignAndEncryptStream(Stream inputStream, string embeddedFileName, Stream privateKeyStream, string password, string pbePassword, PgpPublicKey[] publicKeys, Stream outputStream, DateTime accessTime, bool armor, bool withIntegrityCheck, bool writePgpMarker)
         {
             this.RewindMemoryStream(inputStream);
             if (this.pgp2Compatible)

@@ -197,12 +197,12 @@ namespace CalvoRia.Pgp {
             // BouncyCastle 2.x's partial packet stream stops at the end of its packet by itself.
         }
 
-        private string ParseLiteralData(PgpLiteralData ld, Stream fOut)
+        internal string ParseLiteralData(PgpLiteralData ld, Stream fOut)
         {
             return ParseLiteralData(ld, null, fOut);
         }
 
-        private string ParseLiteralData(PgpLiteralData ld, PgpOnePassSignature ops, Stream fOut)
+        internal string ParseLiteralData(PgpLiteralData ld, PgpOnePassSignature ops, Stream fOut)
         {
             Debug("Found literal data packet");
             string fileName = ld.FileName;
@@ -281,7 +281,7 @@ namespace CalvoRia.Pgp {
             return fileName;
         }
 
-        private string[] ParseLiteralDataTo(PgpLiteralData ld, PgpOnePassSignature signature, string folderName)
+        internal string[] ParseLiteralDataTo(PgpLiteralData ld, PgpOnePassSignature signature, string folderName)
         {
             Debug("Found literal data packet");
             string fileName = ld.FileName;
@@ -407,7 +407,7 @@ namespace CalvoRia.Pgp {
             }
         }
 
-        private string ParseCompressedData(PgpCompressedData message, bool verifySignature, SignatureCheck signatureCheck, KeyStore keyStore, Stream publicKeyStream, Stream outputFileStream)
+        internal string ParseCompressedData(PgpCompressedData message, bool verifySignature, SignatureCheck signatureCheck, KeyStore keyStore, Stream publicKeyStream, Stream outputFileStream)
         {
             Debug("Decrypted data compression algorithm is {0}", message.Algorithm.ToString());
 
@@ -447,7 +447,7 @@ namespace CalvoRia.Pgp {
         }
 
 
-        private string[] ParseCompressedDataTo(PgpCompressedData message, bool verifySignature, KeyStore keyStore, Stream publicKeyStream, string outputFolderLocation)
+        internal string[] ParseCompressedDataTo(PgpCompressedData message, bool verifySignature, KeyStore keyStore, Stream publicKeyStream, string outputFolderLocation)
         {
             Debug("Found compressed packet");
             Debug("Compressed algorithm is {0}", message.Algorithm.ToString());
@@ -489,7 +489,7 @@ namespace CalvoRia.Pgp {
         }
 
 
-        private String ParseSignedData(
+        internal String ParseSignedData(
             PgpOnePassSignatureList onePassList,
             PgpObjectFactory factory,
             KeyStore keyStore,
@@ -581,7 +581,7 @@ namespace CalvoRia.Pgp {
             return fileName;
         }
 
-        private string[] ParseSignedDataTo(
+        internal string[] ParseSignedDataTo(
             PgpOnePassSignatureList onePassList,
             PgpObjectFactory factory,
             KeyStore keyStore,
@@ -669,7 +669,7 @@ namespace CalvoRia.Pgp {
             return result;
         }
 
-        private String ParseSignedDataVersion3(
+        internal String ParseSignedDataVersion3(
             PgpSignatureList signatureList,
             PgpObjectFactory factory,
             KeyStore keyStore,
@@ -758,7 +758,7 @@ namespace CalvoRia.Pgp {
             return fileName;
         }
 
-        private string[] ParseSignedDataVersion3To(
+        internal string[] ParseSignedDataVersion3To(
             PgpSignatureList signatureList,
             Object next,
             KeyStore keyStore,

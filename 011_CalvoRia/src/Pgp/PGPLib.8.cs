@@ -265,7 +265,7 @@ namespace CalvoRia.Pgp
         /// key store, and explains in the exception why decryption failed when no usable private
         /// key is found.
         /// </summary>
-        private string ParseEncryptedData(PgpEncryptedDataList enc, bool signatureVerify, SignatureCheck signatureCheck, KeyStore keyStore, Stream privateKeyStream, string passwd, Stream publicKeyStream, Stream outputFileStream)
+        internal string ParseEncryptedData(PgpEncryptedDataList enc, bool signatureVerify, SignatureCheck signatureCheck, KeyStore keyStore, Stream privateKeyStream, string passwd, Stream publicKeyStream, Stream outputFileStream)
         {
             Debug("Found encrypted packet");
 
@@ -465,7 +465,7 @@ namespace CalvoRia.Pgp
         /// Folder-output form of ParseEncryptedData, with the same key lookup, fallback and failure
         /// reporting, returning the names of the files written.
         /// </summary>
-        private string[] ParseEncryptedDataTo(PgpEncryptedDataList enc, bool signatureVerify, KeyStore keyStore, Stream privateKeyStream, string passwd, Stream publicKeyStream, string outputFolderLocation)
+        internal string[] ParseEncryptedDataTo(PgpEncryptedDataList enc, bool signatureVerify, KeyStore keyStore, Stream privateKeyStream, string passwd, Stream publicKeyStream, string outputFolderLocation)
         {
             // Made seekable and rewound so that it can be reread as public keys on failure.
             if (privateKeyStream != null)

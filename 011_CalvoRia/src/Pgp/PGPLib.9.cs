@@ -816,7 +816,7 @@ namespace CalvoRia.Pgp
         /// <summary>
         /// Log messages are built only when a handler is attached to LogMessageEvent.
         /// </summary>
-        private void Debug(string message)
+        internal void Debug(string message)
         {
             if (LogMessageEvent != null)
             {
@@ -825,7 +825,7 @@ namespace CalvoRia.Pgp
             }
         }
 
-        private void Debug(string message, string param)
+        internal void Debug(string message, string param)
         {
             if (LogMessageEvent != null)
             {
@@ -838,7 +838,7 @@ namespace CalvoRia.Pgp
         /// <summary>
         /// The long argument is a key id and is shown in hex.
         /// </summary>
-        private void Debug(string message, long param)
+        internal void Debug(string message, long param)
         {
             if (LogMessageEvent != null)
             {
@@ -875,7 +875,7 @@ namespace CalvoRia.Pgp
         /// is restored; if the stream is exhausted it is rewound to 0 so it can be read again.
         /// Non-seekable streams are left untouched.
         /// </summary>
-        private void RewindMemoryStream(Stream dataStream)
+        internal void RewindMemoryStream(Stream dataStream)
         {
             if (dataStream.CanSeek)
             {

@@ -78,6 +78,11 @@ namespace CalvoRia.Pgp
         private bool useAdkKeys = true;
         private bool keepLineEndings = true;
 
+        /// <summary>
+        /// The integrity protection used by the async encryption calls that take no such parameter.
+        /// </summary>
+        public bool IntegrityProtectArchives { get; set; }
+
         public bool UseADKs
         {
             get { return useAdkKeys; }

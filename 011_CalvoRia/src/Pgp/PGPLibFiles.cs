@@ -38,7 +38,11 @@ namespace CalvoRia.Pgp
 			// Keys are resolved before any tar file is written, so a bad key id fails without
 			// leaving a temporary archive behind.
 			PgpPublicKey[] readPublicKeysResult = ReadPublicKeysForEncryption(keyStore, recipientKeyIds);
+			InternalEncryptFiles(dataFiles, readPublicKeysResult, outputFileName, asciiArmor, withIntegrityCheck);
+		}
 
+		internal void InternalEncryptFiles(string[] dataFiles, PgpPublicKey[] readPublicKeysResult, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
+		{
 			IList fileDataFiles = BaseLib.CreateArrayList();
 			foreach (string file in dataFiles)
 			{

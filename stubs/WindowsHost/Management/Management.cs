@@ -53,6 +53,7 @@ namespace System.Management
                     Server = end < 0 ? p.Substring(2) : p.Substring(2, end - 2);
                     p = end < 0 ? "" : p.Substring(end + 1);
                 }
+                else p = p.TrimStart('\\'); // "\root\ns": a namespace of this machine
                 var quote = p.IndexOfAny(new[] { '\'', '"' });
                 var colon = p.LastIndexOf(':', quote < 0 ? p.Length - 1 : quote);
                 // Without a colon a path is a namespace when it starts at root, else a class path.
