@@ -178,6 +178,15 @@ namespace Security.Tests.Apps
             Assert.Contains("Graceful close detected", Log);
         }
 
+        [Fact]
+        public void AStatusWithTheContactMenuDisabledEndsIt()
+        {
+            install.Status(new { Branding_ContactMenu_Enabled = false, Branding_ContactMenu_Visibility = true, Branding_ContactMenu_Title = "Acme" });
+            var disabled = install.Start("mono", "\"" + install.At("ContactMenu.exe") + "\"", new Dictionary<string, string> { ["DISPLAY"] = display });
+            Assert.True(disabled.WaitForExit(30000));
+            Assert.Contains("Contact menu not enabled, shutting down", Log);
+        }
+
         public void Dispose() => install.Dispose();
     }
 

@@ -20,6 +20,11 @@ namespace Security.Tests
         {
             foreach (var dir in new[] { "wmi", "eventlog", "tools", "registry", "home" })
                 Directory.CreateDirectory(Path.Combine(Root, dir));
+            // WOW64, as the README's start says: the agent's HKLM\Software\MonitoringClient is the key
+            // that 64-bit plugins read under Software\Wow6432Node.
+            var software = Directory.CreateDirectory(Path.Combine(Root, "registry", "LocalMachine", "software", "monitoringclient")).Parent.FullName;
+            Directory.CreateDirectory(Path.Combine(software, "wow6432node"));
+            System.Diagnostics.Process.Start("ln", "-s ../monitoringclient \"" + Path.Combine(software, "wow6432node", "monitoringclient") + "\"").WaitForExit();
         }
 
         /// <summary>Adds instances (objects or anonymous objects) to a class of a namespace.</summary>

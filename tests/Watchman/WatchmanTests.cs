@@ -59,7 +59,8 @@ namespace Security.Tests.Watchman
             try { check(); }
             finally
             {
-                foreach (var p in new[] { watchman, server }) { try { p.Kill(); } catch (InvalidOperationException) { } }
+                foreach (var p in new[] { watchman, server }) { try { p.Kill(); p.WaitForExit(); } catch (InvalidOperationException) { } }
+                Directory.Delete(install, true);
             }
         }
 
@@ -144,6 +145,7 @@ namespace Security.Tests.Watchman
             {
                 WaitFor(() => ReportsReceived().Count >= 2);
                 Assert.All(ReportsReceived(), r => Assert.Equal(new[] { "Alpha" }, r["payload"]["plugins"].Select(p => (string)p["name"])));
+                Assert.True(File.Exists(Path.Combine(install, "plugins", "Alpha", "ran"))); // run in its folder
                 Assert.False(File.Exists(Path.Combine(install, "plugins", "Off", "ran")));
             });
         }

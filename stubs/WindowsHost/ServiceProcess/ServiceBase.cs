@@ -56,6 +56,8 @@ namespace System.ServiceProcess
                 foreach (var n in names) SetState(n, "Stopped", 0);
             }
             foreach (var s in signals) s.Dispose();
+            // As the service control manager does, the process ends once its services have stopped.
+            Environment.Exit(0);
         }
 
         /// <summary>The Win32_Service this process hosts: the one that started it
