@@ -184,7 +184,7 @@ namespace Control_Panel
             errorTimer.Stop();
             status.Update(false);
 
-            Logger.Write("DEBUG", "Entering loop that awaits completed first run");
+            Logger.Write(module:"DEBUG", message:"Entering loop that awaits completed first run");
 
             // A report time alone is not enough; the status must also say the report did not fail.
             while (!TryToRead() || status.Failed)
@@ -193,7 +193,7 @@ namespace Control_Panel
                 status.Update(false);
             }
 
-            Logger.Write("DEBUG", "Exiting loop that awaits completed first run");
+            Logger.Write(module:"DEBUG", message:"Exiting loop that awaits completed first run");
 
             Application.Current.Dispatcher.Invoke(new Action(delegate
             {
@@ -313,7 +313,7 @@ namespace Control_Panel
                     try
                     {
                         
-                        Logger.Write("DEBUG", "Starting ForceRun watcher");
+                        Logger.Write(module:"DEBUG", message:"Starting ForceRun watcher");
 
 
                         //Windows XP (and soon Windows 2003) lack the default root name space.
@@ -333,7 +333,7 @@ namespace Control_Panel
                     {
                         // When the event watcher cannot be used, the ForceRun value is polled
                         // every TIME_BETWEEN_TRIES (5 seconds) instead.
-                        Logger.Write("INFO", "Issue watching registry using ManagmentEventWatcher, using less efficient legacy " + TIME_BETWEEN_TRIES / 1000 + " second polling. This is normal on Server 2012 and before.");
+                        Logger.Write(module:"INFO", message:"Issue watching registry using ManagmentEventWatcher, using less efficient legacy " + TIME_BETWEEN_TRIES / 1000 + " second polling. This is normal on Server 2012 and before.");
                         try
                         {
                             while(true)
@@ -344,7 +344,7 @@ namespace Control_Panel
                         }
                         catch (SystemException r)
                         {
-                            Logger.Write("ERROR", "Error with legacy registry runkey polling:" + r + ": RunNow will not work");
+                            Logger.Write(module:"ERROR", message:"Error with legacy registry runkey polling:" + r + ": RunNow will not work");
                         }
                     }
                 })
@@ -353,7 +353,7 @@ namespace Control_Panel
             }
             catch (SystemException e)
             {
-                Logger.Write("ERROR", "Problem with report thread" + e);
+                Logger.Write(module:"ERROR", message:"Problem with report thread" + e);
             }
         }
 
@@ -383,7 +383,7 @@ namespace Control_Panel
                 {
                     try
                     {
-                        Logger.Write("DEBUG", "Starting Failure watcher");
+                        Logger.Write(module:"DEBUG", message:"Starting Failure watcher");
 
 
                         //Windows XP (and soon Windows 2003) lack the default root name space.
@@ -406,7 +406,7 @@ namespace Control_Panel
                     }
                     catch
                     {
-                        Logger.Write("INFO", "Issue watching registry using ManagmentEventWatcher, using less efficient legacy " + TIME_BETWEEN_TRIES / 1000 + " second polling. This is normal on Server 2012 and before.");
+                        Logger.Write(module:"INFO", message:"Issue watching registry using ManagmentEventWatcher, using less efficient legacy " + TIME_BETWEEN_TRIES / 1000 + " second polling. This is normal on Server 2012 and before.");
                         try
                         {
                             while (true)
@@ -430,7 +430,7 @@ namespace Control_Panel
             }
             catch (SystemException e)
             {
-                Logger.Write("ERROR", "Problem with report thread" + e);
+                Logger.Write(module:"ERROR", message:"Problem with report thread" + e);
             }
         }
 
@@ -505,7 +505,7 @@ namespace Control_Panel
                 service_status.Content = "Failed";
                 service_status.Foreground = Brushes.Red;
 
-                Logger.Write("ERROR", "Unable to start service: " + errorMsg);
+                Logger.Write(module:"ERROR", message:"Unable to start service: " + errorMsg);
             }
 
             // Polling restarts whether or not the service started; the next GetService call
@@ -516,7 +516,7 @@ namespace Control_Panel
         public void SetImages()
         {
             try { Main.Icon = CreateImage(IMAGE_PATH); }
-            catch (Exception ex) { Logger.Write("ERROR", "Unable to update tray icon. Error: " + ex.Message); }
+            catch (Exception ex) { Logger.Write(module:"ERROR", message:"Unable to update tray icon. Error: " + ex.Message); }
 
             try
             {
@@ -524,7 +524,7 @@ namespace Control_Panel
 
                 if (largeImage == null)
                 {
-                    Logger.Write("WARN", "Unable to get large icon image, using default 32x32 small image");
+                    Logger.Write(module:"WARN", message:"Unable to get large icon image, using default 32x32 small image");
                     largeImage = CreateImage(IMAGE_PATH);
                 }
 
@@ -532,7 +532,7 @@ namespace Control_Panel
             }
             catch (Exception ex)
             {
-                Logger.Write("ERROR", "Issue occurred while trying to apply icon to sidebar. " + ex.Message);
+                Logger.Write(module:"ERROR", message:"Issue occurred while trying to apply icon to sidebar. " + ex.Message);
 
                 image_logo.Visibility = Visibility.Hidden;
             }
@@ -548,7 +548,7 @@ namespace Control_Panel
             }
             catch (Exception ex)
             {
-                Logger.Write("ERROR", "Error setting loading images: " + ex.Message);
+                Logger.Write(module:"ERROR", message:"Error setting loading images: " + ex.Message);
             }
         }
 
@@ -581,7 +581,7 @@ namespace Control_Panel
             }
             catch (Exception ex)
             {
-                Logger.Write("ERROR", "Unable to get large icon image: " + ex.Message);
+                Logger.Write(module:"ERROR", message:"Unable to get large icon image: " + ex.Message);
                 return null;
             }
         }
@@ -613,7 +613,7 @@ namespace Control_Panel
             }
             catch (Exception ex)
             {
-                Logger.Write("ERROR", "Unable to get icon image: " + ex.Message);
+                Logger.Write(module:"ERROR", message:"Unable to get icon image: " + ex.Message);
             }
             return image;
         }
@@ -739,7 +739,7 @@ namespace Control_Panel
             }
             catch (SystemException ex)
             {
-                Logger.Write("ERROR", "Could not save ClientGroup from Control Panel " + ex.Message);
+                Logger.Write(module:"ERROR", message:"Could not save ClientGroup from Control Panel " + ex.Message);
                 MessageBox.Show("The ClientGroup could not be saved");
             }
         }
@@ -834,8 +834,8 @@ namespace Control_Panel
                 Logger.Write("ERROR", "Unexpected error while trying to read manifests for settings. Error: " + ex.Message);
                 // If the scan fails as a whole, only the built-in services and processes grids are
                 // offered.
-                setting.Add(new VarSettings(w: 50) { RegKey = "services", Value = "services", Text = "", Type = "Services" });
-                setting.Add(new VarSettings(w: 50) { RegKey = "processes", Value = "processes", Text = "", Type = "Processes" });
+                setting.Add(new VarSettings(Width: 50) { RegKey = "services", Value = "services", Text = "", Type = "Services" });
+                setting.Add(new VarSettings(Width: 50) { RegKey = "processes", Value = "processes", Text = "", Type = "Processes" });
             }
 
             return setting.OrderBy(x => x.RegKey).ToArray();
@@ -1236,7 +1236,7 @@ namespace Control_Panel
             }
             catch (SystemException ex)
             {
-                Logger.Write("ERROR", "Could not launch computer page" + ex);
+                Logger.Write(module:"ERROR", message:"Could not launch computer page" + ex);
             }
         }
 
@@ -1392,7 +1392,7 @@ namespace Control_Panel
             confirmation.ShowDialog();
             if (confirmation.Continue)
             {
-                Logger.Write("DEBUG", "Uninstalling through Control Panel GUI. Send last report? " + confirmation.lastReport);
+                Logger.Write(module:"DEBUG", message:"Uninstalling through Control Panel GUI. Send last report? " + confirmation.lastReport);
                 ProcessStartInfo startInfo = new ProcessStartInfo(Settings.WorkingDirectory + @"\Uninstall.exe");
                 // The uninstaller skips the final report only when the user declined it. The
                 // window then exits so its files are not held open.
@@ -1527,7 +1527,7 @@ namespace Control_Panel
             }
             catch (Exception ex)
             {
-                Logger.Write("ERROR", "Error getting current service status: " + ex.Message);
+                Logger.Write(module:"ERROR", message:"Error getting current service status: " + ex.Message);
                 service_status.Content = "Not found";
                 service_status.Foreground = Brushes.Red;
             }
@@ -1577,12 +1577,12 @@ namespace Control_Panel
                 }
                 catch
                 {
-                    Logger.Write("ERROR", "Control panel failed to parse URL");
+                    Logger.Write(module:"ERROR", message:"Control panel failed to parse URL");
                 }
             }
             catch (Exception e)
             {
-                Logger.Write("DEBUG", "General failure when updating sidebar status objects. " + e.Message);
+                Logger.Write(module:"DEBUG", message:"General failure when updating sidebar status objects. " + e.Message);
             }
         }
 
@@ -1658,14 +1658,14 @@ namespace Control_Panel
                 foreach (Drives d in systemDrives) { displayDrives.Add(d); }
                 list_all_volumes.ItemsSource = displayDrives;
             }
-            catch (SystemException ex) { Logger.Write("ERROR", "Control panel failed to get monitored drive information: " + ex.ToString()); }
+            catch (SystemException ex) { Logger.Write(module:"ERROR", message:"Control panel failed to get monitored drive information: " + ex.ToString()); }
 
             try
             {
                 listOfSMARTDrives = JsonConvert.DeserializeObject<List<SMARTDrives>>(PluginHelper.Settings.Load("SMART", "SMARTDrives", null));
                 list_all_smart.ItemsSource = listOfSMARTDrives;
             }
-            catch (SystemException ex) { Logger.Write("ERROR", "Control panel failed to get smart drive information: " + ex.ToString()); }
+            catch (SystemException ex) { Logger.Write(module:"ERROR", message:"Control panel failed to get smart drive information: " + ex.ToString()); }
         }
 
 

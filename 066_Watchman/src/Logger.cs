@@ -19,7 +19,7 @@ namespace Watchman
         private static int maxSize = (int)(trimSize * 1.1);
         
         //Severity can be whatever at this point but recomened that this be DEBUG, INFO, or ERROR (all caps).  
-        public static void Write(string severity, string data)
+        public static void Write(string module, string message)
         {
             try
             {
@@ -41,7 +41,7 @@ namespace Watchman
 
                 using (StreamWriter f = File.AppendText(logFile))
                 {
-                    f.WriteLine(DateTime.Now.ToString("M/d/yy HH:mm tt") + " " + severity.ToUpper() + ": " + data);
+                    f.WriteLine(DateTime.Now.ToString("M/d/yy HH:mm tt") + " " + module.ToUpper() + ": " + message);
                 }
             }
             catch (Exception e)

@@ -55,9 +55,9 @@ namespace Watchman
             return Write(relativeRoot, valueName, value);
         }
 
-        public static bool Update(string pluginName, string valueName, string value)
+        public static bool Update(string valueName, string value, string subKey)
         {
-            return Write(relativeRoot + @"\Plugins\" + pluginName, valueName, value);
+            return Write(relativeRoot + @"\" + subKey, valueName, value);
         }
 
         public static bool IsXP()

@@ -17,10 +17,10 @@ namespace Watchman
         public string[] Values { get; set; }
         public object Default { get; set; }
 
-        public VarSettings(int w=50, string[] v=null)
+        public VarSettings(int Width=50, string[] v=null)
         {
             Enabled = true;
-            Width = w;
+            this.Width = Width;
             Values = v;
             // Default starts as an empty string rather than null.
             Default = "";

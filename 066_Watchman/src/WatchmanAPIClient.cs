@@ -65,6 +65,9 @@ namespace Watchman.WatchmanAPIClient
 
         public bool BeaconEnabled { get { return status.beacon_reporting; } }
         public string BrandingUpdatedAt { get { return status.branding_updated_at; } }
+        public string ContactMenuTitle { get { return status.Branding_ContactMenu_Title; } }
+        public string SupportURL { get { return status.Branding_ContactMenu_URL; } }
+        public string SupporGreeting { get { return status.SupporGreeting; } }
 
         public Status(bool online)
         {
@@ -101,6 +104,7 @@ namespace Watchman.WatchmanAPIClient
             public bool Branding_ContactMenu_Visibility;
             public string Branding_ContactMenu_Title;
             public string Branding_ContactMenu_URL;
+            public string SupporGreeting;
             public List<ContactMenuItem> Branding_ContactMenu_Items = new List<ContactMenuItem>();
 
             public class ContactMenuItem

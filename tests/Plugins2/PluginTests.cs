@@ -150,7 +150,9 @@ namespace Security.Tests.Plugins2
                 .Registry(@"HKEY_LOCAL_MACHINE\SOFTWARE\MonitoringClient", "Version", "1");
             // The tool takes its parent folder by the last '\' of the current folder, as on Windows:
             // it runs in a folder so named, reached by a link (Mono's Process.Start turns '\' to '/').
-            var tools = Directory.CreateDirectory(Path.Combine(machine.Root, "Monitoring Client\\Tools")).FullName;
+            // mkdir, not Directory.CreateDirectory: under MONO_IOMAP the latter would make two folders.
+            var tools = Path.Combine(machine.Root, "Monitoring Client\\Tools");
+            Process.Start("mkdir", "\"" + tools + "\"").WaitForExit();
             Process.Start("ln", "-s \"" + tools + "\" \"" + machine.Root + "/tools-link\"").WaitForExit();
             var env = machine.Env;
             env["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(machine.Root, "classiclog");
