@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Reflection;
 using Microsoft.Win32;
 
 namespace Watchman
@@ -15,16 +13,12 @@ namespace Watchman
         private const string relativeRoot = @"Software\MonitoringClient";
 
         /// <summary>
-        /// The folder that contains this assembly (the install folder, beside plugins, customplugins,
-        /// log and .last_status). CodeBase is a URI, so escapes such as %20 are decoded.
+        /// The install folder (beside plugins, customplugins, log and .last_status), where
+        /// PluginHelper lies beside Watchman.
         /// </summary>
         public static string WorkingDirectory
         {
-            get
-            {
-                UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
-            }
+            get { return PluginHelper.Settings.WorkingDirectory; }
         }
 
         public static string Load(string valueName, string defaultReturnVal)
@@ -38,11 +32,6 @@ namespace Watchman
         public static string Load(string valueName, bool logAccess, string defaultReturnVal)
         {
             return Read(relativeRoot, valueName, defaultReturnVal, logAccess);
-        }
-
-        public static string Load(string pluginName, string valueName, object defaultReturnVal)
-        {
-            return Read(relativeRoot + @"\Plugins\" + pluginName, valueName, defaultReturnVal, true);
         }
 
         public static string LoadSubKey(string subKey, string valueName, string defaultReturnVal)
@@ -67,7 +56,7 @@ namespace Watchman
 
         public static string ToSafeString(object obj)
         {
-            return (obj ?? string.Empty).ToString();
+            return PluginHelper.Extensions.ToSafeString(obj);
         }
 
         private static string Read(string subKey, string valueName, object defaultReturnVal, bool logAccess)

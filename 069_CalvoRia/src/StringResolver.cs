@@ -4,7 +4,7 @@
 /// build here and needs a decoder that is not written; these strings are not decoded: a lookup
 /// gives the id as text, never plain text. What then cannot work is named in the README.
 /// </summary>
-internal static partial class StringResolver
+internal static class StringResolver
 {
     internal static string ya(int id)
     {

@@ -55,24 +55,14 @@ namespace System
 {
     public static class WindowsRuntimeSystemExtensions
     {
-        public static Task AsTask(this IAsyncAction source)
-        {
-            return ((System.Runtime.InteropServices.WindowsRuntime.AsyncTask<object>)source).Task;
-        }
-
-        public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source)
-        {
-            return ((System.Runtime.InteropServices.WindowsRuntime.AsyncTask<TResult>)source).Task;
-        }
-
         public static TaskAwaiter GetAwaiter(this IAsyncAction source)
         {
-            return AsTask(source).GetAwaiter();
+            return ((Task)((System.Runtime.InteropServices.WindowsRuntime.AsyncTask<object>)source).Task).GetAwaiter();
         }
 
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source)
         {
-            return AsTask(source).GetAwaiter();
+            return ((System.Runtime.InteropServices.WindowsRuntime.AsyncTask<TResult>)source).Task.GetAwaiter();
         }
     }
 }

@@ -4,9 +4,9 @@ using System;
 
 namespace Windows.Foundation.Metadata
 {
-    public enum MarshalingType { None = 1, Agile = 2, Standard = 3 }
+    public enum MarshalingType { Agile = 2 }
 
-    public enum ThreadingModel { STA = 1, MTA = 2, Both = 3 }
+    public enum ThreadingModel { Both = 3 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class MarshalingBehaviorAttribute : Attribute

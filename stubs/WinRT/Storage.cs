@@ -34,9 +34,9 @@ namespace Windows.Storage
             return new StorageFile(path);
         }
 
-        public IAsyncOperation<IRandomAccessStream> OpenReadAsync()
+        public IAsyncOperation<IInputStream> OpenReadAsync()
         {
-            return AsyncInfo.Run(token => Task.Run(() => (IRandomAccessStream)new StreamAdapter(File.OpenRead(Path))));
+            return AsyncInfo.Run(token => Task.Run(() => (IInputStream)new StreamAdapter(File.OpenRead(Path))));
         }
 
         public IAsyncAction DeleteAsync()
@@ -93,7 +93,7 @@ namespace Windows.Storage
             Stream = new StreamAdapter(data);
         }
 
-        public IRandomAccessStream Stream { get; private set; }
+        public IOutputStream Stream { get; private set; }
 
         public IAsyncAction CommitAsync()
         {

@@ -1,5 +1,5 @@
 // Stand-in for the Windows Runtime streams (Windows.Storage.Streams: IInputStream, IOutputStream,
-// IRandomAccessStream, InMemoryRandomAccessStream, DataWriter) and the System.IO conversions of
+// InMemoryRandomAccessStream, DataWriter) and the System.IO conversions of
 // WindowsRuntimeStreamExtensions (AsStreamForRead/AsStreamForWrite, AsInputStream): every
 // Windows Runtime stream here wraps a .NET stream.
 using System;
@@ -21,16 +21,11 @@ namespace Windows.Storage.Streams
         IAsyncOperation<bool> FlushAsync();
     }
 
-    public interface IRandomAccessStream : IInputStream, IOutputStream
-    {
-        IOutputStream GetOutputStreamAt(ulong position);
-    }
-
     /// <summary>
     /// A Windows Runtime stream over a .NET stream. Flushing a stream already closed through its
     /// .NET side does nothing.
     /// </summary>
-    class StreamAdapter : IRandomAccessStream
+    class StreamAdapter : IInputStream, IOutputStream
     {
         internal readonly Stream Inner;
 
@@ -49,12 +44,6 @@ namespace Windows.Storage.Streams
             }));
         }
 
-        public IOutputStream GetOutputStreamAt(ulong position)
-        {
-            Inner.Position = (long)position;
-            return this;
-        }
-
         public void Dispose()
         {
             Inner.Dispose();
@@ -65,7 +54,7 @@ namespace Windows.Storage.Streams
     /// Bytes held in memory. GetOutputStreamAt gives a writer with its own position over the same
     /// bytes, so writing through it leaves this stream's read position where it was.
     /// </summary>
-    public sealed class InMemoryRandomAccessStream : IRandomAccessStream
+    public sealed class InMemoryRandomAccessStream : IInputStream, IOutputStream
     {
         readonly MemoryStream data = new MemoryStream();
         readonly StreamAdapter reader;

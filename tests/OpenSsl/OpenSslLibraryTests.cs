@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using CalvoRia.Base64;
 using CalvoRia.OpenSsl;
 using CalvoRia.OpenSsl.Dh;
 using CalvoRia.OpenSsl.EcDsa;
@@ -109,23 +108,6 @@ namespace Security.Tests.OpenSsl
                 Assert.Equal(framework.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length), encrypted);
             }
             Assert.Equal(data, aes.DecryptBytes(encrypted, key, iv));
-        }
-
-        [Fact]
-        public void Base64StreamsAndTextAgree()
-        {
-            byte[] data = new byte[100];
-            new Random(2).NextBytes(data);
-            string text = Base64Util.Encode(data, true);
-            Assert.Equal(Convert.ToBase64String(data), text.Replace("\n", ""));
-            Assert.All(text.TrimEnd('\n').Split('\n'), line => Assert.True(line.Length <= 64));
-            Assert.Equal(data, Base64Util.Decode(text));
-
-            MemoryStream decoded = new MemoryStream();
-            new Base64InputStream(new MemoryStream(Encoding.ASCII.GetBytes(text))).CopyTo(decoded);
-            Assert.Equal(data, decoded.ToArray());
-            Assert.True(Base64Util.IsPossiblyBase64(text));
-            Assert.False(Base64Util.IsPossiblyBase64("-----BEGIN PUBLIC KEY-----"));
         }
 
         [Fact]

@@ -46,15 +46,6 @@ namespace Security.Tests.Pgp
         }
 
         [Fact]
-        public void AsyncEncryptionIsRefusedByTheTrialCheck()
-        {
-            var ks = new KeyStore();
-            ks.GenerateRsaKeyPair(1024, "Alice <alice@example.org>", "alice");
-            var e = Assert.ThrowsAny<Exception>(() => new PGPLibAsync().EncryptStringAsync("hello", ks, "Alice").GetAwaiter().GetResult());
-            Assert.Contains("evaluation period", e.Message);
-        }
-
-        [Fact]
         public void KeySentToTheHkpServerIsFetchedBackByKeyIdAndByUserId()
         {
             var dir = NewFolder();

@@ -41,7 +41,7 @@ namespace Security.Tests
         }
 
         /// <summary>Adds an event to a log (eventlog/Log.xml, plus the folder Mono's local EventLog needs).</summary>
-        public Machine Event(string log, int id, string provider, int level, DateTime time, string message = null, params string[] data)
+        public Machine Event(string log, int id, string provider, int level, DateTime time, string message, params string[] data)
         {
             var file = Path.Combine(Root, "eventlog", log + ".xml");
             Directory.CreateDirectory(Path.Combine(Root, "eventlog", log));
@@ -51,7 +51,7 @@ namespace Security.Tests
                     new XElement("Level", level), new XElement("TimeCreated", new XAttribute("SystemTime", time.ToUniversalTime().ToString("o"))),
                     new XElement("Channel", log)),
                 new XElement("EventData", data.Select(d => new XElement("Data", d))),
-                message == null ? null : new XElement("RenderingInfo", new XElement("Message", message))));
+                new XElement("RenderingInfo", new XElement("Message", message))));
             doc.Save(file);
             return this;
         }

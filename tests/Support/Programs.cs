@@ -21,14 +21,14 @@ namespace Security.Tests
         /// <summary>Path of a file under build/ (where the build lays the programs out).</summary>
         public static string Built(string relative) => Path.Combine(Root, "build", relative.Replace('\\', '/'));
 
-        public class Result { public int ExitCode; public string Output; public string Error; }
+        public class Result { public int ExitCode; public string Output; }
 
         public static Result Run(string exe, string args = "", IDictionary<string, string> env = null,
             string workingDirectory = null, int timeoutMs = 120000)
         {
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                UseShellExecute = false, RedirectStandardOutput = true,
                 WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(exe)
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -36,10 +36,9 @@ namespace Security.Tests
                 foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             using (var p = Process.Start(psi))
             {
-                var stderr = p.StandardError.ReadToEndAsync();
                 var stdout = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(timeoutMs)) { p.Kill(); throw new TimeoutException(exe); }
-                return new Result { ExitCode = p.ExitCode, Output = stdout, Error = stderr.Result };
+                return new Result { ExitCode = p.ExitCode, Output = stdout };
             }
         }
     }

@@ -29,7 +29,8 @@ namespace CalvoRia.Pgp
             return await Task.Run(() =>
             {
                 PgpPublicKey[] keys = ReadPublicKeysForEncryption(keyStore, userId);
-                // The string is encrypted as UTF-8 bytes, and the token is checked between chunks.
+                // The string is encrypted as UTF-8 bytes; the internal encryption takes no interrupt, so the token is not
+                // checked once it has started.
                 return InternalEncryptString(message, keys);
             });
         }

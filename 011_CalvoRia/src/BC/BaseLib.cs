@@ -633,15 +633,15 @@ namespace CalvoRia.BC {
             return privateKey;
         }
 
-        /// <summary>
-        /// Disposes the stream and swallows only IOException thrown on dispose.
-        /// </summary>
         internal static void CloseStream(Stream s)
         {
             if (s != null)
                 s.Close();
         }
 
+        /// <summary>
+        /// Disposes the stream and swallows only IOException thrown on dispose.
+        /// </summary>
         internal static void CloseAsciiStream(Stream s)
         {
             try

@@ -11,7 +11,12 @@ namespace CalvoRia.BC
     {
         public void SetPlaceholder(bool isCritical, byte[] data)
         {
-            AddCustomSubpacket((SignatureSubpacket)CalvoRia.UtilX.ReflectionUtilsA.CallConstructor(typeof(SignatureSubpacket), SignatureSubpacketTag.Placeholder, isCritical, false, data));
+            AddCustomSubpacket(new PlaceholderSubpacket(isCritical, data));
+        }
+
+        private class PlaceholderSubpacket : SignatureSubpacket
+        {
+            public PlaceholderSubpacket(bool isCritical, byte[] data) : base(SignatureSubpacketTag.Placeholder, isCritical, false, data) { }
         }
     }
 }

@@ -299,8 +299,7 @@ namespace CalvoRia.Pgp
             }
             else
             {
-                // 24L forces long arithmetic so the product cannot overflow int; for example, 365
-                // days gives 31536000 seconds.
+                // v3 keys store their validity period in days in the key packet.
                 return key.GetValidSeconds();
             }
 

@@ -15,7 +15,7 @@ using WindowsHost;
 
 namespace System.Diagnostics.Eventing.Reader
 {
-    public enum PathType { LogName = 1, FilePath = 2 }
+    public enum PathType { LogName = 1 }
 
     public partial class EventLogException : Exception
     {
@@ -26,11 +26,10 @@ namespace System.Diagnostics.Eventing.Reader
     {
         public EventLogQuery(string path, PathType pathType, string query)
         {
-            Path = path; Type = pathType; Query = query;
+            Path = path; Query = query;
         }
 
         internal string Path, Query;
-        internal PathType Type;
     }
 
     public partial class EventLogReader : IDisposable
@@ -39,7 +38,7 @@ namespace System.Diagnostics.Eventing.Reader
 
         public EventLogReader(EventLogQuery eventQuery)
         {
-            var file = eventQuery.Type == PathType.FilePath ? eventQuery.Path : System.IO.Path.Combine(MachineData.Folder("eventlog"), eventQuery.Path + ".xml");
+            var file = System.IO.Path.Combine(MachineData.Folder("eventlog"), eventQuery.Path + ".xml");
             if (!File.Exists(file)) throw new EventLogException("The specified channel could not be found.");
             var doc = new XmlDocument();
             // Namespaces are dropped, so the query's plain names (System, EventID) match.
@@ -84,12 +83,7 @@ namespace System.Diagnostics.Eventing.Reader
 
         string Text(string path) => (xml.SelectSingleNode(path) as XmlNode)?.Value ?? xml.SelectSingleNode(path)?.InnerText;
 
-        public int Id => int.Parse(Text("System/EventID"), CultureInfo.InvariantCulture);
         public string ProviderName => Text("System/Provider/@Name");
-        public string LogName => Text("System/Channel");
-        public string MachineName => Text("System/Computer");
-        public byte? Level => byte.TryParse(Text("System/Level"), out var l) ? l : (byte?)null;
-        public long? RecordId => long.TryParse(Text("System/EventRecordID"), out var r) ? r : (long?)null;
 
         public DateTime? TimeCreated =>
             Text("System/TimeCreated/@SystemTime") is string t ? EventLogReader.ParseTime(t).ToLocalTime() : (DateTime?)null;
@@ -100,8 +94,6 @@ namespace System.Diagnostics.Eventing.Reader
 
         /// <summary>The rendered message (RenderingInfo/Message) the log holds, null when it has none.</summary>
         public string FormatDescription() => Text("RenderingInfo/Message");
-
-        public string ToXml() => xml.OuterXml;
 
         public void Dispose() { }
     }

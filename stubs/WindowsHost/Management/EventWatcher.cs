@@ -17,8 +17,7 @@ namespace System.Management
 
     public partial class EventArrivedEventArgs : EventArgs
     {
-        internal EventArrivedEventArgs(ManagementBaseObject newEvent) { NewEvent = newEvent; }
-        public ManagementBaseObject NewEvent { get; }
+        internal EventArrivedEventArgs() { }
     }
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
@@ -26,7 +25,7 @@ namespace System.Management
     public partial class ManagementEventWatcher : IDisposable
     {
         /// <summary>How often the watched value is read.</summary>
-        public static int PollMilliseconds = 500;
+        const int PollMilliseconds = 500;
 
         Timer timer;
 
@@ -36,7 +35,7 @@ namespace System.Management
             Scope = new ManagementScope("root\\default");
         }
 
-        public WqlEventQuery Query { get; set; }
+        public WqlEventQuery Query { get; }
         public ManagementScope Scope { get; set; }
         public event EventArrivedEventHandler EventArrived;
 
@@ -57,7 +56,7 @@ namespace System.Management
                 if (now == last) return;
                 last = now;
                 var e = new JObject { ["Hive"] = hive, ["KeyPath"] = keyPath, ["ValueName"] = valueName };
-                if (wql.Where(e)) EventArrived?.Invoke(this, new EventArrivedEventArgs(new ManagementBaseObject("RegistryValueChangeEvent", e)));
+                if (wql.Where(e)) EventArrived?.Invoke(this, new EventArrivedEventArgs());
             }, null, PollMilliseconds, PollMilliseconds);
         }
 

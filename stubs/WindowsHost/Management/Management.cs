@@ -16,7 +16,7 @@ namespace System.Management
         public ManagementException(string message) : base(message) { }
     }
 
-    public enum ImpersonationLevel { Default, Anonymous, Identify, Impersonate, Delegate }
+    public enum ImpersonationLevel { Impersonate = 3 }
 
     public partial class ConnectionOptions
     {
@@ -30,40 +30,30 @@ namespace System.Management
 
     public partial class ManagementPath
     {
-        public ManagementPath() : this("") { }
-
         /// <summary>"\\server\root\ns:Class.Key='v'", "root\ns", "Class=@" ...</summary>
-        public ManagementPath(string path) { Path = path ?? ""; }
-
-        public string Server { get; set; } = ".";
-        public string NamespacePath { get; set; } = "";
-        public string RelativePath { get; set; } = "";
-        public string ClassName => RelativePath.Split('.', '=')[0];
-
-        public string Path
+        public ManagementPath(string path)
         {
-            get => (Server != "." ? "\\\\" + Server + "\\" : "") + NamespacePath + (NamespacePath != "" && RelativePath != "" ? ":" : "") + RelativePath;
-            set
+            var p = (path ?? "").Replace('/', '\\');
+            Server = ".";
+            if (p.StartsWith("\\\\"))
             {
-                var p = value.Replace('/', '\\');
-                Server = ".";
-                if (p.StartsWith("\\\\"))
-                {
-                    var end = p.IndexOf('\\', 2);
-                    Server = end < 0 ? p.Substring(2) : p.Substring(2, end - 2);
-                    p = end < 0 ? "" : p.Substring(end + 1);
-                }
-                else p = p.TrimStart('\\'); // "\root\ns": a namespace of this machine
-                var quote = p.IndexOfAny(new[] { '\'', '"' });
-                var colon = p.LastIndexOf(':', quote < 0 ? p.Length - 1 : quote);
-                // Without a colon a path is a namespace when it starts at root, else a class path.
-                bool isNamespace = colon < 0 && p.Split('\\')[0].Equals("root", StringComparison.OrdinalIgnoreCase);
-                NamespacePath = colon >= 0 ? p.Substring(0, colon) : isNamespace ? p : "";
-                RelativePath = colon >= 0 ? p.Substring(colon + 1) : isNamespace ? "" : p;
+                var end = p.IndexOf('\\', 2);
+                Server = end < 0 ? p.Substring(2) : p.Substring(2, end - 2);
+                p = end < 0 ? "" : p.Substring(end + 1);
             }
+            else p = p.TrimStart('\\'); // "\root\ns": a namespace of this machine
+            var quote = p.IndexOfAny(new[] { '\'', '"' });
+            var colon = p.LastIndexOf(':', quote < 0 ? p.Length - 1 : quote);
+            // Without a colon a path is a namespace when it starts at root, else a class path.
+            bool isNamespace = colon < 0 && p.Split('\\')[0].Equals("root", StringComparison.OrdinalIgnoreCase);
+            NamespacePath = colon >= 0 ? p.Substring(0, colon) : isNamespace ? p : "";
+            RelativePath = colon >= 0 ? p.Substring(colon + 1) : isNamespace ? "" : p;
         }
 
-        public override string ToString() => Path;
+        public string Server { get; }
+        public string NamespacePath { get; set; }
+        public string RelativePath { get; }
+        public string ClassName => RelativePath.Split('.', '=')[0];
     }
 
     public partial class ManagementScope
@@ -73,11 +63,9 @@ namespace System.Management
         public ManagementScope(string path, ConnectionOptions options)
         {
             Path = new ManagementPath(path);
-            Options = options ?? new ConnectionOptions();
         }
 
-        public ManagementPath Path { get; set; }
-        public ConnectionOptions Options { get; set; }
+        public ManagementPath Path { get; }
         public bool IsConnected { get; private set; }
 
         internal string Namespace => Path.NamespacePath == "" ? "root\\cimv2" : Path.NamespacePath;
@@ -98,12 +86,11 @@ namespace System.Management
     public abstract partial class ManagementQuery
     {
         protected ManagementQuery(string query) { QueryString = query; }
-        public virtual string QueryString { get; set; }
+        public string QueryString { get; }
     }
 
     public partial class ObjectQuery : ManagementQuery
     {
-        public ObjectQuery() : base("") { }
         public ObjectQuery(string query) : base(query) { }
     }
 
@@ -120,11 +107,7 @@ namespace System.Management
 
         /// <summary>Properties are found ignoring case; one that a SELECT left out is "Not found",
         /// one the data does not hold is null.</summary>
-        public object this[string propertyName]
-        {
-            get => GetPropertyValue(propertyName);
-            set => Data[MachineData.Property(Data, propertyName)?.Parent is JProperty p ? p.Name : propertyName] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
-        }
+        public object this[string propertyName] => GetPropertyValue(propertyName);
 
         public object GetPropertyValue(string propertyName)
         {
@@ -154,8 +137,6 @@ namespace System.Management
         }
 
         public ManagementScope Scope { get; set; }
-
-        public ManagementPath Path => path;
 
         internal ManagementBaseObject Bound()
         {
@@ -215,7 +196,7 @@ namespace System.Management
             new ManagementObjectCollection(Scope, new ObjectQuery("SELECT * FROM " + classPath.ClassName));
     }
 
-    public partial class ManagementObjectCollection : ICollection, IEnumerable, IDisposable
+    public partial class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly ManagementScope scope;
         readonly ObjectQuery query;
@@ -241,9 +222,6 @@ namespace System.Management
         }
 
         public int Count => Results().Count;
-        public bool IsSynchronized => false;
-        public object SyncRoot => this;
-        public void CopyTo(Array array, int index) => ((ICollection)Results()).CopyTo(array, index);
         public ManagementObjectEnumerator GetEnumerator() => new ManagementObjectEnumerator(Results().GetEnumerator());
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Dispose() { }
@@ -268,13 +246,13 @@ namespace System.Management
         public ManagementObjectSearcher(string scope, string queryString) : this(new ManagementScope(scope), new ObjectQuery(queryString)) { }
         public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
         {
-            Scope = scope; Query = query;
+            this.scope = scope; this.query = query;
         }
 
-        public ManagementScope Scope { get; set; }
-        public ObjectQuery Query { get; set; }
+        readonly ManagementScope scope;
+        readonly ObjectQuery query;
 
-        public ManagementObjectCollection Get() => new ManagementObjectCollection(Scope, Query);
+        public ManagementObjectCollection Get() => new ManagementObjectCollection(scope, query);
 
         public void Dispose() { }
     }

@@ -1,7 +1,7 @@
 // Stand-in for System.ServiceProcess.ServiceBase: Run hosts the services in the console. It calls
 // OnStart, marks the service Running in the machine description (wmi/root.cimv2.json), and waits
 // until it is stopped: SIGTERM or SIGINT (Ctrl+C), the service's State set to "Stop Pending" or
-// "Stopped" there (ServiceController.Stop from any process does this), or the service's own Stop().
+// "Stopped" there (ServiceController.Stop from any process does this).
 // Then it calls OnStop, marks the service Stopped and returns.
 using System;
 using System.ComponentModel;
@@ -16,18 +16,12 @@ namespace System.ServiceProcess
 {
     public partial class ServiceBase : Component
     {
-        volatile bool stopRequested;
-
         public string ServiceName { get; set; }
 
         protected virtual void OnStart(string[] args) { }
         protected virtual void OnStop() { }
         protected virtual void OnPause() { }
         protected virtual void OnContinue() { }
-
-        public void Stop() => stopRequested = true;
-
-        public static void Run(ServiceBase service) => Run(new[] { service });
 
         public static void Run(ServiceBase[] services)
         {
@@ -40,8 +34,7 @@ namespace System.ServiceProcess
                     services[i].OnStart(new string[0]);
                     SetState(names[i], "Running", System.Diagnostics.Process.GetCurrentProcess().Id);
                 }
-                while (UnixSignal.WaitAny(signals, 500) >= signals.Length && !services.Any(s => s.stopRequested)
-                       && !names.Any(n => n != null && StopAsked(n)))
+                while (UnixSignal.WaitAny(signals, 500) >= signals.Length && !names.Any(n => n != null && StopAsked(n)))
                 {
                 }
                 for (int i = 0; i < services.Length; i++)

@@ -67,8 +67,6 @@ namespace System.ServiceProcess
 
         public void Refresh() { }
 
-        public void Close() { }
-
         public void Start()
         {
             string path = null;
@@ -122,11 +120,9 @@ namespace System.ServiceProcess
             catch (ArgumentException) { return false; }
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus) => WaitForStatus(desiredStatus, TimeSpan.MaxValue);
-
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
-            var until = timeout == TimeSpan.MaxValue ? DateTime.MaxValue : DateTime.UtcNow + timeout;
+            var until = DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
                 if (DateTime.UtcNow >= until) throw new TimeoutException("Time out has expired and the operation has not been completed.");

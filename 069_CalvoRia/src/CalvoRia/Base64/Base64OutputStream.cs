@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 
 namespace CalvoRia.Base64
 {
@@ -62,7 +61,7 @@ namespace CalvoRia.Base64
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing && pending != null)
+            if (disposing)
             {
                 if (pendingCount > 0)
                 {

@@ -3,7 +3,7 @@ using Org.BouncyCastle.OpenSsl;
 namespace CalvoRia.OpenSsl
 {
     /// <summary>
-    /// Gives the PEM reader the password of an encrypted private key (none when it is null).
+    /// Gives the PEM reader the password of an encrypted private key.
     /// </summary>
     internal static class PasswordFinders
     {
@@ -23,7 +23,7 @@ namespace CalvoRia.OpenSsl
 
             public char[] GetPassword()
             {
-                return password == null ? null : password.ToCharArray();
+                return password.ToCharArray();
             }
         }
     }
