@@ -96,9 +96,8 @@ namespace Users
                     {
                         Console.WriteLine("Setting user list to order by last use date up object  at " + executionTimer.ElapsedMilliseconds.ToString());
                     }
-                    // The sort is ascending, so a later Take(5) keeps the five profiles with the
-                    // earliest LastUseTime values.
-                    filteredUsers = usersWMIObjectCollection.Cast<ManagementObject>().OrderBy(obj => obj["LastUseTime"]);
+                    // Newest first, so a later Take(5) keeps the five most recently used profiles.
+                    filteredUsers = usersWMIObjectCollection.Cast<ManagementObject>().OrderByDescending(obj => obj["LastUseTime"]);
                     if (isDebug)
                     {
                         Console.WriteLine("Finished setting user list at  " + executionTimer.ElapsedMilliseconds.ToString());

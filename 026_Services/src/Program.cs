@@ -12,7 +12,7 @@ namespace Services
     {
         static Plugin services = new Plugin()
             {emptySummary = "No issues found with monitored services"};
-        static string WMI_String = "SELECT StartMode FROM Win32_Service";
+        static string WMI_String = "SELECT Name, StartMode FROM Win32_Service";
 
         static void Main(string[] args)
         {
@@ -55,9 +55,10 @@ namespace Services
                                 server.Status = srvc.Status;
                                 foreach (ManagementObject service in wmi)
                                 {
-                                    // The query has no WHERE clause, so every row overwrites
-                                    // Startup and the last service WMI returned wins; a null or
-                                    // blank StartMode gives "No longer exists".
+                                    // Only the row whose Name is this service's (case ignored, as
+                                    // Windows does) sets Startup; a null or blank StartMode gives
+                                    // "No longer exists".
+                                    if (!string.Equals(service["Name"] as string, server.Name, StringComparison.OrdinalIgnoreCase)) continue;
                                     server.Startup = !string.IsNullOrWhiteSpace((service["StartMode"] ?? string.Empty).ToString()) ? service["StartMode"].ToString() : "No longer exists";
                                 }
                             }

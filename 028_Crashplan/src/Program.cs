@@ -611,7 +611,7 @@ namespace Crashplan
 					{
 						oldSettings = JsonConvert.DeserializeObject<Settings>(PluginHelper.Settings.Load("crashplan", "combinedSettings"));
 					}
-					catch (SystemException e)
+					catch (Exception e)
 					{
 						Logger.Write("WARN", "Could not parse existing Crashplan settings (disregard if first run) " + e.Message);
 						oldSettings = new Settings();

@@ -44,12 +44,10 @@ namespace DiskIOErrors
                             var Count = drives.Count;
                             foreach (var summary in summaries)
                             {
-                                if (r.Match(summary).Success)
+                                Match match = r.Match(summary);
+                                if (match.Success)
                                 {
-                                    // The disk and partition numbers are passed as fixed values,
-                                    // so the groups captured by the regex are not used and every
-                                    // matching summary resolves to the same drive.
-                                    SMARTDrives hardDrive = FindHardDrive("0","3");
+                                    SMARTDrives hardDrive = FindHardDrive(match.Groups[1].Value, match.Groups[2].Value);
                                     if (!hardDrive.IsEmpty())
                                     {
                                         Logger.Write("DEBUG", $"Found Drive: {hardDrive.Name} - Serial: {hardDrive.Serial}");

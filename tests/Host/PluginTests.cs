@@ -43,17 +43,19 @@ namespace Security.Tests.Host
         public void ServicesReportsAMonitoredStoppedServiceOnce()
         {
             var machine = new Machine()
-                .Registry(Client + @"\Plugins\services", "services", "[{\"Name\":\"Spooler\",\"Monitor\":true,\"Critical\":true,\"Reported\":false}]")
+                .Registry(Client + @"\Plugins\services", "services", "[{\"Name\":\"Spooler\",\"Monitor\":true,\"Critical\":true,\"Reported\":false},{\"Name\":\"w32time\",\"Monitor\":true}]")
                 .Wmi("Win32_Service",
-                    new { Name = "Spooler", DisplayName = "Print Spooler", State = "Stopped", StartMode = "Auto" });
+                    new { Name = "Spooler", DisplayName = "Print Spooler", State = "Stopped", StartMode = "Auto" },
+                    new { Name = "W32Time", DisplayName = "Windows Time", State = "Running", StartMode = "Manual" });
 
             var (code, json) = Run("Services", machine);
 
             Assert.Equal(200, code);
             Assert.Equal("Print Spooler is currently not running", ((string)json["Summary"]).Trim());
-            var service = json["metadata"].Single();
+            var service = json["metadata"].Single(m => (string)m["name"] == "Print Spooler");
             Assert.Equal("Stopped", (string)service["children"].Single(c => (string)c["name"] == "current_status")["value"]);
             Assert.Equal("Auto", (string)service["children"].Single(c => (string)c["name"] == "startup_type")["value"]);
+            Assert.Equal("Manual", (string)json["metadata"].Single(m => (string)m["name"] == "Windows Time")["children"].Single(c => (string)c["name"] == "startup_type")["value"]);
             Assert.Equal(20, Run("Services", machine).code); // reported already: a notice, no new ticket
         }
 

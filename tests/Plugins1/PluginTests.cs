@@ -204,14 +204,18 @@ namespace Security.Tests.Plugins1
         {
             var machine = Windows10()
                 .Wmi("Win32_ComputerSystem", new { UserName = (string)null })
-                .Wmi("Win32_SystemAccount", new { SID = "S-1-5-18", Name = "SYSTEM", Domain = "NT AUTHORITY" })
+                .Wmi("Win32_SystemAccount", new { SID = "S-1-5-18", Name = "SYSTEM", Domain = "NT AUTHORITY" }, new { SID = "S-1-5-19", Name = "LOCAL SERVICE", Domain = "NT AUTHORITY" })
                 .Wmi("Win32_UserAccount",
                     new { Name = "alice", Domain = "PC", SID = Sid + "1001", LocalAccount = true, Lockout = true, PasswordExpires = true, Disabled = false },
-                    new { Name = "bob", Domain = "PC", SID = Sid + "1002", LocalAccount = true, Lockout = false, PasswordExpires = false, Disabled = false })
+                    new { Name = "bob", Domain = "PC", SID = Sid + "1002", LocalAccount = true, Lockout = false, PasswordExpires = false, Disabled = false },
+                    new { Name = "carol", Domain = "PC", SID = Sid + "1003" }, new { Name = "dave", Domain = "PC", SID = Sid + "1004" })
                 .Wmi("Win32_UserProfile",
-                    new { SID = "S-1-5-18", LastUseTime = Dmtf(DateTime.UtcNow) },
+                    new { SID = "S-1-5-18", LastUseTime = Dmtf(DateTime.UtcNow.AddHours(-2)) },
+                    new { SID = "S-1-5-19", LastUseTime = Dmtf(DateTime.UtcNow.AddDays(-2)) },
                     new { SID = Sid + "1001", LastUseTime = Dmtf(DateTime.UtcNow.AddHours(-1)) },
-                    new { SID = Sid + "1002", LastUseTime = Dmtf(DateTime.UtcNow.AddDays(-3)) })
+                    new { SID = Sid + "1002", LastUseTime = Dmtf(DateTime.UtcNow.AddDays(-3)) },
+                    new { SID = Sid + "1004", LastUseTime = Dmtf(DateTime.UtcNow.AddDays(-30)) },
+                    new { SID = Sid + "1003", LastUseTime = Dmtf(DateTime.UtcNow) })
                 .Wmi("Win32_NetworkLoginProfile",
                     new { UserId = 1001, UserType = "Normal Account", FullName = "Alice Smith", Privileges = 2, BadPasswordCount = 0 },
                     new { UserId = 1002, UserType = "Normal Account", Privileges = 1, BadPasswordCount = 0, PasswordExpires = Dmtf(DateTime.UtcNow.AddDays(30)) })
@@ -224,7 +228,7 @@ namespace Security.Tests.Plugins1
             Assert.Equal("A user account is locked out", ((string)json["Summary"]).Trim());
             Assert.Equal("bob / PC", (string)json["Attributes"]["last_user"]);
             Assert.Equal("Administrator", Value(json, "alice", "privilege_level"));
-            Assert.Equal(new[] { "alice", "bob" }, json["metadata"].Select(m => (string)m["name"]).OrderBy(n => n));
+            Assert.Equal(new[] { "alice", "bob", "carol" }, json["metadata"].Select(m => (string)m["name"]).OrderBy(n => n));
         }
 
         [Fact]
@@ -257,7 +261,8 @@ namespace Security.Tests.Plugins1
         public void CrashplanReportsABackupOlderThanTheWarnInterval()
         {
             var log = ProgramData("CrashPlan") + "log/";
-            var machine = Windows10().Wmi("Win32_Service", new { Name = "CrashPlanService", DisplayName = "Code42 CrashPlan", State = "Running", StartMode = "Auto" });
+            var machine = Windows10().Wmi("Win32_Service", new { Name = "CrashPlanService", DisplayName = "Code42 CrashPlan", State = "Running", StartMode = "Auto" })
+                .Registry(Plugins + "crashplan", "combinedSettings", "{not json"); // saved settings that cannot be parsed: a first run
             var cache = Path.Combine(machine.Root, "cache");
             Write(log + "app.log", "CPVERSION = 10.2.1 - 1525200006\nUSERS\n [41], alice@example.com, org=42-Acme\nCPGUID = 8123456789 (user)\n\n" +
                 "DESTINATIONS\n [4200], CrashPlan PRO Online, manifest=Code42 Cloud, cache=" + cache + "\n dest=Code42 Cloud: 87.5%\n\n" +

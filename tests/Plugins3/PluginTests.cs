@@ -264,17 +264,18 @@ namespace Security.Tests.Plugins3
         public void DiskIOErrors_marks_the_drive_behind_repeated_bad_blocks_dirty()
         {
             var m = new Machine()
-                .Wmi("Win32_DiskDrive", new { DeviceID = @"\\.\PHYSICALDRIVE0", Model = "Samsung SSD 860 EVO", SerialNumber = "S3Z9" })
-                .Wmi("Win32_DiskPartition", new { DeviceID = "Disk #0, Partition #3" })
-                .Wmi("Win32_DiskDriveToDiskPartition", new { Antecedent = @"Win32_DiskDrive.DeviceID=\\.\PHYSICALDRIVE0", Dependent = "Win32_DiskPartition.DeviceID=Disk #0, Partition #3" })
+                .Wmi("Win32_DiskDrive", new { DeviceID = @"\\.\PHYSICALDRIVE0", Model = "Samsung SSD 860 EVO", SerialNumber = "S3Z9" }, new { DeviceID = @"\\.\PHYSICALDRIVE1", Model = "WDC WD10", SerialNumber = "WD-1" })
+                .Wmi("Win32_DiskPartition", new { DeviceID = "Disk #0, Partition #3" }, new { DeviceID = "Disk #1, Partition #1" })
+                .Wmi("Win32_DiskDriveToDiskPartition", new { Antecedent = @"Win32_DiskDrive.DeviceID=\\.\PHYSICALDRIVE0", Dependent = "Win32_DiskPartition.DeviceID=Disk #0, Partition #3" },
+                    new { Antecedent = @"Win32_DiskDrive.DeviceID=\\.\PHYSICALDRIVE1", Dependent = "Win32_DiskPartition.DeviceID=Disk #1, Partition #1" })
                 .Registry(Plugins + "SMART", "SMARTDrives", "[{\"Name\":\"Samsung SSD 860 EVO\",\"Serial\":\"S3Z9\"},{\"Name\":\"WDC WD10\",\"Serial\":\"WD-1\"}]");
             for (int i = 0; i < 2; i++)
-                m.Event("System", 7, "disk", 1, DateTime.Now.AddHours(-1), @"The device, \Device\Harddisk0\DR0, has a bad block.");
+                m.Event("System", 7, "disk", 1, DateTime.Now.AddHours(-1), @"The device, \Device\Harddisk1\DR1, has a bad block.");
             var (code, o) = Run(m, "DiskIOErrors");
             Assert.Equal(2, code);
             Assert.Contains("has a bad block", Summary(o));
             var drives = JArray.Parse(RegistryValue(m, Plugins + "SMART", "SMARTDrives"));
-            Assert.Equal(new[] { true, false }, drives.Select(d => (bool)d["Dirty"]));
+            Assert.Equal(new[] { false, true }, drives.Select(d => (bool)d["Dirty"]));
         }
 
         [Fact]
