@@ -77,7 +77,7 @@ namespace Contact_Menu
             {
                 Logger.Write("DEBUG", "Making uri absolute. Current uri: " + uri);
                 uri = uri.Replace("%WINDIR%", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-                uri = uri.Replace("%SYSTEMROOT%", Environment.GetFolderPath(Environment.SpecialFolder.System));
+                uri = uri.Replace("%SYSTEMROOT%", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
                 uri = uri.Replace("%PROGRAMFILES%", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
                 uri = uri.Replace("%PROGRAMFILES(X86)%", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86));
             }
@@ -98,6 +98,10 @@ namespace Contact_Menu
             if (!String.IsNullOrWhiteSpace(browserPath))
             {
                 Process.Start(new ProcessStartInfo(browserPath, url));
+            }
+            else
+            {
+                Process.Start(url);
             }
         }
         /// <summary>
