@@ -350,7 +350,7 @@ namespace CalvoRia.BC.KBX
             // A reserved length of 0 still leaves an empty array, never null.
             if (dataBlob.ReservedSpaceLength > 0)
             {
-                sIn.Read(dataBlob.ReservedSpace, 0, dataBlob.ReservedSpace.Length);
+                ReadFully(sIn, dataBlob.ReservedSpace);
                 pos += dataBlob.ReservedSpace.Length;
             }
 
@@ -358,7 +358,7 @@ namespace CalvoRia.BC.KBX
             EnsureWithinBlob(dataBlob.Length, pos, dataBlob.KeyBlockLength);
 
             dataBlob.Blob = new byte[dataBlob.KeyBlockLength];
-            sIn.Read(dataBlob.Blob, 0, dataBlob.Blob.Length);
+            ReadFully(sIn, dataBlob.Blob);
             pos += dataBlob.Blob.Length;
 
             dataBlob.Sha1 = new byte[20];
@@ -369,13 +369,13 @@ namespace CalvoRia.BC.KBX
             dataBlob.ExtraSpace = new byte[dataBlob.Length - pos - dataBlob.Sha1.Length];
             if (dataBlob.ExtraSpace.Length != 0)
             {
-                sIn.Read(dataBlob.ExtraSpace, 0, dataBlob.ExtraSpace.Length);
+                ReadFully(sIn, dataBlob.ExtraSpace);
                 pos += dataBlob.ExtraSpace.Length;
             }
 
             // The SHA-1 occupies the last 20 bytes of the blob, so it is read only after
             // ExtraSpace.
-            sIn.Read(dataBlob.Sha1, 0, dataBlob.Sha1.Length);
+            ReadFully(sIn, dataBlob.Sha1);
 
             return dataBlob;
         }
@@ -388,6 +388,21 @@ namespace CalvoRia.BC.KBX
         {
             if (size < 0 || pos + size > length)
                 throw new IOException("Source is not a GnuPG KBX file format or it is corrupted.");
+        }
+
+        /// <summary>
+        /// Fills buffer completely from the stream; throws IOException if the stream ends first.
+        /// </summary>
+        private static void ReadFully(Stream sIn, byte[] buffer)
+        {
+            int off = 0;
+            while (off < buffer.Length)
+            {
+                int n = sIn.Read(buffer, off, buffer.Length - off);
+                if (n <= 0)
+                    throw new IOException("Source is not a GnuPG KBX file format or it is corrupted.");
+                off += n;
+            }
         }
     }
 }
