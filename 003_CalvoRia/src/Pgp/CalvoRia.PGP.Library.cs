@@ -49,10 +49,19 @@ namespace CalvoRia.Pgp
     			
     			// writerTar
     			TarWriter tarWriter = new TarWriter(inputFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
     			
     			// add folder contents
     			tarWriter.writeFileEntry(new TarEntry(folder), this.includeBaseFolder);
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				inputFile.Delete();
+    				throw;
+    			}
     			
     			// close tar
     			tarWriter.close();
@@ -116,10 +125,19 @@ namespace CalvoRia.Pgp
     
     			// writerTar
     			TarWriter tarWriter = new TarWriter(inputFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
     
     			// add folder contents
     			tarWriter.writeFileEntry(new TarEntry(folder), this.includeBaseFolder);
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				inputFile.Delete();
+    				throw;
+    			}
     
     			// close tar
     			tarWriter.close();
@@ -181,10 +199,19 @@ namespace CalvoRia.Pgp
     
     			// writerTar
     			TarWriter tarWriter = new TarWriter(inputFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
     
     			// add folder contents
     			tarWriter.writeFileEntry(new TarEntry(folder), this.includeBaseFolder);
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				inputFile.Delete();
+    				throw;
+    			}
     
     			// close tar
     			tarWriter.close();
@@ -243,10 +270,19 @@ namespace CalvoRia.Pgp
     
     			// writerTar
     			TarWriter tarWriter = new TarWriter(inputFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
     
     			// add folder contents
     			tarWriter.writeFileEntry(new TarEntry(folder), this.includeBaseFolder);
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				inputFile.Delete();
+    				throw;
+    			}
     
     			// close tar
     			tarWriter.close();
@@ -729,6 +765,8 @@ namespace CalvoRia.Pgp
     			tarFile = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar"));
     			// writerTar
     			TarWriter tarWriter = new TarWriter(tarFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
 				foreach(string filePath in inputFileNames)
 				{
@@ -736,6 +774,13 @@ namespace CalvoRia.Pgp
     				// different folders end up with equal entry names in the archive.
     				tarWriter.writeFileEntry(new TarEntry(new FileInfo(filePath)));
 				}
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				tarFile.Delete();
+    				throw;
+    			}
     			// close tar
     			tarWriter.close();
     			
@@ -827,11 +872,21 @@ namespace CalvoRia.Pgp
     			tarFile = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar"));
     			// writerTar
     			TarWriter tarWriter = new TarWriter(tarFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
 				foreach(string filePath in inputFileNames)
 				{
     				tarWriter.writeFileEntry(new TarEntry(new FileInfo(filePath)));
 				}
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				tarFile.Delete();
+    				privateKeyStream.Dispose();
+    				throw;
+    			}
     			// close tar
     			tarWriter.close();
     			
@@ -907,11 +962,21 @@ namespace CalvoRia.Pgp
     			tarFile = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar"));
     			// writerTar
     			TarWriter tarWriter = new TarWriter(tarFile.Create());
+    			try
+    			{
     			tarWriter.LogMessageEvent += Tar_Log_Event;
 				foreach(string filePath in inputFileNames)
 				{
     				tarWriter.writeFileEntry(new TarEntry(new FileInfo(filePath)));
 				}
+    			}
+    			catch
+    			{
+    				tarWriter.close();
+    				tarFile.Delete();
+    				privateKeyStream.Dispose();
+    				throw;
+    			}
     			// close tar
     			tarWriter.close();
     			
