@@ -109,13 +109,18 @@ namespace CalvoRia.Pgp
             {
                 // When no output name is given, the output goes next to the encrypted file, named
                 // without its last extension. For example "C:\in\report.txt.pgp" gives
-                // "C:\in\report.txt", and "data.pgp" gives "data". A file without an extension is
-                // decrypted over a path with the same name as its own.
+                // "C:\in\report.txt", and "data.pgp" gives "data". A file without an extension
+                // needs an explicit output name, because the derived path would be its own.
                 if (string.IsNullOrEmpty(outputFileName))
                 {
                     FileInfo encryptedFileInfo = new FileInfo(encryptedFile);
+                    string derivedOutputFileName = Path.Combine(encryptedFileInfo.Directory.FullName, Path.GetFileNameWithoutExtension(encryptedFileInfo.Name));
+                    if (string.Equals(derivedOutputFileName, encryptedFileInfo.FullName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new ArgumentException("Please specify an output file name for a file without extension.", "outputFileName");
+                    }
                     using (Stream encryptedFileStream = BC.BaseLib.ReadFileOrAsciiString(encryptedFile, "encryptedFile"))
-                    using (Stream outputStream = File.Create(Path.Combine(encryptedFileInfo.Directory.FullName, Path.GetFileNameWithoutExtension(encryptedFileInfo.Name))))
+                    using (Stream outputStream = File.Create(derivedOutputFileName))
                     {
                         return DecryptStream(encryptedFileStream, privateKeyStream, privateKeyPassword, outputStream);
                     }
@@ -197,10 +202,19 @@ namespace CalvoRia.Pgp
                 // same time with the same output name share this path.
                 outputTempTar = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFileName) + ".tar"));
                 TarWriter tarOut = new TarWriter(outputTempTar.Create());
-                tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (string dataFile in dataFiles)
+                try
                 {
-                    tarOut.writeFileEntry(new TarEntry(new FileInfo(dataFile)));
+                    tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (string dataFile in dataFiles)
+                    {
+                        tarOut.writeFileEntry(new TarEntry(new FileInfo(dataFile)));
+                    }
+                }
+                catch
+                {
+                    tarOut.close();
+                    outputTempTar.Delete();
+                    throw;
                 }
                 // The tar must be closed before it is reopened for reading below, so that all
                 // entries are written out.
@@ -282,10 +296,19 @@ namespace CalvoRia.Pgp
                 // here only when several files are given.
                 outputTempTar = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar"));
                 TarWriter tarOut = new TarWriter(outputTempTar.Create());
-                tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo dataFile in dataFiles)
+                try
                 {
-                    tarOut.writeFileEntry(new TarEntry(dataFile));
+                    tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo dataFile in dataFiles)
+                    {
+                        tarOut.writeFileEntry(new TarEntry(dataFile));
+                    }
+                }
+                catch
+                {
+                    tarOut.close();
+                    outputTempTar.Delete();
+                    throw;
                 }
                 tarOut.close();
                 oneFile = outputTempTar;
@@ -585,10 +608,19 @@ namespace CalvoRia.Pgp
                 // output "docs.pgp" gives "<TempFolderLocation>\docs.tar".
                 FileInfo tarFile = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar"));
                 TarWriter tarOut = new TarWriter(tarFile.Create());
-                tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                // includeBaseFolder controls whether the folder itself becomes the top entry in
-                // the tar, or only its contents.
-                tarOut.writeFileEntry(new TarEntry(dataFile), this.includeBaseFolder);
+                try
+                {
+                    tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    // includeBaseFolder controls whether the folder itself becomes the top entry in
+                    // the tar, or only its contents.
+                    tarOut.writeFileEntry(new TarEntry(dataFile), this.includeBaseFolder);
+                }
+                catch
+                {
+                    tarOut.close();
+                    tarFile.Delete();
+                    throw;
+                }
                 // The tar is closed before reading, so all entries are written before it is
                 // encrypted.
                 tarOut.close();
@@ -911,10 +943,19 @@ namespace CalvoRia.Pgp
                 isTar = true;
                 outputTempTar = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFileName) + ".tar"));
                 TarWriter tarOut = new TarWriter(outputTempTar.Create());
-                tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo dataFile in dataFileInfos)
+                try
                 {
-                    tarOut.writeFileEntry(new TarEntry(dataFile));
+                    tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo dataFile in dataFileInfos)
+                    {
+                        tarOut.writeFileEntry(new TarEntry(dataFile));
+                    }
+                }
+                catch
+                {
+                    tarOut.close();
+                    outputTempTar.Delete();
+                    throw;
                 }
                 tarOut.close();
                 oneFile = outputTempTar;
@@ -981,10 +1022,19 @@ namespace CalvoRia.Pgp
                 isTar = true;
                 outputTempTar = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFileName) + ".tar"));
                 TarWriter tarOut = new TarWriter(outputTempTar.Create());
-                tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo dataFile in dataFileInfos)
+                try
                 {
-                    tarOut.writeFileEntry(new TarEntry(dataFile));
+                    tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo dataFile in dataFileInfos)
+                    {
+                        tarOut.writeFileEntry(new TarEntry(dataFile));
+                    }
+                }
+                catch
+                {
+                    tarOut.close();
+                    outputTempTar.Delete();
+                    throw;
                 }
                 tarOut.close();
                 oneFile = outputTempTar;
@@ -1046,10 +1096,19 @@ namespace CalvoRia.Pgp
                 isTar = true;
                 outputTempTar = new FileInfo(Path.Combine(this.TempFolderLocation, Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar"));
                 TarWriter tarOut = new TarWriter(outputTempTar.Create());
-                tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo dataFile in dataFiles)
+                try
                 {
-                    tarOut.writeFileEntry(new TarEntry(dataFile));
+                    tarOut.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo dataFile in dataFiles)
+                    {
+                        tarOut.writeFileEntry(new TarEntry(dataFile));
+                    }
+                }
+                catch
+                {
+                    tarOut.close();
+                    outputTempTar.Delete();
+                    throw;
                 }
                 tarOut.close();
                 oneFile = outputTempTar;
