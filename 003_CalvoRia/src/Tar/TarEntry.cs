@@ -38,7 +38,7 @@ namespace CalvoRia.Tar
 
         protected int SIZELEN = 12;
 
-        protected long MAXSIZE = 077777777777L;
+        protected long MAXSIZE = 0x1FFFFFFFFL;
 
         protected int MAGICLEN = 8;
 
@@ -111,12 +111,12 @@ namespace CalvoRia.Tar
         /**
          * The constant for the default directory mode.
          */
-        public const int DEFAULT_DIR_MODE = 040755;
+        public const int DEFAULT_DIR_MODE = 0x41ED; // octal 040755
 
         /**
          * The constant for the default file mode.
          */
-        public const int DEFAULT_FILE_MODE = 0100644;
+        public const int DEFAULT_FILE_MODE = 0x81A4; // octal 0100644
 
         /**
          * The constant for ticks per second. 
@@ -331,9 +331,9 @@ namespace CalvoRia.Tar
             }
 
             DateTime baseTime = new DateTime(1970, 1, 1);
-            // The modification time is taken from the last access time and stored as whole seconds
+            // The modification time is taken from the last write time and stored as whole seconds
             // since 1970.
-            modTime = (file.LastAccessTimeUtc.Ticks - baseTime.Ticks) / TimeSpan.TicksPerSecond;
+            modTime = (file.LastWriteTimeUtc.Ticks - baseTime.Ticks) / TimeSpan.TicksPerSecond;
 
             devMajor = 0;
             devMinor = 0;
@@ -549,7 +549,7 @@ namespace CalvoRia.Tar
         */
         public DateTime getModTime()
         {
-            return new DateTime(modTime * TimeSpan.TicksPerSecond);
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddTicks(modTime * TimeSpan.TicksPerSecond);
         }
 
         /**
@@ -682,9 +682,11 @@ namespace CalvoRia.Tar
 
             foreach (DirectoryInfo childDir in childrenDirs)
             {
-                // No parentPath is passed, so each child's name is just its own folder name plus
+                // Each child's name is this entry's name followed by the child's folder name and
                 // "/".
-                list.Add(new TarEntry(new FileInfo(childDir.FullName)));
+                TarEntry child = new TarEntry(new FileInfo(childDir.FullName));
+                child.setName(getName() + childDir.Name + "/");
+                list.Add(child);
             }
 
             TarEntry[] result = new TarEntry[list.Count];
@@ -704,8 +706,7 @@ namespace CalvoRia.Tar
             int offset = 0;
 
             offset = TarUtils.getNameBytes(this.name, outbuf, offset, NAMELEN);
-            // always written as rw-rw-rw- (octal 666)
-            offset = TarUtils.getOctalBytesUnix(438L, outbuf, offset, MODELEN);
+            offset = TarUtils.getOctalBytesUnix(mode, outbuf, offset, MODELEN);
             offset = TarUtils.getOctalBytesUnix(userId, outbuf, offset, UIDLEN);
             offset = TarUtils.getOctalBytesUnix(groupId, outbuf, offset, GIDLEN);
             offset = TarUtils.getLongOctalBytesUnix(size, outbuf, offset, SIZELEN);
@@ -722,9 +723,8 @@ namespace CalvoRia.Tar
 
             outbuf[offset++] = linkFlag;
             offset = TarUtils.getNameBytes(this.linkName, outbuf, offset, NAMELEN);
-            // The width is the magic's length plus one: 8 for the seven-character GNU magic, the
-            // same as MAGICLEN.
-            offset = TarUtils.getNameBytes(this.magic, outbuf, offset, magic.Length + 1);
+            // The magic field is always MAGICLEN bytes wide.
+            offset = TarUtils.getNameBytes(this.magic, outbuf, offset, MAGICLEN);
             offset = TarUtils.getNameBytes(this.userName, outbuf, offset, UNAMELEN);
             offset = TarUtils.getNameBytes(this.groupName, outbuf, offset, GNAMELEN);
             // The device fields are written empty; devMajor and devMinor are not used here.
