@@ -84,11 +84,10 @@ namespace CalvoRia.Pgp.Net
 
         public byte[] GetKeyByKeyId(Int64 keyId)
         {
-            // Only the low 8 hex digits are sent, as a short key ID. For example,
-            // 0x1234ABCD5678EF90 becomes "1234ABCD5678EF90", and "5678EF90" is sent. The value
-            // needs at least 8 hex digits, or Substring throws.
-            String key = keyId.ToString("x").ToUpper();
-            return (this.GetKeyByKeyIdHex(key.Substring(key.Length - 8)));
+            // The full 64-bit key ID is sent as 16 hex digits. For example,
+            // 0x1234ABCD5678EF90 becomes "1234ABCD5678EF90", and all of it is sent.
+            String key = keyId.ToString("X16");
+            return (this.GetKeyByKeyIdHex(key));
         }
 
         
@@ -272,9 +271,9 @@ namespace CalvoRia.Pgp.Net
 
                 if (pubr.IndexOf("-----END PGP PUBLIC KEY BLOCK-----") != -1)
                 {
-                    // The text is cut just before the last END marker, so the returned bytes do
-                    // not include that final END line.
-                    publicKeyRingCollection = Encoding.ASCII.GetBytes(pubr.Substring(0, pubr.LastIndexOf("-----END PGP PUBLIC KEY BLOCK-----")));
+                    // The text is cut just after the last END marker, so the returned bytes
+                    // include that final END line.
+                    publicKeyRingCollection = Encoding.ASCII.GetBytes(pubr.Substring(0, pubr.LastIndexOf("-----END PGP PUBLIC KEY BLOCK-----") + "-----END PGP PUBLIC KEY BLOCK-----".Length));
                 }
                 else
                 {
