@@ -411,7 +411,14 @@ namespace CalvoRia.Pgp
                     throw new ArgumentNullException("keyStore");
                 }
 
-                return EncryptString(message, keyStore, keyId);
+                return XDroidPGPLib.BlobSignHelper
+                    .detachedSign(
+                            Encoding.UTF8.GetBytes(message),
+                            keyStore.getInputStreamFor(KeyStoreConstants.TYPE_SECRET, keyId),
+                            null,
+                            privateKeyPassword,
+                            true
+                    );
             }).ConfigureAwait(false);
 
           
@@ -430,8 +437,7 @@ namespace CalvoRia.Pgp
             return await Task.Run(() =>
             {
                 // Only the secret-key section of the store is streamed to the signer. The message
-                // is hashed as UTF-8, unlike the ASCII encoding used by the verify methods in this
-                // class, so non-ASCII text gives different bytes on each side.
+                // is hashed as UTF-8, as in the verify methods of this class.
                 return XDroidPGPLib.BlobSignHelper
                     .detachedSign(
                             Encoding.UTF8.GetBytes(message),
@@ -502,8 +508,8 @@ namespace CalvoRia.Pgp
                     throw new ArgumentNullException("outputFile");
                 }
 
-                // The final false argument is fixed by this wrapper. Callers cannot change it.
-                SignFile(dataFile, keyStore, keyId, privateKeyPassword, outputFile, asciiArmor, false);
+                // Only the signature is written to the output file, without the data.
+                DetachedSignFile(dataFile, keyStore, keyId, privateKeyPassword, outputFile, asciiArmor);
                 return;
             }).ConfigureAwait(false);
 
@@ -539,8 +545,8 @@ namespace CalvoRia.Pgp
                     throw new ArgumentNullException("outputFile");
                 }
 
-                // A null userIdOrHexKeyId is not rejected here and is passed through to SignFile.
-                SignFile(dataFile, keyStore, userIdOrHexKeyId, privateKeyPassword, outputFile, asciiArmor, false);
+                // A null userIdOrHexKeyId is not rejected here and is passed through to DetachedSignFile.
+                DetachedSignFile(dataFile, keyStore, userIdOrHexKeyId, privateKeyPassword, outputFile, asciiArmor);
                 return;
             }).ConfigureAwait(false);
 
@@ -676,7 +682,7 @@ namespace CalvoRia.Pgp
             {
                 // and now validate the detached signature
                 return BlobVerifyHelper.VerifyDetachedStringSignature(
-                      Encoding.ASCII.GetBytes(signedString),
+                      Encoding.UTF8.GetBytes(signedString),
                       new FileStream(publicKeyFile, FileMode.Open),
                           detachedSignature
                       );
@@ -714,7 +720,7 @@ namespace CalvoRia.Pgp
                     {
                         // we've found public key that matches the signatureKeyId
                         // and now validate the detached signature
-                        return BlobVerifyHelper.VerifyDetachedStringSignature(Encoding.ASCII.GetBytes(signedString), publicKeyStream, detachedSignature);
+                        return BlobVerifyHelper.VerifyDetachedStringSignature(Encoding.UTF8.GetBytes(signedString), publicKeyStream, detachedSignature);
                     }
                 }
 
@@ -844,10 +850,12 @@ namespace CalvoRia.Pgp
         {
             return await Task.Run(() =>
             {
-                // The signature stream is read here to collect key ids and then passed on
-                // unchanged to DetachedVerifyStream. That only works if the stream can still
-                // supply the signature after this read.
-                List<long> signatureKeyIds = BlobVerifyHelper.GetSignatureKeyIds(detachedSignatureStream);
+                // The signature stream is copied into memory so the copy can be read once to
+                // collect key ids and then read again by DetachedVerifyStream.
+                MemoryStream signatureCopy = new MemoryStream();
+                detachedSignatureStream.CopyTo(signatureCopy);
+                signatureCopy.Position = 0;
+                List<long> signatureKeyIds = BlobVerifyHelper.GetSignatureKeyIds(signatureCopy);
 
                 for (int index = 0; index < signatureKeyIds.Count; index++)
                 {
@@ -858,7 +866,8 @@ namespace CalvoRia.Pgp
                     {
                         // we've found public key that matches the signatureKeyId
                         // and now validate the detached signature
-                        return DetachedVerifyStream(dataStream, detachedSignatureStream, publicKeyStream);
+                        signatureCopy.Position = 0;
+                        return DetachedVerifyStream(dataStream, signatureCopy, publicKeyStream);
                     }
                 }
 
