@@ -1324,7 +1324,8 @@ namespace CalvoRia.Pgp.Inspect
                 while (cepr.HasNext())
                 {
                     // Each entry's file name and modification time become one content item.
-                    items.Add(new ContentItem(cepr.GetNext().GetFileName(), cepr.GetNext().GetFileModificationTime()));
+                    var entry = cepr.GetNext();
+                    items.Add(new ContentItem(entry.GetFileName(), entry.GetFileModificationTime()));
                 }
                 return (ContentItem[])items.ToArray(typeof(ContentItem));
             }
@@ -1588,7 +1589,15 @@ namespace CalvoRia.Pgp.Inspect
             // The literal data packet sits between the one-pass signature list and the trailing
             // signature list. It has to be consumed first, or the next read would not reach the
             // signatures. Its content is read only to advance the factory and is never kept.
-            pof.NextPgpObject();    //this reads the content of the file. Have to read it in order the iterator te get the next parameter.
+            object content = pof.NextPgpObject();    //this reads the content of the file. Have to read it in order the iterator te get the next parameter.
+            if (content is PgpLiteralData)
+            {
+                Stream contentStream = ((PgpLiteralData)content).GetInputStream();
+                byte[] buffer = new byte[4096];
+                while (contentStream.Read(buffer, 0, buffer.Length) > 0)
+                {
+                }
+            }
             // A null here means the stream ended after the literal data without a trailing
             // signature list, and the method then returns an empty array. The cast on the next
             // branch assumes that whatever follows the literal data is a signature list.
