@@ -136,10 +136,10 @@ namespace CalvoRia.Pgp
                         // if new date is set
                         if (timeInSeconds > 0)
                         {
-                            System.TimeSpan ts = System.DateTime.Now.Subtract(path.GetPublicKey().CreationTime);
+                            System.TimeSpan ts = System.DateTime.Now.Subtract(key.CreationTime);
 
-                            // The new key expiration is measured from the primary key's creation
-                            // time, not from now, so elapsed age is added to the requested span.
+                            // The new key expiration is measured from this key's creation time,
+                            // not from now, so elapsed age is added to the requested span.
                             // Example: key created 100 days ago, timeInSeconds 86400 gives
                             // 8,726,400 seconds. The Int32 cast wraps once the sum passes about 68
                             // years.
@@ -161,14 +161,22 @@ namespace CalvoRia.Pgp
                         sGen.SetHashedSubpackets(new_hashed);
                         sGen.SetUnhashedSubpackets(sig.GetUnhashedSubPackets());
                         PgpSignature certification = null;
-                        // re-selfsign like primary or generic
-                        if (hashed.IsPrimaryUserId())
+                        // re-selfsign like primary or generic; a user id certification is
+                        // redone over the user id it certified
+                        if (hashed.IsPrimaryUserId() || sig.IsCertification())
                         {
                             String userId = null;
                             foreach (String _userId in key.GetUserIds())
                             {
                                 userId = _userId;
                                 break;
+                            }
+                            foreach (String _userId in key.GetUserIds())
+                            {
+                                foreach (PgpSignature idSig in path.GetPublicKey(keyId).GetSignaturesForId(_userId))
+                                {
+                                    if (idSig == sig) userId = _userId;
+                                }
                             }
                             // The primary user id is taken as the first user id the key
                             // enumerates; a key with no user ids reaches GenerateCertification
@@ -323,6 +331,8 @@ namespace CalvoRia.Pgp
             {
                 PgpPublicKeyRing key = (PgpPublicKeyRing) enumerator.Current;
 
+                if (!PublicKeyBundle.Contains(key.GetPublicKey().KeyId))
+                    continue;
                 PublicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(PublicKeyBundle, key);
                 RemovePublicKeyRing(key);
                 // The cached key pair information is dropped together with the ring so later
@@ -348,9 +358,10 @@ namespace CalvoRia.Pgp
             PgpSecretKeyRing skr = this.FindSecretKeyRing(keyId);
             if (skr != null)
             {
-                // Only the bundle is updated here, unlike the user-id overload which also calls
+                // As in the user-id overload, the ring is also detached through
                 // RemoveSecretKeyRing.
                 SecretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(SecretKeyBundle, skr);
+                RemoveSecretKeyRing(skr);
                 RaiseLogFormat("DeleteSecretKeyRing", KeyPairInformation.KeyIdToHex(skr.GetPublicKey().KeyId));
                 keyringDeleted = true;
             }
@@ -991,15 +1002,14 @@ namespace CalvoRia.Pgp
                     {
                         if (ts.Depth >= level)
                         {
-                            iTrust = TrustFromLevel((byte)ts.TrustAmount);
+                            lTryTrust = TrustFromLevel((byte)ts.TrustAmount);
                         }
                     }
                     else
                     {
-                        iTrust = GetTrustByKeyId(signature.KeyId, level + 1);
+                        lTryTrust = GetTrustByKeyId(signature.KeyId, level + 1);
                     }
-                    // lTryTrust stays Unknown here, so this comparison never changes iTrust; the
-                    // last qualifying signature decides the result.
+                    // The highest trust found among qualifying signatures is kept.
                     if (iTrust < lTryTrust)
                         iTrust = lTryTrust;
 
@@ -1053,6 +1063,7 @@ namespace CalvoRia.Pgp
 
             // run through key signatures and on sigature by key which is truested - return 
             int countTrustedIntroducers = 0;
+            System.Collections.Generic.HashSet<long> countedIntroducers = new System.Collections.Generic.HashSet<long>();
 
             // generic certification signatures
             foreach (PgpSignature signature in publicKey.GetSignaturesOfType(PgpSignature.DefaultCertification))
@@ -1067,7 +1078,7 @@ namespace CalvoRia.Pgp
                 // MarginalsNeeded introducers with at least marginal trust are required.
                 if (this.IsTrustedAtDepth(signature.KeyId, 1))
                     return true;
-                if (IsKeyTrusted(signature.KeyId))
+                if (IsKeyTrusted(signature.KeyId) && countedIntroducers.Add(signature.KeyId))
                     countTrustedIntroducers++;
                 if (countTrustedIntroducers >= MarginalsNeeded)
                     return true;
@@ -1086,7 +1097,7 @@ namespace CalvoRia.Pgp
 
                 if (this.IsTrustedAtDepth(signature.KeyId, 1))
                     return true;
-                if (this.IsKeyTrusted(signature.KeyId))
+                if (this.IsKeyTrusted(signature.KeyId) && countedIntroducers.Add(signature.KeyId))
                     countTrustedIntroducers++;
                 if (countTrustedIntroducers >= MarginalsNeeded)
                     return true;
@@ -1104,7 +1115,7 @@ namespace CalvoRia.Pgp
 
                 if (this.IsTrustedAtDepth(signature.KeyId, 1))
                     return true;
-                if (IsKeyTrusted(signature.KeyId))
+                if (IsKeyTrusted(signature.KeyId) && countedIntroducers.Add(signature.KeyId))
                     countTrustedIntroducers++;
                 if (countTrustedIntroducers >= MarginalsNeeded)
                     return true;
