@@ -135,13 +135,14 @@ namespace CalvoRia.Pgp
         subpacketGenerator.SetKeyFlags(false, KeyFlags.SignData);
 
         PgpSignatureGenerator sGen = null;
-        // The signature generator is initialised but its output is never attached to the ring;
-        // only the subpacket flags reach AddSubKey.
+        // The subkey signs a primary key binding over the master key, embedded in the subpackets.
         sGen = new PgpSignatureGenerator(pair.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
 
         sGen.InitSign(PgpSignature.PrimaryKeyBinding, pair.PrivateKey);
 
-        // The null passes no unhashed subpackets; the subkey carries only the sign-data flag.
+        subpacketGenerator.SetEmbeddedSignature(false, sGen.GenerateCertification(masterPair.PublicKey, pair.PublicKey));
+
+        // The null passes no unhashed subpackets; the subkey carries the sign-data flag and the binding.
         ringGen.AddSubKey(pair, subpacketGenerator.Generate(), null);
     }
 
