@@ -78,7 +78,7 @@ namespace CalvoRia.Pgp
                         this.RaiseLogEventFormatted(StringTable.Get(-543264817), inputFileName);
                         // The literal packet takes the input's short file name, not the full path.
                         // Its date is the file's last access time rather than the current time.
-                        this.EncryptAndSign(stream2, new System.IO.FileInfo(inputFileName).Name, inputStream, signingKeyPassword, string.Empty, publicKeys, stream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor, false, false);
+                        this.EncryptAndSign(stream2, new System.IO.FileInfo(inputFileName).Name, inputStream, signingKeyPassword, string.Empty, publicKeys, stream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor, withIntegrityCheck, false);
                     }
                 }
             }
