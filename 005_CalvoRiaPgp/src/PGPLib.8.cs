@@ -514,7 +514,7 @@ namespace CalvoRia.Pgp
                     using (Stream publicKeyStream = publicKeyFile.OpenRead())
                     {
                         SignatureCheckResult result = VerifyStream(encryptedDataStream, publicKeyStream, outStream);                        
-                        plainText = PgpHelper.GetStreamContentAsASCII(outStream);
+                        plainText = PgpHelper.GetStreamContentAsUTF8(outStream);
                         return result;                        
                     }                    
                 }
@@ -1061,7 +1061,7 @@ namespace CalvoRia.Pgp
                 archive.Finish();
             }
             
-            this.EncryptFileForKeys(packageFile, keys, outputFile, asciiArmor, withIntegrityCheck, resultsInDirectories);            
+            this.EncryptFileForKeys(resultFileToCreate, keys, outputFile, asciiArmor, withIntegrityCheck, resultsInDirectories);            
         }
 
         private void ExtractWithPublicKeyFiles(FileInfo packageFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool resultsInDirectories)
