@@ -273,6 +273,7 @@ namespace CalvoRia.Pgp
             // This flag lets the finally block delete the output file only on failure. A
             // successful run keeps the file.
             bool errorOccured = false;
+            bool outputCreated = false;
 
             try
             {
@@ -287,6 +288,7 @@ namespace CalvoRia.Pgp
                         {
                             // The input file's FullName is the path that is read. Its Name is the
                             // file name stored inside the encrypted data.
+                            outputCreated = true;
                             this.SignAndEncryptFile(inputFile.FullName, inputFile.Name, privateKeyStream, password, publicKeyStream, outputStream, asciiArmor, withIntegrityCheck);
                         }
                     }
@@ -301,10 +303,10 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                // The delete runs for any failure, including one before Create, such as a missing
-                // key file. In that case a file that already existed at outputFile is deleted too.
+                // The delete runs only for a failure after Create. A failure before it, such as a
+                // missing key file, leaves any file that already existed at outputFile in place.
                 // File.Delete does not throw when the file does not exist.
-                if (errorOccured)
+                if (errorOccured && outputCreated)
                     File.Delete(outputFile.FullName);
             }
         }
@@ -318,6 +320,7 @@ namespace CalvoRia.Pgp
             if (publicKeyFiles == null) throw new ArgumentNullException(PUBLIC_KEYS_ARRAY_NULL);
 
             bool errorOccured = false;
+            bool outputCreated = false;
 
             try
             {
@@ -333,6 +336,7 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream outputStream = outputFile.Create())
                     {
+                        outputCreated = true;
                         this.SignAndEncryptFile(inputFile.FullName, inputFile.Name, privateKeyStream, password, publicKeyStreams, outputStream, asciiArmor, withIntegrityCheck);
                     }
                 }
@@ -349,7 +353,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (errorOccured)
+                if (errorOccured && outputCreated)
                     File.Delete(outputFile.FullName);
             }
         }
@@ -373,6 +377,7 @@ namespace CalvoRia.Pgp
             this.ThrowIfNull(outputFile, "outputFile");
 
             bool errorOccured = false;
+            bool outputCreated = false;
 
             try
             {
@@ -382,6 +387,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = outputFile.Create())
                         {
+                            outputCreated = true;
                             // The V3 variant forwards to its stream-based overload with the same
                             // path and name split as the non-V3 method.
                             this.SignAndEncryptFileV3(inputFile.FullName, inputFile.Name, privateKeyStream, password, publicKeyStream, outputStream, asciiArmor);
@@ -398,7 +404,7 @@ namespace CalvoRia.Pgp
             {
                 // As in the other file methods, the output is removed only when an exception
                 // escaped the try block.
-                if (errorOccured)
+                if (errorOccured && outputCreated)
                     File.Delete(outputFile.FullName);
             }
         }
@@ -419,6 +425,7 @@ namespace CalvoRia.Pgp
             this.ThrowIfNull(outputFile, "outputFile");
 
             bool errorOccured = false;
+            bool outputCreated = false;
 
             try
             {
@@ -438,6 +445,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = outputFile.Create())
                         {
+                            outputCreated = true;
                             // The input file's LastAccessTime is the time value passed along with
                             // the data, not the current time. The empty string is passed as-is.
                             this.EncryptForKeyStreams(inputStream, inputFile.Name, privateKeyStream, password, string.Empty, publicKeyStreams, outputStream, inputFile.LastAccessTime, asciiArmor);
@@ -457,9 +465,8 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                // The output file is deleted on any failure, including failures that happen before
-                // it is created.
-                if (errorOccured)
+                // The output file is deleted only on a failure after it was created.
+                if (errorOccured && outputCreated)
                     File.Delete(outputFile.FullName);
             }
         }
