@@ -509,6 +509,11 @@ namespace CalvoRia.Pgp
             RaiseLogEventFormatted(PGPLIB_PROPERTIES.INPUT_FILE, inputFileName);
             RaiseLogEventFormatted(PGPLIB_PROPERTIES.OUTPUT_FILE, outputFileName);
 
+            // A hash name that cannot be parsed falls back to the Hash property.
+            HashAlgorithm selectedHash;
+            if (!Enum.TryParse(hashingAlgorithm, true, out selectedHash))
+                selectedHash = _hashAlgorithm;
+
             // The using blocks dispose the output stream before the catch runs, so the partly
             // written file is closed and can be deleted. The exception is then rethrown to the
             // caller.
@@ -522,7 +527,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outStream = File.Create(outputFileName)) 
                         {
-                            ClearSignStream(inputFileStream, secretKeyStream, privateKeyPassword, _hashAlgorithm, outStream);
+                            ClearSignStream(inputFileStream, secretKeyStream, privateKeyPassword, selectedHash, outStream);
                         }
                     }
                 }
@@ -641,6 +646,11 @@ namespace CalvoRia.Pgp
             RaiseLogEventFormatted(PGPLIB_PROPERTIES.INPUT_FILE, inputFileName);
             RaiseLogEventFormatted(PGPLIB_PROPERTIES.OUTPUT_FILE, outputFileName);
 
+            // A hash name that cannot be parsed falls back to the Hash property.
+            HashAlgorithm selectedHash;
+            if (!Enum.TryParse(hashingAlgorithm, true, out selectedHash))
+                selectedHash = _hashAlgorithm;
+
             // The V3 path has the same cleanup as ClearSignFile: the output is closed by its using
             // block and then deleted on any exception.
             try
@@ -651,7 +661,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outStream = File.Create(outputFileName))
                         {
-                            ClearSignStreamV3(inputFileStream, secretKeyStream, privateKeyPassword, _hashAlgorithm, outStream);
+                            ClearSignStreamV3(inputFileStream, secretKeyStream, privateKeyPassword, selectedHash, outStream);
                         }
                     }
                 }
