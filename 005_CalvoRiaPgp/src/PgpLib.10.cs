@@ -531,6 +531,7 @@ namespace CalvoRia.Pgp
 
             Stream unc = ld.GetInputStream();
 
+            bool ownsOutput = outputStream == null;
             if (outputStream == null)
             {
                 outputStream = File.Create(Path.GetFileName(returnedFilename));
@@ -547,6 +548,11 @@ namespace CalvoRia.Pgp
             while ((readed = unc.Read(buffer, 0, buffer.Length)) > 0)
             {
                 outputStream.Write(buffer, 0, readed);
+            }
+
+            if (ownsOutput)
+            {
+                outputStream.Dispose();
             }
 
             return returnedFilename;
@@ -571,6 +577,7 @@ namespace CalvoRia.Pgp
 
             this.RaiseLogEventFormatted(StringTable.Get(-543266402), returnedFilename);
 
+            bool ownsOutput = outputStream == null;
             if (outputStream == null)
             {
                 outputStream = File.Create(Path.GetFileName(returnedFilename));
@@ -592,6 +599,11 @@ namespace CalvoRia.Pgp
                     onePassSignature.Update(buffer, 0, readed);
                 }
                 outputStream.Write(buffer, 0, readed);
+            }
+
+            if (ownsOutput)
+            {
+                outputStream.Dispose();
             }
 
             return returnedFilename;
@@ -618,7 +630,11 @@ namespace CalvoRia.Pgp
                 // Tar extraction
                 this.RaiseLogEvent(StringTable.Get(-543266332));
 
-                ArchiveEntryReader te = new ArchiveEntryReader(ld.GetInputStream());
+                // The data is read through the signature into memory, then the archive is read from there.
+                MemoryStream tarData = new MemoryStream();
+                WriteLiteralWithOnePassSignature(ld, onePassSignature, tarData);
+                tarData.Position = 0;
+                ArchiveEntryReader te = new ArchiveEntryReader(tarData);
 
                 return te.ExtractTarTo(directory);
             }
@@ -705,13 +721,22 @@ namespace CalvoRia.Pgp
                 // Tar extraction
                 this.RaiseLogEvent(StringTable.Get(-543266332));
 
-                ArchiveEntryReader te = new ArchiveEntryReader(ld.GetInputStream());
+                // The data is read through the signature into memory, then the archive is read from there.
+                MemoryStream tarData = new MemoryStream();
+                WriteLiteralWithSignature(ld, signature, tarData);
+                tarData.Position = 0;
+                ArchiveEntryReader te = new ArchiveEntryReader(tarData);
 
                 return te.ExtractTarTo(directory);
             }
             else
             {
                 returnedFilename = Path.GetFileName(returnedFilename);
+
+                if (string.IsNullOrEmpty(returnedFilename))
+                {
+                    returnedFilename = StringTable.Get(-543266358);
+                }
 
                 using (Stream outputStream = File.Create(System.IO.Path.Combine(directory, returnedFilename)))
                 {
