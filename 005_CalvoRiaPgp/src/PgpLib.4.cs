@@ -339,13 +339,23 @@ namespace CalvoRia.Pgp
             }
             //----prepare the data for encryption-
 
-            using (Stream dataFStream = preparedDataFile.OpenRead())
+            try
             {
-                using (Stream outputFStream = outputFile.Create())
+                using (Stream dataFStream = preparedDataFile.OpenRead())
                 {
-                    // The archive's own name, not the folder name, becomes the embedded file name
-                    // label.
-                    EncryptStreamPBE(dataFStream, preparedDataFile.Name, passphrase, outputFStream, asciiArmor, withIntegrityCheck);
+                    using (Stream outputFStream = outputFile.Create())
+                    {
+                        // The archive's own name, not the folder name, becomes the embedded file name
+                        // label.
+                        EncryptStreamPBE(dataFStream, preparedDataFile.Name, passphrase, outputFStream, asciiArmor, withIntegrityCheck);
+                    }
+                }
+            }
+            finally
+            {
+                if (prepareData != null)
+                {
+                    preparedDataFile.Delete();
                 }
             }
             
