@@ -356,7 +356,7 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream literalOutputStream = literalDataGenerator.Open(resultOutputStream, GetContentTypeCode(), inputFileName, inputFileMemoryStream.Position, DateTime.UtcNow))
                     {
-                        PgpHelper.WriteInto(inputFileMemoryStream, literalOutputStream);
+                        PgpHelper.WriteTo(literalOutputStream, inputFileMemoryStream);
                     }
 
                     using (Stream outputStream = encryptedDataGenerator.Open(current, resultOutputStream.Position))
