@@ -796,7 +796,7 @@ namespace CalvoRia.Pgp
                     // CopyStream left the memory stream at its end, so it is rewound before the
                     // ring parser reads it.
                     keyData.Position = 0;
-                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(keyData);
+                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(keyData));
 
                     foreach (PgpPublicKey key in publicKeyRing.GetPublicKeys())
                     {
@@ -825,6 +825,10 @@ namespace CalvoRia.Pgp
                     }
                 }
                 catch (WrongPublicKeyException)
+                {
+                    isKeyRingInvalid = true;
+                }
+                catch (IOException)
                 {
                     isKeyRingInvalid = true;
                 }
@@ -954,7 +958,7 @@ namespace CalvoRia.Pgp
                 try
                 {
                     keyData.Position = 0;
-                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(keyData);
+                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(keyData));
 
                     foreach (PgpPublicKey key in publicKeyRing.GetPublicKeys())
                     {
@@ -980,6 +984,10 @@ namespace CalvoRia.Pgp
                     }
                 }
                 catch (WrongPublicKeyException)
+                {
+                    isKeyRingInvalid = true;
+                }
+                catch (IOException)
                 {
                     isKeyRingInvalid = true;
                 }
@@ -1208,9 +1216,8 @@ namespace CalvoRia.Pgp
             // a subkey, that is not the key being revoked.
             subpGen.SetIssuerKeyId(false, secKeyRing.GetSecretKey().KeyId);
 
-            // The generator takes the algorithm of the key being revoked, while the ring's secret
-            // key does the signing, so both must use the same public-key algorithm.
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pubKey.Algorithm, HashAlgorithmTag.Sha1);
+            // The generator takes the algorithm of the ring's secret key, which does the signing.
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(secKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
 
             // A primary key gets a key revocation and a subkey gets a subkey revocation. The
             // readers further down look for exactly these two types.
@@ -1227,7 +1234,8 @@ namespace CalvoRia.Pgp
             sGen.SetUnhashedSubpackets(subpGen.Generate());
 
 
-            PgpSignature sig = sGen.GenerateCertification(pubKey);
+            // A subkey revocation is made over the primary key and the subkey together.
+            PgpSignature sig = pubKey.IsMasterKey ? sGen.GenerateCertification(pubKey) : sGen.GenerateCertification(pubKeyRing.GetPublicKey(), pubKey);
 
 
             pubKey = PgpPublicKey.AddCertification(pubKey, sig);
