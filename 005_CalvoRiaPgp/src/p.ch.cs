@@ -146,7 +146,14 @@ namespace CalvoRia.Pgp
 			{
 				throw new CalvoRia.Pgp.Exceptions.WrongPrivateKeyException("Wrong keyID. No private key found for keyID = " + signingKeyUserId);
 			}
-			AddTrustCertification(keyRing, publicKey, userId, secretKey, signingKeyPassword, 1, true);
+			string userIdText = string.Empty;
+			System.Collections.IEnumerator userIds = publicKey.GetUserIds().GetEnumerator();
+			while (userIds.MoveNext())
+			{
+				userIdText = (string)userIds.Current;
+				break;
+			}
+			AddTrustCertification(keyRing, publicKey, userIdText, secretKey, signingKeyPassword, 1, true);
 		}
 
 		public void SignPublicKeyAsTrustedIntroducer(string userId, string signingKeyUserId, string signingKeyPassword, byte trustDepth, bool exportable)
@@ -167,7 +174,14 @@ namespace CalvoRia.Pgp
 			{
 				throw new CalvoRia.Pgp.Exceptions.WrongPrivateKeyException("Wrong keyID. No private key found for keyID = " + signingKeyUserId);
 			}
-			AddTrustCertification(keyRing, publicKey, userId, secretKey, signingKeyPassword, trustDepth, exportable);
+			string userIdText = string.Empty;
+			System.Collections.IEnumerator userIds = publicKey.GetUserIds().GetEnumerator();
+			while (userIds.MoveNext())
+			{
+				userIdText = (string)userIds.Current;
+				break;
+			}
+			AddTrustCertification(keyRing, publicKey, userIdText, secretKey, signingKeyPassword, trustDepth, exportable);
 		}
 
 		private bool IsValidCertification(Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature signature, Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey publicKey)
@@ -248,7 +262,7 @@ namespace CalvoRia.Pgp
 			Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator generator = default(Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator);
 			try
 			{
-				Org.BouncyCastle.Bcpg.HashAlgorithmTag hashAlgorithm = Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1;
+				Org.BouncyCastle.Bcpg.HashAlgorithmTag hashAlgorithm = Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256;
 				if (Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.ECDsa == secretKey.PublicKey.Algorithm || Org.BouncyCastle.Bcpg.PublicKeyAlgorithmTag.ECDH == secretKey.PublicKey.Algorithm)
 				{
 					hashAlgorithm = Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha512;
@@ -289,7 +303,7 @@ namespace CalvoRia.Pgp
 			Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator generator = default(Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator);
 			try
 			{
-				generator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(secretKey.PublicKey.Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
+				generator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(secretKey.PublicKey.Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256);
 				generator.InitSign(Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature.DefaultCertification, PgpHelper.FindPrivateKey(secretKey, password));
 				Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subpackets = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
 				subpackets.SetSignatureCreationTime(false, System.DateTime.UtcNow);
@@ -365,10 +379,10 @@ namespace CalvoRia.Pgp
 									{
 										continue;
 									}
-									trusted = trustData[0] >= 120;
+									trusted = trusted || trustData[0] >= 120;
 									continue;
 								}
-								return false;
+								continue;
 							}
 							else if (IsTrustedAtDepth(signature.KeyId, depth + 1))
 							{
