@@ -110,6 +110,26 @@ namespace CalvoRia.Pgp
         
 
 
+        private static string FindCertifiedUserId(PgpPublicKey key, PgpSignature sig)
+        {
+            foreach (string id in key.GetUserIds())
+            {
+                IEnumerable idSigs = key.GetSignaturesForId(id);
+                if (idSigs == null)
+                {
+                    continue;
+                }
+                foreach (PgpSignature s in idSigs)
+                {
+                    if (ReferenceEquals(s, sig))
+                    {
+                        return id;
+                    }
+                }
+            }
+            return null;
+        }
+
         private KeyPairInformation ChangeKeyExpirationTime(PgpPublicKeyRing pubRing, long keyId, string privateKeyPassword, double validSeconds)
         {
 
@@ -150,7 +170,7 @@ namespace CalvoRia.Pgp
                             // validSeconds 86400 gives 950400, which ends one day from now. The
                             // sum is cast to int, so it must stay under int.MaxValue seconds,
                             // about 68 years after creation.
-                            TimeSpan keyCreated = DateTime.Now.Subtract(pubRing.GetPublicKey().CreationTime);
+                            TimeSpan keyCreated = DateTime.Now.Subtract(key.CreationTime);
                             pkts.SetKeyExpirationTime(false, (int)(keyCreated.TotalSeconds + validSeconds));
                         }                        
 
@@ -171,9 +191,10 @@ namespace CalvoRia.Pgp
                         PgpSignature certification = null;
 
                         // A signature flagged as primary is redone over the first user id the key
-                        // lists, which is taken to be the primary one. Any other signature is
-                        // redone over the ring's master key and this key. Both keep the original
-                        // signature type and algorithms.
+                        // lists, which is taken to be the primary one. A signature on another
+                        // user id of the master key is redone over that user id. Any other
+                        // signature is redone over the ring's master key and this key. All keep
+                        // the original signature type and algorithms.
                         if (hashed.IsPrimaryUserId())
                         {
                             // this is the primary key, the used id that we have to use in order 
@@ -190,8 +211,17 @@ namespace CalvoRia.Pgp
                         }
                         else
                         {
-                            certification = sGen.GenerateCertification(pubRing.GetPublicKey(), k);
-                            k = PgpPublicKey.AddCertification(k, certification);
+                            string uid = key.IsMasterKey ? FindCertifiedUserId(key, sig) : null;
+                            if (uid != null)
+                            {
+                                certification = sGen.GenerateCertification(uid, k);
+                                k = PgpPublicKey.AddCertification(k, uid, certification);
+                            }
+                            else
+                            {
+                                certification = sGen.GenerateCertification(pubRing.GetPublicKey(), k);
+                                k = PgpPublicKey.AddCertification(k, certification);
+                            }
                         }
                         
                         
@@ -340,6 +370,8 @@ namespace CalvoRia.Pgp
             // together with the ring, so trust lookups no longer find it.
             foreach (PgpPublicKeyRing pubRing in toRemoveECCollection)
             {
+                if (!pubCollection.Contains(pubRing.GetPublicKey().KeyId))
+                    continue;
                 pubCollection = PgpPublicKeyRingBundle.RemovePublicKeyRing(pubCollection, pubRing);
                 On_RemovePublicRing(pubRing);
                 keys.Remove(pubRing.GetPublicKey().KeyId);
@@ -374,7 +406,7 @@ namespace CalvoRia.Pgp
             if (secRing != null)
             {
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, secRing);
-
+                On_RemoveSecretRing(secRing);
 
                 Debug("Deleted private key Id {0}", KeyPairInformation.KeyIdToHex(secRing.GetPublicKey().KeyId));
                 found = true;
@@ -863,10 +895,9 @@ namespace CalvoRia.Pgp
         /// </returns>
         public TrustLevel GetOwnerTrust(string userId)
         {
-            // Returns the computed trust from GetTrust, the same as GetTrust(userId). The keyId
-            // overload below returns only the stored value.
+            // Returns only the stored value, like the keyId overload below.
             PgpPublicKey pubKey = FindPublicKeyRing(userId).GetPublicKey();
-            return GetTrust(pubKey, 1);
+            return GetOwnerTrust(pubKey);
         }
 
         /// <summary>
@@ -1052,6 +1083,7 @@ namespace CalvoRia.Pgp
                         {
                             localTrust = trustedIntroducerTrust;
                         }
+                        trustedIntroducerTrust = localTrust;
 
 
                     }
@@ -1060,7 +1092,7 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            // localTrust holds whatever the last qualifying signature set, or Unknown if no
+            // localTrust holds the highest trust of the qualifying signatures, or Unknown if no
             // signature qualified.
             return localTrust;
         }
@@ -1165,11 +1197,12 @@ namespace CalvoRia.Pgp
 			
             // marginals is shared by all three loops below, so default, casual and positive
             // certifications add up. Example: with marginalsNeeded at 3, one marginal default
-            // certification plus two marginal positive ones verify the key. Counting is per
-            // signature, so one marginal introducer that certified two user ids adds two. If
+            // certification plus two marginal positive ones verify the key. Each marginal
+            // introducer counts once, however many of its certifications the key carries. If
             // marginalsNeeded is zero or less, the first valid certification from another key is
             // enough.
             int marginals = 0;
+            System.Collections.Generic.HashSet<long> countedMarginals = new System.Collections.Generic.HashSet<long>();
 
 	        // for all certifications of the key
             foreach (PgpSignature pgpSig in key.GetSignaturesOfType(PgpSignature.DefaultCertification)) 
@@ -1187,7 +1220,7 @@ namespace CalvoRia.Pgp
 			
 			        // otherwise check if the introducer is a marginal introducer and if we
 			        // have seen enough marginals against to trust this key.
-			        if (IsMarginalIntroducer (pgpSig.KeyId))
+			        if (IsMarginalIntroducer (pgpSig.KeyId) && countedMarginals.Add(pgpSig.KeyId))
                     {
 			            marginals++;
                         }
@@ -1214,7 +1247,7 @@ namespace CalvoRia.Pgp
 			
 			    // otherwise check if the introducer is a marginal introducer and if we
 			    // have seen enough marginals against to trust this key.
-			    if (IsMarginalIntroducer (pgpSig.KeyId))
+			    if (IsMarginalIntroducer (pgpSig.KeyId) && countedMarginals.Add(pgpSig.KeyId))
                 {
 			        marginals++;
                 }
@@ -1241,7 +1274,7 @@ namespace CalvoRia.Pgp
 			
 			    // otherwise check if the introducer is a marginal introducer and if we
 			    // have seen enough marginals against to trust this key.
-			    if (IsMarginalIntroducer (pgpSig.KeyId))
+			    if (IsMarginalIntroducer (pgpSig.KeyId) && countedMarginals.Add(pgpSig.KeyId))
                 {
 			        marginals++;
                 }
