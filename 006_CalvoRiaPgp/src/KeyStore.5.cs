@@ -266,9 +266,9 @@ namespace CalvoRia.Pgp
                 certKeyUserId = userid;
                 break;
             }
-            // The certification is bound to the userId that located the ring, not to the first
-            // user ID of the key.
-            this.InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, certKey, signingKeyPassword, 1, true);
+            // The certification is bound to the first user ID of the key, not to the userId
+            // that located the ring.
+            this.InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, certKeyUserId, certKey, signingKeyPassword, 1, true);
         }
 
 
@@ -306,7 +306,7 @@ namespace CalvoRia.Pgp
                 certKeyUserId = userid;
                 break;
             }
-            this.InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, certKey, signingKeyPassword, trustDepth, exportable);
+            this.InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, certKeyUserId, certKey, signingKeyPassword, trustDepth, exportable);
         }
 
 
@@ -367,8 +367,8 @@ namespace CalvoRia.Pgp
 
             try
             {
-                // SHA-1 is used by default. EC keys (ECDSA or ECDH) sign with SHA-512 instead.
-                var hashAlgo = HashAlgorithmTag.Sha1;
+                // SHA-256 is used by default. EC keys (ECDSA or ECDH) sign with SHA-512 instead.
+                var hashAlgo = HashAlgorithmTag.Sha256;
                 if (certKey.PublicKey.Algorithm == PublicKeyAlgorithmTag.ECDsa
                     || certKey.PublicKey.Algorithm == PublicKeyAlgorithmTag.ECDH) hashAlgo = HashAlgorithmTag.Sha512;
 
@@ -430,7 +430,7 @@ namespace CalvoRia.Pgp
             try
             {
 
-                PgpSignatureGenerator pgpSignGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+                PgpSignatureGenerator pgpSignGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
 
                 pgpSignGen.InitSign(PgpSignature.DefaultCertification, BC.BaseLib.ExtractPrivateKey(certKey, signPassword));
 
@@ -539,17 +539,16 @@ namespace CalvoRia.Pgp
                                 }
 
                                 // The local signer's trust comes from the first byte of its public
-                                // ring's trust data. If that data is missing or empty, the whole
-                                // check returns false at once and later signatures are not
-                                // examined.
+                                // ring's trust data. If that data is missing or empty, this
+                                // signature does not count.
                                 byte[] trustData = this.GetPublicKeyRing(sig.KeyId).GetPublicKey().GetTrustData();
                                 if ((trustData == null) || (trustData.Length < 1))
-                                    return false;
+                                    continue;
 
                                 if (signatureTrust2.Depth < depth)
                                     continue;
 
-                                result = trustData[0] >= (byte)TrustLevels.FullyTrusted;
+                                result = result || trustData[0] >= (byte)TrustLevels.FullyTrusted;
                                 continue;
                             }
                             // A signer that is not local must in turn be a trusted introducer one
