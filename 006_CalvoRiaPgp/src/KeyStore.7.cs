@@ -160,7 +160,9 @@ namespace CalvoRia.Pgp {
             PgpSignatureSubpacketGenerator subpacketGenerator = new PgpSignatureSubpacketGenerator();
             
             subpacketGenerator.SetKeyFlags(false, KeyFlags.SignData);
-            new PgpSignatureGenerator(sigKeyPair.PublicKey.Algorithm, HashAlgorithmTag.Sha1).InitSign(PgpSignature.PrimaryKeyBinding, sigKeyPair.PrivateKey);
+            PgpSignatureGenerator backSigGen = new PgpSignatureGenerator(sigKeyPair.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+            backSigGen.InitSign(PgpSignature.PrimaryKeyBinding, sigKeyPair.PrivateKey);
+            subpacketGenerator.SetEmbeddedSignature(false, backSigGen.GenerateCertification(masterPair.PublicKey, sigKeyPair.PublicKey));
             ringGen.AddSubKey(sigKeyPair, subpacketGenerator.Generate(), null);
         }
 
