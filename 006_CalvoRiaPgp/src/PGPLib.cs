@@ -385,7 +385,7 @@ namespace CalvoRia.Pgp
             using (Stream publicKeyStream = ReadFileOrAsciiString(publicKey, "publicKey"))
             {
                 SignatureCheckResult result = VerifyStream(signedStringStream, publicKeyStream, outputStream);
-                plainText = BaseLib.AsciiGetString(outputStream);
+                plainText = BaseLib.UTF8GetString(outputStream.ToArray());
 
                 return result;
             }
@@ -430,14 +430,14 @@ namespace CalvoRia.Pgp
 
         public SignatureCheckResult VerifyString(string signedString, Stream publicKeyStream)
         {
-            Stream input = new MemoryStream(BaseLib.AsciiGetBytes(signedString));
+            Stream input = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
 
             return VerifyStream(input, publicKeyStream, new DummyStream());
         }
 
         public SignatureCheckResult VerifyString(string signedString, Stream publicKeyStream, out string plainText)
         {
-            Stream input = new MemoryStream(BaseLib.AsciiGetBytes(signedString));
+            Stream input = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
             MemoryStream output = new MemoryStream(1024 * 1024);
 
             SignatureCheckResult result = VerifyStream(input, publicKeyStream, output);
