@@ -455,7 +455,14 @@ namespace CalvoRia.Pgp
 
             // attachPgpMarker is true only for directories, so only folder output starts with a
             // marker packet.
-            InternalEncryptFile(file, publicKeys, outputFile, asciiArmor, withIntegrityCheck, attachPgpMarker);
+            try {
+                InternalEncryptFile(file, publicKeys, outputFile, asciiArmor, withIntegrityCheck, attachPgpMarker);
+            } finally {
+                // The temporary tar holds the folder contents and is removed once encryption ends.
+                if (attachPgpMarker) {
+                    file.Delete();
+                }
+            }
 
 
         }
