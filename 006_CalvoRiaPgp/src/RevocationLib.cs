@@ -861,9 +861,9 @@ namespace CalvoRia.Pgp
 			// The issuer id comes from the signing secret key, not from the key being revoked.
 			unhashedGen.SetIssuerKeyID(false, privKey.GetSecretKey().KeyId);
 
-			// The signature algorithm is taken from the key being revoked, while the signer is
-			// privKey's first secret key. The two must share an algorithm for signing to work.
-			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(pubKey.Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
+			// The signature algorithm is taken from privKey's first secret key, which is the
+			// signer.
+			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(privKey.GetSecretKey().PublicKey.Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
 
 			// A master key gets a KeyRevocation signature and a subkey gets a SubkeyRevocation.
 			// Both are made with the first secret key of privKey.
@@ -879,9 +879,11 @@ namespace CalvoRia.Pgp
 			sGen.SetHashedSubpackets(hashedGen.Generate());
 			sGen.SetUnhashedSubpackets(unhashedGen.Generate());
 
-			// GenerateCertification(pubKey) signs over the key alone. For a subkey the master key
-			// is not included in the hashed data.
-			PgpSignature signature = sGen.GenerateCertification(pubKey);
+			// A master key is signed over the key alone. For a subkey the master key and the
+			// subkey are both included in the hashed data.
+			PgpSignature signature = pubKey.IsMasterKey
+				? sGen.GenerateCertification(pubKey)
+				: sGen.GenerateCertification(pubRing.GetPublicKey(), pubKey);
 
 			PgpPublicKey finalPubKey = PgpPublicKey.AddCertification(
 				pubKey, 
@@ -1367,7 +1369,7 @@ namespace CalvoRia.Pgp
 					ms.Position = 0;
 					// The input is re-read from position 0 because the armored attempt above used
 					// only a copy of the bytes.
-					PgpPublicKeyRing keyRing = new PgpPublicKeyRing(ms);
+					PgpPublicKeyRing keyRing = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(ms));
 					
 					foreach( PgpPublicKey pgpKey in keyRing.GetPublicKeys() )
 					{
@@ -1536,7 +1538,7 @@ namespace CalvoRia.Pgp
 				{
 					// Try to load a public key in it.
 					ms.Position = 0;
-					PgpPublicKeyRing keyRing = new PgpPublicKeyRing(ms);
+					PgpPublicKeyRing keyRing = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(ms));
 					
 					foreach( PgpPublicKey pgpKey in keyRing.GetPublicKeys() )
 					{
