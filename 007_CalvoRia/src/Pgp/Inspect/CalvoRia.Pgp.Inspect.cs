@@ -1002,6 +1002,8 @@ namespace CalvoRia.Pgp.Inspect
 		{
 			// message data
 			object pgpObj = factory.NextPgpObject ();
+			if (pgpObj is PgpLiteralData)
+				Streams.Drain (((PgpLiteralData)pgpObj).GetInputStream ());
 			// Signature data
 			object pgpSig = factory.NextPgpObject ();
 
