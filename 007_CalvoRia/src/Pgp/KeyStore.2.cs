@@ -205,7 +205,7 @@ namespace CalvoRia.Pgp
                                 // elapsed since creation plus the requested validity. For example,
                                 // a key created 10 days ago (864000 s) with validSeconds 86400
                                 // gets 950400, so it expires one day from now.
-                                var timeDiff = DateTime.Now.Subtract(pubRing.GetPublicKey().CreationTime);
+                                var timeDiff = DateTime.Now.Subtract(pubKey.CreationTime);
                                 // The sum is cast to int, so the offset from creation has to fit
                                 // in an int number of seconds.
                                 subGen.SetKeyExpirationTime(false, (int)(timeDiff.TotalSeconds + validSeconds));
@@ -229,15 +229,21 @@ namespace CalvoRia.Pgp
 
 
                             PgpSignature sign = null;
-                            // When the signature marks the primary user id, it is re-issued over
-                            // the key's first user id. If the key has no user ids, uid stays null.
-                            if (hashedPcks.IsPrimaryUserId())
+                            // When the signature marks the primary user id or certifies a user
+                            // id, it is re-issued over the user id it certified (else the key's
+                            // first user id). If the key has no user ids, uid stays null.
+                            if (hashedPcks.IsPrimaryUserId() || keySig.IsCertification())
                             { // Primary key
                                 string uid = null;
                                 IEnumerator uidEnumerator = pubKey.GetUserIds().GetEnumerator();
                                 if (uidEnumerator.MoveNext()) 
                                 {
                                     uid = (string)uidEnumerator.Current;
+                                }
+                                foreach (string id in pubKey.GetUserIds()) {
+                                    foreach (PgpSignature idSig in pubKey.GetSignaturesForId(id)) {
+                                        if (idSig == keySig) uid = id;
+                                    }
                                 }
 
                                 sign = sGen.GenerateCertification(uid, keyPublic);
@@ -407,6 +413,8 @@ namespace CalvoRia.Pgp
             while (rings.MoveNext()) 
             {
                 PgpPublicKeyRing pubRing = (PgpPublicKeyRing)rings.Current;
+                if (!pubCollection.Contains(pubRing.GetPublicKey().KeyId))
+                    continue;
                 pubCollection = PgpPublicKeyRingBundle.RemovePublicKeyRing(pubCollection, pubRing);
                 On_RemovePublicRing(pubRing);
                 this.keys.Remove(pubRing.GetPublicKey().KeyId);
@@ -435,8 +443,8 @@ namespace CalvoRia.Pgp
             PgpSecretKeyRing secretRing = GetSecretKeyRing(keyId);
             if (secretRing != null) 
             {
-                // This overload does not raise On_RemoveSecretRing, unlike the user id overload.
                 this.secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, secretRing);
+                On_RemoveSecretRing(secretRing);
                 Debug("Deleted private key Id {0}", KeyPairInformation.KeyIdToHex(secretRing.GetPublicKey().KeyId));
                 result = true;
             }
