@@ -95,6 +95,7 @@ namespace CalvoRia.Pgp
 				{
 					returnTrust = bestLocalTrust;
 				}
+				bestLocalTrust = returnTrust;
 
 			}
 
@@ -219,6 +220,7 @@ namespace CalvoRia.Pgp
 			// with marginalsNeeded of 3, two marginal generic certifications plus one marginal
 			// positive certification are enough.
 			int marginals = 0;
+			HashSet<long> countedMarginals = new HashSet<long>();
 			// lets look for signatures 0x10 Generic certification of a User ID and
 			// Public Key packet.
 			foreach (PgpSignature pgpSignature in pubKey.GetSignaturesOfType(PgpSignature.DefaultCertification))
@@ -240,7 +242,7 @@ namespace CalvoRia.Pgp
 					return true;
 				}
 
-				if (IsMarginalIntroducer(pgpSignature.KeyId))
+				if (IsMarginalIntroducer(pgpSignature.KeyId) && countedMarginals.Add(pgpSignature.KeyId))
 				{
 					marginals++;
 				}
@@ -269,7 +271,7 @@ namespace CalvoRia.Pgp
 					return true;
 				}
 
-				if (IsMarginalIntroducer(pgpSignature.KeyId))
+				if (IsMarginalIntroducer(pgpSignature.KeyId) && countedMarginals.Add(pgpSignature.KeyId))
 				{
 					marginals++;
 				}
@@ -298,7 +300,7 @@ namespace CalvoRia.Pgp
 					return true;
 				}
 
-				if (IsMarginalIntroducer(pgpSignature.KeyId))
+				if (IsMarginalIntroducer(pgpSignature.KeyId) && countedMarginals.Add(pgpSignature.KeyId))
 				{
 					marginals++;
 				}
@@ -582,9 +584,9 @@ namespace CalvoRia.Pgp
 				firstUserId = (string)i.Current;
 				break;
 			}
-			// This overload certifies the userId that was passed in, rather than the first user id
-			// on the key.
-			InternalSignKeyAsTrustedIntroducer(publicKeyRing, pubKey, userId, secKey, signingKeyPassword, 1, true);			
+			// This overload certifies the first user id on the key, rather than the userId that
+			// was passed in.
+			InternalSignKeyAsTrustedIntroducer(publicKeyRing, pubKey, firstUserId, secKey, signingKeyPassword, 1, true);			
 		}
 
 		/// <summary>
@@ -621,8 +623,8 @@ namespace CalvoRia.Pgp
 				break;
 			}
 			
-			// As in the overload above, the certification covers userId as given.
-			InternalSignKeyAsTrustedIntroducer(publicKeyRing, pubKey, userId, secKey, signingKeyPassword, trustDepth, exportable);
+			// As in the overload above, the certification covers the first user id on the key.
+			InternalSignKeyAsTrustedIntroducer(publicKeyRing, pubKey, firstUserId, secKey, signingKeyPassword, trustDepth, exportable);
 
 		}
 
@@ -686,8 +688,8 @@ namespace CalvoRia.Pgp
 			try
 			{
 				// select the best digest given the key signing certificate
-				HashAlgorithmTag digestAlgorithm = HashAlgorithmTag.Sha1;
-				// EC and ECDSA signing keys use SHA-512. All other algorithms use SHA-1.
+				HashAlgorithmTag digestAlgorithm = HashAlgorithmTag.Sha256;
+				// EC and ECDSA signing keys use SHA-512. All other algorithms use SHA-256.
 				if (certKey.PublicKey.Algorithm == PublicKeyAlgorithmTag.ECDsa || certKey.PublicKey.Algorithm == PublicKeyAlgorithmTag.EC)
 				{
 					// sha512 for elliptic curve key signing
@@ -745,7 +747,7 @@ namespace CalvoRia.Pgp
 
 			try
 			{
-				sGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+				sGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
 				sGen.InitSign(PgpSignature.DefaultCertification, BaseLib.ExtractPrivateKey(certKey, signPassword));
 
 				PgpSignatureSubpacketGenerator spGen = new PgpSignatureSubpacketGenerator();
@@ -866,15 +868,13 @@ namespace CalvoRia.Pgp
 								{
 									if (trustSignature.Depth >= depth)
 									{
-										validCertificate = (signerTrustData[0] >= 120);
+										validCertificate = validCertificate || (signerTrustData[0] >= 120);
 									}
 								}
 								else // this is not mine the signer can't know we trust it. (be strict in this case)
 								{
-									// A signer key of ours without trust data makes the whole
-									// check fail at once, even if other signatures have already
-									// qualified.
-									return false;
+									// A signer key of ours without trust data does not count.
+									continue;
 								}
 							}
 						}
