@@ -402,15 +402,21 @@ namespace CalvoRia.Pgp
                         signatureGenerator.SetUnhashedSubpackets(certification.GetUnhashedSubPackets());
                                                 
                         PgpSignature adkSignature = null;
-                        // A signature marked primary user ID is re-issued over the first user ID
-                        // of the key. Otherwise it is issued as a certification over the primary
-                        // key itself.
-                        if (adkSignatureInfo.IsPrimaryUserId())
+                        // A user ID certification, or a signature marked primary user ID, is
+                        // re-issued over the user ID it certified (or the first user ID of the
+                        // key). Otherwise it is issued as a certification over the primary key
+                        // itself.
+                        if (adkSignatureInfo.IsPrimaryUserId() || certification.IsCertification())
                         {                            
                             string userId = null;
                             IEnumerator users = mainKey.GetUserIds().GetEnumerator();
                             if (users.MoveNext()) {
                                 userId = (string)users.Current;
+                            }
+                            foreach (string id in mainKey.GetUserIds()) {
+                                foreach (PgpSignature idSig in mainKey.GetSignaturesForId(id)) {
+                                    if (idSig == certification) userId = id;
+                                }
                             }
                             adkSignature = signatureGenerator.GenerateCertification(userId, key);
                             key = PgpPublicKey.AddCertification(key, userId, adkSignature);
@@ -607,6 +613,10 @@ namespace CalvoRia.Pgp
             // new user ID keeps the same flags and preferences. If none has key flags, hashed and
             // unhashed keep the values from the last certification that had subpackets. If there
             // are no certifications, the new signature gets no copied subpackets.
+            if (mainKey.GetSignaturesForId(oldUserId) == null)
+            {
+                return false;
+            }
             IEnumerator e1 = mainKey.GetSignaturesForId(oldUserId).GetEnumerator();
             while(e1.MoveNext())
             {
