@@ -265,14 +265,24 @@ namespace CalvoRia.Pgp
                 tmpTarFile = new FileInfo(tmpTarFileName);
 
                 //create tar archive in temp directory
-                TarWriter tarOutput = new TarWriter(tmpTarFile.Create());
-                tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo fileToBeEncrypted in pDataFiles)
+                Stream tarStream = tmpTarFile.Create();
+                TarWriter tarOutput = new TarWriter(tarStream);
+                try
                 {
-                    TarEntry entry = new TarEntry(fileToBeEncrypted);
-                    tarOutput.writeFileEntry(entry);
+                    tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo fileToBeEncrypted in pDataFiles)
+                    {
+                        TarEntry entry = new TarEntry(fileToBeEncrypted);
+                        tarOutput.writeFileEntry(entry);
+                    }
+                    tarOutput.close();
                 }
-                tarOutput.close();
+                catch
+                {
+                    tarStream.Dispose();
+                    tmpTarFile.Delete();
+                    throw;
+                }
 
                 messageFile = tmpTarFile;
             }
@@ -354,14 +364,24 @@ namespace CalvoRia.Pgp
                 tmpTarFile = new FileInfo(tmpTarFileName);
 
                 //create tar archive in temp directory
-                TarWriter tarOutput = new TarWriter(tmpTarFile.Create());
-                tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo fileToBeEncrypted in pDataFiles)
+                Stream tarStream = tmpTarFile.Create();
+                TarWriter tarOutput = new TarWriter(tarStream);
+                try
                 {
-                    TarEntry entry = new TarEntry(fileToBeEncrypted);
-                    tarOutput.writeFileEntry(entry);
+                    tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo fileToBeEncrypted in pDataFiles)
+                    {
+                        TarEntry entry = new TarEntry(fileToBeEncrypted);
+                        tarOutput.writeFileEntry(entry);
+                    }
+                    tarOutput.close();
                 }
-                tarOutput.close();
+                catch
+                {
+                    tarStream.Dispose();
+                    tmpTarFile.Delete();
+                    throw;
+                }
 
                 messageFile = tmpTarFile;
             }
@@ -421,14 +441,24 @@ namespace CalvoRia.Pgp
                 tmpTarFile = new FileInfo(tmpTarFileName);
 
                 //create tar archive in temp directory
-                TarWriter tarOutput = new TarWriter(tmpTarFile.Create());
-                tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (FileInfo fileToBeEncrypted in dataFiles)
+                Stream tarStream = tmpTarFile.Create();
+                TarWriter tarOutput = new TarWriter(tarStream);
+                try
                 {
-                    TarEntry entry = new TarEntry(fileToBeEncrypted);
-                    tarOutput.writeFileEntry(entry);
+                    tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (FileInfo fileToBeEncrypted in dataFiles)
+                    {
+                        TarEntry entry = new TarEntry(fileToBeEncrypted);
+                        tarOutput.writeFileEntry(entry);
+                    }
+                    tarOutput.close();
                 }
-                tarOutput.close();
+                catch
+                {
+                    tarStream.Dispose();
+                    tmpTarFile.Delete();
+                    throw;
+                }
 
                 messageFile = tmpTarFile;
             }
@@ -610,11 +640,21 @@ namespace CalvoRia.Pgp
                 fileToEncrypt = new FileInfo(tmpTarFileName);
 
                 //create temporary tar archive of the folder
-                TarWriter tarOutput = new TarWriter(fileToEncrypt.Create());
-                tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                // Encrypt Folder & BaseFolder Properly
-                tarOutput.writeFileEntry(new TarEntry(folder), includeBaseFolder);
-                tarOutput.close();
+                Stream tarStream = fileToEncrypt.Create();
+                TarWriter tarOutput = new TarWriter(tarStream);
+                try
+                {
+                    tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    // Encrypt Folder & BaseFolder Properly
+                    tarOutput.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+                    tarOutput.close();
+                }
+                catch
+                {
+                    tarStream.Dispose();
+                    fileToEncrypt.Delete();
+                    throw;
+                }
             }
 
             ContentDataType oldContentType = ContentType;
@@ -677,11 +717,21 @@ namespace CalvoRia.Pgp
                 fileToEncrypt = new FileInfo(tmpTarFileName);
 
                 //create temporary tar archive of the folder
-                TarWriter tarOutput = new TarWriter(fileToEncrypt.Create());
-                tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                // Encrypt Folder & BaseFolder Properly
-                tarOutput.writeFileEntry(new TarEntry(folder), includeBaseFolder);
-                tarOutput.close();
+                Stream tarStream = fileToEncrypt.Create();
+                TarWriter tarOutput = new TarWriter(tarStream);
+                try
+                {
+                    tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    // Encrypt Folder & BaseFolder Properly
+                    tarOutput.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+                    tarOutput.close();
+                }
+                catch
+                {
+                    tarStream.Dispose();
+                    fileToEncrypt.Delete();
+                    throw;
+                }
             }
 
             ContentDataType oldContentType = ContentType;
@@ -745,11 +795,21 @@ namespace CalvoRia.Pgp
                 fileToEncrypt = new FileInfo(tmpTarFileName);
 
                 //create temporary tar archive of the folder
-                TarWriter tarOutput = new TarWriter(fileToEncrypt.Create());
-                tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                // Encrypt Folder & BaseFolder Properly
-                tarOutput.writeFileEntry(new TarEntry(folder), includeBaseFolder);
-                tarOutput.close();
+                Stream tarStream = fileToEncrypt.Create();
+                TarWriter tarOutput = new TarWriter(tarStream);
+                try
+                {
+                    tarOutput.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    // Encrypt Folder & BaseFolder Properly
+                    tarOutput.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+                    tarOutput.close();
+                }
+                catch
+                {
+                    tarStream.Dispose();
+                    fileToEncrypt.Delete();
+                    throw;
+                }
             }
 
             ContentDataType oldContentType = ContentType;
