@@ -242,9 +242,16 @@ namespace CalvoRia.Pgp
                 using (var inputStream = new MemoryStream(decoded))
                 {
                     var pgpFactory = new PgpObjectFactory(inputStream);
-                    // The first packet is expected to be literal data. If it is any other packet
-                    // type the cast yields null and the next line throws a NullReferenceException.
-                    var literalData = pgpFactory.NextPgpObject() as PgpLiteralData;
+                    // Compressed data is opened and other packets such as one-pass signatures are
+                    // skipped until the literal data packet is reached.
+                    var pgpObject = pgpFactory.NextPgpObject();
+                    while (pgpObject != null && !(pgpObject is PgpLiteralData))
+                    {
+                        if (pgpObject is PgpCompressedData)
+                            pgpFactory = new PgpObjectFactory(((PgpCompressedData)pgpObject).GetDataStream());
+                        pgpObject = pgpFactory.NextPgpObject();
+                    }
+                    var literalData = pgpObject as PgpLiteralData;
                     // Only the literal payload is copied out; any signature packets that follow
                     // are not read or checked.
                     await literalData.GetInputStream().CopyToAsync(outputStream);
