@@ -77,7 +77,7 @@ namespace CalvoRia.Pgp.PowerShell
 		}
 
         string _output;
-		[Parameter(Mandatory = false, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+		[Parameter(Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 		public string Output
 		{
 			get { return _output; }
