@@ -51,14 +51,14 @@ namespace CalvoRia.Pgp.PowerShell
         /// </summary>
         private InfoType infoType = InfoType.UserId;
 
-        [Parameter(Position = 1, Mandatory = false, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+        [Parameter(Position = 1, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [ValidateSet("KeyIdsRaw", "MasterKeyIdRaw", "KeyIdRaw", "KeyId", "MasterKeyId", "KeyIdLong", "MasterKeyIdLong", "KeyIds", "KeyIdsLong",
       "UserId", "PrimaryUserId", "UserIds", "Algo", "Expiration", "Ciphers", "Hashes", "Compressions", "IsPrivateKey")]
         public string Info { 
             get { return infoType.ToString(); } 
-            // Enum.Parse is case sensitive here, so each name in ValidateSet must match an
-            // InfoType member exactly or binding throws.
-            set { infoType = (InfoType) Enum.Parse(typeof(InfoType), value); }
+            // Enum.Parse ignores case here, like ValidateSet, so each name in ValidateSet must
+            // match an InfoType member or binding throws.
+            set { infoType = (InfoType) Enum.Parse(typeof(InfoType), value, true); }
         }
 
         protected override void ProcessRecord()
