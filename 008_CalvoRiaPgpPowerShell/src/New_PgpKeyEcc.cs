@@ -103,15 +103,15 @@ namespace CalvoRia.Pgp.PowerShell {
 	}
 
         /// <summary>
-        /// Maps a ValidateSet string to the library enum; the comparison is exact and case
-        /// sensitive.
+        /// Maps a ValidateSet string to the library enum; the comparison ignores letter
+        /// case.
         /// </summary>
         private EcCurve ParseCurve(string curve) {
-            if (P_256.Equals(curve)) {
+            if (P_256.Equals(curve, StringComparison.OrdinalIgnoreCase)) {
                 return EcCurve.P256;
-            } else if (P_384.Equals(curve)) {
+            } else if (P_384.Equals(curve, StringComparison.OrdinalIgnoreCase)) {
                 return EcCurve.P384;
-            } else if (P_521.Equals(curve)) {
+            } else if (P_521.Equals(curve, StringComparison.OrdinalIgnoreCase)) {
                 return EcCurve.P521;
             } else {
                 // ValidateSet should already stop other values, but this throws if ParseCurve is
