@@ -210,7 +210,7 @@ namespace CalvoRia.Pgp
                 version = mainKey.Version;
                 revoked = mainKey.IsRevoked();
                 encryptionKey = mainKey.IsEncryptionKey;
-                signingKey = PGPLib.IsUsableForEncryption(mainKey);
+                signingKey = IsUsableForSigning(mainKey);
                 // The list is cleared so that reassigning the ring replaces its subkeys rather
                 // than appending to them. The master key is skipped because its data lives in this
                 // object's own fields.
@@ -323,6 +323,32 @@ namespace CalvoRia.Pgp
                 return d;
             }
             return -1;
+        }
+
+        /// <summary>
+        /// Returns true when the key's algorithm can sign and, if a signature carries key flags,
+        /// those flags allow signing.
+        /// </summary>
+        private static bool IsUsableForSigning(PgpPublicKey key)
+        {
+            switch (key.Algorithm)
+            {
+                case PublicKeyAlgorithmTag.RsaEncrypt:
+                case PublicKeyAlgorithmTag.ElGamalEncrypt:
+                case PublicKeyAlgorithmTag.ElGamalGeneral:
+                case PublicKeyAlgorithmTag.ECDH:
+                case PublicKeyAlgorithmTag.DiffieHellman:
+                    return false;
+            }
+            foreach (PgpSignature sig in key.GetSignatures())
+            {
+                PgpSignatureSubpacketVector v = sig.GetHashedSubPackets();
+                if (v != null && v.HasSubpacket(SignatureSubpacketTag.KeyFlags))
+                {
+                    return (v.GetKeyFlags() & PgpKeyFlags.CanSign) != 0;
+                }
+            }
+            return true;
         }
 
         ///<summary>Get the signing keys information (just ids of the keys that have signed this key)</summary>
@@ -1115,7 +1141,7 @@ namespace CalvoRia.Pgp
                 encryptionKey = key.IsEncryptionKey;
                 // Built from the public key alone, so a subkey from a secret ring carries no
                 // secret material.
-                signingKey = PGPLib.IsUsableForEncryption(key);
+                signingKey = KeyPairInformation.IsUsableForSigning(key);
             }
 
             ///<summary>Returns true if the key is an encryption key.</summary>
