@@ -243,7 +243,7 @@ namespace CalvoRia.Pgp
                                 // creation. The elapsed time since creation is therefore added to
                                 // the offset. For example, a key created 100 days ago with a
                                 // 30-day offset gets 130 days' worth of seconds.
-                                TimeSpan t = DateTime.Now.Subtract(pgpPubRing.GetPublicKey().CreationTime);
+                                TimeSpan t = DateTime.Now.Subtract(key.CreationTime);
                                 // The cast truncates to int, so offsets that push the total past
                                 // about 68 years overflow.
                                 authflds.SetKeyExpirationTime(false, (int)(t.TotalSeconds + secondsOffset));
@@ -261,15 +261,22 @@ namespace CalvoRia.Pgp
                             sigGen.SetHashedSubpackets(vec);
                             sigGen.SetUnhashedSubpackets(sig.GetUnhashedSubPackets());
                             PgpSignature newSig = null;
-                            if (attributes.IsPrimaryUserId())
+                            if (attributes.IsPrimaryUserId() || sig.IsCertification())
                             {
-                                // Only the first user id is re-certified, even if the primary flag
-                                // sat on a signature over another id.
+                                // The user id the signature certified is re-certified, else the
+                                // first user id.
                                 string userId = null;
                                 IEnumerator/*<string>*/ enumerator = key.GetUserIds().GetEnumerator();
                                 if (enumerator.MoveNext())
                                 {
                                     userId = (string)enumerator.Current;
+                                }
+                                foreach (string id in key.GetUserIds())
+                                {
+                                    foreach (PgpSignature idSig in key.GetSignaturesForId(id))
+                                    {
+                                        if (idSig == sig) userId = id;
+                                    }
                                 }
 
                                 newSig = sigGen.GenerateCertification(userId, updatedKey);
@@ -430,6 +437,8 @@ namespace CalvoRia.Pgp
             bool success = false;
             foreach (PgpPublicKeyRing key in keys)
             {
+                if (!publicKeyBundle.Contains(key.GetPublicKey().KeyId))
+                    continue;
                 publicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(publicKeyBundle, key);
                 RemovePublicRing(key);
                 // The key-map entry is removed along with the ring, so trust and metadata for this
@@ -461,9 +470,9 @@ namespace CalvoRia.Pgp
 
             if (privRing != null)
             {
-                // Unlike the userId overload, this does not call DetachPrivateRing, so the key-map
-                // entry still holds the private ring.
+                // As in the userId overload, the ring is also detached from the key-map entry.
                 secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, privRing);
+                DetachPrivateRing(privRing);
                 this.RaiseLogFormatted("DELETE [private]", KeyPairInformation.KeyIdToHex(privRing.GetPublicKey().KeyId));
                 success = true;
             }
@@ -1166,15 +1175,14 @@ namespace CalvoRia.Pgp
                         {
                             if (signeeTrust.Depth >= depth)
                             {
-                                trust = TrustFromAmount((byte)signeeTrust.TrustAmount);
+                                newTrust = TrustFromAmount((byte)signeeTrust.TrustAmount);
                             }
                         }
                         else
                         {
-                            // This overwrites trust with the deeper result for this signer, so the
-                            // value returned reflects the last qualifying signature, not a running
-                            // maximum.
-                            trust = ComputeKeyIdTrust(signature.KeyId, depth + 1);
+                            // The deeper result for this signer is compared below, so the value
+                            // returned is a running maximum over qualifying signatures.
+                            newTrust = ComputeKeyIdTrust(signature.KeyId, depth + 1);
                         }
                         //Take the "best" TrustLevel
                         if ((byte)trust < (byte)newTrust) trust = newTrust;
