@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Org.BouncyCastle.Bcpg.Sig;
@@ -198,8 +199,6 @@ namespace CalvoRia.Pgp
 		{
 			// get the public key
 			PgpPublicKeyRing publicKeyRing = this.GetPublicKeyRing(userId);
-			// Unlike the key-id overloads, the certification is made over the userId argument as
-			// given. It only verifies later if that string matches one of the key's user ids.
 			PgpPublicKey publicKey = publicKeyRing.GetPublicKey();
 			
 			PgpSecretKey secretKey = null;
@@ -218,8 +217,16 @@ namespace CalvoRia.Pgp
 				throw new WrongPrivateKeyException(ProjectHelper.msg1 + signingKeyUserId);
 			}
 
+			// Only the first user id is certified, as in the key-id overloads.
+			string firstUserId = string.Empty;
+			foreach (string tmpUserId in publicKey.GetUserIds()) 
+			{
+				firstUserId = tmpUserId;
+				break;
+			}
+
 			// create a trust certification on the user id with depth = 1 (users signed by this key are introducers themselves :-))
-			this.CertifyAsTrustedIntroducer(publicKeyRing, publicKey, userId, secretKey, signingKeyPassword, 1, true);
+			this.CertifyAsTrustedIntroducer(publicKeyRing, publicKey, firstUserId, secretKey, signingKeyPassword, 1, true);
 		}
 
         /// <summary>
@@ -256,8 +263,16 @@ namespace CalvoRia.Pgp
 				throw new WrongPrivateKeyException(ProjectHelper.msg1 + signingKeyUserId);
 			}
 
+			// Only the first user id is certified, as in the key-id overloads.
+			string firstUserId = string.Empty;
+			foreach (string tmpUserId in publicKey.GetUserIds()) 
+			{
+				firstUserId = tmpUserId;
+				break;
+			}
+
 			// create a trust certification on the user id with the requested depth
-			this.CertifyAsTrustedIntroducer(publicKeyRing, publicKey, userId, secretKey, signingKeyPassword, trustDepth, exportable);
+			this.CertifyAsTrustedIntroducer(publicKeyRing, publicKey, firstUserId, secretKey, signingKeyPassword, trustDepth, exportable);
 		}
 
 		/// <summary>
@@ -382,8 +397,8 @@ namespace CalvoRia.Pgp
 			try 
 			{
 				// the certifying (signing) key
-				HashAlgorithmTag hashIdentAlg = HashAlgorithmTag.Sha1;
-				// EC signing keys get SHA-512; all other algorithms use SHA-1.
+				HashAlgorithmTag hashIdentAlg = HashAlgorithmTag.Sha256;
+				// EC signing keys get SHA-512; all other algorithms use SHA-256.
 				if (PublicKeyAlgorithmTag.ECDsa == secretKey.PublicKey.Algorithm || PublicKeyAlgorithmTag.ECDH == secretKey.PublicKey.Algorithm)
 				{
 					hashIdentAlg = HashAlgorithmTag.Sha512;
@@ -460,7 +475,7 @@ namespace CalvoRia.Pgp
 
 			try 
 			{
-				signGen = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+				signGen = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
 
 
 				// unlock the key
@@ -556,9 +571,11 @@ namespace CalvoRia.Pgp
 			// 1. signatures from a trusted introducer chain count right away
 			// 2. count the signatures from marginally trusted keys
 			int signaturesFound = 0;
+			HashSet<long> countedSigners = new HashSet<long>();
 			// signaturesFound is shared by the generic, casual and positive loops, so partial
 			// signers add up across types. With RequiredSignerCount 2, one generic and one
-			// positive certification from marginally trusted keys are enough. Self-signatures are
+			// positive certification from two different marginally trusted keys are enough; each
+			// signer counts once. Self-signatures are
 			// skipped so a key cannot vouch for itself.
 			foreach (PgpSignature signature in publicKey.GetSignaturesOfType(PgpSignature.DefaultCertification)) 
 			{
@@ -572,7 +589,7 @@ namespace CalvoRia.Pgp
 					}
 
 					// signed by a marginally trusted key
-					if (this.IsMarginallyTrusted (signature.KeyId)) 
+					if (this.IsMarginallyTrusted (signature.KeyId) && countedSigners.Add(signature.KeyId)) 
 					{
 						signaturesFound++;
 					}
@@ -598,7 +615,7 @@ namespace CalvoRia.Pgp
 					}
 
 					// signed by a marginally trusted key
-					if (this.IsMarginallyTrusted (signature.KeyId)) 
+					if (this.IsMarginallyTrusted (signature.KeyId) && countedSigners.Add(signature.KeyId)) 
 					{
 						signaturesFound++;
 					}
@@ -622,7 +639,7 @@ namespace CalvoRia.Pgp
 					}
 
 					// signed by a marginally trusted key
-					if (this.IsMarginallyTrusted (signature.KeyId)) 
+					if (this.IsMarginallyTrusted (signature.KeyId) && countedSigners.Add(signature.KeyId)) 
 					{
 						signaturesFound++;
 					}
@@ -813,15 +830,14 @@ namespace CalvoRia.Pgp
 
 								if ((trustInfo != null) && (trustInfo.Length > 0))
 								{
-									// Otherwise the stored trust data decides. A later own-key
-									// signature can overwrite an earlier result, either way.
-									trusted = (trustInfo[0] >= 120);
+									// Otherwise the stored trust data decides; an earlier
+									// positive result is kept.
+									trusted = trusted || (trustInfo[0] >= 120);
 									continue;
 								}
 
-								// An own signing key without trust data ends the whole check with
-								// false, whatever other signatures would give.
-								return false;
+								// An own signing key without trust data does not count.
+								continue;
 							}
 							
 							// recursion
