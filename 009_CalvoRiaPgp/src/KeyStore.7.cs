@@ -125,6 +125,8 @@ namespace CalvoRia.Pgp
 
 			sGen.InitSign(PgpSignature.PrimaryKeyBinding, subKey.PrivateKey);
 
+			hashedGen.SetEmbeddedSignature(false, sGen.GenerateCertification(key.PublicKey, subKey.PublicKey));
+
 			generator.AddSubKey(subKey, hashedGen.Generate(), null);
 		}
 
