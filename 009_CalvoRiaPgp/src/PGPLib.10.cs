@@ -846,13 +846,24 @@ namespace CalvoRia.Pgp
                 fileToEncrypt = zippedFile;
             }
 
-            using (Stream input = fileToEncrypt.OpenRead())
+            try
             {
-                using (Stream outputStream = outputFile.Create())
+                using (Stream input = fileToEncrypt.OpenRead())
                 {
-                    // The stored name is the archive's name when a folder was packed, otherwise
-                    // the original file name.
-                    EncryptStreamPBE(input, fileToEncrypt.Name, passphrase, outputStream, asciiArmor);
+                    using (Stream outputStream = outputFile.Create())
+                    {
+                        // The stored name is the archive's name when a folder was packed, otherwise
+                        // the original file name.
+                        EncryptStreamPBE(input, fileToEncrypt.Name, passphrase, outputStream, asciiArmor);
+                    }
+                }
+            }
+            finally
+            {
+                // The temporary archive, when one was made, is removed once encryption ends.
+                if (fileToEncrypt != dataFile)
+                {
+                    fileToEncrypt.Delete();
                 }
             }
         }
