@@ -1129,7 +1129,18 @@ namespace CalvoRia.Pgp
                 archiver.Save();
             }
 
-            EncryptFile2(inputFile, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isTemporaryFile);
+            try
+            {
+                EncryptFile2(fileToSign, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isTemporaryFile);
+            }
+            finally
+            {
+                // The temporary archive, when one was made, is removed once encryption ends.
+                if (isTemporaryFile)
+                {
+                    fileToSign.Delete();
+                }
+            }
         }
 
         private void EncryptFileWithPublicKeyFiles(FileInfo inputFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool isTemporaryFile)
