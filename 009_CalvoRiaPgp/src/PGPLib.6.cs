@@ -205,7 +205,7 @@ MemoryStream bOut = new MemoryStream();
 // encBOut.Position is the input length at this point, which the old-format literal packet needs in
 // advance. The input is buffered in memory first for this reason.
 using (Stream pOut = LData.Open(bOut, GetContentTypeCode(), outputEncryptedFilename, encBOut.Position, DateTime.UtcNow)) {
-PgpConversionHelper.CopyStream(encBOut, pOut);
+PgpConversionHelper.WriteMemoryStream(pOut, encBOut);
 }
 // bOut.Position is the full size of the old-format literal packet, so the encrypted packet can be
 // written with a definite length.
@@ -417,12 +417,16 @@ byte[] signature = signatureOut.ToArray();
 signatureOut = new MemoryStream();
 // Rewrites the old-format signature packet header from a one-byte length to a two-byte length:
 // setting bit 0 of the tag byte changes the length type, and the inserted zero becomes the high
-// byte. Example: a 0x88 tag followed by 0x9C becomes 0x89 0x00 0x9C. This assumes the signature
-// body is under 256 bytes, so that signature[1] holds the whole length.
+// byte. Example: a 0x88 tag followed by 0x9C becomes 0x89 0x00 0x9C. A header that already uses a
+// longer length type is kept as it is.
+if ((signature[0] & 3) == 0) {
 signatureOut.WriteByte((byte)(signature[0] | 1));
 signatureOut.WriteByte((byte)0);
 signatureOut.WriteByte(signature[1]);
 signatureOut.Write(signature, 2, signature.Length - 2);
+} else {
+signatureOut.Write(signature, 0, signature.Length);
+}
 // Old-format encryption needs the total length up front. Because both buffers were written from
 // their start, Position here equals the byte count of the signature plus the literal packet. The
 // signature goes first, followed by the literal data.
