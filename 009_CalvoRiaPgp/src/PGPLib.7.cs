@@ -255,9 +255,10 @@ namespace CalvoRia.Pgp
 
             // With no target stream, a file named after the stored name is created in the current
             // folder. GetFileName drops any directory part the message holds.
+            Stream createdStream = null;
             if (targetStream == null) {
                 // Open output stream only if an output stream is not provided
-                targetStream = File.Create(Path.GetFileName(name));
+                targetStream = createdStream = File.Create(Path.GetFileName(name));
             }
 
             if (input is BcpgInputStream) {
@@ -319,7 +320,22 @@ namespace CalvoRia.Pgp
                     }
                 }
             }
+            if (createdStream != null)
+                createdStream.Dispose();
             return name;
+        }
+
+        private Stream CopyHashed(Stream input, Action<byte[], int, int> update)
+        {
+            MemoryStream copy = new MemoryStream();
+            byte[] buffer = new byte[1048576];
+            int len;
+            while ((len = input.Read(buffer, 0, buffer.Length)) > 0) {
+                update(buffer, 0, len);
+                copy.Write(buffer, 0, len);
+            }
+            copy.Position = 0;
+            return copy;
         }
 
         private string[] ExtractLiteralFiles(PgpLiteralData pbd, PgpOnePassSignature ops, string outPath)
@@ -333,7 +349,7 @@ namespace CalvoRia.Pgp
             if (name.ToUpper().EndsWith(ZipExtension)) {
                 LogMessage(MessagesDecryption.ZipExtraction);
                 using (Stream input = pbd.GetInputStream()) {
-                    var ziper = new ZipUtil(input);
+                    var ziper = new ZipUtil(ops != null ? CopyHashed(input, ops.Update) : input);
                     return ziper.ExtractZip(outPath);
                 }
             }
@@ -429,17 +445,19 @@ namespace CalvoRia.Pgp
 
             string name = pbd.FileName;
 
-            // Same zip handling as ExtractLiteralFiles. Content taken from an archive is not
-            // passed through the signature here.
+            // Same zip handling as ExtractLiteralFiles. Content taken from an archive is
+            // passed through the signature before extraction.
             if (name.ToUpper().EndsWith(ZipExtension)) {
 
                 LogMessage(MessagesDecryption.ZipExtraction);
-                var ziper = new ZipUtil(pbd.GetInputStream());
+                var ziper = new ZipUtil(signature != null ? CopyHashed(pbd.GetInputStream(), signature.Update) : pbd.GetInputStream());
                 return ziper.ExtractZip(path);
             }
 
             // Any directory part of the stored name is dropped before the file is created in path.
             name = Path.GetFileName(name);
+            if (string.IsNullOrEmpty(name))
+                name = "decryptedContent";
             
 
             using (Stream outputStream = File.Create(Path.Combine(path, name)))
