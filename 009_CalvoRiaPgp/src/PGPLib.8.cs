@@ -286,9 +286,8 @@ namespace CalvoRia.Pgp
 						if (sKey == null && keyStore != null)
 						{
 							keyStore.NotifyIfPrivateKeyMissing(pbe.KeyId);
-							pgpSec = keyStore.secretKeyBundle;
 
-							sKey = PgpConversionHelper.FindPrivateKey(pgpSec, pbe.KeyId, password);
+							sKey = PgpConversionHelper.FindPrivateKey(keyStore.secretKeyBundle, pbe.KeyId, password);
 						}
 					}
 					catch ( WrongPasswordException exc ) {
@@ -473,9 +472,8 @@ namespace CalvoRia.Pgp
 						if (sKey == null && keyStore != null)
 						{
 							keyStore.NotifyIfPrivateKeyMissing(pbe.KeyId);
-							pgpSec = keyStore.secretKeyBundle;
 
-							sKey = PgpConversionHelper.FindPrivateKey(pgpSec, pbe.KeyId, password);
+							sKey = PgpConversionHelper.FindPrivateKey(keyStore.secretKeyBundle, pbe.KeyId, password);
 						}
 					}
 					catch ( WrongPasswordException exc ) {
