@@ -877,6 +877,7 @@ internal sealed partial class PgpConversionHelper
 		{
 			case '+':
 			case '/':
+			case '=':
 			// Line breaks count as valid so that wrapped Base64 text passes the check.
 			case '\r':
 			case '\n':
