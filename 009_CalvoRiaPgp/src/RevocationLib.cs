@@ -676,7 +676,7 @@ namespace CalvoRia.Pgp
 
             #region Extracts revocation signature from CRT file
             data = PgpConversionHelper.DecodeUtf8(keyDataInStream.ToArray());
-            if (data.IndexOf("REVOCATION SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1)
+            if (data.IndexOf("REVOCATION SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1 || data.IndexOf("BEGIN PGP SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 data = data.Replace("-----BEGIN REVOCATION SIGNATURE-----", "-----BEGIN PGP PUBLIC KEY BLOCK-----");
                 data = data.Replace("-----END REVOCATION SIGNATURE-----", "-----END PGP PUBLIC KEY BLOCK-----");
@@ -714,7 +714,7 @@ namespace CalvoRia.Pgp
                 // check if (perhaps) the PublicKeyRing is present in the file instead of the revocation signature
                 try
                 {
-                    PgpPublicKeyRing key = new PgpPublicKeyRing(keyDataInStream);  
+                    PgpPublicKeyRing key = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(keyDataInStream));  
                     
                     foreach (PgpPublicKey publicKey in key.GetPublicKeys())
                     {
@@ -735,6 +735,10 @@ namespace CalvoRia.Pgp
                     }
                 }
                 catch (WrongPublicKeyException)
+                {
+                    mightNotBePublicKey = true;
+                }
+                catch (IOException)
                 {
                     mightNotBePublicKey = true;
                 }
@@ -812,7 +816,7 @@ namespace CalvoRia.Pgp
 
             #region Extracts revocation signature from CRT file
             data = PgpConversionHelper.DecodeUtf8(keyDataInStream.ToArray());
-            if (data.IndexOf("REVOCATION SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1)
+            if (data.IndexOf("REVOCATION SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1 || data.IndexOf("BEGIN PGP SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 data = data.Replace("-----BEGIN REVOCATION SIGNATURE-----", "-----BEGIN PGP PUBLIC KEY BLOCK-----");
                 data = data.Replace("-----END REVOCATION SIGNATURE-----", "-----END PGP PUBLIC KEY BLOCK-----");
@@ -850,7 +854,7 @@ namespace CalvoRia.Pgp
                 // check if (perhaps) the PublicKeyRing is present in the file instead of the revocation signature
                 try
                 {
-                    PgpPublicKeyRing key = new PgpPublicKeyRing(keyDataInStream);
+                    PgpPublicKeyRing key = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(keyDataInStream));
                     
                     foreach (PgpPublicKey publicKey in key.GetPublicKeys())
                     {
@@ -871,6 +875,10 @@ namespace CalvoRia.Pgp
                     }
                 }
                 catch (WrongPublicKeyException)
+                {
+                    mightNotBePublicKey = true;
+                }
+                catch (IOException)
                 {
                     mightNotBePublicKey = true;
                 }
@@ -1059,7 +1067,9 @@ namespace CalvoRia.Pgp
             publicKeySigGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
             publicKeySigGenerator.SetUnhashedSubpackets(unhashedSubpacketGenerator.Generate());
             
-            PgpSignature publicKeySig = publicKeySigGenerator.GenerateCertification(keyToRevoke);
+            PgpSignature publicKeySig = keyToRevoke.IsMasterKey
+                ? publicKeySigGenerator.GenerateCertification(keyToRevoke)
+                : publicKeySigGenerator.GenerateCertification(publicKey.GetPublicKey(), keyToRevoke);
             PgpPublicKey updatedKey = PgpPublicKey.AddCertification(keyToRevoke, publicKeySig);
 
             publicKey = PgpPublicKeyRing.RemovePublicKey(publicKey, updatedKey);
@@ -1162,13 +1172,32 @@ namespace CalvoRia.Pgp
                 throw new PgpException("The revoked key (ID " + publicKey.GetPublicKey().KeyId.ToString("x8"));
             }
             
-            PgpPublicKey updatedKey = PgpPublicKey.AddCertification(publicKey.GetPublicKey(), revocationSignature);
+            PgpPublicKey keyToUpdate = publicKey.GetPublicKey();
+            if (revocationSignature.SignatureType == PgpSignature.SubkeyRevocation)
+                keyToUpdate = FindRevokedSubkey(publicKey, revocationSignature);
 
-            publicKey = PgpPublicKeyRing.RemovePublicKey(publicKey, publicKey.GetPublicKey());
+            PgpPublicKey updatedKey = PgpPublicKey.AddCertification(keyToUpdate, revocationSignature);
+
+            publicKey = PgpPublicKeyRing.RemovePublicKey(publicKey, keyToUpdate);
 
             publicKey = PgpPublicKeyRing.InsertPublicKey(publicKey, updatedKey);
 
             return publicKey;
+        }
+
+        private PgpPublicKey FindRevokedSubkey(PgpPublicKeyRing publicKey, PgpSignature revocationSignature)
+        {
+            foreach (PgpPublicKey subkey in publicKey.GetPublicKeys())
+            {
+                if (subkey.IsMasterKey)
+                    continue;
+
+                revocationSignature.InitVerify(publicKey.GetPublicKey());
+                if (revocationSignature.VerifyCertification(publicKey.GetPublicKey(), subkey))
+                    return subkey;
+            }
+
+            throw new PgpException("The revoked subkey was not found.");
         }
 
         private PgpPublicKeyRing ApplyRevocationCertificateOnKeyInKeyring(KeyStore keyStore, Stream revocationCertificate)
@@ -1242,8 +1271,12 @@ namespace CalvoRia.Pgp
             if (publicKey == null)
                 throw new WrongPublicKeyException("The designated revoker was not found in the keyring.");
 
-            PgpPublicKey updatedKey = PgpPublicKey.AddCertification(publicKey.GetPublicKey(), revocationSignature);
-            publicKey = PgpPublicKeyRing.RemovePublicKey(publicKey, publicKey.GetPublicKey());
+            PgpPublicKey keyToUpdate = publicKey.GetPublicKey();
+            if (revocationSignature.SignatureType == PgpSignature.SubkeyRevocation)
+                keyToUpdate = FindRevokedSubkey(publicKey, revocationSignature);
+
+            PgpPublicKey updatedKey = PgpPublicKey.AddCertification(keyToUpdate, revocationSignature);
+            publicKey = PgpPublicKeyRing.RemovePublicKey(publicKey, keyToUpdate);
             publicKey = PgpPublicKeyRing.InsertPublicKey(publicKey, updatedKey);
 
             return publicKey;
