@@ -1428,7 +1428,11 @@ namespace CalvoRia.Pgp.Inspect
         {
             // This skips the literal data packet that sits between the one-pass header and the
             // signatures.
-            factory.NextPgpObject();
+            PgpObject literal = factory.NextPgpObject();
+            if (literal is PgpLiteralData)
+            {
+                ((PgpLiteralData)literal).GetInputStream().CopyTo(Stream.Null);
+            }
             PgpObject message = factory.NextPgpObject();
             // A null object means the stream ended with no trailing signatures, so an empty array
             // is returned.
