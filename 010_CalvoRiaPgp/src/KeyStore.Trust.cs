@@ -227,7 +227,7 @@ namespace CalvoRia.Pgp
                 break;
             }
 
-            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, secKey, signingKeyPassword, (byte)1, true);
+            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, uidToSign, secKey, signingKeyPassword, (byte)1, true);
         }
 
         [DefaultOverload]
@@ -258,7 +258,7 @@ namespace CalvoRia.Pgp
                 break;
             }
 
-            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, secKey, signingKeyPassword, trustDepth, exportable);
+            InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, uidToSign, secKey, signingKeyPassword, trustDepth, exportable);
         }
 
         private bool HasSignatureFrom(PgpPublicKey pubKey, long fromKeyId, int signatureType)
@@ -333,7 +333,7 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator sGen = null;
             try
             {
-                HashAlgorithmTag hashAlgorithmTag = HashAlgorithmTag.Sha1;
+                HashAlgorithmTag hashAlgorithmTag = HashAlgorithmTag.Sha256;
 
                 if ((PublicKeyAlgorithmTag.ECDsa == certKey.PublicKey.Algorithm) || (PublicKeyAlgorithmTag.ECDH == certKey.PublicKey.Algorithm))
                 {
@@ -375,7 +375,7 @@ namespace CalvoRia.Pgp
 
             try
             {
-                PgpSignatureGenerator sGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+                PgpSignatureGenerator sGen = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
 
                 sGen.InitSign(PgpSignature.DefaultCertification, BC.BaseLib.ExtractPrivateKey(certKey, signPassword));
                 PgpSignatureSubpacketGenerator gnr = new PgpSignatureSubpacketGenerator();
@@ -467,14 +467,14 @@ namespace CalvoRia.Pgp
 
                             if (trustData == null || trustData.Length == 0)
                             {
-                                return false;
+                                continue;
                             }
                             if (tSig.Depth < depth)
                             {
                                 continue;
                             }
 
-                            anyValid = trustData[0] >= 120;
+                            anyValid = anyValid || trustData[0] >= 120;
                         }
                     }
                     else if (IsTrustedIntroducer(certification.KeyId, depth + 1))
