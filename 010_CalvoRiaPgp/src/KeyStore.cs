@@ -175,7 +175,7 @@ namespace CalvoRia.Pgp
                         {
                             // An - 1 value means packet is not set, and this means the key will never expire
                             // The time from the key's creation can be set for the key's expiration time
-                            TimeSpan diff = (DateTime.Now.Subtract(pubRing.GetPublicKey().CreationTime));
+                            TimeSpan diff = (DateTime.Now.Subtract(primaryKey.CreationTime));
                             // The expiration subpacket counts seconds from key creation, not from
                             // now, so the key's age is added. Example: a key created 100 days ago
                             // that should last 30 more days gets 130 days, which is 11,232,000
@@ -195,16 +195,24 @@ namespace CalvoRia.Pgp
                         generator.SetUnhashedSubpackets(signature.GetUnhashedSubPackets());
 
                         PgpSignature updatedSignature = null; // the direct key signature
-                        // A signature marked as primary user ID is rebuilt as a certification over
-                        // the first user ID. Any other signature is rebuilt as a certification
-                        // over the key itself.
-                        if (hashedSubPackets.IsPrimaryUserId())
+                        // A signature marked as primary user ID, or a user ID certification, is
+                        // rebuilt as a certification over the user ID it certified (else the first
+                        // user ID). Any other signature is rebuilt as a certification over the key
+                        // itself.
+                        if (hashedSubPackets.IsPrimaryUserId() || signature.IsCertification())
                         {
                             string uid = null;
                             System.Collections.IEnumerator enume = primaryKey.GetUserIds().GetEnumerator();
                             if (enume.MoveNext())
                             {
                                 uid = (string)enume.Current;
+                            }
+                            foreach (string id in primaryKey.GetUserIds())
+                            {
+                                foreach (PgpSignature idSig in primaryKey.GetSignaturesForId(id))
+                                {
+                                    if (idSig == signature) uid = id;
+                                }
                             }
                             updatedSignature = generator.GenerateCertification(uid, modifiedKey);
                             modifiedKey = PgpPublicKey.AddCertification(modifiedKey, uid, updatedSignature);
@@ -347,6 +355,8 @@ namespace CalvoRia.Pgp
             while (it.MoveNext())
             {
                 PgpPublicKeyRing pkr = (PgpPublicKeyRing)it.Current;
+                if (!pubCollection.Contains(pkr.GetPublicKey().KeyId))
+                    continue;
                 pubCollection = PgpPublicKeyRingBundle.RemovePublicKeyRing(pubCollection, pkr);
                 On_RemovePublicRing(pkr);
 
@@ -367,8 +377,8 @@ namespace CalvoRia.Pgp
             PgpSecretKeyRing skr = GetSecretKeyRing(keyId);
             if (skr != null)
             {
-                // Unlike the user id overload, this overload does not raise On_RemoveSecretRing.
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, skr);
+                On_RemoveSecretRing(skr);
                 Debug("Deleted private key Id {0}", KeyPairInformation.KeyIdToHex(skr.GetPublicKey().KeyId));
                 success = true;
             }
@@ -829,13 +839,13 @@ namespace CalvoRia.Pgp
         public TrustLevel GetOwnerTrust(String userId)
         {
             PgpPublicKey pubKey = FindPublicKeyRing(userId).GetPublicKey();
-            return GetTrust(pubKey, 1);
+            return GetOwnerTrust(pubKey);
         }
 
         public TrustLevel GetOwnerTrust(long keyId)
         {
             PgpPublicKeyRing pubRing = FindPublicKeyRing(keyId);
-            return GetOwnerTrust(pubRing.GetPublicKey().KeyId);
+            return GetOwnerTrust(pubRing.GetPublicKey());
         }
 
         private TrustLevel GetOwnerTrust(PgpPublicKey pubKey)
@@ -1030,6 +1040,7 @@ namespace CalvoRia.Pgp
                 return true;
 
             int marginal = 0;
+            HashSet<long> countedMarginals = new HashSet<long>();
 
             // check the default certifications
             foreach (PgpSignature sig in pubKey.GetSignaturesOfType(PgpSignature.DefaultCertification))
@@ -1040,7 +1051,7 @@ namespace CalvoRia.Pgp
                     {
                         return true;	// yes we know the fingerprint directly
                     }
-                    if (IsMarginalIntroducer(sig.KeyId))
+                    if (IsMarginalIntroducer(sig.KeyId) && countedMarginals.Add(sig.KeyId))
                     {
                         marginal++;	// someone who needs 3 sigs for validation
                     }
@@ -1064,7 +1075,7 @@ namespace CalvoRia.Pgp
                     {
                         return true;	// yes we know the fingerprint directly
                     }
-                    if (IsMarginalIntroducer(sig.KeyId))
+                    if (IsMarginalIntroducer(sig.KeyId) && countedMarginals.Add(sig.KeyId))
                     {
                         marginal++;	// someone who needs 3 sigs for validation
                     }
@@ -1084,7 +1095,7 @@ namespace CalvoRia.Pgp
                     {
                         return true;	// yes we know the fingerprint directly
                     }
-                    if (IsMarginalIntroducer(sig.KeyId))
+                    if (IsMarginalIntroducer(sig.KeyId) && countedMarginals.Add(sig.KeyId))
                     {
                         marginal++;	// someone who needs 3 sigs for validation
                     }
