@@ -189,6 +189,9 @@ namespace CalvoRia.Pgp
 
             signGen.InitSign(PgpSignature.PrimaryKeyBinding, sigKeyPair.PrivateKey);
 
+            signHashGen.SetEmbeddedSignature(false,
+                signGen.GenerateCertification(masterPair.PublicKey, sigKeyPair.PublicKey));
+
             ringGen.AddSubKey(sigKeyPair, signHashGen.Generate(), null);
         }
        
