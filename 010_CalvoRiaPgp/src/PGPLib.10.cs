@@ -357,7 +357,17 @@ namespace CalvoRia.Pgp
 				file = tarFileObject;
 			}
 
-			InternalEncryptFile(file, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isDirectory);
+			try
+			{
+				InternalEncryptFile(file, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isDirectory);
+			}
+			finally
+			{
+				if (isDirectory)
+				{
+					file.Delete();
+				}
+			}
 		}
 
 		private void InternalEncryptFile(FileInfo dataFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
