@@ -21,7 +21,7 @@ namespace CalvoRia.Pgp {
 			if (totalFileExtension.ToUpper().EndsWith(".TAR")) {
 				Debug("Found multiple file archive");
 				using var s = ld.GetInputStream();
-				var tr = new Tar.TarReader(s);
+				var tr = new Tar.TarReader(BufferLiteralData(s, signature, null));
 				return tr.ExtractAll(folderName);
 			} else {
 				EnsureInsideFolder(folderName, ld.FileName);
@@ -47,6 +47,27 @@ namespace CalvoRia.Pgp {
 			if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) {
 				throw new PGPException("The file name in the message points outside the output folder: " + fileName);
 			}
+		}
+
+		private static Stream BufferLiteralData(Stream input, PgpOnePassSignature onePass, PgpSignature sig) {
+			if (onePass == null && sig == null) {
+				return input;
+			}
+			var ms = new LargeMemStream();
+			byte[] buf = new byte[1048576];
+			int len;
+			while ((len = input.Read(buf, 0, buf.Length)) > 0) {
+				if (onePass != null) {
+					onePass.Update(buf, 0, len);
+				}
+				if (sig != null) {
+					sig.Update(buf, 0, len);
+				}
+				ms.Write(buf, 0, len);
+			}
+			ms.Flush();
+			ms.Position = 0;
+			return ms;
 		}
 
 		private string ParseLiteralDataVersion3(PgpLiteralData ld, PgpSignature signature, Stream fOut) {
@@ -122,7 +143,7 @@ namespace CalvoRia.Pgp {
 			string fileName = ld.FileName;
 			if (fileName.ToUpper().EndsWith(".TAR")) {
 				Debug("Found multiple file archive");
-				var tr = new Tar.TarReader(ld.GetInputStream());
+				var tr = new Tar.TarReader(BufferLiteralData(ld.GetInputStream(), null, ops));
 				return tr.ExtractAll(folderName);
 			} else {
 				EnsureInsideFolder(folderName, fileName);
