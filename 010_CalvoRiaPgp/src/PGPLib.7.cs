@@ -576,6 +576,7 @@ namespace CalvoRia.Pgp
 
             Debug("Clear text signing file {0}", inputFileName);
             Debug("Output file is {0}", outputFileName);
+            bool outputCreated = false;
             try
             {
                 // Streams are nested so the output file is created only after the input and key
@@ -586,6 +587,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             this.ClearSignStream(inputStream, secretKeyStream, privateKeyPassword, selectedHash, outputStream);
                         }
                     }
@@ -593,8 +595,9 @@ namespace CalvoRia.Pgp
             }
             catch (Exception ex)
             {
-                // Any failure removes the partial output file before the exception is rethrown.
-                File.Delete(outputFileName);
+                // A failure after the output file was created removes it before the exception is rethrown.
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw ex;
             }
         }
@@ -939,6 +942,7 @@ namespace CalvoRia.Pgp
                         catch (PgpException ex)
                         {
                             this.Debug("PGPException " + ex);
+                            fileOutputStream.Dispose();
                             File.Delete(outputFile);
                             throw BaseLib.newPGPException(ex);
                         }
@@ -1154,6 +1158,7 @@ namespace CalvoRia.Pgp
                         this.Debug("PGPException " + ex);
                         // As in the file-key overload, only PgpException deletes the partial
                         // output.
+                        fileOutputStream.Dispose();
                         File.Delete(outputFile);
                         throw BaseLib.newPGPException(ex);
                     }
