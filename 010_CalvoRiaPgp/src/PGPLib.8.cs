@@ -472,11 +472,23 @@ namespace CalvoRia.Pgp
 			}
 
 			// encFile is either the caller's file or the tar built above.
-			using (Stream outFileStream = encFile.OpenRead())
+			try
 			{
-				using (Stream pubKeyStream = outputFile.Create())
+				using (Stream outFileStream = encFile.OpenRead())
 				{
-					EncryptStreamPBE(outFileStream, encFile.Name, passphrase, pubKeyStream, asciiArmor);
+					using (Stream pubKeyStream = outputFile.Create())
+					{
+						EncryptStreamPBE(outFileStream, encFile.Name, passphrase, pubKeyStream, asciiArmor);
+					}
+				}
+			}
+			finally
+			{
+				// Only the temporary tar is deleted. A plain file passed by the caller is never
+				// removed.
+				if (encFile != dataFile)
+				{
+					encFile.Delete();
 				}
 			}
 		}
