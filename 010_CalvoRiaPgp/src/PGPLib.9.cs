@@ -939,6 +939,7 @@ namespace CalvoRia.Pgp
             FileInfo outFile = new FileInfo(outputFileName);
 
             bool deleteFileOnError = false;
+            bool outputCreated = false;
             try
             {
                 // The data file is opened before the output is created, so a missing input never
@@ -951,6 +952,7 @@ namespace CalvoRia.Pgp
                         {
                             using (Stream outputStream = outFile.Create())
                             {
+                                outputCreated = true;
                                 // The full input path is embedded as the recommended name, and the
                                 // time stamp is the last write time, unlike the other file
                                 // overloads, which use access time.
@@ -968,7 +970,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (deleteFileOnError)
+                if (deleteFileOnError && outputCreated)
                     File.Delete(outFile.FullName);
             }
         }
