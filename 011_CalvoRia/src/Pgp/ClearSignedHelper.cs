@@ -313,9 +313,8 @@ namespace CalvoRia.Pgp
         }
 
         /// <summary>
-        /// Makes a version 3 signature. The user ids are collected but never attached, and no final
-        /// newline is added, so text that does not end in a newline runs straight into the end
-        /// marker.
+        /// Makes a version 3 signature. The user ids are collected but never attached, and a final
+        /// newline is written to the armored output, outside the hash, when the text lacks one.
         /// </summary>
         public void signV3(Stream dataStream, PgpSecretKey pgpSecKey, string password, HashAlgorithmTag digest, Stream outStream)
         {
@@ -359,6 +358,13 @@ namespace CalvoRia.Pgp
 
                         processLineV3(aOut, sig, lineOut.ToArray());
                     } while (lookAhead != -1);
+                }
+
+                byte[] lastLine = lineOut.ToArray();
+                if (lastLine.Length > 0 && !isLineEnding(lastLine[lastLine.Length - 1]))
+                {
+                    aOut.Write((byte) '\r');
+                    aOut.Write((byte) '\n');
                 }
 
                 aOut.EndClearText();
