@@ -780,11 +780,20 @@ namespace CalvoRia.Pgp.Inspect
                     //this way we igonore the error and go on with the list
                 }
             }
+            else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)
+            {
+                hasSignature = true;
+                contents = AnalyzeSignedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj, factory, null, null);
+            }
+            else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)
+            {
+                hasSignature = true;
+                contents = AnalyzeSignedDataVersion3((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj, factory, null, null);
+            }
             else
             {
-                // A top-level signed message with no compression, and an empty stream, also end
-                // here; for the empty stream obj is null and GetType throws
-                // NullReferenceException.
+                // An empty stream also ends here; for the empty stream obj is null and GetType
+                // throws NullReferenceException.
                 throw new PGPException("Unknown message format: " + obj.GetType().FullName);
             }
             return contents;
@@ -849,6 +858,16 @@ namespace CalvoRia.Pgp.Inspect
                 {
                     //this way we igonore the error and go on with the list
                 }
+            }
+            else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)
+            {
+                hasSignature = true;
+                contents = AnalyzeSignedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj, factory, null, null);
+            }
+            else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)
+            {
+                hasSignature = true;
+                contents = AnalyzeSignedDataVersion3((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj, factory, null, null);
             }
             else
             {
@@ -1327,9 +1346,11 @@ namespace CalvoRia.Pgp.Inspect
         /// </summary>
         private SignatureItem[] ListSignaturesFromOnePassSignatureList(Org.BouncyCastle.Bcpg.OpenPgp.PgpObjectFactory factory, Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList onePassList)
         {
-            // This call consumes the literal data packet; without it the next read would return
+            // This call and the drain below consume the literal data packet; without it the next read would return
             // the literal data instead of the signatures.
-            factory.NextPgpObject();
+            Object literalObj = factory.NextPgpObject();
+            if (literalObj is Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralData)
+                Org.BouncyCastle.Utilities.IO.Streams.Drain(((Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralData)literalObj).GetInputStream());
             Object signatureHolder = factory.NextPgpObject(); //signature is a PGP signature List object
 
             // A null object means the stream ended after the literal data, so an empty array is
