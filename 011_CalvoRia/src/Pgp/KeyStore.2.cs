@@ -877,6 +877,12 @@ namespace CalvoRia.Pgp
 
             sKey = FindSecretKeyRing(signingKeyUserId).GetSecretKey();
 
+            IEnumerator userIds = pKey.GetUserIds().GetEnumerator();
+            while (userIds.MoveNext())
+            {
+                keyUserId = (string)userIds.Current;
+                break;
+            }
             InternalSignKey(keyRing, pKey, keyUserId, sKey, signingKeyPassword, exportable);
         }
 
@@ -935,7 +941,8 @@ namespace CalvoRia.Pgp
         /// </returns>
         public static bool CheckPassword(System.IO.Stream keyStoreStream, string password)
         {
-            using (Stream encStream = PgpUtilities.GetDecoderStream(keyStoreStream))
+            long position = keyStoreStream.CanSeek ? keyStoreStream.Position : 0;
+            Stream encStream = PgpUtilities.GetDecoderStream(keyStoreStream);
             {
                 try
                 {
@@ -949,6 +956,13 @@ namespace CalvoRia.Pgp
                 catch (PgpException)
                 {
                     return false;
+                }
+                finally
+                {
+                    if (keyStoreStream.CanSeek)
+                    {
+                        keyStoreStream.Position = position;
+                    }
                 }
             }
         }
@@ -1017,6 +1031,8 @@ namespace CalvoRia.Pgp
             while (pubIter.MoveNext())
             {
                 PgpPublicKeyRing pubRing = (PgpPublicKeyRing)pubIter.Current;
+                if (!pubCollection.Contains(pubRing.GetPublicKey().KeyId))
+                    continue;
                 pubCollection = PgpPublicKeyRingBundle.RemovePublicKeyRing(pubCollection, pubRing);
 
                 this.On_RemovePublicRing(pubRing);
@@ -1059,6 +1075,7 @@ namespace CalvoRia.Pgp
 
                     this.Debug("Deleted private key Id {0}", KeyPairInformation.KeyIdToHex(privateKeyRing.GetPublicKey().KeyId));
 
+                    deleted = true;
                     break;
                     //This means return first matching key ring found!!!
                 }
@@ -1157,13 +1174,20 @@ namespace CalvoRia.Pgp
                     sGen.SetHashedSubpackets(newHashedVector);
                     sGen.SetUnhashedSubpackets(sig.GetUnhashedSubPackets());
                     PgpSignature newSig = null;
-                    if (newHashedVector.IsPrimaryUserId())
+                    if (newHashedVector.IsPrimaryUserId() || sig.IsCertification())
                     {
                         string userId = null;
                         IEnumerator unum = currentkey.GetUserIds().GetEnumerator();
                         if (unum.MoveNext())
                         {
                             userId = (String)unum.Current;
+                        }
+                        foreach (string id in currentkey.GetUserIds())
+                        {
+                            foreach (PgpSignature idSig in currentkey.GetSignaturesForId(id))
+                            {
+                                if (idSig == sig) userId = id;
+                            }
                         }
                         newSig = sGen.GenerateCertification(userId, pubKey);
                         pubKey = PgpPublicKey.AddCertification(pubKey, userId, newSig);
