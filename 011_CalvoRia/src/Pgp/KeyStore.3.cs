@@ -659,8 +659,8 @@ namespace CalvoRia.Pgp
                         PgpSignature newPgpKeySig = null;
 
                         // A primary-user-id signature is reissued over the first user id on the
-                        // key. Any other qualifying signature is reissued as a direct signature by
-                        // the primary key.
+                        // key. Any other qualifying signature is reissued over the user id it
+                        // certified, or as a direct-key signature when it belongs to no user id.
                         if (hashed.IsPrimaryUserId())
                         {
                             string userId = null;
@@ -676,8 +676,28 @@ namespace CalvoRia.Pgp
                         }
                         else
                         {
-                            newPgpKeySig = sGen.GenerateCertification(pgpKey.GetPublicKey(), modifiedKey);
-                            modifiedKey = PgpPublicKey.AddCertification(modifiedKey, newPgpKeySig);
+                            string sigUserId = null;
+                            foreach (String name in key.GetUserIds())
+                            {
+                                foreach (PgpSignature idSig in key.GetSignaturesForId(name))
+                                {
+                                    if (idSig == pgpSig)
+                                    {
+                                        sigUserId = name;
+                                    }
+                                }
+                            }
+
+                            if (sigUserId != null)
+                            {
+                                newPgpKeySig = sGen.GenerateCertification(sigUserId, modifiedKey);
+                                modifiedKey = PgpPublicKey.AddCertification(modifiedKey, sigUserId, newPgpKeySig);
+                            }
+                            else
+                            {
+                                newPgpKeySig = sGen.GenerateCertification(modifiedKey);
+                                modifiedKey = PgpPublicKey.AddCertification(modifiedKey, newPgpKeySig);
+                            }
                         }
 
                         pgpKey = PgpPublicKeyRing.RemovePublicKey(pgpKey, key);
