@@ -54,7 +54,10 @@ namespace CalvoRia.Pgp
             // Only the first signature on the old user ID that has hashed KeyFlags is copied in
             // full. If no such signature exists, the subpackets of the last signature with
             // subpackets remain in hashed and unhashed and are reused as they are.
-            foreach (PgpSignature signature in key.GetSignaturesForId(oldUserId))
+            var oldIdSignatures = key.GetSignaturesForId(oldUserId);
+            if (oldIdSignatures == null)
+                return false;
+            foreach (PgpSignature signature in oldIdSignatures)
             {
                 if (signature.HasSubpackets)
                 {
@@ -456,7 +459,7 @@ namespace CalvoRia.Pgp
                                 // time, while validSeconds counts from now, so the key's age is
                                 // added. Example: a key created 10 days ago with 30 days requested
                                 // gives 864000 + 2592000 = 3456000 seconds.
-                                TimeSpan diff = DateTime.Now.Subtract(pubRing.GetPublicKey().CreationTime);
+                                TimeSpan diff = DateTime.Now.Subtract(key.CreationTime);
                                 // The cast to int truncates the fraction. It also wraps for totals
                                 // above int.MaxValue, which is about 68 years from creation.
                                 subpacketGeneratorExtended.SetKeyExpirationTime(false, (int)(diff.TotalSeconds + validSeconds));
@@ -477,16 +480,23 @@ namespace CalvoRia.Pgp
                             sGen.SetUnhashedSubpackets(sig.GetUnhashedSubPackets());
 
                             PgpSignature certification = null;
-                            // A primary user ID signature is a certification over a user ID, so it
-                            // is re-issued for the first user ID on the key. Other signatures are
-                            // re-issued over the primary public key itself.
-                            if (hashed.IsPrimaryUserId())
+                            // A user ID certification is re-issued over the user ID it certified; a
+                            // primary user ID signature found on none goes to the first user ID.
+                            // Other signatures are re-issued over the primary public key itself.
+                            if (hashed.IsPrimaryUserId() || sig.IsCertification())
                             {
                                 String userId = null;
                                 IEnumerator users = key.GetUserIds().GetEnumerator();
                                 if (users.MoveNext())
                                 {
                                     userId = (string)users.Current;
+                                }
+                                foreach (string id in key.GetUserIds())
+                                {
+                                    foreach (PgpSignature idSig in key.GetSignaturesForId(id))
+                                    {
+                                        if (idSig == sig) userId = id;
+                                    }
                                 }
                                 certification = sGen.GenerateCertification((string)userId, newKey);
                                 newKey = PgpPublicKey.AddCertification(newKey, (string)userId, certification);
@@ -583,8 +593,9 @@ namespace CalvoRia.Pgp
 
             PgpPublicKey key = ring.GetPublicKey();
 
-            // The first user ID on the key is treated as the primary one. It is renamed in place
-            // through ChangeUserId, and only a key with no user IDs gets a new one added.
+            // The first user ID on the key is treated as the primary one. It is replaced through
+            // ChangeUserId, which adds the new one last, so the other user IDs are then moved
+            // after it. Only a key with no user IDs gets a new one added.
             IEnumerator e = key.GetUserIds().GetEnumerator();
             String oldPrimaryID = null;
             if (e.MoveNext())
@@ -595,6 +606,17 @@ namespace CalvoRia.Pgp
             if (oldPrimaryID != null)
             {
                 ChangeUserId(keyId, privateKeyPassword, oldPrimaryID, newUserId);
+                ring = GetPublicKeyRing(keyId);
+                PgpPublicKey moved = ring.GetPublicKey();
+                foreach (string id in ring.GetPublicKey().GetUserIds())
+                {
+                    if (id == newUserId)
+                        continue;
+                    moved = PgpPublicKey.RemoveCertification(moved, id);
+                    foreach (PgpSignature idSig in ring.GetPublicKey().GetSignaturesForId(id))
+                        moved = PgpPublicKey.AddCertification(moved, id, idSig);
+                }
+                ReplacePublicKeyRing(PgpPublicKeyRing.InsertPublicKey(ring, moved));
                 return;
             }
             AddUserId(keyId, privateKeyPassword, newUserId);
@@ -650,13 +672,16 @@ namespace CalvoRia.Pgp
         /// </returns>
         public bool DeletePublicKey(String userId)
         {
-            // Only the first matching ring is removed. Its entry in keys is dropped too, so the
-            // key information cache stays in step with pubCollection.
+            // Only the first matching ring of the public bundle is removed; a ring built from a
+            // secret key alone is skipped. Its entry in keys is dropped too, so the key
+            // information cache stays in step with pubCollection.
             IEnumerator kIt = GetPublicKeyRingCollection(userId).GetEnumerator();
             bool ret = false;
             while (kIt.MoveNext())
             {
                 PgpPublicKeyRing kr = (PgpPublicKeyRing)kIt.Current;
+                if (!pubCollection.Contains(kr.GetPublicKey().KeyId))
+                    continue;
                 pubCollection = PgpPublicKeyRingBundle.RemovePublicKeyRing(pubCollection, kr);
 
                 On_RemovePublicRing(kr);
@@ -687,9 +712,8 @@ namespace CalvoRia.Pgp
             PgpSecretKeyRing kr = GetSecretKeyRing(keyId);
             if (kr != null)
             {
-                // Unlike DeletePrivateKey(String), this overload does not call
-                // On_RemoveSecretRing.
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, kr);
+                On_RemoveSecretRing(kr);
 
                 Debug("Deleted private key Id {0}",
                     KeyPairInformation.KeyIdToHex(kr.GetPublicKey().KeyId));
@@ -756,8 +780,8 @@ namespace CalvoRia.Pgp
 
             if (secRing != null)
             {
-                // On_RemoveSecretRing is not called on this path.
                 secCollection = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secCollection, secRing);
+                On_RemoveSecretRing(secRing);
                 ret = true;
             }
             Save(false);
