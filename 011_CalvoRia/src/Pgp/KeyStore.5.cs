@@ -178,7 +178,7 @@ namespace CalvoRia.Pgp {
         {
             PgpPublicKeyRing keyRing = this.FindPublicKeyRing(userId);
             PgpPublicKey pubKey = keyRing.GetPublicKey();
-            return GetTrust(pubKey, 1);
+            return GetOwnerTrust(pubKey);
         }
 
         /// <summary>
@@ -363,6 +363,7 @@ namespace CalvoRia.Pgp {
             }
 
             int marginalsCount = 0;
+            ArrayList marginalSigners = new ArrayList();
 
             foreach (PgpSignature sig in pubKey.GetSignaturesOfType(PgpSignature.DefaultCertification))
             {
@@ -373,8 +374,9 @@ namespace CalvoRia.Pgp {
                         return true;
                     }
 
-                    if (IsMarginalIntroducer(sig.KeyId))
+                    if (!marginalSigners.Contains(sig.KeyId) && IsMarginalIntroducer(sig.KeyId))
                     {
+                        marginalSigners.Add(sig.KeyId);
                         marginalsCount++;
                     }
 
@@ -394,8 +396,9 @@ namespace CalvoRia.Pgp {
                         return true;
                     }
 
-                    if (IsMarginalIntroducer(sig.KeyId))
+                    if (!marginalSigners.Contains(sig.KeyId) && IsMarginalIntroducer(sig.KeyId))
                     {
+                        marginalSigners.Add(sig.KeyId);
                         marginalsCount++;
                     }
 
@@ -415,8 +418,9 @@ namespace CalvoRia.Pgp {
                         return true;
                     }
 
-                    if (IsMarginalIntroducer(sig.KeyId))
+                    if (!marginalSigners.Contains(sig.KeyId) && IsMarginalIntroducer(sig.KeyId))
                     {
+                        marginalSigners.Add(sig.KeyId);
                         marginalsCount++;
                     }
 
@@ -688,7 +692,7 @@ namespace CalvoRia.Pgp {
             }
             IEnumerator userIds = pubKey.GetUserIds().GetEnumerator();
             while (userIds.MoveNext()) {
-                string pubKeyUserId = (string)userIds.Current;
+                userId = (string)userIds.Current;
                 break;
             }
             this.InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, signingKey, signingKeyPassword, 1, true);
@@ -718,7 +722,7 @@ namespace CalvoRia.Pgp {
             }
             IEnumerator userIds = pubKey.GetUserIds().GetEnumerator();
             while (userIds.MoveNext()) {
-                string pubKeyUserId = (string)userIds.Current;
+                userId = (string)userIds.Current;
                 break;
             }
             this.InternalSignKeyAsTrustedIntroducer(pubRing, pubKey, userId, signingKey, signingKeyPassword, trustDepth, exportable);
@@ -761,7 +765,7 @@ namespace CalvoRia.Pgp {
             PgpSignatureGenerator signatureGenerator = null;
             try
             {
-                HashAlgorithmTag hashAlgo = HashAlgorithmTag.Sha1;
+                HashAlgorithmTag hashAlgo = HashAlgorithmTag.Sha256;
                 if (PublicKeyAlgorithmTag.ECDsa == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm || PublicKeyAlgorithmTag.ECDH == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm)
                 {
                     hashAlgo = HashAlgorithmTag.Sha512;
@@ -804,7 +808,13 @@ namespace CalvoRia.Pgp {
             PgpSignatureGenerator signatureGenerator = null;
             try
             {
-                signatureGenerator = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+                HashAlgorithmTag hashAlgo = HashAlgorithmTag.Sha256;
+                if (PublicKeyAlgorithmTag.ECDsa == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm || PublicKeyAlgorithmTag.ECDH == (PublicKeyAlgorithmTag)certKey.PublicKey.Algorithm)
+                {
+                    hashAlgo = HashAlgorithmTag.Sha512;
+                }
+
+                signatureGenerator = new PgpSignatureGenerator(certKey.PublicKey.Algorithm, hashAlgo);
 
                 signatureGenerator.InitSign(PgpSignature.DefaultCertification, BC.BaseLib.ExtractPrivateKey(certKey, signPassword));
                 PgpSignatureSubpacketGenerator spGen = new PgpSignatureSubpacketGenerator();
@@ -888,12 +898,12 @@ namespace CalvoRia.Pgp {
                                 {
                                     if (trustSignature.Depth < depth)
                                         continue;
-                                    trusted = trust[0] >= (byte)TrustLevel.Trusted;
+                                    trusted = trusted || trust[0] >= (byte)TrustLevel.Trusted;
                                     continue;
                                 }
                                 else
                                 {
-                                    return false;
+                                    continue;
                                 }
                             }
                             else
