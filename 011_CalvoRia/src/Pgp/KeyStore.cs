@@ -784,8 +784,7 @@ namespace CalvoRia.Pgp
 			// An exact key match is needed, and the text is not normalized first.
 			if (fingerprints[fingerprint] != null)
 			{
-				IList l = (IList)fingerprints[fingerprint];
-				return (long)l[0];
+				return (long)fingerprints[fingerprint];
 			}
 			return -1;
 		}
