@@ -75,8 +75,8 @@ namespace CalvoRia.Pgp
 
 
         /// <summary>
-        /// The public file is imported first so a public ring present there is kept; the secret
-        /// file then sets the private ring.
+        /// The secret file is imported first so a public ring present in the public file is the
+        /// one kept; the secret file sets the private ring.
         /// </summary>
         public PGPKeyPair(String publicKeyFileName, String privateKeyFileName)
             : base()
@@ -87,8 +87,8 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream input2 = File.OpenRead(privateKeyFileName))
                     {
-                        importKeyFile(input);
                         importKeyFile(input2);
+                        importKeyFile(input);
 
                     }
                 }
@@ -358,11 +358,17 @@ namespace CalvoRia.Pgp
                     PgpSecretKeyRing pri = (PgpSecretKeyRing)obj;
                     PrivateRing = pri;
 
-                    // A secret ring read without a public ring gets a public ring built from its
-                    // primary public key.
+                    // A secret ring read without a public ring gets a public ring built from all of
+                    // its public keys.
                     if (PublicRing == null)
                     {
-                        PublicRing = new PgpPublicKeyRing(pri.GetPublicKey().GetEncoded());
+                        MemoryStream pubBytes = new MemoryStream();
+                        foreach (PgpSecretKey sk in pri.GetSecretKeys())
+                        {
+                            Byte[] enc = sk.PublicKey.GetEncoded();
+                            pubBytes.Write(enc, 0, enc.Length);
+                        }
+                        PublicRing = new PgpPublicKeyRing(pubBytes.ToArray());
                     }
                 }
                 else
