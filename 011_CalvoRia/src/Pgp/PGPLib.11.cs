@@ -66,17 +66,27 @@ namespace CalvoRia.Pgp
                 // tar is reopened for reading. Otherwise the archive could be incomplete or still
                 // locked.
                 TarWriter tarWriter = new CalvoRia.Tar.TarWriter(tempTarFile.Create());
-                tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (string inputFileName in inputFileNames)
+                try
                 {
-                    TarEntry tarEntry = new TarEntry(new FileInfo(inputFileName));
-                    tarWriter.writeFileEntry(tarEntry);
+                    tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (string inputFileName in inputFileNames)
+                    {
+                        TarEntry tarEntry = new TarEntry(new FileInfo(inputFileName));
+                        tarWriter.writeFileEntry(tarEntry);
+                    }
+                }
+                catch
+                {
+                    tarWriter.close();
+                    tempTarFile.Delete();
+                    throw;
                 }
                 tarWriter.close();
                 fileForProcessing = tempTarFile;
             }
 
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 // ContentType is instance state and is changed for the tarred case. The saved
@@ -105,6 +115,7 @@ namespace CalvoRia.Pgp
                             // finally block deletes the file.
                             using (Stream outputFileStrem = File.Create(outputFileName))
                             {
+                                outputCreated = true;
                                 // The time written into the literal data is the current UTC time,
                                 // not the file's own modification time.
                                 InternalSignAndEncryptStream(inputFileStream, fileForProcessing.Name, signingPrivateKeyStream, signingPrivateKeyPassword, String.Empty, encryptionPublicKeys, outputFileStrem, System.DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTarred);
@@ -135,9 +146,9 @@ namespace CalvoRia.Pgp
                     tempTarFile.Delete();
                 }
 
-                // File.Delete does not throw when the file does not exist, so this is harmless if
-                // the failure happened before the output was created.
-                if (!success)
+                // Only an output this call created is deleted, so a failure before File.Create
+                // leaves a file that already existed in place.
+                if (!success && outputCreated)
                 {
                     File.Delete(outputFile.FullName);
                 }
@@ -183,17 +194,27 @@ namespace CalvoRia.Pgp
                 string tempTarName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
                 tempTarFile = new FileInfo(tempTarName);
                 TarWriter tarWriter = new CalvoRia.Tar.TarWriter(tempTarFile.Create());
-                tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                foreach (string inputFileName in inputFileNames)
+                try
                 {
-                    TarEntry tarEntry = new TarEntry(new FileInfo(inputFileName));
-                    tarWriter.writeFileEntry(tarEntry);
+                    tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    foreach (string inputFileName in inputFileNames)
+                    {
+                        TarEntry tarEntry = new TarEntry(new FileInfo(inputFileName));
+                        tarWriter.writeFileEntry(tarEntry);
+                    }
+                }
+                catch
+                {
+                    tarWriter.close();
+                    tempTarFile.Delete();
+                    throw;
                 }
                 tarWriter.close();
                 fileForProcessing = tempTarFile;
             }
 
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 ContentDataType dataType = this.ContentType;
@@ -213,6 +234,7 @@ namespace CalvoRia.Pgp
                         {
                             using (Stream outputFileStrem = File.Create(outputFileName))
                             {
+                                outputCreated = true;
                                 InternalSignAndEncryptStream(inputFileStream, fileForProcessing.Name, signingPrivateKeyStream, signingPrivateKeyPassword, String.Empty, encryptionPublicKeys, outputFileStrem, System.DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTarred);
                             }
                         }
@@ -222,8 +244,8 @@ namespace CalvoRia.Pgp
                 {
                     this.ContentType = dataType;
                 }
-                // success is reached only after all streams have been disposed. On any exception,
-                // the output file is deleted.
+                // success is reached only after all streams have been disposed. On any exception
+                // after the output file was created, it is deleted.
                 success = true;
             }
             catch (Exception e)
@@ -239,7 +261,7 @@ namespace CalvoRia.Pgp
                     tempTarFile.Delete();
                 }
 
-                if (!success)
+                if (!success && outputCreated)
                 {
                     File.Delete(outputFile.FullName);
                 }
@@ -270,6 +292,7 @@ namespace CalvoRia.Pgp
         /// </param>      
         public void SignAndEncryptFile(String inputFileName, String privateKeyFile, String password, String publicKeyFile, String outputFileName, bool asciiArmor)
         {
+            bool outputCreated = false;
             try
             {
                 FileInfo inputFile = new FileInfo(inputFileName);
@@ -282,6 +305,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             // Integrity protection is off in this overload. Only the file's short
                             // name goes into the literal data packet.
                             SignAndEncryptFile(inputFileName, inputFile.Name, privateKey, password, publicKey, outputFile, asciiArmor, false);
@@ -292,10 +316,10 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                // The partial output is removed before the exception is passed on. Because
-                // File.Create overwrote any earlier file, nothing of the old file survives a
-                // failure.
-                File.Delete(outputFileName);
+                // The partial output is removed before the exception is passed on. A failure
+                // before File.Create, such as a missing key file, leaves an earlier file in place.
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw (e);
             }
         }
@@ -323,6 +347,7 @@ namespace CalvoRia.Pgp
         /// </param>      
         public void SignAndEncryptFile(String inputFileName, String privateKeyFile, String password, String publicKeyFile, String outputFileName, bool asciiArmor, bool withIntegrityCheck)
         {
+            bool outputCreated = false;
             try
             {
                 FileInfo inputFile = new FileInfo(inputFileName);
@@ -333,6 +358,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             // This is the same as the overload above, except that the caller
                             // chooses the integrity check.
                             SignAndEncryptFile(inputFileName, inputFile.Name, privateKey, password, publicKey, outputFile, asciiArmor, withIntegrityCheck);
@@ -343,7 +369,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw (e);
             }
         }
@@ -352,6 +379,7 @@ namespace CalvoRia.Pgp
         {
             FileInfo output = new FileInfo(outputFileName);
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKey = BaseLib.ReadFileOrAsciiString(privateKeyFile, "privateKey"))
@@ -360,6 +388,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = output.Create())
                         {
+                            outputCreated = true;
                             // The name argument here is the full input path as given, not the
                             // file's short name.
                             SignAndEncryptFileV3(inputFileName, inputFileName, privateKey, password, publicKey, outputFile, asciiArmor);
@@ -378,7 +407,7 @@ namespace CalvoRia.Pgp
             {
                 // The output is removed only when success was not reached, so a completed file
                 // survives even if later cleanup fails.
-                if (!success)
+                if (!success && outputCreated)
                 {
                     File.Delete(output.FullName);
                 }
@@ -418,11 +447,11 @@ namespace CalvoRia.Pgp
             FileInfo inputFileInfo = new FileInfo(inputFileName);
             FileInfo outputFileInfo = new FileInfo(outputFileName);
             bool succeeded = false;
+            bool outputCreated = false;
             try
             {
                 // The input is opened first. A missing input file fails before the output is
-                // created, and the finally block then deletes a file that does not exist, which
-                // has no effect.
+                // created, and the finally block then leaves any file at the output path alone.
                 using (Stream inputFile = inputFileInfo.OpenRead())
                 {
                     using (Stream privateKey = BaseLib.ReadFileOrAsciiString(privateKeyFile, "privateKeyFile"))
@@ -431,6 +460,7 @@ namespace CalvoRia.Pgp
                         {
                             using (Stream outputFile = outputFileInfo.Create())
                             {
+                                outputCreated = true;
                                 // The additional password makes the message decryptable with that
                                 // password as well as with the recipient's private key. The input
                                 // file's last write time is stored as the literal data time.
@@ -450,7 +480,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (!succeeded)
+                if (!succeeded && outputCreated)
                 {
                     File.Delete(outputFileInfo.FullName);
                 }
@@ -490,6 +520,7 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(outputFile, "outputFile");
 
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKey = privateKeyFile.OpenRead())
@@ -498,6 +529,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFileStream = outputFile.Create())
                         {
+                            outputCreated = true;
                             // The full path is used for reading, and only the short name is stored
                             // in the message.
                             SignAndEncryptFile(inputFile.FullName, inputFile.Name, privateKey, password, publicKey, outputFileStream, asciiArmor, withIntegrityCheck);
@@ -513,7 +545,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (!success)
+                if (!success && outputCreated)
                 {
                     File.Delete(outputFile.FullName);
                 }
@@ -556,6 +588,7 @@ namespace CalvoRia.Pgp
             }
 
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 // Every recipient key file is opened before any output is written. A missing key
@@ -570,6 +603,7 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream outputFileStream = outputFile.Create())
                     {
+                        outputCreated = true;
                         SignAndEncryptFile(inputFile.FullName, inputFile.Name, privateKey, password, publicKeys, outputFileStream, asciiArmor, withIntegrityCheck);
                     }
                 }
@@ -590,7 +624,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (!success)
+                if (!success && outputCreated)
                 {
                     File.Delete(outputFile.FullName);
                 }
@@ -604,6 +638,7 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(outputFile, "outputFile");
 
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKey = privateKeyFile.OpenRead())
@@ -612,6 +647,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFileStream = outputFile.Create())
                         {
+                            outputCreated = true;
                             SignAndEncryptFileV3(inputFile.FullName, inputFile.Name, privateKey, password, publicKey, outputFileStream, asciiArmor);
                         }
                     }
@@ -625,7 +661,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (!success)
+                if (!success && outputCreated)
                 {
                     File.Delete(outputFile.FullName);
                 }
@@ -639,6 +675,7 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(outputFile, "outputFile");
 
             bool success = false;
+            bool outputCreated = false;
             try
             {
                 // All recipient key streams are opened up front, in the same order as
@@ -655,6 +692,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFileStream = outputFile.Create())
                         {
+                            outputCreated = true;
                             // This V3 path stores the input file's last access time as the literal
                             // data time, and sends no additional password.
                             InternalSignAndEncryptStreamV3(inputFileStream, inputFile.Name, privateKey, password, String.Empty, publicKeys, outputFileStream, inputFile.LastAccessTime, asciiArmor);
@@ -678,7 +716,7 @@ namespace CalvoRia.Pgp
             }
             finally
             {
-                if (!success)
+                if (!success && outputCreated)
                 {
                     File.Delete(outputFile.FullName);
                 }
@@ -819,6 +857,7 @@ namespace CalvoRia.Pgp
         /// </param>
         public void SignFile(String fileName, String privateKeyFileName, string privateKeyPassword, string signedFileName, bool asciiArmor)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFile = File.OpenRead(fileName))
@@ -829,6 +868,7 @@ namespace CalvoRia.Pgp
                         // finally-free catch block deletes it.
                         using (Stream outputFile = File.Create(signedFileName))
                         {
+                            outputCreated = true;
                             SignStream(inputFile, new FileInfo(fileName).Name, privateKey, privateKeyPassword, outputFile, asciiArmor);
                         }
                     }
@@ -836,13 +876,15 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(signedFileName);
+                if (outputCreated)
+                    File.Delete(signedFileName);
                 throw (e);
             }
         }
 
         public void SignFileV3(String fileName, String privateKeyFileName, string privateKeyPassword, string signedFileName, bool asciiArmor)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFile = File.OpenRead(fileName))
@@ -851,6 +893,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFile = File.Create(signedFileName))
                         {
+                            outputCreated = true;
                             SignStreamV3(inputFile, new FileInfo(fileName).Name, privateKey, privateKeyPassword, outputFile, asciiArmor);
                         }
                     }
@@ -858,7 +901,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(signedFileName);
+                if (outputCreated)
+                    File.Delete(signedFileName);
                 throw (e);
             }
         }
@@ -990,6 +1034,7 @@ namespace CalvoRia.Pgp
                 throw new ArgumentNullException("signedFile");
             }
 
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKey = privateKeyFile.OpenRead())
@@ -998,6 +1043,7 @@ namespace CalvoRia.Pgp
                     // therefore throws after creation, and the catch block deletes the output.
                     using (Stream outputFile = signedFile.Create())
                     {
+                        outputCreated = true;
                         using (Stream inputFile = dataFile.OpenRead())
                         {
                             SignStream(inputFile, dataFile.Name, privateKey, privateKeyPassword, outputFile, asciiArmor);
@@ -1007,7 +1053,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(signedFile.FullName);
+                if (outputCreated)
+                    File.Delete(signedFile.FullName);
                 throw (e);
             }
 
@@ -1048,12 +1095,14 @@ namespace CalvoRia.Pgp
                 throw new ArgumentNullException("signedFile");
             }
 
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKey = privateKeyFile.OpenRead())
                 {
                     using (Stream outputFile = signedFile.Create())
                     {
+                        outputCreated = true;
                         using (Stream inputFile = dataFile.OpenRead())
                         {
                             SignStreamV3(inputFile, dataFile.Name, privateKey, privateKeyPassword, outputFile, asciiArmor);
@@ -1063,7 +1112,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(signedFile.FullName);
+                if (outputCreated)
+                    File.Delete(signedFile.FullName);
                 throw (e);
             }
         }
@@ -1264,6 +1314,7 @@ namespace CalvoRia.Pgp
         /// </returns>
         public CalvoRia.Pgp.SignatureCheckResult VerifyFile(string dataFileName, string publicKeyFileName, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream publicKey = BaseLib.ReadFileOrAsciiString(publicKeyFileName, "publicKeyFileName"))
@@ -1275,6 +1326,7 @@ namespace CalvoRia.Pgp
                         // an Invalid result.
                         using (Stream outputFile = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             return VerifyStream(data, publicKey, outputFile);
                         }
                     }
@@ -1282,7 +1334,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw (e);
             }
         }
@@ -1304,12 +1357,14 @@ namespace CalvoRia.Pgp
         /// </returns>
         public CalvoRia.Pgp.SignatureCheckResult VerifyFile(string dataFileName, KeyStore keyStore, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream signedStream = File.OpenRead(dataFileName))
                 {
                     using (Stream outputFile = File.Create(outputFileName))
                     {
+                        outputCreated = true;
                         return VerifyStream(signedStream, keyStore, outputFile);
                     }
                 }
@@ -1318,7 +1373,8 @@ namespace CalvoRia.Pgp
             {
                 // Only exceptions remove the output. A result value that reports a bad signature
                 // still leaves the extracted file in place.
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw (e);
             }
         }
@@ -1413,13 +1469,32 @@ namespace CalvoRia.Pgp
                 string tempTarName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
                 fileForProcessing = new FileInfo(tempTarName);
                 TarWriter tarWriter = new CalvoRia.Tar.TarWriter(fileForProcessing.Create());
-                tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                // includeBaseFolder decides whether the directory's own name is kept as the
-                // top-level folder inside the archive.
-                tarWriter.writeFileEntry(new TarEntry(file), includeBaseFolder);
+                try
+                {
+                    tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    // includeBaseFolder decides whether the directory's own name is kept as the
+                    // top-level folder inside the archive.
+                    tarWriter.writeFileEntry(new TarEntry(file), includeBaseFolder);
+                }
+                catch
+                {
+                    tarWriter.close();
+                    fileForProcessing.Delete();
+                    throw;
+                }
                 tarWriter.close();
             }
-            InternalEncryptFile(file, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isDirectory);
+            try
+            {
+                InternalEncryptFile(fileForProcessing, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isDirectory);
+            }
+            finally
+            {
+                if (isDirectory)
+                {
+                    fileForProcessing.Delete();
+                }
+            }
         }
 
         internal void InternalEncryptFile(FileInfo dataFile, FileInfo[] publicKeyFiles, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck, bool writePgpMarker)
