@@ -966,7 +966,7 @@ namespace CalvoRia.Pgp {
         /// <exception cref="CalvoRia.Pgp.Exceptions.NotSupportedCompressionAlgorithmException">Method was unable to decompress the data</exception>
         public SignatureCheckResult VerifyString(string signedString, KeyStore keyStore, out string plainText) 
         {
-            // The signed text is encoded as UTF-8 here, while the stream-key overloads use ASCII.
+            // The signed text is encoded as UTF-8 here, as in the stream-key overloads.
             Stream encryptedStream = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
             // The initial capacity is 1 MiB and grows as needed.
             MemoryStream outStream = new MemoryStream(1048576);
@@ -1019,8 +1019,8 @@ namespace CalvoRia.Pgp {
         /// <exception cref="CalvoRia.Pgp.Exceptions.NotSupportedCompressionAlgorithmException">Method was unable to decompress the data</exception>
         public SignatureCheckResult VerifyString(string signedString, Stream publicKeyStream) 
         {
-            // The signed text is read as ASCII, and the content goes to DummyStream.
-            Stream encryptionStream = new MemoryStream(BaseLib.AsciiGetBytes(signedString));
+            // The signed text is read as UTF-8, and the content goes to DummyStream.
+            Stream encryptionStream = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
             return VerifyStream(encryptionStream, publicKeyStream, new DummyStream());
         }
 
@@ -1041,9 +1041,9 @@ namespace CalvoRia.Pgp {
         /// <exception cref="PGPException">Common exception for parsing OpenPGP messages. This is also a general error thrown if there is a problem detecting the correct data type from the data stream.</exception>
         /// <exception cref="CalvoRia.Pgp.Exceptions.NotSupportedCompressionAlgorithmException">Method was unable to decompress the data</exception>
         public SignatureCheckResult VerifyString(string signedString, Stream publicKeyStream, out string plainText) {
-            // The signed input is read as ASCII, and the extracted bytes are decoded as UTF-8
+            // The signed input is read as UTF-8, and the extracted bytes are decoded as UTF-8
             // below.
-            Stream inputStream = new MemoryStream(BaseLib.AsciiGetBytes(signedString));
+            Stream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
             MemoryStream outStream = new MemoryStream(1048576);
 
             SignatureCheckResult result = VerifyStream(inputStream, publicKeyStream, outStream);
