@@ -229,6 +229,7 @@ namespace CalvoRia.Pgp
                     // lengths, which is what the PGP 2.x format expects.
                     using (Stream pOut = lData.Open(ldataStream, this.GetContentType(), fileName, memoryStream.Position, DateTime.UtcNow))
                     {
+                        memoryStream.Position = 0;
                         BaseLib.PipeAll(memoryStream, pOut);
                     }
                     // The encrypted packet length is the literal packet size, taken from how far
@@ -431,12 +432,19 @@ namespace CalvoRia.Pgp
                 // an old-format packet tag, the low two bits give the length type: 0 means a
                 // one-octet length and 1 means a two-octet length. ORing in 1 and inserting a 0
                 // high byte keeps the same length value. For example, tag 0x88 with length 0x46
-                // becomes 0x89 0x00 0x46. This holds only when the first byte carries length type
-                // 0.
-                signStream.WriteByte((byte)((int)Encoded[0] | 1));
-                signStream.WriteByte(0);
-                signStream.WriteByte(Encoded[1]);
-                signStream.Write(Encoded, 2, Encoded.Length - 2);
+                // becomes 0x89 0x00 0x46. A header that already uses a longer length type is kept
+                // as it is.
+                if (((int)Encoded[0] & 3) == 0)
+                {
+                    signStream.WriteByte((byte)((int)Encoded[0] | 1));
+                    signStream.WriteByte(0);
+                    signStream.WriteByte(Encoded[1]);
+                    signStream.Write(Encoded, 2, Encoded.Length - 2);
+                }
+                else
+                {
+                    signStream.Write(Encoded, 0, Encoded.Length);
+                }
                 // The encrypted packet gets a definite length, so it must equal the exact byte
                 // count of the signature plus the literal packet. Both buffers are left positioned
                 // at their end, so the two Position values add up to that total.
