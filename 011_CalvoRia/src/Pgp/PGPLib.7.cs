@@ -212,6 +212,7 @@ namespace CalvoRia.Pgp {
 
 
             Debug("Decrypted file original name is {0}", fileName);
+            bool ownsOutput = fOut == null;
             if (fOut == null)
             {
                 fOut = File.Create(Path.GetFileName(fileName));
@@ -277,6 +278,10 @@ namespace CalvoRia.Pgp {
                             fOut.Write(lineSep, 0, lineSep.Length);
                     }
                 }
+            }
+            if (ownsOutput)
+            {
+                fOut.Dispose();
             }
             return fileName;
         }
@@ -395,6 +400,10 @@ namespace CalvoRia.Pgp {
             else
             {
                 fileName = Path.GetFileName(fileName);
+                if (string.IsNullOrEmpty(fileName))
+                {
+                    fileName = "output";
+                }
                 using (var output = File.Create(Path.Combine(folderName, fileName)))
                 {
                     Debug("Decrypted file original name is {0}", fileName);
@@ -475,11 +484,11 @@ namespace CalvoRia.Pgp {
             {
                 if (verifySignature)
                 {
-                    return this.ParseSignedDataVersion3To((PgpSignatureList)messageContent, pgpObjects, keyStore, publicKeyStream, outputFolderLocation, new SignatureCheck());
+                    return this.ParseSignedDataVersion3To((PgpSignatureList)messageContent, pgpObjects.NextPgpObject(), keyStore, publicKeyStream, outputFolderLocation, new SignatureCheck());
                 }
                 else
                 {
-                    return this.ParseSignedDataVersion3To((PgpSignatureList)messageContent, pgpObjects, null, null, outputFolderLocation, new SignatureCheck());
+                    return this.ParseSignedDataVersion3To((PgpSignatureList)messageContent, pgpObjects.NextPgpObject(), null, null, outputFolderLocation, new SignatureCheck());
                 }
             }
             else
