@@ -119,14 +119,13 @@ namespace CalvoRia.Pgp
 
         /// <summary>
         /// Picks the strongest encryption-capable key in the ring. Revoked or expired keys are
-        /// logged and remembered but still take part in the strength comparison, so one of them can
-        /// be returned.
+        /// logged and remembered but, unless allowed, are left out of the strength comparison.
         /// </summary>
         internal PgpPublicKey ReadPublicKeyForEncryption(PgpPublicKeyRing kRing)
         {//read master key for encryption operation
 
-            // Holds only the last invalid key seen; it is thrown only when no encryption key was
-            // found at all.
+            // Holds only the last invalid key seen; it is thrown only when no usable encryption key
+            // was found.
             Exception foundInvalidKey = null;
 
             PgpPublicKey encKey = null;
@@ -147,16 +146,18 @@ namespace CalvoRia.Pgp
                     {
                         Debug("The key {0} is revoked", KeyPairInformation.KeyIdToHex(k.KeyId));
                         foundInvalidKey = new KeyIsRevokedException("The key with Key Id:" + KeyPairInformation.KeyIdToHex(k.KeyId) + " [" + GetKeyUserId(k) + "] is revoked. See PGPLib.UseRevokedKeys for more information.");
+                        continue;
                     }
                     else
                     {
                         // Creation time plus valid days gives the expiry moment; for example a key
                         // created on day 0 with 365 valid days is expired from day 365 on. The
-                        // comparison uses local time.
-                        if ((k.CreationTime.AddDays(KeyPairInformation.GetValidDays(k))) < DateTime.Now && !useExpiredKeys)
+                        // comparison uses local time. A key without expiry (0 seconds) never expires.
+                        if (KeyPairInformation.GetValidSeconds(k) > 0 && (k.CreationTime.AddDays(KeyPairInformation.GetValidDays(k))) < DateTime.Now && !useExpiredKeys)
                         {
                             Debug("The key {0} is expired", KeyPairInformation.KeyIdToHex(k.KeyId));
                             foundInvalidKey = new KeyIsExpiredException("The key with Key Id:" + KeyPairInformation.KeyIdToHex(k.KeyId) + " [" + GetKeyUserId(k) + "] has expired. See PGPLib.UseExpiredKeys for more information.");
+                            continue;
                         }
                     }
 
@@ -167,9 +168,8 @@ namespace CalvoRia.Pgp
                 }
             }
 
-            // The branch below is entered only when the ring holds no encryption-capable key at
-            // all, in which case foundInvalidKey is still null, so the generic exception is the
-            // one raised.
+            // The branch below is entered when the ring holds no usable encryption key; if an
+            // invalid one was seen its exception is raised, otherwise the generic one.
             if (encKey == null)
             {
                 if (foundInvalidKey != null)
@@ -1015,6 +1015,7 @@ namespace CalvoRia.Pgp
                 selectedHash = hash;
             }
 
+            bool outputCreated = false;
             try
             {
 
@@ -1024,6 +1025,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream fileOut = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             ClearSignStream(fileIn, keyIn, privateKeyPassword, selectedHash, fileOut);
                         }
                     }
@@ -1031,9 +1033,10 @@ namespace CalvoRia.Pgp
             }
             catch (Exception x)
             {
-                // Removes the partial output on any failure; the using blocks have already closed
-                // the file by the time this runs. "throw x" resets the stack trace.
-                File.Delete(outputFileName);
+                // Removes the partial output on any failure after it was created; the using
+                // blocks have already closed the file by the time this runs. "throw x" resets the stack trace.
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw x;
             }
         }
@@ -1053,6 +1056,7 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(privateKeyUserId, "privateKeyUserId");
             CheckEmptyParam(outputFileName, "outputFileName");
 
+            bool outputCreated = false;
             try
             {
 
@@ -1062,6 +1066,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream fileOut = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             ClearSignStream(fileIn, keyIn, privateKeyPassword, hashingAlgorithm, fileOut);
                         }
                     }
@@ -1069,7 +1074,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception x)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw x;
             }
         }
@@ -1082,6 +1088,7 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(inputFileName, "inputFileName");
             CheckEmptyParam(outputFileName, "outputFileName");
 
+            bool outputCreated = false;
             try
             {
 
@@ -1091,6 +1098,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream fileOut = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             ClearSignStream(fileIn, keyIn, privateKeyPassword, hashingAlgorithm, fileOut);
                         }
                     }
@@ -1098,7 +1106,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception x)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw x;
             }
         }
@@ -1189,6 +1198,7 @@ namespace CalvoRia.Pgp
                 selectedHash = hash;
             }
 
+            bool outputCreated = false;
             try
             {
 
@@ -1198,6 +1208,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream fileOut = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             ClearSignStreamV3(fileIn, keyIn, privateKeyPassword, selectedHash, fileOut);
                         }
                     }
@@ -1205,7 +1216,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception x)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
                 throw x;
             }
         }
@@ -1272,6 +1284,7 @@ namespace CalvoRia.Pgp
 
             Debug("Decrypting and verifying in one pass " + encryptedFile);
             Debug("Decrypting to " + outputFile);
+            bool outputCreated = false;
             try
             {
                 // Each argument may be a file path or an ASCII-armored string, depending on what
@@ -1284,6 +1297,7 @@ namespace CalvoRia.Pgp
                         {
                             using (Stream fileOut = File.Create(outputFile))
                             {
+                                outputCreated = true;
                                 // The output file is created before decryption starts, so it
                                 // exists even when the key or password turns out to be wrong; the
                                 // catch below deletes it.
@@ -1295,7 +1309,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception x)
             {
-                File.Delete(outputFile);
+                if (outputCreated)
+                    File.Delete(outputFile);
                 throw x;
             }
         }
