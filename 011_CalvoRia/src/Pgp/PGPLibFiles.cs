@@ -64,10 +64,19 @@ namespace CalvoRia.Pgp
 				var tmpTarName = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + ".tar");
 				tmpOut = new FileInfo(tmpTarName);
 				var writer = new TarWriter(tmpOut.Create());
-				writer.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-				foreach (var file in tempDataFiles)
+				try
 				{
-					writer.writeFileEntry(new TarEntry(file));
+					writer.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+					foreach (var file in tempDataFiles)
+					{
+						writer.writeFileEntry(new TarEntry(file));
+					}
+				}
+				catch
+				{
+					writer.close();
+					tmpOut.Delete();
+					throw;
 				}
 				// The writer must be closed before encryption starts so every entry is flushed to
 				// disk before InternalEncryptFile reads the archive.
@@ -123,10 +132,19 @@ namespace CalvoRia.Pgp
 				var tmpTarName = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
 				tmpOut = new FileInfo(tmpTarName);
 				var writer = new TarWriter(tmpOut.Create());
-				writer.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-				foreach (var file in dataFiles)
+				try
 				{
-					writer.writeFileEntry(new TarEntry(file));
+					writer.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+					foreach (var file in dataFiles)
+					{
+						writer.writeFileEntry(new TarEntry(file));
+					}
+				}
+				catch
+				{
+					writer.close();
+					tmpOut.Delete();
+					throw;
 				}
 				writer.close();
 				inFile = tmpOut;
@@ -279,10 +297,19 @@ namespace CalvoRia.Pgp
 				String tarFileName = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
 				archiveFile = new FileInfo(tarFileName);
 				TarWriter tarWriter = new TarWriter(archiveFile.Create());
-				tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-				// includeBaseFolder is a member of this class and decides whether the folder's own
-				// name becomes part of the entry paths in the archive.
-				tarWriter.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+				try
+				{
+					tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+					// includeBaseFolder is a member of this class and decides whether the folder's own
+					// name becomes part of the entry paths in the archive.
+					tarWriter.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+				}
+				catch
+				{
+					tarWriter.close();
+					archiveFile.Delete();
+					throw;
+				}
 				tarWriter.close();
 			}
 			var currentContentType = ContentType;
@@ -333,8 +360,17 @@ namespace CalvoRia.Pgp
 				String tarFileName = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
 				archiveFile = new FileInfo(tarFileName);
 				TarWriter tarWriter = new TarWriter(archiveFile.Create());
-				tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-				tarWriter.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+				try
+				{
+					tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+					tarWriter.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+				}
+				catch
+				{
+					tarWriter.close();
+					archiveFile.Delete();
+					throw;
+				}
 				tarWriter.close();
 			}
 
@@ -386,8 +422,17 @@ namespace CalvoRia.Pgp
 				String tarFileName = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
 				archiveFile = new FileInfo(tarFileName);
 				TarWriter tarWriter = new TarWriter(archiveFile.Create());
-				tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-				tarWriter.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+				try
+				{
+					tarWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+					tarWriter.writeFileEntry(new TarEntry(folder), includeBaseFolder);
+				}
+				catch
+				{
+					tarWriter.close();
+					archiveFile.Delete();
+					throw;
+				}
 				tarWriter.close();
 			}
 
@@ -797,9 +842,21 @@ namespace CalvoRia.Pgp
 			// All public key streams are opened up front and stay open until the finally block
 			// closes them, including when signing fails.
 			Stream[] publicKeyStreams = new Stream[publicKeyFileNames.Length];
-			for (int i = 0; i < publicKeyFileNames.Length; i++)
+			try
 			{
-				publicKeyStreams[i] = File.OpenRead(publicKeyFileNames[i]);
+				for (int i = 0; i < publicKeyFileNames.Length; i++)
+				{
+					publicKeyStreams[i] = File.OpenRead(publicKeyFileNames[i]);
+				}
+			}
+			catch
+			{
+				foreach (Stream keyStream in publicKeyStreams)
+				{
+					if (keyStream != null)
+						BaseLib.CloseAsciiStream(keyStream);
+				}
+				throw;
 			}
 			FileInfo outputFile = new FileInfo(outputFileName);
 			
@@ -818,16 +875,30 @@ namespace CalvoRia.Pgp
 				string tmpTarName = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + ".tar");
 				tmpOut = new FileInfo(tmpTarName);
 				TarWriter arcWriter = new TarWriter(tmpOut.Create());
-				arcWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-				foreach (string file in inputFileNames)
+				try
 				{
-					arcWriter.writeFileEntry(new TarEntry(new FileInfo(file)));
+					arcWriter.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+					foreach (string file in inputFileNames)
+					{
+						arcWriter.writeFileEntry(new TarEntry(new FileInfo(file)));
+					}
+				}
+				catch
+				{
+					arcWriter.close();
+					tmpOut.Delete();
+					foreach (Stream keyStream in publicKeyStreams)
+					{
+						BaseLib.CloseAsciiStream(keyStream);
+					}
+					throw;
 				}
 				arcWriter.close();
 				inFile = tmpOut;
 			}
 
 			bool dataFileDeleted = false;
+			bool outputCreated = false;
 			var currentContentType = ContentType;
 			try
 			{
@@ -844,6 +915,7 @@ namespace CalvoRia.Pgp
 					{
 						using (var outputStream = File.Create(outputFileName))
 						{
+							outputCreated = true;
 							// DateTime.UtcNow is used here in place of a file time, since the
 							// input may be the freshly built archive.
 							InternalSignAndEncryptStream(inputStream, inFile.Name, privateKeyStream, password, string.Empty, publicKeyStreams, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, compoundArchive);
@@ -867,7 +939,7 @@ namespace CalvoRia.Pgp
 					tmpOut.Delete();
 				}
 
-				if (dataFileDeleted)
+				if (dataFileDeleted && outputCreated)
 				{
 					File.Delete(outputFile.FullName);
 				}
