@@ -545,6 +545,7 @@ namespace CalvoRia.Pgp
             Debug("Decrypting file {0}", encryptedFile.FullName);
             Debug("Decrypting to {0}", outputFile.FullName);
 
+            bool outputCreated = false;
             try
             {
                 using (Stream input = encryptedFile.OpenRead())
@@ -553,9 +554,10 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = outputFile.Create())
                         {
-                            // The exception handler below deletes the output for every failure,
-                            // including when the private key file cannot be opened. In that case
-                            // an empty output may already exist.
+                            outputCreated = true;
+                            // The exception handler below deletes the output for every failure
+                            // after it was created here. A private key file that cannot be opened
+                            // leaves a file already at the output path in place.
                             return DecryptStream(input, privateKeyStream, privateKeyPassword, outputStream);
                         }
                     }
@@ -564,7 +566,8 @@ namespace CalvoRia.Pgp
             catch (Exception e)
             {
                 // This deletes by full path after the usings have closed the file.
-                File.Delete(outputFile.FullName);
+                if (outputCreated)
+                    File.Delete(outputFile.FullName);
 
                 throw e;
             }
@@ -593,12 +596,14 @@ namespace CalvoRia.Pgp
             Debug("Decrypting file {0}", encryptedFile);
             Debug("Decrypting to {0}", outputFileName);
 
+            bool outputCreated = false;
             try
             {
                 using (Stream input = BaseLib.ReadFileOrAsciiString(encryptedFile, "encryptedFile"))
                 {
                     using (Stream outputStream = File.Create(outputFileName))
                     {
+                        outputCreated = true;
                         return DecryptStreamPBE(input, password, outputStream);
 
                     }
@@ -607,7 +612,8 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                    File.Delete(outputFileName);
 
                 // Library exceptions are converted to this API's exception types. All others are
                 // rethrown unchanged after the output is removed.
@@ -671,22 +677,29 @@ namespace CalvoRia.Pgp
             Debug("Decrypting file {0}", encryptedFile);
             Debug("Decrypting to {0}", outputFileName);
 
+            bool outputCreated = false;
             try
             {
 
                 // With no output name, the plaintext goes next to the input file, named after the
                 // input without its last extension. For example, "C:\data\x.txt.pgp" becomes
-                // "C:\data\x.txt".
+                // "C:\data\x.txt". A file without an extension needs an explicit output name,
+                // because the derived path would be its own.
                 if (string.IsNullOrEmpty(outputFileName))
                 {
                     FileInfo input = new FileInfo(encryptedFile);
+                    string derivedOutputFileName = Path.Combine(input.Directory.FullName, Path.GetFileNameWithoutExtension(input.Name));
+                    if (string.Equals(derivedOutputFileName, input.FullName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new ArgumentException("Please specify an output file name for a file without extension.", "outputFileName");
+                    }
 
                     using (Stream inputStream = BaseLib.ReadFileOrAsciiString(encryptedFile, "encryptedFile"))
                     {
                         // The encryptedFile path here must be a real file path, because
                         // FileInfo.Directory is used. Armored text passed as the input has no
                         // directory.
-                        using (Stream outputStreamInternal = File.Create(Path.Combine(input.Directory.FullName, Path.GetFileNameWithoutExtension(input.Name))))
+                        using (Stream outputStreamInternal = File.Create(derivedOutputFileName))
                         {
                             return DecryptStream(inputStream, privateKeyStream, privateKeyPassword, outputStreamInternal);
                         }
@@ -697,6 +710,7 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream outputStream = File.Create(outputFileName))
                     {
+                        outputCreated = true;
                         return DecryptStream(inputStream, privateKeyStream, privateKeyPassword, outputStream);
                     }
                 }
@@ -706,7 +720,7 @@ namespace CalvoRia.Pgp
             {
                 // The delete only happens when an explicit output name was given. A file derived
                 // automatically from the input name is left in place on failure.
-                if (!string.IsNullOrEmpty(outputFileName))
+                if (!string.IsNullOrEmpty(outputFileName) && outputCreated)
                 {
                     File.Delete(outputFileName);
                 }
@@ -992,29 +1006,51 @@ namespace CalvoRia.Pgp
                 FileInfo tarFile = new FileInfo(tarFileName);
 
                 TarWriter w = new TarWriter(tarFile.Create());
-                w.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-                // includeBaseFolder decides whether the entries are stored under the folder's own
-                // name or relative to it, which changes the paths the recipient sees after
-                // extracting.
-                w.writeFileEntry(new TarEntry(dataFile), includeBaseFolder);
-                // The writer must be closed before the tar file is reopened for reading below, or
-                // the archive may be incomplete.
-                w.close();
+                bool tarWritten = false;
+                try
+                {
+                    w.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+                    // includeBaseFolder decides whether the entries are stored under the folder's own
+                    // name or relative to it, which changes the paths the recipient sees after
+                    // extracting.
+                    w.writeFileEntry(new TarEntry(dataFile), includeBaseFolder);
+                    tarWritten = true;
+                }
+                finally
+                {
+                    // The writer must be closed before the tar file is reopened for reading below, or
+                    // the archive may be incomplete.
+                    w.close();
+                    if (!tarWritten)
+                    {
+                        tarFile.Delete();
+                    }
+                }
 
                 dataStream = tarFile;
             }
 
 
-            using (Stream dataOut = dataStream.OpenRead())
+            try
             {
-                using (Stream encOut = outputFile.Create())
+                using (Stream dataOut = dataStream.OpenRead())
                 {
-                    // dataStream.Name is used as the file name stored in the message. For a folder
-                    // this is the tar file's name, not the folder's. This overload passes no
-                    // integrity flag; withIntegrityCheck is not forwarded.
-                    EncryptStreamPBE(dataOut, dataStream.Name, passphrase, encOut, asciiArmor);
-                } // encrypted file stream
-            } // data file stream
+                    using (Stream encOut = outputFile.Create())
+                    {
+                        // dataStream.Name is used as the file name stored in the message. For a folder
+                        // this is the tar file's name, not the folder's. This overload passes no
+                        // integrity flag; withIntegrityCheck is not forwarded.
+                        EncryptStreamPBE(dataOut, dataStream.Name, passphrase, encOut, asciiArmor);
+                    } // encrypted file stream
+                } // data file stream
+            }
+            finally
+            {
+                if (dataStream != dataFile)
+                {
+                    dataStream.Delete();
+                }
+            }
         }
 
         /// <summary>
@@ -1401,13 +1437,22 @@ namespace CalvoRia.Pgp
                 tarFile = new FileInfo(tarFileName);
 
                 TarWriter tw = new TarWriter(tarFile.Create());
-                tw.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
-
-                foreach (FileInfo file in dataSources)
+                try
                 {
-                    // Each file is added at the archive root under its own name. Two inputs with
-                    // the same name from different folders get the same entry name.
-                    tw.writeFileEntry(new TarEntry(file));
+                    tw.LogMessageEvent += new EventHandler<TarEventArgs>(Tar_Log_Event);
+
+                    foreach (FileInfo file in dataSources)
+                    {
+                        // Each file is added at the archive root under its own name. Two inputs with
+                        // the same name from different folders get the same entry name.
+                        tw.writeFileEntry(new TarEntry(file));
+                    }
+                }
+                catch
+                {
+                    tw.close();
+                    tarFile.Delete();
+                    throw;
                 }
 
                 tw.close();
