@@ -670,7 +670,7 @@ namespace CalvoRia.Pgp
             PgpSignature certificateSignature = null;
             string str = BaseLib.AsciiGetString(ms.ToArray());
             
-            if (str.IndexOf("BEGIN PGP PUBLIC KEY BLOCK", StringComparison.OrdinalIgnoreCase) > -1)
+            if (str.IndexOf("BEGIN PGP PUBLIC KEY BLOCK", StringComparison.OrdinalIgnoreCase) > -1 || str.IndexOf("BEGIN PGP SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 // This is a revocation certificate so extract the certificate signature
                 str = str.Replace("-----BEGIN PGP PUBLIC KEY BLOCK-----", "-----BEGIN PGP SIGNATURE-----").Replace("-----END PGP PUBLIC KEY BLOCK-----", "-----END PGP SIGNATURE-----");
@@ -708,7 +708,7 @@ namespace CalvoRia.Pgp
                 ms.Position = 0;                
                 try
                 {
-                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(ms);
+                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(ms));
                     // the file has the public key embedded - find the signature (one with type SignatureType.KeyRevocation/SignatureType.SubkeyRevocation
                     foreach (PgpPublicKey pk in publicKeyRing.GetPublicKeys())
                     {
@@ -730,11 +730,13 @@ namespace CalvoRia.Pgp
                 }
                 catch (WrongPublicKeyException)
                 {
-                    // A WrongPublicKeyException is the only failure turned into
-                    // NonPGPDataException. Other parse errors from the ring constructor propagate
-                    // unchanged.
                     foundCertificateSignature = true;
-                }                
+                }
+                catch (IOException)
+                {
+                    // the ring constructor throws IOException for data that is not a public key
+                    foundCertificateSignature = true;
+                }
                 if (foundCertificateSignature)
                 {
                     throw new NonPGPDataException("The input is neither a public OpenPGP key nor a revocation certificate");
@@ -816,7 +818,7 @@ namespace CalvoRia.Pgp
             bool foundCertificateSignature = false;
             PgpSignature certificateSignature = null;
             string str = BaseLib.AsciiGetString(ms.ToArray());
-            if (str.IndexOf("BEGIN PGP PUBLIC KEY BLOCK", StringComparison.OrdinalIgnoreCase) > -1)
+            if (str.IndexOf("BEGIN PGP PUBLIC KEY BLOCK", StringComparison.OrdinalIgnoreCase) > -1 || str.IndexOf("BEGIN PGP SIGNATURE", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 // This is a revocation certificate so extract the certificate signature
                 str = str.Replace("-----BEGIN PGP PUBLIC KEY BLOCK-----", "-----BEGIN PGP SIGNATURE-----").Replace("-----END PGP PUBLIC KEY BLOCK-----", "-----END PGP SIGNATURE-----");
@@ -850,7 +852,7 @@ namespace CalvoRia.Pgp
                 ms.Position = 0;
                 try
                 {
-                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(ms);
+                    PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(ms));
                     // the file has the public key embedded - find the signature (one with type SignatureType.KeyRevocation/SignatureType.SubkeyRevocation
                     foreach (PgpPublicKey pk in publicKeyRing.GetPublicKeys())
                     {
@@ -868,6 +870,10 @@ namespace CalvoRia.Pgp
                     }                                        
                 }
                 catch (WrongPublicKeyException)
+                {
+                    foundCertificateSignature = true;
+                }
+                catch (IOException)
                 {
                     foundCertificateSignature = true;
                 }
@@ -1106,7 +1112,7 @@ namespace CalvoRia.Pgp
             subgen2.SetIssuerKeyID(false, privKey.GetSecretKey().KeyId);
             
             // initialize the signature generator
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pubKey.Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(privKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
             // Primary keys get a KeyRevocation signature and subkeys a SubkeyRevocation signature,
             // which is how GetRevocationReasonCode later tells them apart.
             if (pubKey.IsMasterKey)
@@ -1119,7 +1125,7 @@ namespace CalvoRia.Pgp
             sGen.SetUnhashedSubpackets(subgen2.Generate());
 
             // generate and insert the signature
-            PgpSignature sig = sGen.GenerateCertification(pubKey);
+            PgpSignature sig = pubKey.IsMasterKey ? sGen.GenerateCertification(pubKey) : sGen.GenerateCertification(pubRing.GetPublicKey(), pubKey);
             pubKey = PgpPublicKey.AddCertification(pubKey, sig);
             // RemovePublicKey gets the already modified pubKey, so the old entry is found by key
             // ID. InsertPublicKey then puts the version that carries the revocation signature back
@@ -1206,7 +1212,7 @@ namespace CalvoRia.Pgp
                         certificateSignature = p1[i];
                         // Both the key revocation and subkey revocation branches compare the
                         // issuer ID with the primary key's ID. A matching signature is then added
-                        // to the primary key, and subkeys are not checked separately.
+                        // to the key it verifies for: the primary key or the revoked subkey.
                         if (certificateSignature.SignatureType == (int)PgpSignature.KeyRevocation)
                         {
                             // GetUnhashedSubPackets is dereferenced without a null check, so a
@@ -1251,10 +1257,11 @@ namespace CalvoRia.Pgp
             // The signature is accepted only if it verifies against the primary key of the ring it
             // is being added to. Matching the issuer key ID alone is not enough, because that
             // subpacket is unhashed and anyone can edit it.
-            if (!IsValidRevocationSignature(certificateSignature, pubRing.GetPublicKey()))
+            PgpPublicKey revokedKey = FindRevokedKey(certificateSignature, pubRing);
+            if (revokedKey == null)
                 throw new PgpException("The supplied revocation certificate signature does not verify for key with id: " + pubRing.GetPublicKey().KeyId.ToString("X"));
-            PgpPublicKey modifiedKey = PgpPublicKey.AddCertification(pubRing.GetPublicKey(), certificateSignature);
-            pubRing = PgpPublicKeyRing.RemovePublicKey(pubRing, pubRing.GetPublicKey());
+            PgpPublicKey modifiedKey = PgpPublicKey.AddCertification(revokedKey, certificateSignature);
+            pubRing = PgpPublicKeyRing.RemovePublicKey(pubRing, revokedKey);
             pubRing = PgpPublicKeyRing.InsertPublicKey(pubRing, modifiedKey);
             return pubRing;
         }
@@ -1333,10 +1340,11 @@ namespace CalvoRia.Pgp
                 throw new WrongPublicKeyException("No key was found in the KeyStore matching the revocation certificate Issuer ID");
             // certificateSignature is the last signature examined, and pubRing is set only when
             // its issuer is in the store, so both refer to the same signature at this point.
-            if (!IsValidRevocationSignature(certificateSignature, pubRing.GetPublicKey()))
+            PgpPublicKey revokedKey = FindRevokedKey(certificateSignature, pubRing);
+            if (revokedKey == null)
                 throw new PgpException("The supplied revocation certificate signature does not verify for key with id: " + pubRing.GetPublicKey().KeyId.ToString("X"));
-            PgpPublicKey modifiedKey = PgpPublicKey.AddCertification(pubRing.GetPublicKey(), certificateSignature);
-            pubRing = PgpPublicKeyRing.RemovePublicKey(pubRing, pubRing.GetPublicKey());
+            PgpPublicKey modifiedKey = PgpPublicKey.AddCertification(revokedKey, certificateSignature);
+            pubRing = PgpPublicKeyRing.RemovePublicKey(pubRing, revokedKey);
             pubRing = PgpPublicKeyRing.InsertPublicKey(pubRing, modifiedKey);
             return pubRing;
         }
@@ -1478,17 +1486,28 @@ namespace CalvoRia.Pgp
 		}
 
         /// <summary>
-        /// Checks that a key revocation signature was made over the given key by that key.
+        /// Finds the key of a ring that a revocation signature made by the ring's primary key revokes.
         /// </summary>
         /// <param name="signature">the revocation signature</param>
-        /// <param name="key">the key the signature is attached to</param>
-        /// <returns>true if the signature verifies</returns>
-        private static bool IsValidRevocationSignature(PgpSignature signature, PgpPublicKey key)
+        /// <param name="pubRing">the key ring the signature is applied to</param>
+        /// <returns>the primary key or the subkey the signature verifies for, or null</returns>
+        private static PgpPublicKey FindRevokedKey(PgpSignature signature, PgpPublicKeyRing pubRing)
         {
-            // VerifyCertification(key) checks a signature made over the key alone. This matches
-            // KeyRevocation and SubkeyRevocation signatures issued by that same key.
-            signature.InitVerify(key);
-            return signature.VerifyCertification(key);
+            // A KeyRevocation signature is made over the primary key alone, a SubkeyRevocation
+            // signature over the primary key and the revoked subkey.
+            PgpPublicKey masterKey = pubRing.GetPublicKey();
+            if (signature.SignatureType != PgpSignature.SubkeyRevocation)
+            {
+                signature.InitVerify(masterKey);
+                return signature.VerifyCertification(masterKey) ? masterKey : null;
+            }
+            foreach (PgpPublicKey subKey in pubRing.GetPublicKeys())
+            {
+                signature.InitVerify(masterKey);
+                if (!subKey.IsMasterKey && signature.VerifyCertification(masterKey, subKey))
+                    return subKey;
+            }
+            return null;
         }
 
         internal void SetAsciiVersionHeader(Stream s)
