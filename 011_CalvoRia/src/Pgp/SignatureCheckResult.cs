@@ -52,11 +52,11 @@ namespace CalvoRia.Pgp
         }
         public static bool operator ==(SignatureCheckResult a, SignatureCheckResult b) 
         {
-            return a.Value == b.Value;
+            return ReferenceEquals(a, b) || (!ReferenceEquals(a, null) && !ReferenceEquals(b, null) && a.Value == b.Value);
         }
         public static bool operator !=(SignatureCheckResult a, SignatureCheckResult b)
         {
-            return a.Value != b.Value;
+            return !(a == b);
         }
         public override bool Equals(object o)
         {
