@@ -52,7 +52,7 @@ namespace CalvoRia.Tar
         /**
          * Maximum value that can be encoded in tar field of SIZELEN length.
          */
-        protected long MAXSIZE = 077777777777L;
+        protected long MAXSIZE = 0x1FFFFFFFFL;
 
         /**
          * The length of the magic field in a header buffer.
