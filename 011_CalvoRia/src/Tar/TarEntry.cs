@@ -42,12 +42,12 @@ namespace CalvoRia.Tar
         /**
         * The default directory mode
         */
-        public const int DEFAULT_DIR_MODE = 40755;
+        public const int DEFAULT_DIR_MODE = 0x41ED; // octal 040755
 
         /**
         * The default file mode
         */
-        public const int DEFAULT_FILE_MODE = 100644;
+        public const int DEFAULT_FILE_MODE = 0x81A4; // octal 0100644
 
         /**
         * Convert millis to seconds
@@ -132,7 +132,7 @@ namespace CalvoRia.Tar
         private TarEntry()
         {
             // The seven-character GNU magic, "ustar" plus two spaces. writeEntryHeader gives this
-            // field magic.Length + 1 bytes, so it fills eight bytes including the NUL.
+            // field MAGICLEN bytes, so it fills eight bytes including the NUL.
             this.magic = new StringBuilder(GNU_TMAGIC);
 
             this.name = new StringBuilder();
@@ -187,7 +187,7 @@ namespace CalvoRia.Tar
             this.groupId = 0;
             this.size = 0;
 
-            this.modTime = (DateTime.UtcNow.Millisecond / MILLIS_PER_SECOND);
+            this.modTime = (DateTime.UtcNow.Ticks - new DateTime(1970, 1, 1).Ticks) / 10000000L;
 
             this.linkName = new StringBuilder("");
             this.userName = new StringBuilder("");
@@ -268,7 +268,7 @@ namespace CalvoRia.Tar
             // DateTime ticks are 100 ns each, so dividing by 10,000,000 gives whole seconds
             // counted from the 1970 start. Fractions of a second are dropped.
             var diff = new DateTime(1970, 1, 1).Ticks;
-            this.modTime = (file.LastAccessTime.Ticks - diff )/ 10000000L;
+            this.modTime = (file.LastWriteTimeUtc.Ticks - diff )/ 10000000L;
 
             this.devMajor = 0;
             this.devMinor = 0;
@@ -507,7 +507,7 @@ namespace CalvoRia.Tar
         /// <param name="time">The new modification time.</param>
         public void setModTime(DateTime time)
         {
-            this.modTime = (time.Millisecond / MILLIS_PER_SECOND);
+            this.modTime = (time.ToUniversalTime().Ticks - new DateTime(1970, 1, 1).Ticks) / 10000000L;
         }
 
 
@@ -517,7 +517,7 @@ namespace CalvoRia.Tar
         /// <returns>The modification time.</returns>
         public DateTime getModTime()
         {
-            return new DateTime(this.modTime * 10000000L);
+            return new DateTime(this.modTime * 10000000L + new DateTime(1970, 1, 1).Ticks, DateTimeKind.Utc);
         }
 
 
@@ -614,10 +614,14 @@ namespace CalvoRia.Tar
 
             System.Collections.IList list = CalvoRia.BC.BaseLib.CreateArrayList();
 
-            // Only subdirectories are listed. Each child is built with an empty parent path, so
-            // its entry name is just the folder name plus '/'.
-            foreach (DirectoryInfo dir in new DirectoryInfo(this.file.FullName).GetDirectories())
-                list.Add(new TarEntry(new FileInfo(dir.FullName)));
+            // Files and subdirectories are listed. Each child is named by this entry's name
+            // followed by its own name, with '/' after folders.
+            foreach (FileSystemInfo child in new DirectoryInfo(this.file.FullName).GetFileSystemInfos())
+            {
+                TarEntry entry = new TarEntry(new FileInfo(child.FullName));
+                entry.setName(this.getName() + entry.getName());
+                list.Add(entry);
+            }
 
 
             TarEntry[] result = new TarEntry[list.Count];
@@ -642,7 +646,7 @@ namespace CalvoRia.Tar
             int offset = 0;
 
             offset = TarUtils.getNameBytes(name, outbuf, offset, NAMELEN);
-            offset = TarUtils.getOctalBytesUnix(438L, outbuf, offset, MODELEN);
+            offset = TarUtils.getOctalBytesUnix(mode, outbuf, offset, MODELEN);
             offset = TarUtils.getOctalBytesUnix(userId, outbuf, offset, UIDLEN);
             offset = TarUtils.getOctalBytesUnix(groupId, outbuf, offset, GIDLEN);
             // A 12-byte field holds 11 octal digits and a NUL, so the size tops out at
@@ -663,7 +667,7 @@ namespace CalvoRia.Tar
 
             outbuf[offset++] = linkFlag;
             offset = TarUtils.getNameBytes(linkName, outbuf, offset, NAMELEN);
-            offset = TarUtils.getNameBytes(magic, outbuf, offset, magic.Length + 1);
+            offset = TarUtils.getNameBytes(magic, outbuf, offset, MAGICLEN);
             offset = TarUtils.getNameBytes(userName, outbuf, offset, UNAMELEN);
             offset = TarUtils.getNameBytes(groupName, outbuf, offset, GNAMELEN);
             // The device numbers are written as empty names, which leaves both eight-byte fields
