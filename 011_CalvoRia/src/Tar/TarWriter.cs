@@ -273,7 +273,7 @@ namespace CalvoRia.Tar
         /// </param>
         public void write(byte[] wBuf, int wOffset, int numToWrite) {
             // An oversized request throws before any of its bytes are buffered or written.
-            if ((currBytes + numToWrite) > currSize) {
+            if ((currBytes + assemLen + numToWrite) > currSize) {
                 throw new IOException("request to write '" + numToWrite
                                         + "' bytes exceeds size in header of '"
                                         + currSize + "' bytes for entry '"
@@ -397,7 +397,7 @@ namespace CalvoRia.Tar
                             TarEntry g = new TarEntry(new FileInfo(dir.FullName), BaseFolderName);
 
                             //parameter Name is for folder structure inside the tar.
-                            writeFileEntry(g, dir.Name);
+                            writeFileEntry(g, BaseFolderName);
                         }
                     }
 
