@@ -408,10 +408,10 @@ namespace CalvoRia.Pgp.Inspect
                     {
                         throw new Exceptions.WrongPrivateKeyException(ExceptionMessages.WrongPassphrasePrivateKey);
                     }
-                    // listContent is false here, so an encrypted message whose first inner packet
-                    // is a one-pass signature list yields an empty array from
+                    // listContent is true here, so an encrypted message whose first inner packet
+                    // is a one-pass signature list yields its signer IDs from
                     // ListCompressedDataSignatures.
-                    return (ListCompressedDataSignatures(DataList, false, null, privateKeyStream, privateKeyPassword, null));
+                    return (ListCompressedDataSignatures(DataList, true, null, privateKeyStream, privateKeyPassword, null));
                 }
                 catch (Org.BouncyCastle.Security.SignatureException) { }
             }
