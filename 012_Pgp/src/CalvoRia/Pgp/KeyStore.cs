@@ -967,13 +967,21 @@ namespace CalvoRia.Pgp
             var publicKey = keyToBeSigned.GetPublicKey(); // PgpPublicKey
             var signingSecretKey = FindSecretKeyRing(signingKeyUserId).GetSecretKey();
 
+            // The key's own user id is certified: the one equal to keyUserId, else the first one.
+            string uid = null;
+            foreach (string id in publicKey.GetUserIds())
+            {
+                if (uid == null || id == keyUserId)
+                    uid = id;
+            }
+
             try
             {
-                PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(publicKey.Algorithm, HashAlgorithmTag.Sha1);
+                PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(signingSecretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
                 signatureGenerator.InitSign(PgpSignature.DefaultCertification, PgpHelper.ExtractPrivateKey(signingSecretKey, signingKeyPassword));
-                var signature = signatureGenerator.GenerateCertification(keyUserId, publicKey);
+                var signature = signatureGenerator.GenerateCertification(uid, publicKey);
 
-                publicKey = PgpPublicKey.AddCertification(publicKey, keyUserId, signature);
+                publicKey = PgpPublicKey.AddCertification(publicKey, uid, signature);
             }
             catch (PgpException exc)
             {
@@ -1015,8 +1023,13 @@ namespace CalvoRia.Pgp
                         throw exc;
                 }
 
-                DeleteKeyPair(privateKeyRing.GetSecretKey().KeyId);
+                secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, privateKeyRing);
                 secretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(secretKeyBundle, newPrivateKeyRing);
+                KeyPairInformation keyInfo = (KeyPairInformation)keyPairIndex[newPrivateKeyRing.GetPublicKey().KeyId];
+                if (keyInfo != null)
+                {
+                    keyInfo.SetSecretKeyRing(newPrivateKeyRing);
+                }
 
                 hasProcessedKeys = true;
             }
@@ -1075,8 +1088,13 @@ namespace CalvoRia.Pgp
                     throw exc;
             }
 
-            DeleteKeyPair(privateKeyRing.GetSecretKey().KeyId);
+            secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, privateKeyRing);
             secretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(secretKeyBundle, privateKeyRing);
+            KeyPairInformation keyInfo = (KeyPairInformation)keyPairIndex[privateKeyRing.GetPublicKey().KeyId];
+            if (keyInfo != null)
+            {
+                keyInfo.SetSecretKeyRing(privateKeyRing);
+            }
 
 
             if (_autoSave)
@@ -1102,6 +1120,8 @@ namespace CalvoRia.Pgp
             while (publicKeyRings.MoveNext())
             {
                 PgpPublicKeyRing publicKeyRing = (PgpPublicKeyRing)publicKeyRings.Current;
+                if (!publicKeyBundle.Contains(publicKeyRing.GetPublicKey().KeyId))
+                    continue;
 
                 // Remove the public key and update the store information instance variables
                 publicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(publicKeyBundle, publicKeyRing);
@@ -1331,6 +1351,8 @@ namespace CalvoRia.Pgp
             while (iterator.MoveNext())
             {
                 PgpPublicKeyRing publicKeyRing = (PgpPublicKeyRing)iterator.Current;
+                if (!publicKeyBundle.Contains(publicKeyRing.GetPublicKey().KeyId))
+                    continue;
 
                 publicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(publicKeyBundle, publicKeyRing);
                 RemoveKeyFromKeysInformationList(publicKeyRing);
@@ -1360,6 +1382,7 @@ namespace CalvoRia.Pgp
             if (priv != null)
             {
                 secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, priv);
+                RemoveKeyFromKeysInformationList(priv);
                 found = true;
             }
 
@@ -1416,6 +1439,7 @@ namespace CalvoRia.Pgp
             if (priv != null)
             {
                 secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, priv);
+                RemoveKeyFromKeysInformationList(priv);
                 found = true;
             }
 
@@ -1915,7 +1939,14 @@ namespace CalvoRia.Pgp
                 throw new WrongPrivateKeyException(ResourceStrings.a(881137101) + signingKeyUserId);
             }
 
-            SignTheSigningPublicKeyAsTrustedIntroducer(thePublicKey, theSigningPublicKey, userId, pgpSecretKey, signingKeyPassword);
+            string uid = null;
+            foreach (string id in theSigningPublicKey.GetUserIds())
+            {
+                if (uid == null || id == userId)
+                    uid = id;
+            }
+
+            SignTheSigningPublicKeyAsTrustedIntroducer(thePublicKey, theSigningPublicKey, uid, pgpSecretKey, signingKeyPassword);
         }
 
         private void SignTheSigningPublicKey(PgpPublicKeyRing pubKeyRing, PgpPublicKey pubKey, string uidentity, PgpSecretKey secKey, string password)
@@ -1923,7 +1954,7 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator signatureGenerator = null;
             try
             {
-                signatureGenerator = new PgpSignatureGenerator(secKey.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+                signatureGenerator = new PgpSignatureGenerator(secKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
                 signatureGenerator.InitSign(PgpSignature.DefaultCertification, PgpHelper.ExtractPrivateKey(secKey, password));
                 PgpSignature sig = signatureGenerator.GenerateCertification(uidentity, pubKey);
 
@@ -1950,7 +1981,7 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator signatureGenerator = null;
             try
             {
-                signatureGenerator = new PgpSignatureGenerator(pubKey.Algorithm, HashAlgorithmTag.Sha1);
+                signatureGenerator = new PgpSignatureGenerator(secKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
 
                 signatureGenerator.InitSign(PgpSignature.DefaultCertification, PgpHelper.ExtractPrivateKey(secKey, password));
 
@@ -2027,7 +2058,11 @@ namespace CalvoRia.Pgp
         private bool IsTrustedFlag(long keyId)
         {
             // Get the public key ring
-            var publicKeyRing = GetPublicKeyRingOrThrow(keyId);
+            var publicKeyRing = FindPublicKeyRing(keyId);
+            if (publicKeyRing is null)
+            {
+                return false;
+            }
 
             // Get the key
             PgpPublicKey theKey = publicKeyRing.GetPublicKey();
@@ -2429,6 +2464,11 @@ namespace CalvoRia.Pgp
         {
             bool updated = false;
             long keyId = keyRing.GetPublicKey().KeyId;
+            PgpPublicKeyRing oldKeyRing = FindPublicKeyRing(keyId);
+            if (oldKeyRing != null)
+            {
+                RemoveKeyFromKeysInformationList(oldKeyRing);
+            }
 
             KeyPairInformation pki = new KeyPairInformation();
             if (publicKeyBundle.Contains(keyId))
@@ -2461,6 +2501,8 @@ namespace CalvoRia.Pgp
             {
                 throw new PgpException("PgpException : No public or secret key rings properly contain the specified KeyId");
             }
+
+            UpdateInformationForPublicKeyRing(keyRing);
 
             if (_autoSave)
             {
@@ -2818,6 +2860,7 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator signatureGenerator = null;
             signatureGenerator = new PgpSignatureGenerator(publicKeyPair.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
             signatureGenerator.InitSign(PgpSignature.PrimaryKeyBinding, publicKeyPair.PrivateKey);
+            hashingGenerator.SetEmbeddedSignature(false, signatureGenerator.GenerateCertification(secretKeyPair.PublicKey, publicKeyPair.PublicKey));
             keyRingGenerator.AddSubKey(publicKeyPair, hashingGenerator.Generate(), null);
         }
 
@@ -3229,7 +3272,13 @@ namespace CalvoRia.Pgp
                                 secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, ring);
                             }
                             secretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(secretKeyBundle, ring);
-                            PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(ring.GetPublicKey().GetEncoded());
+                            MemoryStream publicKeysStream = new MemoryStream();
+                            foreach (PgpSecretKey secretKey in ring.GetSecretKeys())
+                            {
+                                byte[] publicKeyData = secretKey.PublicKey.GetEncoded();
+                                publicKeysStream.Write(publicKeyData, 0, publicKeyData.Length);
+                            }
+                            PgpPublicKeyRing publicKeyRing = new PgpPublicKeyRing(publicKeysStream.ToArray());
                             if (!publicKeyBundle.Contains(ring.GetPublicKey().KeyId))
                             {
                                 publicKeyBundle = PgpPublicKeyRingBundle.AddPublicKeyRing(publicKeyBundle, publicKeyRing);
