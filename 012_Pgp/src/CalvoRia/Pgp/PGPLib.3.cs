@@ -27,7 +27,7 @@ namespace CalvoRia.Pgp
         /// <exception cref="CalvoRia.Pgp.PGPException">When PGP exception occurred during the encryption</exception>
         public string EncryptString(string stringToEncrypt, KeyStore keyStore, long keyId)
         {
-            Stream stream = GetPrivateKeyStream(keyStore, keyId); 
+            Stream stream = GetPublicKeyStream(keyStore, keyId); 
             PgpPublicKey recipientPubKey = ReadPublicKey(stream);
             // The single key is wrapped in an array so the multi-recipient string encryption can
             // be reused.
