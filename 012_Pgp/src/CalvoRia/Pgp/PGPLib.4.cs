@@ -654,6 +654,7 @@ namespace CalvoRia.Pgp {
 			} else if (obj is PgpSignatureList) { //detached signature
 				PgpSignatureList p3 = (PgpSignatureList)obj;
 				try {
+					signatureVerified = true;
 					VerifyPGPSignatureList(p3, pgpObjFactory, keyStore, (Stream)null, outputFileStream);
 				} catch (SignatureException) {
 					return false;
