@@ -456,6 +456,7 @@ internal sealed class PgpHelper
 
         int index       = 0;
         var newLine     = NewLine();
+        outASCIIString  = outASCIIString.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", newLine);
         // Each BEGIN or END line must be followed by an empty line. A line break is inserted where
         // one is missing. The text grows as the loop runs, so all searches start from the moving
         // index.
@@ -482,7 +483,8 @@ internal sealed class PgpHelper
                 // search starts from the marker found from the old index.
                 int indexOfBackSize = outASCIIString.IndexOf(newLine, outASCIIString.IndexOf("-----END", index) + 1);
                 index = outASCIIString.IndexOf("-----END", index);
-                if (!(outASCIIString.Substring(indexOfBackSize + newLine.Length, newLine.Length)
+                if (outASCIIString.Length < indexOfBackSize + 2 * newLine.Length
+                    || !(outASCIIString.Substring(indexOfBackSize + newLine.Length, newLine.Length)
                     .Equals(newLine)))
                 {
                     outASCIIString = outASCIIString.Substring(0, indexOfBackSize + newLine.Length)
