@@ -57,7 +57,7 @@ internal sealed class StorageItemEntry : EntryBase
         this.devMajor = 0;
         this.devMinor = 0;
         this.name = new StringBuilder(name);
-        this.mode = isDir ? 40755 : 100644;
+        this.mode = isDir ? Convert.ToInt32("40755", 8) : Convert.ToInt32("100644", 8);
         this.typeFlag = isDir ? LF_DIR : LF_NORMAL;
         this.userId = 0;
         this.groupId = 0;
@@ -101,7 +101,7 @@ internal sealed class StorageItemEntry : EntryBase
     public StorageItemEntry(IStorageItem file, string basePath) : this()
     {
         storageFile = file;
-        string filePath = Path.Combine(file.Path, file.Name);
+        string filePath = file.Path;
 
         //Remove the base path from the name entry
         filePath = filePath.Substring(filePath.IndexOf(basePath, StringComparison.OrdinalIgnoreCase));
@@ -129,7 +129,7 @@ internal sealed class StorageItemEntry : EntryBase
         // check whether the file object corresponds to directory
         if ((file.Attributes & Windows.Storage.FileAttributes.Directory) == Windows.Storage.FileAttributes.Directory)
         {
-            this.mode = 040755;
+            this.mode = Convert.ToInt32("40755", 8);
             this.typeFlag = LF_DIR;
             int nameLength = name.Length;
             // Directory names must end in '/', because IsDirectory, IsParentOf and the name-only
@@ -146,7 +146,7 @@ internal sealed class StorageItemEntry : EntryBase
         }
         else
         {
-            this.mode = 0100644;
+            this.mode = Convert.ToInt32("100644", 8);
             this.typeFlag = LF_NORMAL;
             this.size = (long)basicProperties.Size;
         }
@@ -348,12 +348,12 @@ internal sealed class StorageItemEntry : EntryBase
 
     public void SetModifiedTime(DateTime time)
     {
-        this.modTime = time.Millisecond / TimeSpan.TicksPerSecond;
+        this.modTime = (time.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerSecond;
     }
 
     public DateTime GetModifiedTime()
     {
-        return new DateTime(this.modTime * TimeSpan.TicksPerSecond);
+        return new DateTime(new DateTime(1970, 1, 1).Ticks + this.modTime * TimeSpan.TicksPerSecond);
     }
 
     public IStorageItem GetStorageItem()
@@ -428,7 +428,7 @@ internal sealed class StorageItemEntry : EntryBase
         var folderPathParts = new string[2];
         folderPathParts[0] = storageFile.Path;
         folderPathParts[1] = storageFile.Name;
-        var folder = await StorageFolder.GetFolderFromPathAsync(Path.Combine(folderPathParts));
+        var folder = await StorageFolder.GetFolderFromPathAsync(storageFile.Path);
         var allFileAtDir = await folder.GetItemsAsync();
         // One entry per item, in the order GetItemsAsync returns them.
         StorageItemEntry[] tarFiles = new StorageItemEntry[allFileAtDir.Count];
@@ -437,7 +437,7 @@ internal sealed class StorageItemEntry : EntryBase
             var itemPathParts = new string[2];
             itemPathParts[0] = allFileAtDir[index].Path;
             itemPathParts[1] = allFileAtDir[index].Name;
-            var childdirFiles = await StorageFile.GetFileFromPathAsync(Path.Combine(itemPathParts));
+            var childdirFiles = allFileAtDir[index];
             // Children are built with no base path, so each child name is only the item's own
             // name, not one prefixed by this folder.
             tarFiles[index] = new StorageItemEntry(childdirFiles);
@@ -458,7 +458,7 @@ internal sealed class StorageItemEntry : EntryBase
         int offset = 0;
 
         offset = HeaderCodec.GetNameBytes(this.name, outBuffer, offset, NAMELEN);
-        offset = HeaderCodec.GetOctalBytes(438L, outBuffer, offset, MODELEN);
+        offset = HeaderCodec.GetOctalBytes(this.mode, outBuffer, offset, MODELEN);
         offset = HeaderCodec.GetOctalBytes(this.userId, outBuffer, offset, UIDLEN);
         offset = HeaderCodec.GetOctalBytes(this.groupId, outBuffer, offset, GIDLEN);
 
