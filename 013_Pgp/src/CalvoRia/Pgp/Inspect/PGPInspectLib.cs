@@ -451,11 +451,11 @@ namespace CalvoRia.Pgp.Inspect
                     }
                     else
                     {
-                        // signed is false, so a one-pass signature list lying directly inside the
-                        // encryption yields an empty array. Signature lists inside compressed data
+                        // signed is true, so a one-pass signature list lying directly inside the
+                        // encryption yields its signer IDs. Signature lists inside compressed data
                         // are still read. keyRingCollection may be null because the non-null key
                         // stream takes precedence.
-                        return getSigningKeyIdFromEncryptedDataList(encList, false, null, privateKeyStream, privateKeyPassword, null);
+                        return getSigningKeyIdFromEncryptedDataList(encList, true, null, privateKeyStream, privateKeyPassword, null);
                     }
                 }
                 catch (SignatureException)
@@ -777,7 +777,8 @@ namespace CalvoRia.Pgp.Inspect
                 IList _list = PgpUtilities2.CreateArrayList();
                 while (fds.hasNext())
                 {
-                    _list.Add(new ContentItem(fds.next().GetFileName(), fds.next().GetLastModified()));
+                    var entry = fds.next();
+                    _list.Add(new ContentItem(entry.GetFileName(), entry.GetLastModified()));
                 }
                 return PgpUtilities2.ConvertArray<ContentItem>(_list);
             }
