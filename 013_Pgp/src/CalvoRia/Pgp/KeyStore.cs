@@ -1439,11 +1439,12 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator sGen = null;
             try
             {
-                sGen = new PgpSignatureGenerator(toBeSignedKey.Algorithm, HashAlgorithmTag.Sha256);
+                sGen = new PgpSignatureGenerator(signingSecretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
                 sGen.InitSign(PgpSignature.DefaultCertification, PgpUtilities2.ExtractPrivateKey(signingSecretKey, signingKeyPassword));
 
-                PgpSignature certification = sGen.GenerateCertification(keyUserId, toBeSignedKey);
-                toBeSignedKey = PgpPublicKey.AddCertification(toBeSignedKey, keyUserId, certification);
+                string signedUserId = ResolveUserId(toBeSignedKey, keyUserId);
+                PgpSignature certification = sGen.GenerateCertification(signedUserId, toBeSignedKey);
+                toBeSignedKey = PgpPublicKey.AddCertification(toBeSignedKey, signedUserId, certification);
 
 
             }
@@ -1499,11 +1500,11 @@ namespace CalvoRia.Pgp
                     throw e;
 
                 }
-                // DeleteKeyPair removes the public ring and its index entries as well, and saves
-                // the store when AutoSave is on. Only the secret ring is added back, so afterwards
-                // the key exists only through its secret ring.
-                DeleteKeyPair(secRing.GetSecretKey().KeyId);
+                // Only the secret ring is replaced. The public ring and its index entries stay,
+                // and the existing keyPairs entry is pointed at the new secret ring.
+                secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, secRing);
                 secretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(secretKeyBundle, newSecRing);
+                ((KeyPairInformation)keyPairs[newSecRing.GetPublicKey().KeyId]).PrivateRing = newSecRing;
 
                 returning = true;
             }
@@ -1581,8 +1582,9 @@ namespace CalvoRia.Pgp
                 throw e;
             }
 
-            DeleteKeyPair(secRing.GetSecretKey().KeyId);
+            secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, secRing);
             secretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(secretKeyBundle, secRing);
+            ((KeyPairInformation)keyPairs[secRing.GetPublicKey().KeyId]).PrivateRing = secRing;
 
             if (_autoSave)
                 Save();
@@ -1606,6 +1608,8 @@ namespace CalvoRia.Pgp
             while (it_pub.MoveNext())
             {
                 pubRing = (PgpPublicKeyRing)it_pub.Current;
+                if (!publicKeyBundle.Contains(pubRing.GetPublicKey().KeyId))
+                    continue;
                 publicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(publicKeyBundle, pubRing);
                 RemoveEntries(pubRing);
                 keyPairs.Remove(pubRing.GetPublicKey().KeyId);
@@ -1809,10 +1813,58 @@ namespace CalvoRia.Pgp
             {
                 oldUserId = (String)it_s.Current;
             }
-            if (oldUserId != null)
-                ChangeUserId(keyId, privateKeyPassword, oldUserId, newUserId);
-            else
-                AddUserId(keyId, privateKeyPassword, newUserId);
+            PgpSecretKeyRing secRing = _getPrivateKeyRingIfPresent(toBeSignedKey.KeyId);
+            if (secRing == null)
+            {
+                throw new WrongPrivateKeyException("Secret key not exists: " + keyId);
+            }
+
+            // The old primary user id is replaced. The other user ids are taken off with their
+            // signatures and added back after the new one, so the new user id comes first and
+            // carries the primary flag.
+            IList otherIds = PgpUtilities2.CreateArrayList();
+            IList otherSigs = PgpUtilities2.CreateArrayList();
+            PgpPublicKey signedKey = toBeSignedKey;
+            foreach (string id in toBeSignedKey.GetUserIds())
+            {
+                if (id != oldUserId && id != newUserId)
+                {
+                    IList sigs = PgpUtilities2.CreateArrayList();
+                    foreach (PgpSignature sig in toBeSignedKey.GetSignaturesForId(id))
+                    {
+                        sigs.Add(sig);
+                    }
+                    otherIds.Add(id);
+                    otherSigs.Add(sigs);
+                }
+                signedKey = PgpPublicKey.RemoveCertification(signedKey, id);
+            }
+
+            try
+            {
+                PgpSignatureGenerator sGen = new PgpSignatureGenerator(toBeSignedKey.Algorithm, HashAlgorithmTag.Sha256);
+                sGen.InitSign(PgpSignature.PositiveCertification, PgpUtilities2.ExtractPrivateKey(secRing.GetSecretKey(), privateKeyPassword));
+                PgpSignatureSubpacketGenerator hashedPacketGen = new PgpSignatureSubpacketGenerator();
+                hashedPacketGen.SetSignatureCreationTime(false, DateTime.UtcNow);
+                hashedPacketGen.SetPrimaryUserId(false, true);
+                sGen.SetHashedSubpackets(hashedPacketGen.Generate());
+                PgpSignature certification = sGen.GenerateCertification(newUserId, signedKey);
+                signedKey = PgpPublicKey.AddCertification(signedKey, newUserId, certification);
+                for (int i = 0; i < otherIds.Count; i++)
+                {
+                    foreach (PgpSignature sig in (IList)otherSigs[i])
+                    {
+                        signedKey = PgpPublicKey.AddCertification(signedKey, (string)otherIds[i], sig);
+                    }
+                }
+                toBeSignedRing = PgpPublicKeyRing.RemovePublicKey(toBeSignedRing, toBeSignedKey);
+                toBeSignedRing = PgpPublicKeyRing.InsertPublicKey(toBeSignedRing, signedKey);
+            }
+            catch (Exception e)
+            {
+                throw new PGPException("Exception add User PublicKeyRing: " + newUserId, e);
+            }
+            UpdatePublicKeyRing(toBeSignedRing);
         }
 
         /// <summary>
@@ -1851,6 +1903,8 @@ namespace CalvoRia.Pgp
             while (it.MoveNext())
             {
                 PgpPublicKeyRing pubRing = (PgpPublicKeyRing)it.Current;
+                if (!publicKeyBundle.Contains(pubRing.GetPublicKey().KeyId))
+                    continue;
                 publicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(publicKeyBundle, pubRing);
                 RemoveEntries(pubRing);
                 keyPairs.Remove(pubRing.GetPublicKey().KeyId);
@@ -1875,6 +1929,7 @@ namespace CalvoRia.Pgp
             if (secRing != null)
             {
                 secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, secRing);
+                RemoveEntries(secRing);
                 found = true;
             }
             if (_autoSave)
@@ -1930,6 +1985,7 @@ namespace CalvoRia.Pgp
             if (secRing != null)
             {
                 secretKeyBundle = PgpSecretKeyRingBundle.RemoveSecretKeyRing(secretKeyBundle, secRing);
+                RemoveEntries(secRing);
                 found = true;
             }
 
@@ -2269,9 +2325,8 @@ namespace CalvoRia.Pgp
                 PgpSignature sig = (PgpSignature)it.Current;
 
                 // _isTrustedIntroducer looks up the signer's public ring and throws when the
-                // signer is not in the store. A certification by an unknown key therefore makes
-                // this call throw instead of being skipped.
-                if (sig.KeyId != key.KeyId && _isTrustedIntroducer(sig.KeyId))
+                // signer is not in the store, so certifications by unknown keys are skipped first.
+                if (sig.KeyId != key.KeyId && FindPublicKeyRing(sig.KeyId) != null && _isTrustedIntroducer(sig.KeyId))
                     return true;
             }
 
@@ -2294,7 +2349,7 @@ namespace CalvoRia.Pgp
             {
                 PgpSignature sig = (PgpSignature)it.Current;
 
-                if (sig.KeyId != key.KeyId && _isTrustedIntroducer(sig.KeyId))
+                if (sig.KeyId != key.KeyId && FindPublicKeyRing(sig.KeyId) != null && _isTrustedIntroducer(sig.KeyId))
                     return true;
             }
 
@@ -2415,14 +2470,14 @@ namespace CalvoRia.Pgp
             IEnumerator it = toBeSignedKey.GetUserIds().GetEnumerator();
 
             // The loop reads the first user id into a local that is never used. The certification
-            // below is made for the userId argument itself.
+            // below is made for the key's own user id that the userId argument matched.
             while (it.MoveNext())
             {
                 string toBeSignedUserId = (string)it.Current;
                 break;
             }
 
-            SignPublicKeyAsTrustedIntroducer(toBeSignedRing, toBeSignedKey, userId, signingSecretKey, signingKeyPassword);
+            SignPublicKeyAsTrustedIntroducer(toBeSignedRing, toBeSignedKey, ResolveUserId(toBeSignedKey, userId), signingSecretKey, signingKeyPassword);
         }
 
         /// <summary>
@@ -2480,7 +2535,7 @@ namespace CalvoRia.Pgp
             PgpSignatureGenerator sGen = null;
             try
             {
-                sGen = new PgpSignatureGenerator(toBeSignedKey.Algorithm, HashAlgorithmTag.Sha256);
+                sGen = new PgpSignatureGenerator(introducerSecretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
                 sGen.InitSign(PgpSignature.DefaultCertification, PgpUtilities2.ExtractPrivateKey(introducerSecretKey, signingKeyPassword));
 
                 //setting the packets
@@ -3013,6 +3068,7 @@ namespace CalvoRia.Pgp
             {
                 throw new PgpException(StringResolver.LookupString(-1537417191));
             }
+            RebuildIndexes();
             if (_autoSave)
             {
                 Save();
@@ -3914,6 +3970,25 @@ namespace CalvoRia.Pgp
         {
             String keyIdHex = userId.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? userId.Substring(2) : userId;
             return keyIdHex.ToUpper();
+        }
+
+        /// <summary>
+        /// Returns the key's own user id for the given search text: the exact id, else the first id
+        /// containing the text, else the first id, else the text itself.
+        /// </summary>
+        private string ResolveUserId(PgpPublicKey key, string userId)
+        {
+            string match = null, first = null;
+            foreach (string id in key.GetUserIds())
+            {
+                if (id == userId)
+                    return id;
+                if (first == null)
+                    first = id;
+                if (match == null && id.Contains(userId))
+                    match = id;
+            }
+            return match ?? first ?? userId;
         }
         #endregion
     }
