@@ -61,11 +61,11 @@ namespace CalvoRia.Pgp
                     // parse private ring
                     using (Stream inputStreamPrivate = new FileStream(privateKeyFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
-                        // Public is read before private so the public ring from the first file is
-                        // set before the secret ring is parsed; parseKeyStream then keeps it
-                        // instead of deriving one from the secret key.
-                        this.ReadKeyStream(inputStreamPublic);
+                        // Private is read before public so a public ring in the public file
+                        // replaces any public ring the private file set or derived; the id check
+                        // below then compares the two files.
                         this.ReadKeyStream(inputStreamPrivate);
+                        this.ReadKeyStream(inputStreamPublic);
                     }
                 }
 
@@ -368,8 +368,14 @@ namespace CalvoRia.Pgp
                     if (PublicRing == null)
                     {
                         // A secret ring read with no public ring before it gets one rebuilt from
-                        // its master public key only, so subkeys are not carried over.
-                        this.PublicRing = new PgpPublicKeyRing(secretRing.GetPublicKey().GetEncoded());
+                        // the public parts of its master key and subkeys.
+                        MemoryStream publicKeyBytes = new MemoryStream();
+                        foreach (PgpSecretKey secretKey in secretRing.GetSecretKeys())
+                        {
+                            byte[] encodedKey = secretKey.PublicKey.GetEncoded();
+                            publicKeyBytes.Write(encodedKey, 0, encodedKey.Length);
+                        }
+                        this.PublicRing = new PgpPublicKeyRing(publicKeyBytes.ToArray());
                     }
 
                 }
