@@ -503,8 +503,11 @@ namespace CalvoRia.Pgp {
 		/// <param name="withIntegrityCheck">Specifies whether you need integrity check</param>
 		/// <exception cref="PGPException">when has any problems why encrypting</exception>
 		public void EncryptFilePBE(string dataFileName, string publicKeyFileName, string passphrase, string outputFileName, bool asciiArmor, bool withIntegrityCheck) {
-			// A null or empty file name makes File.OpenRead throw before encryption, so this
-			// overload cannot be used for keyless encryption.
+			// A null or empty file name means no key is used, so no key stream is passed on.
+			if (string.IsNullOrEmpty(publicKeyFileName)) {
+				EncryptFilePBE(dataFileName, (System.IO.Stream)null, passphrase, outputFileName, asciiArmor, withIntegrityCheck);
+				return;
+			}
 			using (System.IO.Stream publicKeyStream = System.IO.File.OpenRead(publicKeyFileName)) {
 				// encrypt
 				EncryptFilePBE(dataFileName, publicKeyStream, passphrase, outputFileName, asciiArmor, withIntegrityCheck);
@@ -804,11 +807,19 @@ namespace CalvoRia.Pgp {
 				inFile = f;
 			}
 			// preparing for encryption
-			using (System.IO.Stream dataInput = inFile.OpenRead()) {
-				using (System.IO.Stream output = outputFile.Create()) {
-					// The keyless overload is used, so the result can be opened only with the
-					// passphrase.
-					EncryptStreamPBE(dataInput, inFile.Name, passphrase, output, asciiArmor, withIntegrityCheck);
+			try {
+				using (System.IO.Stream dataInput = inFile.OpenRead()) {
+					using (System.IO.Stream output = outputFile.Create()) {
+						// The keyless overload is used, so the result can be opened only with the
+						// passphrase.
+						EncryptStreamPBE(dataInput, inFile.Name, passphrase, output, asciiArmor, withIntegrityCheck);
+					}
+				}
+			}
+			finally {
+				// The temporary archive is removed once encryption ends.
+				if (inFile != dataFile) {
+					inFile.Delete();
 				}
 			}
 		}
