@@ -591,8 +591,9 @@ namespace CalvoRia.Pgp
         {
 
             // Key files and output are opened in this order: private key, public key, then output.
-            // If a key file is missing, the output is never created, but the catch still calls
-            // File.Delete on the output path. File.Delete does not throw when that file is absent.
+            // If a key file is missing, the output is never created, and the catch leaves the
+            // output path untouched.
+            bool outputCreated = false;
             try
             {
                 using (Stream privateKeyStream = File.OpenRead(privateKeyFileName))
@@ -601,6 +602,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             // Only the bare file name (inputFile.Name) is embedded as the label.
                             // The full path is used just for reading.
                             FileInfo inputFile = new FileInfo(inputFileName);
@@ -614,9 +616,12 @@ namespace CalvoRia.Pgp
             }
             catch (Exception ex)
             {
-                // Any exception removes the output path, including a file that existed before this
-                // call. The exception is then rethrown.
-                File.Delete(outputFileName);
+                // An exception after the output was created removes the output path. The
+                // exception is then rethrown.
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw ex;
             }
         }
