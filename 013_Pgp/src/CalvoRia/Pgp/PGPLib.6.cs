@@ -142,8 +142,9 @@ namespace CalvoRia.Pgp
         /// <param name="privateKeyPassword">The password for the private key</param>
         public void SignFile(string fileName, string privateKeyFileName, string privateKeyPassword, string signedFileName, bool asciiArmor)
         {
-            // On any failure the target file is deleted and the exception rethrown, so a
-            // half-written signature is never left behind.
+            // On a failure after the target file was created, it is deleted and the exception
+            // rethrown, so a half-written signature is never left behind.
+            bool outputCreated = false;
             try
             {
                 using (Stream inputFileStream = System.IO.File.OpenRead(fileName))
@@ -152,6 +153,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFileStream = System.IO.File.Create(signedFileName))
                         {
+                            outputCreated = true;
                             // Only the bare file name, without its directory, is stored as the
                             // literal data name.
                             FileInfo fi = new FileInfo(fileName);
@@ -162,7 +164,10 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(signedFileName);
+                if (outputCreated)
+                {
+                    File.Delete(signedFileName);
+                }
                 throw e;
             }
         }
@@ -851,6 +856,7 @@ namespace CalvoRia.Pgp
         /// </summary>
         public void DetachedSignFile(string fileName, string privateKeyFileName, string privateKeyPassword, string detachedSignatureFileName, bool asciiArmor)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream dataStream = System.IO.File.OpenRead(fileName))
@@ -859,6 +865,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputFileStream = System.IO.File.Create(detachedSignatureFileName))
                         {
+                            outputCreated = true;
                             this.DetachedSignStream(dataStream, privateKeyStream, privateKeyPassword, outputFileStream, asciiArmor);
                         }
                     }
@@ -866,7 +873,10 @@ namespace CalvoRia.Pgp
             }
             catch (Exception e)
             {
-                File.Delete(detachedSignatureFileName);
+                if (outputCreated)
+                {
+                    File.Delete(detachedSignatureFileName);
+                }
                 throw e;
             }
         }
