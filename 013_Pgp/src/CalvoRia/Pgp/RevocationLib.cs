@@ -393,7 +393,7 @@ namespace CalvoRia.Pgp
             var unhashedSubPackets = new SignatureSubpacketBuilder();
             unhashedSubPackets.AddIssuerKeyId(false, signingKeyRing.GetSecretKey().KeyId);
 
-            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(revokeKey.Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(signingKeyRing.GetSecretKey().PublicKey.Algorithm, HashAlgorithmTag.Sha1);
             // both master and subkey revocation signatures are the same except
             // the signature type (0x20 for the master key and 0x28 for a subkey)
             if(revokeKey.IsMasterKey)
@@ -407,7 +407,9 @@ namespace CalvoRia.Pgp
             }
             pgpSignatureGenerator.SetHashedSubpackets(hashedSubPackets.GenerateVector());
             pgpSignatureGenerator.SetUnhashedSubpackets(unhashedSubPackets.GenerateVector());
-            PgpSignature revocationSignature = pgpSignatureGenerator.GenerateCertification(revokeKey);
+            PgpSignature revocationSignature = revokeKey.IsMasterKey
+                ? pgpSignatureGenerator.GenerateCertification(revokeKey)
+                : pgpSignatureGenerator.GenerateCertification(keyToRevoke.GetPublicKey(), revokeKey);
             // The new key object replaces the one in the ring. The remove step finds it by key ID,
             // so passing the updated object still removes the old entry.
             revokeKey = PgpPublicKey.AddCertification(revokeKey, revocationSignature);
@@ -534,11 +536,12 @@ namespace CalvoRia.Pgp
             // When nothing matches, the certificate is rejected and the ring is left as it was.
             if (!readyForMatch)
                 throw new PgpException("revocation certificate for given public key not found " + keyToRevoke.GetPublicKey().KeyId.ToString(StringResolver.LookupString(-1537413532)));
-            // The matched signature is always added to the primary key, including a 0x28 subkey
-            // revocation.
-            PgpPublicKey key = PgpPublicKey.AddCertification(keyToRevoke.GetPublicKey(), revocationSignature);
+            // The matched signature is added to the primary key for a 0x20 revocation, and to the
+            // verified subkey for a 0x28 subkey revocation.
+            PgpPublicKey target = GetRevocationTarget(revocationSignature, keyToRevoke);
+            PgpPublicKey key = PgpPublicKey.AddCertification(target, revocationSignature);
             keyToRevoke = PgpPublicKeyRing.RemovePublicKey(keyToRevoke,
-                keyToRevoke.GetPublicKey());
+                target);
             keyToRevoke = PgpPublicKeyRing.InsertPublicKey(keyToRevoke, key);
             return keyToRevoke;
         }
@@ -616,9 +619,10 @@ namespace CalvoRia.Pgp
             }
             if (keyToRevoke == null)
                 throw new WrongPublicKeyException("revocation certificate is not signed by any of keys in the keystore");
-            PgpPublicKey key = PgpPublicKey.AddCertification(keyToRevoke.GetPublicKey(), revocationSignature);
+            PgpPublicKey target = GetRevocationTarget(revocationSignature, keyToRevoke);
+            PgpPublicKey key = PgpPublicKey.AddCertification(target, revocationSignature);
             keyToRevoke = PgpPublicKeyRing.RemovePublicKey(keyToRevoke,
-                keyToRevoke.GetPublicKey());
+                target);
             keyToRevoke = PgpPublicKeyRing.InsertPublicKey(keyToRevoke, key);
             return keyToRevoke;
         }
@@ -644,6 +648,18 @@ namespace CalvoRia.Pgp
                 if (signature.VerifyCertification(masterKey, subKey)) return true;
             }
             return false;
+        }
+        private static PgpPublicKey GetRevocationTarget(PgpSignature signature, PgpPublicKeyRing keyRing)
+        {
+            PgpPublicKey masterKey = keyRing.GetPublicKey();
+            if (signature.SignatureType == PgpSignature.KeyRevocation) return masterKey;
+            foreach (PgpPublicKey subKey in keyRing.GetPublicKeys())
+            {
+                if (subKey.IsMasterKey) continue;
+                signature.InitVerify(masterKey);
+                if (signature.VerifyCertification(masterKey, subKey)) return subKey;
+            }
+            return masterKey;
         }
         /// <summary>
         /// Creates a certification revocation (type 0x30) bound to the user ID and the primary key,
