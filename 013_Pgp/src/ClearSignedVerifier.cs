@@ -213,7 +213,7 @@ internal sealed class ClearSignedVerifier {
 
   /// <summary>
   /// Writes inputStream as a clear-signed armored message. Each line goes to the armor unchanged,
-  /// while the hash gets it without its line ending, with CR LF between lines.
+  /// while the hash gets it without its line ending or trailing spaces and tabs, with CR LF between lines.
   /// </summary>
   public void WriteClearSignedMessage(Stream inputStream, PgpSecretKey pgpSec, string pass, HashAlgorithmTag hashAlgorithm, Stream outputStream) {
     PgpPrivateKey pgpPrivateKey = null;
@@ -365,8 +365,9 @@ internal sealed class ClearSignedVerifier {
 
   private void writeWrapper(Stream stream, PgpV3SignatureGenerator pgpSigGenerator,
     byte[] bufferBytes) {
-      // Only the line ending is left out of the hash; the armor gets the whole line.
-      int length = getLengthWithoutSeparatorWrapper(bufferBytes);
+      // The line ending and trailing spaces and tabs are left out of the hash; the armor gets the
+      // whole line.
+      int length = getTrailingWhiteSpaceLengthWrapper(bufferBytes);
       if (length > 0) {
         pgpSigGenerator.Update(bufferBytes, 0, length);
       }
@@ -402,7 +403,7 @@ internal sealed class ClearSignedVerifier {
   }
 
   private void writeWrapper(Stream stream, PgpSignatureGenerator pgpSigGenerator, byte[] bufferBytes) {
-    int length = getLengthWithoutSeparatorWrapper(bufferBytes);
+    int length = getTrailingWhiteSpaceLengthWrapper(bufferBytes);
     if (length > 0) {
       pgpSigGenerator.Update(bufferBytes, 0, length);
     }
