@@ -271,7 +271,8 @@ namespace PluginHelper
 
         public static string DateSubtractionAsReadable(DateTime olderDate, DateTime newerDate)
         {
-            return DateSubtractionAsReadable((newerDate - olderDate).ToString());
+            TimeSpan span = newerDate - olderDate;
+            return DateSubtractionAsReadable(span.Days != 0 ? ((int)span.TotalHours).ToString("00") + span.ToString(@"\:mm\:ss") : span.ToString());
         }
 
         /// <summary>
