@@ -36,8 +36,8 @@ namespace PluginHelper
                 }
                 else
                 {
-                    // TrimTextFile logs its own errors through Write, so a trim that keeps failing
-                    // will recurse.
+                    // TrimTextFile reports its own errors to the console, because the log may not
+                    // be writable.
                     TrimTextFile(logFile, trimSize);
                 }
                 using (var sw = File.AppendText(logFile))
@@ -88,7 +88,7 @@ namespace PluginHelper
             }
             catch (SystemException e)
             {
-                Logger.Write("ERROR", "Something went wrong trimming a file.  Logs might get large if this cannot run." + e);
+                Console.WriteLine("Something went wrong trimming a file.  Logs might get large if this cannot run." + e);
             }
         }
     }
