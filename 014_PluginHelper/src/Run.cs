@@ -156,6 +156,7 @@ namespace PluginHelper
                 }
                 catch (SystemException e)
                 { 
+                    Status = 1;
                     Logger.Write("ERROR", "Error running command " + theCommand + " Details: " + e.Message);
                 }
                 
