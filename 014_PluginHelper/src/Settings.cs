@@ -37,7 +37,7 @@ namespace PluginHelper
         try {
             // Registry.GetValue returns null when the key does not exist, and the default when
             // only the value is missing.
-            returnedValue = Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + pluginName, valueName, defaultReturnVal).ToSafeString();
+            returnedValue = (Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + pluginName, valueName, defaultReturnVal) ?? defaultReturnVal).ToSafeString();
             Logger.Write("DEBUG", "Plugin \"" + pluginName + "\" registry read => " + valueName + " => " + returnedValue);
         }
         catch
@@ -170,14 +170,14 @@ namespace PluginHelper
         public static int ScanWarnInterval
         {
             get {
-                return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "ScanWarnInterval", (int)7));
+                return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "ScanWarnInterval", (int)7) ?? 7);
             }
         }
 
         public static int DefinitionWarnInterval
         {
             get {
-              return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "DefinitionWarnInterval", (int)7));
+              return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "DefinitionWarnInterval", (int)7) ?? 7);
             }
         }
 
