@@ -348,9 +348,11 @@ namespace CalvoRia.BC {
             if (PgpUtilities.GetDecoderStream(memStream) is Org.BouncyCastle.Bcpg.ArmoredInputStream)
             {   
                 String myTempBuffer = BaseLib.AsciiGetString(memStream.ToArray());
-                // A doubled CR before LF is collapsed to one newline before the header scan, so
-                // the blank-line checks below compare against clean newline pairs.
+                // A doubled CR before LF is collapsed to one newline, and every line break made the
+                // platform's newline, before the header scan, so the blank-line checks below
+                // compare against clean newline pairs.
                 myTempBuffer = myTempBuffer.Replace("\r\r\n", BaseLib.GetNewLine());
+                myTempBuffer = myTempBuffer.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", BaseLib.GetNewLine());
                 // When headers are present, existing blank lines are collapsed first; the loop
                 // below then puts back exactly one blank line after each header line.
                 if (myTempBuffer.IndexOf("Comment") != -1 || myTempBuffer.IndexOf("Version") != -1)
@@ -663,8 +665,8 @@ namespace CalvoRia.BC {
         }
 
         /// <summary>
-        /// True only for a non-empty string made entirely of base64 letters or CR and LF; '='
-        /// padding is not accepted.
+        /// True only for a non-empty string made entirely of base64 letters, '=' padding or CR and
+        /// LF.
         /// </summary>
         private static bool IsPossiblyBase64 (string s)
         { // copied from BC
@@ -685,6 +687,7 @@ namespace CalvoRia.BC {
                 || (ch >= '0' && ch <= '9')
                 || (ch == '+')
                 || (ch == '/')
+                || (ch == '=')
                 || (ch == '\r')
                 || (ch == '\n');
         }

@@ -140,10 +140,11 @@ namespace CalvoRia.Pgp
             PgpSignatureSubpacketGenerator signhashgen = new PgpSignatureSubpacketGenerator();
             signhashgen.SetKeyFlags(false, KeyFlags.SignData);
             PgpSignatureGenerator signingGen = null;
-            // This generator is initialized but never used to produce a signature; the subkey is
-            // added with only the hashed subpackets.
+            // The subkey signs a primary key binding over the master key, embedded in the hashed
+            // subpackets.
             signingGen = new PgpSignatureGenerator(sigKeyPair.PublicKey.Algorithm, HashAlgorithmTag.Sha1);
             signingGen.InitSign(PgpSignature.PrimaryKeyBinding, sigKeyPair.PrivateKey);
+            signhashgen.SetEmbeddedSignature(false, signingGen.GenerateCertification(masterPair.PublicKey, sigKeyPair.PublicKey));
 
             ringGen.AddSubKey(sigKeyPair, signhashgen.Generate(), null);
         }

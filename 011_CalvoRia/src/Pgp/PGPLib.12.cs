@@ -256,18 +256,21 @@ namespace CalvoRia.Pgp
 			Debug("Detached signing file {0}", fileName);
 			Debug("Output detached signature file is {0}", detachedSignatureFileName);
 
+			bool outputCreated = false;
 			try 
 			{
 				using (Stream inputStream = File.OpenRead(fileName))
 				using (Stream privateKeyIn = BaseLib.ReadFileOrAsciiString(privateKeyFileName, "privateKeyFileName"))
 				using (Stream detachedSignatureOut = File.Create(detachedSignatureFileName))
 				{					
+					outputCreated = true;
 					DetachedSignStream(inputStream, privateKeyIn, privateKeyPassword, detachedSignatureOut, asciiArmor);
 				}
 			}
 			catch (Exception ex) 
 			{
-				File.Delete(detachedSignatureFileName);
+				if (outputCreated)
+					File.Delete(detachedSignatureFileName);
 				throw ex;
 			}
 
@@ -293,18 +296,21 @@ namespace CalvoRia.Pgp
 			Debug("Detached signing file {0}", fileName);
 			Debug("Output detached signature file is {0}", detachedSignatureFileName);
 
+			bool outputCreated = false;
 			try 
 			{
 				using (Stream inputStream = File.OpenRead(fileName))
 				using (Stream privateKeyIn = createPrivateRingStream(keyStore, userId))
 				using (Stream detachedSignatureOut = File.Create(detachedSignatureFileName))
 				{
+					outputCreated = true;
 					DetachedSignStream(inputStream, privateKeyIn, privateKeyPassword, detachedSignatureOut, asciiArmor);
 				}
 			}
 			catch (Exception ex) 
 			{
-				File.Delete(detachedSignatureFileName);
+				if (outputCreated)
+					File.Delete(detachedSignatureFileName);
 				throw ex;
 			}
 		}
@@ -328,18 +334,21 @@ namespace CalvoRia.Pgp
 			Debug("Detached signing file {0}", fileName);
 			Debug("Output detached signature file is {0}", detachedSignatureFileName);
 
+			bool outputCreated = false;
 			try 
 			{
 				using (Stream inputStream = File.OpenRead(fileName))
 				using (Stream privateKeyIn = createPrivateRingStream(keyStore, keyId))
 				using (Stream detachedSignatureOut = File.Create(detachedSignatureFileName))
 				{
+					outputCreated = true;
 					DetachedSignStream(inputStream, privateKeyIn, privateKeyPassword, detachedSignatureOut, asciiArmor);
 				}
 			}
 			catch (Exception ex) 
 			{
-				File.Delete(detachedSignatureFileName);
+				if (outputCreated)
+					File.Delete(detachedSignatureFileName);
 				throw ex;
 			}
 		}

@@ -370,7 +370,7 @@ namespace CalvoRia.Pgp
                   {
                       PgpSignatureList p3 = (PgpSignatureList) o;
 
-                      outputFilenames = ParseSignedDataVersion3To(p3, pgpF, null, null,
+                      outputFilenames = ParseSignedDataVersion3To(p3, pgpF.NextPgpObject(), null, null,
                                                                   outputFolderLocation, new SignatureCheck());
                   }
                   else if (o is PgpLiteralData)
@@ -478,7 +478,7 @@ namespace CalvoRia.Pgp
                   {
                       PgpSignatureList p3 = (PgpSignatureList) o;
 
-                      outputFilenames = ParseSignedDataVersion3To(p3, pgpF, null, null, outputFolderLocation,
+                      outputFilenames = ParseSignedDataVersion3To(p3, pgpF.NextPgpObject(), null, null, outputFolderLocation,
                                                                   new SignatureCheck());
                   }
                   else if (o is PgpLiteralData)
@@ -688,7 +688,7 @@ namespace CalvoRia.Pgp
                   else if (o is PgpSignatureList)
                   {
                       PgpSignatureList p3 = (PgpSignatureList) o;
-                      outputFilenames = ParseSignedDataVersion3To(p3, pgpF, null, null, outputFolderLocation,
+                      outputFilenames = ParseSignedDataVersion3To(p3, pgpF.NextPgpObject(), null, null, outputFolderLocation,
                                                                   new SignatureCheck());
                   }
                   else if (o is PgpLiteralData)

@@ -230,9 +230,9 @@ namespace CalvoRia.Pgp
             else if (pgpFactObject is PgpSignatureList)
             {
                 if (signatureVerify)
-                    returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact, keyStore, publicKeyStream, outputFolderLocation, new SignatureCheck());
+                    returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact.NextPgpObject(), keyStore, publicKeyStream, outputFolderLocation, new SignatureCheck());
                 else
-                    returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact, null, null, outputFolderLocation, new SignatureCheck());
+                    returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact.NextPgpObject(), null, null, outputFolderLocation, new SignatureCheck());
             }
             else if (pgpFactObject is PgpLiteralData)
             {
@@ -610,9 +610,9 @@ namespace CalvoRia.Pgp
                 {
                     Debug("Signature found (version 3, old style)");
                     if (signatureVerify)
-                        returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact, keyStore, publicKeyStream, outputFolderLocation, new SignatureCheck());
+                        returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact.NextPgpObject(), keyStore, publicKeyStream, outputFolderLocation, new SignatureCheck());
                     else
-                        returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact, null, null, outputFolderLocation, new SignatureCheck());
+                        returnStrings = ParseSignedDataVersion3To((PgpSignatureList)pgpFactObject, plainFact.NextPgpObject(), null, null, outputFolderLocation, new SignatureCheck());
 
                 }
                 else if (pgpFactObject is PgpLiteralData)
