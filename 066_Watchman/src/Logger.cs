@@ -82,9 +82,7 @@ namespace Watchman
             }
             catch (Exception e)
             {
-                // Write calls this method again, so if the failure persists each error entry tries
-                // another trim first.
-                Logger.Write("ERROR","Something went wrong trimming a file.  Logs might get large if this cannot run." + e);
+                Console.WriteLine("Something went wrong trimming a file.  Logs might get large if this cannot run." + e);
             }
         }
     }
