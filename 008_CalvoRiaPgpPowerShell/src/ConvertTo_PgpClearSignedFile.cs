@@ -80,7 +80,7 @@ namespace CalvoRia.Pgp.PowerShell
 		}
 
         string _output;
-		[Parameter(Position = 3, Mandatory = false, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+		[Parameter(Position = 3, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 		public string Output
 		{
 			get { return _output; }

@@ -50,7 +50,7 @@ namespace CalvoRia.Pgp.PowerShell
         }
 
         string _output;
-		[Parameter(Position = 2, Mandatory = false, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true)]
+		[Parameter(Position = 2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         public string Output
         {
 			get { return _output; }
