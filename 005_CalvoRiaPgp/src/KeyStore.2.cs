@@ -719,7 +719,14 @@ namespace CalvoRia.Pgp
             // WrongPrivateKeyException from the lookup.
             signingKey = (FindSecretKeyRing(signingKeyUserId)).GetSecretKey();
 
-            AddCertification(pubRing, pubKey, keyUserId, signingKey, signingKeyPassword, exportable);
+            // The key's own first user id is certified, not the search text.
+            string certifiedUserId = keyUserId;
+            foreach (string id in pubKey.GetUserIds()) {
+                certifiedUserId = id;
+                break;
+            }
+
+            AddCertification(pubRing, pubKey, certifiedUserId, signingKey, signingKeyPassword, exportable);
         }
 
         /// <summary>

@@ -481,7 +481,15 @@ namespace CalvoRia.Pgp
             // The first key of the signer's secret ring does the signing.
             secret = FindSecretKeyRing(signingKeyUserId).GetSecretKey();
 
-            this.InternalSignKey(key, pubKey, keyUserId, secret, signingKeyPassword, exportable);
+            // The key's own first user id is certified, not the search text.
+            string certifiedUserId = keyUserId;
+            foreach (string id in pubKey.GetUserIds())
+            {
+                certifiedUserId = id;
+                break;
+            }
+
+            this.InternalSignKey(key, pubKey, certifiedUserId, secret, signingKeyPassword, exportable);
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ internal sealed partial class FolderEnumerator
          {
          this.a(file);
 
-         StorageFolder outputFolder = await StorageFolder.GetFolderFromPathAsync(Path.Combine(file.hi().Path, file.hi().Name));
+         StorageFolder outputFolder = await StorageFolder.GetFolderFromPathAsync(file.hi().Path);
          string newOutputPath = Path.Combine(outputPath, outputFolder.Name);
 
          IReadOnlyList<StorageFolder> allDirs = await outputFolder.GetFoldersAsync();

@@ -305,7 +305,7 @@ namespace CalvoRia.Tar
         {
             // The check runs before anything is copied, so a rejected write leaves every buffer
             // unchanged.
-            if ((this.currBytes + numToWrite) > this.currSize)
+            if ((this.currBytes + this.assemLen + numToWrite) > this.currSize)
             {
                 string errorText = string.Format(
                     "request to write '{0}' bytes exceeds size in header of '{1}' bytes for entry '{2}'",

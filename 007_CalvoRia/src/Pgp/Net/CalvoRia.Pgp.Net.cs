@@ -106,16 +106,14 @@ namespace CalvoRia.Pgp.Net
         }
 
         /**
-         * Retrieves a Public Key using its Key Id; the last 
-         * 4 bytes/8 nibbles of its hex representation are searched
+         * Retrieves a Public Key using its Key Id; all
+         * 8 bytes/16 nibbles of its hex representation are searched
          * @param keyId the Key Id
          */
         public byte[] GetKeyByKeyId(long keyId)
         {
-            // A negative id formats as 16 hex digits, its two's-complement bits. Example:
-            // 0x1234ABCD5678EF90 gives "1234ABCD5678EF90", and the search uses "5678EF90".
-            string keyHex = keyId.ToString("x").ToUpper();
-            return GetKeyByKeyIdHex(keyHex.Substring(keyHex.Length - 8));
+            string keyHex = keyId.ToString("X16");
+            return GetKeyByKeyIdHex(keyHex);
         }
 
         /// <summary>
