@@ -77,6 +77,14 @@ namespace Security.Tests.PowerShell
             Assert.Equal("Carol", Info("carol.asc", "UserId"));
         }
 
+        [Fact]
+        public void CurveAndInfoIgnoreLetterCaseAndAPipedPathIsTheKeyDescribed()
+        {
+            Run("New-PgpKeyEcc -Curve nist-p-256 -KeyName Bob -Output bob.asc");
+            Assert.Equal("EC", Info("bob.asc", "algo"));
+            Assert.Equal("Bob", Run("'bob.asc' | Get-PgpKeyInfo").Single().ToString());
+        }
+
         /// <summary>Each PGPLib cmdlet of a job reaches the library and reports its trial-check
         /// refusal as a PowerShell error; nothing is written.</summary>
         void RefusedByTrialCheck(params string[] calls)
