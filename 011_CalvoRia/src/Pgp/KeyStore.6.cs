@@ -302,6 +302,11 @@ namespace CalvoRia.Pgp
         {
             bool ok = false;
             long keyID = pubRing.GetPublicKey().KeyId;
+            // The old ring's user IDs, fingerprints and hex IDs leave the indexes; On_AddPublicKey
+            // below enters those of the new ring.
+            PgpPublicKeyRing oldRing = GetPublicKeyRing(keyID);
+            if (oldRing != null)
+                On_RemovePublicRing(oldRing);
             KeyPairInformation pair = new KeyPairInformation(asciiVersionHeader);
             if (pubCollection.Contains(keyID))
             {
