@@ -417,15 +417,19 @@ namespace CalvoRia.Pgp
                         sGen.SetUnhashedSubpackets(sig.GetUnhashedSubPackets());
 
                         PgpSignature nz = null;
-                        // A primary-user-ID signature is a user-ID certification and has to be
-                        // re-bound to a user ID. The first user ID on the key is assumed to be the
-                        // primary one.
-                        if (sHSpV.IsPrimaryUserId())
+                        // A primary-user-ID signature or other user-ID certification has to be
+                        // re-bound to the user ID it certified; the first user ID on the key is
+                        // the fallback.
+                        if (sHSpV.IsPrimaryUserId() || sig.IsCertification())
                         {
                             string oa = null;
                             var oi = pubKey.GetUserIds().GetEnumerator();
                             if (oi.MoveNext())
                                 oa = (string)oi.Current;
+                            foreach (string id in pubKey.GetUserIds())
+                                foreach (PgpSignature idSig in pubKey.GetSignaturesForId(id))
+                                    if (idSig == sig)
+                                        oa = id;
 
                             nz = sGen.GenerateCertification(oa, key2);
                             key2 = PgpPublicKey.AddCertification(key2, oa, nz);
@@ -603,6 +607,8 @@ namespace CalvoRia.Pgp
             // The first certification of the old user ID that carries KeyFlags supplies the
             // subpackets for the new ID. If none does, the last signature examined still leaves
             // its raw subpacket vectors in sHSpV and sSpV.
+            if (pubKey.GetSignaturesForId(oldUserId) == null)
+                return false;
             foreach (PgpSignature object2 in pubKey.GetSignaturesForId(oldUserId))
             {
                 if (object2.HasSubpackets)

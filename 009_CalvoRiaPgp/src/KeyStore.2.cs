@@ -821,6 +821,8 @@ namespace CalvoRia.Pgp
 			// the same key id.
 			bool found = false;
 			foreach (PgpPublicKeyRing publicKeyRing in FindPublicKeyRings(userId)) {
+				if (!this.publicKeyBundle.Contains(publicKeyRing.GetPublicKey().KeyId))
+					continue;
                 this.publicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(this.publicKeyBundle, publicKeyRing);
 				RemovePublicRing(publicKeyRing);
 				KeyPairs.Remove (publicKeyRing.GetPublicKey().KeyId);
@@ -944,13 +946,19 @@ namespace CalvoRia.Pgp
 					
 					signatureGenerator.SetUnhashedSubpackets(certification.GetUnhashedSubPackets());
 					PgpSignature newCertification = null;
-					// A primary user id signature is re-issued over the first user id of the key;
-					// otherwise it is re-issued as a direct key signature.
-					if (newHashedSubPackets.IsPrimaryUserId()) {
+					// A primary user id signature, or a user id certification, is re-issued over
+					// the user id it certified (else the first user id of the key); otherwise it
+					// is re-issued as a direct key signature.
+					if (newHashedSubPackets.IsPrimaryUserId() || certification.IsCertification()) {
 						string primaryUserID = null;
 						foreach (string uid in key.GetUserIds()) {
 							primaryUserID = uid;
 							break;
+						}
+						foreach (string uid in key.GetUserIds()) {
+							foreach (PgpSignature idSig in key.GetSignaturesForId(uid)) {
+								if (idSig == certification) primaryUserID = uid;
+							}
 						}
 						
 						newCertification = signatureGenerator.GenerateCertification(primaryUserID, newKey);

@@ -458,16 +458,23 @@ namespace CalvoRia.Pgp
 							signatureGenerator.SetUnhashedSubpackets(signature.GetUnhashedSubPackets());
 
 							PgpSignature newCertification = null;
-							// A signature marked as primary user id is reissued over the first
-							// user id of the key. Any other signature is reissued over the key
-							// itself.
-							if (hashedPacketsVector.IsPrimaryUserId())
+							// A signature marked as primary user id, or a user id certification,
+							// is reissued over the user id it certified (else the first user id of
+							// the key). Any other signature is reissued over the key itself.
+							if (hashedPacketsVector.IsPrimaryUserId() || signature.IsCertification())
 							{
 								string userId = null;
 								System.Collections.IEnumerator idIterator = key.GetUserIds().GetEnumerator();
 								if (idIterator.MoveNext())
 								{
 									userId = (string) idIterator.Current;
+								}
+								foreach (string id in key.GetUserIds())
+								{
+									foreach (PgpSignature idSig in key.GetSignaturesForId(id))
+									{
+										if (idSig == signature) userId = id;
+									}
 								}
 								newCertification = signatureGenerator.GenerateCertification(userId, newKey);
 								newKey = PgpPublicKey.AddCertification(newKey, userId, newCertification);
@@ -673,6 +680,10 @@ namespace CalvoRia.Pgp
 			// The hashed subpackets of the first old signature that has KeyFlags are copied, so
 			// the new id keeps the same flags and preferences. If none has KeyFlags, the last
 			// vector seen is reused as it is.
+			if (key.GetSignaturesForId(oldUserId) == null)
+			{
+				return false;
+			}
 			System.Collections.IEnumerator sigIterator = key.GetSignaturesForId(oldUserId).GetEnumerator();
 			while (sigIterator.MoveNext())
 			{
