@@ -1182,13 +1182,7 @@ namespace CalvoRia.Pgp
                         {
                             userId = (String)unum.Current;
                         }
-                        foreach (string id in currentkey.GetUserIds())
-                        {
-                            foreach (PgpSignature idSig in currentkey.GetSignaturesForId(id))
-                            {
-                                if (idSig == sig) userId = id;
-                            }
-                        }
+                        userId = CertifiedUserId(currentkey, sig) ?? userId;
                         newSig = sGen.GenerateCertification(userId, pubKey);
                         pubKey = PgpPublicKey.AddCertification(pubKey, userId, newSig);
                     }

@@ -676,18 +676,7 @@ namespace CalvoRia.Pgp
                         }
                         else
                         {
-                            string sigUserId = null;
-                            foreach (String name in key.GetUserIds())
-                            {
-                                foreach (PgpSignature idSig in key.GetSignaturesForId(name))
-                                {
-                                    if (idSig == pgpSig)
-                                    {
-                                        sigUserId = name;
-                                    }
-                                }
-                            }
-
+                            string sigUserId = CertifiedUserId(key, pgpSig);
                             if (sigUserId != null)
                             {
                                 newPgpKeySig = sGen.GenerateCertification(sigUserId, modifiedKey);
@@ -872,5 +861,22 @@ namespace CalvoRia.Pgp
             return false;
         }
 
+        /// <summary>
+        /// The user id on the key that a signature certifies, or null when it certifies none.
+        /// </summary>
+        private static string CertifiedUserId(PgpPublicKey key, PgpSignature sig)
+        {
+            foreach (string id in key.GetUserIds())
+            {
+                foreach (PgpSignature idSig in key.GetSignaturesForId(id))
+                {
+                    if (idSig == sig)
+                    {
+                        return id;
+                    }
+                }
+            }
+            return null;
+        }
     }
 }

@@ -491,13 +491,7 @@ namespace CalvoRia.Pgp
                                 {
                                     userId = (string)users.Current;
                                 }
-                                foreach (string id in key.GetUserIds())
-                                {
-                                    foreach (PgpSignature idSig in key.GetSignaturesForId(id))
-                                    {
-                                        if (idSig == sig) userId = id;
-                                    }
-                                }
+                                userId = CertifiedUserId(key, sig) ?? userId;
                                 certification = sGen.GenerateCertification((string)userId, newKey);
                                 newKey = PgpPublicKey.AddCertification(newKey, (string)userId, certification);
                             }
