@@ -1,36 +1,14 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using CalvoRia.Pgp;
 using Xunit;
+using static Security.Tests.Pgp.PgpLibraryTests;
 
 namespace Security.Tests.Pgp
 {
     public class KeyStoreTests
     {
-        static string NewFolder()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        /// <summary>Runs Debian's gpg on a home folder of its own; returns what it prints.</summary>
-        static string Gpg(string home, string args)
-        {
-            var psi = new ProcessStartInfo("gpg", "--homedir \"" + home + "\" --batch --yes --pinentry-mode loopback " + args)
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                var output = p.StandardOutput.ReadToEnd();
-                var err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, err);
-                return output;
-            }
-        }
-
         [Fact]
         public void FingerprintOfAStoredKeyGivesItsKeyId()
         {

@@ -21,7 +21,7 @@ namespace Security.Tests.Pgp
             return dir;
         }
 
-        static string Run(string file, string args)
+        internal static string Run(string file, string args)
         {
             var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi))

@@ -11,24 +11,26 @@ namespace Security.Tests.Pgp
 {
     public class PgpLibraryTests
     {
-        static string NewFolder()
+        internal static string NewFolder()
         {
             var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
             return dir;
         }
 
-        /// <summary>Runs Debian's gpg on a home folder of its own; input files are made by gpg
-        /// from keys the key store exported.</summary>
-        static void Gpg(string home, string args)
+        /// <summary>Runs Debian's gpg on a home folder of its own and returns what it prints; input
+        /// files are made by gpg from keys the key store exported.</summary>
+        internal static string Gpg(string home, string args)
         {
             var psi = new ProcessStartInfo("gpg", "--homedir \"" + home + "\" --batch --yes --pinentry-mode loopback --trust-model always " + args)
-                { UseShellExecute = false, RedirectStandardError = true };
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi))
             {
-                var err = p.StandardError.ReadToEnd();
+                var err = p.StandardError.ReadToEndAsync();
+                var output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                Assert.True(p.ExitCode == 0, err);
+                Assert.True(p.ExitCode == 0, err.Result);
+                return output;
             }
         }
 

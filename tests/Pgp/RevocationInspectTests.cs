@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -9,33 +8,12 @@ using CalvoRia.Pgp.Inspect;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Xunit;
+using static Security.Tests.Pgp.PgpLibraryTests;
 
 namespace Security.Tests.Pgp
 {
     public class RevocationInspectTests
     {
-        static string NewFolder()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        /// <summary>Runs Debian's gpg on a home folder of its own and returns what it prints.</summary>
-        static string Gpg(string home, string args)
-        {
-            var psi = new ProcessStartInfo("gpg", "--homedir \"" + home + "\" --batch --yes --pinentry-mode loopback --trust-model always " + args)
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                var err = p.StandardError.ReadToEndAsync();
-                var output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, err.Result);
-                return output;
-            }
-        }
-
         [Fact]
         public void RevocationReasonIsReadFromAnArmoredRevokedKey()
         {

@@ -1,10 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using CalvoRia.Pgp;
 using CalvoRia.Pgp.Inspect;
 using Xunit;
+using static Security.Tests.Pgp.PgpAsyncKeyServerTests;
+using static Security.Tests.Pgp.PgpLibraryTests;
 
 namespace Security.Tests.Pgp
 {
@@ -12,24 +13,6 @@ namespace Security.Tests.Pgp
     /// tar made and gpg signed.</summary>
     public class TarTests
     {
-        static string NewFolder()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        static void Run(string file, string args)
-        {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true };
-            using (var p = Process.Start(psi))
-            {
-                var err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, file + " " + args + ": " + err);
-            }
-        }
-
         [Fact]
         public void InspectionListsTarEntriesWithTheirModificationTime()
         {
