@@ -33,20 +33,20 @@ namespace PluginHelper
             }
 
             /// <summary>
-            /// A failed connection leaves Success false as well, so query.Error (empty) is checked
-            /// first and ErrorResults stays empty; ConnectionError is only used when Success is
-            /// true but the connection failed.
+            /// A failed connection leaves Success false as well, so the connection is checked
+            /// first and ConnectionError is reported; query.Error is used when the connection
+            /// worked but the query failed.
             /// </summary>
             public bool Run(Query query)
             {
                 var success = false;
-                if (!query.Success)
-                {
-                    ErrorResults = query.Error;
-                }
-                else if (!query.ConnectionSuccess)
+                if (!query.ConnectionSuccess)
                 {
                     ErrorResults = query.ConnectionError;
+                }
+                else if (!query.Success)
+                {
+                    ErrorResults = query.Error;
                 }
                 else
                 {
