@@ -208,16 +208,17 @@ namespace PluginHelper
         }
 
         /// <summary>
-        /// The cleaned code is read as three fields: digits 1-3, digits 4-6 and the rest. After
-        /// CleanCode "0x80020003" becomes "080020003" and splits into "080", "020", "003".
+        /// The last eight hex digits of the cleaned code are read as three fields: chars 1-3,
+        /// chars 4-6 and the last two. After CleanCode "0x80020003" becomes "080020003" and
+        /// splits into "800", "200", "03".
         /// </summary>
         private static string TranslateReasonCode(string code)
         {
             StringBuilder sb = new StringBuilder();
 
-            // The pattern needs at least seven digits in a row; hex letters end the run, so such
-            // codes fall back to the raw text.
-            Regex regexReasonCode = new Regex(@"(\d{3})(\d{3})(\d+)");
+            // The pattern takes the last eight hex digits of a run; codes without such a run
+            // fall back to the raw text.
+            Regex regexReasonCode = new Regex(@"([0-9a-fA-F]{3})([0-9a-fA-F]{3})([0-9a-fA-F]{2})(?![0-9a-fA-F])");
             Match match = regexReasonCode.Match(CleanCode(code));
 
             if (match.Success)
@@ -271,7 +272,7 @@ namespace PluginHelper
                 }
 
                 // Minor 
-                switch (match.Groups[1].Value.ToLower())
+                switch (match.Groups[3].Value.ToLower())
                 {
                     case "0f":
                     case "ff":
