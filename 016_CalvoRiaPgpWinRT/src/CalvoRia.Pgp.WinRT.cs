@@ -39,6 +39,10 @@ namespace CalvoRia.Pgp.WinRT
         /// other classes in the assembly.
         /// </summary>
         private KeyStore store = new KeyStore();
+        /// <summary>
+        /// Lets only one Save write to the file at a time.
+        /// </summary>
+        private readonly SemaphoreSlim saveLock = new SemaphoreSlim(1, 1);
 
         public KeyStoreRT2()
         {
@@ -486,6 +490,7 @@ namespace CalvoRia.Pgp.WinRT
                     {
                         // The write stream is closed when the export ends, even if ExportKeyRing
                         // throws.
+                        writeStream.SetLength(0);
                         this.store.ExportKeyRing(writeStream, userId, asciiArmor);
                     }
                 });
@@ -512,6 +517,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     using (Stream writeStream = await toFile.OpenStreamForWriteAsync())
                     {
+                        writeStream.SetLength(0);
                         this.store.ExportPrivateKey(writeStream, userId, asciiArmor);
                     }
                 });
@@ -538,6 +544,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     using (Stream writeStream = await toFile.OpenStreamForWriteAsync())
                     {
+                        writeStream.SetLength(0);
                         this.store.ExportPublicKey(writeStream, userId, asciiArmor);
                     }
                 });
@@ -1052,14 +1059,26 @@ namespace CalvoRia.Pgp.WinRT
             {
                 // this.file is set only by OpenFileAsync, which is also the only path that leaves
                 // inMemory false together with a file.
-                using (Stream writeStream = await this.file.OpenStreamForWriteAsync())
+                await this.saveLock.WaitAsync();
+                try
                 {
-                    // OpenStreamForWriteAsync opens the existing file without cutting it short.
-                    // The length is reset before writing so that a store that shrank, for example
-                    // after a key was deleted, does not leave the tail of the older and longer
-                    // content after the new data.
-                    writeStream.SetLength(0);
-                    store.SaveToStream(writeStream);
+                    using (Stream writeStream = await this.file.OpenStreamForWriteAsync())
+                    {
+                        // OpenStreamForWriteAsync opens the existing file without cutting it short.
+                        // The length is reset before writing so that a store that shrank, for example
+                        // after a key was deleted, does not leave the tail of the older and longer
+                        // content after the new data.
+                        writeStream.SetLength(0);
+                        store.SaveToStream(writeStream);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine(ex.Message);
+                }
+                finally
+                {
+                    this.saveLock.Release();
                 }
             }
         }
