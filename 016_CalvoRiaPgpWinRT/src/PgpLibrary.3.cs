@@ -40,6 +40,7 @@ namespace CalvoRia.Pgp.WinRT {
                         // returns, which closes the encrypted file once the output has been
                         // written.
                         using (var encryptedStream = await encryptedFile.OpenStreamForWriteAsync()) {
+                            encryptedStream.SetLength(0);
                             // The data file's name is stored as the file name inside the OpenPGP
                             // message, unlike the stream overloads, which take a label or use a
                             // fixed one.
@@ -61,7 +62,9 @@ namespace CalvoRia.Pgp.WinRT {
             await Task.Run(() => {
                 // With no file name supplied, the literal label "_CONSOLE" is written as the file
                 // name in the encrypted output.
-                this.pgp.EncryptStream(dataStream.AsStreamForRead(), "_CONSOLE", publicKeyStream.AsStreamForRead(), encryptedStream.AsStreamForWrite(), asciiArmor, this.withIntegrityCheck);
+                var outputStream = encryptedStream.AsStreamForWrite();
+                this.pgp.EncryptStream(dataStream.AsStreamForRead(), "_CONSOLE", publicKeyStream.AsStreamForRead(), outputStream, asciiArmor, this.withIntegrityCheck);
+                outputStream.Flush();
             });
         }));
 
@@ -77,7 +80,9 @@ namespace CalvoRia.Pgp.WinRT {
                 }
 
                 await Task.Run(() => {
-                    this.pgp.EncryptStream(dataStream.AsStreamForRead(), fileNameLabel, publicKeyStream.AsStreamForRead(), encryptedStream.AsStreamForWrite(), asciiArmor, this.withIntegrityCheck);
+                    var outputStream = encryptedStream.AsStreamForWrite();
+                    this.pgp.EncryptStream(dataStream.AsStreamForRead(), fileNameLabel, publicKeyStream.AsStreamForRead(), outputStream, asciiArmor, this.withIntegrityCheck);
+                    outputStream.Flush();
                 });
             }));
         }
@@ -93,7 +98,9 @@ namespace CalvoRia.Pgp.WinRT {
                 await Task.Run(() => {
                     // Key store overloads pass no integrity check flag, unlike the key file and
                     // key stream overloads, which pass withIntegrityCheck.
-                    this.pgp.EncryptStream(dataStream.AsStreamForRead(), fileNameLabel, keyStore.Storage, userId, encryptedStream.AsStreamForWrite(), asciiArmor);
+                    var outputStream = encryptedStream.AsStreamForWrite();
+                    this.pgp.EncryptStream(dataStream.AsStreamForRead(), fileNameLabel, keyStore.Storage, userId, outputStream, asciiArmor);
+                    outputStream.Flush();
                 });
             }));
         }
