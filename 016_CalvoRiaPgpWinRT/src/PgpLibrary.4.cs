@@ -24,6 +24,7 @@ namespace CalvoRia.Pgp.WinRT {
                             // after the call returns or throws, with the output stream closed
                             // first.
                             using (Stream enc = await encryptedFile.OpenStreamForWriteAsync()) {
+                                enc.SetLength(0);
                                 // dataFile.Name is passed as the file name stored in the encrypted
                                 // output. withIntegrityCheck comes from a class member, not from
                                 // the caller.
@@ -44,6 +45,7 @@ namespace CalvoRia.Pgp.WinRT {
                 if (!cancellationToken.IsCancellationRequested) {
                     using (Stream stream = await dataFile.OpenStreamForReadAsync()) {
                         using (Stream enc = await encryptedFile.OpenStreamForWriteAsync()) {
+                            enc.SetLength(0);
                             pgp.EncryptStreamPBE(stream, dataFile.Name, password, enc, asciiArmor, withIntegrityCheck);
                         }
                     }
@@ -84,6 +86,7 @@ namespace CalvoRia.Pgp.WinRT {
                     using (Stream stream = await dataFile.OpenStreamForReadAsync()) {
                         using (Stream privateKeyStream = await privateKeyFile.OpenStreamForReadAsync()) {
                             using (Stream outputStream = await outputFile.OpenStreamForWriteAsync()) {
+                                outputStream.SetLength(0);
                                 pgp.ClearSignStreamV3(stream,
                                     privateKeyStream,
                                     privateKeyPassword,
@@ -106,6 +109,7 @@ namespace CalvoRia.Pgp.WinRT {
                 if (!cancellationToken.IsCancellationRequested) {
                     using (Stream stream = await dataFile.OpenStreamForReadAsync()) {
                         using (Stream outputStream = await outputFile.OpenStreamForWriteAsync()) {
+                            outputStream.SetLength(0);
                             pgp.ClearSignStreamV3(stream, keyStore.Storage, userId, privateKeyPassword, convertHash(hashingAlgorithm), outputStream);
                         }
                     }
