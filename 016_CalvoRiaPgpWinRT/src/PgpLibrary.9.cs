@@ -31,6 +31,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (Stream inputFileStream = await dataFile.OpenStreamForReadAsync())
                 using (Stream outputFileStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputFileStream.SetLength(0);
                     // The data file's name is passed along with its contents so the library can
                     // record it with the packet; withIntegrityCheck is a member of the class, not
                     // a parameter, so every call through this method uses the same setting.
@@ -96,6 +97,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (Stream senderPublicKeyFileStream = await senderPublicKeyFile.OpenStreamForReadAsync())
                 using (Stream outputFileStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputFileStream.SetLength(0);
                     return pgp.DecryptAndVerifyStream(inputEncryptedFileStream,
                         privateKeyFileStream, privateKeyPassword,
                         senderPublicKeyFileStream,
@@ -116,6 +118,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (Stream inputEncryptedFileStream = await encryptedFile.OpenStreamForReadAsync())
                 using (Stream outputFileStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputFileStream.SetLength(0);
                     return pgp.DecryptAndVerifyStream(inputEncryptedFileStream,
                         keyStore.Storage, privateKeyPassword, outputFileStream);
                 }
