@@ -70,8 +70,6 @@ namespace Monitoring_Client_Updater
             {
                 timer.Stop();    // run only once. Probably not needed.
 
-                RunUpdateProcess();
-
                 // Overwriting the field means later pauses and stops reach this timer, not the
                 // initial one.
                 timer = new System.Timers.Timer(updateInterval);
@@ -79,6 +77,8 @@ namespace Monitoring_Client_Updater
 
                 timer.Elapsed += new ElapsedEventHandler(SecondaryTriggers);
                 timer.Start();
+
+                RunUpdateProcess();
             }
             catch (SystemException exception)
             {
@@ -95,12 +95,14 @@ namespace Monitoring_Client_Updater
                 timer.Stop();
 
                 RunUpdateProcess();
-
-                timer.Start();
             }
             catch (Exception exception)
             {
                 Watchman.Logger.Write("INFO", "Unexpected error while checking for Update: " + exception.Message);
+            }
+            finally
+            {
+                timer.Start();
             }
         }
 
