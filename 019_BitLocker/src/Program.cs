@@ -128,7 +128,10 @@ namespace BitLocker
                             //Now get the Key/Protector type
                             try
                             {
+                                ManagementBaseObject protectors = wmiObject.InvokeMethod("GetKeyProtectors", wmiObject.GetMethodParameters("GetKeyProtectors"), null);
+                                string[] protectorIds = (string[])protectors["VolumeKeyProtectorID"];
                                 inParams2 = wmiObject.GetMethodParameters("GetKeyProtectorType");
+                                inParams2["VolumeKeyProtectorID"] = protectorIds[0];
                                 ManagementBaseObject outParams2 = wmiObject.InvokeMethod("GetKeyProtectorType", inParams2, null);
                                 uint keyProtector;
                                 //Unfortunately, this method of the Win32_EncryptableVolume is not well documented.
