@@ -76,9 +76,8 @@ namespace OneDrive
                                         {
                                             try
                                             {
-                                                string regOfficePath = @"\Office\15.0\Common\Internet";
-                                                // The leading backslash stays in this relative path,
-                                                // and this folder is looked up per user rather than
+                                                string regOfficePath = @"Office\15.0\Common\Internet";
+                                                // This folder is looked up per user rather than
                                                 // per identity, so every Office identity of a user
                                                 // gets the same folders and size.
                                                 var officeKey = userRegistry.OpenSubKey(regOfficePath);
