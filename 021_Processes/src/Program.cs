@@ -115,8 +115,9 @@ namespace Processes
                     Logger.Write("INFO", "Exiting hidden as there is no monitored processes to report on (exit 25)");
                 }
                 // Saving after the loop keeps the updated Reported flags for the next run; an
-                // empty list is saved back as an empty array.
-                Settings.Update("processes", "processes", JsonConvert.SerializeObject(processesList));
+                // empty list is not saved back, so a list that failed to load stays as stored.
+                if (processesList.Count > 0)
+                    Settings.Update("processes", "processes", JsonConvert.SerializeObject(processesList));
 
             }
             catch (Exception ex)
