@@ -27,7 +27,13 @@ namespace BeaconCheck
                     // ServiceController does not look the service up when constructed; reading
                     // Status is what throws if "MonitoringBeacon" is missing or unreachable, so
                     // this read must stay.
-                    var status = sc.Status; //just trigger the possible exception
+                    var status = sc.Status; //may trigger the possible exception
+                    if (status == ServiceControllerStatus.Stopped || status == ServiceControllerStatus.Paused)
+                    {
+                        plugin.ExitCode = ExitCode.CRITICAL;
+                        Logger.Write("ERROR", "Beacon Client service is not running: " + status);
+                        plugin.Summary = "Beacon Client service is not running: " + status;
+                    }
                 }
             }
             catch (Exception e)
