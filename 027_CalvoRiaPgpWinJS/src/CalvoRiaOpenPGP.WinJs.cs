@@ -268,6 +268,7 @@ namespace CalvoRia.Pgp.WinJS
 		            // finish.
 		            using (Stream outputStream = await file.OpenStreamForWriteAsync())
 		            {
+		                outputStream.SetLength(0);
 		                // Writes ASCII-armored text when asciiArmored is true, and raw binary
 		                // otherwise.
 		                key.ExportPublicKey(outputStream, asciiArmored);
@@ -284,6 +285,7 @@ namespace CalvoRia.Pgp.WinJS
 		        {
 		            using (Stream outputStream = await file.OpenStreamForWriteAsync())
 		            {
+		                outputStream.SetLength(0);
 		                // Writes the private key material. Which key is written depends on the
 		                // wrapped KeyPairInformation, not on the file.
 		                key.ExportPrivateKey(outputStream, asciiArmored);
