@@ -15,7 +15,6 @@ namespace CalvoRia.Pgp.WinJS
     /// tests a password against a store file without returning the store. The Guid and member order
     /// form the binary contract, as on the other interfaces here.
     /// </summary>
-    [DefaultInterface]
     [Windows.Foundation.Metadata.ExclusiveTo(typeof(CalvoRia.Pgp.WinJS.KeyStoreRT))]
     [Windows.Foundation.Metadata.Guid(593725081, 16979, 17669, 156, 29, 12, 138, 201, 132, 67, 145)]
     [Version(17235968)]
