@@ -52,6 +52,7 @@ namespace CalvoRia.Pgp.WinJS
                     {
                         // Both streams are disposed when this returns or throws, which flushes and
                         // closes the output file.
+                        outputFileStream.SetLength(0);
                         return Owner.pgp.DecryptStream(encryptedFileStream, keyStore.Storage, privateKeyPassword, outputFileStream);
                     }
                 });
@@ -79,6 +80,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream privateKeyFileStream = await privateKeyFile.OpenStreamForReadAsync())
                     using (Stream outputFileStream = await outputFile.OpenStreamForWriteAsync())
                     {
+                        outputFileStream.SetLength(0);
                         return Owner.pgp.DecryptStream(encryptedFileStream, privateKeyFileStream, privateKeyPassword, outputFileStream);
                     }
                 });
@@ -168,6 +170,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream privateKeyFileStream = await privateKeyFile.OpenStreamForReadAsync())
                     using (Stream outputFileStream = await outputFile.OpenStreamForWriteAsync())
                     {
+                        outputFileStream.SetLength(0);
                         // The data file's name is passed along with its contents, so the signer
                         // receives the original file name.
                         Owner.pgp.SignStream(dataFileStream, dataFile.Name, privateKeyFileStream, privateKeyPassword, outputFileStream, asciiArmor);
