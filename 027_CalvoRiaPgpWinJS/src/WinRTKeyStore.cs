@@ -15,6 +15,7 @@ namespace CalvoRia.Pgp.WinJS
         private KeyStore store = new KeyStore();
 		private StorageFile file;
 		private bool inMemory = false;
+		private readonly System.Threading.SemaphoreSlim saveLock = new System.Threading.SemaphoreSlim(1, 1);
         internal KeyStore Storage { get { return store;} }
 
         /// <summary>
@@ -105,11 +106,24 @@ namespace CalvoRia.Pgp.WinJS
             if (inMemory)
                 return;
 
+			await saveLock.WaitAsync();
+			try
+			{
 			// The file field is set only by OpenFileAsync, so only a store opened from a file
 			// reaches this line. An in-memory store returns above with no file set.
 			using (Stream sfile = await this.file.OpenStreamForWriteAsync())
 			{
+				sfile.SetLength(0);
 				store.SaveToStream(sfile);
+			}
+			}
+			catch (Exception ex)
+			{
+				System.Diagnostics.Debug.WriteLine(ex.Message);
+			}
+			finally
+			{
+				saveLock.Release();
 			}
         }
 
@@ -252,6 +266,7 @@ namespace CalvoRia.Pgp.WinJS
 
                     using (Stream outstream = await toFile.OpenStreamForWriteAsync())
                     {
+                        outstream.SetLength(0);
                         store.ExportKeyRing(outstream, userId, asciiArmor);
                     }
                 });
@@ -275,6 +290,7 @@ namespace CalvoRia.Pgp.WinJS
 
                     using (Stream outstream = await toFile.OpenStreamForWriteAsync())
                     {
+                        outstream.SetLength(0);
                         store.ExportPrivateKey(outstream, userId, asciiArmor);
                     }
                 });
@@ -298,6 +314,7 @@ namespace CalvoRia.Pgp.WinJS
 
                     using (Stream outstream = await toFile.OpenStreamForWriteAsync())
                     {
+                        outstream.SetLength(0);
                         store.ExportPublicKey(outstream, userId, asciiArmor);
                     }
                 });
