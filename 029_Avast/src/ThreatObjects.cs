@@ -212,6 +212,7 @@ namespace Avast
 			}
 		}
 		
+		[XmlIgnoreAttribute()]
 		public byte FileSize
 		{
 			get
