@@ -243,13 +243,13 @@ namespace Activation
                 {
                     LicenseStatus = Convert.ToInt32(result["LicenseStatus"]);
                     LicenseStatusReason = Convert.ToInt32(result["LicenseStatusReason"]);
-                    // EvaluationEndDate is parsed as text with DateTime.Parse under the current
-                    // culture, so a value in a format it cannot read throws here.
-                    EvaluationEndDate = DateTime.Parse(result["EvaluationEndDate"].ToString());
+                    // EvaluationEndDate is read from its DMTF datetime text, so a value in a
+                    // format the converter cannot read throws here.
+                    EvaluationEndDate = ManagementDateTimeConverter.ToDateTime(result["EvaluationEndDate"].ToString());
                     GenuineStatus = Convert.ToInt32(result["GenuineStatus"]);
                     GracePeriodRemaining = Convert.ToInt32(result["GracePeriodRemaining"]);
                     ExtendedGrace = Convert.ToInt32(result["ExtendedGrace"]);
-                    KeyManagementServiceMachine = result["KeyManagementServiceMachine"].ToString();
+                    KeyManagementServiceMachine = result["KeyManagementServiceMachine"].ToSafeString();
                     LicenseFamily = result["LicenseFamily"].ToString();
 
                 }
