@@ -39,8 +39,8 @@ namespace DellRAID
             var result = new List<Plugin.Metadata>();
 
             // BatteryStatus stays null until LoadBattery fills it, so a controller missing from
-            // the battery report throws here.
-            if (!BatteryStatus.EqualsIgnoreCase("Ok"))
+            // the battery report skips this check.
+            if (BatteryStatus != null && !BatteryStatus.EqualsIgnoreCase("Ok"))
             {
                 result.Add(new Plugin.Metadata { name = $"Battery status on {ControllerName}", value = BatteryStatus });
             }
