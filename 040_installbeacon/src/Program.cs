@@ -94,7 +94,7 @@ namespace install_beacon
                 using (Process exeProcess = Process.Start(Info))
                 {
                     exeProcess.WaitForExit();
-                    return true;
+                    return exeProcess.ExitCode == 0;
                 }
             }
             catch
