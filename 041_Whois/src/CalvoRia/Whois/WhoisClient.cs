@@ -95,8 +95,8 @@ namespace CalvoRia.Whois {
                     return server;
                 }
             }
-            // Null when the root response lacks the marker; Query then treats null as a server
-            // name, because only empty is skipped.
+            // Null when the root response lacks the marker; Query then skips it like an empty
+            // server name.
             return server;
         }
 
@@ -111,8 +111,8 @@ namespace CalvoRia.Whois {
         /// server</returns>
         public string Query(string domainName, string whoisServer) {
             string response = string.Empty;
-            // An empty server name sends nothing and returns an empty string.
-            if (whoisServer != string.Empty) {
+            // A null or empty server name sends nothing and returns an empty string.
+            if (!string.IsNullOrEmpty(whoisServer)) {
                 response = SendQuery(whoisServer, port, domainName +
                                       StringDecoder.q(-1979054325));
                 string lower = response.ToLower();
@@ -244,7 +244,7 @@ namespace CalvoRia.Whois {
         /// server</returns>
         public string GetDomainInfoOnce(string domainName, string whoisServer) {
             string response = string.Empty;
-            if (whoisServer != string.Empty) {
+            if (!string.IsNullOrEmpty(whoisServer)) {
                 // Same single request as Query, without the prefixed retry or following a
                 // referral.
                 response = SendQuery(whoisServer, port, domainName + StringDecoder.q(-1979054325));
