@@ -117,9 +117,9 @@ namespace Device_Manager
         {
             // Both outputs are assigned up front because out parameters must be set on every path.
             errorText = "";
-            // Any case below that does not set exitCode keeps this value of 2, the "errors on run"
-            // code, not 20. For example, code "3" yields its text with exit code 2.
-            exitCode = 2;
+            // Any case below that does not set exitCode keeps this value of 20, the "needs to be
+            // fixed" code. For example, code "3" yields its text with exit code 20.
+            exitCode = 20;
             switch (errorCode)
             {
                 case "0":
