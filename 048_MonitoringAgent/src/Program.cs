@@ -102,6 +102,7 @@ namespace MonitoringAgent
                     if (OS.Is2003OrPrior() && OS.IsServer())
                     {
                         Logger.Write("DEBUG", "System is 2003 server. Reporting SSL status");
+                        ReportSSL(regKey, tracebackRun);
                     }
                 }
             }
