@@ -8,15 +8,18 @@ namespace Update__FQDN_From_Subdomain
         {
             try
             {
-                // Load returns null when the registry read throws, and then Contains throws below;
+                // Load returns null when the registry read throws, and then Length throws below;
                 // the catch turns that into exit code 1.
                 string subdomain = Settings.Load("Subdomain");
 
-                // A subdomain that already contains "reportsrv" is left alone, so the report
-                // address is not overwritten.
-                if (!subdomain.Contains("reportsrv"))
+                // A subdomain that is empty or already contains "reportsrv" is left alone, so the
+                // report address is not overwritten.
+                if (subdomain.Length > 0 && !subdomain.Contains("reportsrv"))
                 {
-                    Settings.Update("ReportAddress", subdomain + ".service-provider.example");
+                    if (!Settings.Update("ReportAddress", subdomain + ".service-provider.example"))
+                    {
+                        throw new Exception();
+                    }
                 }
             }
             catch
