@@ -43,8 +43,8 @@ namespace AVG
                         // ProviderEnabled must read exactly "1"; a missing key leaves the group
                         // empty, so the engine is reported absent.
                         Regex enabledReg = new Regex("ProviderEnabled=(\\d+)");
-                        // The group holds only the last digit of the run, so "10" yields "0".
-                        Regex disabledReg = new Regex("TemporaryDisabled=(\\d)+");
+                        // The group holds the whole run of digits.
+                        Regex disabledReg = new Regex("TemporaryDisabled=(\\d+)");
                         Match enabledMatch = enabledReg.Match(fileSysShield);
                         Match disabledMatch = disabledReg.Match(fileSysShield);
                         AVG.HasAntivirusEngine = enabledMatch.Groups[1].Value == "1";
@@ -63,7 +63,7 @@ namespace AVG
                         //Check BehaviorShield.ini
                         string behShield = File.ReadAllText(progDataPath + @"Antivirus\BehaviorShield.ini");
                         Regex enabledReg = new Regex("ProviderEnabled=(\\d+)");
-                        Regex disabledReg = new Regex("TemporaryDisabled=(\\d)+");
+                        Regex disabledReg = new Regex("TemporaryDisabled=(\\d+)");
                         Match enabledMatch = enabledReg.Match(behShield);
                         Match disabledMatch = disabledReg.Match(behShield);
                         AVG.HasAntimalwareEngine = enabledMatch.Groups[1].Value == "1";
@@ -80,7 +80,7 @@ namespace AVG
                         //Check Firewall.ini
                         string firewall = File.ReadAllText(progDataPath + @"Antivirus\Firewall.ini");
                         Regex enabledReg = new Regex("ProviderEnabled=(\\d+)");
-                        Regex disabledReg = new Regex("TemporaryDisabled=(\\d)+");
+                        Regex disabledReg = new Regex("TemporaryDisabled=(\\d+)");
                         Match enabledMatch = enabledReg.Match(firewall);
                         Match disabledMatch = disabledReg.Match(firewall);
                         AVG.HasFirewallEngine = enabledMatch.Groups[1].Value == "1";
@@ -213,8 +213,8 @@ namespace AVG
 
         /// <summary>
         /// Sets the not-running summary and exit code 2 only when neither status falls to the
-        /// default branch and neither stopped service is within the delay; Paused never sets the
-        /// flag, and a null status goes to default.
+        /// default branch and neither stopped service is within the delay; Paused and a null
+        /// status never set the flag.
         /// </summary>
         private static void CheckServices(ServiceControllerStatus? serviceAs, ServiceControllerStatus? serviceAa)
         {
@@ -222,6 +222,8 @@ namespace AVG
 
             switch (serviceAs)
             {
+                case null:
+                    break;
                 case ServiceControllerStatus.Paused:
                     break;
                 case ServiceControllerStatus.Stopped:
@@ -234,6 +236,8 @@ namespace AVG
 
             switch (serviceAa)
             {
+                case null:
+                    break;
                 case ServiceControllerStatus.Paused:
                     break;
                 case ServiceControllerStatus.Stopped:
