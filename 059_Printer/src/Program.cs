@@ -111,9 +111,8 @@ namespace Printer
                 // with an apostrophe would otherwise break the query.
                 string safeName = (printerName ?? "").Replace("\\", "\\\\").Replace("'", "\\'");
                 // Win32_PrintJob names have the form "printer, jobId", so a LIKE prefix match
-                // selects this printer's jobs; it also matches any other printer whose name starts
-                // with this one.
-                using (ManagementObjectSearcher jobSearcher = new ManagementObjectSearcher("Select * from Win32_PrintJob where NAME like '" + safeName + "%'"))
+                // on the name followed by the ", " separator selects this printer's jobs.
+                using (ManagementObjectSearcher jobSearcher = new ManagementObjectSearcher("Select * from Win32_PrintJob where NAME like '" + safeName + ", %'"))
                 {
                     ManagementObjectCollection jobObjectCollection = jobSearcher.Get();
                     // Count is taken before filtering, so totalCount is every queued job for the
