@@ -113,10 +113,16 @@ namespace Retrospect
 
                 // Set the latest time in the file
                 Match match = backupRegex.Match(file[file.Count - 1]);
-                // This assumes the last line matches the regex. If it does not, parsing the empty
-                // group throws, and the caller's catch returns this object with LastestTime still
-                // at MinValue.
-                LastestTime = DateTime.Parse(match.Groups[1].Value);
+                // The time comes from the last line that matches the regex. If no line matches,
+                // LastestTime stays at MinValue.
+                for (int j = file.Count - 2; !match.Success && j >= 0; j--)
+                {
+                    match = backupRegex.Match(file[j]);
+                }
+                if (match.Success)
+                {
+                    LastestTime = DateTime.Parse(match.Groups[1].Value);
+                }
             }
             else
             {
@@ -152,10 +158,12 @@ namespace Retrospect
                 if (!string.IsNullOrWhiteSpace(previousLastKnownBackup))
                 {
                     // The previous marker may also be the last line or missing. That recursion can
-                    // return Count again, which yields no backups. The recursion ends because
-                    // NewLinesInFile is already false and the previous marker is loaded fresh each
-                    // time.
-                    index = GetIndex(historyFile, previousLastKnownBackup);
+                    // return Count again, which yields no backups. The recursion ends because it
+                    // is skipped when the previous marker equals the marker just searched.
+                    if (previousLastKnownBackup != lastMatch)
+                    {
+                        index = GetIndex(historyFile, previousLastKnownBackup);
+                    }
                 }
                 else
                 {
