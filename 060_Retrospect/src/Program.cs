@@ -72,6 +72,7 @@ namespace Retrospect
                             datatype = "array"
                         };
                         StringBuilder folders = new StringBuilder();
+                        HashSet<string> seenFolders = new HashSet<string>();
 
                         foreach (var folder in b.FilesInScript)
                         {
@@ -80,10 +81,9 @@ namespace Retrospect
                                 name = folder.File,
                                 datatype = "array",
                             };
-                            // This is a substring test on the joined list, so a path that is part
-                            // of an earlier path, like "C:\A" after "C:\AB", is skipped as a
-                            // duplicate.
-                            if (!folders.ToString().Contains(folder.File))
+                            // Each path is checked against the set of paths already seen, so only
+                            // an exact repeat of an earlier path is skipped as a duplicate.
+                            if (seenFolders.Add(folder.File))
                             {
                                 folders.Append(folder.File);
                                 folders.Append(", ");
