@@ -225,13 +225,12 @@ namespace BitDefender
                 {
                     foreach(DirectoryInfo SecondSubDirectory in firstSubDirectory.GetDirectories())
                     {
-                        // A second-level folder with no files makes First() throw, which aborts
-                        // the whole search.
+                        // A second-level folder with no files gives null and is skipped.
                         FileInfo lastFileInfo = (from f in SecondSubDirectory.GetFiles()
                          orderby f.LastWriteTime descending
-                         select f).First();
+                         select f).FirstOrDefault();
                         // Strictly greater, so among equal write times the first file met is kept.
-                        if (lastFileInfo.LastWriteTime > latestFile.Item2)
+                        if (lastFileInfo != null && lastFileInfo.LastWriteTime > latestFile.Item2)
                         {
                             latestFile = new Tuple<string, DateTime>(lastFileInfo.FullName, lastFileInfo.LastWriteTime); // Set as new file with last write
                         }
