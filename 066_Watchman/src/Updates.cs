@@ -89,6 +89,7 @@ namespace Watchman
                 }
             };
             handle.Start();
+            handle.StandardOutput.ReadToEnd();
             // Blocks the calling thread until the process exits, with no timeout.
             handle.WaitForExit();
             return handle;
