@@ -20,7 +20,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
 
             OpenSslUtil.CmsVerifyDetached(@"Data\Input.txt",// input data path, the one that we signed above
                 @"Data\signature.sig", // signature
-                @"Data\private_key.pem"); // private key
+                @"Data\public.crt"); // certificate (public key) of the signer
 
         }
     }
