@@ -25,7 +25,7 @@ namespace ConsoleExamplesVB.ConsoleExamplesVB.Cipher.AES
 
             // Encrypt using key without an explicit IV, 
             // otherwise with a key and IV use the other overloaded method
-            byte[] key = new byte[16]; // use your own 128-bit key
+            byte[] key = new byte[32]; // use your own 256-bit key
             // The same iv must be given to both EncryptFile and DecryptFile for
             // EncryptedWithIV.enc.
             byte[] iv = Convert.FromBase64String("lglwJyAFiNv7Kyy/2ez7BA==");
