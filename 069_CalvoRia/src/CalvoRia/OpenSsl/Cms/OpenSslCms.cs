@@ -67,7 +67,7 @@ namespace CalvoRia.OpenSsl.Cms
             public static string AlgorithmName06 = "1.2.840.113549.1.1.4";
             public static String AlgorithmName07 = "1.2.840.113549.1.1.13";
             public static String AlgorithmName08 = "1.2.840.113549.1.1.12";
-            public static String Sha1OidName = "1.3.14.3.2.29";
+            public static String Sha1OidName = OiwObjectIdentifiers.IdSha1.Id;
             public static String AlgorithmName10 = "Passed certificate cannot be used for Digital signature";
             public static String AlgorithmName11 = "Failed to apply the provived private key";
             public static String AlgorithmName12 = "Passed certificate cannot be used for encryption";
