@@ -398,7 +398,7 @@ namespace CalvoRia.OpenSsl.Cms
         /// <param name="hashAlgorithm">The hash/digest algorithm to use.</param>
         public void SignStream(System.IO.Stream dataStream, string privateKeyFile, string certificateFile, System.IO.Stream outputStream, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None)
         {
-            SignStream(dataStream, privateKeyFile, string.Empty, outputStream, headers, detached, hashAlgorithm);
+            SignStream(dataStream, privateKeyFile, string.Empty, certificateFile, outputStream, headers, detached, hashAlgorithm);
         }
 
         /// <summary>
@@ -2335,6 +2335,7 @@ namespace CalvoRia.OpenSsl.Cms
             }
             catch (FormatException)
             {
+                OpenSslUtil.RewindStream(input);
                 //probably not correctly formatted
                 data = new MimeMessage();
                 string[] h;
