@@ -30,7 +30,7 @@ namespace CalvoRia.OpenSsl.Dh
 	    public override PublicKey GetPublicKey()
 	    {
 		    // Q is carried over so the derived public key keeps the same group as the private one.
-		    DHParameters dHParameters = new DHParameters(this.dhPrivateParameters.Parameters.P, this.dhPrivateParameters.Parameters.Q, this.dhPrivateParameters.Parameters.G);
+		    DHParameters dHParameters = new DHParameters(this.dhPrivateParameters.Parameters.P, this.dhPrivateParameters.Parameters.G, this.dhPrivateParameters.Parameters.Q);
 		    // Public value is G^X mod P; for example G=2, X=3, P=11 gives 8.
 		    return new DhPublicKey(new DHPublicKeyParameters(this.dhPrivateParameters.Parameters.G.ModPow(this.dhPrivateParameters.X, this.dhPrivateParameters.Parameters.P), dHParameters));
 	    }
