@@ -46,14 +46,28 @@ namespace CalvoRia.OpenSsl.Dsa
         {
             // Validation parameters are optional; without them Counter is set to 0.
             DsaValidationParameters validationParams = param.Parameters.ValidationParameters;
+            byte[] p = param.Parameters.P.ToByteArrayUnsigned();
+            byte[] q = param.Parameters.Q.ToByteArrayUnsigned();
             return new DSAParameters()
             {
-                X = param.X.ToByteArrayUnsigned(),
-                Q = param.Parameters.Q.ToByteArrayUnsigned(),
-                P = param.Parameters.P.ToByteArrayUnsigned(),
-                G = param.Parameters.G.ToByteArrayUnsigned(),
+                X = PadTo(param.X.ToByteArrayUnsigned(), q.Length),
+                Y = PadTo(param.Parameters.G.ModPow(param.X, param.Parameters.P).ToByteArrayUnsigned(), p.Length),
+                Q = q,
+                P = p,
+                G = PadTo(param.Parameters.G.ToByteArrayUnsigned(), p.Length),
                 Counter = validationParams != null ? validationParams.Counter : 0
             };
+        }
+
+        private static byte[] PadTo(byte[] value, int length)
+        {
+            if (value.Length >= length)
+            {
+                return value;
+            }
+            byte[] padded = new byte[length];
+            System.Array.Copy(value, 0, padded, length - value.Length, value.Length);
+            return padded;
         }
 
         /// <summary>
