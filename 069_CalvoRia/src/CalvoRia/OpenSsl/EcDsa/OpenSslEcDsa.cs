@@ -190,15 +190,13 @@ namespace CalvoRia.OpenSsl.EcDsa
         /// </summary>
         public byte[] SignStream(Stream inputStream, string privateKey, string privateKeyPassword, HashAlgorithm digestAlgorithm = HashAlgorithm.Sha1)
         {
-            // The password is never passed on: the key is loaded with
-            // EcDsaPrivateKey.Load(keyData) alone, so password-protected text behaves here like an
-            // unprotected key.
+            // The password is passed on to the key load, so password-protected text is decrypted
+            // before signing.
             byte[] keyData = OpenSslUtil.LoadBytes(privateKey);
 
-            EcDsaPrivateKey pk = EcDsaPrivateKey.Load(keyData);
-            // Only an EC private key can come out of this load, unlike the byte path, which goes
-            // through PrivateKey.Load.
-            return SignStream(inputStream, pk as PrivateKey, digestAlgorithm);
+            PrivateKey pk = PrivateKey.Load(keyData, privateKeyPassword);
+            // The key is loaded through PrivateKey.Load, like the byte path.
+            return SignStream(inputStream, pk, digestAlgorithm);
         }
 
         /// <summary>
@@ -618,7 +616,7 @@ namespace CalvoRia.OpenSsl.EcDsa
         #region curve data
         /// <summary>
         /// These are the NIST names registered in Bouncy Castle. The k1 Koblitz curves map to the
-        /// "P-" names on purpose, because the binary "B-" names are the r1 curves. Keep the pairs
+        /// "K-" names, and the binary "B-" names are the r-type curves. Keep the pairs
         /// aligned when adding curves, since a swap produces a valid key on the wrong curve.
         /// </summary>
         static DerObjectIdentifier ECPair(EcCurve ec)
@@ -632,25 +630,25 @@ namespace CalvoRia.OpenSsl.EcDsa
                 case EcCurve.SecP521r1:
                     return NistNamedCurves.GetOid("P-521");
                 case EcCurve.SecT163r2:
-                    return NistNamedCurves.GetOid("T-163");
+                    return NistNamedCurves.GetOid("B-163");
                 case EcCurve.SecT233r1:
-                    return NistNamedCurves.GetOid("T-233");
+                    return NistNamedCurves.GetOid("B-233");
                 case EcCurve.SecT283r1:
-                    return NistNamedCurves.GetOid("T-283");
+                    return NistNamedCurves.GetOid("B-283");
                 case EcCurve.SecT409r1:
-                    return NistNamedCurves.GetOid("T-409");
+                    return NistNamedCurves.GetOid("B-409");
                 case EcCurve.SecT571r1:
-                    return NistNamedCurves.GetOid("T-571");
+                    return NistNamedCurves.GetOid("B-571");
                 case EcCurve.SecT163k1:
-                    return NistNamedCurves.GetOid("P-163");
+                    return NistNamedCurves.GetOid("K-163");
                 case EcCurve.SecT233k1:
-                    return NistNamedCurves.GetOid("P-233");
+                    return NistNamedCurves.GetOid("K-233");
                 case EcCurve.SecT283k1:
-                    return NistNamedCurves.GetOid("P-283");
+                    return NistNamedCurves.GetOid("K-283");
                 case EcCurve.SecT409k1:
-                    return NistNamedCurves.GetOid("P-409");
+                    return NistNamedCurves.GetOid("K-409");
                 case EcCurve.SecT571k1:
-                    return NistNamedCurves.GetOid("P-571");
+                    return NistNamedCurves.GetOid("K-571");
                 case EcCurve.BrainpoolP160R1:
                     return TeleTrusTObjectIdentifiers.BrainpoolP160R1;
                 case EcCurve.BrainpoolP160T1:
