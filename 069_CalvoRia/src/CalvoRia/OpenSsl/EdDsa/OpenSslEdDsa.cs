@@ -38,9 +38,9 @@ namespace CalvoRia.OpenSsl.EdDsa {
             // Only the two standard curves are accepted; any other value, including null, falls
             // through to the NotSupportedException below.
             if (EdCurve.Ed25519.Equals(edCurve)) {
-                // The generator is looked up by the name shown, while the curve is chosen by the
-                // parameters object passed to Init on the next line.
-                IAsymmetricCipherKeyPairGenerator generator = GeneratorUtilities.GetKeyPairGenerator("X9.62");
+                // The generator is looked up by the curve's name, and the parameters object passed
+                // to Init on the next line is of the same curve.
+                IAsymmetricCipherKeyPairGenerator generator = GeneratorUtilities.GetKeyPairGenerator("Ed25519");
                 generator.Init(new Ed25519KeyGenerationParameters(rand));
                 var bouncyKeyPair = generator.GenerateKeyPair();
 
@@ -49,9 +49,9 @@ namespace CalvoRia.OpenSsl.EdDsa {
                 return new EdDsaKeyPair(PublicKey.FromBouncyCastleKey(bouncyKeyPair.Public) as EdDsaPublicKey, PrivateKey.FromBouncyCastleKey(bouncyKeyPair.Private) as EdDsaPrivateKey);
             }
             else if (EdCurve.Ed448.Equals(edCurve)) {
-                // Same lookup as the first branch; the Ed448 parameters passed to Init are what
-                // select this curve.
-                IAsymmetricCipherKeyPairGenerator generator = GeneratorUtilities.GetKeyPairGenerator("X9.62");
+                // As in the first branch, the generator is looked up by the curve's name and is
+                // given the Ed448 parameters.
+                IAsymmetricCipherKeyPairGenerator generator = GeneratorUtilities.GetKeyPairGenerator("Ed448");
                 generator.Init(new Ed448KeyGenerationParameters(rand));
                 var bouncyKeyPair = generator.GenerateKeyPair();
 
@@ -252,9 +252,9 @@ namespace CalvoRia.OpenSsl.EdDsa {
         }
 
         public byte[] SignStream(Stream inputStream, String privateKey, String privateKeyPassword) {
-            // The password is not passed on to Load, so this overload only reads keys that need no
-            // password.
-            var signKey = EdDsaPrivateKey.Load(privateKey);
+            // The password is passed on to Load, so this overload also reads password-protected
+            // keys.
+            var signKey = PrivateKey.Load(OpenSslUtil.LoadBytes(privateKey), privateKeyPassword);
             return SignStream(inputStream, signKey);
         }
 
