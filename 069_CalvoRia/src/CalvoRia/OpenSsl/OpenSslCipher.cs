@@ -237,11 +237,13 @@ using System.Collections.Generic;
             bool base64Encode = false, bool withNewLines = true)
         {
 
-            Stream outputStreamBase64 = base64Encode ? new Base64OutputStream(encryptedOutputStream, withNewLines) : encryptedOutputStream;
+            Stream outputStreamBase64 = base64Encode ? new Base64OutputStream(new StreamWrapper(encryptedOutputStream), withNewLines) : encryptedOutputStream;
 
             BaseCipher aesCipher = getCipher(cipher);
 
             EncryptStream(aesCipher, dataInputStream, outputStreamBase64, key, iv);
+            if (base64Encode)
+                outputStreamBase64.Dispose();
         }
 
 
@@ -259,11 +261,13 @@ using System.Collections.Generic;
             bool base64Encode = false, bool withNewLines = true)
         {
 
-            Stream outputStream = base64Encode ? new Base64OutputStream(encryptedOutputStream, withNewLines) : encryptedOutputStream;
+            Stream outputStream = base64Encode ? new Base64OutputStream(new StreamWrapper(encryptedOutputStream), withNewLines) : encryptedOutputStream;
 
             BaseCipher aesCipher = getCipher(cipher);
 
             EncryptStream(aesCipher, dataInputStream, outputStream, key);
+            if (base64Encode)
+                outputStream.Dispose();
         }
 
         private void EncryptStream(BaseCipher cipher, Stream dataInputStream, Stream outputStream, byte[] key)
