@@ -144,16 +144,16 @@ namespace CalvoRia.OpenSsl
         /// <returns>Certificate alias that has the same public key as the one that the private key has</returns>
         private String FindCertificateAlias(PrivateKey key)
         {
-            foreach(Certificate cert in this.certs.Values)
+            foreach(KeyValuePair<String, Certificate> kvp in this.certs)
             {
+                Certificate cert = kvp.Value;
                 // Keys are compared through their BouncyCastle forms, using that library's value
                 // equality on key parameters. The first certificate that matches wins.
                 if(cert.GetPublicKey().ToBouncyCastleKey().Equals(key.GetPublicKey().ToBouncyCastleKey()))
                 {
-                    // The returned alias is the common name, which equals the stored alias only
-                    // when the certificate was added through AddCertificate(cert). Certificates
-                    // added under an explicit alias may not line up here.
-                    return cert.Subject.CommonName;
+                    // The returned alias is the one the certificate is stored under, whichever
+                    // Add method stored it.
+                    return kvp.Key;
                 }
             }
             return null;
