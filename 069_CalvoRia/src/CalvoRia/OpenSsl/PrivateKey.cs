@@ -185,9 +185,9 @@ namespace CalvoRia.OpenSsl
             // The stream is read from its start, not from its current position, so it needs to be
             // seekable.
             OpenSslUtil.RewindStream(inputStream);
-            // Unlike the password overload, this path goes straight to PrivateKeyFactory, which
-            // reads DER-encoded key info, rather than through LoadPrivateKey.
-            return FromBouncyCastleKey(PrivateKeyFactory.CreateKey(inputStream));
+            // Like the buffer overload, an empty string stands for "no password", so both PEM and
+            // DER content go through LoadPrivateKey.
+            return Load(inputStream, string.Empty);
         }
 
         /// <summary>
