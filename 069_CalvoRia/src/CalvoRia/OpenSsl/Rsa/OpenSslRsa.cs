@@ -672,11 +672,10 @@ namespace CalvoRia.OpenSsl.Rsa
 
             try
             {
-                // Each Read result is encrypted as one block, so every chunk the input stream
-                // returns must fit the padding limit (245 bytes with PKCS#1 and a 2048-bit key).
-                // The 1 MiB buffer does not raise that limit. An empty input stream writes no
-                // blocks.
-                var inputBytes = new byte[1024 * 1024]; // 1M Block size
+                // Each Read result is encrypted as one block, so the buffer is sized to the
+                // padding limit (245 bytes with PKCS#1 and a 2048-bit key). An empty input stream
+                // writes no blocks.
+                var inputBytes = new byte[asymmetricBlockCipher.GetInputBlockSize()];
                 int len = 0;
 
                 while ((len = messageStream.Read(inputBytes, 0, inputBytes.Length)) > 0)
