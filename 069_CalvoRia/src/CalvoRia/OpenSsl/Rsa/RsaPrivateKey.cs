@@ -44,8 +44,8 @@ namespace CalvoRia.OpenSsl.Rsa
         /// <param name="InverseQ">Inverse of Q muilo P</param>
         public RsaPrivateKey(Byte[] modulus, long exponent, Byte[] D, Byte[] P, Byte[] Q, Byte[] DP, Byte[] DQ, Byte[] InverseQ)
         {
-            RsaPrivateCrtKeyParameters pub = new RsaPrivateCrtKeyParameters(new BigInteger(modulus), BigInteger.ValueOf(exponent), new BigInteger(D),
-                                                                            new BigInteger(P), new BigInteger(Q), new BigInteger(DP), new BigInteger(DQ), new BigInteger(InverseQ));
+            RsaPrivateCrtKeyParameters pub = new RsaPrivateCrtKeyParameters(new BigInteger(1, modulus), BigInteger.ValueOf(exponent), new BigInteger(1, D),
+                                                                            new BigInteger(1, P), new BigInteger(1, Q), new BigInteger(1, DP), new BigInteger(1, DQ), new BigInteger(1, InverseQ));
             this.pKey = pub;
         }
 
