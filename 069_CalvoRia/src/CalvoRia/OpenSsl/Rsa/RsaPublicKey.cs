@@ -37,7 +37,7 @@ namespace CalvoRia.OpenSsl.Rsa
         /// <param name="exponent">Public exponent which usually is 65537(0x10001)</param>
         public RsaPublicKey(Byte[] modulus, long exponent)
         {
-            this.keyParameters = new RsaKeyParameters(false, new BigInteger(modulus), BigInteger.ValueOf(exponent));
+            this.keyParameters = new RsaKeyParameters(false, new BigInteger(1, modulus), BigInteger.ValueOf(exponent));
         }
         
         /// <summary>
