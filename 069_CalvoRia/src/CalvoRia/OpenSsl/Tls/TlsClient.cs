@@ -185,7 +185,7 @@ namespace CalvoRia.OpenSsl.Tls
 			}
 		}
 		
-		public string Connect(string host, int port, bool allowSelfSigned = true)
+		public string Connect(string host, int port, bool allowSelfSigned = false)
 		{
 			this.Port = port;
 			this.Host = host;
