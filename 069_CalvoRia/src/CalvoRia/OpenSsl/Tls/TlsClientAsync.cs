@@ -40,14 +40,14 @@ namespace CalvoRia.OpenSsl.Tls
         /// </summary>
         /// <param name="host">Server Host</param>
         /// <param name="port">Server Port</param>
-        public async Task<string> ConnectAsync(String host = "localhost", Int32 port = 8888, bool SelfSigned = true)
+        public async Task<string> ConnectAsync(String host = "localhost", Int32 port = 8888, bool SelfSigned = false)
         {
             this.Host = host;
             this.Port = port;
 
             this.allowSelfSigned = SelfSigned;
 
-            TcpClient Client = new TcpClient();
+            Client = new TcpClient();
             await Client.ConnectAsync(Host, Port);
 
             if (!Client.Connected)
