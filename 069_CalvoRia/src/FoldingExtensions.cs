@@ -52,6 +52,10 @@ internal static class FoldingExtensions
                         end++;
                     }
                 }
+                if (end < text.Length)
+                {
+                    end++;
+                }
             }
             else
             {
