@@ -15,7 +15,7 @@ namespace NCiphers.Ciphers
 {
 	/// <summary>
 	/// Des cipher
-	/// <para>Key sizes: 7 bytes (56 bits)</para>
+	/// <para>Key sizes: 8 bytes (56 effective bits)</para>
 	/// <para>Block size: 8 bytes (64 bits)</para>
 	/// <para>Available Modes are: ECB and CBC</para>
 	/// <para>Available Paddings are: None, ZeroBytePadding, Pkcs7 and Iso10126</para>
@@ -47,7 +47,7 @@ namespace NCiphers.Ciphers
 		/// </summary> 
 		public Des()
 		{
-			validKeySizes = new[] { 7 };
+			validKeySizes = new[] { 8 };
 			Init(validKeySizes, new DesEngine().GetBlockSize());
 			Padding = CipherPaddingMode.Pkcs7;
 			Mode = CipherBlockMode.CBC;
