@@ -62,12 +62,15 @@ namespace CalvoRia.Pgp.Mail
                 using (var data = new MemoryStream())
                 {
                     mimePart.WriteTo(FormatOptions.Default, data, true); // this way the body is exactly the same as the body that was signed.
+                    data.Position = 0;
                     return inspectLib.ListSignatures(data, (Stream)null, null);
                 }
             }
             else if (message.Body.ContentType.IsMimeType("text", "plain") && message.TextBody.IndexOf("-----BEGIN PGP SIGNED MESSAGE-----") > -1)
             {
-                return inspectLib.ListSignatures(new MemoryStream(Encoding.ASCII.GetBytes(message.TextBody)), (Stream)null, null);
+                // The clear text is no packet data, so only the signature block is inspected.
+                var signatureText = message.TextBody.Substring(Math.Max(0, message.TextBody.IndexOf("-----BEGIN PGP SIGNATURE-----")));
+                return inspectLib.ListSignatures(new MemoryStream(Encoding.ASCII.GetBytes(signatureText)), (Stream)null, null);
             }
             else
                 return new SignatureItem[0];
@@ -140,6 +143,9 @@ namespace CalvoRia.Pgp.Mail
             if (!IsSigned(message))
                 throw new System.ArgumentException("MimeMessage is not PGP encrypted");
 
+            if (!(message.Body is MultipartSigned))
+                return ListSignatures(message);
+
             // Unlike ListSignatures, this decodes the signature part's transfer encoding instead
             // of writing the part out as it is.
             var mimePart = (message.Body as MultipartSigned)[1] as MimePart;
@@ -182,7 +188,7 @@ namespace CalvoRia.Pgp.Mail
             // signed content, as its body.
             if (message.Body is MultipartSigned)
             {
-                var mimeSigned = (message.Body as MultipartSigned)[0] as MimePart;
+                var mimeSigned = (message.Body as MultipartSigned)[0];
                 return new MimeMessage(new object[] { message.Headers, mimeSigned });
             }
 
@@ -227,6 +233,9 @@ namespace CalvoRia.Pgp.Mail
 
             // Signatures inside the encrypted payload can only be listed with the private key, so
             // the key store and password are passed on.
+            if (!(message.Body is MultipartEncrypted))
+                return inspectLib.ListSignatures(new MemoryStream(Encoding.UTF8.GetBytes(message.TextBody)), keyStore, privateKeyPassword);
+
             var mimePart = (message.Body as MultipartEncrypted)[1] as MimePart;
 
             using (var encryptedData = new MemoryStream())
@@ -267,6 +276,9 @@ namespace CalvoRia.Pgp.Mail
             if (message == null)
                 throw new System.ArgumentNullException("message");
 
+            if (!(message.Body is MultipartEncrypted))
+                return inspectLib.ListSignatures(new MemoryStream(Encoding.UTF8.GetBytes(message.TextBody)), privateKeySource, privateKeyPassword);
+
             var mimePart = (message.Body as MultipartEncrypted)[1] as MimePart;
 
             using (var encryptedData = new MemoryStream())
@@ -296,6 +308,12 @@ namespace CalvoRia.Pgp.Mail
         {
             if (message == null)
                 throw new System.ArgumentNullException("message");
+
+            if (!(message.Body is MultipartEncrypted))
+            {
+                using (var keyStream = File.OpenRead(privateKeyFileName))
+                    return inspectLib.ListSignatures(new MemoryStream(Encoding.UTF8.GetBytes(message.TextBody)), keyStream, privateKeyPassword);
+            }
 
             var mimePart = (message.Body as MultipartEncrypted)[1] as MimePart;
 
@@ -329,7 +347,7 @@ namespace CalvoRia.Pgp.Mail
         {
             return
                 (message.Body is MultipartEncrypted)
-                || message.GetTextBody(TextFormat.Plain).Contains("BEGIN PGP MESSAGE"); // support inline OpenPGP text body
+                || (message.GetTextBody(TextFormat.Plain) ?? string.Empty).Contains("BEGIN PGP MESSAGE"); // support inline OpenPGP text body
         }
 
         /// <summary>
@@ -569,7 +587,8 @@ namespace CalvoRia.Pgp.Mail
                     encryptedText = encryptedText.Substring(iStart, ((iEnd > iStart) ? iEnd : encryptedText.Length) - iStart);
 
                     //decode the quoted printable stuff
-                    encryptedText = DecodeQuotedPrintable(encryptedText, null);
+                    if (!(encryptedMessage.Body is MimePart) || (encryptedMessage.Body as MimePart).ContentTransferEncoding == ContentEncoding.QuotedPrintable)
+                        encryptedText = DecodeQuotedPrintable(encryptedText, null);
 
                     using (result)
                     {
@@ -1383,7 +1402,7 @@ namespace CalvoRia.Pgp.Mail
         {
             // Only a stream read to its end is rewound. A stream left partway through is parsed
             // from its current position.
-            if (messageSource.Position == messageSource.Length && messageSource.CanSeek)
+            if (messageSource.CanSeek && messageSource.Position == messageSource.Length)
                 messageSource.Position = 0;
         }
         #endregion
