@@ -223,10 +223,17 @@ using SearchScope = System.DirectoryServices.SearchScope;
 
                             req.DistinguishedName = @dn;
 
-                            // The request is sent with LDAP version 3 and an anonymous bind on a
-                            // fresh connection to host:port.
+                            // The request is sent with LDAP version 3 on a fresh connection to
+                            // host:port, binding anonymously only when no username was given.
                             con.SessionOptions.ProtocolVersion = 3;
-                            con.AuthType = AuthType.Anonymous;
+                            if (username == null)
+                            {
+                                con.AuthType = AuthType.Anonymous;
+                            }
+                            else
+                            {
+                                con.Credential = new System.Net.NetworkCredential(username, password);
+                            }
                             DirectoryResponse resp = con.SendRequest(req);
                             // A non-success result code becomes false instead of an exception.
                             return (resp.ResultCode == ResultCode.Success);
