@@ -270,6 +270,7 @@ namespace CalvoRia.Pgp.WinRT
                     // handle is always released and written bytes are flushed on success.
                     using (Stream fileStream = await file.OpenStreamForWriteAsync())
                     {
+                        fileStream.SetLength(0);
                         this.key.ExportPublicKey(fileStream, asciiArmored);
                     }
                 }));
@@ -291,6 +292,7 @@ namespace CalvoRia.Pgp.WinRT
                     // The stream is disposed on both success and failure, as in the public export.
                     using (Stream fileStream = await file.OpenStreamForWriteAsync())
                     {
+                        fileStream.SetLength(0);
                         this.key.ExportPrivateKey(fileStream, asciiArmored);
                     }
                 }));

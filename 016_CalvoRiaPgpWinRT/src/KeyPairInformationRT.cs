@@ -36,6 +36,7 @@ namespace CalvoRia.Pgp.WinRT
           return Worker.RunSynchronously(async () =>
           {
             System.IO.Stream outputStream = await file.OpenStreamForWriteAsync();
+            outputStream.SetLength(0);
             // The export itself runs synchronously inside the async body; only opening and
             // flushing the stream are awaited.
             Worker.withLocalRef<KeyPairInformation, object>( Worker.unwrap<KeyPairInformationRT, KeyPairInformation>(this), (local) => {
@@ -57,6 +58,7 @@ namespace CalvoRia.Pgp.WinRT
             {
               using ( Stream outputStream = await file.OpenStreamForWriteAsync() )
               {
+                outputStream.SetLength(0);
                 Worker.withLocalRef<KeyPairInformation, object>(Worker.unwrap<KeyPairInformationRT, KeyPairInformation>(this), (local) => {
                   local.ExportPublicKey(outputStream, asciiArmored);
                   return null;

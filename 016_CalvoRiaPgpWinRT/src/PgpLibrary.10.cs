@@ -38,6 +38,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (var privateKeyStream = await privateKeyFile.OpenStreamForReadAsync())
                 using (var outputStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputStream.SetLength(0);
                     pgp.DetachedSignStream(inputStream, privateKeyStream, privateKeyPassword, outputStream, asciiArmor);
                 }
 
@@ -71,6 +72,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (var inputStream = await inputFile.OpenStreamForReadAsync())
                 using (var outputStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputStream.SetLength(0);
                     pgp.DetachedSignStream(inputStream, keyStore.Storage, userId, privateKeyPassword, outputStream, asciiArmor);
                 }
 

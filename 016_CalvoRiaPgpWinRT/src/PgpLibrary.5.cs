@@ -29,6 +29,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (var privateKeyStream = await privateKeyFile.OpenStreamForReadAsync())
                 using (var outputStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputStream.SetLength(0);
                     pgp.ClearSignStream(dataStream, privateKeyStream, privateKeyPassword, convertHash(hashingAlgorithm), outputStream);
                 }
             }));
@@ -49,6 +50,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (var dataStream = await dataFile.OpenStreamForReadAsync())
                 using (var outputStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    outputStream.SetLength(0);
                     pgp.ClearSignStream(dataStream, keyStore.Storage, userId, privateKeyPassword, convertHash(hashingAlgorithm), outputStream);
                 }
             }));
@@ -108,6 +110,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (var privateKeyStream = await privateKeyFile.OpenStreamForReadAsync())
                 using (var decryptedStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    decryptedStream.SetLength(0);
                     // Returning inside the using blocks still disposes all three streams, and the
                     // decrypted output is flushed when its stream is disposed.
                     return pgp.DecryptStream(encryptedStream, privateKeyStream, privateKeyPassword, decryptedStream);
@@ -128,6 +131,7 @@ namespace CalvoRia.Pgp.WinRT
                 using (var encryptedStream = await encryptedFile.OpenStreamForReadAsync())
                 using (var decryptedStream = await outputFile.OpenStreamForWriteAsync())
                 {
+                    decryptedStream.SetLength(0);
                     return pgp.DecryptStream(encryptedStream, keyStore.Storage, privateKeyPassword, decryptedStream);
                 }
             }));

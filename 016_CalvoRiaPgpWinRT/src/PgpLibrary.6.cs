@@ -79,6 +79,7 @@ namespace CalvoRia.Pgp.WinRT
                 {
                     using (Stream outputStream = await Context.outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // The result is computed before either stream is disposed. The output
                         // stream is closed first, then the input stream.
                         return Context.Library.pgp.DecryptStream(inputStream, Context.keyStore.Storage, Context.privateKeyPassword, outputStream);
@@ -173,6 +174,7 @@ namespace CalvoRia.Pgp.WinRT
                 {
                     using (Stream outputStream = await Context.outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // Password-based decryption needs no key, so only the input and output
                         // files are opened.
                         return Context.Library.pgp.DecryptStreamPBE(inputStream, Context.decryptionPassword, outputStream);
@@ -218,6 +220,7 @@ namespace CalvoRia.Pgp.WinRT
                         // output, key, then data.
                         using (Stream outputStream = await Context.outputFile.OpenStreamForWriteAsync())
                         {
+                            outputStream.SetLength(0);
                             // The data file's name is passed with its contents. asciiArmor selects
                             // armored or binary output.
                             Context.Library.pgp.SignStream(dataStream, Context.dataFile.Name, privateKeyStream, Context.privateKeyPassword, outputStream, Context.asciiArmor);
@@ -264,6 +267,7 @@ namespace CalvoRia.Pgp.WinRT
                     {
                         using (Stream outputStream = await Context.outputFile.OpenStreamForWriteAsync())
                         {
+                            outputStream.SetLength(0);
                             // Same flow as RunSignFile; only the signing call differs.
                             Context.Library.pgp.SignStreamV3(dataStream, Context.dataFile.Name, privateKeyStream, Context.privateKeyPassword, outputStream, Context.asciiArmor);
                         }

@@ -78,6 +78,7 @@ namespace CalvoRia.Pgp.WinRT
 								num = (this.State = -1);
 							}
 							Stream outputStream = taskAwaiter.GetResult();
+							outputStream.SetLength(0);
 							try
 							{
 								this.Owner.Context.Library.pgp.SignStreamV3(this.InputStream, this.Owner.Context.dataFile.Name, this.Owner.Context.keyStore.Storage, this.Owner.Context.userId, this.Owner.Context.privateKeyPassword, outputStream, this.Owner.Context.asciiArmor);
@@ -224,6 +225,7 @@ namespace CalvoRia.Pgp.WinRT
 				{
 					using (Stream stream = await this.Request.outputFile.OpenStreamForWriteAsync())
 					{
+						stream.SetLength(0);
 						// The data file's name is passed as the file name recorded inside the
 						// signed output.
 						this.Request.Library.pgp.SignStream(sourceStream, this.Request.dataFile.Name, this.Request.keyStore.Storage, this.Request.userId, this.Request.privateKeyPassword, stream, this.Request.asciiArmor);
@@ -353,6 +355,7 @@ namespace CalvoRia.Pgp.WinRT
 						// opened even when the signature proves invalid.
 						using (Stream stream = await this.Request.outputFile.OpenStreamForWriteAsync())
 						{
+							stream.SetLength(0);
 							return this.Request.Library.pgp.VerifyStream(dataStream, publicKeyStream, stream);
 						}
 					}
@@ -391,6 +394,7 @@ namespace CalvoRia.Pgp.WinRT
 				{
 					using (Stream stream = await this.Request.outputFile.OpenStreamForWriteAsync())
 					{
+						stream.SetLength(0);
 						return this.Request.Library.pgp.VerifyStream(dataStream, this.Request.keyStore.Storage, stream);
 					}
 				}

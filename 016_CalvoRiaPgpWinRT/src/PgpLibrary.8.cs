@@ -48,6 +48,7 @@ namespace CalvoRia.Pgp.WinRT {
 				using (Stream senderKeyStream = await senderPrivateKeyFile.OpenStreamForReadAsync())
 				using (Stream recipientPublicKeyStream = await recipientPublicKeyFile.OpenStreamForReadAsync())
 				using (Stream outputStream = await outputFile.OpenStreamForWriteAsync()) {
+					outputStream.SetLength(0);
 					// The data file's name is passed along with its content.
 					this.pgp.SignAndEncryptStreamV3(dataStream, dataFile.Name, senderKeyStream, senderPrivateKeyPassword, recipientPublicKeyStream, outputStream, asciiArmor);
 				}
@@ -62,6 +63,7 @@ namespace CalvoRia.Pgp.WinRT {
 				}
 				using (Stream dataStream = await dataFile.OpenStreamForReadAsync())
 				using (Stream outputStream = await outputFile.OpenStreamForWriteAsync()) {
+					outputStream.SetLength(0);
 					this.pgp.SignAndEncryptStreamV3(dataStream, dataFile.Name, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputStream, asciiArmor);
 				}
 			}));
@@ -77,6 +79,7 @@ namespace CalvoRia.Pgp.WinRT {
 				using (Stream senderKeyStream = await senderPrivateKeyFile.OpenStreamForReadAsync())
 				using (Stream recipientPublicKeyStream = await recipientPublicKeyFile.OpenStreamForReadAsync())
 				using (Stream outputStream = await outputFile.OpenStreamForWriteAsync()) {
+					outputStream.SetLength(0);
 					// Unlike the V3 calls, this call takes the library's withIntegrityCheck
 					// setting.
 					this.pgp.SignAndEncryptStream(dataStream, dataFile.Name, senderKeyStream, senderPrivateKeyPassword, recipientPublicKeyStream, outputStream, asciiArmor, this.withIntegrityCheck);

@@ -219,6 +219,7 @@ namespace CalvoRia.Pgp.WinRT
                         pgp.EncryptStream(System.IO.WindowsRuntimeStreamExtensions.AsStreamForRead(dataStream), fileNameLabel,
                             System.IO.WindowsRuntimeStreamExtensions.AsStreamForRead(publicKeyStream),
                             System.IO.WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream), asciiArmor);    
+                        System.IO.WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream).Flush();
                     }                                   
                 });               
 
@@ -261,6 +262,7 @@ namespace CalvoRia.Pgp.WinRT
                         pgp.EncryptStream(WindowsRuntimeStreamExtensions.AsStreamForRead(dataStream), fileNameLabel,
                         keyStore.Storage, userId,
                         WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream), asciiArmor);
+                        WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream).Flush();
                     }
                 });
 
@@ -300,6 +302,7 @@ namespace CalvoRia.Pgp.WinRT
                         pgp.EncryptStream(WindowsRuntimeStreamExtensions.AsStreamForRead(dataStream),
                         WindowsRuntimeStreamExtensions.AsStreamForRead(publicKeyStream),
                         WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream), asciiArmor);
+                        WindowsRuntimeStreamExtensions.AsStreamForWrite(encryptedStream).Flush();
                     }
                 });
                 

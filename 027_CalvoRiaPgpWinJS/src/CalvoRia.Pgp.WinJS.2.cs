@@ -33,6 +33,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream privateKeyStream = await Owner.privateKeyFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await Owner.outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         Owner.Owner.pgp.DetachedSignStream(inputStream, privateKeyStream, Owner.privateKeyPassword, outputStream, Owner.asciiArmor);
                     }
                 }
@@ -76,6 +77,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream inputStream = await Owner.encryptedFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await Owner.outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // Decryption uses keys from the key store's Storage rather than a key
                         // file, and runs synchronously inside the Task.Run worker so the UI thread
                         // is not blocked.
@@ -122,6 +124,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream senderKeyStream = await Owner.senderPublicKeyFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await Owner.outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // The sender's public key stream is passed so the signature inside the
                         // message can be checked against that sender during decryption.
                         return Owner.Owner.pgp.DecryptAndVerifyStream(inputStream, privateKeyStream, Owner.privateKeyPassword, senderKeyStream, outputStream);

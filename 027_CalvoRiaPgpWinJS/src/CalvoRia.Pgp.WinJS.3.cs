@@ -92,6 +92,7 @@ namespace CalvoRia.Pgp.WinJS
                                     State = -1;
                                 }
                                 OutputStream = awaiter.GetResult();
+                                OutputStream.SetLength(0);
                                 try
                                 {
                                     // Runs synchronously on the thread of this MoveNext call; an
@@ -169,6 +170,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream dataStream = await dataFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         Operations.pgp.ClearSignStreamV3(dataStream, keyStore.Storage, userId, privateKeyPassword, PgpOperations.convertHash(hashingAlgorithm), outputStream);
                     }
                 });
@@ -222,6 +224,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream dataStream = await dataFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await encryptedFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // The data file name is passed along with the data, so it can be stored in
                         // the encrypted output.
                         Operations.pgp.EncryptStream(dataStream, dataFile.Name, keyStore.Storage, userId, outputStream, asciiArmor);
@@ -297,6 +300,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream publicKeyStream = await publicKeyFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await encryptedFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // Only this key-file variant passes Operations.withIntegrityCheck; the
                         // key-store file encryption above does not.
                         Operations.pgp.EncryptStream(dataStream, dataFile.Name, publicKeyStream, outputStream, asciiArmor, Operations.withIntegrityCheck);

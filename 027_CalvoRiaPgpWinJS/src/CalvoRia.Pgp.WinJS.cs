@@ -46,6 +46,7 @@ public Windows.Foundation.IAsyncAction SignAndEncryptFileV3Async(Windows.Storage
                  // This covers cancellation that arrives after scheduling but before the work
                  // starts. Once the PGP call is running, the token is no longer consulted.
                  cancellationToken.ThrowIfCancellationRequested();
+                 outputFileStream.SetLength(0);
                  pgp.SignAndEncryptFileV3(dataFileStream, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputFileStream, asciiArmor);
              }, cancellationToken);
        }
@@ -144,6 +145,7 @@ public Windows.Foundation.IAsyncAction SignAndEncryptFileAsync(Windows.Storage.S
               () =>
              {
                  cancellationToken.ThrowIfCancellationRequested();
+                 outputFileStream.SetLength(0);
                  pgp.SignAndEncryptFile(dataFileStream, senderPrivateKeyFileStream, senderPrivateKeyPassword, recipientPublicKeyFileStream, outputFileStream, asciiArmor);
              }, cancellationToken);
        }
@@ -177,6 +179,7 @@ public Windows.Foundation.IAsyncAction SignAndEncryptFileAsync(Windows.Storage.S
               () =>
              {
                  cancellationToken.ThrowIfCancellationRequested();
+                 outputFileStream.SetLength(0);
                  pgp.SignAndEncryptFile(dataFileStream, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputFileStream, asciiArmor);
              }, cancellationToken);
        }
@@ -269,6 +272,7 @@ public Windows.Foundation.IAsyncOperation<System.Boolean> DecryptAndVerifyFileAs
             return await System.Threading.Tasks.Task.Run(() =>
         {
             cancellationToken.ThrowIfCancellationRequested();
+            outputFileStream.SetLength(0);
 
             return pgp.DecryptAndVerifyFile(encryptedFileStream, privateKeyFileStream, privateKeyPassword, senderPublicKeyFileStream, outputFileStream);
         });
@@ -302,6 +306,7 @@ public Windows.Foundation.IAsyncOperation<System.Boolean> DecryptAndVerifyFileAs
             return await System.Threading.Tasks.Task.Run(() =>
         {
             cancellationToken.ThrowIfCancellationRequested();
+            outputFileStream.SetLength(0);
 
             return pgp.DecryptAndVerifyFile(encryptedFileStream, keyStore.Storage, privateKeyPassword, outputFileStream);
         });
@@ -395,6 +400,7 @@ public Windows.Foundation.IAsyncAction DetachedSignFileAsync(Windows.Storage.Sto
        using (System.IO.Stream privateKeyFileStream = await privateKeyFile.OpenStreamForReadAsync())
        using (System.IO.Stream outputFileStream = await outputFile.OpenStreamForWriteAsync())
        {
+                 outputFileStream.SetLength(0);
                  pgp.DetachedSignFile(inputFileStream, privateKeyFileStream, privateKeyPassword, outputFileStream, asciiArmor);
        }
     }));
@@ -426,6 +432,7 @@ public Windows.Foundation.IAsyncAction DetachedSignFileAsync(Windows.Storage.Sto
               () =>
              {
                  cancellationToken.ThrowIfCancellationRequested();
+                 outputFileStream.SetLength(0);
                  pgp.DetachedSignFile(inputFileStream, keyStore.Storage, userId, privateKeyPassword, outputFileStream, asciiArmor);
              }, cancellationToken);
        }

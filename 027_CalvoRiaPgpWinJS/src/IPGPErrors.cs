@@ -81,7 +81,6 @@ namespace CalvoRia.Pgp.WinJS
     /// passed; failure codes have the high bit set, so they arrive as negative numbers. It turns
     /// the code into a PGPErrorStatus that callers can switch on.
     /// </summary>
-    [DefaultInterface]
     [Windows.Foundation.Metadata.ExclusiveTo(typeof(CalvoRia.Pgp.WinJS.PGPError))]
     [Windows.Foundation.Metadata.Guid(713923133, 29357, 17589, 150, 222, 170, 154, 104, 75, 130, 109)]
     [Version(17235968)]

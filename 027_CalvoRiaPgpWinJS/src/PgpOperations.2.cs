@@ -54,6 +54,7 @@ namespace CalvoRia.Pgp.WinJS
                         // leaves the output file untouched.
                         using ( Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                         {
+                            outputStream.SetLength(0);
                             // The data file's name goes to pgp together with its content; only the
                             // content comes from the stream.
                             pgp.SignAndEncryptStreamV3(dataStream, dataFile.Name, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputStream, asciiArmor);
@@ -81,6 +82,7 @@ namespace CalvoRia.Pgp.WinJS
                                 // before the key and data streams.
                                 using ( Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                                 {
+                                    outputStream.SetLength(0);
                                     pgp.SignAndEncryptStreamV3(dataStream, dataFile.Name, senderKeyStream, senderPrivateKeyPassword, recipientKeyStream, outputStream, asciiArmor);
                                 }
                             }
@@ -121,6 +123,7 @@ namespace CalvoRia.Pgp.WinJS
                    {
                        using ( Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                        {
+                           outputStream.SetLength(0);
                            pgp.DetachedSignStream(inputStream, keyStore.Storage, userId, privateKeyPassword, outputStream, asciiArmor);
                        }
                    }
@@ -175,6 +178,7 @@ namespace CalvoRia.Pgp.WinJS
                             {
                                 using ( Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                                 {
+                                    outputStream.SetLength(0);
                                     pgp.SignAndEncryptStream(dataStream, senderKeyStream, senderPrivateKeyPassword, recipientKeyStream, outputStream, asciiArmor);
                                 }
                             }

@@ -36,6 +36,7 @@ namespace CalvoRia.Pgp.WinJS
                         using (Stream recipientPublicKeyStream = await recipientPublicKeyFile.OpenStreamForReadAsync())
                         using (Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                         {
+                            outputStream.SetLength(0);
                             // The data file's name is passed to the PGP call along with its
                             // contents, and the integrity-check setting comes from the owning
                             // instance rather than from this job.
@@ -70,6 +71,7 @@ namespace CalvoRia.Pgp.WinJS
                         using (Stream dataStream = await dataFile.OpenStreamForReadAsync())
                         using (Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                         {
+                            outputStream.SetLength(0);
                             // Sender and recipient keys are looked up by user id in the key store
                             // instead of being read from key files.
                             owner.pgp.SignAndEncryptStream(dataStream, dataFile.Name, keyStore.Storage, senderUserId, senderPrivateKeyPassword, recipientUserId, outputStream, asciiArmor, owner.withIntegrityCheck);
@@ -104,6 +106,7 @@ namespace CalvoRia.Pgp.WinJS
                         using (Stream inputStream = await dataFile.OpenStreamForReadAsync())
                         using (Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                         {
+                            outputStream.SetLength(0);
                             return owner.pgp.VerifyStream(inputStream, keyStore.Storage, outputStream);
                         }
                     }

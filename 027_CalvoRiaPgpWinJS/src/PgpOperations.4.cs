@@ -54,6 +54,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream privateKeyStream = await privateKeyFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // This path calls ClearSignStreamV3, while ClearSignFileLegacyContext
                         // calls ClearSignStream with the same arguments. Keep the two contexts
                         // apart when changing either one.
@@ -80,6 +81,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream dataStream = await dataFile.OpenStreamForReadAsync())
                     using (Stream encryptedStream = await encryptedFile.OpenStreamForWriteAsync())
                     {
+                        encryptedStream.SetLength(0);
                         // dataFile.Name is passed as the file name stored in the encrypted packet.
                         // The integrity-check setting comes from the owner, not from this
                         // operation, so every file encrypted through one owner shares it.
@@ -108,6 +110,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream publicKeyStream = await publicKeyFile.OpenStreamForReadAsync())
                     using (Stream encryptedStream = await encryptedFile.OpenStreamForWriteAsync())
                     {
+                        encryptedStream.SetLength(0);
                         // This overload adds a public key stream to the password. The three
                         // streams are opened in order, and if one fails, the ones already opened
                         // are disposed.
@@ -135,6 +138,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream privateKeyStream = await privateKeyFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         Owner.pgp.ClearSignStream(dataStream, privateKeyStream, privateKeyPassword, convertHash(hashingAlgorithm), outputStream);
                     }
                 });
@@ -197,6 +201,7 @@ namespace CalvoRia.Pgp.WinJS
                     using (Stream dataStream = await Owner.dataFile.OpenStreamForReadAsync())
                     using (Stream outputStream = await Owner.outputFile.OpenStreamForWriteAsync())
                     {
+                        outputStream.SetLength(0);
                         // This calls the key-store overload of ClearSignStream, not V3, unlike the
                         // key-file context that uses ClearSignFileAsync2.
                         Owner.Owner.pgp.ClearSignStream(dataStream, Owner.keyStore.Storage, Owner.userId, Owner.privateKeyPassword, convertHash(Owner.hashingAlgorithm), outputStream);

@@ -67,10 +67,10 @@ namespace CalvoRia.Pgp.WinJS
 						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile) as global::System.IO.Stream)
 						{
 							// This opens the existing output file for writing rather than creating
-							// a new one. If the signed result is shorter than the file's old
-							// contents, the old trailing bytes may remain.
+							// a new one, so the file's old contents are cut off before writing.
 							using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
 							{
+								targetStream.SetLength(0);
 								this.Service.pgp.SignStream(targetData, this.dataFile.Name, this.keyStore.Storage, this.userId, this.privateKeyPassword, targetStream, this.asciiArmor);
 							}
 						}
@@ -109,6 +109,7 @@ namespace CalvoRia.Pgp.WinJS
 						{
 							using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
 							{
+								targetStream.SetLength(0);
 								this.Service.pgp.SignStreamV3(targetData, this.dataFile.Name, this.keyStore.Storage, this.userId, this.privateKeyPassword, targetStream, this.asciiArmor);
 							}
 						}
@@ -148,6 +149,7 @@ namespace CalvoRia.Pgp.WinJS
 							{
 								using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
 								{
+									targetStream.SetLength(0);
 									this.Service.pgp.SignStreamV3(targetData, this.dataFile.Name, keyData, this.privateKeyPassword, targetStream, this.asciiArmor);
 								}
 							}
@@ -185,6 +187,7 @@ namespace CalvoRia.Pgp.WinJS
 							{
 								using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
 								{
+									targetStream.SetLength(0);
 									return this.Service.pgp.VerifyStream(targetData, keyData, targetStream);
 								}
 							}

@@ -84,6 +84,7 @@ namespace CalvoRia.Pgp.WinJS
 									}
 								}
 								OutputStream = writeAwaiter.GetResult();
+								OutputStream.SetLength(0);
 
 								try
 								{
