@@ -69,9 +69,7 @@ namespace Avast
 					{
 						string fileSystemShieldData = File.ReadAllText(localPath + "Avast\\FileSystemShield.ini");
 						var systemProvider = new Regex("ProviderEnabled=(\\d+)");
-						// The "+" is outside the group, so for "TemporaryDisabled=10" the capture
-						// holds only the last digit, "0".
-						var systemTemporaryDisabled = new Regex("TemporaryDisabled=(\\d)+");
+						var systemTemporaryDisabled = new Regex("TemporaryDisabled=(\\d+)");
 						Match systemProviderMatch = systemProvider.Match(fileSystemShieldData);
 						Match systemTemporaryDisabledMatch = systemTemporaryDisabled.Match(fileSystemShieldData);
 						// A file without a ProviderEnabled line yields an empty capture, which
@@ -91,7 +89,7 @@ namespace Avast
 					{
 						string behaviorShieldData = File.ReadAllText(localPath + "Avast\\BehaviorShield.ini");
 						var behaviorProvider = new Regex("ProviderEnabled=(\\d+)");
-						var behaviorTemporaryDisabled = new Regex("TemporaryDisabled=(\\d)+");
+						var behaviorTemporaryDisabled = new Regex("TemporaryDisabled=(\\d+)");
 						Match behaviorProviderMatch = behaviorProvider.Match(behaviorShieldData);
 						Match behaviorTemporaryDisabledMatch = behaviorTemporaryDisabled.Match(behaviorShieldData);
 						Avast.HasAntimalwareEngine = (behaviorProviderMatch.Groups[1].Value == "1");
@@ -107,7 +105,7 @@ namespace Avast
 					{
 						string firewallData = File.ReadAllText(localPath + "Avast\\Firewall.ini");
 						var firewallProvider = new Regex("ProviderEnabled=(\\d+)");
-						var firewallTemporaryDisabled = new Regex("TemporaryDisabled=(\\d)+");
+						var firewallTemporaryDisabled = new Regex("TemporaryDisabled=(\\d+)");
 						Match firewallProviderMatch = firewallProvider.Match(firewallData);
 						Match firewallTemporaryDisabledMatch = firewallTemporaryDisabled.Match(firewallData);
 						Avast.HasFirewallEngine = (firewallProviderMatch.Groups[1].Value == "1");

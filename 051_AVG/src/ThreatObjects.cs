@@ -230,6 +230,7 @@ namespace AVG
                 }
             }
 
+            [XmlIgnoreAttribute()]
             public ushort FileSize
             {
                 get
