@@ -49,8 +49,7 @@ namespace Update__FQDN_From_Subdomain
         }
 
         /// <summary>
-        /// Failures are reported only as false, and Program ignores this result, so a failed write
-        /// still exits with code 0.
+        /// Failures are reported only as false; Program then exits with code 1.
         /// </summary>
         public static bool Update(string valueName, string value)
         {
