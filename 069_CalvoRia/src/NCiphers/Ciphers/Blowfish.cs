@@ -734,7 +734,7 @@ namespace NCiphers.Ciphers
         private IBufferedCipher SetupCipher(bool forEncryption, string password)
         {
             //we do need to hash the password because it can be ANY length ANY type
-            byte[] key = HashTools.Digest(this.hash, password);
+            byte[] key = this.FitKey(HashTools.Digest(this.hash, password));
             return SetupCipher(forEncryption, false, key, savedIV);
         }
 
@@ -763,7 +763,7 @@ namespace NCiphers.Ciphers
         private IBufferedCipher SetupCipher(bool forEncryption, string password, byte[] IV)
         {
             //we do need to hash the password because it can be ANY length ANY type
-            byte[] key = HashTools.Digest(this.hash, password);
+            byte[] key = this.FitKey(HashTools.Digest(this.hash, password));
             return SetupCipher(forEncryption, false, key, IV);
         }
 
@@ -779,7 +779,8 @@ namespace NCiphers.Ciphers
         /// <exception cref="NCiphers.Exceptions.CipherException">Thrown when cipher cannot be initialized correctly.</exception>
         private IBufferedCipher SetupCipher(bool forEncryption, bool strictKeys, byte[] key, byte[] IV)
         {
-            if (!strictKeys)
+            // A key of an accepted size up to the largest Blowfish key is used whole.
+            if (!strictKeys && (key.Length > max || Array.IndexOf(validKeySizes, key.Length) < 0))
             {
                 key = this.FitKey(key); 
             }

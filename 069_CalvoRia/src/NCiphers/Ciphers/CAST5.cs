@@ -339,7 +339,7 @@ namespace NCiphers.Ciphers
 		private IBufferedCipher CreateCipher(bool forEncryption, string password)
 		{
 
-			byte[] keyBytes = HashTools.Digest(hash, password);
+			byte[] keyBytes = FitKey(HashTools.Digest(hash, password));
 
 			return CreateCipher(forEncryption, false, keyBytes, initialValue);
 
@@ -355,7 +355,7 @@ namespace NCiphers.Ciphers
 		private IBufferedCipher CreateCipher(bool forEncryption, string password, byte[] iv)
 		{
 
-			byte[] keyBytes = HashTools.Digest(hash, password);
+			byte[] keyBytes = FitKey(HashTools.Digest(hash, password));
 
 			return CreateCipher(forEncryption, false, keyBytes, iv);
 
@@ -364,9 +364,9 @@ namespace NCiphers.Ciphers
 		/// <summary>You can provide the bytes of the key only, or the bytes of the key plus the initialize value</summary>
 		private IBufferedCipher CreateCipher(bool forEncryption, bool strictKeys, byte[] keyBytes, byte[] ivBytes)
 		{
-			if (!strictKeys)
+			if (!strictKeys && Array.IndexOf(validKeySizes, keyBytes.Length) < 0)
 			{
-				// match the key to one of the key sizes
+				// match the key to one of the key sizes; a key of an accepted size is used whole
 				keyBytes = FitKey(keyBytes);
 			}
 
