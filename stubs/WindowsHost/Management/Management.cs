@@ -107,7 +107,11 @@ namespace System.Management
 
         /// <summary>Properties are found ignoring case; one that a SELECT left out is "Not found",
         /// one the data does not hold is null.</summary>
-        public object this[string propertyName] => GetPropertyValue(propertyName);
+        public object this[string propertyName]
+        {
+            get => GetPropertyValue(propertyName);
+            set => Data[propertyName] = JToken.FromObject(value);
+        }
 
         public object GetPropertyValue(string propertyName)
         {
