@@ -196,14 +196,16 @@ namespace Security.Tests.Apps
         /// <summary>
         /// Runs the updater service's OnStart in an application domain based in the install folder
         /// (so Watchman's WorkingDirectory is there, with Update.exe), with its first check after
-        /// checkDelay ms instead of 30 minutes, then OnStop.
+        /// checkDelay ms instead of 30 minutes (and the later ones every checkInterval ms instead
+        /// of 12 hours), then OnStop.
         /// </summary>
         public class UpdaterHost : MarshalByRefObject
         {
-            public void Run(double checkDelay, int runMs)
+            public void Run(double checkDelay, int runMs, double checkInterval = 43200000)
             {
                 var type = Assembly.Load("MonitoringClientUpdater").GetType("Monitoring_Client_Updater.Updater");
                 type.GetField("initialDelay").SetValue(null, checkDelay);
+                type.GetField("updateInterval").SetValue(null, checkInterval);
                 var service = Activator.CreateInstance(type, true);
                 type.GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { new string[0] });
                 Thread.Sleep(runMs);
@@ -236,6 +238,34 @@ namespace Security.Tests.Apps
                 }
                 var ran = Path.Combine(install.Machine.Root, "tools", "update", "runs");
                 Assert.Equal(runs ? "/fromservice\n" : null, File.Exists(ran) ? File.ReadAllText(ran) : null);
+            }
+        }
+
+        [Fact]
+        public void TheUpdaterKeepsCheckingAfterTheUpdateToolCouldNotBeStarted()
+        {
+            using (var install = new Install())
+            {
+                install.Machine.Registry(Install.Client, "AutoUpdateEnabled", "1");
+                File.Copy(typeof(UpdaterHost).Assembly.Location, install.At("Tests.dll"));
+                // Update.exe is missing at the first checks (0.2 s, 0.7 s, 1.2 s) and back at 1.5 s.
+                File.Move(install.At("Update.exe"), install.At("Update.exe.away"));
+                var saved = install.Machine.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+                var domain = AppDomain.CreateDomain("updater", null, new AppDomainSetup { ApplicationBase = install.Dir });
+                try
+                {
+                    foreach (var kv in install.Machine.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+                    var host = (UpdaterHost)domain.CreateInstanceAndUnwrap(typeof(UpdaterHost).Assembly.FullName, typeof(UpdaterHost).FullName);
+                    new Thread(() => { Thread.Sleep(1500); File.Move(install.At("Update.exe.away"), install.At("Update.exe")); }).Start();
+                    host.Run(200, 3000, 500);
+                }
+                finally
+                {
+                    foreach (var kv in saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+                    AppDomain.Unload(domain);
+                }
+                var ran = Path.Combine(install.Machine.Root, "tools", "update", "runs");
+                Assert.StartsWith("/fromservice\n", File.Exists(ran) ? File.ReadAllText(ran) : "");
             }
         }
 
@@ -291,6 +321,21 @@ namespace Security.Tests.Apps
                 Assert.Equal("Manual", (string)service["StartMode"]);
                 Assert.Equal("Stopped", (string)service["State"]);
                 Assert.EndsWith(@"\Monitoring Client\BeaconClient.exe", (string)service["PathName"]);
+            }
+        }
+
+        [Fact]
+        public void InstallBeaconExitsWithOneWhenTheServiceIsNotCreated()
+        {
+            using (var install = new Install())
+            {
+                // An sc.exe first on PATH that fails, as sc.exe does while the old service is still marked for deletion.
+                File.WriteAllText(install.At("sc.exe"), "#!/bin/sh\necho '[SC] CreateService FAILED 1072:'\nexit 1\n");
+                Process.Start("chmod", "+x \"" + install.At("sc.exe") + "\"").WaitForExit();
+                var run = install.Start("mono", "\"" + install.At("Utilities/install_beacon.exe") + "\"",
+                    new Dictionary<string, string> { ["PATH"] = install.Dir + Path.PathSeparator + install.Machine.Env["PATH"] });
+                Assert.True(run.WaitForExit(30000));
+                Assert.Equal(1, run.ExitCode);
             }
         }
     }

@@ -74,5 +74,17 @@ namespace Security.Tests.Host
             Assert.Equal("Ethernet Controller", (string)device["name"]);
             Assert.Equal("The drivers for this device are not installed.", (string)device["value"]);
         }
+
+        [Fact]
+        public void DeviceManagerReportsADeviceThatCannotStartAsNeedingAFix()
+        {
+            var machine = new Machine().Wmi("Win32_PnPEntity",
+                new { DeviceID = "PCI\\VEN_10EC", Name = "Audio Device", ConfigManagerErrorCode = 10 });
+
+            var (code, json) = Run("DeviceManager", machine);
+
+            Assert.Equal(20, code);
+            Assert.Equal("This device cannot start.", (string)json["metadata"].Single()["value"]);
+        }
     }
 }

@@ -38,6 +38,39 @@ namespace Security.Tests.OpenSsl
         }
 
         [Fact]
+        public void RsaKeysRebuiltFromTheirUnsignedBytesAreTheSameKeys()
+        {
+            var p = ((System.Security.Cryptography.RSA)UserKeys.Private.ToAsymmetricAlgorithm()).ExportParameters(true);
+            Assert.Equal(UserKeys.Public.GetEncoded(), new RsaPublicKey(p.Modulus, 65537).GetEncoded());
+            Assert.Equal(UserKeys.Private.GetEncoded(), new RsaPrivateKey(p.Modulus, 65537, p.D, p.P, p.Q, p.DP, p.DQ, p.InverseQ).GetEncoded());
+        }
+
+        [Fact]
+        public void EcKeyPairsAreMadeOnBinaryCurves()
+        {
+            foreach (EcCurve curve in new[] { EcCurve.SecT163r2, EcCurve.SecT163k1 })
+            {
+                EcDsaKeyPair pair = EcDsaKeyPair.GenerateKeyPair(curve);
+                Assert.Equal(pair.Public.GetEncoded(), pair.Private.GetPublicKey().GetEncoded());
+            }
+        }
+
+        [Fact]
+        public void EcSignsStreamWithPasswordProtectedKey()
+        {
+            EcDsaKeyPair ec = EcDsaKeyPair.GenerateKeyPair(EcCurve.SecP384r1);
+            StringWriter pem = new StringWriter();
+            var writer = new Org.BouncyCastle.OpenSsl.PemWriter(pem);
+            writer.WriteObject(new Org.BouncyCastle.OpenSsl.MiscPemGenerator(PrivateKeyFactory.CreateKey(ec.Private.GetEncoded()), "AES-256-CBC", "secret".ToCharArray(), new SecureRandom()));
+            writer.Writer.Flush();
+            byte[] data = Encoding.UTF8.GetBytes("signed text");
+
+            OpenSslEcDsa ecDsa = new OpenSslEcDsa();
+            byte[] signature = ecDsa.SignStream(new MemoryStream(data), pem.ToString(), "secret");
+            Assert.True(ecDsa.VerifyStream(new MemoryStream(data), signature, ec.Public));
+        }
+
+        [Fact]
         public void CaSignsCsrAndOnlyTheUntamperedCertificateVerifies()
         {
             Certificate caCert = Certificate.CreateRootCACertificate(CaKeys.Public, CaKeys.Private, new X509Name { CommonName = "Test CA", CountryCode = "US" });
@@ -74,6 +107,17 @@ namespace Security.Tests.OpenSsl
         }
 
         [Fact]
+        public void KeyAddedWithoutAliasPairsWithCertificateStoredUnderAlias()
+        {
+            Certificate cert = Certificate.CreateSelfSignedCertificate(UserKeys.Public, UserKeys.Private, new X509Name { CommonName = "Stored" });
+            PfxStore store = new PfxStore();
+            store.AddCertificate("me", cert);
+
+            Assert.Equal("me", store.AddPrivateKey(UserKeys.Private));
+            Assert.True(store.IsKeyPair("me"));
+        }
+
+        [Fact]
         public void DigestAndCrc32GiveTheStandardValues()
         {
             Assert.Equal("BA-78-16-BF-8F-01-CF-EA-41-41-40-DE-5D-AE-22-23-B0-03-61-A3-96-17-7A-9C-B4-10-FF-61-F2-00-15-AD",
@@ -96,6 +140,17 @@ namespace Security.Tests.OpenSsl
         }
 
         [Fact]
+        public void DhPublicKeyDerivedFromPrivateKeyMatchesTheGeneratedOne()
+        {
+            DHKeyPairGenerator generator = new DHKeyPairGenerator();
+            generator.Init(new DHKeyGenerationParameters(new SecureRandom(), new DHParameters(DHStandardGroups.rfc3526_2048.P, DHStandardGroups.rfc3526_2048.G)));
+            var a = generator.GenerateKeyPair();
+
+            PrivateKey priv = PrivateKey.Load(PrivateKeyInfoFactory.CreatePrivateKeyInfo(a.Private).GetDerEncoded());
+            Assert.Equal(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(a.Public).GetDerEncoded(), priv.GetPublicKey().GetEncoded());
+        }
+
+        [Fact]
         public void AesCipherMatchesTheFrameworkAndRoundTrips()
         {
             byte[] key = new byte[32], iv = new byte[16], data = Encoding.UTF8.GetBytes("seventeen bytes!!");
@@ -108,6 +163,30 @@ namespace Security.Tests.OpenSsl
                 Assert.Equal(framework.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length), encrypted);
             }
             Assert.Equal(data, aes.DecryptBytes(encrypted, key, iv));
+        }
+
+        [Fact]
+        public void DesCipherMatchesTheFramework()
+        {
+            byte[] key = new byte[8], iv = new byte[8], data = Encoding.UTF8.GetBytes("seventeen bytes!!");
+            new Random(2).NextBytes(key);
+            byte[] encrypted = new Des(CipherBlockMode.CBC).EncryptBytes(data, key, iv);
+
+            using (var framework = System.Security.Cryptography.DES.Create())
+            {
+                Assert.Equal(framework.CreateEncryptor(key, iv).TransformFinalBlock(data, 0, data.Length), encrypted);
+            }
+        }
+
+        [Fact]
+        public void Cast5UsesEveryByteOfASixteenByteKey()
+        {
+            byte[] key = new byte[16], other = new byte[16], iv = new byte[8], data = Encoding.UTF8.GetBytes("seventeen bytes!!");
+            new Random(3).NextBytes(key);
+            key.CopyTo(other, 0);
+            other[15] ^= 1;
+            Cast5 cast5 = new Cast5(CipherBlockMode.CBC);
+            Assert.NotEqual(cast5.EncryptBytes(data, key, iv), cast5.EncryptBytes(data, other, iv));
         }
 
         [Fact]

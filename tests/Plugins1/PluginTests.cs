@@ -148,6 +148,25 @@ namespace Security.Tests.Plugins1
         }
 
         [Fact]
+        public void OneDriveSizesTheSyncFolderOfAnOfficeIdentity()
+        {
+            var machine = new Machine();
+            var folder = Path.Combine(machine.Root, "Contoso Sync");
+            Write(folder + "/report.txt", new string('x', 2048));
+            var office = @"HKEY_USERS\" + Sid + @"1001\Software\Microsoft\Office\15.0\Common\";
+            machine.Registry(office + @"Identity\Identities\1234_ADAL", "FriendlyName", "alice@contoso.com")
+                .Registry(office + @"Identity\Identities\1234_ADAL", "LastUpdate", DateTime.Now.ToString("s"));
+            // LocalSyncClientDiskLocation is a multi-string value.
+            Write(Path.Combine(machine.Root, "registry/Users", (Sid + "1001").ToLowerInvariant(), "software/microsoft/office/15.0/common/internet/values.xml"),
+                "<values><value name=\"LocalSyncClientDiskLocation\" type=\"string-array\"><string>" + folder + "</string></value></values>");
+
+            var (code, json) = Run("OneDrive", machine);
+
+            Assert.Equal(folder, Value(json, "alice@contoso.com", "directory"));
+            Assert.Equal("2KB", Value(json, "alice@contoso.com", "directory_size"));
+        }
+
+        [Fact]
         public void ProcessesReportsARunningProcessAndAlertsAMissingOneOnce()
         {
             var machine = new Machine().Registry(Plugins + "processes", "processes",
@@ -166,6 +185,16 @@ namespace Security.Tests.Plugins1
                 }
                 finally { sleep.Kill(); }
             }
+        }
+
+        [Fact]
+        public void ProcessesKeepsASavedListItCannotRead()
+        {
+            const string saved = "[{\"Name\":\"sleep\",\"Monitor\":\"yes\"}]";
+            var machine = new Machine().Registry(Plugins + "processes", "processes", saved);
+
+            Assert.Equal(25, Run("Processes", machine).code);
+            Assert.Contains(saved, File.ReadAllText(Path.Combine(machine.Root, "registry/LocalMachine/software/monitoringclient/plugins/processes/values.xml")));
         }
 
         [Fact]
@@ -300,6 +329,20 @@ namespace Security.Tests.Plugins1
             Assert.Equal("false", Value(json, "antivirus_enabled"));
             Assert.Equal("2", Value(json, "days_since_last_scan")); // whole days from midnight
             Assert.Equal(new[] { "Win32:Malware-gen" }, Meta(json, "Threats Found")["children"].Select(t => (string)t["name"]));
+            Assert.Equal(@"C:\Users\alice\invoice.exe", Value(json, "Threats Found", "Win32:Malware-gen", "file_name"));
+        }
+
+        [Fact]
+        public void AvastReadsChestEntriesOfFilesLargerThan255Bytes()
+        {
+            var data = ProgramData("AVAST Software");
+            var machine = Windows10().Wmi("Win32_Service", new { Name = "avast! Antivirus", DisplayName = "Avast Antivirus", State = "Running", StartMode = "Auto" });
+            Write(data + "Avast/chest/index.xml", "<aswObject><NewId>2</NewId><Size>1</Size><ChestEntry><ChestId>1</ChestId><OrigFileName>invoice.exe</OrigFileName>" +
+                "<OrigFolder>C:\\Users\\alice</OrigFolder><Virus>Win32:Malware-gen</Virus><TransferTime>" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 3600) +
+                "</TransferTime><FileSize>73728</FileSize></ChestEntry></aswObject>");
+
+            var (code, json) = Run("Avast", machine);
+
             Assert.Equal(@"C:\Users\alice\invoice.exe", Value(json, "Threats Found", "Win32:Malware-gen", "file_name"));
         }
 

@@ -281,6 +281,22 @@ namespace Security.Tests.Plugins2
         }
 
         [Fact]
+        public void DellRaidReportsAFailedDiskOnAControllerWithoutABattery()
+        {
+            var machine = new Machine();
+            var omreport = Path.Combine(machine.Root, "tools/omreport/");
+            Write(omreport + "controller", "ID;Status;Name\n" + Ssv(34, "0", "Ok", "PERC H330 Mini", "Embedded", "Ready") + "\n");
+            Write(omreport + "vdisk_0", "ID;Status\n");
+            Write(omreport + "battery", "ID;Status\n");
+            Write(omreport + "pdisk_0", "ID;Status\n" + Disk(0, "Critical", "Failed", "No", "S0A1") + "\n");
+
+            var (code, json) = Run("DellRAID", machine);
+
+            Assert.Equal(2, code);
+            Assert.Contains("Physical disk state error. Failed on Physical Disk 0:1:0", (string)json["Summary"]);
+        }
+
+        [Fact]
         public void FlashReportsTheInstalledPlayerVersionsPerBrowser()
         {
             var machine = new Machine()

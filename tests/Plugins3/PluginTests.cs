@@ -77,6 +77,16 @@ namespace Security.Tests.Plugins3
         }
 
         [Fact]
+        public void BeaconCheck_reporting_beacon_with_its_service_stopped_is_critical()
+        {
+            var m = new Machine().Wmi("Win32_Service", Service("MonitoringBeacon", "Stopped"));
+            Write(Path.Combine(m.Root, "Watchman", ".last_status"), "{\"beacon_reporting\":true,\"x\":1}");
+            var (code, o) = Run(m, "BeaconCheck");
+            Assert.Equal(1, code);
+            Assert.Equal("Beacon Client service is not running: Stopped", Summary(o));
+        }
+
+        [Fact]
         public void RAM_reports_banks_and_memory_diagnostics_errors()
         {
             var m = new Machine()
@@ -127,6 +137,16 @@ namespace Security.Tests.Plugins3
         }
 
         [Fact]
+        public void UpdateFQDNFromSubdomain_with_an_empty_subdomain_keeps_the_report_address()
+        {
+            const string key = @"HKEY_LOCAL_MACHINE\Software\MonitoringClient";
+            var m = new Machine().Registry(key, "Subdomain", "").Registry(key, "ReportAddress", "acme.service-provider.example");
+            var r = Programs.Run(Programs.Built("Tools/UpdateFQDNFromSubdomain/UpdateFQDNFromSubdomain.exe"), "", m.Env);
+            Assert.Equal(0, r.ExitCode);
+            Assert.Equal("acme.service-provider.example", RegistryValue(m, key, "ReportAddress"));
+        }
+
+        [Fact]
         public void AVG_with_a_temporarily_disabled_file_shield_is_flagged()
         {
             WithProgramData("Avg", avg =>
@@ -138,6 +158,35 @@ namespace Security.Tests.Plugins3
                 var (code, o) = Run(m, "AVG");
                 Assert.Equal(2, code);
                 Assert.Equal("AVG's has Antivirus capability but it is not enabled", Summary(o));
+            });
+        }
+
+        [Fact]
+        public void AVG_with_a_file_shield_disabled_for_a_value_ending_in_zero_is_flagged()
+        {
+            WithProgramData("Avg", avg =>
+            {
+                var m = new Machine().Wmi("Win32_Service", Service("avgsvc"));
+                Write(Path.Combine(avg, "Antivirus", "settings.ini"), "[SoftwareHealth]\r\nLastScan=" + Unix(DateTime.Now.AddDays(-1)) + "\r\n");
+                Write(Path.Combine(avg, "Antivirus", "FileSystemShield.ini"), "ProviderEnabled=1\r\nTemporaryDisabled=10\r\n");
+                Write(Path.Combine(avg, "Persistent Data", "Antivirus", "Logs", "Update.log"), "ok");
+                var (code, o) = Run(m, "AVG");
+                Assert.Equal(2, code);
+                Assert.Equal("AVG's has Antivirus capability but it is not enabled", Summary(o));
+            });
+        }
+
+        [Fact]
+        public void AVG_with_its_only_service_stopped_is_flagged()
+        {
+            WithProgramData("Avg", avg =>
+            {
+                var m = new Machine().Wmi("Win32_Service", new { Name = "avgsvc", DisplayName = "avgsvc", State = "Stopped", StartMode = "Manual", PathName = "" });
+                Write(Path.Combine(avg, "Antivirus", "settings.ini"), "[SoftwareHealth]\r\nLastScan=" + Unix(DateTime.Now.AddDays(-1)) + "\r\n");
+                Write(Path.Combine(avg, "Persistent Data", "Antivirus", "Logs", "Update.log"), "ok");
+                var (code, o) = Run(m, "AVG");
+                Assert.Equal(2, code);
+                Assert.Contains("AVG service is currently not running", Summary(o));
             });
         }
 
@@ -243,6 +292,19 @@ namespace Security.Tests.Plugins3
         }
 
         [Fact]
+        public void Printer_does_not_count_the_jobs_of_a_printer_whose_name_it_begins()
+        {
+            var submitted = DateTime.UtcNow.AddDays(-3).ToString("yyyyMMddHHmmss") + ".000000+000";
+            var m = new Machine()
+                .Wmi("Win32_Printer", new { Name = "Office", PrinterStatus = 3, ExtendedPrinterStatus = 2, CapabilityDescriptions = new[] { "Copies" }, DetectedErrorState = 2, ExtendedDetectedErrorState = 0 },
+                    new { Name = "Office 2", PrinterStatus = 3, ExtendedPrinterStatus = 2, CapabilityDescriptions = new[] { "Copies" }, DetectedErrorState = 2, ExtendedDetectedErrorState = 0 })
+                .Wmi("Win32_PrintJob", new { Name = "Office 2, 9", Document = "invoice.pdf", Owner = "alice", TimeSubmitted = submitted });
+            var (code, o) = Run(m, "Printer");
+            Assert.Equal(1, code);
+            Assert.Equal("1 old jobs found in printer Office 2", Summary(o));
+        }
+
+        [Fact]
         public void Retrospect_reports_version_and_errors_in_new_script_history()
         {
             WithProgramData("Retrospect Client", dir =>
@@ -257,6 +319,21 @@ namespace Security.Tests.Plugins3
                 Assert.Equal(2, code);
                 Assert.Equal("v17.5.0.123", Meta(o, "version_number"));
                 Assert.Equal("1", Meta(o, "error_count"));
+            });
+        }
+
+        [Fact]
+        public void Retrospect_takes_the_last_backup_time_from_history_ending_in_another_line()
+        {
+            WithProgramData("Retrospect Client", dir =>
+            {
+                var m = new Machine().Wmi("Win32_Service", Service("Retrospect Client"));
+                string Time(DateTime t) => t.ToString("M/d/yyyy h:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
+                Write(Path.Combine(dir, "retclhst.txt"), Time(DateTime.Now.AddHours(-2)) + ": Script \"Nightly\" backed up volume: C:\\Users, successful\r\n"
+                    + Time(DateTime.Now.AddHours(-1)) + ": Retrospect Client started\r\n");
+                var (code, o) = Run(m, "Retrospect");
+                Assert.Equal(0, code);
+                Assert.NotEqual("No last backup found", Meta(o, "last_backup"));
             });
         }
 
@@ -343,6 +420,22 @@ namespace Security.Tests.Plugins3
                 Assert.Equal(2, code);
                 Assert.Equal("BitDefender's has AntiMalware capability but it is not enabled", Summary(o));
                 Assert.Equal("v23.0.24.120", Meta(o, "version"));
+                Assert.Equal("Adware, Files", (string)o["metadata"].First(t => (string)t["datatype"] == "array")["children"][0]["value"]);
+            });
+        }
+
+        [Fact]
+        public void BitDefender_reads_the_scan_log_beside_an_empty_log_folder()
+        {
+            WithProgramData("BitDefender", bd =>
+            {
+                var m = new Machine().Wmi("Win32_Service", Service("vsservp"));
+                Write(Path.Combine(bd, "Desktop", ".settings", "data", "7d3c1f00-1111-2222-3333-444455556666", ".data"),
+                    "{\"product-version\": \"23.0.24.120\", \"settings\": {\"VShield\": {\"settings\": {\"enabled\": 1}}, \"RansomwareProtection\": {\"settings\": {\"enabled\": 1}}, \"Firewall\": {\"settings\": {\"enabled\": 1}}}}");
+                Write(Path.Combine(bd, "Desktop", "Profiles", "Logs", "scan", "1", "scan.xml"),
+                    "<ScanSession duration=\"1234567\" quickScan=\"1\" scanAdware=\"1\" scanFiles=\"1\">\n<ScanPaths>\n<Path>C:\\Users</Path>\n</ScanPaths>\n</ScanSession>\n");
+                Directory.CreateDirectory(Path.Combine(bd, "Desktop", "Profiles", "Logs", "scan", "2"));
+                var o = Run(m, "BitDefender").Json;
                 Assert.Equal("Adware, Files", (string)o["metadata"].First(t => (string)t["datatype"] == "array")["children"][0]["value"]);
             });
         }

@@ -136,6 +136,17 @@ namespace Security.Tests.Watchman
         }
 
         [Fact]
+        public void AnUpdateCheckPrintingMoreThanAPipeHoldsDoesNotHoldUpTheReport()
+        {
+            Plugin("Alpha", true, 3600, "{\"Summary\":\"alpha ok\"}");
+            machine.Registry(Client, "AutoUpdateEnabled", "1");
+            Directory.CreateDirectory(Path.Combine(machine.Root, "tools", "update"));
+            File.WriteAllText(Path.Combine(machine.Root, "tools", "update", "output"), new string('x', 200000));
+
+            Run(() => WaitFor(() => ReportsReceived().Count > 0));
+        }
+
+        [Fact]
         public void AManifestWithEnabledFalseIsNotRun()
         {
             Plugin("Alpha", true, 2, "{\"Summary\":\"alpha ok\"}");

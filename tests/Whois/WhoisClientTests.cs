@@ -34,6 +34,13 @@ namespace Security.Tests.Whois
             }
         }
 
+        /// <summary>No server found for the domain (null) sends nothing and returns an empty string.</summary>
+        [Fact]
+        public void QueryWithoutAServerReturnsEmpty()
+        {
+            Assert.Equal("", new WhoisClient(43).Query("example.com", null));
+        }
+
         /// <summary>The build-age check stays in force: with the library older than 45 days and no
         /// display for its message box, no client is made.</summary>
         [Fact]

@@ -89,6 +89,22 @@ namespace Security.Tests.WinRT
         }
 
         [Fact]
+        public async Task ExportIntoALongerExistingFileReplacesItsContent()
+        {
+            var folder = await NewFolder();
+            var store = KeyStoreRT2.OpenInMemory();
+            await store.GenerateRsaKeyPairAsync(2048, "Alice <alice@example.org>", "alice");
+            await store.GenerateEccKeyPairAsync(EllipticCurve.P256, "Bob <bob@example.org>", "bob");
+            var fresh = await NewFile(folder, "fresh.asc");
+            var existing = await NewFile(folder, "existing.asc");
+            await store.ExportPublicKeyAsync(fresh, "Bob", true);
+            await store.ExportKeyRingAsync(existing, "Alice", true);
+
+            await store.ExportPublicKeyAsync(existing, "Bob", true);
+            Assert.Equal(File.ReadAllBytes(fresh.Path), File.ReadAllBytes(existing.Path));
+        }
+
+        [Fact]
         public async Task UserIdIsAddedAndOwnerTrustIsKept()
         {
             var store = KeyStoreRT2.OpenInMemory();
