@@ -201,7 +201,7 @@ namespace Security.Tests.Apps
         /// </summary>
         public class UpdaterHost : MarshalByRefObject
         {
-            public void Run(double checkDelay, int runMs, double checkInterval = 43200000)
+            public void Run(double checkDelay, int runMs, double checkInterval)
             {
                 var type = Assembly.Load("MonitoringClientUpdater").GetType("Monitoring_Client_Updater.Updater");
                 type.GetField("initialDelay").SetValue(null, checkDelay);
@@ -213,6 +213,32 @@ namespace Security.Tests.Apps
             }
         }
 
+        /// <summary>
+        /// Runs UpdaterHost for 3 s (first check after 200 ms, later ones every checkInterval ms)
+        /// with the install's environment, and returns the update tool's "runs" file (null if it
+        /// never ran).
+        /// </summary>
+        static string RunUpdater(Install install, double checkInterval = 43200000)
+        {
+            File.Copy(typeof(UpdaterHost).Assembly.Location, install.At("Tests.dll"));
+            var saved = install.Machine.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
+            var domain = AppDomain.CreateDomain("updater", null, new AppDomainSetup { ApplicationBase = install.Dir });
+            try
+            {
+                // The registry path and the machine (for Update.exe) come from the environment.
+                foreach (var kv in install.Machine.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+                var host = (UpdaterHost)domain.CreateInstanceAndUnwrap(typeof(UpdaterHost).Assembly.FullName, typeof(UpdaterHost).FullName);
+                host.Run(200, 3000, checkInterval);
+            }
+            finally
+            {
+                foreach (var kv in saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+                AppDomain.Unload(domain);
+            }
+            var ran = Path.Combine(install.Machine.Root, "tools", "update", "runs");
+            return File.Exists(ran) ? File.ReadAllText(ran) : null;
+        }
+
         [Theory]
         [InlineData("1", true)]
         [InlineData("0", false)]
@@ -221,23 +247,7 @@ namespace Security.Tests.Apps
             using (var install = new Install())
             {
                 install.Machine.Registry(Install.Client, "AutoUpdateEnabled", autoUpdateEnabled);
-                File.Copy(typeof(UpdaterHost).Assembly.Location, install.At("Tests.dll"));
-                var saved = install.Machine.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
-                var domain = AppDomain.CreateDomain("updater", null, new AppDomainSetup { ApplicationBase = install.Dir });
-                try
-                {
-                    // The registry path and the machine (for Update.exe) come from the environment.
-                    foreach (var kv in install.Machine.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-                    var host = (UpdaterHost)domain.CreateInstanceAndUnwrap(typeof(UpdaterHost).Assembly.FullName, typeof(UpdaterHost).FullName);
-                    host.Run(200, 3000);
-                }
-                finally
-                {
-                    foreach (var kv in saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-                    AppDomain.Unload(domain);
-                }
-                var ran = Path.Combine(install.Machine.Root, "tools", "update", "runs");
-                Assert.Equal(runs ? "/fromservice\n" : null, File.Exists(ran) ? File.ReadAllText(ran) : null);
+                Assert.Equal(runs ? "/fromservice\n" : null, RunUpdater(install));
             }
         }
 
@@ -247,25 +257,10 @@ namespace Security.Tests.Apps
             using (var install = new Install())
             {
                 install.Machine.Registry(Install.Client, "AutoUpdateEnabled", "1");
-                File.Copy(typeof(UpdaterHost).Assembly.Location, install.At("Tests.dll"));
-                // Update.exe is missing at the first checks (0.2 s, 0.7 s, 1.2 s) and back at 1.5 s.
+                // Update.exe is missing at the first checks (0.2 s, 0.7 s, 1.2 s) and back at about 1.5 s.
                 File.Move(install.At("Update.exe"), install.At("Update.exe.away"));
-                var saved = install.Machine.Env.Keys.ToDictionary(k => k, Environment.GetEnvironmentVariable);
-                var domain = AppDomain.CreateDomain("updater", null, new AppDomainSetup { ApplicationBase = install.Dir });
-                try
-                {
-                    foreach (var kv in install.Machine.Env) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-                    var host = (UpdaterHost)domain.CreateInstanceAndUnwrap(typeof(UpdaterHost).Assembly.FullName, typeof(UpdaterHost).FullName);
-                    new Thread(() => { Thread.Sleep(1500); File.Move(install.At("Update.exe.away"), install.At("Update.exe")); }).Start();
-                    host.Run(200, 3000, 500);
-                }
-                finally
-                {
-                    foreach (var kv in saved) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-                    AppDomain.Unload(domain);
-                }
-                var ran = Path.Combine(install.Machine.Root, "tools", "update", "runs");
-                Assert.StartsWith("/fromservice\n", File.Exists(ran) ? File.ReadAllText(ran) : "");
+                new Thread(() => { Thread.Sleep(1500); File.Move(install.At("Update.exe.away"), install.At("Update.exe")); }).Start();
+                Assert.StartsWith("/fromservice\n", RunUpdater(install, 500) ?? "");
             }
         }
 

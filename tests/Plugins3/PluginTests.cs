@@ -146,29 +146,16 @@ namespace Security.Tests.Plugins3
             Assert.Equal("acme.service-provider.example", RegistryValue(m, key, "ReportAddress"));
         }
 
-        [Fact]
-        public void AVG_with_a_temporarily_disabled_file_shield_is_flagged()
+        [Theory]
+        [InlineData("1")]
+        [InlineData("10")]
+        public void AVG_with_a_temporarily_disabled_file_shield_is_flagged(string temporaryDisabled)
         {
             WithProgramData("Avg", avg =>
             {
                 var m = new Machine().Wmi("Win32_Service", Service("avgsvc"));
                 Write(Path.Combine(avg, "Antivirus", "settings.ini"), "[SoftwareHealth]\r\nLastScan=" + Unix(DateTime.Now.AddDays(-1)) + "\r\n");
-                Write(Path.Combine(avg, "Antivirus", "FileSystemShield.ini"), "ProviderEnabled=1\r\nTemporaryDisabled=1\r\n");
-                Write(Path.Combine(avg, "Persistent Data", "Antivirus", "Logs", "Update.log"), "ok");
-                var (code, o) = Run(m, "AVG");
-                Assert.Equal(2, code);
-                Assert.Equal("AVG's has Antivirus capability but it is not enabled", Summary(o));
-            });
-        }
-
-        [Fact]
-        public void AVG_with_a_file_shield_disabled_for_a_value_ending_in_zero_is_flagged()
-        {
-            WithProgramData("Avg", avg =>
-            {
-                var m = new Machine().Wmi("Win32_Service", Service("avgsvc"));
-                Write(Path.Combine(avg, "Antivirus", "settings.ini"), "[SoftwareHealth]\r\nLastScan=" + Unix(DateTime.Now.AddDays(-1)) + "\r\n");
-                Write(Path.Combine(avg, "Antivirus", "FileSystemShield.ini"), "ProviderEnabled=1\r\nTemporaryDisabled=10\r\n");
+                Write(Path.Combine(avg, "Antivirus", "FileSystemShield.ini"), "ProviderEnabled=1\r\nTemporaryDisabled=" + temporaryDisabled + "\r\n");
                 Write(Path.Combine(avg, "Persistent Data", "Antivirus", "Logs", "Update.log"), "ok");
                 var (code, o) = Run(m, "AVG");
                 Assert.Equal(2, code);
