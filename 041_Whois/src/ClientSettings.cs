@@ -22,7 +22,7 @@ internal sealed class ClientSettings
     /// <summary>
     /// Returns the one instance, created on first use.
     /// </summary>
-    public static ClientSettings i() {
+    public static ClientSettings Instance() {
         if (instance == null) {
             instance = new ClientSettings();
         }
@@ -32,21 +32,21 @@ internal sealed class ClientSettings
     /// <summary>
     /// Returns the top-level domain of a domain name: the text after its last dot.
     /// </summary>
-    public string i(string domain) {
+    public string GetTopLevelDomain(string domain) {
         return domain.Substring(domain.LastIndexOf('.') + 1);
     }
 
     /// <summary>
     /// Returns the whois server kept for the domain's top-level domain, or null when none is kept.
     /// </summary>
-    public string j(string domain) {
-        return (string) servers[i(domain)];
+    public string GetServer(string domain) {
+        return (string) servers[GetTopLevelDomain(domain)];
     }
 
     /// <summary>
     /// Keeps the whois server found for a top-level domain.
     /// </summary>
-    public void i(string tld, string server) {
+    public void SetServer(string tld, string server) {
         servers[tld] = server;
     }
 }

@@ -8,7 +8,7 @@ namespace CalvoRia.Whois {
     /// Supports querying a Whois server.
     /// </summary>
     public class WhoisClient {
-        private ClientSettings settings = ClientSettings.i();
+        private ClientSettings settings = ClientSettings.Instance();
         private int port;
         /// <summary>
         /// Static, so the build-age warning appears at most once per process, however many clients
@@ -74,9 +74,9 @@ namespace CalvoRia.Whois {
         public string GetDefaultWhoisServer(string domainName) {
             // The settings lookup comes first; the root registry is asked only when it returns
             // null.
-            string server = settings.j(domainName);
+            string server = settings.GetServer(domainName);
             if (server == null) {
-                string tld = settings.i(domainName);
+                string tld = settings.GetTopLevelDomain(domainName);
                 // The root registry is always queried on port 43, whatever port this client was
                 // built with.
                 string response = SendQuery(ClientSettings.IanaServer, 43, tld + StringDecoder.q(-1979054325));
@@ -91,7 +91,7 @@ namespace CalvoRia.Whois {
                     server = response.Substring(start + 1, end - start).Trim();
                     // Stored under the top-level domain so later domains with the same ending skip
                     // the root query.
-                    settings.i(tld, server);
+                    settings.SetServer(tld, server);
                     return server;
                 }
             }
