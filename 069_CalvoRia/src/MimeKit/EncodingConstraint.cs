@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// An encoding constraint.

@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// Content encoding formats for multipart/signed and multipart/encrypted content.

@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// Encoding method for parameter values.

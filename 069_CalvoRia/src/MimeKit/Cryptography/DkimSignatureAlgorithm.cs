@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit.Cryptography
+namespace MimeKit.Cryptography
 {
     /// <summary>
     /// Algorithms for use with linking between DKIM entities.

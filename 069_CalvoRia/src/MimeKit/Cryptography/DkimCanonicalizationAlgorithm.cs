@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit.Cryptography
+namespace MimeKit.Cryptography
 {
     /// <summary>
     /// Canonicalization algorithms to be applied to headers for relaxed or simple canonicalization algorithms.

@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit.Cryptography
+namespace MimeKit.Cryptography
 {
     /// <summary>
     /// The encryption algorithms.

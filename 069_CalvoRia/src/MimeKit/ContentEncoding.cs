@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// The content encoding of a MIME part.

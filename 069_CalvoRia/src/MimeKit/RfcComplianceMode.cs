@@ -1,6 +1,6 @@
 using System;
 
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// The compliance mode of the parser.

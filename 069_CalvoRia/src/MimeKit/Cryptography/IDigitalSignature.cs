@@ -1,6 +1,6 @@
 using System;
 
-namespace LorveNex.MimeKit.Cryptography
+namespace MimeKit.Cryptography
 {
     /// <summary>
     /// A digital signature.
@@ -19,7 +19,7 @@ namespace LorveNex.MimeKit.Cryptography
         /// </summary>
         /// <remarks>
         /// Certificates are used by clients to verify the authenticity of digital
-        /// signatures, such as a <see cref="LorveNex.MimeKit.MimeEntity"/> that has been signed 
+        /// signatures, such as a <see cref="MimeKit.MimeEntity"/> that has been signed 
         /// using the Pretty Good Privacy (PGP) or Secure/Multipurpose Internet Mail Extensions (S/MIME)
         /// cryptographic protocols.
         /// </remarks>

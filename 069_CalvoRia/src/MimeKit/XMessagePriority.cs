@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// The X-Priority values of a message.

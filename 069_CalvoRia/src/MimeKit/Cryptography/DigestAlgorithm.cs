@@ -1,6 +1,6 @@
 using System;
 
-namespace LorveNex.MimeKit.Cryptography
+namespace MimeKit.Cryptography
 {
     /// <summary>
     /// The Digest algorithms.

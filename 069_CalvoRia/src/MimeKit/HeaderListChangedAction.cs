@@ -1,4 +1,4 @@
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// The action that is performed on a <see cref="HeaderList"/>.

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Threading;
 
-namespace LorveNex.MimeKit
+namespace MimeKit
 {
     /// <summary>
     /// Encapsulates the content of a MIME part.

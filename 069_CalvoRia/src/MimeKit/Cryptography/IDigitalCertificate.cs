@@ -1,6 +1,6 @@
 using System;
 
-namespace LorveNex.MimeKit.Cryptography
+namespace MimeKit.Cryptography
 {
     /// <summary>
     /// A cryptographically signed verification certificate.
@@ -10,7 +10,7 @@ namespace LorveNex.MimeKit.Cryptography
     /// is signed by some trusted authority who has vouched for on its accuracy. Certificates
     /// may expire, be compromised or become otherwise unusable.</para>
     /// <para>In MimeKit, <see cref="IDigitalCertificate"/> instances are used to verify the
-    /// <see cref="IDigitalSignature">digital signatures</see> of other entities such as SMIME or PGP <see cref="LorveNex.MimeKit.MimeEntity"/> instances.</para>
+    /// <see cref="IDigitalSignature">digital signatures</see> of other entities such as SMIME or PGP <see cref="MimeKit.MimeEntity"/> instances.</para>
     /// </remarks>
     public interface IDigitalCertificate
     {
