@@ -2599,7 +2599,7 @@ namespace CalvoRia.OpenSsl.Cms
         {
             CmsSignedDataGenerator gen = new CmsSignedDataGenerator();
 
-            //generate inline Store from LorveNex.List
+            //generate inline Store from System.Collections.Generic.List
             List<Org.BouncyCastle.X509.X509Certificate> innerCerts = new List<Org.BouncyCastle.X509.X509Certificate>();
             foreach (CalvoRia.OpenSsl.X509.Certificate c in certsAndCrls)
             {
