@@ -958,7 +958,7 @@ namespace CalvoRia.Pgp.Mail
         }
 
         /// <summary>
-        /// Convert a CalvoRia.Pgp.HashAlgorithm into a LorveNex.MimeKit.Cryptography.DigestAlgorithm
+        /// Convert a CalvoRia.Pgp.HashAlgorithm into a MimeKit.Cryptography.DigestAlgorithm
         /// </summary>
         /// <param name="hash"></param>
         /// <returns></returns>
