@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using LorveNex.BouncyCastle.Bcpg;
-using LorveNex.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 using CalvoRia.BC;
 using CalvoRia.Tar;
 

@@ -4,9 +4,9 @@ using System.IO;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
-using LorveNex.BouncyCastle.Utilities;
-using LorveNex.BouncyCastle.Bcpg;
-using LorveNex.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 
 using CalvoRia.BC;
 using CalvoRia.Tar;
@@ -22,7 +22,7 @@ namespace CalvoRia.Pgp
     {
         /// <summary> Decrypt the passed in file password-based encrypted.</summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException</exception>
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
         public String DecryptFilePBE(String encryptedFile, String password, String outputFileName)
@@ -94,7 +94,7 @@ namespace CalvoRia.Pgp
         /// headers, signature and encryption information). This is the real message to be read.
         /// </summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -175,7 +175,7 @@ namespace CalvoRia.Pgp
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.ArgumentException">Thrown if <code>dataFiles</code>is an empty array</exception>
         public void EncryptFilesWithPassword(String[] dataFiles, String password, String outputFileName, bool asciiArmor, bool withIntegrityCheck)
@@ -365,7 +365,7 @@ namespace CalvoRia.Pgp
         /// <param name="outputFileName">output file generated name</param>
         /// <param name="asciiArmor">asciiArmor</param>
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -462,7 +462,7 @@ namespace CalvoRia.Pgp
         /// <param name="outputFileName">output file generated name</param>
         /// <param name="asciiArmor">asciiArmor</param>
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -479,7 +479,7 @@ namespace CalvoRia.Pgp
         /// <param name="outputFileName">output file generated name</param>
         /// <param name="asciiArmor">asciiArmor</param>
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -532,7 +532,7 @@ namespace CalvoRia.Pgp
         /// <param name="outputFileName">output file generated name</param>
         /// <param name="asciiArmor">asciiArmor</param>
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -547,7 +547,7 @@ namespace CalvoRia.Pgp
         /// <summary> Encrypt the file file with the passphrase phrase.</summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -559,7 +559,7 @@ namespace CalvoRia.Pgp
         /// <summary> Encrypt the file file located at dataFileName with the passphrase phrase.</summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -573,7 +573,7 @@ namespace CalvoRia.Pgp
         /// </summary>
         /// <exception cref="System.IO.IOException" />
         /// <exception cref="CalvoRia.Tar.TarException" />
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException" />
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException" />
         /// <exception cref="System.Security.SecurityException" />
         public void EncryptFileWithPassword(FileInfo dataFile, String passphrase, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
         {
@@ -583,7 +583,7 @@ namespace CalvoRia.Pgp
         /// <summary> Encrypt the file file located at dataFileName with the passphrase phrase.</summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -655,7 +655,7 @@ namespace CalvoRia.Pgp
         /// <summary> Encrypt the passed in file armored with the public key readable from the passed in file</summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -756,7 +756,7 @@ namespace CalvoRia.Pgp
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -794,7 +794,7 @@ namespace CalvoRia.Pgp
         /// <param name="asciiArmor">asciiArmor</param>
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -840,7 +840,7 @@ namespace CalvoRia.Pgp
         /// <param name="withIntegrityCheck">withIntegrityCheck</param>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -883,7 +883,7 @@ namespace CalvoRia.Pgp
         /// 
         ///   <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -1074,7 +1074,7 @@ namespace CalvoRia.Pgp
         /// <summary> Encrypt the passed in file armored using public keys readable from the passed in stream</summary>
         /// <exception cref="System.IO.IOException">System.IO.IOException</exception>
         /// <exception cref="CalvoRia.Tar.TarException">CalvoRia.Tar.TarException</exception>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
@@ -1138,7 +1138,7 @@ namespace CalvoRia.Pgp
 
         }
         /// <summary> Encrypt the &lt;paramref name="stringToEncrypt"/&gt; armored using public key readable from the passed in file. Uses <see cref="Encoding.UTF8"/> for the underliying byte array</summary>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         public String EncryptString(String stringToEncrypt, FileInfo publicKeyFile)
         {
@@ -1160,7 +1160,7 @@ namespace CalvoRia.Pgp
 
         ///<summary> Encrypt the <paramref name="stringToEncrypt"/> armored using public key readable from the passed in file, while converting the string into the byte represetation using the
         /// passed in <paramref name="encoding"/></summary>
-        /// <exception cref="LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException">LorveNex.BouncyCastle.Bcpg.OpenPgp.PgpException
+        /// <exception cref="Org.BouncyCastle.Bcpg.OpenPgp.PgpException">Org.BouncyCastle.Bcpg.OpenPgp.PgpException
         /// 	</exception>
         public String EncryptString(String stringToEncrypt, FileInfo publicKeyFile, Encoding encoding)
         {

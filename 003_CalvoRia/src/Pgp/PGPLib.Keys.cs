@@ -1,11 +1,11 @@
 using System;
 using System.IO;
 using System.Collections;
-using LorveNex.BouncyCastle.Utilities.IO;
-using LorveNex.BouncyCastle.Bcpg.OpenPgp;
-using LorveNex.BouncyCastle.Bcpg;
-using LorveNex.BouncyCastle.Utilities;
-using LorveNex.BouncyCastle.Asn1;
+using Org.BouncyCastle.Utilities.IO;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.Asn1;
 using CalvoRia.Pgp.Exceptions; 
 using System.Security.Cryptography;
 using CalvoRia.Pgp;

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 
-using LorveNex.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 
 using CalvoRia.BC;
 
