@@ -11,7 +11,7 @@ namespace CalvoRia.Pgp
     /// <summary>
     /// And Asynchronous version of the {@link PGPLib} for processing operations conatining large data as streams, for example words documents or pictures
     /// </summary>
-    public class PGPLibAsync : PGPLib
+    public partial class PGPLibAsync : PGPLib
     {
         #region Async Text Encrypt/ Decrypt operations
 
