@@ -4,7 +4,7 @@ using System.Reflection;
 namespace CalvoRia.UtilX
 {
 
-    internal class ReflectionUtilsAAAA
+    internal class ReflectionUtils
     {
         public static object GetPrivateField(object instance, string name)
         {
