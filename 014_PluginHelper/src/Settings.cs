@@ -163,21 +163,21 @@ namespace PluginHelper
             get {
                 // Convert.ToInt16 throws OverflowException on values outside -32768 to 32767. The
                 // default is 7.
-                return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourRoot : root), "BackupWarnInterval", (int)7));
+                return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourRoot : root), "BackupWarnInterval", 7));
              }
         }
 
         public static int ScanWarnInterval
         {
             get {
-                return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "ScanWarnInterval", (int)7) ?? 7);
+                return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "ScanWarnInterval", 7) ?? 7);
             }
         }
 
         public static int DefinitionWarnInterval
         {
             get {
-              return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "DefinitionWarnInterval", (int)7) ?? 7);
+              return Convert.ToInt16(Registry.GetValue((Environment.Is64BitProcess ? SixtyFourPluginRoot : pluginRoot) + "antivirus", "DefinitionWarnInterval", 7) ?? 7);
             }
         }
 
