@@ -17,11 +17,11 @@ namespace PluginHelper
             public ManagementObjectCollection ObjectResult { get; set; }
             public string ErrorResults { get; set; }
 
-            public Connection(string q = "", string n = "", ConnectionOptions cO = null)
+            public Connection(string query = "", string nameSpace = "", ConnectionOptions connectionOptions = null)
             {
-                QueryItem = q;
-                Namespace = n;
-                ConnectionOpt = cO;
+                QueryItem = query;
+                Namespace = nameSpace;
+                ConnectionOpt = connectionOptions;
                 ObjectResult = null;
                 ErrorResults = "";
             }
