@@ -192,13 +192,13 @@ namespace PluginHelper
             {
                 int newValue = value;
                 //If we're critical do not change the status
-                if (_ExitCode == 1)
+                if (_ExitCode == (int)ExitCodes.Critical)
                 {
                     newValue = _ExitCode;
                 }
                 else if (_ExitCode == 2)
                 {
-                    if (!(newValue == 1 || newValue == 200))
+                    if (!(newValue == (int)ExitCodes.Critical || newValue == 200))
                     {
                         newValue = _ExitCode;
                     }
@@ -209,7 +209,7 @@ namespace PluginHelper
                 }
                 else if (_ExitCode == 200)
                 {
-                    newValue = (newValue == 1 ? newValue : _ExitCode);
+                    newValue = (newValue == (int)ExitCodes.Critical ? newValue : _ExitCode);
                 }
 
                 _ExitCode = newValue;
@@ -276,7 +276,7 @@ namespace PluginHelper
             Settings = new Dictionary<string, object>();
             Expirations = new List<Expiration>();
             Summary = ""; //Set summary to nothing
-            ExitCode = 0;
+            ExitCode = (int)ExitCodes.OK;
         }
 
         public void AddMetadata(string name, object value, string type = "", bool sendWithWarning = false)
@@ -339,7 +339,7 @@ namespace PluginHelper
             }
 
             // A status of 0 replaces any collected messages with emptySummary.
-            if ((ExitCode == 0))
+            if ((ExitCode == (int)ExitCodes.OK))
             {
                 _summary.Clear();
                 Summary = emptySummary;
@@ -416,7 +416,7 @@ namespace PluginHelper
         {
             // True when the status is one of the three that ExitCode keeps against lower-priority
             // updates.
-            return (_ExitCode == 1 || _ExitCode == 2 || _ExitCode == 200);
+            return (_ExitCode == (int)ExitCodes.Critical || _ExitCode == 2 || _ExitCode == 200);
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace PluginHelper
         public string DefaultTraceback(Exception ex)
         {
             string message = "Unexpected error encountered. " + ex.ToString();
-            ExitCode = 1;
+            ExitCode = (int)ExitCodes.Critical;
             Summary = message;
 
             return message;
