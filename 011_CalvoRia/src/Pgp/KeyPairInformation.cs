@@ -73,7 +73,7 @@ namespace CalvoRia.Pgp
             new ArmoredOutputStream(new MemoryStream()); // initializes the .version
             // Every instance starts with the library version header; the internal string
             // constructor then replaces it.
-            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
+            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtils.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
         }
 
         internal KeyPairInformation(String asciiHeader) : this()

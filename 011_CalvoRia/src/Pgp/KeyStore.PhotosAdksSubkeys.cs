@@ -512,15 +512,15 @@ namespace CalvoRia.Pgp
                 new Type[] { typeof(PgpPublicKey), typeof(TrustPacket), typeof(IList<PgpSignature>) }, null).Invoke(new object[] { keyPair.PublicKey, null, subkeycertList.Cast<PgpSignature>().ToList() }); //create subkey
             // Rewraps the packet as a public subkey packet, keeping its algorithm, creation time
             // and key material. Without this the new key would be stored as a second primary key.
-            PublicKeyPacket publicPk = (PublicKeyPacket)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateField(pk, "publicPk");
-            CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pk, "publicPk", new PublicSubkeyPacket(publicPk.Algorithm, publicPk.GetTime(), publicPk.Key)); //convert to subkey packet
+            PublicKeyPacket publicPk = (PublicKeyPacket)CalvoRia.UtilX.ReflectionUtils.GetPrivateField(pk, "publicPk");
+            CalvoRia.UtilX.ReflectionUtils.SetPrivateField(pk, "publicPk", new PublicSubkeyPacket(publicPk.Algorithm, publicPk.GetTime(), publicPk.Key)); //convert to subkey packet
 
             bool useUTF8 = true;
 
             // The new secret subkey is protected with the same password as the primary key, using
             // the store's symmetric algorithm (kekCypher).
-            byte[] rawPassPhrase = (byte[])CalvoRia.UtilX.ReflectionUtilsA.CallPrivateStaticMethod(typeof(PgpUtilities), "EncodePassPhrase", privateKeyPassword.ToCharArray(), useUTF8);
-            PgpSecretKey sk = (PgpSecretKey)CalvoRia.UtilX.ReflectionUtilsA.CallConstructor(typeof(PgpSecretKey), keyPair.PrivateKey, pk, encAlgorithm, rawPassPhrase, false, useSHA1, new SecureRandom(), false);
+            byte[] rawPassPhrase = (byte[])CalvoRia.UtilX.ReflectionUtils.CallPrivateStaticMethod(typeof(PgpUtilities), "EncodePassPhrase", privateKeyPassword.ToCharArray(), useUTF8);
+            PgpSecretKey sk = (PgpSecretKey)CalvoRia.UtilX.ReflectionUtils.CallConstructor(typeof(PgpSecretKey), keyPair.PrivateKey, pk, encAlgorithm, rawPassPhrase, false, useSHA1, new SecureRandom(), false);
 
             // The secret ring and the public ring are each updated. Both are replaced before Save,
             // so the two stores stay in step.

@@ -95,12 +95,12 @@ namespace CalvoRia.Pgp {
             PgpPublicKey pubKey = keyRing.GetPublicKey();
             if (trustValue == TrustLevel.Unknown)
             {
-                CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pubKey, "trustPk", null);
+                CalvoRia.UtilX.ReflectionUtils.SetPrivateField(pubKey, "trustPk", null);
             }
             else
             {
                 TrustPacket packet = new TrustPacket((int)trustValue);
-                CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pubKey, "trustPk", packet);
+                CalvoRia.UtilX.ReflectionUtils.SetPrivateField(pubKey, "trustPk", packet);
             }
             keyRing = PgpPublicKeyRing.RemovePublicKey(keyRing, pubKey);
             keyRing = PgpPublicKeyRing.InsertPublicKey(keyRing, pubKey);
@@ -116,7 +116,7 @@ namespace CalvoRia.Pgp {
             PgpPublicKeyRing keyRing = this.FindPublicKeyRing(userId);
             PgpPublicKey pubKey = keyRing.GetPublicKey();
             TrustPacket packet = new TrustPacket((int)trustValue);
-            CalvoRia.UtilX.ReflectionUtilsA.SetPrivateField(pubKey, "trustPk", packet);
+            CalvoRia.UtilX.ReflectionUtils.SetPrivateField(pubKey, "trustPk", packet);
             keyRing = PgpPublicKeyRing.RemovePublicKey(keyRing, pubKey);
             keyRing = PgpPublicKeyRing.InsertPublicKey(keyRing, pubKey);
             this.ReplacePublicKeyRing(keyRing);

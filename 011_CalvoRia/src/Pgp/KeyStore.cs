@@ -469,7 +469,7 @@ namespace CalvoRia.Pgp
 			new ArmoredOutputStream(new MemoryStream());
 			// Every new store begins with the library's armor version string as its Version
 			// header.
-			asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
+			asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtils.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
 		}
 
 		/// <summary>

@@ -51,7 +51,7 @@ namespace CalvoRia.Pgp
             // text is ready, so the next line reads the default Version header from it. The
             // instance itself is discarded.
             ArmoredOutputStream dummy = new ArmoredOutputStream(new MemoryStream());
-            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateStaticField(dummy, "Version");
+            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtils.GetPrivateStaticField(dummy, "Version");
         }
 
         public bool TrialVersion

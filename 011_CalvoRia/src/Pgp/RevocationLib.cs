@@ -52,7 +52,7 @@ namespace CalvoRia.Pgp
             // stream type to be initialized, so the version string is read after its static setup
             // has run.
             new ArmoredOutputStream(new MemoryStream());
-            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtilsA.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
+            asciiVersionHeader = (string)CalvoRia.UtilX.ReflectionUtils.GetPrivateStaticField(new ArmoredOutputStream(new MemoryStream()), "Version");
         }
 
         #region Revocation profile Properties

@@ -4,7 +4,7 @@ using System.Reflection;
 namespace CalvoRia.UtilX
 {
 
-	class ReflectionUtilsA
+	class ReflectionUtils
 	{
 
 		/// <summary>
