@@ -21,16 +21,16 @@ namespace WMI
 		};
 		private static void Main(string[] args)
 		{
-			bool flag = false;
+			bool logNamespaces = false;
 			try
 			{
 				string[] array = args;
 				for (int i = 0; i < array.Length; i++)
 				{
-					string text = array[i];
-					if (text.ContainsIgnoreCase("-namespaces"))
+					string arg = array[i];
+					if (arg.ContainsIgnoreCase("-namespaces"))
 					{
-						flag = true;
+						logNamespaces = true;
 					}
 				}
 				// Before Vista the repository check is skipped entirely and only the query check
@@ -43,21 +43,21 @@ namespace WMI
 						Arguments = "/verifyrepository"
 					};
 					command.Execute();
-					bool flag2 = false;
+					bool consistent = false;
 					// With no output, this fallback text matches no consistent string, so the
 					// check reports an error.
-					string text2 = command.Output ?? "No output returned from repository consitency check";
-					Logger.Write("DEBUG", text2);
+					string output = command.Output ?? "No output returned from repository consitency check";
+					Logger.Write("DEBUG", output);
 					string[] cONSITENT_STRINGS = CONSITENT_STRINGS;
 					for (int j = 0; j < cONSITENT_STRINGS.Length; j++)
 					{
 						string value = cONSITENT_STRINGS[j];
-						if (text2.ContainsIgnoreCase(value))
+						if (output.ContainsIgnoreCase(value))
 						{
-							flag2 = true;
+							consistent = true;
 						}
 					}
-					if (flag2)
+					if (consistent)
 					{
 						wmiInfo.emptySummary = "WMI Repository is consistent and no issues detected";
 						wmiInfo.Summary = "WMI Repository is consistent";
@@ -87,15 +87,15 @@ namespace WMI
 					wmiInfo.Summary = "Generic issue connecting to WMI: " + ex.Message;
 					Program.Error();
 				}
-				if (flag)
+				if (logNamespaces)
 				{
 					Program.LogWMI("root");
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.Write("ERROR", "Issue running wmi diag scripts: " + ex2.ToString());
-				wmiInfo.Summary = "Issue running wmi diag scripts: " + ex2.ToString();
+				Logger.Write("ERROR", "Issue running wmi diag scripts: " + ex.ToString());
+				wmiInfo.Summary = "Issue running wmi diag scripts: " + ex.ToString();
 				wmiInfo.ExitCode = 1;
 			}
 			wmiInfo.Exit();
