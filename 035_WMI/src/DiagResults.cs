@@ -18,7 +18,7 @@ namespace WMI
 				{
 					DiagResults.ErrorRecord errorRecord = new DiagResults.ErrorRecord();
 					errorRecord.Hive = current.Groups["Hive"].Value;
-					errorRecord.SecondHive = current.Groups["SecondHive"].Value.ToString();
+					errorRecord.SecondHive = current.Groups["SecondHive"].Value;
 					errorRecord.Class = current.Groups["Class"].Value;
 					errorRecord.ErrorCode = current.Groups["ErrorCode"].Value;
 					errorRecord.ErrorDetails = current.Groups["ErrorDetails"].Value;

@@ -24,10 +24,9 @@ namespace WMI
 			bool logNamespaces = false;
 			try
 			{
-				string[] array = args;
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < args.Length; i++)
 				{
-					string arg = array[i];
+					string arg = args[i];
 					if (arg.ContainsIgnoreCase("-namespaces"))
 					{
 						logNamespaces = true;
@@ -48,10 +47,9 @@ namespace WMI
 					// check reports an error.
 					string output = command.Output ?? "No output returned from repository consitency check";
 					Logger.Write("DEBUG", output);
-					string[] cONSITENT_STRINGS = CONSITENT_STRINGS;
-					for (int j = 0; j < cONSITENT_STRINGS.Length; j++)
+					for (int j = 0; j < CONSITENT_STRINGS.Length; j++)
 					{
-						string value = cONSITENT_STRINGS[j];
+						string value = CONSITENT_STRINGS[j];
 						if (output.ContainsIgnoreCase(value))
 						{
 							consistent = true;
@@ -96,7 +94,7 @@ namespace WMI
 			{
 				Logger.Write("ERROR", "Issue running wmi diag scripts: " + ex.ToString());
 				wmiInfo.Summary = "Issue running wmi diag scripts: " + ex.ToString();
-				wmiInfo.ExitCode = 1;
+				wmiInfo.ExitCode = (int)Plugin.ExitCodes.Critical;
 			}
 			wmiInfo.Exit();
 		}
