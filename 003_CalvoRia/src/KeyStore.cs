@@ -20,14 +20,14 @@ namespace CalvoRia
 		public virtual void GenerateKeyPair(int keySize, string userId, KeyAlgorithm keyAlgorithm, string password, CompressionAlgorithm[] compressionTypes, HashAlgorithm[] hashingAlgorithmTypes, CypherAlgorithm[] cipherTypes)
 		{
 			// Passes zero days; how the base treats zero is decided there, not here.
-			this.GenerateKeyPair(keySize, userId, keyAlgorithm.ToString(), password, this.ToString(compressionTypes), this.ToString(hashingAlgorithmTypes), this.ToString(cipherTypes), (long)0);
+			this.GenerateKeyPair(keySize, userId, keyAlgorithm.ToString(), password, this.ToString(compressionTypes), this.ToString(hashingAlgorithmTypes), this.ToString(cipherTypes), 0);
 		}
 		public virtual void GenerateKeyPair(int keySize, string userId, KeyAlgorithm keyAlgorithm, string password, CompressionAlgorithm[] compressionTypes, HashAlgorithm[] hashingAlgorithmTypes, CypherAlgorithm[] cipherTypes, DateTime validToDate)
 		{
 			// Only whole days reach the base call: TimeSpan.Days truncates toward zero, so a date
 			// 36 hours ahead gives 1, and a date in the past gives zero or a negative count.
 			TimeSpan span = validToDate.Subtract(System.DateTime.Now);
-			this.GenerateKeyPair(keySize, userId, keyAlgorithm.ToString(), password, this.ToString(compressionTypes), this.ToString(hashingAlgorithmTypes), this.ToString(cipherTypes), (long)span.Days);
+			this.GenerateKeyPair(keySize, userId, keyAlgorithm.ToString(), password, this.ToString(compressionTypes), this.ToString(hashingAlgorithmTypes), this.ToString(cipherTypes), span.Days);
 		}
 		/// <summary>
 		/// Joins the enum names with commas and no spaces, e.g. [A, B] gives "A,B"; an empty array

@@ -158,7 +158,7 @@ namespace CalvoRia {
 				privateKeyCollection = createPrivateRingStream(keyStore, privateKeyId);
 
 				outputFile = new FileStream(outputFileName, FileMode.Create);
-				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 				// A negative tag from ParseHashAlgorithm falls back to SHA-256, the same rule as
 				// the user-id overload.
 				if ((int)hashAlg < 0)
@@ -208,7 +208,7 @@ namespace CalvoRia {
 				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
 				// Unlike the file overloads, there is no fallback for a negative tag, so whatever
 				// the parser returns goes straight to the signer.
-				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.sign(stringToSign, pgpSecKey, privateKeyPassword, hashAlg);
@@ -237,7 +237,7 @@ namespace CalvoRia {
 				secretKeyOut = createPrivateRingStream(keyStore, privateKeyUserId);
 
 				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
-				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.sign(stringToSign, pgpSecKey, privateKeyPassword, hashAlg);
@@ -266,7 +266,7 @@ namespace CalvoRia {
 				secretKeyOut = createPrivateRingStream(keyStore, privateKeyId);
 
 				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
-				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(((object)hashingAlgorithm).ToString());
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.sign(stringToSign, pgpSecKey, privateKeyPassword, hashAlg);
@@ -297,7 +297,7 @@ namespace CalvoRia {
 				secretKeyOut = privateKeyFile.OpenRead();
 
 				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
-				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm( ( (object)hashingAlgorithm ).ToString() );
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				// This uses signV3 rather than sign. It otherwise follows the same steps as
@@ -343,7 +343,7 @@ namespace CalvoRia {
 				secretKeyOut = new FileStream( privateKeyFileName, FileMode.Open );
 
 				PgpSecretKey pgpSecKey = ReadSigningSecretKey(secretKeyOut, privateKeyPassword);
-				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm( (  (object)hashingAlgorithm ).ToString() );
+				HashAlgorithmTag hashAlg = BaseLib.ParseHashAlgorithm(hashingAlgorithm.ToString());
 
 				ClearSignedHelper csh = new ClearSignedHelper();
 				signedString = csh.signV3( stringToSign, pgpSecKey, privateKeyPassword, hashAlg );
