@@ -86,8 +86,7 @@ namespace CalvoRia.Pgp.Net
         {
             // The full 64-bit key ID is sent as 16 hex digits. For example,
             // 0x1234ABCD5678EF90 becomes "1234ABCD5678EF90", and all of it is sent.
-            String key = keyId.ToString("X16");
-            return (this.GetKeyByKeyIdHex(key));
+            return this.GetKeyByKeyIdHex(keyId.ToString("X16"));
         }
 
         
@@ -219,8 +218,7 @@ namespace CalvoRia.Pgp.Net
             }
 
             string uriPrefex = https ? "https://" : "http://";
-            string uri = uriPrefex + name + (prt > 0 ? (":" + prt) : "");
-            return uri;
+            return uriPrefex + name + (prt > 0 ? (":" + prt) : "");
         }
 
         /// <param name="id">hex string representation of keyid, or email address id</param>
