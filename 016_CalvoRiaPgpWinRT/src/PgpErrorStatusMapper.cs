@@ -23,25 +23,25 @@ namespace CalvoRia.Pgp.WinRT
             {
                 // -100 is the catch-all PGP failure, distinct from Unknown, which means the code
                 // was outside this table.
-                case -100:
+                case global::CalvoRia.Pgp.PGPException.GeneralException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.GeneralPgpError;
-                case -101:
+                case global::CalvoRia.Pgp.PGPException.FileIsEncryptedException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.FileIsEncrypted;
-                case -102:
+                case global::CalvoRia.Pgp.PGPException.FileIsPBEEncryptedException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.FileIsPBEEncrypted;
-                case -103:
+                case global::CalvoRia.Pgp.PGPException.IntegrityCheckException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.FileIsCorrupted;
-                case -104:
+                case global::CalvoRia.Pgp.PGPException.KeyIsExpiredException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.KeyIsExpired;
-                case -105:
+                case global::CalvoRia.Pgp.PGPException.KeyIsRevokedException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.KeyIsRevoked;
-                case -106:
+                case global::CalvoRia.Pgp.PGPException.NonPGPDataException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.NonPGPData;
-                case -107:
+                case global::CalvoRia.Pgp.PGPException.WrongPasswordException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.WrongPassword;
-                case -108:
+                case global::CalvoRia.Pgp.PGPException.WrongPrivateKeyException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.WrongPrivateKey;
-                case -109:
+                case global::CalvoRia.Pgp.PGPException.WrongPublicKeyException:
                     return global::CalvoRia.Pgp.WinRT.PGPErrorKind.WrongPublicKey;
                 // Adding a new code needs its own case above, or it falls through to Unknown.
                 default:

@@ -206,8 +206,7 @@ namespace CalvoRia.Pgp.WinRT
 
                     // Armored output is plain ASCII, so decoding it as UTF-8 reproduces it
                     // exactly.
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);                    
-                    return result;                    
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }                
             }));
         }
@@ -253,8 +252,7 @@ namespace CalvoRia.Pgp.WinRT
                     byte[] bytes = outputStream.ToArray();
                     privateKeyStream.Dispose();
 
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);                    
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
             }));
         }
@@ -476,9 +474,7 @@ namespace CalvoRia.Pgp.WinRT
                 publicKeyFileStream.Dispose();
                 // The library's verdict and text go into the Windows Runtime type, because
                 // library types cannot cross the component boundary.
-                SignatureVerificationResult result = new SignatureVerificationResult(res, text);
-                
-                return result;
+                return new SignatureVerificationResult(res, text);
             }));
         }
 
@@ -509,9 +505,7 @@ namespace CalvoRia.Pgp.WinRT
                 string text;
                 SignatureCheckResult res = this.pgp.VerifyString(signedString, publicKeyStream.AsStreamForRead(), out text);
                 publicKeyStream.Dispose();
-                SignatureVerificationResult result = new SignatureVerificationResult(res, text);
-                
-                return result;
+                return new SignatureVerificationResult(res, text);
             }));
         }
         #endregion //Verifying string
@@ -570,9 +564,8 @@ namespace CalvoRia.Pgp.WinRT
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
                     
-                    // The cast selects the IOutputStream FlushAsync on the underlying transaction
-                    // stream, which must be flushed before CommitAsync.
-                    await ((IOutputStream)outputStream).FlushAsync();
+                    // The transaction's own IOutputStream must be flushed before CommitAsync.
+                    await outputStream.FlushAsync();
                     await outputTransaction.CommitAsync();
                     outputTransaction.Dispose();
 
@@ -643,7 +636,7 @@ namespace CalvoRia.Pgp.WinRT
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
                     
-                    await ((IOutputStream)outputStream).FlushAsync();
+                    await outputStream.FlushAsync();
                     await outputTransaction.CommitAsync();
                     outputTransaction.Dispose();
 
@@ -702,8 +695,7 @@ namespace CalvoRia.Pgp.WinRT
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
                     publicKeyStream.Dispose();
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
 
                 }                              
                 
@@ -756,8 +748,7 @@ namespace CalvoRia.Pgp.WinRT
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
                     publicKeyStream.Dispose();
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
             }));
         }
@@ -813,7 +804,7 @@ namespace CalvoRia.Pgp.WinRT
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
                     
-                    await ((IOutputStream)outputStream).FlushAsync();
+                    await outputStream.FlushAsync();
                     await outputTransaction.CommitAsync();
                     outputTransaction.Dispose();
 
@@ -883,7 +874,7 @@ namespace CalvoRia.Pgp.WinRT
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
                     
-                    await ((IOutputStream)outputStream).FlushAsync();
+                    await outputStream.FlushAsync();
                     await outputTransaction.CommitAsync();
                     outputTransaction.Dispose();
 
@@ -940,8 +931,7 @@ namespace CalvoRia.Pgp.WinRT
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
                     publicKeyStream.Dispose();
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
             }));
         }
@@ -1001,7 +991,7 @@ namespace CalvoRia.Pgp.WinRT
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
                     
-                    await ((IOutputStream)outputStream).FlushAsync();
+                    await outputStream.FlushAsync();
                     await outputTransaction.CommitAsync();
                     outputTransaction.Dispose();
 
@@ -1063,7 +1053,7 @@ namespace CalvoRia.Pgp.WinRT
                     privateKeyStream.Dispose();
                     publicKeyStream.Dispose();
                     
-                    await ((IOutputStream)outputStream).FlushAsync();
+                    await outputStream.FlushAsync();
                     await outputTransaction.CommitAsync();
                     outputTransaction.Dispose();
 
@@ -1123,8 +1113,7 @@ namespace CalvoRia.Pgp.WinRT
                     publicKeyStream.Dispose();
 
                     // The library's verdict and the decrypted text go into the Windows Runtime type.
-                    SignatureVerificationResult result = new SignatureVerificationResult(res, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
-                    return result;
+                    return new SignatureVerificationResult(res, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
                 }
             }));
         }
@@ -1271,8 +1260,7 @@ namespace CalvoRia.Pgp.WinRT
                     byte[] bytes = outputStream.ToArray();
                     keyStream.Dispose();
 
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
             }));
         }
@@ -1320,8 +1308,7 @@ namespace CalvoRia.Pgp.WinRT
                                         
                     keyStreamStream.Dispose();
 
-                    string result = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
-                    return result;
+                    return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
             }));
         }        
