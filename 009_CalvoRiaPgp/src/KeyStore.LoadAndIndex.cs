@@ -135,7 +135,7 @@ namespace CalvoRia.Pgp
 		/// </summary>
 		/// <param name="generator"></param>
 		/// <param name="subKey"></param>
-		private void AddEncryptionSubKey2(PgpKeyRingGenerator generator, PgpKeyPair subKey)
+		private void AddEncryptionSubKey(PgpKeyRingGenerator generator, PgpKeyPair subKey)
 		{
 			PgpSignatureSubpacketGenerator hashedGen = new PgpSignatureSubpacketGenerator();
 

@@ -28,7 +28,7 @@ namespace CalvoRia.Pgp
         /// <param name="outputStream">Output data stream (where encrypted data is written).</param>
         /// <param name="lastModified">Last time the input was modified - will be written in the encrypted data. Most programs use it as file date.</param>
         /// <param name="armor">If is set to true the output is armored.</param>
-        private void EncryptStream2(Stream data, 
+        private void InternalSignAndEncryptStreamV3(Stream data, 
                              string name, 
                              Stream privateKey,
                              string secretKeyPassphrase, 

@@ -12,17 +12,17 @@ namespace CalvoRia.Pgp
         /// Encrypts inputFile for every key in publicKeys and for each key pair in keyPairs,
         /// writing to outputFile, which is created or overwritten.
         /// </summary>
-        private void EncryptFile2(FileInfo inputFile, PgpPublicKey[] publicKeys, FileInfo outputFile, bool armor,
+        private void InternalEncryptFile(FileInfo inputFile, PgpPublicKey[] publicKeys, FileInfo outputFile, bool armor,
             bool withIntegrityCheck, bool useOldFormat)
         {
-            // In legacy mode the whole job goes to EncryptStream3, which is given only the armor
+            // In legacy mode the whole job goes to InternalEncryptStreamPgp2x, which is given only the armor
             // flag. withIntegrityCheck and useOldFormat are not used on this path.
             if (legacyMode)
             {
                 using (Stream encryptedOutput = outputFile.Create())
                     using (Stream literallyReadyBinaryInputFile = inputFile.OpenRead())
                     {
-                        EncryptStream3(literallyReadyBinaryInputFile, inputFile.FullName, publicKeys, encryptedOutput, armor);
+                        InternalEncryptStreamPgp2x(literallyReadyBinaryInputFile, inputFile.FullName, publicKeys, encryptedOutput, armor);
                         return;
                     }
             }

@@ -1217,9 +1217,9 @@ namespace CalvoRia.Pgp
 
                 FileInfo ouputTargetFile = new FileInfo(outputFileName);
 
-                // The last flag tells EncryptFile2 that the payload is a packed archive rather
+                // The last flag tells InternalEncryptFile that the payload is a packed archive rather
                 // than the caller's own file.
-                EncryptFile2(targetFileInfo, recipientKeys, ouputTargetFile, asciiArmor, withIntegrityCheck, oneFileRequired);
+                InternalEncryptFile(targetFileInfo, recipientKeys, ouputTargetFile, asciiArmor, withIntegrityCheck, oneFileRequired);
             }
             finally
             {

@@ -106,7 +106,7 @@ namespace CalvoRia.Pgp
                 outputFile = new FileInfo(outputFileName);
                 // The last argument tells the encryptor whether the payload is a file list rather
                 // than a single file.
-                this.EncryptFile2(
+                this.InternalEncryptFile(
                     fileToBeEncrypted,
                     pgpPublicKeys,
                     outputFile,
@@ -462,7 +462,7 @@ namespace CalvoRia.Pgp
                 this.ContentType = ContentDataType.Binary;
                 // The lookup runs inside try, so the temp list is still deleted if no key matches.
                 var publicKeys = GetPublicKeysByHexId(keyStore, userOrKeyHexId);
-                this.EncryptFile2(folderToEncrypt, publicKeys, outputFile, asciiArmor, withIntegrityCheck, deleteFileList);
+                this.InternalEncryptFile(folderToEncrypt, publicKeys, outputFile, asciiArmor, withIntegrityCheck, deleteFileList);
             }
             finally
             {
@@ -528,7 +528,7 @@ namespace CalvoRia.Pgp
                 // The lookup runs inside try, so the temp list is still deleted if the key ID is
                 // not found.
                 var publicKeys = GetPublicKeysByKeyId(keyStore, keyId);
-                this.EncryptFile2(folderToEncrypt, publicKeys, outputFile, asciiArmor, withIntegrityCheck, deleteFileList);
+                this.InternalEncryptFile(folderToEncrypt, publicKeys, outputFile, asciiArmor, withIntegrityCheck, deleteFileList);
             }
             finally
             {
@@ -770,7 +770,7 @@ namespace CalvoRia.Pgp
                     {
                         LogFormatted("Input", inputFileName);
 
-                        SignAndEncryptFile2(
+                        InternalSignAndEncryptStream(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -828,7 +828,7 @@ namespace CalvoRia.Pgp
                         LogFormatted("Input", inputFileName);
 
                         // Passes false for both trailing flags.
-                        SignAndEncryptFile2(
+                        InternalSignAndEncryptStream(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -883,7 +883,7 @@ namespace CalvoRia.Pgp
                 {
                     using (var inputReaderStream = File.OpenRead(inputFileName))
                     {
-                        SignAndEncryptFile2(
+                        InternalSignAndEncryptStream(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -956,7 +956,7 @@ namespace CalvoRia.Pgp
                     {
                         LogFormatted("Input", inputFileName);
 
-                        SignAndEncryptFile2(
+                        InternalSignAndEncryptStream(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -1011,7 +1011,7 @@ namespace CalvoRia.Pgp
                     {
                         LogFormatted("Input", inputFileName);
 
-                        SignAndEncryptFile2(
+                        InternalSignAndEncryptStream(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -1085,7 +1085,7 @@ namespace CalvoRia.Pgp
                     {
                         LogFormatted("Input", inputFileName);
 
-                        SignAndEncryptFile2(
+                        InternalSignAndEncryptStream(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -1157,9 +1157,9 @@ namespace CalvoRia.Pgp
                     using (var inputReaderStream = File.OpenRead(inputFileName))
                     {
 
-                        // This goes through EncryptStream2 instead of SignAndEncryptFile2, with no
+                        // This goes through InternalSignAndEncryptStreamV3 instead of InternalSignAndEncryptStream, with no
                         // integrity-check argument.
-                        EncryptStream2(
+                        InternalSignAndEncryptStreamV3(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,
@@ -1232,7 +1232,7 @@ namespace CalvoRia.Pgp
                     using (var inputReaderStream = File.OpenRead(inputFileName))
                     {
 
-                        EncryptStream2(
+                        InternalSignAndEncryptStreamV3(
                             inputReaderStream,
                             new FileInfo(inputFileName).Name,
                             secretKey,

@@ -163,7 +163,7 @@ PgpConversionHelper.CloseQuietly(sw);
 * @params Stream, string, PgpPublicKey[], Stream, bool
 * @return void
 */
-internal void EncryptStream3(Stream inputStream,
+internal void InternalEncryptStreamPgp2x(Stream inputStream,
 string outputEncryptedFilename,
 PgpPublicKey[] publickeys,
 Stream encryptedOut,
@@ -233,7 +233,7 @@ bool useAdh) {
 this.ProbeStreamPosition(inputStream);
 if (legacyMode)
 {
-EncryptStream3(inputStream, outputEncryptedFilename, publickey, encryptedOut, useArmour);
+InternalEncryptStreamPgp2x(inputStream, outputEncryptedFilename, publickey, encryptedOut, useArmour);
 return;
 }
 if (outputEncryptedFilename == null || string.Empty.Equals(outputEncryptedFilename)) {
@@ -460,7 +460,7 @@ for (int i = 0; i < publicKeys.Length; i++)
 {
 pubkeys[i] = ReadEncryptionKey(publicKeys[i]);
 }
-SignAndEncryptFile2(inputStream,
+InternalSignAndEncryptStream(inputStream,
 inputFilename,
 privateKeyStream,
 privateKeyPassword,
@@ -478,7 +478,7 @@ useAdh);
 * @params Stream, string, Stream, string, string, PgpPublicKey[], Stream, DateTime, bool, bool, bool
 * @return void
 */
-private void SignAndEncryptFile2(Stream inputStream,
+private void InternalSignAndEncryptStream(Stream inputStream,
 String inputFilename,
 Stream privateKeyStream,
 String privateKeyPassword,
@@ -656,7 +656,7 @@ PgpPublicKey[] pubkeys = new PgpPublicKey[publicKeys.Length];
 for (int i = 0; i < publicKeys.Length; i++) {
 pubkeys[i] = ReadEncryptionKey(publicKeys[i]);
 }
-EncryptStream2(inputStream,
+InternalSignAndEncryptStreamV3(inputStream,
 inputFilename,
 privateKeyStream,
 privateKeyPassword,

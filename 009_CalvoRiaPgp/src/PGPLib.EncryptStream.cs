@@ -981,7 +981,7 @@ namespace CalvoRia.Pgp
             using (MemoryStream outputStream = new MemoryStream(1048576))
             using (Stream privateKeyStream = this.GetSecretKeysStreamByUserId(keyStore, privateSigningKeyUserId))
             {
-                this.SignAndEncryptFile2(
+                this.InternalSignAndEncryptStream(
                     inputStream, StringTable.GetString(1487029323),
                     privateKeyStream, privateSigningKeyPassword, string.Empty, // no signature label
                     publicKeys,
@@ -1018,7 +1018,7 @@ namespace CalvoRia.Pgp
             using (MemoryStream outputStream = new MemoryStream(1048576))
             using (Stream privateKeyStream = this.GetSecretKeysStreamByUserId(keyStore, privateSigningKeyUserId))
             {
-                this.SignAndEncryptFile2(
+                this.InternalSignAndEncryptStream(
                     inputStream, StringTable.GetString(1487029323),
                     privateKeyStream, privateSigningKeyPassword, string.Empty, // no signature label
                     publicKeys,

@@ -85,7 +85,7 @@ namespace CalvoRia.Pgp
                             // The last argument tells the worker that the input is a temporary
                             // archive. The stored file name is the archive's name, not any of the
                             // original input names.
-                            SignAndEncryptFile2(inputFileStream, fileToSign.Name, signingKeyStream, signingPrivateKeyPassword, string.Empty, encryptionKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTemporaryFile);
+                            InternalSignAndEncryptStream(inputFileStream, fileToSign.Name, signingKeyStream, signingPrivateKeyPassword, string.Empty, encryptionKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTemporaryFile);
                         }
                     }
                 }
@@ -179,7 +179,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = File.Create(outputFileName))
                         {
-                            SignAndEncryptFile2(inputFileStream, fileToSign.Name, signingKeyStream, signingPrivateKeyPassword, string.Empty, encryptionKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTemporaryFile);
+                            InternalSignAndEncryptStream(inputFileStream, fileToSign.Name, signingKeyStream, signingPrivateKeyPassword, string.Empty, encryptionKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, isTemporaryFile);
                         }
                     }
                 }
@@ -1131,7 +1131,7 @@ namespace CalvoRia.Pgp
 
             try
             {
-                EncryptFile2(fileToSign, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isTemporaryFile);
+                InternalEncryptFile(fileToSign, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isTemporaryFile);
             }
             finally
             {
@@ -1148,7 +1148,7 @@ namespace CalvoRia.Pgp
             // All recipient keys are read from their files before encryption starts, so an
             // unreadable key file fails before any output is written.
             PgpPublicKey[] publicKeys = ReadPublicKeys(publicKeyFiles);
-            EncryptFile2(inputFile, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isTemporaryFile);
+            InternalEncryptFile(inputFile, publicKeys, outputFile, asciiArmor, withIntegrityCheck, isTemporaryFile);
         }
 
         #endregion

@@ -43,7 +43,7 @@ namespace CalvoRia.Pgp
             {
                 // "data" is the literal-packet file name the recipient sees. The empty string is
                 // passed in the slot after the signing-key password.
-                SignAndEncryptFile2(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, asciiArmor, withIntegrityCheck, compress);
+                InternalSignAndEncryptStream(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, asciiArmor, withIntegrityCheck, compress);
                 // The armored output is plain ASCII, so decoding it as UTF-8 gives the armored
                 // text unchanged.
                 return PgpConversionHelper.DecodeUtf8Bytes(outStream.ToArray());
@@ -75,7 +75,7 @@ namespace CalvoRia.Pgp
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)), outStream = new MemoryStream(1048576))
             using (Stream privateKeyStreamForSigning = GetSecretKeyStreamByKeyId(keyStore, privateSigningKeyId))
             {
-                SignAndEncryptFile2(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, asciiArmor, withIntegrityCheck, compress);
+                InternalSignAndEncryptStream(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, asciiArmor, withIntegrityCheck, compress);
                 return PgpConversionHelper.MemoryStreamWrittenToString(outStream);
                 
             }
@@ -100,16 +100,16 @@ namespace CalvoRia.Pgp
             // The recipient is looked up by user id through the hex-id lookup, unlike the key-id
             // overload below.
             PgpPublicKey[] pgpPublicKeysForEncryption = GetPublicKeysByHexId(keyStore, publicEncryptionKeyUserId);
-            // The flag fills EncryptStream2's last parameter, which the stream overloads fill with
+            // The flag fills InternalSignAndEncryptStreamV3's last parameter, which the stream overloads fill with
             // asciiArmor. So for this string result, true gives the armored text.
             bool v3Encoding = true;
 
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)), outStream = new MemoryStream(1048576))
             using (Stream privateKeyStreamForSigning = GetSecretKeysStreamByUserId(keyStore, privateSigningKeyUserId))
             {
-                // There is no compression or integrity-check argument here; EncryptStream2 takes
+                // There is no compression or integrity-check argument here; InternalSignAndEncryptStreamV3 takes
                 // only the flag above.
-                EncryptStream2(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, v3Encoding);
+                InternalSignAndEncryptStreamV3(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, v3Encoding);
                 return PgpConversionHelper.MemoryStreamWrittenToString(outStream);
             }
         }
@@ -135,7 +135,7 @@ namespace CalvoRia.Pgp
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)), outStream = new MemoryStream(1048576))
             using (Stream privateKeyStreamForSigning = GetSecretKeyStreamByKeyId(keyStore, privateSigningKeyId))
             {
-                EncryptStream2(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, v3Encoding);
+                InternalSignAndEncryptStreamV3(dataStream, "data", privateKeyStreamForSigning, privateSigningKeyPassword, string.Empty, pgpPublicKeysForEncryption, outStream, DateTime.Now, v3Encoding);
                 return PgpConversionHelper.MemoryStreamWrittenToString(outStream);
             }
         }
@@ -238,7 +238,7 @@ namespace CalvoRia.Pgp
             PgpPublicKey[] publicKeys = GetPublicKeysByHexIds(keyStore,encryptionPublicKeysUserIds);
 
             // The last argument disables compression for key-store signing and encryption.
-            SignAndEncryptFile2(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, false);
+            InternalSignAndEncryptStream(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, false);
         }
 
 
@@ -265,7 +265,7 @@ namespace CalvoRia.Pgp
             Stream privateKeyStream = GetSecretKeysStreamByUserId(keyStore, signingPrivateKeyUserId);
             PgpPublicKey[] publicKeys = GetPublicKeysByHexId(keyStore, encryptionPublicKeyUserIds);
 
-            SignAndEncryptFile2(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, false);
+            InternalSignAndEncryptStream(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, false);
         }
 
         
@@ -297,7 +297,7 @@ namespace CalvoRia.Pgp
             // even if it throws.
             using (Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, privateSigningKeyId))
             {
-                SignAndEncryptFile2(dataStream, internalFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, compress);
+                InternalSignAndEncryptStream(dataStream, internalFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, compress);
             }
         }
 
@@ -327,7 +327,7 @@ namespace CalvoRia.Pgp
 
             using (Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, privateSigningKeyId))
             {
-                SignAndEncryptFile2(dataStream, defaultFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck,compress);
+                InternalSignAndEncryptStream(dataStream, defaultFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck,compress);
             }
         }
 
@@ -350,12 +350,12 @@ namespace CalvoRia.Pgp
         {
             CheckEmptyParam(keyStore, PGPLibConstants.KEY_STORE);
             CheckEmptyParam(dataStream, PGPLibConstants.INPUT_STREAM);
-            // An empty id array reaches SignAndEncryptFile2 as an empty recipient list. What
+            // An empty id array reaches InternalSignAndEncryptStream as an empty recipient list. What
             // happens then depends on that routine.
             Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, signingKeyId);
             PgpPublicKey[] publicKeys = GetPublicKeysByKeyIds(keyStore, encryptionKeysIds);
 
-            SignAndEncryptFile2(dataStream, internalFileNameLabel, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, false);
+            InternalSignAndEncryptStream(dataStream, internalFileNameLabel, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor, withIntegrityCheck, false);
 
         }
 
@@ -380,7 +380,7 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(publicKeyStream, PGPLibConstants.PUBLIC_KEY_STREAM);
             CheckEmptyParam(dataStream, PGPLibConstants.INPUT_STREAM);
             // This is the only V3 path fed by raw key streams; the key-store V3 overloads go
-            // through EncryptStream2.
+            // through InternalSignAndEncryptStreamV3.
             SignAndEncryptForKeyStreams(dataStream, internalFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.UtcNow, asciiArmor);
         }
 
@@ -407,9 +407,9 @@ namespace CalvoRia.Pgp
             Stream privateKeyStream = GetSecretKeysStreamByUserId(keyStore, signingPrivateKeyUserId);
             PgpPublicKey[] publicKeys = GetPublicKeysByHexId(keyStore, encryptionPublicKeyUserIds);
 
-            // The caller's asciiArmor value is passed straight into EncryptStream2's last
+            // The caller's asciiArmor value is passed straight into InternalSignAndEncryptStreamV3's last
             // parameter.
-            EncryptStream2(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
+            InternalSignAndEncryptStreamV3(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
         }
 
         
@@ -436,7 +436,7 @@ namespace CalvoRia.Pgp
             Stream privateKeyStream = GetSecretKeysStreamByUserId(keyStore, signingPrivateKeyUserId);
             PgpPublicKey[] publicKeys = GetPublicKeysByHexIds(keyStore, encryptionPublicKeysUserIds);
 
-            EncryptStream2(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
+            InternalSignAndEncryptStreamV3(dataStream, internalFileNameLabel, privateKeyStream, signingPrivateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
         }
 
 
@@ -463,7 +463,7 @@ namespace CalvoRia.Pgp
             Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, privateSigningKeyId);
             PgpPublicKey[] publicKeys = GetPublicKeysByKeyId(keyStore, publicEncryptionKeyId);
 
-            EncryptStream2(dataStream, internalFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
+            InternalSignAndEncryptStreamV3(dataStream, internalFileNameLabel, privateKeyStream, privateKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
         }
 
       
@@ -490,7 +490,7 @@ namespace CalvoRia.Pgp
             Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, signingKeyId);
             PgpPublicKey[] publicKeys = GetPublicKeysByKeyIds(keyStore, encryptionKeysIds);
 
-            EncryptStream2(dataStream, internalFileNameLabel, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
+            InternalSignAndEncryptStreamV3(dataStream, internalFileNameLabel, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, DateTime.UtcNow, asciiArmor);
         }
 
 
