@@ -159,16 +159,16 @@ namespace Avast
 						// [.\r\n] matches only a literal dot or line breaks, so a match requires
 						// LastScan to appear right after the section header, separated by blank
 						// lines.
-						var regex = new Regex("\\[SoftwareHealth\\][.\\r\\n]+LastScan=(\\d+)");
-						var regex2 = new Regex("\\[SmartScan\\][.\\r\\n]+LastRun=(\\d+)");
-						var regex3 = new Regex("LastRun=(\\d+)");
-						var regex4 = new Regex("VPSUpdate=(\\w+)");
-						var regex5 = new Regex("RawBootTimeScan=(\\d+)");
-						var match = regex.Match(data);
-						var match2 = regex2.Match(data);
-						var match3 = regex3.Match(data);
-						var match4 = regex4.Match(data);
-						var match5 = regex5.Match(data);
+						var softwareHealthRegex = new Regex("\\[SoftwareHealth\\][.\\r\\n]+LastScan=(\\d+)");
+						var smartScanRegex = new Regex("\\[SmartScan\\][.\\r\\n]+LastRun=(\\d+)");
+						var lastRunRegex = new Regex("LastRun=(\\d+)");
+						var vpsUpdateRegex = new Regex("VPSUpdate=(\\w+)");
+						var bootTimeScanRegex = new Regex("RawBootTimeScan=(\\d+)");
+						var softwareHealthMatch = softwareHealthRegex.Match(data);
+						var smartScanMatch = smartScanRegex.Match(data);
+						var lastRunMatch = lastRunRegex.Match(data);
+						var vpsUpdateMatch = vpsUpdateRegex.Match(data);
+						var bootTimeScanMatch = bootTimeScanRegex.Match(data);
 						// Epoch values stay equal to sdefault when no timestamp was parsed, and
 						// that equality marks "not found" throughout.
 						DateTime sdefault = TimeStamp.GetUnixTime();
@@ -178,14 +178,14 @@ namespace Avast
 						string scanTypeUsed = "Unknown";
 						// For example, LastScan=86400 becomes one day after the epoch, in local
 						// time.
-						if (match.Success)
+						if (softwareHealthMatch.Success)
 						{
-							cleanup = Double.Parse(match.Groups[1].Value);
+							cleanup = Double.Parse(softwareHealthMatch.Groups[1].Value);
 							sMost = sMost.ToLocalTime().AddSeconds(cleanup);
 						}
-						if (match2.Success)
+						if (smartScanMatch.Success)
 						{
-							cleanup = Double.Parse(match2.Groups[1].Value);
+							cleanup = Double.Parse(smartScanMatch.Groups[1].Value);
 							mostrecent = mostrecent.ToLocalTime().AddSeconds(cleanup);
 						}
 						// The label on each branch is tied to the variable as written: mostrecent
@@ -214,19 +214,19 @@ namespace Avast
 							sLast = mostrecent;
 							scanTypeUsed = "Health Scan";
 						}
-						else if (match3.Success)
+						else if (lastRunMatch.Success)
 						{
 							// Last resort
 							Logger.Write("DEBUG", "Using last resort to report last backuptime");
-							sLast = TimeStamp.UnixTimeStampToDateTime(match3.Groups[1].Value);
+							sLast = TimeStamp.UnixTimeStampToDateTime(lastRunMatch.Groups[1].Value);
 							scanTypeUsed = "Other";
 							
 						}
 						// Check if the machine was booted after the last scan
-						if (match5.Success)
+						if (bootTimeScanMatch.Success)
 						{
-							Avast.AddMetadata("boot_time_scans_enabled", match5.Groups[1].Value.ToBool());
-							if(match5.Groups[1].Value.ToBool())
+							Avast.AddMetadata("boot_time_scans_enabled", bootTimeScanMatch.Groups[1].Value.ToBool());
+							if(bootTimeScanMatch.Groups[1].Value.ToBool())
 							{
 								// Get last boot
 								DateTime bootTime = Attributes.GetLastBoot();
@@ -259,9 +259,9 @@ namespace Avast
 
 
 						// The VPSUpdate value is reported as it stands, with no interpretation.
-						if (match4.Success)
+						if (vpsUpdateMatch.Success)
 						{
-							Avast.AddMetadata("auto_update_settings", match4.Groups[1].Value);
+							Avast.AddMetadata("auto_update_settings", vpsUpdateMatch.Groups[1].Value);
 						}
 					}
 					catch (Exception e)
