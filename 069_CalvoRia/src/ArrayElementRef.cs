@@ -20,9 +20,9 @@ internal sealed class ArrayElementRef : cz
         return elements;
     }
 
-    public void Elements(Array a)
+    public void Elements(Array value)
     {
-        elements = a;
+        elements = value;
     }
 
     public long Index()
@@ -30,9 +30,9 @@ internal sealed class ArrayElementRef : cz
         return index;
     }
 
-    public void Index(long a)
+    public void Index(long value)
     {
-        index = a;
+        index = value;
     }
 
     public override object Element
@@ -47,15 +47,15 @@ internal sealed class ArrayElementRef : cz
         }
     }
 
-    public override LocalSlot CopyFrom(LocalSlot a)
+    public override LocalSlot CopyFrom(LocalSlot source)
     {
         // The source's flags are taken before the kind check, so they are overwritten even when
         // the copy then throws.
-        abm(a.doa());
+        abm(source.doa());
         // Only another array element reference (kind 24) can be copied; any other kind throws.
-        if (a.abm() == 24)
+        if (source.abm() == 24)
         {
-            var val = (ArrayElementRef)((object)a);
+            var val = (ArrayElementRef)((object)source);
             Elements(val.Elements());
             Index(val.Index());
             vz(val.vz());
@@ -82,9 +82,9 @@ internal sealed class ArrayElementRef : cz
     /// Two references are the same location only when they share the same array instance and index;
     /// arrays with equal contents do not count.
     /// </summary>
-    public override bool SameLocation(cz a)
+    public override bool SameLocation(cz other)
     {
-        var val = (ArrayElementRef)((object)a);
+        var val = (ArrayElementRef)((object)other);
         return Index() == val.Index() && Elements() == val.Elements();
     }
 }

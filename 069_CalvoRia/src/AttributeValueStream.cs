@@ -71,7 +71,7 @@ sealed class AttributeValueStream : Stream
         throw new NotSupportedException(StringResolver.Resolve(-523405139));
     }
 
-    public override long Seek(long a, SeekOrigin b)
+    public override long Seek(long offset, SeekOrigin origin)
     {
         throw new NotSupportedException(StringResolver.Resolve(-523395601));
     }
@@ -84,14 +84,14 @@ sealed class AttributeValueStream : Stream
         throw new NotSupportedException(StringResolver.Resolve(-523405139));
     }
 
-    public override void SetLength(long a)
+    public override void SetLength(long value)
     {
         throw new NotSupportedException(StringResolver.Resolve(-523401057));
     }
 
-    protected override void Dispose(bool a)
+    protected override void Dispose(bool disposing)
     {
-        base.Dispose(a);
+        base.Dispose(disposing);
         disposed = true;
     }
 }

@@ -14,21 +14,21 @@ internal sealed class IntValue : ak
         return number;
     }
 
-    public void Value(int a)
+    public void Value(int value)
     {
-        number = a;
+        number = value;
     }
 
     /// <summary>
     /// The source's flags are taken first; only another int value (kind 23) is accepted, others
     /// throw.
     /// </summary>
-    public override LocalSlot CopyFrom(LocalSlot a)
+    public override LocalSlot CopyFrom(LocalSlot source)
     {
-        this.abm(a.doa());
-        if (a.abm() == 23)
+        this.abm(source.doa());
+        if (source.abm() == 23)
         {
-            Value(((IntValue)(object)a).Value());
+            Value(((IntValue)(object)source).Value());
         }
         else
         {

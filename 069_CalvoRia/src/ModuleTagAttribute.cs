@@ -9,8 +9,8 @@ internal sealed class ModuleTagAttribute : Attribute
     /// <summary>
     /// Only one tag is allowed per module.
     /// </summary>
-    public ModuleTagAttribute(int a)
+    public ModuleTagAttribute(int tag)
     {
-        Tag = a;
+        Tag = tag;
     }
 }

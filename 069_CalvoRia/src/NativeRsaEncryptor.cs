@@ -45,7 +45,7 @@ sealed class NativeRsaEncryptor : IEntropySource, IDisposable
     /// returns null for every later call in the process.
     /// </summary>
     static bool isActive = true;
-    public static NativeRsaEncryptor Create(bool isEncrypt, KeyData ap)
+    public static NativeRsaEncryptor Create(bool isEncrypt, KeyData props)
     {
         if (!isActive)
         {
@@ -59,7 +59,7 @@ sealed class NativeRsaEncryptor : IEntropySource, IDisposable
         NativeRsaEncryptor ret = null;
         try
         {
-            ret = new NativeRsaEncryptor(isEncrypt, ap);
+            ret = new NativeRsaEncryptor(isEncrypt, props);
         }
         catch
         {
@@ -164,10 +164,10 @@ sealed class NativeRsaEncryptor : IEntropySource, IDisposable
         inputStructOffset += props.GetPrimaryPart().WriteTo(bytes, inputStructOffset);
         return bytes;
     }
-    protected static void WriteStruct(NativeMethods.NativeKeyBlobHeader a, byte[] b, int c)
+    protected static void WriteStruct(NativeMethods.NativeKeyBlobHeader header, byte[] buffer, int offset)
     {
-        int e = Marshal.SizeOf((object)a);
-        if (c + e > b.Length)
+        int size = Marshal.SizeOf((object)header);
+        if (offset + size > buffer.Length)
         {
             throw new ArgumentException(StringResolver.Resolve(-523398763));
         }
@@ -177,11 +177,11 @@ sealed class NativeRsaEncryptor : IEntropySource, IDisposable
         { }
         finally
         {
-            nint n = Marshal.AllocHGlobal(e);
-            Marshal.StructureToPtr((object)a, n, false);
-            Marshal.Copy(n, b, c, e);
-            Marshal.DestroyStructure(n, typeof(NativeMethods.NativeKeyBlobHeader));
-            Marshal.FreeHGlobal(n);
+            nint pointer = Marshal.AllocHGlobal(size);
+            Marshal.StructureToPtr((object)header, pointer, false);
+            Marshal.Copy(pointer, buffer, offset, size);
+            Marshal.DestroyStructure(pointer, typeof(NativeMethods.NativeKeyBlobHeader));
+            Marshal.FreeHGlobal(pointer);
         }
     }
 

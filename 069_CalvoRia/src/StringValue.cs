@@ -14,9 +14,9 @@ internal sealed class StringValue : LocalSlot
         return text;
     }
 
-    public void Text(string a)
+    public void Text(string value)
     {
-        text = a;
+        text = value;
     }
 
     public override object Payload
@@ -32,17 +32,17 @@ internal sealed class StringValue : LocalSlot
         }
     }
 
-    public override LocalSlot CopyFrom(LocalSlot a)
+    public override LocalSlot CopyFrom(LocalSlot source)
     {
-        abm(a.doa());
+        abm(source.doa());
         // Only kind 7 and another string value (kind 10) can be copied; other kinds throw.
-        switch (a.abm())
+        switch (source.abm())
         {
             case 7:
-                Text((string)((hn)((object)a)).axt());
+                Text((string)((hn)((object)source)).axt());
                 break;
             case 10:
-                Text(((StringValue)((object)a)).Text());
+                Text(((StringValue)((object)source)).Text());
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

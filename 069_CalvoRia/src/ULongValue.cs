@@ -14,9 +14,9 @@ internal sealed class ULongValue : LocalSlot
         return number;
     }
 
-    public void Value(ulong a)
+    public void Value(ulong value)
     {
-        number = a;
+        number = value;
     }
 
     /// <summary>
@@ -75,60 +75,60 @@ internal sealed class ULongValue : LocalSlot
         return (LocalSlot)clone;
     }
 
-    public override LocalSlot CopyFrom(LocalSlot a)
+    public override LocalSlot CopyFrom(LocalSlot source)
     {
-        abm(a.doa());
+        abm(source.doa());
         // Each supported source kind is read through its own accessor and cast to ulong; an
         // unlisted kind throws, leaving the flags already copied.
-        switch (a.abm())
+        switch (source.abm())
         {
             case 15:
-                Value((ulong)Convert.ToByte(((eo)((object)a)).zm()));
+                Value((ulong)Convert.ToByte(((eo)((object)source)).zm()));
                 break;
             case 12:
-                Value((ulong)((cr)((object)a)).ve());
+                Value((ulong)((cr)((object)source)).ve());
                 break;
             case 26:
-                Value((ulong)((bj)((object)a)).sa());
+                Value((ulong)((bj)((object)source)).sa());
                 break;
             case 1:
-                Value((ulong)((ab)((object)a)).nz());
+                Value((ulong)((ab)((object)source)).nz());
                 break;
             case 17:
-                Value((ulong)((au)((object)a)).qf());
+                Value((ulong)((au)((object)source)).qf());
                 break;
             case 16:
-                Value((ulong)((fj)((object)a)).acf());
+                Value((ulong)((fj)((object)source)).acf());
                 break;
             case 3:
-                Value((ulong)((iu)((object)a)).bkb());
+                Value((ulong)((iu)((object)source)).bkb());
                 break;
             case 13:
-                Value((ulong)((ct)((object)a)).vj());
+                Value((ulong)((ct)((object)source)).vj());
                 break;
             case 14:
                 // Kind 14 is this class itself, so the value is copied without conversion.
-                Value(((ULongValue)((object)a)).Value());
+                Value(((ULongValue)((object)source)).Value());
                 break;
             case 19:
-                Value(Convert.ToUInt64((object)((f)((object)a)).lm()));
+                Value(Convert.ToUInt64((object)((f)((object)source)).lm()));
                 break;
             case 7:
-                Value(Convert.ToUInt64(((hn)((object)a)).axt()));
+                Value(Convert.ToUInt64(((hn)((object)source)).axt()));
                 break;
             case 0:
                 // Going through long first makes the value wrap like a signed integer rather than
                 // being converted as a floating value.
-                Value((ulong)(long)((fw)((object)a)).aef());
+                Value((ulong)(long)((fw)((object)source)).aef());
                 break;
             case 20:
-                Value((ulong)((i)((object)a)).lo());
+                Value((ulong)((i)((object)source)).lo());
                 break;
             case 22:
-                Value((ulong)((bt)((object)a)).sx());
+                Value((ulong)((bt)((object)source)).sx());
                 break;
             case 8:
-                Value((ulong)((er)((object)a)).zr());
+                Value((ulong)((er)((object)source)).zr());
                 break;
             default:
                 throw new ArgumentOutOfRangeException();

@@ -767,7 +767,7 @@ using System.Collections.Generic;
 
         #region "Miscl"
 
-        public static void Main(String[] a)
+        public static void Main(String[] args)
         {
             OpenSslCipher c = new OpenSslCipher();
 

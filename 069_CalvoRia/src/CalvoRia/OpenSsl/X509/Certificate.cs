@@ -229,18 +229,18 @@ namespace CalvoRia.OpenSsl.X509
         /// BouncyCastle certificate, and keeps that certificate as the backing object for every
         /// later call.
         /// </summary>
-        internal Certificate(X509Certificate a)
+        internal Certificate(X509Certificate bcCertificate)
         {
 
-            this.SetSubject((X509Name)Properties.FromX509Name(a.SubjectDN));
-            this.SetIssuer((X509Name)Properties.FromX509Name(a.IssuerDN));
+            this.SetSubject((X509Name)Properties.FromX509Name(bcCertificate.SubjectDN));
+            this.SetIssuer((X509Name)Properties.FromX509Name(bcCertificate.IssuerDN));
             // Lowercase hex, matching the format the Sign methods expect.
-            this.SetSerialNumber(a.SerialNumber.ToString(16));
+            this.SetSerialNumber(bcCertificate.SerialNumber.ToString(16));
 
             // the first (index 0) in the pair is the type, the second (index 1) is the value (in this case a string with the name)
-            if (a.GetSubjectAlternativeNames() != null)
+            if (bcCertificate.GetSubjectAlternativeNames() != null)
             {
-                foreach (IList subjectAlternative in a.GetSubjectAlternativeNames())
+                foreach (IList subjectAlternative in bcCertificate.GetSubjectAlternativeNames())
                 {
                     // Each entry is a pair made of the integer GeneralName tag and the string
                     // value.
@@ -263,9 +263,9 @@ namespace CalvoRia.OpenSsl.X509
             }
 
             // the first (index 0) in the pair is the type, the second (index 1) is the value (in this case a string with the name)
-            if (a.GetIssuerAlternativeNames() != null)
+            if (bcCertificate.GetIssuerAlternativeNames() != null)
             {
-                foreach (IList issuerAlternative in a.GetIssuerAlternativeNames())
+                foreach (IList issuerAlternative in bcCertificate.GetIssuerAlternativeNames())
                 {
                     int nameType = (int)issuerAlternative[0];
                     string alternative = (string)issuerAlternative[1];
@@ -281,9 +281,9 @@ namespace CalvoRia.OpenSsl.X509
                 }
             }
 
-            SetSubjectPublicKey(PublicKey.FromBouncyCastleKey(a.GetPublicKey()));
+            SetSubjectPublicKey(PublicKey.FromBouncyCastleKey(bcCertificate.GetPublicKey()));
 
-            this.cert = a;
+            this.cert = bcCertificate;
         }
 
         /// <summary>
