@@ -1203,7 +1203,7 @@ namespace CalvoRia.Pgp.WinRT
                     return;
 
                 IInputStream dataStream = await inputFile.OpenReadAsync();
-                IInputStream keyStreamStream = new MemoryStream(keyStore.Buffer).AsInputStream();
+                IInputStream privateKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
 
                 StorageStreamTransaction outputTransaction = await outputFile.OpenTransactedWriteAsync();
                 IOutputStream outputStream = outputTransaction.Stream;
@@ -1213,7 +1213,7 @@ namespace CalvoRia.Pgp.WinRT
                 this.pgp.DetachedSignStream(dataStream.AsStreamForRead(), keyStore.Storage, userId, privateKeyPassword, outputStream.AsStreamForWrite(), asciiArmor: asciiArmor);
                 
                 dataStream.Dispose();
-                keyStreamStream.Dispose();
+                privateKeyStream.Dispose();
 
                 await outputStream.FlushAsync();
                 await outputTransaction.CommitAsync();
@@ -1297,7 +1297,7 @@ namespace CalvoRia.Pgp.WinRT
                         await messageStreamWriter.StoreAsync();
                     }
 
-                    IInputStream keyStreamStream = new MemoryStream(keyStore.Buffer).AsInputStream();
+                    IInputStream privateKeyStream = new MemoryStream(keyStore.Buffer).AsInputStream();
                     MemoryStream outputStream = new MemoryStream();
                     
                     // This is the key store form of the string signature. The key is selected by
@@ -1306,7 +1306,7 @@ namespace CalvoRia.Pgp.WinRT
                     
                     byte[] bytes = outputStream.ToArray();
                                         
-                    keyStreamStream.Dispose();
+                    privateKeyStream.Dispose();
 
                     return System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
@@ -1344,7 +1344,7 @@ namespace CalvoRia.Pgp.WinRT
                 IInputStream inputStream = await inputFile.OpenReadAsync();
                 IInputStream publicKeyStream = await publicKeyFile.OpenReadAsync();
                 // The three inputs are opened one after another. Each stream is disposed only
-                // after VerifyDetachedSignature returns.
+                // after DetachedVerifyStream returns.
                 IInputStream signatureStream = await signatureFile.OpenReadAsync();
 
                 // Detached verification writes no output. The only result is whether the signature
