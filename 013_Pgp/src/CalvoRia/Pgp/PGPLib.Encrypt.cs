@@ -29,50 +29,50 @@ namespace CalvoRia.Pgp
 			// This flag records whether the encrypted payload is an archive rather than the
 			// caller's file. It is passed on to the encryption call and decides the content type
 			// below.
-			bool flag = false;
-			FileInfo fileInfo = dataFiles[0];
-			FileInfo fileInfo2 = null;
+			bool isArchive = false;
+			FileInfo fileToEncrypt = dataFiles[0];
+			FileInfo archiveFile = null;
 			if (dataFiles.Length > 1)
 			{
-				flag = true;
+				isArchive = true;
 				ArchiveWriter archiveWriter = null;
 				// The temporary archive goes in the temp folder and takes its name from the output
 				// file. For example, an output of "report.pgp" gives "report" plus the fixed
 				// suffix. Two calls with the same output base name therefore use the same
 				// temporary path.
-				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + Messages.LookupString(-1537416051));
-				fileInfo2 = new FileInfo(input);
-				FileStream outputStream = fileInfo2.Create();
+				string archivePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + Messages.LookupString(-1537416051));
+				archiveFile = new FileInfo(archivePath);
+				FileStream outputStream = archiveFile.Create();
 				archiveWriter = new ArchiveWriter(outputStream);
 				foreach (FileInfo dataFile in dataFiles)
 				{
 					archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(dataFile));
 				}
 				archiveWriter.CompleteArchive();
-				fileInfo = fileInfo2;
+				fileToEncrypt = archiveFile;
 			}
 			// The current content type is saved so that forcing Binary for an archive does not
 			// outlast this call. The finally block restores it even if encryption throws.
 			ContentDataType contentType = ContentType;
 			try
 			{
-				if (flag)
+				if (isArchive)
 				{
 					// An archive is binary data, so the caller's text or other content type
 					// setting must not apply to it.
 					ContentType = ContentDataType.Binary;
 				}
-				EncryptFileForKeyFiles(fileInfo, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, flag);
+				EncryptFileForKeyFiles(fileToEncrypt, publicKeyFiles, outputFile, asciiArmor, withIntegrityCheck, isArchive);
 			}
 			finally
 			{
 				ContentType = contentType;
 				// The temporary archive is removed whether encryption succeeds or fails. A
-				// single-file call never sets fileInfo2, so the caller's own file is never
+				// single-file call never sets archiveFile, so the caller's own file is never
 				// deleted.
-				if (fileInfo2 != null)
+				if (archiveFile != null)
 				{
-					fileInfo2.Delete();
+					archiveFile.Delete();
 				}
 			}
 		}
@@ -84,20 +84,19 @@ namespace CalvoRia.Pgp
 		/// </summary>
 		public void EncryptFiles(string[] dataFiles, string[] publicKeyFiles, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
 		{
-			IList<FileInfo> list = new List<FileInfo>();
+			IList<FileInfo> publicKeyFileList = new List<FileInfo>();
 			foreach (string path in publicKeyFiles)
 			{
-				FileInfo item = new FileInfo(path);
-				list.Add(item);
+				publicKeyFileList.Add(new FileInfo(path));
 			}
-			FileInfo[] publicKeyFiles2 = Enumerable.ToArray(list);
-			IList<FileInfo> list2 = new List<FileInfo>();
-			foreach (string path2 in dataFiles)
+			FileInfo[] publicKeyFileInfos = Enumerable.ToArray(publicKeyFileList);
+			IList<FileInfo> dataFileList = new List<FileInfo>();
+			foreach (string dataFile in dataFiles)
 			{
-				list2.Add(new FileInfo(path2));
+				dataFileList.Add(new FileInfo(dataFile));
 			}
-			FileInfo[] dataFiles2 = Enumerable.ToArray(list2);
-			EncryptFiles(dataFiles2, publicKeyFiles2, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+			FileInfo[] dataFileInfos = Enumerable.ToArray(dataFileList);
+			EncryptFiles(dataFileInfos, publicKeyFileInfos, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
 		}
 
 		/// <summary>
@@ -113,15 +112,13 @@ namespace CalvoRia.Pgp
 			{
 				throw new ArgumentException(Messages.LookupString(-1537416071));
 			}
-			IList<PgpPublicKey> list = new List<PgpPublicKey>();
-			string[] array = recipientUserIds;
-			foreach (string userId in array)
+			IList<PgpPublicKey> publicKeyList = new List<PgpPublicKey>();
+			foreach (string userId in recipientUserIds)
 			{
 				Stream publicKeyStream = GetPublicKeyStream(keyStore, userId);
 				try
 				{
-					PgpPublicKey item = ReadPublicKeyFromStream(publicKeyStream);
-					list.Add(item);
+					publicKeyList.Add(ReadPublicKeyFromStream(publicKeyStream));
 				}
 				finally
 				{
@@ -131,50 +128,48 @@ namespace CalvoRia.Pgp
 					}
 				}
 			}
-			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
-			IList<FileInfo> list2 = new List<FileInfo>();
-			array = dataFiles;
-			foreach (string path in array)
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(publicKeyList);
+			IList<FileInfo> dataFileList = new List<FileInfo>();
+			foreach (string path in dataFiles)
 			{
-				list2.Add(new FileInfo(path));
+				dataFileList.Add(new FileInfo(path));
 			}
-			FileInfo[] dataFiles2 = Enumerable.ToArray(list2);
-			bool flag = false;
-			FileInfo fileInfo = dataFiles2[0];
-			FileInfo fileInfo2 = null;
+			FileInfo[] dataFileInfos = Enumerable.ToArray(dataFileList);
+			bool isArchive = false;
+			FileInfo fileToEncrypt = dataFileInfos[0];
+			FileInfo archiveFile = null;
 			// The archive decision is made on the count of paths given, so even two entries
 			// produce an archive.
 			if (dataFiles.Length > 1)
 			{
-				flag = true;
-				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + Messages.LookupString(-1537416051));
-				fileInfo2 = new FileInfo(input);
-				FileStream outputStream = fileInfo2.Create();
+				isArchive = true;
+				string archivePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + Messages.LookupString(-1537416051));
+				archiveFile = new FileInfo(archivePath);
+				FileStream outputStream = archiveFile.Create();
 				ArchiveWriter archiveWriter = new ArchiveWriter(outputStream);
-				FileInfo[] array2 = dataFiles2;
-				foreach (FileInfo dataFile in array2)
+				foreach (FileInfo dataFile in dataFileInfos)
 				{
 					archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(dataFile));
 				}
 				archiveWriter.CompleteArchive();
-				fileInfo = fileInfo2;
+				fileToEncrypt = archiveFile;
 			}
 			ContentDataType contentType = ContentType;
 			try
 			{
-				if (flag)
+				if (isArchive)
 				{
 					ContentType = ContentDataType.Binary;
 				}
 				FileInfo file = new FileInfo(outputFileName);
-				EncryptFileToOutput(fileInfo, publicKeys, file, asciiArmor, withIntegrityCheck, flag);
+				EncryptFileToOutput(fileToEncrypt, publicKeys, file, asciiArmor, withIntegrityCheck, isArchive);
 			}
 			finally
 			{
 				ContentType = contentType;
-				if (fileInfo2 != null)
+				if (archiveFile != null)
 				{
-					fileInfo2.Delete();
+					archiveFile.Delete();
 				}
 			}
 		}
@@ -189,17 +184,15 @@ namespace CalvoRia.Pgp
 			{
 				throw new ArgumentException(Messages.LookupString(-1537416071));
 			}
-			IList<PgpPublicKey> list = new List<PgpPublicKey>();
-			long[] array = recipientKeyIds;
-			foreach (long keyId in array)
+			IList<PgpPublicKey> publicKeyList = new List<PgpPublicKey>();
+			foreach (long keyId in recipientKeyIds)
 			{
 				// A failed lookup or read for any one key id stops the whole call before any
 				// output or temporary file is created.
 				Stream publicKeyStream = GetPublicKeyStream(keyStore, keyId);
 				try
 				{
-					PgpPublicKey item = ReadPublicKeyFromStream(publicKeyStream);
-					list.Add(item);
+					publicKeyList.Add(ReadPublicKeyFromStream(publicKeyStream));
 				}
 				finally
 				{
@@ -209,48 +202,46 @@ namespace CalvoRia.Pgp
 					}
 				}
 			}
-			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
-			IList<FileInfo> list2 = new List<FileInfo>();
-			string[] array2 = dataFiles;
-			foreach (string path in array2)
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(publicKeyList);
+			IList<FileInfo> dataFileList = new List<FileInfo>();
+			foreach (string path in dataFiles)
 			{
-				list2.Add(new FileInfo(path));
+				dataFileList.Add(new FileInfo(path));
 			}
-			FileInfo[] dataFiles2 = Enumerable.ToArray(list2);
-			bool flag = false;
-			FileInfo fileInfo = dataFiles2[0];
-			FileInfo fileInfo2 = null;
+			FileInfo[] dataFileInfos = Enumerable.ToArray(dataFileList);
+			bool isArchive = false;
+			FileInfo fileToEncrypt = dataFileInfos[0];
+			FileInfo archiveFile = null;
 			if (dataFiles.Length > 1)
 			{
-				flag = true;
-				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + Messages.LookupString(-1537416051));
-				fileInfo2 = new FileInfo(input);
-				FileStream outputStream = fileInfo2.Create();
+				isArchive = true;
+				string archivePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFileName) + Messages.LookupString(-1537416051));
+				archiveFile = new FileInfo(archivePath);
+				FileStream outputStream = archiveFile.Create();
 				ArchiveWriter archiveWriter = new ArchiveWriter(outputStream);
-				FileInfo[] array3 = dataFiles2;
-				foreach (FileInfo dataFile in array3)
+				foreach (FileInfo dataFile in dataFileInfos)
 				{
 					archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(dataFile));
 				}
 				archiveWriter.CompleteArchive();
-				fileInfo = fileInfo2;
+				fileToEncrypt = archiveFile;
 			}
 			ContentDataType contentType = ContentType;
 			try
 			{
-				if (flag)
+				if (isArchive)
 				{
 					ContentType = ContentDataType.Binary;
 				}
 				FileInfo file = new FileInfo(outputFileName);
-				EncryptFileToOutput(fileInfo, publicKeys, file, asciiArmor, withIntegrityCheck, flag);
+				EncryptFileToOutput(fileToEncrypt, publicKeys, file, asciiArmor, withIntegrityCheck, isArchive);
 			}
 			finally
 			{
 				ContentType = contentType;
-				if (fileInfo2 != null)
+				if (archiveFile != null)
 				{
-					fileInfo2.Delete();
+					archiveFile.Delete();
 				}
 			}
 		}
@@ -302,16 +293,16 @@ namespace CalvoRia.Pgp
 			{
 				throw new ArgumentNullException(Messages.LookupString(-1537416181));
 			}
-			bool flag = false;
-			FileInfo fileInfo = folder;
+			bool isArchive = false;
+			FileInfo fileToEncrypt = folder;
 			// Folders are detected by the directory attribute. Any other path is encrypted as it
 			// is, without an archive.
 			if ((folder.Attributes & FileAttributes.Directory) == FileAttributes.Directory)
 			{
-				flag = true;
-				string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + Messages.LookupString(-1537416051));
-				fileInfo = new FileInfo(input);
-				FileStream outputStream = fileInfo.Create();
+				isArchive = true;
+				string archivePath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(outputFile.Name) + Messages.LookupString(-1537416051));
+				fileToEncrypt = new FileInfo(archivePath);
+				FileStream outputStream = fileToEncrypt.Create();
 				ArchiveWriter archiveWriter = new ArchiveWriter(outputStream);
 				archiveWriter.AddFileOrFolderToArchive(new ArchiveEntry(folder));
 				archiveWriter.CompleteArchive();
@@ -322,19 +313,19 @@ namespace CalvoRia.Pgp
 				// Unlike EncryptFiles, Binary is forced here even when a plain file is encrypted
 				// directly.
 				ContentType = ContentDataType.Binary;
-				EncryptFileForKeyFiles(fileInfo, new FileInfo[1]
+				EncryptFileForKeyFiles(fileToEncrypt, new FileInfo[1]
 				{
 					publicKeyFile
-				}, outputFile, asciiArmor, withIntegrityCheck, flag);
+				}, outputFile, asciiArmor, withIntegrityCheck, isArchive);
 			}
 			finally
 			{
 				ContentType = contentType;
-				// Only a temporary archive is deleted. When fileInfo is still the caller's file,
-				// the flag is false and that file is left in place.
-				if (flag)
+				// Only a temporary archive is deleted. When fileToEncrypt is still the caller's file,
+				// isArchive is false and that file is left in place.
+				if (isArchive)
 				{
-					fileInfo.Delete();
+					fileToEncrypt.Delete();
 				}
 			}
 		}
@@ -345,17 +336,16 @@ namespace CalvoRia.Pgp
 		/// </summary>
 		public void EncryptFile(string dataFileName, string[] publicKeyFiles, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
 		{
-			IList<FileInfo> list = new List<FileInfo>();
-			string[] array = publicKeyFiles;
-			foreach (string path in array)
+			IList<FileInfo> publicKeyFileList = new List<FileInfo>();
+			foreach (string path in publicKeyFiles)
 			{
-				list.Add(new FileInfo(path));
+				publicKeyFileList.Add(new FileInfo(path));
 			}
-			FileInfo[] publicKeyFiles2 = Enumerable.ToArray(list);
+			FileInfo[] publicKeyFileInfos = Enumerable.ToArray(publicKeyFileList);
 			EncryptFiles(new FileInfo[1]
 			{
 				new FileInfo(dataFileName)
-			}, publicKeyFiles2, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
+			}, publicKeyFileInfos, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
 		}
 
 		/// <summary>
@@ -364,14 +354,12 @@ namespace CalvoRia.Pgp
 		/// </summary>
 		public void EncryptFile(string dataFileName, Stream[] publicKeysStreams, string outputFileName, bool asciiArmor, bool withIntegrityCheck)
 		{
-			IList<PgpPublicKey> list = new List<PgpPublicKey>();
-			Stream[] array = publicKeysStreams;
-			foreach (Stream inputStream in array)
+			IList<PgpPublicKey> publicKeyList = new List<PgpPublicKey>();
+			foreach (Stream inputStream in publicKeysStreams)
 			{
-				PgpPublicKey item = ReadPublicKeyFromStream(inputStream);
-				list.Add(item);
+				publicKeyList.Add(ReadPublicKeyFromStream(inputStream));
 			}
-			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(publicKeyList);
 			EncryptDirectoryOrFile(new FileInfo(dataFileName), publicKeys, new FileInfo(outputFileName), asciiArmor, withIntegrityCheck);
 		}
 
@@ -420,35 +408,33 @@ namespace CalvoRia.Pgp
 			using (inputStream = publicKeyFile.OpenRead())
 			{
 				pgpPublicKey = ReadPublicKeyFromStream(inputStream);
-				string input = stringToEncrypt;
 				PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 				{
 					pgpPublicKey
 				};
-				outputAscii = EncryptStringForKeys(input, publicKeys);
+				outputAscii = EncryptStringForKeys(stringToEncrypt, publicKeys);
 			}
 			return outputAscii;
 		}
 
 		public string EncryptString(string stringToEncrypt, FileInfo[] publicKeyFiles)
 		{
-			IList<PgpPublicKey> list = new List<PgpPublicKey>();
-			// num counts entries that have already passed the null check, so the message shows the
+			IList<PgpPublicKey> publicKeyList = new List<PgpPublicKey>();
+			// index counts entries that have already passed the null check, so the message shows the
 			// zero-based position of the bad entry. For example, if the third file is null, the
 			// message reports 2.
-			int num = 0;
+			int index = 0;
 			foreach (FileInfo current in publicKeyFiles)
 			{
 				if (current == null)
 				{
-					throw new ArgumentNullException(Messages.LookupString(-1537416163) + num + Messages.LookupString(-1537410073));
+					throw new ArgumentNullException(Messages.LookupString(-1537416163) + index + Messages.LookupString(-1537410073));
 				}
-				num++;
+				index++;
 				Stream inputStream = current.OpenRead();
 				try
 				{
-					PgpPublicKey item = ReadPublicKeyFromStream(inputStream);
-					list.Add(item);
+					publicKeyList.Add(ReadPublicKeyFromStream(inputStream));
 				}
 				finally
 				{
@@ -458,7 +444,7 @@ namespace CalvoRia.Pgp
 					}
 				}
 			}
-			PgpPublicKey[] publicKeys = Enumerable.ToArray(list);
+			PgpPublicKey[] publicKeys = Enumerable.ToArray(publicKeyList);
 			return EncryptStringForKeys(stringToEncrypt, publicKeys);
 		}
 
@@ -469,12 +455,11 @@ namespace CalvoRia.Pgp
 				throw new ArgumentNullException(Messages.LookupString(-1537410049));
 			}
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			string input = stringToEncrypt;
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			return EncryptStringForKeys(input, publicKeys);
+			return EncryptStringForKeys(stringToEncrypt, publicKeys);
 		}
 
 		/// <summary>
@@ -493,12 +478,11 @@ namespace CalvoRia.Pgp
 			try
 			{
 				pgpPublicKey = ReadPublicKeyFromStream(inputStream);
-				string input = stringToEncrypt;
 				PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 				{
 					pgpPublicKey
 				};
-				result = EncryptStringForKeys(input, publicKeys);
+				result = EncryptStringForKeys(stringToEncrypt, publicKeys);
 			}
 			finally
 			{
@@ -562,12 +546,11 @@ namespace CalvoRia.Pgp
 		{
 			Stream inputStream = GetPublicKeyStream(keyStore, userId);
 			PgpPublicKeyRing pgpPublicKeyRing = ReadPublicKeyRingFromStream(inputStream);
-			string input = stringToEncrypt;
 			PgpPublicKeyRing[] publicKeyRings = new PgpPublicKeyRing[1]
 			{
 				pgpPublicKeyRing
 			};
-			return EncryptStringForKeyRings(input, publicKeyRings);
+			return EncryptStringForKeyRings(stringToEncrypt, publicKeyRings);
 		}
 
 		/// <summary>
@@ -578,12 +561,11 @@ namespace CalvoRia.Pgp
 		{
 			Stream publicKeyStream = OpenPublicKeyStream(keyStore, keyId);
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			string input = stringToEncrypt;
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			return EncryptStringForKeys(input, publicKeys);
+			return EncryptStringForKeys(stringToEncrypt, publicKeys);
 		}
 
 		/// <summary>
@@ -620,51 +602,45 @@ namespace CalvoRia.Pgp
 		public void EncryptStream(Stream dataStream, string internalFileName, Stream publicKeyStream, Stream outputStream, bool asciiArmor)
 		{
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			Stream stream = dataStream;
-			string internalFileName2 = internalFileName;
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, false, false);
+			EncryptStreamForKeys(dataStream, internalFileName, publicKeys, outputStream, asciiArmor, false, false);
 		}
 
 		public void EncryptStream(Stream dataStream, string internalFileName, Stream publicKeyStream, Stream outputStream, bool asciiArmor, bool withIntegrityCheck)
 		{
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			Stream stream = dataStream;
-			string internalFileName2 = internalFileName;
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
+			EncryptStreamForKeys(dataStream, internalFileName, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
 		}
 
 		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
 		public void EncryptStream(Stream dataStream, Stream publicKeyStream, Stream outputStream, bool asciiArmor)
 		{
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			Stream stream = dataStream;
 			string file = Messages.LookupString(-1537416022);
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			EncryptStreamForKeys(stream, file, publicKeys, outputStream, asciiArmor, false, false);
+			EncryptStreamForKeys(dataStream, file, publicKeys, outputStream, asciiArmor, false, false);
 		}
 
 		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
 		public void EncryptStream(Stream dataStream, Stream publicKeyStream, Stream outputStream, bool asciiArmor, bool withIntegrityCheck)
 		{
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			Stream stream = dataStream;
 			string file = Messages.LookupString(-1537416022);
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			EncryptStreamForKeys(stream, file, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
+			EncryptStreamForKeys(dataStream, file, publicKeys, outputStream, asciiArmor, withIntegrityCheck, false);
 		}
 
 		/// <summary>
@@ -674,13 +650,11 @@ namespace CalvoRia.Pgp
 		{
 			Stream publicKeyStream = GetPublicKeyStream(keyStore, userId);
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			Stream stream = dataStream;
-			string internalFileName2 = internalFileName;
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, false, false);
+			EncryptStreamForKeys(dataStream, internalFileName, publicKeys, outputStream, asciiArmor, false, false);
 		}
 
 		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
@@ -693,13 +667,11 @@ namespace CalvoRia.Pgp
 		{
 			Stream publicKeyStream = GetPublicKeyStream(keyStore, keyId);
 			PgpPublicKey pgpPublicKey = ReadPublicKeyFromStream(publicKeyStream);
-			Stream stream = dataStream;
-			string internalFileName2 = internalFileName;
 			PgpPublicKey[] publicKeys = new PgpPublicKey[1]
 			{
 				pgpPublicKey
 			};
-			EncryptStreamForKeys(stream, internalFileName2, publicKeys, outputStream, asciiArmor, false, false);
+			EncryptStreamForKeys(dataStream, internalFileName, publicKeys, outputStream, asciiArmor, false, false);
 		}
 
 		[Obsolete("Please use the overloaded method that expects a file name label as a second parameter")]
@@ -715,7 +687,7 @@ namespace CalvoRia.Pgp
 		/// </summary>
 		public void SignAndEncryptFile(FileInfo inputFile, FileInfo privateKeyFile, string password, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor, bool withIntegrityCheck)
 		{
-			bool flag = false;
+			bool hadError = false;
 			try
 			{
 				using (Stream secretKeyInputStream = privateKeyFile.OpenRead())
@@ -735,12 +707,12 @@ namespace CalvoRia.Pgp
 			{
 				// The flag is set only on failure, so successful output is never deleted. The
 				// exception is rethrown after the flag is set.
-				flag = true;
+				hadError = true;
 				throw ex;
 			}
 			finally
 			{
-				if (flag)
+				if (hadError)
 				{
 					File.Delete(outputFile.FullName);
 				}
@@ -753,7 +725,7 @@ namespace CalvoRia.Pgp
 		/// </summary>
 		public void SignAndEncryptFileV3(FileInfo inputFile, FileInfo privateKeyFile, string password, FileInfo publicKeyFile, FileInfo outputFile, bool asciiArmor)
 		{
-			bool flag = false;
+			bool hadError = false;
 			try
 			{
 				using (Stream secretKeyInputStream = privateKeyFile.OpenRead())
@@ -769,12 +741,12 @@ namespace CalvoRia.Pgp
 			}
 			catch (Exception ex)
 			{
-				flag = true;
+				hadError = true;
 				throw ex;
 			}
 			finally
 			{
-				if (flag)
+				if (hadError)
 				{
 					File.Delete(outputFile.FullName);
 				}
