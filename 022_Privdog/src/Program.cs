@@ -26,7 +26,7 @@ namespace Privdog
                 // the certificate is found again below, the flag and exit code 2 are set anew.
                 if (PluginHelper.Settings.Load("Privdog", "foundBefore") == "1") 
                 {
-                    Privdog.ExitCode = 0;
+                    Privdog.ExitCode = (int)Plugin.ExitCodes.OK;
                     PluginHelper.Settings.Update("Privdog", "foundBefore", "0");
                 }
 
