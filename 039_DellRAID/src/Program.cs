@@ -68,7 +68,7 @@ namespace DellRAID
                 DellRAIDPlugin.Summary = @"An error has occurred: " + e.ToString();
                 Logger.Write(@"ERROR", @"An error has occurred: " + e.ToString());
 
-                DellRAIDPlugin.ExitCode = 1;
+                DellRAIDPlugin.ExitCode = (int)Plugin.ExitCodes.Critical;
             }
             finally
             {
