@@ -376,7 +376,7 @@ namespace CalvoRia.Pgp
             // CertificateException at the bottom.
             if (certChainTest[0].GetPublicKey() is RsaKeyParameters)
             {
-                PgpPublicKey key2 = new PgpPublicKey(
+                PgpPublicKey pgpPublicKey = new PgpPublicKey(
                                     PublicKeyAlgorithmTag.RsaGeneral,
                                     certChainTest[0].GetPublicKey(),
                                     certChainTest[0].NotBefore);
@@ -384,17 +384,17 @@ namespace CalvoRia.Pgp
                 string from = BaseLib.CreateAliasFromX509Name(certChainTest[0].SubjectDN);
 
                 // Create some DSA parameters
-                DsaParametersGenerator pGen34 =  new	DsaParametersGenerator();
+                DsaParametersGenerator dsaParamsGen =  new	DsaParametersGenerator();
                 // A fresh 1024-bit DSA parameter set, with certainty 25, is generated on every
                 // call. This is the slow step of an X.509 import.
-                pGen34.Init(1024, 25, new SecureRandom());
+                dsaParamsGen.Init(1024, 25, new SecureRandom());
                 DsaKeyGenerationParameters gkParameters = new DsaKeyGenerationParameters(
                         new SecureRandom(),
-                        pGen34.GenerateParameters());
-                DsaKeyPairGenerator pGen35 = new DsaKeyPairGenerator();
-                pGen35.Init(gkParameters);
+                        dsaParamsGen.GenerateParameters());
+                DsaKeyPairGenerator dsaKeyPairGen = new DsaKeyPairGenerator();
+                dsaKeyPairGen.Init(gkParameters);
 
-                AsymmetricCipherKeyPair gk2 = pGen35.GenerateKeyPair();
+                AsymmetricCipherKeyPair dsaKeys = dsaKeyPairGen.GenerateKeyPair();
 
                 // The DSA master key's creation time follows the store's useUtcDate setting.
                 DateTime date = DateTime.UtcNow;
@@ -402,18 +402,18 @@ namespace CalvoRia.Pgp
                 {
                     date = DateTime.Now;
                 }
-                PgpKeyPair elgKeyPair = new PgpKeyPair(
+                PgpKeyPair dsaKeyPair = new PgpKeyPair(
                 PublicKeyAlgorithmTag.Dsa,
-                gk2,
+                dsaKeys,
                 date);
 
                 // Parse the certificate and upload all known information
                 PgpSignatureSubpacketGenerator hashedPcks = new PgpSignatureSubpacketGenerator();
                 // The key expiry is the certificate's validity span in seconds. For example, a
                 // 365-day certificate gives 365 × 86400 = 31,536,000.
-                TimeSpan valid2 = certChainTest[0].NotAfter - certChainTest[0].NotBefore;
+                TimeSpan validityPeriod = certChainTest[0].NotAfter - certChainTest[0].NotBefore;
               
-                hashedPcks.SetKeyExpirationTime(false, (long)valid2.TotalSeconds);
+                hashedPcks.SetKeyExpirationTime(false, (long)validityPeriod.TotalSeconds);
                 // The whole DER certificate is embedded as notation data on the certification.
                 hashedPcks.SetNotationData(false, false, "x509certificate@pgp.com", BaseLib.UTF8GetString(certChainTest[0].GetEncoded()));
                 hashedPcks.SetKeyFlags(false, KeyFlag.CertifyOther);
@@ -425,7 +425,7 @@ namespace CalvoRia.Pgp
                 // alias built from the certificate subject.
                 PgpKeyRingGenerator keyRingGen = new PgpKeyRingGenerator(
                 PgpSignature.DefaultCertification,
-                elgKeyPair,
+                dsaKeyPair,
                 from, SymmetricKeyAlgorithmTag.Cast5,
                 "dummy password".ToCharArray(),
                 generateSignatureUsingSub, //  MUST BE TRUE - see https://bouncycastle.org/msgref.html#pgp_22
@@ -436,7 +436,7 @@ namespace CalvoRia.Pgp
                 PgpSignatureSubpacketGenerator hashedPcksEnc = new PgpSignatureSubpacketGenerator();
                 hashedPcksEnc.SetKeyFlags(true, KeyFlag.SignData | KeyFlag.EncryptCommunications | KeyFlag.EncryptStorage);
 
-                AsymmetricKeyParameter privkey3 = new RsaPrivateCrtKeyParameters(
+                AsymmetricKeyParameter dummyPrivateKey = new RsaPrivateCrtKeyParameters(
                     new Org.BouncyCastle.Math.BigInteger("1"),
                     new Org.BouncyCastle.Math.BigInteger("1"),
                     new Org.BouncyCastle.Math.BigInteger("1"),
@@ -449,8 +449,8 @@ namespace CalvoRia.Pgp
                 // Add our encryption subkey, together with its signature.
 
                 PgpKeyPair pgpSks = new PgpKeyPair(
-                                    key2,
-                                    new PgpPrivateKey(key2.KeyId, key2.PublicKeyPacket, privkey3));
+                                    pgpPublicKey,
+                                    new PgpPrivateKey(pgpPublicKey.KeyId, pgpPublicKey.PublicKeyPacket, dummyPrivateKey));
 
 
                 // The certificate's RSA public key is attached as a subkey flagged for signing and
@@ -459,7 +459,7 @@ namespace CalvoRia.Pgp
                 keyRingGen.AddSubKey(pgpSks, hashedPcksEnc.Generate(), null);
 
                 // Generate public key ring
-                PgpSecretKeyRing secR3 = keyRingGen.GenerateSecretKeyRing();
+                PgpSecretKeyRing secretRing = keyRingGen.GenerateSecretKeyRing();
 
                 PgpPublicKeyRing pgpPubRing = keyRingGen.GeneratePublicKeyRing();
 
@@ -798,10 +798,10 @@ namespace CalvoRia.Pgp
         internal bool IsKeyPasswordConfirmed(PgpSecretKeyRing secRing, char[] keyPass)
         {
             int keyCount = 0;            
-            IEnumerator key1 = secRing.GetSecretKeys().GetEnumerator();
-            while (key1.MoveNext())
+            IEnumerator secretKeys = secRing.GetSecretKeys().GetEnumerator();
+            while (secretKeys.MoveNext())
             {
-                PgpSecretKey key = (PgpSecretKey)key1.Current;
+                PgpSecretKey key = (PgpSecretKey)secretKeys.Current;
                
                 try
                 {

@@ -136,7 +136,7 @@ namespace CalvoRia.Pgp
                 int k = 0;
                 // Copies in chunks of at most 65536 bytes. Example: 150000 bytes go out as 65536,
                 // 65536 and 18928.
-                byte[] myarray2 = new byte[65536];
+                byte[] chunk = new byte[65536];
                 while (size > 0)
                 {
                     int length;
@@ -144,8 +144,8 @@ namespace CalvoRia.Pgp
                         length = 65536;
                     else
                         length = (int) size;
-                    Array.Copy(myarray, k, myarray2, 0, length);
-                    file.Write(myarray2, 0, length);
+                    Array.Copy(myarray, k, chunk, 0, length);
+                    file.Write(chunk, 0, length);
                     size = size - length;
                     k = k + length;
                 }
@@ -172,17 +172,17 @@ namespace CalvoRia.Pgp
                 PgpSignature current = (PgpSignature)enumerator.Current;
                 if ((current.GetHashedSubPackets() != null) && (current.GetHashedSubPackets().GetPreferredSymmetricAlgorithms() != null))
                 {
-                    IEnumerator enumerator2 = current.GetHashedSubPackets().GetPreferredSymmetricAlgorithms().GetEnumerator();
+                    IEnumerator preferenceEnumerator = current.GetHashedSubPackets().GetPreferredSymmetricAlgorithms().GetEnumerator();
 
                     // Within one preference list the last recognised entry wins unless the
                     // configured cipher appears earlier, which stops the scan. Example: list {9,
                     // 8, 7} with configured 8 gives 8; with configured 2 it gives 7.
-                    while (enumerator2.MoveNext())
+                    while (preferenceEnumerator.MoveNext())
                     {
-                        int num = (int)enumerator2.Current;
-                        if (Enum.IsDefined(typeof(SymmetricKeyAlgorithmTag), num))
+                        int preferred = (int)preferenceEnumerator.Current;
+                        if (Enum.IsDefined(typeof(SymmetricKeyAlgorithmTag), preferred))
                         {
-                            type = (SymmetricKeyAlgorithmTag)num;
+                            type = (SymmetricKeyAlgorithmTag)preferred;
                         }
                         // Compares against the last recognised value, so an unrecognised entry
                         // after a match still stops the loop only if type already equals the
@@ -231,16 +231,16 @@ namespace CalvoRia.Pgp
                 PgpSignature current = (PgpSignature)enumerator.Current;
                 if ((current.GetHashedSubPackets() != null) && (current.GetHashedSubPackets().GetPreferredHashAlgorithms() != null))
                 {
-                    IEnumerator enumerator2 = current.GetHashedSubPackets().GetPreferredHashAlgorithms().GetEnumerator();
+                    IEnumerator preferenceEnumerator = current.GetHashedSubPackets().GetPreferredHashAlgorithms().GetEnumerator();
 
                     // Ends on the configured hash if listed, otherwise on the last recognised
                     // entry of the list.
-                    while (enumerator2.MoveNext())
+                    while (preferenceEnumerator.MoveNext())
                     {
-                        int num = (int)enumerator2.Current;
-                        if (Enum.IsDefined(typeof(HashAlgorithmTag), num))
+                        int preferred = (int)preferenceEnumerator.Current;
+                        if (Enum.IsDefined(typeof(HashAlgorithmTag), preferred))
                         {
-                            i = num;
+                            i = preferred;
                         }
                         // Before any recognised entry, i is still -1 and the cast produces a value
                         // that cannot equal a parsed hash, so the loop continues.
@@ -280,14 +280,14 @@ namespace CalvoRia.Pgp
                     PgpSignature current = (PgpSignature)enumerator.Current;
                     if ((current.GetHashedSubPackets() != null) && (current.GetHashedSubPackets().GetPreferredCompressionAlgorithms() != null))
                     {
-                        IEnumerator enumerator2 = current.GetHashedSubPackets().GetPreferredCompressionAlgorithms().GetEnumerator();
+                        IEnumerator preferenceEnumerator = current.GetHashedSubPackets().GetPreferredCompressionAlgorithms().GetEnumerator();
 
-                        while (enumerator2.MoveNext())
+                        while (preferenceEnumerator.MoveNext())
                         {
-                            int num = (int)enumerator2.Current;
-                            if (Enum.IsDefined(typeof(CompressionAlgorithmTag), num))
+                            int preferred = (int)preferenceEnumerator.Current;
+                            if (Enum.IsDefined(typeof(CompressionAlgorithmTag), preferred))
                             {
-                                i = num;
+                                i = preferred;
                             }
                             // Stops at the configured compression, otherwise keeps the last
                             // recognised entry.

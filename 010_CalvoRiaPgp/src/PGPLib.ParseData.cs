@@ -267,10 +267,10 @@ namespace CalvoRia.Pgp {
 					Debug("The signature of the message does not correspond to the provided public key.");
 					result.result = SignatureCheckResult.PublicKeyNotMatching;
 				} else {
-					object next2 = factory.NextPgpObject();
-					if (next2 != null) {
+					object signatureListObject = factory.NextPgpObject();
+					if (signatureListObject != null) {
 						if (signature != null) {
-							PgpSignatureList signatureList = (PgpSignatureList)next2;
+							PgpSignatureList signatureList = (PgpSignatureList)signatureListObject;
 							if (!signature.Verify(signatureList[0])) {
 								Debug("The signature of the message did not passed verification.");
 								result.result = SignatureCheckResult.SignatureBroken;
@@ -321,10 +321,10 @@ namespace CalvoRia.Pgp {
 					Debug("The signature of the message does not correspond to the provided public key.");
 					signatureCheck.result = SignatureCheckResult.PublicKeyNotMatching;
 				}
-				object next2 = factory.NextPgpObject();
-				if (next2 != null) {
+				object signatureListObject = factory.NextPgpObject();
+				if (signatureListObject != null) {
 					if (signature != null && publicKey != null) {
-						PgpSignatureList signatureList = (PgpSignatureList)next2;
+						PgpSignatureList signatureList = (PgpSignatureList)signatureListObject;
 						if (!signature.Verify(signatureList[0])) {
 							Debug("The signature of the message did not passed verification.");
 							signatureCheck.result = SignatureCheckResult.SignatureBroken;

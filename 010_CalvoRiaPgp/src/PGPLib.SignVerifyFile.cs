@@ -420,9 +420,9 @@ namespace CalvoRia.Pgp
 						if (writePgpMarker)
 						{
 							Debug("Writing PGP marker");
-							BcpgOutputStream outputStream2 = new BcpgOutputStream(outputStream);
-							writeMarker(outputStream2);
-							outputStream2.Flush();
+							BcpgOutputStream markerOut = new BcpgOutputStream(outputStream);
+							writeMarker(markerOut);
+							markerOut.Flush();
 						}
 
 

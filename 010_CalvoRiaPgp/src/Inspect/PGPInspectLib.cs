@@ -940,11 +940,11 @@ namespace CalvoRia.Pgp.Inspect
             PgpPublicKeyEncryptedData pbe = null;
 
             // Recipients are tried in packet order, and password-encrypted entries are skipped.
-            foreach (var pbe0 in enc.GetEncryptedDataObjects())
+            foreach (var encryptedData in enc.GetEncryptedDataObjects())
             {
-                if (pbe0 is PgpPublicKeyEncryptedData)
+                if (encryptedData is PgpPublicKeyEncryptedData)
                 {
-                    pbe = (PgpPublicKeyEncryptedData)pbe0;
+                    pbe = (PgpPublicKeyEncryptedData)encryptedData;
                     sKey = BaseLib.GetPrivateKey(pgpSec, pbe.KeyId, passwd);
                     if (sKey != null)
                     {
@@ -1155,11 +1155,11 @@ namespace CalvoRia.Pgp.Inspect
 
             PgpPublicKeyEncryptedData pbe = null;
 
-            foreach (var pbe0 in enc.GetEncryptedDataObjects())
+            foreach (var encryptedData in enc.GetEncryptedDataObjects())
             {
-                if (pbe0 is PgpPublicKeyEncryptedData)
+                if (encryptedData is PgpPublicKeyEncryptedData)
                 {
-                    pbe = (PgpPublicKeyEncryptedData)pbe0;
+                    pbe = (PgpPublicKeyEncryptedData)encryptedData;
                     sKey = BaseLib.GetPrivateKey(pgpSec, pbe.KeyId, passwd);
                     if (sKey != null)
                     {
@@ -1308,11 +1308,11 @@ namespace CalvoRia.Pgp.Inspect
 
             PgpPublicKeyEncryptedData pbe = null;
 
-            foreach (var pbe0 in enc.GetEncryptedDataObjects())
+            foreach (var encryptedData in enc.GetEncryptedDataObjects())
             {
-                if (pbe0 is PgpPublicKeyEncryptedData)
+                if (encryptedData is PgpPublicKeyEncryptedData)
                 {
-                    pbe = (PgpPublicKeyEncryptedData)pbe0;
+                    pbe = (PgpPublicKeyEncryptedData)encryptedData;
                     sKey = BaseLib.GetPrivateKey(pgpSec, pbe.KeyId, passwd);
                     if (sKey != null)
                     {
