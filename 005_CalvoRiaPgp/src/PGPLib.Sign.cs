@@ -60,31 +60,31 @@ namespace CalvoRia.Pgp
             // created.
             this.ThrowIfNull(keyStore, StringTable.Get(-543271274));
             System.IO.FileInfo info = new System.IO.FileInfo(outputFileName);
-            System.IO.Stream inputStream = GetSecretKeyStreamByKeyId(keyStore, signingKeyId);
+            System.IO.Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, signingKeyId);
             Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey[] publicKeys = this.GetPublicKeysForIds(keyStore, encryptionKeysIds);
             // This is set only when the inner work throws. The finally block uses it to delete the
             // partly written output, and a successful run keeps the file.
-            bool flag = false;
+            bool failed = false;
             try
             {
-                System.IO.Stream stream;
-                System.IO.Stream stream2;
+                System.IO.Stream outputStream;
+                System.IO.Stream dataStream;
                 // The output is created before the input is opened. A missing input file therefore
                 // lands in the catch, and the empty output it already created is removed.
-                using (stream = info.Create())
+                using (outputStream = info.Create())
                 {
-                    using (stream2 = System.IO.File.OpenRead(inputFileName))
+                    using (dataStream = System.IO.File.OpenRead(inputFileName))
                     {
                         this.RaiseLogEventFormatted(StringTable.Get(-543264817), inputFileName);
                         // The literal packet takes the input's short file name, not the full path.
                         // Its date is the file's last access time rather than the current time.
-                        this.EncryptAndSign(stream2, new System.IO.FileInfo(inputFileName).Name, inputStream, signingKeyPassword, string.Empty, publicKeys, stream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor, withIntegrityCheck, false);
+                        this.EncryptAndSign(dataStream, new System.IO.FileInfo(inputFileName).Name, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor, withIntegrityCheck, false);
                     }
                 }
             }
             catch (Exception exception)
             {
-                flag = true;
+                failed = true;
                 throw exception;
             }
             finally
@@ -92,7 +92,7 @@ namespace CalvoRia.Pgp
                 // File.Delete does not throw when the file is absent, so this is harmless if
                 // Create itself failed. It runs after the using blocks have closed the stream, so
                 // the file is no longer held open.
-                if (flag)
+                if (failed)
                 {
                     System.IO.File.Delete(info.FullName);
                 }
@@ -129,33 +129,33 @@ namespace CalvoRia.Pgp
             // array overload goes through EncryptAndSign.
             this.ThrowIfNull(keyStore, StringTable.Get(-543271274));
             System.IO.FileInfo info = new System.IO.FileInfo(outputFileName);
-            System.IO.Stream inputStream = GetSecretKeysStreamByUserId(keyStore, signingKeyUserId);
+            System.IO.Stream privateKeyStream = GetSecretKeysStreamByUserId(keyStore, signingKeyUserId);
             // Encryption keys are resolved by user id, so one name may yield several public keys
             // and every one of them becomes a recipient.
             Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey[] publicKeys = this.GetPublicKeysForName(keyStore, encryptionKeyUserId);
             // The cleanup pattern matches the overload above: output is deleted only when an
             // exception escaped.
-            bool flag = false;
+            bool failed = false;
             try
             {
-                System.IO.Stream stream;
-                System.IO.Stream stream2;
-                using (stream = info.Create())
+                System.IO.Stream outputStream;
+                System.IO.Stream dataStream;
+                using (outputStream = info.Create())
                 {
-                    using (stream2 = System.IO.File.OpenRead(inputFileName))
+                    using (dataStream = System.IO.File.OpenRead(inputFileName))
                     {
-                        this.EncryptWithPublicKeys(stream2, new System.IO.FileInfo(inputFileName).Name, inputStream, signingKeyPassword, string.Empty, publicKeys, stream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor);
+                        this.EncryptWithPublicKeys(dataStream, new System.IO.FileInfo(inputFileName).Name, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor);
                     }
                 }
             }
             catch (Exception exception)
             {
-                flag = true;
+                failed = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (failed)
                 {
                     System.IO.File.Delete(info.FullName);
                 }
@@ -191,31 +191,31 @@ namespace CalvoRia.Pgp
             this.ThrowIfNull(keyStore, StringTable.Get(-543271274));
             System.IO.FileInfo info = new System.IO.FileInfo(outputFileName);
             // The signing key is picked by numeric key id here, unlike the user-id overload above.
-            System.IO.Stream inputStream = GetSecretKeyStreamByKeyId(keyStore, signingKeyId);
+            System.IO.Stream privateKeyStream = GetSecretKeyStreamByKeyId(keyStore, signingKeyId);
             // A single encryption key id still goes through an array of public keys, so the call
             // below matches the user-id overload.
             Org.BouncyCastle.Bcpg.OpenPgp.PgpPublicKey[] publicKeys = this.GetPublicKeysForId(keyStore, encryptionKeyId);
-            bool flag = false;
+            bool failed = false;
             try
             {
-                System.IO.Stream stream;
-                System.IO.Stream stream2;
-                using (stream = info.Create())
+                System.IO.Stream outputStream;
+                System.IO.Stream dataStream;
+                using (outputStream = info.Create())
                 {
-                    using (stream2 = System.IO.File.OpenRead(inputFileName))
+                    using (dataStream = System.IO.File.OpenRead(inputFileName))
                     {
-                        this.EncryptWithPublicKeys(stream2, new System.IO.FileInfo(inputFileName).Name, inputStream, signingKeyPassword, string.Empty, publicKeys, stream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor);
+                        this.EncryptWithPublicKeys(dataStream, new System.IO.FileInfo(inputFileName).Name, privateKeyStream, signingKeyPassword, string.Empty, publicKeys, outputStream, System.IO.File.GetLastAccessTime(inputFileName), asciiArmor);
                     }
                 }
             }
             catch (Exception exception)
             {
-                flag = true;
+                failed = true;
                 throw exception;
             }
             finally
             {
-                if (flag)
+                if (failed)
                 {
                     System.IO.File.Delete(info.FullName);
                 }
@@ -361,19 +361,19 @@ namespace CalvoRia.Pgp
             }
             try
             {
-                System.IO.Stream inputStream;
-                System.IO.Stream inputStream2;
-                System.IO.Stream stream3;
+                System.IO.Stream privateKeyStream;
+                System.IO.Stream outputStream;
+                System.IO.Stream dataStream;
                 // The order here differs from the string overload: the key opens first, then the
                 // output is created, then the data file opens. A missing data file therefore
                 // leaves an empty output that the catch deletes.
-                using (inputStream = privateKeyFile.OpenRead())
+                using (privateKeyStream = privateKeyFile.OpenRead())
                 {
-                    using (inputStream2 = signedFile.Create())
+                    using (outputStream = signedFile.Create())
                     {
-                        using (stream3 = dataFile.OpenRead())
+                        using (dataStream = dataFile.OpenRead())
                         {
-                            this.SignStream(stream3, dataFile.Name, inputStream, privateKeyPassword, inputStream2, asciiArmor);
+                            this.SignStream(dataStream, dataFile.Name, privateKeyStream, privateKeyPassword, outputStream, asciiArmor);
                             return;
                         }
                     }
@@ -427,16 +427,16 @@ namespace CalvoRia.Pgp
             }
             try
             {
-                System.IO.Stream inputStream;
-                System.IO.Stream inputStream2;
-                System.IO.Stream stream3;
-                using (inputStream = privateKeyFile.OpenRead())
+                System.IO.Stream privateKeyStream;
+                System.IO.Stream outputStream;
+                System.IO.Stream dataStream;
+                using (privateKeyStream = privateKeyFile.OpenRead())
                 {
-                    using (inputStream2 = signedFile.Create())
+                    using (outputStream = signedFile.Create())
                     {
-                        using (stream3 = dataFile.OpenRead())
+                        using (dataStream = dataFile.OpenRead())
                         {
-                            this.SignStreamV3(stream3, dataFile.Name, inputStream, privateKeyPassword, inputStream2, asciiArmor);
+                            this.SignStreamV3(dataStream, dataFile.Name, privateKeyStream, privateKeyPassword, outputStream, asciiArmor);
                             return;
                         }
                     }
@@ -481,16 +481,16 @@ namespace CalvoRia.Pgp
                 // Re-encoding only the chosen secret key gives SignStream a key ring with just
                 // this key. SignStream then finds the same key without reading the caller's stream
                 // again.
-                System.IO.Stream stream2 = new System.IO.MemoryStream(privateKey.GetEncoded());
+                System.IO.Stream signingKeyStream = new System.IO.MemoryStream(privateKey.GetEncoded());
                 try
                 {
-                    this.SignStream(inputStream, new System.IO.FileInfo(fileName).Name, stream2, privateKeyPassword, outStream, asciiArmor);
+                    this.SignStream(inputStream, new System.IO.FileInfo(fileName).Name, signingKeyStream, privateKeyPassword, outStream, asciiArmor);
                 }
                 finally
                 {
                     // Only the temporary key stream is disposed here. The caller owns outStream,
                     // which stays open.
-                    stream2.Dispose();
+                    signingKeyStream.Dispose();
                 }
             }
         }
@@ -567,16 +567,16 @@ namespace CalvoRia.Pgp
                 internalFileName = StringTable.Get(-543272248);
             }
             Org.BouncyCastle.Bcpg.OpenPgp.PgpSecretKey privateKey = GetSigningSecretKey(privateKeyStream, privateKeyPassword);
-            Org.BouncyCastle.Bcpg.BcpgOutputStream inputStream = null;
-            System.IO.Stream outStream2 = null;
+            Org.BouncyCastle.Bcpg.BcpgOutputStream packetStream = null;
+            System.IO.Stream originalOutStream = null;
             // Armor wraps the caller's stream before the compression and packet streams are
             // stacked on it. Everything written later, compressed data included, is therefore
             // armored.
             if (asciiArmor)
             {
                 this.RaiseLogEvent(StringTable.Get(-543264946));
-                outStream2 = outStream;
-                outStream = new Org.BouncyCastle.Bcpg.ArmoredOutputStream(outStream2);
+                originalOutStream = outStream;
+                outStream = new Org.BouncyCastle.Bcpg.ArmoredOutputStream(originalOutStream);
                 this.SetArmorHeaders(outStream);
             }
             this.RaiseLogEventFormatted(StringTable.Get(-543265112), hashAlgorithm.ToString());
@@ -584,45 +584,45 @@ namespace CalvoRia.Pgp
             // The signature algorithm comes from the key, and the digest comes from the
             // hashAlgorithm field. The field must be set to a value that ParseHashAlgorithm
             // accepts by name.
-            Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator generator = new PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
             // BinaryDocument hashes the bytes exactly as read, with no line-ending normalisation.
             // Text content is signed the same way.
-            generator.InitSign(PgpSignature.BinaryDocument, key);
+            signatureGenerator.InitSign(PgpSignature.BinaryDocument, key);
             // Each pass builds fresh subpackets and replaces the hashed set. After the loop the
             // signature carries the signer user id of the last user id the key lists, and with no
             // user ids it carries none.
-            foreach (string str in privateKey.PublicKey.GetUserIds())
+            foreach (string userId in privateKey.PublicKey.GetUserIds())
             {
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator generator2 = new PgpSignatureSubpacketGenerator();
-                this.RaiseLogEventFormatted(StringTable.Get(-543265040), str);
-                generator2.SetSignerUserId(false, str);
-                generator.SetHashedSubpackets(generator2.Generate());
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subpacketGenerator = new PgpSignatureSubpacketGenerator();
+                this.RaiseLogEventFormatted(StringTable.Get(-543265040), userId);
+                subpacketGenerator.SetSignerUserId(false, userId);
+                signatureGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
             }
             // The compression is taken from the key's own preferences. Uncompressed is handled
             // apart because no compressed packet should wrap the data then.
             Org.BouncyCastle.Bcpg.CompressionAlgorithmTag zip = GetPreferredCompressionAlgorithm(privateKey.PublicKey);
-            Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator generator3 = new PgpCompressedDataGenerator(zip);
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator compressedDataGenerator = new PgpCompressedDataGenerator(zip);
             if (zip.Equals(Org.BouncyCastle.Bcpg.CompressionAlgorithmTag.Uncompressed))
             {
                 this.RaiseLogEvent(StringTable.Get(-543265070));
-                inputStream = new BcpgOutputStream(outStream);
+                packetStream = new BcpgOutputStream(outStream);
             }
             else
             {
                 this.RaiseLogEventFormatted(StringTable.Get(-543265083), zip.ToString());
-                inputStream = new BcpgOutputStream(generator3.Open(outStream));
+                packetStream = new BcpgOutputStream(compressedDataGenerator.Open(outStream));
             }
-            using (inputStream)
+            using (packetStream)
             {
                 // The one-pass header goes before the literal data. A reader can then hash the
                 // data while streaming it and check the trailing signature without buffering. The
                 // false flag marks it as the last signature (not nested).
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignature generator4 = generator.GenerateOnePassVersion(false);
-                generator4.Encode(inputStream);
-                PgpLiteralDataGenerator generator5 = new PgpLiteralDataGenerator();
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignature onePassSignature = signatureGenerator.GenerateOnePassVersion(false);
+                onePassSignature.Encode(packetStream);
+                PgpLiteralDataGenerator literalDataGenerator = new PgpLiteralDataGenerator();
                 // The literal packet is written with partial lengths through a 64 KiB buffer
                 // (0x10000 = 65536 bytes), so the total length need not be known in advance.
-                using (Stream stream = generator5.Open(inputStream, this.GetContentTypeCode(), internalFileName, DateTime.UtcNow, new byte[0x10000]))
+                using (Stream literalStream = literalDataGenerator.Open(packetStream, this.GetContentTypeCode(), internalFileName, DateTime.UtcNow, new byte[0x10000]))
                 {
                     byte[] buffer = new byte[0x10000];
                     int count = 0;
@@ -630,19 +630,19 @@ namespace CalvoRia.Pgp
                     // in the same order. The signed bytes are then exactly the bytes stored.
                     while ((count = dataStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        stream.Write(buffer, 0, count);
-                        generator.Update(buffer, 0, count);
+                        literalStream.Write(buffer, 0, count);
+                        signatureGenerator.Update(buffer, 0, count);
                     }
                 }
                 // The signature can only be produced after the literal stream is closed and all
                 // data has been hashed. It follows the literal packet, as the one-pass layout
                 // requires.
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature signature = generator.Generate();
-                signature.Encode(inputStream);
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignature signature = signatureGenerator.Generate();
+                signature.Encode(packetStream);
                 // Closing the compressor flushes and ends the compressed packet before the armor
                 // is closed. When data is uncompressed, the generator was never opened, and
                 // closing it does nothing.
-                generator3.Close();
+                compressedDataGenerator.Close();
             }
             if (asciiArmor)
             {
@@ -759,68 +759,68 @@ namespace CalvoRia.Pgp
             {
                 internalFileName = StringTable.Get(-543272248);
             }
-            System.IO.Stream stream = null;
-            Org.BouncyCastle.Bcpg.BcpgOutputStream outStream2 = null;
+            System.IO.Stream originalOutStream = null;
+            Org.BouncyCastle.Bcpg.BcpgOutputStream packetStream = null;
             if (asciiArmor)
             {
-                stream = outStream;
-                outStream = new Org.BouncyCastle.Bcpg.ArmoredOutputStream(stream);
+                originalOutStream = outStream;
+                outStream = new Org.BouncyCastle.Bcpg.ArmoredOutputStream(originalOutStream);
                 this.SetArmorHeaders(outStream);
             }
             // Unlike SignStream, armor is set up before the key is read. A wrong password throws
             // after the armor stream already wraps the caller's output.
             Org.BouncyCastle.Bcpg.OpenPgp.PgpSecretKey privateKey = GetSigningSecretKey(privateKeyStream, privateKeyPassword);
             Org.BouncyCastle.Bcpg.OpenPgp.PgpPrivateKey key = PgpHelper.ExtractPrivateKey(privateKey, privateKeyPassword);
-            Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator generator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator signatureGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
             // Signature type 0 is the OpenPGP binary document signature, the same as
             // PgpSignature.BinaryDocument.
-            generator.InitSign(0, key);
+            signatureGenerator.InitSign(0, key);
             // As in SignStream, each pass replaces the hashed subpackets, so only the last user id
             // ends up in the signature.
-            foreach (string str in privateKey.PublicKey.GetUserIds())
+            foreach (string userId in privateKey.PublicKey.GetUserIds())
             {
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator generator2 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
-                this.RaiseLogEventFormatted(StringTable.Get(-543265238), str);
-                generator2.SetSignerUserId(false, str);
-                generator.SetHashedSubpackets(generator2.Generate());
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+                this.RaiseLogEventFormatted(StringTable.Get(-543265238), userId);
+                subpacketGenerator.SetSignerUserId(false, userId);
+                signatureGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
             }
             Org.BouncyCastle.Bcpg.CompressionAlgorithmTag zip = GetPreferredCompressionAlgorithm(privateKey.PublicKey);
-            Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator generator3 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator(zip);
+            Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator compressedDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator(zip);
             if (zip.Equals(Org.BouncyCastle.Bcpg.CompressionAlgorithmTag.Uncompressed))
             {
                 this.RaiseLogEvent(StringTable.Get(-543272514));
-                outStream2 = new BcpgOutputStream(outStream);
+                packetStream = new BcpgOutputStream(outStream);
             }
             else
             {
                 this.RaiseLogEventFormatted(StringTable.Get(-543272556), zip.ToString());
-                outStream2 = new Org.BouncyCastle.Bcpg.BcpgOutputStream(generator3.Open(outStream));
+                packetStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(compressedDataGenerator.Open(outStream));
             }
-            using (System.IO.MemoryStream stream2 = new System.IO.MemoryStream())
+            using (System.IO.MemoryStream dataCopy = new System.IO.MemoryStream())
             {
-                int num;
+                int nextByte;
                 // Reading byte by byte feeds the hash and the buffer in the same order. The
                 // signature is then over exactly the bytes that are later copied into the literal
                 // packet.
-                while ((num = dataStream.ReadByte()) >= 0)
+                while ((nextByte = dataStream.ReadByte()) >= 0)
                 {
-                    stream2.WriteByte((byte)num);
-                    generator.Update((byte)num);
+                    dataCopy.WriteByte((byte)nextByte);
+                    signatureGenerator.Update((byte)nextByte);
                 }
                 // The signature packet comes first here because the whole input has already been
                 // hashed. This is the older layout, where the signature precedes the data.
-                generator.Generate().Encode(outStream2);
-                Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator generator4 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
-                using (System.IO.Stream stream3 = generator4.Open(outStream2, this.GetContentTypeCode(), internalFileName, DateTime.UtcNow, new byte[0x10000]))
+                signatureGenerator.Generate().Encode(packetStream);
+                Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator literalDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
+                using (System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, this.GetContentTypeCode(), internalFileName, DateTime.UtcNow, new byte[0x10000]))
                 {
                     // The buffered data becomes the literal packet after the signature. The
                     // literal stream is closed before the compressor, so the packet is complete
                     // inside the compressed packet.
-                    PgpHelper.CopyStream(stream3, stream2);
+                    PgpHelper.CopyStream(literalStream, dataCopy);
                 }
                 // The compressor is closed before the armor, so the armored output holds a
                 // finished compressed packet.
-                generator3.Close();
+                compressedDataGenerator.Close();
                 if (asciiArmor)
                 {
                     PgpHelper.CloseArmoredStream(outStream);
@@ -956,75 +956,75 @@ namespace CalvoRia.Pgp
             // The key is chosen before any output exists, so a wrong password or a key that cannot
             // sign fails with nothing written.
             Org.BouncyCastle.Bcpg.OpenPgp.PgpSecretKey privateKey = GetSigningSecretKey(privateKeyStream, privateKeyPassword);
-            System.IO.MemoryStream stream;
-            using (stream = new System.IO.MemoryStream())
+            System.IO.MemoryStream outputBuffer;
+            using (outputBuffer = new System.IO.MemoryStream())
             {
                 // The result is always armored, since it is returned as text.
-                ArmoredOutputStream stream2 = new ArmoredOutputStream(stream);
-                using (stream2)
+                ArmoredOutputStream armoredStream = new ArmoredOutputStream(outputBuffer);
+                using (armoredStream)
                 {
-                    this.SetArmorHeaders(stream2);
+                    this.SetArmorHeaders(armoredStream);
                     Org.BouncyCastle.Bcpg.OpenPgp.PgpPrivateKey key = PgpHelper.ExtractPrivateKey(privateKey, privateKeyPassword);
-                    Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator generator = new PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
-                    generator.InitSign(PgpSignature.BinaryDocument, key);
-                    foreach (string str in privateKey.PublicKey.GetUserIds())
+                    Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
+                    signatureGenerator.InitSign(PgpSignature.BinaryDocument, key);
+                    foreach (string userId in privateKey.PublicKey.GetUserIds())
                     {
-                        PgpSignatureSubpacketGenerator generator2 = new PgpSignatureSubpacketGenerator();
-                        this.RaiseLogEventFormatted(StringTable.Get(-543265238), str);
-                        generator2.SetSignerUserId(false, str);
-                        generator.SetHashedSubpackets(generator2.Generate());
+                        PgpSignatureSubpacketGenerator subpacketGenerator = new PgpSignatureSubpacketGenerator();
+                        this.RaiseLogEventFormatted(StringTable.Get(-543265238), userId);
+                        subpacketGenerator.SetSignerUserId(false, userId);
+                        signatureGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
                     }
                     Org.BouncyCastle.Bcpg.CompressionAlgorithmTag zip = GetPreferredCompressionAlgorithm(privateKey.PublicKey);
-                    Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator generator3 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator(zip);
-                    Org.BouncyCastle.Bcpg.BcpgOutputStream outStream = null;
+                    Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator compressedDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator(zip);
+                    Org.BouncyCastle.Bcpg.BcpgOutputStream packetStream = null;
                     if (zip.Equals(Org.BouncyCastle.Bcpg.CompressionAlgorithmTag.Uncompressed))
                     {
                         this.RaiseLogEvent(StringTable.Get(-543272514));
-                        outStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(stream2);
+                        packetStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(armoredStream);
                     }
                     else
                     {
                         this.RaiseLogEventFormatted(StringTable.Get(-543272556), zip.ToString());
-                        outStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(generator3.Open(stream2));
+                        packetStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(compressedDataGenerator.Open(armoredStream));
                     }
-                    generator.GenerateOnePassVersion(false).Encode(outStream);
-                    Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator generator4 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
+                    signatureGenerator.GenerateOnePassVersion(false).Encode(packetStream);
+                    Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator literalDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
                     // The text is signed as its UTF-8 bytes. A verifier must hash the same
                     // encoding to match.
                     byte[] data = Encoding.UTF8.GetBytes(stringToSign);
                     // The literal packet is given the exact byte length up front instead of
                     // partial lengths, because the whole message is already in memory. It is
                     // marked as text and stamped with local time.
-                    System.IO.Stream inputStream = generator4.Open(outStream, PgpLiteralData.Text, StringTable.Get(-543272847), (long)data.Length, DateTime.Now);
-                    using (inputStream)
+                    System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, PgpLiteralData.Text, StringTable.Get(-543272847), (long)data.Length, DateTime.Now);
+                    using (literalStream)
                     {
-                        Stream stream4 = new MemoryStream(data);
+                        Stream dataStream = new MemoryStream(data);
                         try
                         {
-                            int num;
+                            int count;
                             byte[] buffer = new byte[0x10000];
-                            while ((num = stream4.Read(buffer, 0, buffer.Length)) > 0)
+                            while ((count = dataStream.Read(buffer, 0, buffer.Length)) > 0)
                             {
-                                inputStream.Write(buffer, 0, num);
-                                generator.Update(buffer, 0, num);
+                                literalStream.Write(buffer, 0, count);
+                                signatureGenerator.Update(buffer, 0, count);
                             }
                         }
                         finally
                         {
-                            stream4.Dispose();
+                            dataStream.Dispose();
                         }
                     }
                     // The signature follows the literal data, after the one-pass header written
                     // above, so the message can be checked in one pass.
-                    generator.Generate().Encode(outStream);
-                    generator4.Close();
+                    signatureGenerator.Generate().Encode(packetStream);
+                    literalDataGenerator.Close();
                     // The compressor is closed inside the armor's using block. The compressed
                     // packet is therefore complete before disposing the armor writes its footer.
-                    generator3.Close();
+                    compressedDataGenerator.Close();
                 }
                 // Read after the armor has been disposed, so the returned string includes the
                 // armor footer.
-                return PgpHelper.GetString(stream);
+                return PgpHelper.GetString(outputBuffer);
             }
         }
 
@@ -1045,69 +1045,69 @@ namespace CalvoRia.Pgp
         /// </exception>
         public string SignStringV3(string stringToSign, System.IO.Stream privateKeyStream, string privateKeyPassword)
         {
-            System.IO.MemoryStream stream;
-            System.IO.Stream stream2;
-            using (stream = new System.IO.MemoryStream())
+            System.IO.MemoryStream outputBuffer;
+            System.IO.Stream dataStream;
+            using (outputBuffer = new System.IO.MemoryStream())
             {
                 // The string becomes UTF-8 bytes, and those bytes are what get hashed and stored.
-                using (stream2 = new MemoryStream(Encoding.UTF8.GetBytes(stringToSign)))
+                using (dataStream = new MemoryStream(Encoding.UTF8.GetBytes(stringToSign)))
                 {
-                    using (ArmoredOutputStream stream3 = new ArmoredOutputStream(stream))
+                    using (ArmoredOutputStream armoredStream = new ArmoredOutputStream(outputBuffer))
                     {
-                        this.SetArmorHeaders(stream3);
+                        this.SetArmorHeaders(armoredStream);
                         Org.BouncyCastle.Bcpg.OpenPgp.PgpSecretKey privateKey = GetSigningSecretKey(privateKeyStream, privateKeyPassword);
                         Org.BouncyCastle.Bcpg.OpenPgp.PgpPrivateKey key = PgpHelper.ExtractPrivateKey(privateKey, privateKeyPassword);
-                        Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator generator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
+                        Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator signatureGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
                         // Type 0 is a binary document signature, so the text bytes are hashed
                         // without line-ending canonicalisation even though the literal packet is
                         // marked as text.
-                        generator.InitSign(0, key);
-                        foreach (string str in privateKey.PublicKey.GetUserIds())
+                        signatureGenerator.InitSign(0, key);
+                        foreach (string userId in privateKey.PublicKey.GetUserIds())
                         {
-                            Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator generator2 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
-                            this.RaiseLogEventFormatted(StringTable.Get(-543265238), str);
-                            generator2.SetSignerUserId(false, str);
-                            generator.SetHashedSubpackets(generator2.Generate());
+                            Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
+                            this.RaiseLogEventFormatted(StringTable.Get(-543265238), userId);
+                            subpacketGenerator.SetSignerUserId(false, userId);
+                            signatureGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
                         }
                         Org.BouncyCastle.Bcpg.CompressionAlgorithmTag zip = GetPreferredCompressionAlgorithm(privateKey.PublicKey);
-                        Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator generator3 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator(zip);
-                        Org.BouncyCastle.Bcpg.BcpgOutputStream outStream = null;
+                        Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator compressedDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedDataGenerator(zip);
+                        Org.BouncyCastle.Bcpg.BcpgOutputStream packetStream = null;
                         if (zip.Equals(Org.BouncyCastle.Bcpg.CompressionAlgorithmTag.Uncompressed))
                         {
                             this.RaiseLogEvent(StringTable.Get(-543272514));
-                            outStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(stream3);
+                            packetStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(armoredStream);
                         }
                         else
                         {
                             this.RaiseLogEventFormatted(StringTable.Get(-543272556), zip.ToString());
-                            outStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(generator3.Open(stream3));
+                            packetStream = new Org.BouncyCastle.Bcpg.BcpgOutputStream(compressedDataGenerator.Open(armoredStream));
                         }
                         // The message is buffered so the signature can be written before the
                         // literal packet, as the V3 layout requires. Its final Position equals the
                         // byte count, which gives the literal length below.
-                        System.IO.MemoryStream stream5 = new System.IO.MemoryStream();
-                        int num;
+                        System.IO.MemoryStream dataCopy = new System.IO.MemoryStream();
+                        int count;
                         byte[] buffer = new byte[0x10000];
-                        while ((num = stream2.Read(buffer, 0, buffer.Length)) > 0)
+                        while ((count = dataStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            stream5.Write(buffer, 0, num);
-                            generator.Update(buffer, 0, num);
+                            dataCopy.Write(buffer, 0, count);
+                            signatureGenerator.Update(buffer, 0, count);
                         }
                         // The signature precedes the literal packet, with no one-pass header.
-                        generator.Generate().Encode(outStream);
-                        Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator generator4 = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
-                        // The length is stream5.Position, which after the loop is the total byte
+                        signatureGenerator.Generate().Encode(packetStream);
+                        Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator literalDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
+                        // The length is dataCopy.Position, which after the loop is the total byte
                         // count. For example, "abc" gives 3.
-                        System.IO.Stream outputStream = generator4.Open(outStream, PgpLiteralData.Text, StringTable.Get(-543272847), (long)stream5.Position, DateTime.UtcNow);
-                        PgpHelper.CopyStream(outputStream, stream5);
-                        generator4.Close();
+                        System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, PgpLiteralData.Text, StringTable.Get(-543272847), (long)dataCopy.Position, DateTime.UtcNow);
+                        PgpHelper.CopyStream(literalStream, dataCopy);
+                        literalDataGenerator.Close();
                         // Both generators are closed before the armor stream is disposed, so the
                         // compressed and literal packets end inside the armored text.
-                        generator3.Close();
+                        compressedDataGenerator.Close();
                     }
                 }
                 // The armor has been disposed by this point, so the string includes the footer.
-                return PgpHelper.GetString(stream);
+                return PgpHelper.GetString(outputBuffer);
             }
         }
 
