@@ -763,7 +763,7 @@ namespace CalvoRia.Pgp
             if (((int)trustValue) == 0)
             {
                 // Remove trust.
-                pubKey.trustPk = (TrustPacket)null;
+                pubKey.trustPk = null;
             }
             else
             {

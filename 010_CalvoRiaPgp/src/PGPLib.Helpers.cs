@@ -163,11 +163,11 @@ namespace CalvoRia.Pgp
             if (this.overrideKeyAlgorithmPreferences)
                 return setCyper;
 
-            SymmetricKeyAlgorithmTag type = 0;
+            SymmetricKeyAlgorithmTag type = SymmetricKeyAlgorithmTag.Null;
             IEnumerator enumerator = encKey.GetSignatures().GetEnumerator();
             // Signatures are scanned only until one yields a recognised algorithm; later
             // signatures on the key are ignored once type is non-zero.
-            while (type == 0 && enumerator.MoveNext())
+            while (type == SymmetricKeyAlgorithmTag.Null && enumerator.MoveNext())
             {
                 PgpSignature current = (PgpSignature)enumerator.Current;
                 if ((current.GetHashedSubPackets() != null) && (current.GetHashedSubPackets().GetPreferredSymmetricAlgorithms() != null))
@@ -197,11 +197,11 @@ namespace CalvoRia.Pgp
 
             // Zero means no signature carried a recognised preference, so a default is chosen by
             // key kind.
-            if (type == 0)
+            if (type == SymmetricKeyAlgorithmTag.Null)
             {
                 // Version 3 keys fall back to Idea, ECDH keys to Aes256, and any other key to the
                 // configured cipher.
-                if (encKey.Version == 3)
+                if (encKey.Version == LEGACY_RSA_KEY)
                     type = SymmetricKeyAlgorithmTag.Idea;
                 else if (encKey.Algorithm == PublicKeyAlgorithmTag.ECDH)
                     type = SymmetricKeyAlgorithmTag.Aes256;

@@ -15,8 +15,7 @@ namespace CalvoRia.Pgp
 			// The default collision option applies here, so this throws if fileName already exists
 			// in the folder.
 			StorageFile file = await folder.CreateFileAsync(fileName);
-			Stream result = await file.OpenStreamForWriteAsync();
-			return result;
+			return await file.OpenStreamForWriteAsync();
 		}
     }
 }
