@@ -767,38 +767,35 @@ namespace CalvoRia.Pgp
 			// integrity protection.
 			bool forceV3Signature = true;
 			bool withIntegrityCheck = false;
-			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
-			MemoryStream memoryStream2 = new MemoryStream(1048576);
-			Stream stream = new MemoryStream(PgpUtilities2.StringToBytes(privateKey));
+			MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream outputStream = new MemoryStream(1048576);
+			Stream secretKeyInputStream = new MemoryStream(PgpUtilities2.StringToBytes(privateKey));
 			try
 			{
-				Stream stream2 = new MemoryStream(PgpUtilities2.StringToBytes(publicKey));
+				Stream publicKeyInputStream = new MemoryStream(PgpUtilities2.StringToBytes(publicKey));
 				try
 				{
-					MemoryStream dataStream = memoryStream;
 					string format = Messages.LookupString(-1537410060);
-					Stream secretKeyInputStream = stream;
-					string password2 = password;
 					// An empty subject is passed because a bare string has no subject.
 					string subject = string.Empty;
 					Stream[] publicKeyInputStreams = new Stream[1]
 					{
-						stream2
+						publicKeyInputStream
 					};
 					// DateTime.Now is used as the signing time, so signing the same text twice
 					// gives different output.
-					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature, withIntegrityCheck);
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password, subject, publicKeyInputStreams, outputStream, DateTime.Now, forceV3Signature, withIntegrityCheck);
 				}
 				finally
 				{
-					((IDisposable)stream2).Dispose();
+					((IDisposable)publicKeyInputStream).Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)stream).Dispose();
+				((IDisposable)secretKeyInputStream).Dispose();
 			}
-			return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+			return PgpUtilities2.BytesToString(outputStream.ToArray());
 		}
 
 		/// <summary>
@@ -817,24 +814,21 @@ namespace CalvoRia.Pgp
 			bool forceV3Signature = true;
 			bool withIntegrityCheck = false;
 			MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
-			MemoryStream memoryStream = new MemoryStream(1048576);
-			using (Stream stream = privateKeyFile.OpenRead())
+			MemoryStream outputStream = new MemoryStream(1048576);
+			using (Stream secretKeyInputStream = privateKeyFile.OpenRead())
 			{
-				using (Stream stream2 = publicKeyFile.OpenRead())
+				using (Stream publicKeyInputStream = publicKeyFile.OpenRead())
 				{
-					MemoryStream dataStream2 = dataStream;
 					string format = Messages.LookupString(-1537410060);
-					Stream secretKeyInputStream = stream;
-					string password2 = password;
 					string subject = string.Empty;
 					Stream[] publicKeyInputStreams = new Stream[1]
 					{
-						stream2
+						publicKeyInputStream
 					};
-					SignAndEncryptStreamCore(dataStream2, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream, DateTime.Now, forceV3Signature, withIntegrityCheck);
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password, subject, publicKeyInputStreams, outputStream, DateTime.Now, forceV3Signature, withIntegrityCheck);
 				}
 			}
-			return PgpUtilities2.BytesToString(memoryStream.ToArray());
+			return PgpUtilities2.BytesToString(outputStream.ToArray());
 		}
 
 		/// <summary>
@@ -844,39 +838,36 @@ namespace CalvoRia.Pgp
 		public string SignAndEncryptStringV3(string inputString, FileInfo privateKeyFile, string password, FileInfo publicKeyFile)
 		{
 			bool forceV3Signature = true;
-			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
-			MemoryStream memoryStream2 = new MemoryStream(1048576);
-			Stream stream = privateKeyFile.OpenRead();
+			MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream outputStream = new MemoryStream(1048576);
+			Stream secretKeyInputStream = privateKeyFile.OpenRead();
 			try
 			{
-				Stream stream2 = publicKeyFile.OpenRead();
+				Stream publicKeyInputStream = publicKeyFile.OpenRead();
 				try
 				{
-					MemoryStream dataStream = memoryStream;
 					string format = Messages.LookupString(-1537410060);
-					Stream secretKeyInputStream = stream;
-					string password2 = password;
 					string subject = string.Empty;
 					Stream[] publicKeyInputStreams = new Stream[1]
 					{
-						stream2
+						publicKeyInputStream
 					};
-					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature);
-					return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password, subject, publicKeyInputStreams, outputStream, DateTime.Now, forceV3Signature);
+					return PgpUtilities2.BytesToString(outputStream.ToArray());
 				}
 				finally
 				{
-					if (stream2 != null)
+					if (publicKeyInputStream != null)
 					{
-						((IDisposable)stream2).Dispose();
+						((IDisposable)publicKeyInputStream).Dispose();
 					}
 				}
 			}
 			finally
 			{
-				if (stream != null)
+				if (secretKeyInputStream != null)
 				{
-					((IDisposable)stream).Dispose();
+					((IDisposable)secretKeyInputStream).Dispose();
 				}
 			}
 		}
@@ -889,34 +880,31 @@ namespace CalvoRia.Pgp
 		{
 			bool forceV3Signature = true;
 			bool withIntegrityCheck = false;
-			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
 			try
 			{
-				MemoryStream memoryStream2 = new MemoryStream(1048576);
+				MemoryStream outputStream = new MemoryStream(1048576);
 				try
 				{
-					MemoryStream dataStream = memoryStream;
 					string format = Messages.LookupString(-1537410060);
-					Stream secretKeyInputStream = privateKeyStream;
-					string password2 = password;
 					string subject = string.Empty;
 					Stream[] publicKeyInputStreams = new Stream[1]
 					{
 						publicKeyStream
 					};
-					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature, withIntegrityCheck);
+					SignAndEncryptStreamCore(dataStream, format, privateKeyStream, password, subject, publicKeyInputStreams, outputStream, DateTime.Now, forceV3Signature, withIntegrityCheck);
 					// The result is read from the output buffer before the finally block disposes
 					// it.
-					return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+					return PgpUtilities2.BytesToString(outputStream.ToArray());
 				}
 				finally
 				{
-					((IDisposable)memoryStream2).Dispose();
+					((IDisposable)outputStream).Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)memoryStream).Dispose();
+				((IDisposable)dataStream).Dispose();
 			}
 		}
 
@@ -927,32 +915,29 @@ namespace CalvoRia.Pgp
 		public string SignAndEncryptStringV3(string inputString, Stream privateKeyStream, string password, Stream publicKeyStream)
 		{
 			bool forceV3Signature = true;
-			MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
+			MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
 			try
 			{
-				MemoryStream memoryStream2 = new MemoryStream(1048576);
+				MemoryStream outputStream = new MemoryStream(1048576);
 				try
 				{
-					MemoryStream dataStream = memoryStream;
 					string format = Messages.LookupString(-1537410060);
-					Stream secretKeyInputStream = privateKeyStream;
-					string password2 = password;
 					string subject = string.Empty;
 					Stream[] publicKeyInputStreams = new Stream[1]
 					{
 						publicKeyStream
 					};
-					SignAndEncryptStreamCore(dataStream, format, secretKeyInputStream, password2, subject, publicKeyInputStreams, memoryStream2, DateTime.Now, forceV3Signature);
-					return PgpUtilities2.BytesToString(memoryStream2.ToArray());
+					SignAndEncryptStreamCore(dataStream, format, privateKeyStream, password, subject, publicKeyInputStreams, outputStream, DateTime.Now, forceV3Signature);
+					return PgpUtilities2.BytesToString(outputStream.ToArray());
 				}
 				finally
 				{
-					((IDisposable)memoryStream2).Dispose();
+					((IDisposable)outputStream).Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)memoryStream).Dispose();
+				((IDisposable)dataStream).Dispose();
 			}
 		}
 	}
