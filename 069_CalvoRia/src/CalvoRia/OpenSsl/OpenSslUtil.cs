@@ -272,7 +272,7 @@ namespace CalvoRia.OpenSsl
                         string alias = string.Empty;
                         while (iter.MoveNext())
                         {
-                            alias = (string)iter.Current;
+                            alias = iter.Current;
                             if (pfx.IsKeyEntry(alias))
                             {
                                 privateKey = pfx.GetKey(alias);

@@ -443,13 +443,12 @@ namespace CalvoRia.OpenSsl.X509
 
         /// <summary>
         /// Returns the first element of a value list, or string.Empty when the list is empty.
-        /// Elements are cast to string, so a non-string element throws InvalidCastException.
         /// </summary>
         private static string getFirst (IList<string> collection)
         {
             if (collection.Count > 0)
             {
-                return (string) collection [0];
+                return collection [0];
             }
             return string.Empty;
         }

@@ -610,14 +610,14 @@ namespace CalvoRia.OpenSsl.X509
             return sb.ToString();
         }
         /// <summary>
-        /// Returns the first entry of a BouncyCastle value list, cast to string, or String.Empty
+        /// Returns the first entry of a BouncyCastle value list, or String.Empty
         /// when the list has no entries. Any further values for the same identifier are ignored.
         /// </summary>
         private static String getValue(IList<string> valueList)
         {
             if (valueList.Count > 0)
             {
-                return (String)valueList[0];
+                return valueList[0];
             }
 
             return String.Empty;
