@@ -1048,7 +1048,7 @@ namespace CalvoRia.Pgp
                             // An entry counts only if the master key made the signature and the
                             // subpacket data starts with the bytes 0x80 0x11. Data shorter than
                             // two bytes would throw here.
-                            if (signature.KeyId == keyPair.KeyId && unpackaged[0] == (byte)0x80 && unpackaged[1] == 0x11)
+                            if (signature.KeyId == keyPair.KeyId && unpackaged[0] == 0x80 && unpackaged[1] == 0x11)
                             {
                                 if (found == adkIndex)
                                 {
@@ -1091,7 +1091,7 @@ namespace CalvoRia.Pgp
                             byte[] unpackaged = p.GetData();
                             // Uses the same matching rule as GetAdkKeyFingerprint, so the count
                             // and the valid indexes stay in step.
-                            if (signature.KeyId == keyPair.KeyId && unpackaged[0] == (byte)0x80 && unpackaged[1] == 0x11)
+                            if (signature.KeyId == keyPair.KeyId && unpackaged[0] == 0x80 && unpackaged[1] == 0x11)
                             {
                                 numberOfadkKeys++;
                             }

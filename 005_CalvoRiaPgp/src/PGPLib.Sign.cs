@@ -774,7 +774,7 @@ namespace CalvoRia.Pgp
             Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator signatureGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureGenerator(privateKey.PublicKey.Algorithm, PgpHelper.ParseHashAlgorithm(hashAlgorithm.ToString()));
             // Signature type 0 is the OpenPGP binary document signature, the same as
             // PgpSignature.BinaryDocument.
-            signatureGenerator.InitSign(0, key);
+            signatureGenerator.InitSign(PgpSignature.BinaryDocument, key);
             // As in SignStream, each pass replaces the hashed subpackets, so only the last user id
             // ends up in the signature.
             foreach (string userId in privateKey.PublicKey.GetUserIds())
@@ -995,7 +995,7 @@ namespace CalvoRia.Pgp
                     // The literal packet is given the exact byte length up front instead of
                     // partial lengths, because the whole message is already in memory. It is
                     // marked as text and stamped with local time.
-                    System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, PgpLiteralData.Text, StringTable.Get(-543272847), (long)data.Length, DateTime.Now);
+                    System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, PgpLiteralData.Text, StringTable.Get(-543272847), data.Length, DateTime.Now);
                     using (literalStream)
                     {
                         Stream dataStream = new MemoryStream(data);
@@ -1061,7 +1061,7 @@ namespace CalvoRia.Pgp
                         // Type 0 is a binary document signature, so the text bytes are hashed
                         // without line-ending canonicalisation even though the literal packet is
                         // marked as text.
-                        signatureGenerator.InitSign(0, key);
+                        signatureGenerator.InitSign(PgpSignature.BinaryDocument, key);
                         foreach (string userId in privateKey.PublicKey.GetUserIds())
                         {
                             Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator subpacketGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureSubpacketGenerator();
@@ -1098,7 +1098,7 @@ namespace CalvoRia.Pgp
                         Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator literalDataGenerator = new Org.BouncyCastle.Bcpg.OpenPgp.PgpLiteralDataGenerator();
                         // The length is dataCopy.Position, which after the loop is the total byte
                         // count. For example, "abc" gives 3.
-                        System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, PgpLiteralData.Text, StringTable.Get(-543272847), (long)dataCopy.Position, DateTime.UtcNow);
+                        System.IO.Stream literalStream = literalDataGenerator.Open(packetStream, PgpLiteralData.Text, StringTable.Get(-543272847), dataCopy.Position, DateTime.UtcNow);
                         PgpHelper.CopyStream(literalStream, dataCopy);
                         literalDataGenerator.Close();
                         // Both generators are closed before the armor stream is disposed, so the
