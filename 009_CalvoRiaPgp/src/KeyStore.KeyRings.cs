@@ -107,10 +107,10 @@ namespace CalvoRia.Pgp
             // each trimmed entry must parse, or the helper decides what happens.
             if (!string.Empty.Equals(hashAlgorithms))
             {
-                string[] arr2 = hashAlgorithms.Split(new char[] { ',' });
-                for (int i = 0; i < arr2.Length; i++)
+                string[] hashAlgorithmNames = hashAlgorithms.Split(new char[] { ',' });
+                for (int i = 0; i < hashAlgorithmNames.Length; i++)
                 {
-                    string algorithm = arr2[i].Trim();
+                    string algorithm = hashAlgorithmNames[i].Trim();
                     haList.Add(PgpConversionHelper.ParseHashAlgorithm(algorithm));
                 }
             }
@@ -123,10 +123,10 @@ namespace CalvoRia.Pgp
             caList = PgpConversionHelper.CreateList();
             if (!string.Empty.Equals(compressionAlgorithms))
             {
-                string[] arr3 = compressionAlgorithms.Split(new char[] { ',' });
-                for (int i = 0; i < arr3.Length; i++)
+                string[] compressionAlgorithmNames = compressionAlgorithms.Split(new char[] { ',' });
+                for (int i = 0; i < compressionAlgorithmNames.Length; i++)
                 {
-                    string algorithm = arr3[i].Trim();
+                    string algorithm = compressionAlgorithmNames[i].Trim();
                     caList.Add(PgpConversionHelper.ParseCompressionAlgorithm(algorithm));
                 }
             }

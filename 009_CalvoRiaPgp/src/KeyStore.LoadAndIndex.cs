@@ -373,7 +373,7 @@ namespace CalvoRia.Pgp
 					creationDate = DateTime.Now;
 				}
 
-				PgpKeyPair elGamalKeyPair = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa,
+				PgpKeyPair dsaKeyPair = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa,
 														   gKeyPair, creationDate);
 
 				PgpSignatureSubpacketGenerator hashedGen = new PgpSignatureSubpacketGenerator();
@@ -393,7 +393,7 @@ namespace CalvoRia.Pgp
 				hashedGen.SetPrimaryUserId(false, true);
 
 				PgpKeyRingGenerator keyRingGenerator =
-									new PgpKeyRingGenerator(PgpSignature.DefaultCertification, elGamalKeyPair, userId,
+									new PgpKeyRingGenerator(PgpSignature.DefaultCertification, dsaKeyPair, userId,
 									SymmetricKeyAlgorithmTag.Cast5,
 									StringTable.Get(1487043696).ToCharArray(),
 									true,
@@ -410,11 +410,11 @@ namespace CalvoRia.Pgp
 				PgpKeyPair rsaKeyPair =
 									new PgpKeyPair(pgpPublicKey, new PgpPrivateKey(pgpPublicKey.KeyId, pgpPublicKey.PublicKeyPacket, priv));
 
-				PgpSignatureSubpacketGenerator hashedGen1 = new PgpSignatureSubpacketGenerator();
+				PgpSignatureSubpacketGenerator subKeyHashedGen = new PgpSignatureSubpacketGenerator();
 
-				hashedGen1.SetKeyFlags(true, Org.BouncyCastle.Bcpg.Sig.KeyFlags.SignData | Org.BouncyCastle.Bcpg.Sig.KeyFlags.EncryptComms | Org.BouncyCastle.Bcpg.Sig.KeyFlags.EncryptStorage);
+				subKeyHashedGen.SetKeyFlags(true, Org.BouncyCastle.Bcpg.Sig.KeyFlags.SignData | Org.BouncyCastle.Bcpg.Sig.KeyFlags.EncryptComms | Org.BouncyCastle.Bcpg.Sig.KeyFlags.EncryptStorage);
 
-				keyRingGenerator.AddSubKey(rsaKeyPair, hashedGen1.Generate(), null);
+				keyRingGenerator.AddSubKey(rsaKeyPair, subKeyHashedGen.Generate(), null);
 
 				// The secret ring is generated and then discarded. Only the public ring is added
 				// to the result.

@@ -106,7 +106,7 @@ namespace CalvoRia.Pgp
                     PgpSecretKey secretKey = ReadSigningSecretKey(privateKey, secretKeyPassphrase);
                     // The same passphrase that unlocks the signing key is used to extract its
                     // private key.
-                    PgpPrivateKey privateKey2 = PgpConversionHelper.ExtractPrivateKey(secretKey, secretKeyPassphrase);
+                    PgpPrivateKey signingKey = PgpConversionHelper.ExtractPrivateKey(secretKey, secretKeyPassphrase);
 
                     LogFormatted(MessagesEncryption.UsingHashAlgorithm, hashAlgorithm.ToString());
 
@@ -114,7 +114,7 @@ namespace CalvoRia.Pgp
                     // from the signing key.
                     signatureGenerator = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, PgpConversionHelper.ParseHashAlgorithm(Hash.ToString()));
 
-                    signatureGenerator.InitSign(PgpSignature.BinaryDocument, privateKey2);
+                    signatureGenerator.InitSign(PgpSignature.BinaryDocument, signingKey);
 
                     // Adding user id to the signature
                     foreach (string userId in secretKey.PublicKey.GetUserIds()) {
@@ -630,11 +630,11 @@ namespace CalvoRia.Pgp
                 } else {
                     // The signature list follows the literal data, and its first entry is checked
                     // against the one-pass signature that was hashed while writing.
-                    object message2 = pgpFact.NextPgpObject();
+                    object signatureListObject = pgpFact.NextPgpObject();
                     // If no signature list follows, the result is left unchanged.
-                    if (message2 != null && signature!=null) {
-                        PgpSignatureList p3 = (PgpSignatureList)message2;
-                        if (signature.Verify(p3[0]) == false) {
+                    if (signatureListObject != null && signature!=null) {
+                        PgpSignatureList signatureList = (PgpSignatureList)signatureListObject;
+                        if (signature.Verify(signatureList[0]) == false) {
                             LogMessage(MessagesDecryption.VerificationBrokenSignature);
                             ret.Result = SignatureCheckResult.SignatureBroken;
                         } else {
@@ -710,10 +710,10 @@ namespace CalvoRia.Pgp
                     LogMessage(MessagesDecryption.VerificationPublicKeyNotMatching);
                     ret.Result = SignatureCheckResult.PublicKeyNotMatching;
                 } else {
-                    object message2 = pgpFact.NextPgpObject();
-                    if (message2 != null && signature != null) {
-                        PgpSignatureList p3 = (PgpSignatureList)message2;
-                        if (signature.Verify(p3[0]) == false) {
+                    object signatureListObject = pgpFact.NextPgpObject();
+                    if (signatureListObject != null && signature != null) {
+                        PgpSignatureList signatureList = (PgpSignatureList)signatureListObject;
+                        if (signature.Verify(signatureList[0]) == false) {
                             LogMessage(MessagesDecryption.VerificationBrokenSignature);
                             ret.Result = SignatureCheckResult.SignatureBroken;
                         } else {
