@@ -375,11 +375,11 @@ namespace CalvoRia.Tar
                 // Whole records go straight from the caller's buffer without being copied.
                 this.buffer.writeRecord(wBuf, wOffset);
 
-                int num = this.recordBuf.Length;
+                int recordLength = this.recordBuf.Length;
 
-                this.currBytes += num;
-                numToWrite -= num;
-                wOffset += num;
+                this.currBytes += recordLength;
+                numToWrite -= recordLength;
+                wOffset += recordLength;
             }
         }
 
