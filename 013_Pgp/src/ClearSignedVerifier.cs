@@ -261,7 +261,7 @@ internal sealed class ClearSignedVerifier {
 
     MemoryStream lineOut = new MemoryStream();
     int lookAhead = readLineWrapper(lineOut, inputStream);
-    int num = 1;
+    int lineCount = 1;
 
     byte[] lineBytes = lineOut.ToArray();
 
@@ -269,7 +269,7 @@ internal sealed class ClearSignedVerifier {
 
     if (lookAhead != -1) {
       do {
-        num++;
+        lineCount++;
         lookAhead = readLineWrapper(lineOut, lookAhead, inputStream);
 
         // CR LF is hashed only between lines, so the final line ending never enters the signature.
@@ -285,7 +285,7 @@ internal sealed class ClearSignedVerifier {
 
     // If the text did not end with a line ending, CR LF goes to the armor only, not to the hash,
     // so what EndClearText writes starts on a new line.
-    if (num >= 1 && (lineBytes.Length == 0 || !isLineEnding(lineBytes[lineBytes.Length - 1]))) {
+    if (lineCount >= 1 && (lineBytes.Length == 0 || !isLineEnding(lineBytes[lineBytes.Length - 1]))) {
       // recommendation OpenPGP to canonicalize trailing line-endings
       aOut.Write((byte)'\r');
       aOut.Write((byte)'\n');
