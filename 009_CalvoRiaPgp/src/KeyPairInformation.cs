@@ -78,7 +78,7 @@ namespace CalvoRia.Pgp
         /// tries each one and keeps the largest expiration found, so the order here does not change
         /// the result.
         /// </summary>
-        private static readonly int[] certificationTypes = { 19, 18, 17, 16 };
+        private static readonly int[] certificationTypes = { PgpSignature.PositiveCertification, PgpSignature.CasualCertification, PgpSignature.NoCertification, PgpSignature.DefaultCertification };
 
         public string AsciiVersionHeader
         {

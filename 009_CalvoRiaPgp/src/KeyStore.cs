@@ -462,8 +462,7 @@ namespace CalvoRia.Pgp
         /// <returns>An array of <see cref="KeyPairInformation"/> objects.</returns>
         public KeyPairInformation[] GetKeys()
         {
-            IList keys0 = PgpConversionHelper.CopyToList(KeyPairs.Values);
-            return PgpConversionHelper.ToTypedArray<KeyPairInformation>(keys0);
+            return PgpConversionHelper.ToTypedArray<KeyPairInformation>(PgpConversionHelper.CopyToList(KeyPairs.Values));
         }
 
         /// <summary>
@@ -634,12 +633,12 @@ namespace CalvoRia.Pgp
         /// <summary>
         /// Gets a list of all the Public key user IDs in the keystore
         /// </summary>
-        public string[] UserIds { get { IList UserIds0 = PgpConversionHelper.CopyToList(keyIdsByUserId.Keys); return PgpConversionHelper.ToTypedArray<string>(UserIds0); } }
+        public string[] UserIds { get { return PgpConversionHelper.ToTypedArray<string>(PgpConversionHelper.CopyToList(keyIdsByUserId.Keys)); } }
 
         /// <summary>
         /// Retrieves the keyIds of public keys in the keystore
         /// </summary>
-        public string[] HexKeyIds { get { IList HexKeyIds0 = PgpConversionHelper.CopyToList(keyIdsByHexId.Keys); return PgpConversionHelper.ToTypedArray<string>(HexKeyIds0); } }
+        public string[] HexKeyIds { get { return PgpConversionHelper.ToTypedArray<string>(PgpConversionHelper.CopyToList(keyIdsByHexId.Keys)); } }
 
 
         /// <summary>

@@ -154,7 +154,7 @@ namespace CalvoRia.Pgp
                 finally
                 {
                     if (inputStream != null)
-                        ((IDisposable)inputStream).Dispose();
+                        inputStream.Dispose();
                 }
             }
             // An empty files array gives an empty key array.

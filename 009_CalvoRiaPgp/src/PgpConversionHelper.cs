@@ -239,8 +239,7 @@ internal sealed partial class PgpConversionHelper
 		}
 
 
-		Stream decoderStream = PgpUtilities.GetDecoderStream(pgpInputStream);
-		return decoderStream;
+		return PgpUtilities.GetDecoderStream(pgpInputStream);
 	}
 
 
@@ -777,8 +776,7 @@ internal sealed partial class PgpConversionHelper
 			return null;
 		}
 
-		PgpPrivateKey pgpPrivKey = ExtractPrivateKey(secretKey, password);
-		return pgpPrivKey;
+		return ExtractPrivateKey(secretKey, password);
 	}
 
 
