@@ -26,104 +26,104 @@ namespace CalvoRia.Pgp
 			PgpKeyRingGenerator keyRingGenerator = null;
 
 			IList cypherList = PgpHelper.CreateArrayList();
-			String[] array = cypherTypes.Split(',');
-			for (int num = 0; num < array.Length; num++)
+			String[] names = cypherTypes.Split(',');
+			for (int i = 0; i < names.Length; i++)
 			{
 				// Splitting an empty string gives one empty element, so an empty cypherTypes
 				// leaves the list empty instead of failing as an unknown cypher.
-				if (array.Length == 1 && String.Empty.Equals(array[0]))
+				if (names.Length == 1 && String.Empty.Equals(names[0]))
 				{
 					break;
 				}
 
-				string text = array[num].Trim();
-				if (StringTable.TripleDES.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				string cypherName = names[i].Trim();
+				if (StringTable.TripleDES.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.TripleDes);
 				}
-				else if (StringTable.CAST.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.CAST.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Cast5);
 				}
-				else if (StringTable.BlowFish.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.BlowFish.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Blowfish);
 				}
-				else if (StringTable.AES128.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.AES128.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Aes128);
 				}
-				else if (StringTable.AES192.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.AES192.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Aes192);
 				}
-				else if (StringTable.AES256.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.AES256.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Aes256);
 				}
-				else if (StringTable.TwoFish.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.TwoFish.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Twofish);
 				}
-				else if (StringTable.DES.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.DES.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Des);
 				}
-				else if (StringTable.SAFERII.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.SAFERII.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Safer);
 				}
-				else if (StringTable.IDEA.Equals(text, StringComparison.InvariantCultureIgnoreCase))
+				else if (StringTable.IDEA.Equals(cypherName, StringComparison.InvariantCultureIgnoreCase))
 				{
 					cypherList.Add(SymmetricKeyAlgorithmTag.Idea);
 				}
 				else
 				{
-					ThrowArgumentError(StringTable.CypherError, text, StringTable.Allowed);
+					ThrowArgumentError(StringTable.CypherError, cypherName, StringTable.Allowed);
 				}
 			}
 
 			int[] cypherTags = new int[cypherList.Count];
-			for (int num2 = 0; num2 < cypherTags.Length; num2++)
+			for (int i = 0; i < cypherTags.Length; i++)
 			{
-				cypherTags[num2] = (int)cypherList[num2];
+				cypherTags[i] = (int)cypherList[i];
 			}
 
 			// An empty hash string is skipped as a whole, but an empty entry inside a list such as
 			// "SHA256," is still passed to HashNameToInt.
-			array = hashingAlgorithmTypes.Split(',');
+			names = hashingAlgorithmTypes.Split(',');
 			IList hashList = PgpHelper.CreateArrayList();
 			if (!String.Empty.Equals(hashingAlgorithmTypes))
 			{
-				for (int num3 = 0; num3 < array.Length; num3++)
+				for (int i = 0; i < names.Length; i++)
 				{
-					string value = array[num3].Trim();
-					hashList.Add(PgpHelper.HashNameToInt(value));
+					string hashName = names[i].Trim();
+					hashList.Add(PgpHelper.HashNameToInt(hashName));
 				}
 			}
 			int[] hashTags = new int[hashList.Count];
-			for (int num4 = 0; num4 < hashTags.Length; num4++)
+			for (int i = 0; i < hashTags.Length; i++)
 			{
-				hashTags[num4] = (int)hashList[num4];
+				hashTags[i] = (int)hashList[i];
 			}
 
-			array = compressionTypes.Split(',');
+			names = compressionTypes.Split(',');
 			IList compressionList = PgpHelper.CreateArrayList();
 			if (!String.Empty.Equals(compressionTypes))
 			{
-				for (int num5 = 0; num5 < array.Length; num5++)
+				for (int i = 0; i < names.Length; i++)
 				{
-					string value2 = array[num5].Trim();
-					compressionList.Add(PgpHelper.Name2Int(value2));
+					string compressionName = names[i].Trim();
+					compressionList.Add(PgpHelper.Name2Int(compressionName));
 				}
 			}
 
 			// Compression entries are not checked here; what an unknown name yields depends on
 			// PgpHelper.Name2Int.
 			int[] compressionTags = new int[compressionList.Count];
-			for (int num6 = 0; num6 < compressionTags.Length; num6++)
+			for (int i = 0; i < compressionTags.Length; i++)
 			{
-				compressionTags[num6] = (int)compressionList[num6];
+				compressionTags[i] = (int)compressionList[i];
 			}
 
 			// The key creation time is UTC by default and local time only when useUtcTime is
@@ -580,15 +580,15 @@ namespace CalvoRia.Pgp
 		{
 			try
 			{
-				IList list = PgpHelper.CreateArrayList();
-				IList list2 = PgpHelper.CreateArrayList();
+				IList rings = PgpHelper.CreateArrayList();
+				IList publicRingKeyIds = PgpHelper.CreateArrayList();
 				IEnumerator enumerator = PublicKeyBundle.GetKeyRings(userId, matchPartial, !this.caseSensitive).GetEnumerator();
 				PgpPublicKeyRing pgpPublicKeyRing;
 				while (enumerator.MoveNext())
 				{
 					pgpPublicKeyRing = (PgpPublicKeyRing)enumerator.Current;
-					list2.Add(pgpPublicKeyRing.GetPublicKey().KeyId);
-					list.Add(pgpPublicKeyRing);
+					publicRingKeyIds.Add(pgpPublicKeyRing.GetPublicKey().KeyId);
+					rings.Add(pgpPublicKeyRing);
 				}
 				IEnumerator enumerator2 = SecretKeyBundle.GetKeyRings(userId, matchPartial, !this.caseSensitive).GetEnumerator();
 				while (enumerator2.MoveNext())
@@ -596,7 +596,7 @@ namespace CalvoRia.Pgp
 					PgpSecretKeyRing pgpSecretKeyRing = (PgpSecretKeyRing)enumerator2.Current;
 					// A secret ring is only reported when no public ring with the same master id
 					// was found, so a key held in both bundles appears once.
-					if (!list2.Contains(pgpSecretKeyRing.GetPublicKey().KeyId))
+					if (!publicRingKeyIds.Contains(pgpSecretKeyRing.GetPublicKey().KeyId))
 					{
 						MemoryStream memoryStream = new MemoryStream();
 						IEnumerator enumerator3 = pgpSecretKeyRing.GetSecretKeys().GetEnumerator();
@@ -607,21 +607,21 @@ namespace CalvoRia.Pgp
 							// order, master key first.
 							memoryStream.Write(pgpSecretKey.PublicKey.GetEncoded(), 0, pgpSecretKey.PublicKey.GetEncoded().Length);
 						}
-						list.Add(new PgpPublicKeyRing(memoryStream.ToArray()));
+						rings.Add(new PgpPublicKeyRing(memoryStream.ToArray()));
 					}
 				}
 				// When nothing matches by user id and the text looks like a hex key id, a key id
 				// lookup is tried.
-				if (list.Count == 0 && keyIdHexPattern.IsMatch(userId))
+				if (rings.Count == 0 && keyIdHexPattern.IsMatch(userId))
 				{
 					string hexId = NormalizeHexId(userId);
-					PgpPublicKeyRing pgpPublicKeyRing2 = GetPublicKeyRingByKeyId(GetKeyIdForKeyIdHex(hexId));
-					if (pgpPublicKeyRing2 != null)
+					PgpPublicKeyRing keyIdRing = GetPublicKeyRingByKeyId(GetKeyIdForKeyIdHex(hexId));
+					if (keyIdRing != null)
 					{
-						list.Add(pgpPublicKeyRing2);
+						rings.Add(keyIdRing);
 					}
 				}
-				return list;
+				return rings;
 			}
 			catch (IOException ex)
 			{

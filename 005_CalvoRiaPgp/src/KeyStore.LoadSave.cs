@@ -977,7 +977,7 @@ namespace CalvoRia.Pgp
                     signatureGenerator.SetHashedSubpackets(hashedPcks);
                     signatureGenerator.SetUnhashedSubpackets(signature.GetUnhashedSubPackets());
 
-                    PgpSignature sig2 = null;
+                    PgpSignature newSignature = null;
                     // We refresh our signature and user ID list
                     if (hashedPcks.IsPrimaryUserId()) {
                         string identity = null;
@@ -985,12 +985,12 @@ namespace CalvoRia.Pgp
                             identity = id;
                             break;
                         }
-                        sig2 = signatureGenerator.GenerateCertification(identity, updatedKey);
-                        updatedKey = PgpPublicKey.AddCertification(updatedKey, identity, sig2);
+                        newSignature = signatureGenerator.GenerateCertification(identity, updatedKey);
+                        updatedKey = PgpPublicKey.AddCertification(updatedKey, identity, newSignature);
                     }
                     else {
-                        sig2 = signatureGenerator.GenerateCertification(ring.GetPublicKey(), updatedKey);
-                        updatedKey = PgpPublicKey.AddCertification(updatedKey, sig2);
+                        newSignature = signatureGenerator.GenerateCertification(ring.GetPublicKey(), updatedKey);
+                        updatedKey = PgpPublicKey.AddCertification(updatedKey, newSignature);
                     }
 
                     // The master key is swapped inside the ring and the ring replaced in the

@@ -201,27 +201,27 @@ namespace CalvoRia.Pgp
                 // The generator is seeded with a fresh SecureRandom. The local random variable is
                 // unused. The value 25 is the prime certainty passed to the RSA generator.
                 kpg.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537), new SecureRandom(), keySize, 25));
-                AsymmetricCipherKeyPair keyPair1 = kpg.GenerateKeyPair();
-                keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, keyPair1, timeStamp);
+                AsymmetricCipherKeyPair rsaKeyPair = kpg.GenerateKeyPair();
+                keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, rsaKeyPair, timeStamp);
             }
             //EL GAMAL
             else if (keyAlgorithm.Equals(KeyAlgorithm.ELGAMAL))
             {
                 ElGamalKeyGenerationParameters gparam = null;
-                ElGamalParamGenerator obj13 = new ElGamalParamGenerator();
-                HexNumber[][] keySettings = obj13.GenerateParameters(keySize);
+                ElGamalParamGenerator paramGenerator = new ElGamalParamGenerator();
+                HexNumber[][] keySettings = paramGenerator.GenerateParameters(keySize);
                 // Index [0][1] becomes the generator g and [0][0] becomes the prime p.
                 // ElGamalParameters takes p first, so the two values are passed in swapped order
                 // on the next line.
-                BigInteger big1 = new BigInteger(keySettings[0][1].ToString(16u), 16);
-                BigInteger big2 = new BigInteger(keySettings[0][0].ToString(16u), 16);
+                BigInteger generator = new BigInteger(keySettings[0][1].ToString(16u), 16);
+                BigInteger prime = new BigInteger(keySettings[0][0].ToString(16u), 16);
 
-                ElGamalParameters elParams = new ElGamalParameters(big2, big1);
+                ElGamalParameters elParams = new ElGamalParameters(prime, generator);
                 gparam = new ElGamalKeyGenerationParameters(new SecureRandom(), elParams);
                 ElGamalKeyPairGenerator kpgen = new ElGamalKeyPairGenerator();
                 kpgen.Init(gparam);
-                AsymmetricCipherKeyPair keyPair2 = kpgen.GenerateKeyPair();
-                keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.ElGamalEncrypt, keyPair2, timeStamp);
+                AsymmetricCipherKeyPair elGamalKeyPair = kpgen.GenerateKeyPair();
+                keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.ElGamalEncrypt, elGamalKeyPair, timeStamp);
             }
             //EC (Elliptic Curve)
             else
@@ -240,13 +240,13 @@ namespace CalvoRia.Pgp
                     keyCurve = NistNamedCurves.GetOid("P-521");
                 }
                 kpg.Init(new ECKeyGenerationParameters(keyCurve, random));
-                AsymmetricCipherKeyPair keyPair3 = kpg.GenerateKeyPair();
-                ECPrivateKeyParameters priv = (ECPrivateKeyParameters)keyPair3.Private;
+                AsymmetricCipherKeyPair ecdhKeyPair = kpg.GenerateKeyPair();
+                ECPrivateKeyParameters priv = (ECPrivateKeyParameters)ecdhKeyPair.Private;
                 // The plain EC private key is rewrapped as an ECDH key so that PgpKeyPair emits an
                 // ECDH packet. The numbers 9 and 10 are the KDF hash and the key-wrap algorithm
                 // ids passed to ECDHPrivateKeyParameters.
                 ECDHPrivateKeyParameters ecDHPriv = new ECDHPrivateKeyParameters("ECDH", priv.D, priv.PublicKeyParamSet, 9, 10, new byte[0]);
-                AsymmetricCipherKeyPair ecKeyPair = new AsymmetricCipherKeyPair(keyPair3.Public, ecDHPriv);
+                AsymmetricCipherKeyPair ecKeyPair = new AsymmetricCipherKeyPair(ecdhKeyPair.Public, ecDHPriv);
                 keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.ECDH, ecKeyPair, timeStamp);
             }
 
@@ -409,41 +409,41 @@ namespace CalvoRia.Pgp
                         // The old self-signature is dropped before the new one is added, so the
                         // key ends up with exactly one replacement. Without this the old and new
                         // certifications would both remain.
-                        PgpPublicKey key2 = PgpPublicKey.RemoveCertification(pubKey, sig);
+                        PgpPublicKey updatedKey = PgpPublicKey.RemoveCertification(pubKey, sig);
                         sGen.InitSign(sig.SignatureType, PgpHelper.GetPrivateKey(pKR.GetSecretKey(), keyPassword));
                         // These setters repeat the ones above after InitSign. The unhashed set is
                         // then taken again from the original signature.
                         sGen.SetHashedSubpackets(sHSpV);
                         sGen.SetUnhashedSubpackets(sig.GetUnhashedSubPackets());
 
-                        PgpSignature nz = null;
+                        PgpSignature newSignature = null;
                         // A primary-user-ID signature or other user-ID certification has to be
                         // re-bound to the user ID it certified; the first user ID on the key is
                         // the fallback.
                         if (sHSpV.IsPrimaryUserId() || sig.IsCertification())
                         {
-                            string oa = null;
-                            var oi = pubKey.GetUserIds().GetEnumerator();
-                            if (oi.MoveNext())
-                                oa = (string)oi.Current;
+                            string identity = null;
+                            var identities = pubKey.GetUserIds().GetEnumerator();
+                            if (identities.MoveNext())
+                                identity = (string)identities.Current;
                             foreach (string id in pubKey.GetUserIds())
                                 foreach (PgpSignature idSig in pubKey.GetSignaturesForId(id))
                                     if (idSig == sig)
-                                        oa = id;
+                                        identity = id;
 
-                            nz = sGen.GenerateCertification(oa, key2);
-                            key2 = PgpPublicKey.AddCertification(key2, oa, nz);
+                            newSignature = sGen.GenerateCertification(identity, updatedKey);
+                            updatedKey = PgpPublicKey.AddCertification(updatedKey, identity, newSignature);
                         }
                         else
                         {
                             // Any other signature that carries KeyFlags is re-issued as a
                             // certification over the key itself.
-                            nz = sGen.GenerateCertification(pubKeyRing.GetPublicKey(), key2);
-                            key2 = PgpPublicKey.AddCertification(key2, nz);
+                            newSignature = sGen.GenerateCertification(pubKeyRing.GetPublicKey(), updatedKey);
+                            updatedKey = PgpPublicKey.AddCertification(updatedKey, newSignature);
                         }
 
                         pubKeyRing = PgpPublicKeyRing.RemovePublicKey(pubKeyRing, pubKey);
-                        pubKeyRing = PgpPublicKeyRing.InsertPublicKey(pubKeyRing, key2);
+                        pubKeyRing = PgpPublicKeyRing.InsertPublicKey(pubKeyRing, updatedKey);
                         this.ReplacePublicKeyRing(pubKeyRing);
 
 
