@@ -716,7 +716,7 @@ namespace CalvoRia.Pgp
             // dump for debugging
             this.RaiseLogFormat("keyAlgorithm", keyAlgorithm);
             this.RaiseLogFormat("userId", userId);
-            this.RaiseLogKeyId("keySize", (long)keySize);
+            this.RaiseLogKeyId("keySize", keySize);
             this.RaiseLogFormat("cipherTypes", cipherTypes);
             this.RaiseLogFormat("hashingAlgorithmTypes", hashingAlgorithmTypes);
             this.RaiseLogFormat("compressionTypes", compressionTypes);

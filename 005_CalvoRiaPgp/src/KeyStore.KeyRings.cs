@@ -357,7 +357,7 @@ namespace CalvoRia.Pgp
 				this.PublicKeyBundle = PgpPublicKeyRingBundle.RemovePublicKeyRing(this.PublicKeyBundle, publicRing);
 				this.PublicKeyBundle = PgpPublicKeyRingBundle.AddPublicKeyRing(this.PublicKeyBundle, publicRing);
 				keyPairInformation.PublicRing = publicRing;
-				this.keyPairInfos[publicRing.GetPublicKey().KeyId] =(object)keyPairInformation;
+				this.keyPairInfos[publicRing.GetPublicKey().KeyId] =keyPairInformation;
 			}
 			// A matching secret ring gets its public keys swapped for the new ones, so it carries
 			// the same signatures and user ids as the public ring.
@@ -370,7 +370,7 @@ namespace CalvoRia.Pgp
 				this.SecretKeyBundle = PgpSecretKeyRingBundle.AddSecretKeyRing(this.SecretKeyBundle, secretKeyRing);
 				keyPairInformation.PublicRing = publicRing;
 				keyPairInformation.PrivateRing = secretKeyRing;
-				this.keyPairInfos[publicRing.GetPublicKey().KeyId] = (object)keyPairInformation;
+				this.keyPairInfos[publicRing.GetPublicKey().KeyId] = keyPairInformation;
 			}
 			// Fails only when neither bundle holds the master key id. The store is saved only
 			// after one of the bundles has changed.
