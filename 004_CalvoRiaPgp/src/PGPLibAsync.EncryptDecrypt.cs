@@ -130,10 +130,7 @@ namespace CalvoRia.Pgp
         /// </summary>
         public async Task<string> EncryptStringPBEAsync(string message, string password)
         {
-            // A local is awaited and then returned. This behaves the same as returning the awaited
-            // call directly.
-            string result = await Task.Run(() => EncryptStringPBE(message, password));
-            return result;
+            return await Task.Run(() => EncryptStringPBE(message, password));
         }
 
         public async Task EncryptFilePBEAsync(string dataFile, string password, string encryptedOutputFile, bool asciiArmor)
