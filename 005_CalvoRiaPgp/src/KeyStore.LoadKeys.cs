@@ -199,8 +199,7 @@ namespace CalvoRia.Pgp
       // Saving happens once after the whole batch rather than per ring.
       SaveIfChanged( false );
 
-      KeyPairInformation[] returnVal = PgpHelper.GetArrayValues<KeyPairInformation>( importedKeys.Values );
-      return returnVal;
+      return PgpHelper.GetArrayValues<KeyPairInformation>( importedKeys.Values );
     }
 
     /// <summary>

@@ -246,8 +246,7 @@ namespace CalvoRia.Pgp
         /// <returns></returns>
         public static KeyStore OpenInMemory()
         {
-            KeyStore ks = new KeyStore();
-            return ks;
+            return new KeyStore();
         }
 
         /// <summary>
@@ -259,8 +258,7 @@ namespace CalvoRia.Pgp
         /// <returns></returns>
         public static KeyStore OpenFile(string keystoreFile, string keystorePassword)
         {
-            KeyStore ks = new KeyStore(keystoreFile, keystorePassword);
-            return ks;
+            return new KeyStore(keystoreFile, keystorePassword);
         }
         
         #endregion
