@@ -202,7 +202,7 @@ namespace CalvoRia.Pgp
                             string pid = null;
                             foreach (string tid in key.GetUserIds())
                             {
-                                pid = (string)tid;
+                                pid = tid;
                                                                 
                                 break;
                             }
