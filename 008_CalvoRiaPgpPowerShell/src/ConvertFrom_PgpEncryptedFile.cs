@@ -89,8 +89,7 @@ namespace CalvoRia.Pgp.PowerShell
 
         protected override void ProcessRecord()
         {
-            string path = _path;
-            List<string> resolvedPaths = ConvertFilePaths(path);
+            List<string> resolvedPaths = ConvertFilePaths(_path);
 
             FileInfo encryptedFile;
             string output = _output;

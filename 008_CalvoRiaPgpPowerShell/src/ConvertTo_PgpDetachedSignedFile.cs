@@ -93,9 +93,7 @@ namespace CalvoRia.Pgp.PowerShell
 		
         protected override void ProcessRecord()
         {
-            string path = _path;
-
-            List<string> resolvedPaths = ConvertFilePaths(path);
+            List<string> resolvedPaths = ConvertFilePaths(_path);
 
             List<string> outputPath = new List<string>();
             // Without Output, ".sig" is appended to the full input name, e.g. setup.exe becomes

@@ -67,9 +67,7 @@ namespace CalvoRia.Pgp.PowerShell
 
         protected override void ProcessRecord()
         {
-            string path = _path;
-
-            List<string> resolvedPaths = ConvertFilePaths(path);
+            List<string> resolvedPaths = ConvertFilePaths(_path);
             // With wildcards on, Key can match several public key files and every match becomes a
             // recipient.
             List<string> publicKeyPath = ConvertFilePaths(_key);

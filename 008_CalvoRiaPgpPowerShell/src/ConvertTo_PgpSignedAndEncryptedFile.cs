@@ -86,9 +86,7 @@ namespace CalvoRia.Pgp.PowerShell
 
         protected override void ProcessRecord()
         {
-            string path = _path;
-
-            List<string> resolvedPaths = ConvertFilePaths(path);
+            List<string> resolvedPaths = ConvertFilePaths(_path);
             // Both key paths are resolved up front, so an invalid provider stops the cmdlet before
             // any output is written.
             List<string> privateKeyPath = ConvertFilePaths(_key);

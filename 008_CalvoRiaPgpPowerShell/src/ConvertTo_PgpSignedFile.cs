@@ -94,9 +94,7 @@ namespace CalvoRia.Pgp.PowerShell
 
         protected override void ProcessRecord()
         {
-            string path = _path;
-
-            List<string> resolvedPaths = ConvertFilePaths(path);
+            List<string> resolvedPaths = ConvertFilePaths(_path);
 
             List<string> outputPath = new List<string>();
             // Without Output, ".pgp" is appended to the full input name, e.g. a.txt becomes

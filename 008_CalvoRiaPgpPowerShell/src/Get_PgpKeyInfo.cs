@@ -29,7 +29,7 @@ namespace CalvoRia.Pgp.PowerShell
 
         [Alias("PSPath")]
         [ValidateNotNullOrEmpty]
-        [Parameter(Position = 0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true, ParameterSetName = (string)"LiteralPath")]
+        [Parameter(Position = 0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true, ParameterSetName = "LiteralPath")]
         public string LiteralPath
         {
             get { return _path; }
@@ -37,7 +37,7 @@ namespace CalvoRia.Pgp.PowerShell
         }
 
         [ValidateNotNullOrEmpty]
-        [Parameter(Position = 0, Mandatory = true, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, ParameterSetName = (string)"Path")]
+        [Parameter(Position = 0, Mandatory = true, ValueFromPipeline = true, ValueFromPipelineByPropertyName = true, ParameterSetName = "Path")]
         public string Path
         {
             get { return _path; }
@@ -64,8 +64,7 @@ namespace CalvoRia.Pgp.PowerShell
         protected override void ProcessRecord()
         {
 
-            string fileReferences = _path;
-            List<String> input = ConvertFilePaths(fileReferences);
+            List<String> input = ConvertFilePaths(_path);
 
             // Only the first resolved path is read; any further matches of a wildcard are ignored.
             KeyPairInformation info = new PGPKeyPair(input[0]);
@@ -82,24 +81,24 @@ namespace CalvoRia.Pgp.PowerShell
                     for (i = 0; i < info.PublicSubKeys.Length; i++) {
                         result[i+1] = info.PublicSubKeys[i].KeyID;
                     }
-                    // The cast to Object makes the whole array one pipeline object, not one object
-                    // per id.
-                    WriteObject((Object) result);
+                    // WriteObject without enumerateCollection writes the whole array as one pipeline
+                    // object, not one object per id.
+                    WriteObject(result);
                     break;
                 }
                 case InfoType.MasterKeyIdRaw :
                 case InfoType.KeyIdRaw: {
-                    WriteObject((Object)info.KeyId);
+                    WriteObject(info.KeyId);
                     break;
                 }
                 case InfoType.KeyId :
                 case InfoType.MasterKeyId: {
-                    WriteObject((Object) info.KeyIdHex);
+                    WriteObject(info.KeyIdHex);
                     break;
                 }
                 case InfoType.KeyIdLong :
                 case InfoType.MasterKeyIdLong : {
-                    WriteObject((Object)info.KeyIdLongHex);
+                    WriteObject(info.KeyIdLongHex);
                     break;
                 }
                 case InfoType.KeyIds : {
@@ -111,7 +110,7 @@ namespace CalvoRia.Pgp.PowerShell
                     for (i = 0; i < info.PublicSubKeys.Length; i++) {
                         result[i+1] = info.PublicSubKeys[i].KeyIDHex;
                     }
-                    WriteObject((Object) result);
+                    WriteObject(result);
                     break;
                 }
                 
@@ -123,12 +122,12 @@ namespace CalvoRia.Pgp.PowerShell
                     for (i = 0; i < info.PublicSubKeys.Length; i++) {
                         result[i+1] = info.PublicSubKeys[i].KeyIDLongHex;
                     }
-                    WriteObject((Object) result);
+                    WriteObject(result);
                     break;
                 }
                 case InfoType.UserId:
                 case InfoType.PrimaryUserId: {
-                    WriteObject((Object)info.UserId);
+                    WriteObject(info.UserId);
                     break;
                 }
                 case InfoType.UserIds: {
@@ -139,7 +138,7 @@ namespace CalvoRia.Pgp.PowerShell
                     {
                         ids[i] = info.UserIds[i];
                     }
-                    WriteObject((Object) ids);
+                    WriteObject(ids);
                     break;
                 }
                 case InfoType.Algo : {

@@ -25,7 +25,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	private int _size;
 
         [ValidateNotNullOrEmpty]
-	[Parameter(Position = (int)0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [Alias("Length")]
 	public int KeyLength {
 	    get { return _size; }
@@ -36,7 +36,7 @@ namespace CalvoRia.Pgp.PowerShell {
 
         [Alias("Name")]
         [ValidateNotNullOrEmpty]
-	[Parameter(Position = (int)1, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 1, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 	public string KeyName {
 	    get { return _user; }
 	    set { _user = value; }
@@ -44,7 +44,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	
         private string _email;
 
-	[Parameter(Position = (int)2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [Alias("Email")]
 	public string KeyEmail {
 	    get { return _email; }
@@ -61,7 +61,7 @@ namespace CalvoRia.Pgp.PowerShell {
         /// this parameter; pass it by name.
         /// </summary>
         [Alias("Password")]
-	[Parameter(Position = (int)2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 	public string KeyPassword {
 	    get { return _password; }
 	    set { _password = value; }
@@ -73,7 +73,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	private DateTime _expiration;
 
 	[Alias("ExpiresAt")]
-	[Parameter(Position = (int)3, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 3, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 	public DateTime NotAfter {
 	    get { return _expiration; }
 	    set { _expiration = value; }
@@ -82,7 +82,7 @@ namespace CalvoRia.Pgp.PowerShell {
         private string _output;
 
         [ValidateNotNullOrEmpty]
-	[Parameter(Position = (int)4, Mandatory = true)]
+	[Parameter(Position = 4, Mandatory = true)]
 	public string Output  {
 	    get { return _output; }
 	    set { _output = value; }
@@ -93,10 +93,10 @@ namespace CalvoRia.Pgp.PowerShell {
         /// </summary>
         private bool _asciiArmor = true;
 
-	[Parameter(Position = (int)5, Mandatory = false)]
+	[Parameter(Position = 5, Mandatory = false)]
 	public SwitchParameter AsciiOutput {
-	    get { return (bool)_asciiArmor; }
-	    set { _asciiArmor = (bool)value; }
+	    get { return _asciiArmor; }
+	    set { _asciiArmor = value; }
 	}
 
 	protected override void ProcessRecord() {

@@ -24,7 +24,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	private int _size;
 
         [ValidateNotNullOrEmpty]
-	[Parameter(Position = (int)0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 0, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [Alias("Length")]
 	public int KeyLength {
 	    get { return _size; }
@@ -35,7 +35,7 @@ namespace CalvoRia.Pgp.PowerShell {
 
         [Alias("Name")]
         [ValidateNotNullOrEmpty]
-	[Parameter(Position = (int)1, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 1, Mandatory = true, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 	public string KeyName {
 	    get { return _user; }
 	    set { _user = value; }
@@ -43,7 +43,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	
         private string _email;
 
-	[Parameter(Position = (int)2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [Alias("Email")]
 	public string KeyEmail {
 	    get { return _email; }
@@ -55,7 +55,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	/// <summary>
 	/// Shares position 2 with KeyEmail, so pass the password by name.
 	/// </summary>
-	[Parameter(Position = (int)2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 2, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
         [Alias("Password")]
 	public string KeyPassword {
 	    get { return _password; }
@@ -68,7 +68,7 @@ namespace CalvoRia.Pgp.PowerShell {
 	private DateTime _expiration;
 
 	[Alias("ExpiresAt")]
-	[Parameter(Position = (int)3, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
+	[Parameter(Position = 3, Mandatory = false, ValueFromPipeline = false, ValueFromPipelineByPropertyName = true)]
 	public DateTime NotAfter {
 	    get { return _expiration; }
 	    set { _expiration = value; }
@@ -77,7 +77,7 @@ namespace CalvoRia.Pgp.PowerShell {
         private string _output;
 
         [ValidateNotNullOrEmpty]
-	[Parameter(Position = (int)4, Mandatory = true)]
+	[Parameter(Position = 4, Mandatory = true)]
 	public string Output  {
 	    get { return _output; }
 	    set { _output = value; }
@@ -85,10 +85,10 @@ namespace CalvoRia.Pgp.PowerShell {
 
         private bool _asciiArmor = true;
 
-	[Parameter(Position = (int)5, Mandatory = false)]
+	[Parameter(Position = 5, Mandatory = false)]
 	public SwitchParameter AsciiOutput {
-	    get { return (bool)_asciiArmor; }
-	    set { _asciiArmor = (bool)value; }
+	    get { return _asciiArmor; }
+	    set { _asciiArmor = value; }
 	}
 
 	protected override void ProcessRecord() {

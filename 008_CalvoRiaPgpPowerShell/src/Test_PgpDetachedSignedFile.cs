@@ -70,8 +70,7 @@ namespace CalvoRia.Pgp.PowerShell {
              * Step 1 : Convert the given file paths to fully qualified and take wildcards into account
              *
              */
-            string fileReferences = _path;
-            List<String> inputFileReferences = ConvertFilePaths(fileReferences);
+            List<String> inputFileReferences = ConvertFilePaths(_path);
 
             // The key and signature paths go through wildcard expansion too, and only the first
             // match of each is used.

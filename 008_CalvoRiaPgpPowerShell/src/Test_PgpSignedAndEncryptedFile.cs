@@ -88,8 +88,7 @@ namespace CalvoRia.Pgp.PowerShell
              * Step 1 : Convert the given file paths to fully qualified and take wildcards into account
              *
              */
-            string fileReferences = _path;
-            List<String> inputFilePaths = ConvertFilePaths(fileReferences);
+            List<String> inputFilePaths = ConvertFilePaths(_path);
 
             List<String> outputFilePaths = ConvertFilePaths(_key);
             // Only the first match of each key path is used.

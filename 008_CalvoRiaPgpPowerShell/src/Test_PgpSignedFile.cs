@@ -62,9 +62,8 @@ namespace CalvoRia.Pgp.PowerShell {
              * Step 1 : Convert the given file paths to fully qualified and take wildcards into account
              *
              */
-            string fileReferences = _path;
             // Only the first match is checked, even if a wildcard resolves to several files.
-            List<String> inputFilePaths = ConvertFilePaths(fileReferences);
+            List<String> inputFilePaths = ConvertFilePaths(_path);
 
             // The key path also goes through wildcard expansion, and its first match is used as
             // the public key.
