@@ -31,7 +31,7 @@ internal sealed class RevocationKeySubpacket : SignatureSubpacket
     /// <summary>
     /// Returns the second body byte, which BuildData fills with the key algorithm.
     /// </summary>
-    public byte GetSensitivity()
+    public byte GetKeyAlgorithm()
     {
         return base.GetData()[1];
     }

@@ -24,7 +24,7 @@ internal sealed class RevocationReasonSubpacket : SignatureSubpacket
         return dst;
     }
 
-    public byte GetFirstByte()
+    public byte GetReason()
     {
         return base.GetData()[0];
     }
@@ -32,7 +32,7 @@ internal sealed class RevocationReasonSubpacket : SignatureSubpacket
     public string GetText()
     {
         byte[] data = base.GetData();
-        // A body of just the reason byte has no description. An empty body throws in GetFirstByte.
+        // A body of just the reason byte has no description. An empty body throws in GetReason.
         if (data.Length == 1)
         {
             return string.Empty;
