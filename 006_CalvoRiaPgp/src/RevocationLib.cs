@@ -962,8 +962,8 @@ namespace CalvoRia.Pgp
 				{
 					PgpSignatureList sigList = (PgpSignatureList)o;
 
-					int num = sigList.Count;
-					for (int i = 0; i < num; i++) 
+					int signatureCount = sigList.Count;
+					for (int i = 0; i < signatureCount; i++) 
 					{
 						sig = sigList[i];
 						if (sig.SignatureType == PgpSignature.KeyRevocation) 
@@ -1074,8 +1074,8 @@ namespace CalvoRia.Pgp
 					{
 						PgpSignatureList sigList = (PgpSignatureList)o;
 
-						int num = sigList.Count;
-						for (int i = 0; i < num; i++) 
+						int signatureCount = sigList.Count;
+						for (int i = 0; i < signatureCount; i++) 
 						{
 							sig = sigList[i];
 							if (sig.SignatureType == PgpSignature.KeyRevocation) 
@@ -1344,8 +1344,8 @@ namespace CalvoRia.Pgp
 						isFound = false;
 						PgpSignatureList sigList = (PgpSignatureList)o;
 
-						int num = sigList.Count;
-						for (int i = 0; i < num; i++) 
+						int signatureCount = sigList.Count;
+						for (int i = 0; i < signatureCount; i++) 
 						{
 							if (sigList[i].SignatureType == PgpSignature.KeyRevocation || sigList[i].SignatureType == PgpSignature.SubkeyRevocation) 
 							{
@@ -1518,8 +1518,8 @@ namespace CalvoRia.Pgp
 						isFound = false;
 						PgpSignatureList sigList = (PgpSignatureList)o;
 
-						int num = sigList.Count;
-						for (int i = 0; i < num; i++) 
+						int signatureCount = sigList.Count;
+						for (int i = 0; i < signatureCount; i++) 
 						{
 							if (sigList[i].SignatureType == PgpSignature.KeyRevocation || sigList[i].SignatureType == PgpSignature.SubkeyRevocation) 
 							{
