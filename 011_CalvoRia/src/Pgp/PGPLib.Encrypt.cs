@@ -21,29 +21,29 @@ namespace CalvoRia.Pgp
             CheckEmptyParam(privateKeyStream, "privateKeyStream");
             try
             {
-                using (Stream stream = BaseLib.ReadFileOrAsciiString(encryptedString, "encryptedString"))
+                using (Stream inputStream = BaseLib.ReadFileOrAsciiString(encryptedString, "encryptedString"))
                 {
-                    using (Stream stream2 = PgpUtilities.GetDecoderStream(stream))
+                    using (Stream decoderStream = PgpUtilities.GetDecoderStream(inputStream))
                     {
-                        using (MemoryStream stream3 = new MemoryStream(0x100000))
+                        using (MemoryStream outputStream = new MemoryStream(0x100000))
                         {
-                            ArmoredInputStream stream4;
+                            ArmoredInputStream armoredStream;
                             ClearSignedHelper helper;
-                            if (stream2 is ArmoredInputStream)
+                            if (decoderStream is ArmoredInputStream)
                             {
-                                stream4 = (ArmoredInputStream) stream2;
+                                armoredStream = (ArmoredInputStream) decoderStream;
                                 // A clear-signed message carries its text outside any OpenPGP
                                 // packet, so it must be caught before the object factory reads the
                                 // stream. The text is returned as extracted, and the private key
                                 // is never used on this path.
-                                if (stream4.IsClearText())
+                                if (armoredStream.IsClearText())
                                 {
                                     helper = new ClearSignedHelper();
-                                    helper.simpleExtract(stream4, stream3);
-                                    return BaseLib.UTF8GetString(stream3.ToArray());
+                                    helper.simpleExtract(armoredStream, outputStream);
+                                    return BaseLib.UTF8GetString(outputStream.ToArray());
                                 }
                             }
-                            PgpObjectFactory factory = new PgpObjectFactory(stream2);
+                            PgpObjectFactory factory = new PgpObjectFactory(decoderStream);
                             object nextPgpObject = null;
                             try
                             {
@@ -69,31 +69,31 @@ namespace CalvoRia.Pgp
                             SignatureCheck check = new SignatureCheck();
                             // The order of these branches follows the outermost packet type. Each
                             // parser then unwraps the nested layers, such as compression or
-                            // signatures inside encryption, into stream3.
+                            // signatures inside encryption, into outputStream.
                             if (nextPgpObject is PgpEncryptedDataList)
                             {
-                                PgpEncryptedDataList data = (PgpEncryptedDataList) nextPgpObject;
-                                this.ParseEncryptedData(data, false, check, null, privateKeyStream, privateKeyPassword, null, stream3);
+                                PgpEncryptedDataList encryptedData = (PgpEncryptedDataList) nextPgpObject;
+                                this.ParseEncryptedData(encryptedData, false, check, null, privateKeyStream, privateKeyPassword, null, outputStream);
                             }
                             else if (nextPgpObject is PgpCompressedData)
                             {
-                                PgpCompressedData data2 = (PgpCompressedData) nextPgpObject;
-                                this.ParseCompressedData(data2, false, check, null, null, stream3);
+                                PgpCompressedData compressedData = (PgpCompressedData) nextPgpObject;
+                                this.ParseCompressedData(compressedData, false, check, null, null, outputStream);
                             }
                             else if (nextPgpObject is PgpOnePassSignatureList)
                             {
-                                PgpOnePassSignatureList list = (PgpOnePassSignatureList) nextPgpObject;
-                                this.ParseSignedData(list, factory, null, null, stream3, check);
+                                PgpOnePassSignatureList onePassSignatures = (PgpOnePassSignatureList) nextPgpObject;
+                                this.ParseSignedData(onePassSignatures, factory, null, null, outputStream, check);
                             }
                             else if (nextPgpObject is PgpSignatureList)
                             {
-                                PgpSignatureList list2 = (PgpSignatureList) nextPgpObject;
-                                this.ParseSignedDataVersion3(list2, factory, null, null, stream3, check);
+                                PgpSignatureList signatures = (PgpSignatureList) nextPgpObject;
+                                this.ParseSignedDataVersion3(signatures, factory, null, null, outputStream, check);
                             }
                             else if (nextPgpObject is PgpLiteralData)
                             {
-                                PgpLiteralData data3 = (PgpLiteralData) nextPgpObject;
-                                this.ParseLiteralData(data3, stream3);
+                                PgpLiteralData literalData = (PgpLiteralData) nextPgpObject;
+                                this.ParseLiteralData(literalData, outputStream);
                             }
                             else
                             {
@@ -108,7 +108,7 @@ namespace CalvoRia.Pgp
                             }
                             // The output is decoded as UTF-8. Binary plaintext gives a lossy
                             // string here.
-                            return BaseLib.UTF8GetString(stream3.ToArray());
+                            return BaseLib.UTF8GetString(outputStream.ToArray());
                         }
                     }
                 }
@@ -166,9 +166,9 @@ namespace CalvoRia.Pgp
                     this.Debug("Encrypting with key Id {0}", KeyPairInformation.KeyIdToHex(key.KeyId));
                     generator.AddMethod(key);
                 }
-                foreach (KeyPairInformation information in this.masterKeysList)
+                foreach (KeyPairInformation masterKey in this.masterKeysList)
                 {
-                    PgpPublicKey publicKey = this.ReadPublicKeyForEncryption(information.PublicRing);
+                    PgpPublicKey publicKey = this.ReadPublicKeyForEncryption(masterKey.PublicRing);
                     generator.AddMethod(publicKey);
                     this.Debug("Encrypting for master key Id {0}", KeyPairInformation.KeyIdToHex(publicKey.KeyId));
                 }
@@ -179,11 +179,11 @@ namespace CalvoRia.Pgp
                 // Each recipient method wraps the same session key, so key holders and the
                 // passphrase holder all decrypt the same body. The 1 MiB buffer (0x100000 bytes)
                 // makes the encrypted packet use partial-length chunks of up to that size.
-                using (Stream stream3 = generator.Open(outputStream, new byte[0x100000]))
+                using (Stream encryptedOut = generator.Open(outputStream, new byte[0x100000]))
                 {
                     CompressionAlgorithmTag preferredCompression;
-                    PgpCompressedDataGenerator generator2;
-                    PgpLiteralDataGenerator generator3;
+                    PgpCompressedDataGenerator compressedDataGenerator;
+                    PgpLiteralDataGenerator literalDataGenerator;
                     preferredCompression = BaseLib.ParseCompressionAlgorithm(this.compression.ToString());
                     // As with the cipher, a supplied key's compression preference overrides
                     // this.compression.
@@ -191,17 +191,17 @@ namespace CalvoRia.Pgp
                     {
                         preferredCompression = this.PreferredCompression(key);
                     }
-                    generator2 = new PgpCompressedDataGenerator(preferredCompression);
-                    generator3 = new PgpLiteralDataGenerator();
+                    compressedDataGenerator = new PgpCompressedDataGenerator(preferredCompression);
+                    literalDataGenerator = new PgpLiteralDataGenerator();
                     // When compression is Uncompressed, the literal packet is written straight
                     // into the encrypted stream. Otherwise it is nested inside a compressed
                     // packet.
                     if (preferredCompression.Equals(CompressionAlgorithmTag.Uncompressed))
                     {
                         this.Debug("No compression used");
-                        using (Stream stream4 = generator3.Open(stream3, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(encryptedOut, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
                         {
-                            BaseLib.PipeAll(dataStream, stream4);
+                            BaseLib.PipeAll(dataStream, literalOut);
                         }
                     }
                     else
@@ -210,15 +210,15 @@ namespace CalvoRia.Pgp
                         // The nesting is encrypted(compressed(literal(data))). The literal stream
                         // is disposed first, so its final chunk is written before the compressor
                         // is closed.
-                        using (Stream stream5 = generator3.Open(generator2.Open(stream3), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(compressedDataGenerator.Open(encryptedOut), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
                         {
-                            BaseLib.PipeAll(dataStream, stream5);
+                            BaseLib.PipeAll(dataStream, literalOut);
                         }
                     }
                     // This closes the compressed packet while the encrypted stream is still open.
                     // If it ran after the using block ended, the compressed trailer would fall
                     // outside the encrypted packet.
-                    generator2.Close();
+                    compressedDataGenerator.Close();
                 }
             }
             catch (PgpException exception)
@@ -271,47 +271,47 @@ namespace CalvoRia.Pgp
             }
             try
             {
-                SymmetricKeyAlgorithmTag tag = BaseLib.ParseSymmetricAlgorithm(this.cypher.ToString());
-                this.Debug("Cipher used is {0}", tag.ToString());
-                PgpEncryptedDataGenerator generator = new PgpEncryptedDataGenerator(tag, withIntegrityCheck, new SecureRandom());
-                foreach (KeyPairInformation information in this.masterKeysList)
+                SymmetricKeyAlgorithmTag cypherTag = BaseLib.ParseSymmetricAlgorithm(this.cypher.ToString());
+                this.Debug("Cipher used is {0}", cypherTag.ToString());
+                PgpEncryptedDataGenerator generator = new PgpEncryptedDataGenerator(cypherTag, withIntegrityCheck, new SecureRandom());
+                foreach (KeyPairInformation masterKey in this.masterKeysList)
                 {
-                    PgpPublicKey publicKey = this.ReadPublicKeyForEncryption(information.PublicRing);
+                    PgpPublicKey publicKey = this.ReadPublicKeyForEncryption(masterKey.PublicRing);
                     generator.AddMethod(publicKey);
                     this.Debug("Encrypting for master key Id {0}", KeyPairInformation.KeyIdToHex(publicKey.KeyId));
                 }
                 generator.AddMethod(passphrase.ToCharArray(), HashAlgorithmTag.Sha1);
                 this.Debug("Encrypting with password");
-                using (Stream stream3 = generator.Open(outputStream, new byte[0x100000]))
+                using (Stream encryptedOut = generator.Open(outputStream, new byte[0x100000]))
                 {
-                    CompressionAlgorithmTag tag2;
-                    PgpCompressedDataGenerator generator2;
-                    PgpLiteralDataGenerator generator3;
-                    tag2 = BaseLib.ParseCompressionAlgorithm(this.compression.ToString());
-                    generator2 = new PgpCompressedDataGenerator(tag2);
+                    CompressionAlgorithmTag compressionTag;
+                    PgpCompressedDataGenerator compressedDataGenerator;
+                    PgpLiteralDataGenerator literalDataGenerator;
+                    compressionTag = BaseLib.ParseCompressionAlgorithm(this.compression.ToString());
+                    compressedDataGenerator = new PgpCompressedDataGenerator(compressionTag);
                     // The null assignment is overwritten on the next line. Only the second
                     // assignment takes effect.
-                    generator3 = null;
-                    generator3 = new PgpLiteralDataGenerator();
-                    if (tag2.Equals(CompressionAlgorithmTag.Uncompressed))
+                    literalDataGenerator = null;
+                    literalDataGenerator = new PgpLiteralDataGenerator();
+                    if (compressionTag.Equals(CompressionAlgorithmTag.Uncompressed))
                     {
                         this.Debug("No compression used");
-                        using (Stream stream4 = generator3.Open(stream3, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(encryptedOut, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
                         {
-                            BaseLib.PipeAll(dataStream, stream4);
+                            BaseLib.PipeAll(dataStream, literalOut);
                         }
                     }
                     else
                     {
-                        this.Debug("Compression used is {0}", tag2.ToString());
-                        using (Stream stream5 = generator3.Open(generator2.Open(stream3), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        this.Debug("Compression used is {0}", compressionTag.ToString());
+                        using (Stream literalOut = literalDataGenerator.Open(compressedDataGenerator.Open(encryptedOut), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
                         {
-                            BaseLib.PipeAll(dataStream, stream5);
+                            BaseLib.PipeAll(dataStream, literalOut);
                         }
                     }
                     // The compressed packet must be closed before the encrypted stream is disposed
                     // at the end of the using block.
-                    generator2.Close();
+                    compressedDataGenerator.Close();
                 }
             }
             catch (PgpException exception)
@@ -369,13 +369,13 @@ namespace CalvoRia.Pgp
         /// </summary>
         public string EncryptStringPBE(string stringToEncrypt, string encryptionPassword)
         {
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt)))
+            using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt)))
             {
-                using (MemoryStream stream2 = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
-                    this.EncryptStreamPBE(stream, "text.txt", encryptionPassword, stream2, true, false);
+                    this.EncryptStreamPBE(dataStream, "text.txt", encryptionPassword, outputStream, true, false);
                     // Armoring keeps the output ASCII, so decoding it as ASCII loses nothing.
-                    return BaseLib.AsciiGetString(stream2);
+                    return BaseLib.AsciiGetString(outputStream);
                 }
             }
         }
@@ -388,11 +388,11 @@ namespace CalvoRia.Pgp
         {
             // This input stream is not disposed. It is a MemoryStream over a byte array, so it
             // holds no unmanaged resources.
-            MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt));
-            using (MemoryStream stream2 = new MemoryStream(0x100000))
+            MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt));
+            using (MemoryStream outputStream = new MemoryStream(0x100000))
             {
-                this.EncryptStreamPBE(stream, "text.txt", publicKeyStream, encryptionPassword, stream2, true, false);
-                return BaseLib.AsciiGetString(stream2);
+                this.EncryptStreamPBE(dataStream, "text.txt", publicKeyStream, encryptionPassword, outputStream, true, false);
+                return BaseLib.AsciiGetString(outputStream);
             }
         }
 
@@ -543,19 +543,19 @@ namespace CalvoRia.Pgp
             }
             // These flags are passed as arguments, so their meaning depends on
             // InternalSignAndEncryptStream.
-            bool signatureOnly = true;
-            bool integrityCheck = false;
+            bool asciiArmor = true;
+            bool withIntegrityCheck = false;
             MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
             // The output is not disposed because its bytes are read after the using blocks end.
             MemoryStream outputStream = new MemoryStream(0x100000);
             // The key text is encoded as ASCII, which armored key blocks require.
-            using (Stream stream3 = new MemoryStream(BaseLib.AsciiGetBytes(privateKey)))
+            using (Stream privateKeyStream = new MemoryStream(BaseLib.AsciiGetBytes(privateKey)))
             {
-                using (Stream stream4 = new MemoryStream(BaseLib.AsciiGetBytes(publicKey)))
+                using (Stream publicKeyStream = new MemoryStream(BaseLib.AsciiGetBytes(publicKey)))
                 {
                     // The signature time is taken from DateTime.Now, local time, whereas the PBE
                     // methods stamp the literal packet with DateTime.UtcNow.
-                    this.InternalSignAndEncryptStream(dataStream, "text.txt", stream3, password, string.Empty, new Stream[] { stream4 }, outputStream, DateTime.Now, signatureOnly, integrityCheck);
+                    this.InternalSignAndEncryptStream(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor, withIntegrityCheck);
                 }
             }
             // Whether the result is armored is decided inside InternalSignAndEncryptStream. It is
@@ -568,14 +568,14 @@ namespace CalvoRia.Pgp
             string str;
             CheckEmptyParam(privateKeyStream, "privateKeyStream");
             CheckEmptyParam(publicKeyStream, "publicKeyStream");
-            bool signatureOnly = true;
-            bool integrityCheck = false;
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
+            bool asciiArmor = true;
+            bool withIntegrityCheck = false;
+            using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream stream2 = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
-                    this.InternalSignAndEncryptStream(stream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, stream2, DateTime.Now, signatureOnly, integrityCheck);
-                    str = BaseLib.UTF8GetString(stream2.ToArray());
+                    this.InternalSignAndEncryptStream(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor, withIntegrityCheck);
+                    str = BaseLib.UTF8GetString(outputStream.ToArray());
                 }
             }
             return str;
@@ -590,13 +590,13 @@ namespace CalvoRia.Pgp
             string str;
             CheckEmptyParam(privateKeyStream, "privateKeyStream");
             CheckEmptyParam(publicKeyStream, "publicKeyStream");
-            bool signatureOnly = true;
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
+            bool asciiArmor = true;
+            using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream stream2 = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
-                    this.InternalSignAndEncryptStreamV3(stream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, stream2, DateTime.Now, signatureOnly);
-                    str = BaseLib.UTF8GetString(stream2.ToArray());
+                    this.InternalSignAndEncryptStreamV3(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor);
+                    str = BaseLib.UTF8GetString(outputStream.ToArray());
                 }
             }
             return str;
@@ -609,22 +609,22 @@ namespace CalvoRia.Pgp
         public string SignAndEncryptString(string inputString, KeyStore keyStore, string privateSigningKeyUserId, string privateSigningKeyPassword, string publicEncryptionKeyUserId)
         {
             CheckEmptyParam(keyStore, "keyStore");
-            bool signatureOnly = true;
-            bool integrityCheck = false;
+            bool asciiArmor = true;
+            bool withIntegrityCheck = false;
             PgpPublicKey[] publicKeys = this.ReadPublicKeysForEncryption(keyStore, publicEncryptionKeyUserId);
             // Passed explicitly as false. The other string overloads leave this argument to the
             // callee's default.
-            bool createOnePassV4Signature = false;
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
+            bool writePgpMarker = false;
+            using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream stream2 = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
-                    using (Stream stream3 = this.createPrivateRingStream(keyStore, privateSigningKeyUserId))
+                    using (Stream privateKeyStream = this.createPrivateRingStream(keyStore, privateSigningKeyUserId))
                     {
-                        this.InternalSignAndEncryptStream(stream, "text.txt", stream3, privateSigningKeyPassword, string.Empty, publicKeys, stream2, DateTime.Now, signatureOnly, integrityCheck, createOnePassV4Signature);
-                        // The string is built inside the using blocks, while stream2 is still
+                        this.InternalSignAndEncryptStream(dataStream, "text.txt", privateKeyStream, privateSigningKeyPassword, string.Empty, publicKeys, outputStream, DateTime.Now, asciiArmor, withIntegrityCheck, writePgpMarker);
+                        // The string is built inside the using blocks, while outputStream is still
                         // open.
-                        return BaseLib.UTF8GetString(stream2.ToArray());
+                        return BaseLib.UTF8GetString(outputStream.ToArray());
                     }
                 }
             }
@@ -637,18 +637,18 @@ namespace CalvoRia.Pgp
         public string SignAndEncryptString(string inputString, KeyStore keyStore, string privateSigningKeyUserId, string privateSigningKeyPassword, string[] publicEncryptionKeyUserIds)
         {
             CheckEmptyParam(keyStore, "keyStore");
-            bool signatureOnly = true;
-            bool integrityCheck = false;
+            bool asciiArmor = true;
+            bool withIntegrityCheck = false;
             PgpPublicKey[] publicKeys = this.ReadPublicKeysForEncryption(keyStore, publicEncryptionKeyUserIds);
-            bool createOnePassV4Signature = false;
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
+            bool writePgpMarker = false;
+            using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream stream2 = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
-                    using (Stream stream3 = this.createPrivateRingStream(keyStore, privateSigningKeyUserId))
+                    using (Stream privateKeyStream = this.createPrivateRingStream(keyStore, privateSigningKeyUserId))
                     {
-                        this.InternalSignAndEncryptStream(stream, "text.txt", stream3, privateSigningKeyPassword, string.Empty, publicKeys, stream2, DateTime.Now, signatureOnly, integrityCheck, createOnePassV4Signature);
-                        return BaseLib.UTF8GetString(stream2.ToArray());
+                        this.InternalSignAndEncryptStream(dataStream, "text.txt", privateKeyStream, privateSigningKeyPassword, string.Empty, publicKeys, outputStream, DateTime.Now, asciiArmor, withIntegrityCheck, writePgpMarker);
+                        return BaseLib.UTF8GetString(outputStream.ToArray());
                     }
                 }
             }
