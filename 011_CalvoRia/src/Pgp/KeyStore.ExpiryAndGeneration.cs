@@ -492,8 +492,8 @@ namespace CalvoRia.Pgp
                                     userId = (string)users.Current;
                                 }
                                 userId = CertifiedUserId(key, sig) ?? userId;
-                                certification = sGen.GenerateCertification((string)userId, newKey);
-                                newKey = PgpPublicKey.AddCertification(newKey, (string)userId, certification);
+                                certification = sGen.GenerateCertification(userId, newKey);
+                                newKey = PgpPublicKey.AddCertification(newKey, userId, certification);
                             }
                             else
                             {

@@ -141,7 +141,7 @@ namespace CalvoRia.Pgp
                 // PGP 6 compatible keys carry no key flag subpackets on the primary key or the
                 // subkey.
                 if (!pgp6Compatible)
-                    subPacketsGenerator.SetKeyFlags(false, (int)KeyFlags.CertifyOther | (int)KeyFlags.SignData);
+                    subPacketsGenerator.SetKeyFlags(false, KeyFlags.CertifyOther | KeyFlags.SignData);
                 // A cipher preference list is written only when at least two ciphers are given, so
                 // a single cipher results in no cipher preference at all.
                 if (cipherAlgs.Length > 1)
@@ -173,7 +173,7 @@ namespace CalvoRia.Pgp
                 // Here the subkey flags are marked critical (true). The RSA and EC branches mark
                 // them non-critical.
                 if (!pgp6Compatible)
-                    subPacketsGenerator2.SetKeyFlags(true, (int) KeyFlags.EncryptStorage | (int) KeyFlags.EncryptComms);
+                    subPacketsGenerator2.SetKeyFlags(true, KeyFlags.EncryptStorage | KeyFlags.EncryptComms);
                 // The subkey must be added after the generator exists, because its binding
                 // signature is made with the primary key held by the generator.
                 keyRingGen.AddSubKey(elgKeyPairPgp, subPacketsGenerator2.Generate(), null);
@@ -190,7 +190,7 @@ namespace CalvoRia.Pgp
                 if (expirationAfterDays > 0)
                     subPacketsGenerator.SetKeyExpirationTime(false, expirationAfterDays * 24L * 60L * 60L);
                 // RSA keys always get key flags, whatever the value of pgp6Compatible.
-                subPacketsGenerator.SetKeyFlags(false, (int)KeyFlags.CertifyOther | (int)KeyFlags.SignData);
+                subPacketsGenerator.SetKeyFlags(false, KeyFlags.CertifyOther | KeyFlags.SignData);
                 if (cipherAlgs.Length > 1)
                     subPacketsGenerator.SetPreferredSymmetricAlgorithms(false, cipherAlgs);
                 if (hashAlgs.Length > 1)
@@ -210,7 +210,7 @@ namespace CalvoRia.Pgp
                 keyRingGen = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKeyPair, userId,
                     kek, password.ToCharArray(), true, subPacketsVector, null, new SecureRandom());
                 PgpSignatureSubpacketGenerator subPacketsGenerator2 = new PgpSignatureSubpacketGenerator();
-                subPacketsGenerator2.SetKeyFlags(false, (int) KeyFlags.EncryptStorage | (int) KeyFlags.EncryptComms);
+                subPacketsGenerator2.SetKeyFlags(false, KeyFlags.EncryptStorage | KeyFlags.EncryptComms);
                 keyRingGen.AddSubKey(subKeyPair, subPacketsGenerator2.Generate(), null);
 
             }
@@ -239,7 +239,7 @@ namespace CalvoRia.Pgp
                 PgpSignatureSubpacketGenerator subPacketsGenerator = new PgpSignatureSubpacketGenerator();
                 if (expirationAfterDays > 0)
                     subPacketsGenerator.SetKeyExpirationTime(false, expirationAfterDays * 24L * 60L * 60L);
-                subPacketsGenerator.SetKeyFlags(false, (int)KeyFlags.CertifyOther | (int)KeyFlags.SignData);
+                subPacketsGenerator.SetKeyFlags(false, KeyFlags.CertifyOther | KeyFlags.SignData);
                 if (cipherAlgs.Length > 1)
                     subPacketsGenerator.SetPreferredSymmetricAlgorithms(false, cipherAlgs);
                 if (hashAlgs.Length > 1)
@@ -264,7 +264,7 @@ namespace CalvoRia.Pgp
                 keyRingGen = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKeyPair, userId,
                     SymmetricKeyAlgorithmTag.Aes256, password.ToCharArray(), true, subPacketsVector, null, random);
                 PgpSignatureSubpacketGenerator subPacketsGenerator2 = new PgpSignatureSubpacketGenerator();
-                subPacketsGenerator2.SetKeyFlags(false, (int) KeyFlags.EncryptStorage | (int) KeyFlags.EncryptComms);
+                subPacketsGenerator2.SetKeyFlags(false, KeyFlags.EncryptStorage | KeyFlags.EncryptComms);
                 keyRingGen.AddSubKey(subKeyPair, subPacketsGenerator2.Generate(), null);
 
             }

@@ -740,7 +740,7 @@ namespace CalvoRia.Pgp
 
                 foreach (string uid in key.GetUserIds())
                 {
-                    userId = (string)uid;
+                    userId = uid;
                     break;
                 }
                 Debug("The key {0} is expired", key.KeyId);
@@ -762,7 +762,7 @@ namespace CalvoRia.Pgp
                 string userId = "";
                 foreach (string uid in key.GetUserIds())
                 {
-                    userId = (string)uid;
+                    userId = uid;
                     break;
                 }
 

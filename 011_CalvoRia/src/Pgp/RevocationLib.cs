@@ -690,7 +690,7 @@ namespace CalvoRia.Pgp
                             PgpSignature pgpSignature = p1[i];
                             // The first signature of either revocation type wins, even if it
                             // belongs to a subkey.
-                            if (pgpSignature.SignatureType == (int)PgpSignature.KeyRevocation || pgpSignature.SignatureType == (int)PgpSignature.SubkeyRevocation)
+                            if (pgpSignature.SignatureType == PgpSignature.KeyRevocation || pgpSignature.SignatureType == PgpSignature.SubkeyRevocation)
                             {
                                 certificateSignature = pgpSignature;
                                 break;
@@ -717,9 +717,9 @@ namespace CalvoRia.Pgp
                         // SubkeyRevocation. The first key in ring order that has one decides the
                         // result.
                         if (pk.IsMasterKey)
-                            sigs = pk.GetSignaturesOfType((int)PgpSignature.KeyRevocation).GetEnumerator();
+                            sigs = pk.GetSignaturesOfType(PgpSignature.KeyRevocation).GetEnumerator();
                         else
-                            sigs = pk.GetSignaturesOfType((int)PgpSignature.SubkeyRevocation).GetEnumerator();
+                            sigs = pk.GetSignaturesOfType(PgpSignature.SubkeyRevocation).GetEnumerator();
                         if (sigs != null && sigs.MoveNext())
                         {
                             certificateSignature = (PgpSignature)sigs.Current;
@@ -834,7 +834,7 @@ namespace CalvoRia.Pgp
                         for (int i = 0; i < p1.Count; i++)
                         {
                             PgpSignature pgpSignature = p1[i];
-                            if (pgpSignature.SignatureType == (int)PgpSignature.KeyRevocation || pgpSignature.SignatureType == (int)PgpSignature.SubkeyRevocation)
+                            if (pgpSignature.SignatureType == PgpSignature.KeyRevocation || pgpSignature.SignatureType == PgpSignature.SubkeyRevocation)
                             {
                                 certificateSignature = pgpSignature;                                
                                 break;
@@ -858,9 +858,9 @@ namespace CalvoRia.Pgp
                     {
                         IEnumerator sigs = null;
                         if (pk.IsMasterKey)
-                            sigs = pk.GetSignaturesOfType((int)PgpSignature.KeyRevocation).GetEnumerator();
+                            sigs = pk.GetSignaturesOfType(PgpSignature.KeyRevocation).GetEnumerator();
                         else
-                            sigs = pk.GetSignaturesOfType((int)PgpSignature.SubkeyRevocation).GetEnumerator();
+                            sigs = pk.GetSignaturesOfType(PgpSignature.SubkeyRevocation).GetEnumerator();
                         if (sigs != null && sigs.MoveNext())
                         {
                             certificateSignature = (PgpSignature)sigs.Current;
@@ -1213,7 +1213,7 @@ namespace CalvoRia.Pgp
                         // Both the key revocation and subkey revocation branches compare the
                         // issuer ID with the primary key's ID. A matching signature is then added
                         // to the key it verifies for: the primary key or the revoked subkey.
-                        if (certificateSignature.SignatureType == (int)PgpSignature.KeyRevocation)
+                        if (certificateSignature.SignatureType == PgpSignature.KeyRevocation)
                         {
                             // GetUnhashedSubPackets is dereferenced without a null check, so a
                             // signature with no unhashed area stops the search with an exception
@@ -1229,7 +1229,7 @@ namespace CalvoRia.Pgp
                                 }
                             }
                         }
-                        else if (certificateSignature.SignatureType == (int)PgpSignature.SubkeyRevocation)
+                        else if (certificateSignature.SignatureType == PgpSignature.SubkeyRevocation)
                         {
                             PgpSignatureSubpacketVector unhashedVector = certificateSignature.GetUnhashedSubPackets();
                             SignatureSubpacket issuerIdUnHashed = unhashedVector.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);
@@ -1292,7 +1292,7 @@ namespace CalvoRia.Pgp
                         for (int i = 0; i < p1.Count; i++)
                         {
                             certificateSignature = p1[i];
-                            if (certificateSignature.SignatureType == (int)PgpSignature.KeyRevocation)
+                            if (certificateSignature.SignatureType == PgpSignature.KeyRevocation)
                             {
                                 PgpSignatureSubpacketVector unhashedVector = certificateSignature.GetUnhashedSubPackets();
                                 SignatureSubpacket issuerIdUnHashed = unhashedVector.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);
@@ -1305,7 +1305,7 @@ namespace CalvoRia.Pgp
                                     }                                    
                                 } 
                             }
-                            else if (certificateSignature.SignatureType == (int)PgpSignature.SubkeyRevocation)
+                            else if (certificateSignature.SignatureType == PgpSignature.SubkeyRevocation)
                             {
                                 PgpSignatureSubpacketVector unhashedVector = certificateSignature.GetUnhashedSubPackets();
                                 SignatureSubpacket issuerIdUnHashed = unhashedVector.GetSubpacket(SignatureSubpacketTag.IssuerKeyId);

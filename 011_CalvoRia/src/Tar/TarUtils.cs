@@ -322,11 +322,11 @@ namespace CalvoRia.Tar
                 // being added.
                 if ((b & 0x80) == 0x80)
                 {
-                    checkSum -= (int)(b ^ 0x80);
+                    checkSum -= b ^ 0x80;
                 }
                 else
                 {
-                    checkSum += (int)b;
+                    checkSum += b;
                 }
             }
 
