@@ -112,16 +112,16 @@ namespace CalvoRia.Pgp.PowerShell {
             // exist yet.
             List<String> paths = ConvertFilePaths(_output, false);
 
-	    KeyStore keyStrore = new KeyStore();
+	    KeyStore keyStore = new KeyStore();
 	    KeyPairInformation result = null;
 	    
-            result = keyStrore.GenerateElgamalKeyPair(_size, uidString,
+            result = keyStore.GenerateElgamalKeyPair(_size, uidString,
 						      _password,
 						      _expiration);
 	
 	    // The export uses the id of the key just generated, so only that key pair is written to
 	    // the file.
-	    keyStrore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
+	    keyStore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
 
 	    WriteObject(new System.IO.FileInfo(paths[0]));
 	}

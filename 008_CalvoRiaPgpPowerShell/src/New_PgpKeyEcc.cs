@@ -136,15 +136,15 @@ namespace CalvoRia.Pgp.PowerShell {
             // key is generated.
             EcCurve curve = ParseCurve(_curve);
 
-	    KeyStore keyStrore = new KeyStore();
+	    KeyStore keyStore = new KeyStore();
 	    KeyPairInformation result = null;
 	    
-            result = keyStrore.GenerateEccKeyPair(curve, uidString,
+            result = keyStore.GenerateEccKeyPair(curve, uidString,
 						     _password,
 						      _expiration);
 	
 	    // Exports only the new key pair, by its key id, to the first resolved output path.
-	    keyStrore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
+	    keyStore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
 
 	    WriteObject(new System.IO.FileInfo(paths[0]));
 	}

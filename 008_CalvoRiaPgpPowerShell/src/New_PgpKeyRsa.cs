@@ -103,15 +103,15 @@ namespace CalvoRia.Pgp.PowerShell {
             // exist yet.
             List<String> paths = ConvertFilePaths(_output, false);
 
-	    KeyStore keyStrore = new KeyStore();
+	    KeyStore keyStore = new KeyStore();
 	    KeyPairInformation result = null;
 	    
-            result = keyStrore.GenerateRsaKeyPair(_size, uidString,
+            result = keyStore.GenerateRsaKeyPair(_size, uidString,
 						      _password,
 						      _expiration);
 	
 	    // Exports only the new key pair, by its key id, to the first resolved output path.
-	    keyStrore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
+	    keyStore.ExportKeyRing(paths[0], result.KeyId, _asciiArmor);
 
 	    WriteObject(new System.IO.FileInfo(paths[0]));
 	}

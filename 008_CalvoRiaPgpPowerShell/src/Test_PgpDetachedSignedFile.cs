@@ -74,7 +74,7 @@ namespace CalvoRia.Pgp.PowerShell {
 
             // The key and signature paths go through wildcard expansion too, and only the first
             // match of each is used.
-            List<String> outputFilePaths = ConvertFilePaths(_key);
+            List<String> publicKeyFilePaths = ConvertFilePaths(_key);
             List<String> signaturePaths  = ConvertFilePaths(_signature);
 
             PGPLib pgp = new PGPLib();
@@ -84,7 +84,7 @@ namespace CalvoRia.Pgp.PowerShell {
 
             // The argument order is data file, signature, public key; note that the signature
             // comes before the key here.
-            bool correctSignature = pgp.DetachedVerifyFile(inputFileReferences[0],signaturePaths[0] , outputFilePaths[0]);
+            bool correctSignature = pgp.DetachedVerifyFile(inputFileReferences[0],signaturePaths[0] , publicKeyFilePaths[0]);
             // Writes true or false to the pipeline.
             WriteObject(correctSignature);
         }

@@ -90,7 +90,7 @@ namespace CalvoRia.Pgp.PowerShell
              */
             List<String> inputFilePaths = ConvertFilePaths(_path);
 
-            List<String> outputFilePaths = ConvertFilePaths(_key);
+            List<String> privateKeyFilePaths = ConvertFilePaths(_key);
             // Only the first match of each key path is used.
             List<String> pathPublicKeys = ConvertFilePaths(_publickey);
 
@@ -103,7 +103,7 @@ namespace CalvoRia.Pgp.PowerShell
             // from the order of the parameters.
             bool correctSignature = pgp.VerifyFileWithoutExtracting(inputFilePaths[0],
                                                                     pathPublicKeys[0],
-                                                                    outputFilePaths[0],
+                                                                    privateKeyFilePaths[0],
                                                                     _password);
 
             // Writes true or false to the pipeline, and no decrypted output is written to disk.

@@ -67,7 +67,7 @@ namespace CalvoRia.Pgp.PowerShell {
 
             // The key path also goes through wildcard expansion, and its first match is used as
             // the public key.
-            List<String> outputFilePaths = ConvertFilePaths(_key);
+            List<String> publicKeyFilePaths = ConvertFilePaths(_key);
 
             PGPLib pgp = new PGPLib();
 
@@ -75,7 +75,7 @@ namespace CalvoRia.Pgp.PowerShell {
             WriteDebug("Testing the signature of file : " + inputFilePaths[0]);
 
             // Writes true or false to the pipeline; a bad signature gives false, not an error.
-            bool correctSignature = pgp.VerifyFile(inputFilePaths[0], outputFilePaths[0]);
+            bool correctSignature = pgp.VerifyFile(inputFilePaths[0], publicKeyFilePaths[0]);
             WriteObject(correctSignature);
         }
     }
