@@ -11,8 +11,7 @@ namespace Watchman
                 DateTime readonly1970 = new DateTime(1970, 1, 1);
                 // Seconds since 1970 in UTC. The int cast drops the fraction, so 90.7 s becomes
                 // 90.
-                int result = (int)(utcDateTime - readonly1970).TotalSeconds;
-                 return result; 
+                return (int)(utcDateTime - readonly1970).TotalSeconds;
         }
         public static System.DateTime UnixTimeStampToDateTime( string unixTimeStamp )
         {
@@ -27,8 +26,7 @@ namespace Watchman
         {
             DateTime utcDateTime = inputDate.ToUniversalTime();
             DateTime readonly1970 = new DateTime(1970, 1, 1);
-            int result = (int)(utcDateTime - readonly1970).TotalSeconds;
-            return result;
+            return (int)(utcDateTime - readonly1970).TotalSeconds;
         }
     }
 }
