@@ -57,10 +57,10 @@ namespace Control_Panel
                 display_processes.ItemsSource = processesList;
                 input_box.Focus();
             }
-            catch (Exception exe123)
+            catch (Exception e)
             {
-                Watchman.Logger.Write("ERROR", "Unable to get list of services. Error message: " + exe123.Message);
-                MessageBox.Show("Unable to create list of services. Error: " + exe123.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
+                Watchman.Logger.Write("ERROR", "Unable to get list of services. Error message: " + e.Message);
+                MessageBox.Show("Unable to create list of services. Error: " + e.Message, "ERROR", MessageBoxButton.OK, MessageBoxImage.Error);
                 Close();
             }
         }
