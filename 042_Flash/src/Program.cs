@@ -26,7 +26,7 @@ namespace Flash
                 // On a 32-bit process the default LocalMachine view can be redirected, so an
                 // explicit 64-bit view is opened as a second place to look.
                 RegistryKey reg64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                RegistryKey conversationKey;
+                RegistryKey flashKey;
 
                 string baseKey = @"SOFTWARE\Macromedia\";
                 string ieKey = "FlashPlayerActiveX";
@@ -39,29 +39,29 @@ namespace Flash
 
                 // A missing key leaves the version empty; a missing Version value yields the empty
                 // default instead of null.
-                conversationKey = lm.OpenSubKey(baseKey + ieKey);
-                if (conversationKey != null) ieVer = conversationKey.GetValue("Version", "").ToSafeString();
-                conversationKey = lm.OpenSubKey(baseKey + firefoxKey);
-                if (conversationKey != null) firefoxVer =  conversationKey.GetValue("Version", "").ToSafeString();
-                conversationKey = lm.OpenSubKey(baseKey + chromeKey);
-                if (conversationKey != null) chromeVer = conversationKey.GetValue("Version", "").ToSafeString();
+                flashKey = lm.OpenSubKey(baseKey + ieKey);
+                if (flashKey != null) ieVer = flashKey.GetValue("Version", "").ToSafeString();
+                flashKey = lm.OpenSubKey(baseKey + firefoxKey);
+                if (flashKey != null) firefoxVer =  flashKey.GetValue("Version", "").ToSafeString();
+                flashKey = lm.OpenSubKey(baseKey + chromeKey);
+                if (flashKey != null) chromeVer = flashKey.GetValue("Version", "").ToSafeString();
 
                 // The 64-bit view is read only for versions the default view left blank, so a
                 // value found there first is kept and never overwritten.
                 if (string.IsNullOrWhiteSpace(ieVer))
                 {
-                    conversationKey = reg64.OpenSubKey(baseKey + ieKey);
-                    if (conversationKey != null) ieVer = conversationKey.GetValue("Version", "").ToSafeString();
+                    flashKey = reg64.OpenSubKey(baseKey + ieKey);
+                    if (flashKey != null) ieVer = flashKey.GetValue("Version", "").ToSafeString();
                 }
                 if (string.IsNullOrWhiteSpace(firefoxVer))
                 { 
-                    conversationKey = reg64.OpenSubKey(baseKey + firefoxKey);
-                    if (conversationKey != null) firefoxVer = conversationKey.GetValue("Version", "").ToSafeString();
+                    flashKey = reg64.OpenSubKey(baseKey + firefoxKey);
+                    if (flashKey != null) firefoxVer = flashKey.GetValue("Version", "").ToSafeString();
                 }
                 if (string.IsNullOrWhiteSpace(chromeVer))
                 {
-                    conversationKey = reg64.OpenSubKey(baseKey + chromeKey);
-                    if (conversationKey != null) chromeVer = conversationKey.GetValue("Version", "").ToSafeString();
+                    flashKey = reg64.OpenSubKey(baseKey + chromeKey);
+                    if (flashKey != null) chromeVer = flashKey.GetValue("Version", "").ToSafeString();
                 }
                 
                 if (!string.IsNullOrWhiteSpace(ieVer) || !string.IsNullOrWhiteSpace(firefoxVer) || !string.IsNullOrWhiteSpace(chromeVer))
