@@ -36,7 +36,7 @@ namespace RAM
                 // Bank numbers follow the order WMI returns the modules, not the physical slot;
                 // the slot is reported separately from PositionInRow.
                 int i = 0;
-                foreach (ManagementObject wmi_HD in collection)
+                foreach (ManagementObject memoryModule in collection)
                 {
                     Logger.Write("DEBUG", "Reporting on RAM (bank" + i + ")");
                     Plugin.Metadata metadata = new Plugin.Metadata
@@ -48,8 +48,8 @@ namespace RAM
                     string item = "Bank " + i;
                     sSummary.Append(item);
                     sSummary.Append(": ");
-                    metadata.AddChildren("name", wmi_HD["name"].ToSafeString(), "", false);
-                    string sTemp = wmi_HD["Capacity"].ToSafeString();
+                    metadata.AddChildren("name", memoryModule["name"].ToSafeString(), "", false);
+                    string sTemp = memoryModule["Capacity"].ToSafeString();
                     long lCapacity;
                     // A capacity that is missing or not a whole number is left out of both the
                     // metadata and the summary rather than failing the module.
@@ -59,9 +59,9 @@ namespace RAM
                         sSummary.Append(SizeConvertion.ReadableSize(lCapacity, true));
                         sSummary.Append(' ');
                     }
-                    metadata.AddChildren("manufacturer", wmi_HD["manufacturer"].ToSafeString(), "", false);
+                    metadata.AddChildren("manufacturer", memoryModule["manufacturer"].ToSafeString(), "", false);
 
-                    sTemp = ConvertRAMType(wmi_HD["MemoryType"].ToSafeString());
+                    sTemp = ConvertRAMType(memoryModule["MemoryType"].ToSafeString());
                     metadata.AddChildren("type", sTemp, "", false);
                     // Unknown and unmapped types are omitted from the summary line but still
                     // stored as metadata; an unmapped code yields an empty string, which is
@@ -72,15 +72,15 @@ namespace RAM
                         sSummary.Append(' ');
                     }
 
-                    sTemp = wmi_HD["Speed"].ToSafeString();
+                    sTemp = memoryModule["Speed"].ToSafeString();
                     metadata.AddChildren("speed", sTemp, "", false);
                     // Speed is appended even when empty, giving a line such as "Bank 0: 8 GB DDR-3
                     // MHz".
                     sSummary.Append(sTemp);
                     sSummary.Append(" MHz");
 
-                    metadata.AddChildren("install_date", wmi_HD["InstallDate"].ToSafeString(), "", false);
-                    metadata.AddChildren("slot_number", wmi_HD["PositionInRow"].ToSafeString(), "", false);
+                    metadata.AddChildren("install_date", memoryModule["InstallDate"].ToSafeString(), "", false);
+                    metadata.AddChildren("slot_number", memoryModule["PositionInRow"].ToSafeString(), "", false);
 
                     ram.metadata.Add(metadata);
                     sSummary.Append('\n');
