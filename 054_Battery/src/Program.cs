@@ -421,7 +421,7 @@ namespace Battery
                         name = "availability"
                     };
 
-                    Plugin.Metadata availableMeta2 = new Plugin.Metadata()
+                    Plugin.Metadata windowsStateMeta = new Plugin.Metadata()
                     {
                         name = "windows_state"
                     };
@@ -504,128 +504,128 @@ namespace Battery
                         switch (batteryInfo.windowsStatus)
                         {
                             case "0":
-                                availableMeta2.value = "Device is working properly";
+                                windowsStateMeta.value = "Device is working properly";
                                 break;
                             case "1":
-                                availableMeta2.value = "Device is not configured correctly.";
+                                windowsStateMeta.value = "Device is not configured correctly.";
                                 warnNum = 1;
                                 break;
                             case "2":
-                                availableMeta2.value = "Windows cannot load the driver for this device.";
+                                windowsStateMeta.value = "Windows cannot load the driver for this device.";
                                 warnNum = 1;
                                 break;
                             case "3":
-                                availableMeta2.value = "Driver for this device might be corrupted, or the system may be low on memory or other resources.";
+                                windowsStateMeta.value = "Driver for this device might be corrupted, or the system may be low on memory or other resources.";
                                 warnNum = 1;
                                 break;
                             case "4":
-                                availableMeta2.value = "Device is not working properly. One of its drivers or the registry might be corrupted.";
+                                windowsStateMeta.value = "Device is not working properly. One of its drivers or the registry might be corrupted.";
                                 warnNum = 1;
                                 break;
                             case "5":
-                                availableMeta2.value = "Driver for the device requires a resource that Windows cannot manage.";
+                                windowsStateMeta.value = "Driver for the device requires a resource that Windows cannot manage.";
                                 break;
                             case "6":
-                                availableMeta2.value = "Boot configuration for the device conflicts with other devices.";
+                                windowsStateMeta.value = "Boot configuration for the device conflicts with other devices.";
                                 warnNum = 1;
                                 break;
                             case "7":
-                                availableMeta2.value = "Cannot filter.";
+                                windowsStateMeta.value = "Cannot filter.";
                                 break;
                             case "8":
-                                availableMeta2.value = "Driver loader for the device is missing";
+                                windowsStateMeta.value = "Driver loader for the device is missing";
                                 warnNum = 1;
                                 break;
                             case "9":
-                                availableMeta2.value = "Device is not working properly. The controlling firmware is incorrectly reporting the resources for the device.";
+                                windowsStateMeta.value = "Device is not working properly. The controlling firmware is incorrectly reporting the resources for the device.";
                                 warnNum = 1;
                                 break;
                             case "10":
-                                availableMeta2.value = "Device cannot start.";
+                                windowsStateMeta.value = "Device cannot start.";
                                 warnNum = 1;
                                 break;
                             case "11":
-                                availableMeta2.value = "Device failed.";
+                                windowsStateMeta.value = "Device failed.";
                                 warnNum = 1;
                                 break;
                             case "12":
-                                availableMeta2.value = "Device cannot find enough free resources to use.";
+                                windowsStateMeta.value = "Device cannot find enough free resources to use.";
                                 warnNum = 1;
                                 break;
                             case "13":
-                                availableMeta2.value = "Windows cannot verify the device's resources.";
+                                windowsStateMeta.value = "Windows cannot verify the device's resources.";
                                 warnNum = 1;
                                 break;
                             case "14":
-                                availableMeta2.value = "Device cannot work properly until the computer is restarted.";
+                                windowsStateMeta.value = "Device cannot work properly until the computer is restarted.";
                                 warnNum = 20;
                                 break;
                             case "15":
-                                availableMeta2.value = "Device is not working properly due to a possible re-enumeration problem.";
+                                windowsStateMeta.value = "Device is not working properly due to a possible re-enumeration problem.";
                                 warnNum = 1;
                                 break;
                             case "16":
-                                availableMeta2.value = "Windows cannot identify all of the resources that the device uses.";
+                                windowsStateMeta.value = "Windows cannot identify all of the resources that the device uses.";
                                 warnNum = 20;
                                 break;
                             case "17":
-                                availableMeta2.value = "Device is requesting an unknown resource type.";
+                                windowsStateMeta.value = "Device is requesting an unknown resource type.";
                                 warnNum = 1;
                                 break;
                             case "18":
-                                availableMeta2.value = "Device drivers must be reinstalled.";
+                                windowsStateMeta.value = "Device drivers must be reinstalled.";
                                 warnNum = 1;
                                 break;
                             case "19":
-                                availableMeta2.value = "Failure using the VxD loader.";
+                                windowsStateMeta.value = "Failure using the VxD loader.";
                                 warnNum = 1;
                                 break;
                             case "20":
-                                availableMeta2.value = "Registry might be corrupted.";
+                                windowsStateMeta.value = "Registry might be corrupted.";
                                 warnNum = 1;
                                 break;
                             case "21":
-                                availableMeta2.value = "System failure. If changing the device driver is ineffective, see the hardware documentation. Windows is removing the device.";
+                                windowsStateMeta.value = "System failure. If changing the device driver is ineffective, see the hardware documentation. Windows is removing the device.";
                                 warnNum = 1;
                                 break;
                             case "22":
-                                availableMeta2.value = "Device is disabled.";
+                                windowsStateMeta.value = "Device is disabled.";
                                 break;
                             case "23":
-                                availableMeta2.value = "System failure. If changing the device driver is ineffective, see the hardware documentation.";
+                                windowsStateMeta.value = "System failure. If changing the device driver is ineffective, see the hardware documentation.";
                                 warnNum = 1;
                                 break;
                             case "24":
-                                availableMeta2.value = "Device is not present, not working properly, or does not have all of its drivers installed.";
+                                windowsStateMeta.value = "Device is not present, not working properly, or does not have all of its drivers installed.";
                                 warnNum = 1;
                                 break;
                             case "25":
-                                availableMeta2.value = "Windows is still setting up the device.";
+                                windowsStateMeta.value = "Windows is still setting up the device.";
                                 break;
                             case "26":
-                                availableMeta2.value = "Windows is still setting up the device.";
+                                windowsStateMeta.value = "Windows is still setting up the device.";
                                 break;
                             case "27":
-                                availableMeta2.value = "Device does not have valid log configuration.";
+                                windowsStateMeta.value = "Device does not have valid log configuration.";
                                 break;
                             case "28":
-                                availableMeta2.value = "Device drivers are not installed.";
+                                windowsStateMeta.value = "Device drivers are not installed.";
                                 warnNum = 1;
                                 break;
                             case "29":
-                                availableMeta2.value = "Device is disabled. The device firmware did not provide the required resources.";
+                                windowsStateMeta.value = "Device is disabled. The device firmware did not provide the required resources.";
                                 warnNum = 20;
                                 break;
                             case "30":
-                                availableMeta2.value = "Device is using an IRQ resource that another device is using.";
+                                windowsStateMeta.value = "Device is using an IRQ resource that another device is using.";
                                 warnNum = 1;
                                 break;
                             case "31":
-                                availableMeta2.value = "Device is not working properly. Windows cannot load the required device drivers.";
+                                windowsStateMeta.value = "Device is not working properly. Windows cannot load the required device drivers.";
                                 warnNum = 1;
                                 break;
                         }
-                        battery.metadata.Add(availableMeta2);
+                        battery.metadata.Add(windowsStateMeta);
                     }
 
                     battery.AddMetadata("install_date", batteryInfo.installDate);
