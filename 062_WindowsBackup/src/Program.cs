@@ -643,11 +643,11 @@ namespace WindowsBackup
                             {
                                 // Each subkey of Rules is one backup source; its Root value holds
                                 // the folder path. A subkey that fails to open lands in the catch.
-                                string obj = rulesKey.OpenSubKey(subKey).GetValue("Root", null).ToSafeString();
+                                string sourceFolder = rulesKey.OpenSubKey(subKey).GetValue("Root", null).ToSafeString();
                                 //Prevents empty folder paths from being put into the list
-                                if (!string.IsNullOrWhiteSpace(obj))
+                                if (!string.IsNullOrWhiteSpace(sourceFolder))
                                 {
-                                    backupSources.Add(obj);
+                                    backupSources.Add(sourceFolder);
                                 }
                             }
                             catch
