@@ -269,11 +269,11 @@ namespace BitDefender
 
                     // Only the first match counts, and its digits go on as a string:
                     // duration="125" passes "125".
-                    Regex r = new Regex("duration=\"(\\d+)\""); // duration of scan
-                    Regex r2 = new Regex("quickScan=\"(\\d+)\""); // quick scan, if is then 1, if not 0
+                    Regex durationPattern = new Regex("duration=\"(\\d+)\""); // duration of scan
+                    Regex quickScanPattern = new Regex("quickScan=\"(\\d+)\""); // quick scan, if is then 1, if not 0
 
-                    Match mDuration = r.Match(fileAsString.ToString());
-                    Match mQuickScan = r2.Match(fileAsString.ToString());
+                    Match mDuration = durationPattern.Match(fileAsString.ToString());
+                    Match mQuickScan = quickScanPattern.Match(fileAsString.ToString());
 
                     if (mDuration.Success)
                     {
@@ -318,71 +318,71 @@ namespace BitDefender
             List<string> attributes = new List<string>();
             try
             { 
-            Regex pattern = new Regex("scanAdware=\"(\\d)\"");
-            Regex pattern2 = new Regex("scanSpyware=\"(\\d)\"");
-            Regex pattern3 = new Regex("scanApplications=\"(\\d)\"");
-            Regex pattern4 = new Regex("scanKeyloggers=\"(\\d)\"");
-            Regex pattern5 = new Regex("scanFiles=\"(\\d)\"");
-            Regex pattern6 = new Regex("scanEmails=\"(\\d)\"");
-            Regex pattern7 = new Regex("scanRootkits=\"(\\d)\"");
-            Regex pattern8 = new Regex("scanBoot=\"(\\d)\"");
-            Regex pattern9 = new Regex("scanMemory=\"(\\d)\"");
-            Regex pattern10 = new Regex("scanRegistry=\"(\\d)\"");
-            Regex pattern11 = new Regex("scanCookies=\"(\\d)\"");
+            Regex adwarePattern = new Regex("scanAdware=\"(\\d)\"");
+            Regex spywarePattern = new Regex("scanSpyware=\"(\\d)\"");
+            Regex applicationsPattern = new Regex("scanApplications=\"(\\d)\"");
+            Regex keyloggersPattern = new Regex("scanKeyloggers=\"(\\d)\"");
+            Regex filesPattern = new Regex("scanFiles=\"(\\d)\"");
+            Regex emailsPattern = new Regex("scanEmails=\"(\\d)\"");
+            Regex rootkitsPattern = new Regex("scanRootkits=\"(\\d)\"");
+            Regex bootPattern = new Regex("scanBoot=\"(\\d)\"");
+            Regex memoryPattern = new Regex("scanMemory=\"(\\d)\"");
+            Regex registryPattern = new Regex("scanRegistry=\"(\\d)\"");
+            Regex cookiesPattern = new Regex("scanCookies=\"(\\d)\"");
 
-            Match attribute1 = pattern.Match(fullFileAsLine);
-            Match attribute2 = pattern2.Match(fullFileAsLine);
-            Match attribute3 = pattern3.Match(fullFileAsLine);
-            Match attribute4 = pattern4.Match(fullFileAsLine);
-            Match attribute5 = pattern5.Match(fullFileAsLine);
-            Match attribute6 = pattern6.Match(fullFileAsLine);
-            Match attribute7 = pattern7.Match(fullFileAsLine);
-            Match attribute8 = pattern8.Match(fullFileAsLine);
-            Match attribute9 = pattern9.Match(fullFileAsLine);
-            Match attribute10 = pattern10.Match(fullFileAsLine);
-            Match attribute11 = pattern11.Match(fullFileAsLine);
+            Match adwareMatch = adwarePattern.Match(fullFileAsLine);
+            Match spywareMatch = spywarePattern.Match(fullFileAsLine);
+            Match applicationsMatch = applicationsPattern.Match(fullFileAsLine);
+            Match keyloggersMatch = keyloggersPattern.Match(fullFileAsLine);
+            Match filesMatch = filesPattern.Match(fullFileAsLine);
+            Match emailsMatch = emailsPattern.Match(fullFileAsLine);
+            Match rootkitsMatch = rootkitsPattern.Match(fullFileAsLine);
+            Match bootMatch = bootPattern.Match(fullFileAsLine);
+            Match memoryMatch = memoryPattern.Match(fullFileAsLine);
+            Match registryMatch = registryPattern.Match(fullFileAsLine);
+            Match cookiesMatch = cookiesPattern.Match(fullFileAsLine);
 
-            if (attribute1.Success && attribute1.Groups[1].Value.ToBool())
+            if (adwareMatch.Success && adwareMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Adware");
             }
-            if (attribute2.Success && attribute2.Groups[1].Value.ToBool())
+            if (spywareMatch.Success && spywareMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Spyware");
             }
-            if (attribute3.Success && attribute3.Groups[1].Value.ToBool())
+            if (applicationsMatch.Success && applicationsMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Application");
             }
-            if (attribute4.Success && attribute4.Groups[1].Value.ToBool())
+            if (keyloggersMatch.Success && keyloggersMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Key Logger");
             }
-            if (attribute5.Success && attribute5.Groups[1].Value.ToBool())
+            if (filesMatch.Success && filesMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Files");
             }
-            if (attribute6.Success && attribute6.Groups[1].Value.ToBool())
+            if (emailsMatch.Success && emailsMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Email");
             }
-            if (attribute7.Success && attribute7.Groups[1].Value.ToBool())
+            if (rootkitsMatch.Success && rootkitsMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Root Kit");
             }
-            if (attribute8.Success && attribute8.Groups[1].Value.ToBool())
+            if (bootMatch.Success && bootMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Boot");
             }
-            if (attribute9.Success && attribute9.Groups[1].Value.ToBool())
+            if (memoryMatch.Success && memoryMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Memory");
             }
-            if (attribute10.Success && attribute10.Groups[1].Value.ToBool())
+            if (registryMatch.Success && registryMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Registry");
             }
-            if (attribute11.Success && attribute11.Groups[1].Value.ToBool())
+            if (cookiesMatch.Success && cookiesMatch.Groups[1].Value.ToBool())
             {
                 attributes.Add("Cookies");
             }
