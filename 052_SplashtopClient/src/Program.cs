@@ -21,7 +21,7 @@ namespace SplashtopClient
         private class SplashtopItem
         {
             // required for certain operations
-            private enum PasswordReq
+            public enum PasswordReq
             {
                 NoPass = 0,
                 ReqWindowsLogin = 1, //requires uac login
@@ -179,9 +179,9 @@ namespace SplashtopClient
                         {
                             //No RequirePassword value exists in registry, nothing to report
                             case -1: Logger.Write("DEBUG", "Didn't find RequirePassword value, skipping adding metadata"); break;
-                            case 0: pstring = "No password required"; break;
-                            case 1: pstring = "Requires Windows Authentication"; break;
-                            case 4: pstring = "Requires additional security code"; break; //Most secure
+                            case (int)SplashtopItem.PasswordReq.NoPass: pstring = "No password required"; break;
+                            case (int)SplashtopItem.PasswordReq.ReqWindowsLogin: pstring = "Requires Windows Authentication"; break;
+                            case (int)SplashtopItem.PasswordReq.ReqSecurityCode: pstring = "Requires additional security code"; break; //Most secure
                             //For debugging purposes, this should never happen
                             default: Logger.Write("DEBUG", "Found unexpected Require Password value: " + item.RequirePassword); break;
                         }
