@@ -63,7 +63,7 @@ namespace MonitoringAgent
             {
                 Logger.Write("ERROR", "Unexpected error occurred while running update checker. " + e.ToString());
                 monitoringAgent.Summary = "Unexpected error occurred while running update checker. " + e.ToString();
-                monitoringAgent.ExitCode = 1;
+                monitoringAgent.ExitCode = (int)Plugin.ExitCodes.Critical;
             }
 
             monitoringAgent.Exit();
@@ -147,7 +147,7 @@ namespace MonitoringAgent
                         monitoringAgent.Summary = "Monitoring Client update ran into an error";
                         if (tracebackRun)
                         {
-                            monitoringAgent.ExitCode = 1;
+                            monitoringAgent.ExitCode = (int)Plugin.ExitCodes.Critical;
                         }
                     }
                 }
@@ -190,7 +190,7 @@ namespace MonitoringAgent
                 {
                     monitoringAgent.Summary = "SSL should be disabled by user on all Server 2003 systems";
                     // With SSL still enabled, this is treated as an issue in both modes.
-                    monitoringAgent.ExitCode = tracebackRun ? 1 : 20;
+                    monitoringAgent.ExitCode = tracebackRun ? (int)Plugin.ExitCodes.Critical : 20;
                 }
             }
             else
@@ -223,7 +223,7 @@ namespace MonitoringAgent
             catch (Exception e)
             {
                 // Any failure to query the service counts as an issue in both modes.
-                monitoringAgent.ExitCode = tracebackRun ? 1 : 20;
+                monitoringAgent.ExitCode = tracebackRun ? (int)Plugin.ExitCodes.Critical : 20;
 
                 // ServiceController does not throw on construction. Reading Status throws when the
                 // service is absent, and this message text is how that case is told apart from
@@ -287,7 +287,7 @@ namespace MonitoringAgent
                     // duration text has an hour part.
                     if (tracebackRun && readable.Contains("hour(s)"))
                     {
-                        monitoringAgent.ExitCode = 1;
+                        monitoringAgent.ExitCode = (int)Plugin.ExitCodes.Critical;
                         monitoringAgent.Summary = "Agent took longer than an hour to run a single report";
                     }
 
