@@ -31,7 +31,7 @@ namespace HyperV
             {
                 Logger.Write("ERROR", "Unexpected error encountered. " + ex);
                 plugin.Summary = "Unexpected error encountered. " + ex;
-                plugin.ExitCode = 1;
+                plugin.ExitCode = (int)PluginHelper.Plugin.ExitCodes.Critical;
             }
             // Without a failure or a missing role, Summary and ExitCode are left unset, so the
             // output falls back to emptySummary.
