@@ -25,7 +25,7 @@ namespace Superfish
 
                 if (PluginHelper.Settings.Load("superfish", "foundBefore") == "1")
                 {
-                    Superfish.ExitCode = 0;
+                    Superfish.ExitCode = (int)Plugin.ExitCodes.OK;
                     PluginHelper.Settings.Update("superfish", "foundBefore", "0");
                 }
 
