@@ -69,14 +69,14 @@ namespace DiskIOErrors
                                     {
                                         // Exit code 1 overrides the earlier 2, and the same
                                         // happens for any later summary that fails.
-                                        diskIO.ExitCode = 1;
+                                        diskIO.ExitCode = (int)Plugin.ExitCodes.Critical;
                                         diskIO.Summary = $"Unable to find harddrive based on summary given. Summary: {summary}";
                                         Logger.Write("ERROR", $"Unable to find harddrive based on summary given. Summary: {summary}");
                                     }
                                 }
                                 else
                                 {
-                                    diskIO.ExitCode = 1;
+                                    diskIO.ExitCode = (int)Plugin.ExitCodes.Critical;
                                     diskIO.Summary = $"Unexpected summary found (did not contain path to a drive). Summary: {summary}";
                                     Logger.Write("ERROR", $"Unexpected summary found (did not contain path to a drive). Summary: {summary}");
                                 }
