@@ -14,7 +14,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
                 @"Data\Input.txt", // input file to be encrypted
                 @"Data\encrypted.dat", // encrypted output file
                 @"Data\public.crt", // public key for the 1st recipient of the encrypted data
-                default(CmsCipherAlgorithm)); // cipher algorithm
+                CmsCipherAlgorithm.Des3); // cipher algorithm
 
             OpenSslUtil.CmsDecrypt(@"Data\encrypted.dat", // source file that will be decrypted
                 @"Data\Output.txt",  // output file

@@ -13,7 +13,7 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
             OpenSslUtil.SmimeEncrypt(@"Data\Input.txt", // input file to be encrypted
                 @"Data\encrypted.dat", // encrypted output file
                 @"Data\public.crt", // public key for the 1st recipient of the encrypted data
-                default(CmsCipherAlgorithm), // cipher algorithm
+                CmsCipherAlgorithm.Des3, // cipher algorithm
                 null); // additional options
 
             OpenSslUtil.SmimeDecrypt(@"Data\encrypted.dat", // source file that will be decrypted
