@@ -251,9 +251,7 @@ namespace CalvoRia.Pgp {
                 }                
             }
 
-            PgpPublicKey[] keysArr = BaseLib.ToArray<PgpPublicKey>(keys);
-
-            return keysArr;
+            return BaseLib.ToArray<PgpPublicKey>(keys);
         }        
 
         /// <summary>
@@ -324,9 +322,7 @@ namespace CalvoRia.Pgp {
                 }
             }
 
-            PgpPublicKey[] keysArr = BaseLib.ToArray<PgpPublicKey>(keys);
-
-            return keysArr;
+            return BaseLib.ToArray<PgpPublicKey>(keys);
         }
         
 
