@@ -260,8 +260,7 @@ namespace CalvoRia.Pgp.Net
             }
 
             
-            string uri = (useSSL ? "https://" : "http://") + serverUrl + (serverPort > 0 ? (":" + serverPort) : string.Empty); 
-            return uri;
+            return (useSSL ? "https://" : "http://") + serverUrl + (serverPort > 0 ? (":" + serverPort) : string.Empty);
         }
 
         private byte[] findKeysById(string id)
