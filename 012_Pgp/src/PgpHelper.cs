@@ -148,9 +148,7 @@ internal sealed class PgpHelper
             PgpPublicKey pkParams = new PgpPublicKey(PublicKeyAlgorithmTag.RsaGeneral, ibePublicParameters, cert.NotBefore);
 
             PgpPublicKeyRing ring   = new PgpPublicKeyRing(pkParams.GetEncoded());
-            PgpPublicKeyRingBundle bundle = new PublicKeyRingBundleFromBytes(ring.GetEncoded());
-
-            return bundle;
+            return new PublicKeyRingBundleFromBytes(ring.GetEncoded());
         }
 
         // Any non-RSA key raises the same exception type that ReadKeyRingBundle catches, so it
@@ -572,9 +570,7 @@ internal sealed class PgpHelper
             return null;
         }
 
-        PgpPrivateKey orderPrivateKey = PgpHelper.ExtractPrivateKey(pgpSecretKey, new String(pass));
-
-        return orderPrivateKey;
+        return PgpHelper.ExtractPrivateKey(pgpSecretKey, new String(pass));
     }
 
     internal static PgpPrivateKey ExtractPrivateKey(PgpSecretKey pgpSecretKey, String keyPassPhrase)

@@ -419,8 +419,7 @@ internal sealed class StorageItemEntry : EntryBase
 
         // This blocks until every child entry has been built, on a thread-pool thread for the same
         // reason as the properties lookup.
-        StorageItemEntry[] allFileAtDir = Task.Run(() => RetriveFilesFormFolderAsync()).Result;
-        return allFileAtDir;
+        return Task.Run(() => RetriveFilesFormFolderAsync()).Result;
     }
 
     async Task<StorageItemEntry[]> RetriveFilesFormFolderAsync()

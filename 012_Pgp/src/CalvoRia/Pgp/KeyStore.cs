@@ -650,17 +650,13 @@ namespace CalvoRia.Pgp
             PgpSecretKeyRing pkr = FindSecretKeyRing(userId);
 
 
-            byte[] encoded = pkr.GetEncoded();
-
-            return encoded;
+            return pkr.GetEncoded();
         }
 
         public byte[] ExportPrivateKeyBytes(long keyId)
         {
             PgpSecretKeyRing pkr = GetSecretKeyRingByKeyId(keyId);
-            byte[] encoded = pkr.GetEncoded();
-
-            return encoded;
+            return pkr.GetEncoded();
         }
 
         public Stream ExportPrivateKeyStream(string userId)
