@@ -197,9 +197,7 @@ internal sealed class ClearSignedVerifier {
 
     WriteClearSignedMessage(inputStream, sKey, pass, hashAlgorithm, outputStream);
 
-    string result = StartupHost.ReadString(outputStream);
-
-    return result;
+    return StartupHost.ReadString(outputStream);
   }
 
   public string SignClearTextV3(string inputData, PgpSecretKey sKey, string pass, HashAlgorithmTag hashAlgorithm) {

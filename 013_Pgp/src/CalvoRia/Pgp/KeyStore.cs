@@ -200,8 +200,7 @@ namespace CalvoRia.Pgp
         /// <returns>Empty KeyStore that exists only in memory</returns>
         public static KeyStore OpenInMemory()
         {
-            KeyStore keystore = new KeyStore();
-            return keystore;
+            return new KeyStore();
         }
 
         /// <summary>
@@ -212,8 +211,7 @@ namespace CalvoRia.Pgp
         /// <returns>KeyStore object representing the content of the file</returns>
         public static KeyStore OpenFile(string keystoreFile, string keystorePassword)
         {
-            KeyStore keystore = new KeyStore(keystoreFile, keystorePassword);
-            return keystore;
+            return new KeyStore(keystoreFile, keystorePassword);
         }
 
         /// <summary>

@@ -508,9 +508,7 @@ namespace CalvoRia.Pgp.Inspect
             {
                 using (Stream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    ContentItem[] content = ListOpenPgpStream(fileStream, privateKeyStream, privateKeyPassword);
-
-                    return content;
+                    return ListOpenPgpStream(fileStream, privateKeyStream, privateKeyPassword);
                 }
             }
         }
