@@ -21,9 +21,9 @@ namespace CalvoRia.Pgp.WinJS
 						}
 						// The key stream stays open until signing returns, because the signer
 						// reads from it while working. It is disposed even if signing throws.
-						using (var ___dataFile_StreamReference = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
+						using (var privateKeyStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
 						{
-							return this.Operations.pgp.SignStringV3(this.message, ___dataFile_StreamReference, this.privateKeyPassword);
+							return this.Operations.pgp.SignStringV3(this.message, privateKeyStream, this.privateKeyPassword);
 						}
 					});
 			}
@@ -217,9 +217,9 @@ namespace CalvoRia.Pgp.WinJS
 						{
 							return string.Empty;
 						}
-						using (var ___dataFile_StreamReference = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
+						using (var privateKeyStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
 						{
-							return this.Service.pgp.SignString(this.message, ___dataFile_StreamReference, this.privateKeyPassword);
+							return this.Service.pgp.SignString(this.message, privateKeyStream, this.privateKeyPassword);
 						}
 					});
 			}
