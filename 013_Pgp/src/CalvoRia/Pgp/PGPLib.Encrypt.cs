@@ -124,7 +124,7 @@ namespace CalvoRia.Pgp
 				{
 					if (publicKeyStream != null)
 					{
-						((IDisposable)publicKeyStream).Dispose();
+						publicKeyStream.Dispose();
 					}
 				}
 			}
@@ -198,7 +198,7 @@ namespace CalvoRia.Pgp
 				{
 					if (publicKeyStream != null)
 					{
-						((IDisposable)publicKeyStream).Dispose();
+						publicKeyStream.Dispose();
 					}
 				}
 			}
@@ -440,7 +440,7 @@ namespace CalvoRia.Pgp
 				{
 					if (inputStream != null)
 					{
-						((IDisposable)inputStream).Dispose();
+						inputStream.Dispose();
 					}
 				}
 			}
@@ -486,7 +486,7 @@ namespace CalvoRia.Pgp
 			}
 			finally
 			{
-				((IDisposable)inputStream).Dispose();
+				inputStream.Dispose();
 			}
 			return result;
 		}
@@ -510,12 +510,12 @@ namespace CalvoRia.Pgp
 				}
 				finally
 				{
-					((IDisposable)outputStream).Dispose();
+					outputStream.Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)stream).Dispose();
+				stream.Dispose();
 			}
 		}
 
@@ -534,7 +534,7 @@ namespace CalvoRia.Pgp
 			}
 			finally
 			{
-				((IDisposable)memoryStream).Dispose();
+				memoryStream.Dispose();
 			}
 		}
 
@@ -788,12 +788,12 @@ namespace CalvoRia.Pgp
 				}
 				finally
 				{
-					((IDisposable)publicKeyInputStream).Dispose();
+					publicKeyInputStream.Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)secretKeyInputStream).Dispose();
+				secretKeyInputStream.Dispose();
 			}
 			return PgpUtilities2.BytesToString(outputStream.ToArray());
 		}
@@ -859,7 +859,7 @@ namespace CalvoRia.Pgp
 				{
 					if (publicKeyInputStream != null)
 					{
-						((IDisposable)publicKeyInputStream).Dispose();
+						publicKeyInputStream.Dispose();
 					}
 				}
 			}
@@ -867,7 +867,7 @@ namespace CalvoRia.Pgp
 			{
 				if (secretKeyInputStream != null)
 				{
-					((IDisposable)secretKeyInputStream).Dispose();
+					secretKeyInputStream.Dispose();
 				}
 			}
 		}
@@ -899,12 +899,12 @@ namespace CalvoRia.Pgp
 				}
 				finally
 				{
-					((IDisposable)outputStream).Dispose();
+					outputStream.Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)dataStream).Dispose();
+				dataStream.Dispose();
 			}
 		}
 
@@ -932,12 +932,12 @@ namespace CalvoRia.Pgp
 				}
 				finally
 				{
-					((IDisposable)outputStream).Dispose();
+					outputStream.Dispose();
 				}
 			}
 			finally
 			{
-				((IDisposable)dataStream).Dispose();
+				dataStream.Dispose();
 			}
 		}
 	}
