@@ -40,19 +40,18 @@ namespace CalvoRia.Pgp.WinJS
 		/// </summary>
 		public static global::CalvoRia.Pgp.WinJS.PgpErrorStatus GetStatus([global::System.Runtime.InteropServices.In] int hresult)
 		{
-			int status = hresult;
-			switch (status)
+			switch (hresult)
 			{
-			    case -100: return PgpErrorStatus.GeneralPgpError;
-			    case -101: return PgpErrorStatus.FileIsEncrypted;
-			    case -102: return PgpErrorStatus.FileIsPBEEncrypted;
-			    case -103: return PgpErrorStatus.FileIsCorrupted;
-			    case -104: return PgpErrorStatus.KeyIsExpired;
-			    case -105: return PgpErrorStatus.KeyIsRevoked;
-			    case -106: return PgpErrorStatus.NonPGPData;
-			    case -107: return PgpErrorStatus.WrongPassword;
-			    case -108: return PgpErrorStatus.WrongPrivateKey;
-			    case -109: return PgpErrorStatus.WrongPublicKey;
+			    case global::CalvoRia.Pgp.PGPException.GeneralException: return PgpErrorStatus.GeneralPgpError;
+			    case global::CalvoRia.Pgp.PGPException.FileIsEncryptedException: return PgpErrorStatus.FileIsEncrypted;
+			    case global::CalvoRia.Pgp.PGPException.FileIsPBEEncryptedException: return PgpErrorStatus.FileIsPBEEncrypted;
+			    case global::CalvoRia.Pgp.PGPException.IntegrityCheckException: return PgpErrorStatus.FileIsCorrupted;
+			    case global::CalvoRia.Pgp.PGPException.KeyIsExpiredException: return PgpErrorStatus.KeyIsExpired;
+			    case global::CalvoRia.Pgp.PGPException.KeyIsRevokedException: return PgpErrorStatus.KeyIsRevoked;
+			    case global::CalvoRia.Pgp.PGPException.NonPGPDataException: return PgpErrorStatus.NonPGPData;
+			    case global::CalvoRia.Pgp.PGPException.WrongPasswordException: return PgpErrorStatus.WrongPassword;
+			    case global::CalvoRia.Pgp.PGPException.WrongPrivateKeyException: return PgpErrorStatus.WrongPrivateKey;
+			    case global::CalvoRia.Pgp.PGPException.WrongPublicKeyException: return PgpErrorStatus.WrongPublicKey;
 
 				// Anything outside the known range lands here rather than throwing, so callers
 				// always get a status back.

@@ -21,7 +21,7 @@ namespace CalvoRia.Pgp.WinJS
 						}
 						// The key stream stays open until signing returns, because the signer
 						// reads from it while working. It is disposed even if signing throws.
-						using (var privateKeyStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
+						using (var privateKeyStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile))
 						{
 							return this.Operations.pgp.SignStringV3(this.message, privateKeyStream, this.privateKeyPassword);
 						}
@@ -64,11 +64,11 @@ namespace CalvoRia.Pgp.WinJS
 						}
 						// The input is opened before the output. If the data file cannot be read,
 						// the output file is never opened for writing.
-						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile) as global::System.IO.Stream)
+						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile))
 						{
 							// This opens the existing output file for writing rather than creating
 							// a new one, so the file's old contents are cut off before writing.
-							using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
+							using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile))
 							{
 								targetStream.SetLength(0);
 								this.Service.pgp.SignStream(targetData, this.dataFile.Name, this.keyStore.Storage, this.userId, this.privateKeyPassword, targetStream, this.asciiArmor);
@@ -105,9 +105,9 @@ namespace CalvoRia.Pgp.WinJS
 						{
 							return;
 						}
-						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile) as global::System.IO.Stream)
+						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile))
 						{
-							using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
+							using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile))
 							{
 								targetStream.SetLength(0);
 								this.Service.pgp.SignStreamV3(targetData, this.dataFile.Name, this.keyStore.Storage, this.userId, this.privateKeyPassword, targetStream, this.asciiArmor);
@@ -143,11 +143,11 @@ namespace CalvoRia.Pgp.WinJS
 						{
 							return;
 						}
-						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile) as global::System.IO.Stream)
+						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile))
 						{
-							using (var keyData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
+							using (var keyData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile))
 							{
-								using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
+								using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile))
 								{
 									targetStream.SetLength(0);
 									this.Service.pgp.SignStreamV3(targetData, this.dataFile.Name, keyData, this.privateKeyPassword, targetStream, this.asciiArmor);
@@ -181,11 +181,11 @@ namespace CalvoRia.Pgp.WinJS
 						{
 							return false;
 						}
-						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile) as global::System.IO.Stream)
+						using (var targetData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.dataFile))
 						{
-							using (var keyData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.publicKeyFile) as global::System.IO.Stream)
+							using (var keyData = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.publicKeyFile))
 							{
-								using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile) as global::System.IO.Stream)
+								using (var targetStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForWriteAsync(this.outputFile))
 								{
 									targetStream.SetLength(0);
 									return this.Service.pgp.VerifyStream(targetData, keyData, targetStream);
@@ -217,7 +217,7 @@ namespace CalvoRia.Pgp.WinJS
 						{
 							return string.Empty;
 						}
-						using (var privateKeyStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile) as global::System.IO.Stream)
+						using (var privateKeyStream = await global::System.IO.WindowsRuntimeStorageExtensions.OpenStreamForReadAsync(this.privateKeyFile))
 						{
 							return this.Service.pgp.SignString(this.message, privateKeyStream, this.privateKeyPassword);
 						}
