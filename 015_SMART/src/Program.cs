@@ -219,7 +219,7 @@ namespace SMART
 
 					// This writes the list back, including the new drives and any dirty flags set
 					// on this run.
-					Settings.Update("SMART", "SMARTDrives", JsonConvert.SerializeObject(drivesList).ToString());
+					Settings.Update("SMART", "SMARTDrives", JsonConvert.SerializeObject(drivesList));
 
                     // This text is shown only when nothing set a Summary on this run.
                     SMART.emptySummary = oneDriveSMARTEnabled ? "No SMART errors found" : "No attached drives support SMART";
