@@ -531,8 +531,7 @@ namespace Users
                 calculateTimeNow = calculateTimeNow.AddDays(-Days);
                 calculateTimeNow = calculateTimeNow.AddHours(-Hours);
                 calculateTimeNow = calculateTimeNow.AddMinutes(-Minutes);
-                DateTime returnTime = calculateTimeNow.AddSeconds(-Seconds);
-                lastChangedPassword = returnTime;
+                lastChangedPassword = calculateTimeNow.AddSeconds(-Seconds);
             }
             catch (Exception e)
             {
