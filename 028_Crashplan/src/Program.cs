@@ -232,11 +232,9 @@ namespace Crashplan
 			info.completion = 100;
 			try
 			{
-				double perc = double.Parse(percentString.Split(':')[1].Trim().Split('%')[0]);
-				info.completion = perc;
+				info.completion = double.Parse(percentString.Split(':')[1].Trim().Split('%')[0]);
 
-				string dest = percentString.Split('=')[1].Split(':')[0].Trim();
-				info.name = dest;
+				info.name = percentString.Split('=')[1].Split(':')[0].Trim();
 			}
 			catch (Exception e)
 			{
@@ -844,7 +842,7 @@ namespace Crashplan
 						// The stored settings contain only installs that had a configured user on
 						// this run. Installs missing now are not carried over for the next
 						// comparison.
-						PluginHelper.Settings.Update("crashplan", "combinedSettings", JsonConvert.SerializeObject(newSettings).ToString());
+						PluginHelper.Settings.Update("crashplan", "combinedSettings", JsonConvert.SerializeObject(newSettings));
 					}
 					else
 					{
