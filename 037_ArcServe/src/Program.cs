@@ -228,7 +228,7 @@ namespace ArcServe
                                 {
                                     // The parse or the size conversion can throw. That is logged,
                                     // and only this one entry is left out.
-                                    ArcServe.AddMetadata("backup_size", SizeConvertion.ReadableSize(Int64.Parse(_asi.BackupDataSize), true).ToString());
+                                    ArcServe.AddMetadata("backup_size", SizeConvertion.ReadableSize(Int64.Parse(_asi.BackupDataSize), true));
                                 }
                                 catch (Exception ex)
                                 {
@@ -256,7 +256,7 @@ namespace ArcServe
                                     {
                                         // If the size is not a number, the raw text is shown with
                                         // " bytes" appended instead of the readable form.
-                                        child.value = "Size: " + SizeConvertion.ReadableSize(Int64.Parse(drive.Size), true).ToString();
+                                        child.value = "Size: " + SizeConvertion.ReadableSize(Int64.Parse(drive.Size), true);
                                     }
                                     catch
                                     {
