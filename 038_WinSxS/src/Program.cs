@@ -259,8 +259,7 @@ namespace WinSxS
                         {
                             // DateTime.Parse uses the current culture, so the same dism text can
                             // parse differently per machine; on failure the raw text is kept.
-                            DateTime dt = DateTime.Parse(temp);
-                            rtrnval.LastCleanUp = dt.ToStandardString(true);
+                            rtrnval.LastCleanUp = DateTime.Parse(temp).ToStandardString(true);
                             parsed = true;
                         }
                         catch //cannot parse date, store it as-is
