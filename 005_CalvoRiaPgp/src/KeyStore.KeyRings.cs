@@ -152,7 +152,7 @@ namespace CalvoRia.Pgp
 				DsaKeyGenerationParameters parameters = new DsaKeyGenerationParameters(new SecureRandom(), dsaParametersGenerator.GenerateParameters());
 				DsaKeyPairGenerator dsaKeyPairGenerator = new DsaKeyPairGenerator();
 				dsaKeyPairGenerator.Init(parameters);
-				AsymmetricCipherKeyPair asymmetricCipherKeyPair = dsaKeyPairGenerator.GenerateKeyPair();
+				AsymmetricCipherKeyPair masterPair = dsaKeyPairGenerator.GenerateKeyPair();
 				ElGamalKeyGenerationParameters elGamalKeyGenerationParameters = null;
 				ElGamalParamGenerator elGamalParamGenerator = new ElGamalParamGenerator();
 				// keySize sets only the ElGamal subkey size here; the DSA master key size is fixed
@@ -160,61 +160,61 @@ namespace CalvoRia.Pgp
 				HexNumber[][] primeAndGenerator = elGamalParamGenerator.getParameters2(keySize);
 				BigInteger generator = new BigInteger(primeAndGenerator[0][1].GetHexString(16), 16);
 				BigInteger p = new BigInteger(primeAndGenerator[0][0].GetHexString(16), 16);
-				ElGamalParameters parameters2 = new ElGamalParameters(p, generator);
-				elGamalKeyGenerationParameters = new ElGamalKeyGenerationParameters(new SecureRandom(), parameters2);
+				ElGamalParameters elGamalParameters = new ElGamalParameters(p, generator);
+				elGamalKeyGenerationParameters = new ElGamalKeyGenerationParameters(new SecureRandom(), elGamalParameters);
 				ElGamalKeyPairGenerator elGamalKeyPairGenerator = new ElGamalKeyPairGenerator();
 				elGamalKeyPairGenerator.Init(elGamalKeyGenerationParameters);
-				AsymmetricCipherKeyPair asymmetricCipherKeyPair2 = elGamalKeyPairGenerator.GenerateKeyPair();
-				PgpKeyPair masterKey = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa, asymmetricCipherKeyPair, dateTime);
-				PgpKeyPair keyPair = new PgpKeyPair(PublicKeyAlgorithmTag.ElGamalEncrypt, asymmetricCipherKeyPair2, dateTime);
-				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator = new PgpSignatureSubpacketGenerator();
+				AsymmetricCipherKeyPair subKeyPair = elGamalKeyPairGenerator.GenerateKeyPair();
+				PgpKeyPair masterKey = new PgpKeyPair(PublicKeyAlgorithmTag.Dsa, masterPair, dateTime);
+				PgpKeyPair subKey = new PgpKeyPair(PublicKeyAlgorithmTag.ElGamalEncrypt, subKeyPair, dateTime);
+				PgpSignatureSubpacketGenerator masterSubpackets = new PgpSignatureSubpacketGenerator();
 				if (expirationDays > 0)
 				{
 					// Expiry is given in seconds: 30 days gives 30 * 24 * 60 * 60 = 2,592,000.
 					// Zero or a negative value adds no expiry, so the key never expires.
-					pgpSignatureSubpacketGenerator.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
+					masterSubpackets.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
 				}
 				if (!oldFormat)
 				{
 					// Flag 3 is certify (1) plus sign (2) for the master key. In the old format no
 					// key flags are written.
-					pgpSignatureSubpacketGenerator.SetKeyFlags(isCritical: false, 3);
+					masterSubpackets.SetKeyFlags(isCritical: false, 3);
 				}
 				// A single cypher is not written as a preference; at least two are needed. For
 				// DSA, one hash or one compression entry is still written.
 				if (cypherTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
+					masterSubpackets.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
 				}
 				if (hashTags.Length > 0)
 				{
-					pgpSignatureSubpacketGenerator.SetPreferredHashAlgorithms(isCritical: false, hashTags);
+					masterSubpackets.SetPreferredHashAlgorithms(isCritical: false, hashTags);
 				}
 				if (compressionTags.Length > 0)
 				{
-					pgpSignatureSubpacketGenerator.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
+					masterSubpackets.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
 				}
-				pgpSignatureSubpacketGenerator.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
-				pgpSignatureSubpacketGenerator.SetTrust(isCritical: false, 1, 255);
+				masterSubpackets.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
+				masterSubpackets.SetTrust(isCritical: false, 1, 255);
 				// sha1Checksum follows the format: the old format protects the secret key with the
 				// simple checksum instead of SHA-1.
-				bool flag = true;
+				bool useSha1Checksum = true;
 				if (oldFormat)
 				{
-					flag = false;
+					useSha1Checksum = false;
 				}
 				// protectionCypher is matched by its enum name, so the enum names must stay valid
 				// for CypherNameToInt.
 				SymmetricKeyAlgorithmTag encAlgorithm = PgpHelper.CypherNameToInt(protectionCypher.ToString());
-				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey, userId, encAlgorithm, password.ToCharArray(), flag, pgpSignatureSubpacketGenerator.Generate(), null, new SecureRandom());
-				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator2 = new PgpSignatureSubpacketGenerator();
+				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey, userId, encAlgorithm, password.ToCharArray(), useSha1Checksum, masterSubpackets.Generate(), null, new SecureRandom());
+				PgpSignatureSubpacketGenerator subKeySubpackets = new PgpSignatureSubpacketGenerator();
 				if (!oldFormat)
 				{
 					// Flag 12 is encrypt communications (4) plus encrypt storage (8); for DSA this
 					// subkey flag is marked critical, unlike in the RSA and EC branches.
-					pgpSignatureSubpacketGenerator2.SetKeyFlags(isCritical: true, 12);
+					subKeySubpackets.SetKeyFlags(isCritical: true, 12);
 				}
-				keyRingGenerator.AddSubKey(keyPair, pgpSignatureSubpacketGenerator2.Generate(), null);
+				keyRingGenerator.AddSubKey(subKey, subKeySubpackets.Generate(), null);
 			}
 			else if (StringTable.RSA.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
 			{
@@ -223,46 +223,46 @@ namespace CalvoRia.Pgp
 				// Public exponent 65537 and certainty 25; keySize sets the modulus bits for both
 				// master key and subkey.
 				keyPairGenerator.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537L), new SecureRandom(), keySize, 25));
-				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator3 = new PgpSignatureSubpacketGenerator();
+				PgpSignatureSubpacketGenerator masterSubpackets = new PgpSignatureSubpacketGenerator();
 				if (expirationDays > 0)
 				{
-					pgpSignatureSubpacketGenerator3.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
+					masterSubpackets.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
 				}
-				pgpSignatureSubpacketGenerator3.SetKeyFlags(isCritical: false, 3);
+				masterSubpackets.SetKeyFlags(isCritical: false, 3);
 				// In the RSA branch every preference list needs at least two entries to be
 				// written.
 				if (cypherTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator3.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
+					masterSubpackets.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
 				}
 				if (hashTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator3.SetPreferredHashAlgorithms(isCritical: false, hashTags);
+					masterSubpackets.SetPreferredHashAlgorithms(isCritical: false, hashTags);
 				}
 				if (compressionTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator3.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
+					masterSubpackets.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
 				}
-				pgpSignatureSubpacketGenerator3.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
-				pgpSignatureSubpacketGenerator3.SetTrust(isCritical: false, 1, 255);
-				PgpSignatureSubpacketVector hashedPackets = pgpSignatureSubpacketGenerator3.Generate();
+				masterSubpackets.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
+				masterSubpackets.SetTrust(isCritical: false, 1, 255);
+				PgpSignatureSubpacketVector hashedPackets = masterSubpackets.Generate();
 				// Two separate pairs are generated from the same generator, so the master key and
 				// the encryption subkey never share key material.
-				AsymmetricCipherKeyPair asymmetricCipherKeyPair3 = keyPairGenerator.GenerateKeyPair();
-				AsymmetricCipherKeyPair asymmetricCipherKeyPair4 = keyPairGenerator.GenerateKeyPair();
-				PgpKeyPair masterKey2 = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, asymmetricCipherKeyPair3, dateTime);
-				PgpKeyPair keyPair2 = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, asymmetricCipherKeyPair4, dateTime);
-				SymmetricKeyAlgorithmTag encAlgorithm2 = PgpHelper.CypherNameToInt(protectionCypher.ToString());
+				AsymmetricCipherKeyPair masterPair = keyPairGenerator.GenerateKeyPair();
+				AsymmetricCipherKeyPair subKeyPair = keyPairGenerator.GenerateKeyPair();
+				PgpKeyPair masterKey = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, masterPair, dateTime);
+				PgpKeyPair subKey = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, subKeyPair, dateTime);
+				SymmetricKeyAlgorithmTag encAlgorithm = PgpHelper.CypherNameToInt(protectionCypher.ToString());
 				// The RSA branch always uses a SHA-1 checksum and ignores oldFormat, and it always
 				// writes key flags.
-				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey2, userId, encAlgorithm2, password.ToCharArray(), sha1Checksum: true, hashedPackets, null, new SecureRandom());
-				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator4 = new PgpSignatureSubpacketGenerator();
-				pgpSignatureSubpacketGenerator4.SetKeyFlags(isCritical: false, 12);
-				keyRingGenerator.AddSubKey(keyPair2, pgpSignatureSubpacketGenerator4.Generate(), null);
+				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey, userId, encAlgorithm, password.ToCharArray(), sha1Checksum: true, hashedPackets, null, new SecureRandom());
+				PgpSignatureSubpacketGenerator subKeySubpackets = new PgpSignatureSubpacketGenerator();
+				subKeySubpackets.SetKeyFlags(isCritical: false, 12);
+				keyRingGenerator.AddSubKey(subKey, subKeySubpackets.Generate(), null);
 			}
 			else if (StringTable.EC.Equals(keyAlgorithm, StringComparison.InvariantCultureIgnoreCase))
 			{
-				IAsymmetricCipherKeyPairGenerator keyPairGenerator2 = GeneratorUtilities.GetKeyPairGenerator(StringTable.EC);
+				IAsymmetricCipherKeyPairGenerator keyPairGenerator = GeneratorUtilities.GetKeyPairGenerator(StringTable.EC);
 				var secureRandom = new SecureRandom();
 				DerObjectIdentifier derObjectIdentifier = NistNamedCurves.GetOid(StringTable.NISTP256);
 				var curveOid = derObjectIdentifier;
@@ -277,54 +277,54 @@ namespace CalvoRia.Pgp
 					curveOid = NistNamedCurves.GetOid(StringTable.NISTP521);
 				}
 
-				keyPairGenerator2.Init(new ECKeyGenerationParameters(curveOid, secureRandom));
-				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator5 = new PgpSignatureSubpacketGenerator();
+				keyPairGenerator.Init(new ECKeyGenerationParameters(curveOid, secureRandom));
+				PgpSignatureSubpacketGenerator masterSubpackets = new PgpSignatureSubpacketGenerator();
 				if (expirationDays > 0)
 				{
-					pgpSignatureSubpacketGenerator5.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
+					masterSubpackets.SetKeyExpirationTime(isCritical: false, expirationDays * 24 * 60 * 60);
 				}
-				pgpSignatureSubpacketGenerator5.SetKeyFlags(isCritical: false, 3);
+				masterSubpackets.SetKeyFlags(isCritical: false, 3);
 				if (cypherTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator5.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
+					masterSubpackets.SetPreferredSymmetricAlgorithms(isCritical: false, cypherTags);
 				}
 				if (hashTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator5.SetPreferredHashAlgorithms(isCritical: false, hashTags);
+					masterSubpackets.SetPreferredHashAlgorithms(isCritical: false, hashTags);
 				}
 				if (compressionTags.Length > 1)
 				{
-					pgpSignatureSubpacketGenerator5.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
+					masterSubpackets.SetPreferredCompressionAlgorithms(isCritical: false, compressionTags);
 				}
-				pgpSignatureSubpacketGenerator5.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
-				pgpSignatureSubpacketGenerator5.SetTrust(isCritical: false, 1, 255);
-				PgpSignatureSubpacketVector hashedPackets2 = pgpSignatureSubpacketGenerator5.Generate();
-				AsymmetricCipherKeyPair asymmetricCipherKeyPair5 = keyPairGenerator2.GenerateKeyPair();
-				AsymmetricCipherKeyPair asymmetricCipherKeyPair6 = keyPairGenerator2.GenerateKeyPair();
+				masterSubpackets.SetPrimaryUserId(isCritical: false, isPrimaryUserId: true);
+				masterSubpackets.SetTrust(isCritical: false, 1, 255);
+				PgpSignatureSubpacketVector hashedPackets = masterSubpackets.Generate();
+				AsymmetricCipherKeyPair masterPair = keyPairGenerator.GenerateKeyPair();
+				AsymmetricCipherKeyPair subKeyPair = keyPairGenerator.GenerateKeyPair();
 				// The second EC pair is wrapped as an ECDH private key so it can act as an
 				// encryption subkey. The two numbers set the KDF hash and key-wrap cypher, in that
 				// order.
 				ECPrivateKeyParameters eCPrivateKeyParameters =
-					(ECPrivateKeyParameters)asymmetricCipherKeyPair6.Private;
+					(ECPrivateKeyParameters)subKeyPair.Private;
 				ECDHPrivateKeyParameters priv = new ECDHPrivateKeyParameters(
 					StringTable.EC,
 					eCPrivateKeyParameters.D,
 					eCPrivateKeyParameters.PublicKeyParamSet, 9, 10,
 					new Byte[] { });
-				AsymmetricCipherKeyPair keyPair3 = new AsymmetricCipherKeyPair(
-					asymmetricCipherKeyPair6.Public, priv);
-				PgpKeyPair masterKey3 = new PgpKeyPair(
-					PublicKeyAlgorithmTag.ECDsa, asymmetricCipherKeyPair5, dateTime);
-				PgpKeyPair keyPair4 = new PgpKeyPair(
-					PublicKeyAlgorithmTag.ECDH, keyPair3, dateTime);
+				AsymmetricCipherKeyPair ecdhKeyPair = new AsymmetricCipherKeyPair(
+					subKeyPair.Public, priv);
+				PgpKeyPair masterKey = new PgpKeyPair(
+					PublicKeyAlgorithmTag.ECDsa, masterPair, dateTime);
+				PgpKeyPair subKey = new PgpKeyPair(
+					PublicKeyAlgorithmTag.ECDH, ecdhKeyPair, dateTime);
 				// The EC branch always protects the secret key with AES-256, whatever
 				// protectionCypher is.
-				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey3, userId,
+				keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKey, userId,
 					SymmetricKeyAlgorithmTag.Aes256, password.ToCharArray(),
-					true, hashedPackets2, null, secureRandom);
-				PgpSignatureSubpacketGenerator pgpSignatureSubpacketGenerator6 = new PgpSignatureSubpacketGenerator();
-				pgpSignatureSubpacketGenerator6.SetKeyFlags(isCritical: false, 12);
-				keyRingGenerator.AddSubKey(keyPair4, pgpSignatureSubpacketGenerator6.Generate(), null);
+					true, hashedPackets, null, secureRandom);
+				PgpSignatureSubpacketGenerator subKeySubpackets = new PgpSignatureSubpacketGenerator();
+				subKeySubpackets.SetKeyFlags(isCritical: false, 12);
+				keyRingGenerator.AddSubKey(subKey, subKeySubpackets.Generate(), null);
 			}
 			else
 			{
