@@ -160,8 +160,7 @@ namespace CalvoRia.BC {
             {                               
                 PgpPublicKey pubKey = new PgpPublicKey(PublicKeyAlgorithmTag.RsaGeneral, publicKey, cert.NotBefore);
                 PgpPublicKeyRing pubKeyRing = new PgpPublicKeyRing(pubKey.GetEncoded());
-                PgpPublicKeyRingBundle pubRings = new PgpPublicKeyRingBundleX509(pubKeyRing.GetEncoded());                               
-                return pubRings;                               
+                return new PgpPublicKeyRingBundleX509(pubKeyRing.GetEncoded());
             }
             else
                 throw new Org.BouncyCastle.Security.Certificates.CertificateException("No X.509 RSA key found");
@@ -180,8 +179,7 @@ namespace CalvoRia.BC {
                 else
                     pgpStream.Position = pos;
             }
-            System.IO.Stream stream = PgpUtilities.GetDecoderStream(pgpStream);
-            return stream;
+            return PgpUtilities.GetDecoderStream(pgpStream);
         }
 
         internal static PgpPublicKeyRingBundle CreatePgpPublicKeyRingBundle(Stream inStream)
@@ -579,8 +577,7 @@ namespace CalvoRia.BC {
                         {
                             try
                             {
-                                PgpPrivateKey pr = ExtractPrivateKey(sKey, password);
-                                return pr;
+                                return ExtractPrivateKey(sKey, password);
                             }
                             catch (WrongPasswordException w)
                             {
@@ -607,8 +604,7 @@ namespace CalvoRia.BC {
             }
             if ((pgpSec.GetSecretKey(keyID) == null))
                 return null;
-            PgpPrivateKey privateKey = ExtractPrivateKey(pgpSec.GetSecretKey(keyID), password);
-            return privateKey;
+            return ExtractPrivateKey(pgpSec.GetSecretKey(keyID), password);
         }
 
 

@@ -444,8 +444,7 @@ namespace CalvoRia.Pgp
 		public static KeyStore OpenInMemory()
 		{
 			// No file is attached to this store, so IsInMemory is true and saving writes nothing.
-			KeyStore ks = new KeyStore();
-			return ks;
+			return new KeyStore();
 		}
 
 		/// <summary>
@@ -456,8 +455,7 @@ namespace CalvoRia.Pgp
 		/// <param name="keystorePassword">Keystore password.</param>
 		public static KeyStore OpenFile(string keystoreFile, string keystorePassword)
 		{
-			KeyStore ks = new KeyStore(keystoreFile, keystorePassword);
-			return ks;
+			return new KeyStore(keystoreFile, keystorePassword);
 		}
 		/// <summary>
 		/// Initializes a new instance of the <see cref="CalvoRia.Pgp.KeyStore"/> class. This is a keystore that

@@ -126,7 +126,6 @@ namespace CalvoRia.Pgp
         /// </summary>
         public void EncryptStreamPBE(Stream dataStream, string fileNameLabel, Stream publicKeyStream, string passphrase, Stream outputStream, bool asciiArmor, bool withIntegrityCheck)
         {
-            Stream stream;
             CheckEmptyParam(dataStream, "dataStream");
             CheckEmptyParam(publicKeyStream, "publicKeyStream");
             CheckEmptyParam(outputStream, "outputStream");
@@ -140,8 +139,7 @@ namespace CalvoRia.Pgp
             if (asciiArmor)
             {
                 this.Debug("ASCII armour output");
-                stream = outputStream;
-                outputStream = new ArmoredOutputStream(stream);
+                outputStream = new ArmoredOutputStream(outputStream);
                 SetAsciiVersionHeader(outputStream);
             }
             try
@@ -251,7 +249,6 @@ namespace CalvoRia.Pgp
         /// </summary>
         public void EncryptStreamPBE(Stream dataStream, string fileNameLabel, string passphrase, Stream outputStream, bool asciiArmor, bool withIntegrityCheck)
         {
-            Stream stream;
             CheckEmptyParam(dataStream, "dataStream");
             // The passphrase is checked here, unlike in the overload with a key, where a null
             // passphrase fails later at ToCharArray.
@@ -265,8 +262,7 @@ namespace CalvoRia.Pgp
             if (asciiArmor)
             {
                 this.Debug("ASCII armour output");
-                stream = outputStream;
-                outputStream = new ArmoredOutputStream(stream);
+                outputStream = new ArmoredOutputStream(outputStream);
                 SetAsciiVersionHeader(outputStream);
             }
             try
@@ -352,15 +348,13 @@ namespace CalvoRia.Pgp
 
         public string EncryptString(string stringToEncrypt, string publicKey)
         {
-            string str;
             // publicKey may be a file path or the armored key text itself. ReadFileOrAsciiString
             // decides which.
             using (Stream stream = BaseLib.ReadFileOrAsciiString(publicKey, "publicKey"))
             {
                 PgpPublicKey[] keys = new PgpPublicKey[] { this.ReadPublicKeyForEncryption(stream) };
-                str = this.InternalEncryptString(stringToEncrypt, keys);
+                return this.InternalEncryptString(stringToEncrypt, keys);
             }
-            return str;
         }
 
         /// <summary>
@@ -565,7 +559,6 @@ namespace CalvoRia.Pgp
 
         public string SignAndEncryptString(string inputString, Stream privateKeyStream, string password, Stream publicKeyStream)
         {
-            string str;
             CheckEmptyParam(privateKeyStream, "privateKeyStream");
             CheckEmptyParam(publicKeyStream, "publicKeyStream");
             bool asciiArmor = true;
@@ -575,10 +568,9 @@ namespace CalvoRia.Pgp
                 using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
                     this.InternalSignAndEncryptStream(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor, withIntegrityCheck);
-                    str = BaseLib.UTF8GetString(outputStream.ToArray());
+                    return BaseLib.UTF8GetString(outputStream.ToArray());
                 }
             }
-            return str;
         }
 
         /// <summary>
@@ -587,7 +579,6 @@ namespace CalvoRia.Pgp
         /// </summary>
         public string SignAndEncryptStringV3(string inputString, Stream privateKeyStream, string password, Stream publicKeyStream)
         {
-            string str;
             CheckEmptyParam(privateKeyStream, "privateKeyStream");
             CheckEmptyParam(publicKeyStream, "publicKeyStream");
             bool asciiArmor = true;
@@ -596,10 +587,9 @@ namespace CalvoRia.Pgp
                 using (MemoryStream outputStream = new MemoryStream(0x100000))
                 {
                     this.InternalSignAndEncryptStreamV3(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor);
-                    str = BaseLib.UTF8GetString(outputStream.ToArray());
+                    return BaseLib.UTF8GetString(outputStream.ToArray());
                 }
             }
-            return str;
         }
 
         /// <summary>

@@ -493,15 +493,13 @@ namespace CalvoRia.Pgp
         internal Stream createPrivateRingStream(KeyStore keyStore, string userId)
         {
             byte[] keysByteArray = keyStore.GetSecretKeysWithUserId(userId);
-            MemoryStream mis = new MemoryStream(keysByteArray);
-            return mis;
+            return new MemoryStream(keysByteArray);
         }
 
         internal Stream createPrivateRingStream(KeyStore keyStore, long keyId)
         {
             byte[] keysByteArray = keyStore.GetSecretKeyWithKeyId(keyId);
-            MemoryStream mis = new MemoryStream(keysByteArray);
-            return mis;
+            return new MemoryStream(keysByteArray);
         }
 
 

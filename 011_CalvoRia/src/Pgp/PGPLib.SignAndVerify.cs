@@ -941,8 +941,7 @@ namespace CalvoRia.Pgp {
                 using (DummyStream outStream = new DummyStream())
                 using (Stream keyStream = BaseLib.ReadFileOrAsciiString(publicKey, "publicKey"))
                 {
-                    SignatureCheckResult result = VerifyStream(encryptedStream, keyStream, outStream);
-                    return result;
+                    return VerifyStream(encryptedStream, keyStream, outStream);
                 }
 
             } 

@@ -108,8 +108,7 @@ namespace CalvoRia.Pgp
         public string CreateRevocationCertificateText(string privateKeyFile, string privateKeyPassword, byte reason, string description)
         {
             PgpSecretKeyRing certKey = LoadSecretKeyRingFromFile(privateKeyFile);
-            string certificate = CreateRevocationCertificateHelper(certKey, privateKeyPassword, reason, description);
-            return certificate;
+            return CreateRevocationCertificateHelper(certKey, privateKeyPassword, reason, description);
         }
 
         /// <summary>
@@ -124,8 +123,7 @@ namespace CalvoRia.Pgp
         public string CreateRevocationCertificateText(KeyStore keyStore, long keyId, string privateKeyPassword, byte reason, string description)
         {
             PgpSecretKeyRing certKey = keyStore.FindSecretKeyRing(keyId);
-            string certificate = CreateRevocationCertificateHelper(certKey, privateKeyPassword, reason, description);
-            return certificate;
+            return CreateRevocationCertificateHelper(certKey, privateKeyPassword, reason, description);
         }
 
         /// <summary>
@@ -140,8 +138,7 @@ namespace CalvoRia.Pgp
         public string CreateRevocationCertificateText(KeyStore keyStore, string userId, string privateKeyPassword, byte reason, string description)
         {
             PgpSecretKeyRing certKey = keyStore.FindSecretKeyRing(userId);
-            string certificate = CreateRevocationCertificateHelper(certKey, privateKeyPassword, reason, description);
-            return certificate;
+            return CreateRevocationCertificateHelper(certKey, privateKeyPassword, reason, description);
         }
 
         /// <summary>

@@ -402,8 +402,7 @@ namespace CalvoRia.Pgp.Inspect
                     // so WrongPrivateKeyException reaches the caller.
                     if (privateKeyStream == null)
                         throw new WrongPrivateKeyException("The private key stream parameter is null!");
-                    var item = ListSignaturesFromEncryptedData(enc, null, privateKeyStream, privateKeyPassword, null);
-                    return item;
+                    return ListSignaturesFromEncryptedData(enc, null, privateKeyStream, privateKeyPassword, null);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -414,8 +413,7 @@ namespace CalvoRia.Pgp.Inspect
             {
                 try
                 {
-                    SignatureItem[] item = ListSignaturesFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
-                    return item;
+                    return ListSignaturesFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -426,13 +424,11 @@ namespace CalvoRia.Pgp.Inspect
             {
                 // The same factory is passed on so the literal data and trailing signature list
                 // can be read after the one-pass list.
-                SignatureItem[] item = ListSignaturesFromOnePassSignatureList(factory, (Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
-                return item;
+                return ListSignaturesFromOnePassSignatureList(factory, (Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
             }
             else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)
             {
-                SignatureItem[] items = ListSignaturesFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
-                return items;
+                return ListSignaturesFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
             }
             return new SignatureItem[] {};
         }
@@ -479,8 +475,7 @@ namespace CalvoRia.Pgp.Inspect
                 {
                     // A null key store here leads to a NullReferenceException when the bundle is
                     // read.
-                    SignatureItem[] item = ListSignaturesFromEncryptedData(enc, keyStore, null, privateKeyPassword, null);
-                    return item;
+                    return ListSignaturesFromEncryptedData(enc, keyStore, null, privateKeyPassword, null);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -491,8 +486,7 @@ namespace CalvoRia.Pgp.Inspect
             {
                 try
                 {
-                    SignatureItem[] item = ListSignaturesFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
-                    return item;
+                    return ListSignaturesFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -501,13 +495,11 @@ namespace CalvoRia.Pgp.Inspect
             }
             else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)
             {
-                SignatureItem[] item = ListSignaturesFromOnePassSignatureList(factory, (Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
-                return item;
+                return ListSignaturesFromOnePassSignatureList(factory, (Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
             }
             else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)
             {
-                SignatureItem[] items = ListSignaturesFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
-                return items;
+                return ListSignaturesFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
             }
             return new SignatureItem[] {};
         }
@@ -591,8 +583,7 @@ namespace CalvoRia.Pgp.Inspect
             {
                 try
                 {
-                    long[] item = ListSigningKeysFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
-                    return item;
+                    return ListSigningKeysFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -603,13 +594,11 @@ namespace CalvoRia.Pgp.Inspect
             {
                 // Signers are read from the one-pass headers alone, so the rest of the message is
                 // not read.
-                long[] item = ListSigningKeysFromOnePassSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
-                return item;
+                return ListSigningKeysFromOnePassSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
             }
             else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)
             {
-                long[] items = ListSigningKeysFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
-                return items;
+                return ListSigningKeysFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
             }
             return new long[] {};
         }
@@ -651,8 +640,7 @@ namespace CalvoRia.Pgp.Inspect
                 var enc = (Org.BouncyCastle.Bcpg.OpenPgp.PgpEncryptedDataList)obj;
                 try
                 {
-                    long[] item = ListSigningKeysFromEncryptedData(enc, keyStore, null, privateKeyPassword, null);
-                    return item;
+                    return ListSigningKeysFromEncryptedData(enc, keyStore, null, privateKeyPassword, null);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -663,8 +651,7 @@ namespace CalvoRia.Pgp.Inspect
             {
                 try
                 {
-                    long[] item = ListSigningKeysFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
-                    return item;
+                    return ListSigningKeysFromCompressedData((Org.BouncyCastle.Bcpg.OpenPgp.PgpCompressedData)obj);
                 }
                 catch (Org.BouncyCastle.Security.SignatureException)
                 {
@@ -673,13 +660,11 @@ namespace CalvoRia.Pgp.Inspect
             }
             else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)
             {
-                long[] item = ListSigningKeysFromOnePassSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
-                return item;
+                return ListSigningKeysFromOnePassSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpOnePassSignatureList)obj);
             }
             else if (obj is Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)
             {
-                long[] items = ListSigningKeysFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
-                return items;
+                return ListSigningKeysFromSignatureList((Org.BouncyCastle.Bcpg.OpenPgp.PgpSignatureList)obj);
             }
             return new long[] {};            
         }
