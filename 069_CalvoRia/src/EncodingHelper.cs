@@ -435,9 +435,9 @@ static partial class EncodingHelper
 			// Flushing makes an incomplete trailing sequence go through the fallback as well.
 			int n = d.GetCharCount (text, startIndex, length, true);
 
-			if (fallback.ty () < bestCount) {
+			if (fallback.InvalidCount () < bestCount) {
 				// save this as the best candidate so far since it had the fewest replacement chars...
-				bestCount = fallback.ty ();
+				bestCount = fallback.InvalidCount ();
 				bestCharCount = n;
 				bestCodepage = codepagesToTry[i];
 
@@ -445,7 +445,7 @@ static partial class EncodingHelper
 					break;
 			}
 
-			fallback.dmz ();
+			fallback.Reset ();
 		}
 
 		// Second pass with a plain " " replacement. Each invalid sequence yields one space in both
@@ -583,11 +583,11 @@ static partial class EncodingHelper
 
 	sealed partial class CountingDecoderFallback : DecoderFallback
 	{
-		int tx;
+		int invalidCount;
 
 		public CountingDecoderFallback ()
 		{
-			dmz ();
+			Reset ();
 		}
 
 		public override DecoderFallbackBuffer CreateFallbackBuffer ()
@@ -601,7 +601,7 @@ static partial class EncodingHelper
 
 		/// <summary>
 		/// Replaces each invalid byte sequence with one space and updates the owning fallback
-		/// through ty on every Fallback call. MaxCharCount of 1 must stay in step with that single
+		/// through InvalidCount on every Fallback call. MaxCharCount of 1 must stay in step with that single
 		/// character.
 		/// </summary>
 		internal sealed class CountingFallbackBuffer : DecoderFallbackBuffer
@@ -620,7 +620,7 @@ static partial class EncodingHelper
 			/// </summary>
 			public override bool Fallback (byte[] buffer, int index)
 			{
-				fallback.ty (fallback.ty () + 1);
+				fallback.InvalidCount (fallback.InvalidCount () + 1);
 				fallingBack = true;
 				charIndex = 0;
 				return true;
