@@ -1121,10 +1121,10 @@ namespace Crashplan
 				}
 			}
 
-			public CrashPlanInfo(string p, string u)
+			public CrashPlanInfo(string logFolder, string profileLabel)
 			{
-				path = p;
-				pathUser = u;
+				path = logFolder;
+				pathUser = profileLabel;
 				storedSizes = new List<StoredSizeInfo>();
 				backups = new List<BackupInfo>();
 				missing = new List<string>();
