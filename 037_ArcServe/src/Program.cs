@@ -162,11 +162,11 @@ namespace ArcServe
                     {
                         // The 64-bit registry view is requested explicitly so that a 32-bit
                         // process does not read the redirected WOW6432Node branch.
-                        Microsoft.Win32.RegistryKey test = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)
+                        Microsoft.Win32.RegistryKey versionKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64)
                             .OpenSubKey(@"SOFTWARE\ArcServe\Unified Data Protection\Engine\Version");
-                        if (test != null)
+                        if (versionKey != null)
                         {
-                            ArcServe.AddMetadata("version_number", "v" + test.GetValue("DisplayVersion").ToSafeString());
+                            ArcServe.AddMetadata("version_number", "v" + versionKey.GetValue("DisplayVersion").ToSafeString());
                         }
                         else
                         {
