@@ -19,11 +19,11 @@ namespace WinSxS
         #region Structs
         public struct WinResults
         {
-            public WinResults(string lcu = "", string sof = "", bool rc = false)
+            public WinResults(string lastCleanUp = "", string sizeOfFolder = "", bool recommendClean = false)
             {
-                LastCleanUp = lcu;
-                SizeOfFolder = sof;
-                RecommendClean = rc;
+                LastCleanUp = lastCleanUp;
+                SizeOfFolder = sizeOfFolder;
+                RecommendClean = recommendClean;
             }
             
             public string LastCleanUp;
