@@ -945,7 +945,7 @@ namespace CalvoRia.Pgp
 						secCollection = PgpSecretKeyRingBundle.AddSecretKeyRing(secCollection, secRing);
 						// The public ring is rebuilt from the public part of each secret key, so a
 						// key pair can be imported from a secret ring alone.
-						MemoryStream pubStream = new MemoryStream(1024 * 1024);
+						MemoryStream pubStream = new MemoryStream(CalvoRia.BC.BaseLib.DEFAULT_BUFFER_SIZE);
 						foreach (PgpSecretKey sk in secRing.GetSecretKeys())
 						{
 							PgpPublicKey pk = sk.PublicKey;

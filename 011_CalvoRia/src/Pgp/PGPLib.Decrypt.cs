@@ -906,7 +906,7 @@ namespace CalvoRia.Pgp
                   {
                       // 1048576 bytes is 1 MiB of initial capacity. The memory stream still grows
                       // past it for larger output, so it sets no size limit.
-                      using (MemoryStream outStream = new MemoryStream(1048576))
+                      using (MemoryStream outStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                       {
                           if (armorinput is ArmoredInputStream)
                           {
@@ -1005,7 +1005,7 @@ namespace CalvoRia.Pgp
       {
           using (Stream encryptedStream = BaseLib.ReadFileOrAsciiString(encryptedString, "encryptedString"))
           {
-              using (MemoryStream outStream = new MemoryStream(1048576))
+              using (MemoryStream outStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
               {
                   DecryptStreamPBE(encryptedStream, password, outStream);
                   // Any signer ID from DecryptStreamPBE is discarded. Wrong-password and non-PGP

@@ -25,7 +25,7 @@ namespace CalvoRia.Pgp
                 {
                     using (Stream decoderStream = PgpUtilities.GetDecoderStream(inputStream))
                     {
-                        using (MemoryStream outputStream = new MemoryStream(0x100000))
+                        using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                         {
                             ArmoredInputStream armoredStream;
                             ClearSignedHelper helper;
@@ -177,7 +177,7 @@ namespace CalvoRia.Pgp
                 // Each recipient method wraps the same session key, so key holders and the
                 // passphrase holder all decrypt the same body. The 1 MiB buffer (0x100000 bytes)
                 // makes the encrypted packet use partial-length chunks of up to that size.
-                using (Stream encryptedOut = generator.Open(outputStream, new byte[0x100000]))
+                using (Stream encryptedOut = generator.Open(outputStream, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                 {
                     CompressionAlgorithmTag preferredCompression;
                     PgpCompressedDataGenerator compressedDataGenerator;
@@ -197,7 +197,7 @@ namespace CalvoRia.Pgp
                     if (preferredCompression.Equals(CompressionAlgorithmTag.Uncompressed))
                     {
                         this.Debug("No compression used");
-                        using (Stream literalOut = literalDataGenerator.Open(encryptedOut, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(encryptedOut, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                         {
                             BaseLib.PipeAll(dataStream, literalOut);
                         }
@@ -208,7 +208,7 @@ namespace CalvoRia.Pgp
                         // The nesting is encrypted(compressed(literal(data))). The literal stream
                         // is disposed first, so its final chunk is written before the compressor
                         // is closed.
-                        using (Stream literalOut = literalDataGenerator.Open(compressedDataGenerator.Open(encryptedOut), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(compressedDataGenerator.Open(encryptedOut), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                         {
                             BaseLib.PipeAll(dataStream, literalOut);
                         }
@@ -278,7 +278,7 @@ namespace CalvoRia.Pgp
                 }
                 generator.AddMethod(passphrase.ToCharArray(), HashAlgorithmTag.Sha1);
                 this.Debug("Encrypting with password");
-                using (Stream encryptedOut = generator.Open(outputStream, new byte[0x100000]))
+                using (Stream encryptedOut = generator.Open(outputStream, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                 {
                     CompressionAlgorithmTag compressionTag;
                     PgpCompressedDataGenerator compressedDataGenerator;
@@ -292,7 +292,7 @@ namespace CalvoRia.Pgp
                     if (compressionTag.Equals(CompressionAlgorithmTag.Uncompressed))
                     {
                         this.Debug("No compression used");
-                        using (Stream literalOut = literalDataGenerator.Open(encryptedOut, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(encryptedOut, this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                         {
                             BaseLib.PipeAll(dataStream, literalOut);
                         }
@@ -300,7 +300,7 @@ namespace CalvoRia.Pgp
                     else
                     {
                         this.Debug("Compression used is {0}", compressionTag.ToString());
-                        using (Stream literalOut = literalDataGenerator.Open(compressedDataGenerator.Open(encryptedOut), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[0x100000]))
+                        using (Stream literalOut = literalDataGenerator.Open(compressedDataGenerator.Open(encryptedOut), this.GetContentType(), fileNameLabel, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                         {
                             BaseLib.PipeAll(dataStream, literalOut);
                         }
@@ -365,7 +365,7 @@ namespace CalvoRia.Pgp
         {
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt)))
             {
-                using (MemoryStream outputStream = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     this.EncryptStreamPBE(dataStream, "text.txt", encryptionPassword, outputStream, true, false);
                     // Armoring keeps the output ASCII, so decoding it as ASCII loses nothing.
@@ -383,7 +383,7 @@ namespace CalvoRia.Pgp
             // This input stream is not disposed. It is a MemoryStream over a byte array, so it
             // holds no unmanaged resources.
             MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt));
-            using (MemoryStream outputStream = new MemoryStream(0x100000))
+            using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
             {
                 this.EncryptStreamPBE(dataStream, "text.txt", publicKeyStream, encryptionPassword, outputStream, true, false);
                 return BaseLib.AsciiGetString(outputStream);
@@ -541,7 +541,7 @@ namespace CalvoRia.Pgp
             bool withIntegrityCheck = false;
             MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
             // The output is not disposed because its bytes are read after the using blocks end.
-            MemoryStream outputStream = new MemoryStream(0x100000);
+            MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE);
             // The key text is encoded as ASCII, which armored key blocks require.
             using (Stream privateKeyStream = new MemoryStream(BaseLib.AsciiGetBytes(privateKey)))
             {
@@ -565,7 +565,7 @@ namespace CalvoRia.Pgp
             bool withIntegrityCheck = false;
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream outputStream = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     this.InternalSignAndEncryptStream(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor, withIntegrityCheck);
                     return BaseLib.UTF8GetString(outputStream.ToArray());
@@ -584,7 +584,7 @@ namespace CalvoRia.Pgp
             bool asciiArmor = true;
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream outputStream = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     this.InternalSignAndEncryptStreamV3(dataStream, "text.txt", privateKeyStream, password, string.Empty, new Stream[] { publicKeyStream }, outputStream, DateTime.Now, asciiArmor);
                     return BaseLib.UTF8GetString(outputStream.ToArray());
@@ -607,7 +607,7 @@ namespace CalvoRia.Pgp
             bool writePgpMarker = false;
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream outputStream = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     using (Stream privateKeyStream = this.createPrivateRingStream(keyStore, privateSigningKeyUserId))
                     {
@@ -633,7 +633,7 @@ namespace CalvoRia.Pgp
             bool writePgpMarker = false;
             using (MemoryStream dataStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream outputStream = new MemoryStream(0x100000))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     using (Stream privateKeyStream = this.createPrivateRingStream(keyStore, privateSigningKeyUserId))
                     {

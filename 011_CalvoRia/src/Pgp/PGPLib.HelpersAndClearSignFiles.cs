@@ -452,10 +452,10 @@ namespace CalvoRia.Pgp
                 fileMode,                              //file mode
                 fileName,                              //file's name                        
                 lastModified,            //file's last modified date
-                new byte[1048576]
+                new byte[BaseLib.DEFAULT_BUFFER_SIZE]
                 ))
             {
-                byte[] bytes = new byte[1048576];
+                byte[] bytes = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                 int len;
                 while ((len = fileInputStream.Read(bytes, 0, bytes.Length)) > 0)
                 {

@@ -55,7 +55,7 @@ namespace CalvoRia.Pgp
                     }
                     // Passing a 1 MiB buffer makes the encrypted packet stream out in
                     // partial-length chunks, so the total size need not be known in advance.
-                    using (Stream cOut = cPKG.Open(output, new byte[1048576]))
+                    using (Stream cOut = cPKG.Open(output, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                     {
                         // The text is encoded as UTF-8 and labelled as text ('t') with the fixed
                         // name "text.txt".
@@ -67,7 +67,7 @@ namespace CalvoRia.Pgp
                             // encrypted stream. Otherwise it is nested inside a compressed packet.
                             if (compression.Equals(CompressionAlgorithmTag.Uncompressed))
                             {
-                                using (Stream pOut = lData.Open(cOut, 't', "text.txt", DateTime.UtcNow, new byte[1048576]))
+                                using (Stream pOut = lData.Open(cOut, 't', "text.txt", DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                                 {
                                     BaseLib.PipeAll(memoryStream, pOut);
                                 }
@@ -75,7 +75,7 @@ namespace CalvoRia.Pgp
                             }
                             else
                             {
-                                using (Stream pOut = lData.Open(comData.Open(cOut), 't', "text.txt", DateTime.UtcNow, new byte[1048576]))
+                                using (Stream pOut = lData.Open(comData.Open(cOut), 't', "text.txt", DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                                 {
                                     BaseLib.PipeAll(memoryStream, pOut);
                                 }
@@ -144,7 +144,7 @@ namespace CalvoRia.Pgp
                         cPKG.AddMethod(mPublicKey);
                         this.Debug("Encrypting for master key Id {0}", KeyPairInformation.KeyIdToHex(mPublicKey.KeyId));
                     }
-                    using (Stream cOut = cPKG.Open(output, new byte[1048576]))
+                    using (Stream cOut = cPKG.Open(output, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                     {
                         using (MemoryStream memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(stringToEncrypt.ToCharArray())))
                         {
@@ -152,7 +152,7 @@ namespace CalvoRia.Pgp
                             PgpLiteralDataGenerator lData = new PgpLiteralDataGenerator();
                             if (compression.Equals(CompressionAlgorithmTag.Uncompressed))
                             {
-                                using (Stream pOut = lData.Open(cOut, 't', "text.txt", DateTime.UtcNow, new byte[1048576]))
+                                using (Stream pOut = lData.Open(cOut, 't', "text.txt", DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                                 {
                                     BaseLib.PipeAll(memoryStream, pOut);
                                 }
@@ -160,7 +160,7 @@ namespace CalvoRia.Pgp
                             }
                             else
                             {
-                                using (Stream pOut = lData.Open(comData.Open(cOut), 't', "text.txt", DateTime.UtcNow, new byte[1048576]))
+                                using (Stream pOut = lData.Open(comData.Open(cOut), 't', "text.txt", DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                                 {
                                     BaseLib.PipeAll(memoryStream, pOut);
                                 }
@@ -310,7 +310,7 @@ namespace CalvoRia.Pgp
                 this.writeMarker(pgpMarker);
                 pgpMarker.Flush();
             }
-            using (Stream cOut = cPKG.Open(@out, new byte[1048576]))
+            using (Stream cOut = cPKG.Open(@out, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
             {
                 PgpCompressedDataGenerator comData = new PgpCompressedDataGenerator(compression);
                 PgpLiteralDataGenerator lData = null;
@@ -319,7 +319,7 @@ namespace CalvoRia.Pgp
                     lData = new PgpLiteralDataGenerator();
                     if (compression.Equals(CompressionAlgorithmTag.Uncompressed))
                     {
-                        using (Stream pOut = lData.Open(cOut, this.GetContentType(), fileName, DateTime.UtcNow, new byte[1048576]))
+                        using (Stream pOut = lData.Open(cOut, this.GetContentType(), fileName, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                         {
                             BaseLib.PipeAll(dataStream, pOut);
                         }
@@ -327,7 +327,7 @@ namespace CalvoRia.Pgp
                     }
                     else
                     {
-                        using (Stream pOut = lData.Open(comData.Open(cOut), this.GetContentType(), fileName, DateTime.UtcNow, new byte[1048576]))
+                        using (Stream pOut = lData.Open(comData.Open(cOut), this.GetContentType(), fileName, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                         {
                             BaseLib.PipeAll(dataStream, pOut);
                         }
@@ -541,7 +541,7 @@ namespace CalvoRia.Pgp
                 cPKG.AddMethod(mPublicKey);
                 this.Debug("Encrypting for master key Id {0}", KeyPairInformation.KeyIdToHex(mPublicKey.KeyId));
             }
-            using (Stream cOut = cPKG.Open(outputStream, new byte[1048576]))
+            using (Stream cOut = cPKG.Open(outputStream, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
             {
                 PgpPrivateKey pgpPrivKey;
                 pgpPrivKey = BaseLib.ExtractPrivateKey(secretKey, password);

@@ -228,7 +228,7 @@ namespace CalvoRia.Pgp {
 
             if (ld.Format == PgpLiteralData.Binary || keepLineEndings)
             {
-                byte[] buffer = new byte[1024 * 1024];
+                byte[] buffer = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                 int bytesRead;
                 while ((bytesRead = dataStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
@@ -244,7 +244,7 @@ namespace CalvoRia.Pgp {
                 // in case we have text file with different line separator as the current (expected at the output) line separator - use LargeMemStream for temp files
                 using (var memStream = new CalvoRia.Pgp.Extra.LargeMemStream())
                 {
-                    byte[] buffer = new byte[1024 * 1024];
+                    byte[] buffer = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                     int bytesRead;
 
                     // to fix the line endings we harness utils used for handling ClearSigned messages
@@ -332,7 +332,7 @@ namespace CalvoRia.Pgp {
                     FixPartialInputStream((BcpgInputStream)dataStream);
                 }
 
-                byte[] buffer = new byte[1024 * 1024];
+                byte[] buffer = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                 int bytesRead;
 
                 // if it is binary - no need for extra fixes...

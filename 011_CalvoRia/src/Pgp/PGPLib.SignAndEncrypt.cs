@@ -38,7 +38,7 @@ namespace CalvoRia.Pgp
             {
                 // The 1048576-byte value is only the starting capacity, and the stream grows past
                 // it for larger output.
-                using (MemoryStream cipherOut = new MemoryStream(1048576))
+                using (MemoryStream cipherOut = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     // construct stream for the provided private key
                     using (Stream privateKeyStream = createPrivateRingStream(keyStore, privateSigningKeyUserId))
@@ -74,7 +74,7 @@ namespace CalvoRia.Pgp
             PgpPublicKey[] encryptionKeys = ReadPublicKeysForEncryption(keyStore, publicEncryptionKeyId);
             using (Stream dataIn = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream cipherOut = new MemoryStream(1048576))
+                using (MemoryStream cipherOut = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     // construct stream for the provided private key
                     using (Stream privateKeyStream = createPrivateRingStream(keyStore, privateSigningKeyId))
@@ -109,7 +109,7 @@ namespace CalvoRia.Pgp
             bool asciiArmor = true;
             using (Stream dataIn = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream cipherOut = new MemoryStream(1048576))
+                using (MemoryStream cipherOut = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     // construct stream for the provided private key
                     using (Stream privateKeyStream = createPrivateRingStream(keyStore, privateSigningKeyUserId))
@@ -144,7 +144,7 @@ namespace CalvoRia.Pgp
 
             using (Stream dataIn = new MemoryStream(Encoding.UTF8.GetBytes(inputString)))
             {
-                using (MemoryStream cipherOut = new MemoryStream(1048576))
+                using (MemoryStream cipherOut = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     // construct stream for the provided private key
                     using (Stream privateKeyStream = createPrivateRingStream(keyStore, privateSigningKeyId))
@@ -590,7 +590,7 @@ namespace CalvoRia.Pgp
 
                 // The 1048576-byte buffer makes the literal packet use partial-length chunks of up
                 // to 1 MiB, so the total length does not have to be known in advance.
-                using (Stream lOut = lGen.Open(bOut, GetContentType(), internalFileName, DateTime.UtcNow, new byte[1048576]))
+                using (Stream lOut = lGen.Open(bOut, GetContentType(), internalFileName, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                 {
                     BaseLib.WriteLiteralData(lOut, memStream);
                 }
@@ -767,10 +767,10 @@ namespace CalvoRia.Pgp
 
                 // Partial-length encoding with a 1 MiB buffer lets data of unknown length be
                 // streamed.
-                using (Stream lOut = lGen.Open(bOut, GetContentType(), internalFileName, DateTime.UtcNow, new byte[1048576]))
+                using (Stream lOut = lGen.Open(bOut, GetContentType(), internalFileName, DateTime.UtcNow, new byte[BaseLib.DEFAULT_BUFFER_SIZE]))
                 {
                     int ch;
-                    byte[] buffer = new byte[1048576];
+                    byte[] buffer = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                     // Each chunk is written to the literal packet and also hashed, so the
                     // signature covers exactly the bytes stored.
                     while ((ch = dataStream.Read(buffer, 0, buffer.Length)) > 0)
@@ -905,7 +905,7 @@ namespace CalvoRia.Pgp
                     using (Stream strIn = new MemoryStream(stringBytes))
                     {
                         int ch;
-                        byte[] bufferLib = new byte[1048576];
+                        byte[] bufferLib = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                         while ((ch = strIn.Read(bufferLib, 0, bufferLib.Length)) > 0)
                         {
                             lOut.Write(bufferLib, 0, ch);

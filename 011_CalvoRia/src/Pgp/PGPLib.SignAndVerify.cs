@@ -120,7 +120,7 @@ namespace CalvoRia.Pgp {
                     MemoryStream ms = new MemoryStream();
 
                     // Read the input data, update the signature as we read it
-                    byte[] buf = new byte[1048576];
+                    byte[] buf = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                     // The loop reads in chunks of 1,048,576 bytes (1 MiB). Both the copy and the
                     // hash receive exactly the bytes read, so a short final read is handled
                     // correctly.
@@ -439,7 +439,7 @@ namespace CalvoRia.Pgp {
             signatureV3Generator.InitSign(PgpSignature.BinaryDocument, pgpPrivKey);
 
             // Read the input data, update the signature as we read it
-            byte[] buf = new byte[1048576];
+            byte[] buf = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
             // The data is read in 1 MiB chunks, and only the bytes actually read are hashed. An
             // empty stream still produces a signature, over zero bytes.
             Int32 read;
@@ -737,7 +737,7 @@ namespace CalvoRia.Pgp {
 
                 // Read the input data, update the signature as we read it
                 int read;
-                byte[] buf = new byte[1048576];
+                byte[] buf = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
 
                 // The data is hashed exactly as given, in 1 MiB chunks, with no rewinding. The
                 // caller's stream position decides where hashing starts.
@@ -845,7 +845,7 @@ namespace CalvoRia.Pgp {
                 int read;
 
                 // The data is hashed in 1 MiB chunks, starting from the stream's current position.
-                byte[] buf = new byte[1048576];
+                byte[] buf = new byte[BaseLib.DEFAULT_BUFFER_SIZE];
                 while ((read = dataStream.Read(buf, 0, buf.Length)) > 0)
                 {
                     signature.Update(buf, 0, read);
@@ -898,7 +898,7 @@ namespace CalvoRia.Pgp {
                 // Both the signed text and the key go through the file-or-text rule. The extracted
                 // content is collected in memory.
                 using (Stream encryptedStream = BaseLib.ReadFileOrAsciiString(signedString, "signedString"))
-                using (MemoryStream outStream = new MemoryStream(1048576))
+                using (MemoryStream outStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 using (Stream keyStream = BaseLib.ReadFileOrAsciiString(publicKey, "publicKey"))
                 {
                     SignatureCheckResult result = VerifyStream(encryptedStream, keyStream, outStream);
@@ -968,7 +968,7 @@ namespace CalvoRia.Pgp {
             // The signed text is encoded as UTF-8 here, as in the stream-key overloads.
             Stream encryptedStream = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
             // The initial capacity is 1 MiB and grows as needed.
-            MemoryStream outStream = new MemoryStream(1048576);
+            MemoryStream outStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE);
 
             SignatureCheckResult result = VerifyStream(encryptedStream, keyStore, outStream);
             byte[] data = outStream.ToArray();
@@ -1043,7 +1043,7 @@ namespace CalvoRia.Pgp {
             // The signed input is read as UTF-8, and the extracted bytes are decoded as UTF-8
             // below.
             Stream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(signedString));
-            MemoryStream outStream = new MemoryStream(1048576);
+            MemoryStream outStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE);
 
             SignatureCheckResult result = VerifyStream(inputStream, publicKeyStream, outStream);
             var streamBytes = outStream.ToArray();

@@ -758,7 +758,7 @@ namespace CalvoRia.Pgp
             MemoryStream plainInputStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
             // The 1 MB is only the initial capacity. A MemoryStream grows beyond it when the
             // output is larger.
-            MemoryStream outputStream = new MemoryStream(1024 * 1024);
+            MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE);
             using (Stream privateKey = privateKeyFile.OpenRead())
             {
                 using (Stream publicKey = publicKeyFile.OpenRead())
@@ -782,7 +782,7 @@ namespace CalvoRia.Pgp
             bool armor = true;
 
             MemoryStream plainInputStream = new MemoryStream(Encoding.UTF8.GetBytes(inputString));
-            MemoryStream outputStream = new MemoryStream(1024 * 1024);
+            MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE);
             string encryptedContent;
             using (Stream privateKey = privateKeyFile.OpenRead())
             {
@@ -1212,7 +1212,7 @@ namespace CalvoRia.Pgp
             // signedString may be the armored text itself or the name of a file that holds it.
             using (Stream encryptedStream = BaseLib.ReadFileOrAsciiString(signedString, "signedString"))
             {
-                using (MemoryStream outputStream = new MemoryStream(1024 * 1024))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     using (Stream publicKey = publicKeyFile.OpenRead())
                     {

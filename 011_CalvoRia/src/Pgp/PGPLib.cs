@@ -805,7 +805,7 @@ namespace CalvoRia.Pgp
             {
                 // The initial 1 MB capacity only presizes the buffer. The stream still grows for
                 // larger output.
-                using (MemoryStream outputStream = new MemoryStream(1048576))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     SignatureCheckResult result = DecryptAndVerifyStream(inputStream, privateKeyStream, privateKeyPassword, publicKeyStream, outputStream);
                     // The decrypted bytes are always decoded as UTF-8, whatever encoding the
@@ -836,7 +836,7 @@ namespace CalvoRia.Pgp
 
             using (Stream inputStream = CalvoRia.BC.BaseLib.ReadFileOrAsciiString(inputString, "inputString"))
             {
-                using (MemoryStream outputStream = new MemoryStream(1048576))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     SignatureCheckResult result = DecryptAndVerifyStream(inputStream, keyStore, privateKeyPassword, outputStream);
                     outputString = CalvoRia.BC.BaseLib.UTF8GetString(outputStream.ToArray());
@@ -966,7 +966,7 @@ namespace CalvoRia.Pgp
             // only by ReadFileOrAsciiString.
             using (Stream inputStream = CalvoRia.BC.BaseLib.ReadFileOrAsciiString(signedString, "signedString"))
             {
-                using (MemoryStream outputStream = new MemoryStream(1048576))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     ExtractSignedStream(inputStream, outputStream);
                     // The file name returned by extraction is dropped here, and only the content
@@ -993,7 +993,7 @@ namespace CalvoRia.Pgp
 
             using (Stream inputStream = new MemoryStream(encryptedBytes))
             {
-                using (MemoryStream outputStream = new MemoryStream(1048576))
+                using (MemoryStream outputStream = new MemoryStream(BaseLib.DEFAULT_BUFFER_SIZE))
                 {
                     // The key bytes are wrapped in their own stream and disposed after decryption;
                     // the caller's arrays are never modified.
