@@ -41,25 +41,25 @@ namespace Services
                
                 if (list.Count > 0)
                 {
-                    foreach (PluginHelper.Services server in list)
+                    foreach (PluginHelper.Services monitoredService in list)
                     {
-                        Logger.Write("DEBUG", "Found the following service: " + server.Name);
-                        if (server.Monitor)
+                        Logger.Write("DEBUG", "Found the following service: " + monitoredService.Name);
+                        if (monitoredService.Monitor)
                         { 
                             bool notFound = false;
                             try //Check if service exists, then fill out remaining details
                             {
                                 Logger.Write("DEBUG", "Finding current status of dynamic parts of service");
-                                ServiceController srvc = new ServiceController(server.Name);
-                                server.DisplayName = srvc.DisplayName;
-                                server.Status = srvc.Status;
+                                ServiceController srvc = new ServiceController(monitoredService.Name);
+                                monitoredService.DisplayName = srvc.DisplayName;
+                                monitoredService.Status = srvc.Status;
                                 foreach (ManagementObject service in wmi)
                                 {
                                     // Only the row whose Name is this service's (case ignored, as
                                     // Windows does) sets Startup; a null or blank StartMode gives
                                     // "No longer exists".
-                                    if (!string.Equals(service["Name"] as string, server.Name, StringComparison.OrdinalIgnoreCase)) continue;
-                                    server.Startup = !string.IsNullOrWhiteSpace((service["StartMode"] ?? string.Empty).ToString()) ? service["StartMode"].ToString() : "No longer exists";
+                                    if (!string.Equals(service["Name"] as string, monitoredService.Name, StringComparison.OrdinalIgnoreCase)) continue;
+                                    monitoredService.Startup = !string.IsNullOrWhiteSpace((service["StartMode"] ?? string.Empty).ToString()) ? service["StartMode"].ToString() : "No longer exists";
                                 }
                             }
                             catch (Exception ex)
@@ -68,7 +68,7 @@ namespace Services
                                 // from other lookup errors; only this case reaches the uninstalled
                                 // branch below.
                                 if (ex.Message.ToUpper().Contains("WAS NOT FOUND ON COMPUTER")) notFound = true; //Allow proper catch if service was deleted
-                                Logger.Write(notFound ? "WARN" : "ERROR", "Error occured while looking for service '" + server.Name + "': " + ex.Message);
+                                Logger.Write(notFound ? "WARN" : "ERROR", "Error occured while looking for service '" + monitoredService.Name + "': " + ex.Message);
 
                             }
                             Logger.Write("DEBUG", "Creating metadata for service");
@@ -76,19 +76,19 @@ namespace Services
 
                             // DisplayName is only filled when the ServiceController lookup
                             // succeeds, so without it the service name stands in as the label.
-                            if (!string.IsNullOrWhiteSpace(server.DisplayName))
+                            if (!string.IsNullOrWhiteSpace(monitoredService.DisplayName))
                             {
-                                Monitoring.name = server.DisplayName;
-                                Monitoring.AddChildren("service_object_name", server.Name);
+                                Monitoring.name = monitoredService.DisplayName;
+                                Monitoring.AddChildren("service_object_name", monitoredService.Name);
                             }
-                            else Monitoring.name = server.Name;
+                            else Monitoring.name = monitoredService.Name;
 
-                            Monitoring.AddChildren("startup_type", server.Startup);
-                            if (server.Status != null)
+                            Monitoring.AddChildren("startup_type", monitoredService.Startup);
+                            if (monitoredService.Status != null)
                             {
-                                Monitoring.AddChildren("current_status", server.Status.ToString());
+                                Monitoring.AddChildren("current_status", monitoredService.Status.ToString());
 
-                                switch (server.Status)
+                                switch (monitoredService.Status)
                                 {
                                     case ServiceControllerStatus.Stopped:
                                     case ServiceControllerStatus.StopPending:
@@ -99,27 +99,27 @@ namespace Services
                                         // with several stopped services the last one in the list
                                         // decides what is reported.
                                         services.Summary = Monitoring.name + " is currently not running";
-                                        if (server.Critical && !server.Reported)
+                                        if (monitoredService.Critical && !monitoredService.Reported)
                                         {
                                             // 200 flags a new ticket only once per stop; Reported
                                             // stays true until the service is seen running again.
                                             services.ExitCode = 200;
-                                            server.Reported = true;
-                                            Logger.Write("INFO", "Reporting on a newly found, critical, stopped service: " + server.DisplayName);
+                                            monitoredService.Reported = true;
+                                            Logger.Write("INFO", "Reporting on a newly found, critical, stopped service: " + monitoredService.DisplayName);
                                         }
                                         else
                                         {
                                             // Non-critical stops, and critical ones already
                                             // reported, give 20, a notice without a new ticket.
                                             services.ExitCode = 20;
-                                            Logger.Write("INFO", "Found a stopped service but not creating a new ticket. Critical? " + server.Critical + ". Previously reported on? " + server.Reported);
+                                            Logger.Write("INFO", "Found a stopped service but not creating a new ticket. Critical? " + monitoredService.Critical + ". Previously reported on? " + monitoredService.Reported);
                                         }
                                     } break;
                                     default:
                                     {
                                         // Clearing Reported here lets the next stop of a critical
                                         // service raise 200 again.
-                                        server.Reported = false; //Running, reset reported and continue looping
+                                        monitoredService.Reported = false; //Running, reset reported and continue looping
                                     } break;
                                 } 
                             }
@@ -129,8 +129,8 @@ namespace Services
                                 services.Summary = Monitoring.name + " not found. (Possibly due to being uninstalled)";
                                 // The first run that misses the service raises 200 and later runs
                                 // only 20, because Reported is set true right after.
-                                services.ExitCode = server.Reported ? 20 : 200;
-                                server.Reported = true;
+                                services.ExitCode = monitoredService.Reported ? 20 : 200;
+                                monitoredService.Reported = true;
                             }
                             else
                             {
@@ -142,7 +142,7 @@ namespace Services
                         }
                         else
                         {
-                            Logger.Write("DEBUG", server.Name + " was found in the Json but is set to not be monitored");
+                            Logger.Write("DEBUG", monitoredService.Name + " was found in the Json but is set to not be monitored");
                         }
                     }
                 }
