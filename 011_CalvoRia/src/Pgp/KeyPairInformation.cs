@@ -164,7 +164,7 @@ namespace CalvoRia.Pgp
             {
                 // 0x1F is the OpenPGP signature type for a direct-key signature, which is where
                 // revocation-key subpackets are carried.
-                foreach (PgpSignature sig in pub.GetSignaturesOfType(0x1F))
+                foreach (PgpSignature sig in pub.GetSignaturesOfType(PgpSignature.DirectKey))
                 {
                     // Only hashed subpackets are checked, so a revocation key found in the
                     // unhashed area is ignored.
@@ -289,7 +289,7 @@ namespace CalvoRia.Pgp
                 {
                     // 0x18 is the subkey binding signature type; it is not required to be
                     // self-made, because selfSigned is false here.
-                    long seconds = GetExpirationTimeFromSig(key, false, 0x18);
+                    long seconds = GetExpirationTimeFromSig(key, false, PgpSignature.SubkeyBinding);
 
                     if (seconds >= 0)
                     {
@@ -549,7 +549,7 @@ namespace CalvoRia.Pgp
         public bool IsLegacyRSAKey
         {
             // Only a version 3 master key counts; the algorithm itself is not checked.
-            get { return publicKeyRing.GetPublicKey().Version == 3; }
+            get { return publicKeyRing.GetPublicKey().Version == PGPLib.LEGACY_RSA_KEY; }
         }
 
         public void ExportPublicKey(String fileName, bool asciiArmored)
@@ -881,7 +881,7 @@ namespace CalvoRia.Pgp
                             // Only signatures made by the master key count. Bytes 0x80 and 0x11
                             // mark the entry, and the fingerprint follows them, so the data must
                             // be at least 2 bytes long.
-                            if ((sig.KeyId == key.KeyId) && (d[0] == 0x80) && (d[1] == 0x11))
+                            if ((sig.KeyId == key.KeyId) && (d[0] == CalvoRia.BC.BaseLib.ADK_BYTE_0) && (d[1] == CalvoRia.BC.BaseLib.ADK_BYTE_1))
                             {
                                 if (count == adkIndex)
                                 {
@@ -916,7 +916,7 @@ namespace CalvoRia.Pgp
                         foreach (SignatureSubpacket packet in sig.GetHashedSubPackets().GetSubpackets(SignatureSubpacketTag.Placeholder))
                         {
                             byte[] d = packet.GetData();
-                            if ((sig.KeyId == key.KeyId) && (d[0] == 0x80) && (d[1] == 0x11))
+                            if ((sig.KeyId == key.KeyId) && (d[0] == CalvoRia.BC.BaseLib.ADK_BYTE_0) && (d[1] == CalvoRia.BC.BaseLib.ADK_BYTE_1))
                             {
                                 count++;
                             }

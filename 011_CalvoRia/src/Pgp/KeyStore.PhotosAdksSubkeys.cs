@@ -193,7 +193,7 @@ namespace CalvoRia.Pgp
                             // Only self-signatures (issued by the primary key) are counted, so ADK
                             // markers in third-party signatures are ignored. Every key in the ring
                             // is scanned, subkeys included.
-                            if (signature.KeyId == key.KeyId && tagData[0] == (byte)0x80 && tagData[1] == 0x11)
+                            if (signature.KeyId == key.KeyId && tagData[0] == BaseLib.ADK_BYTE_0 && tagData[1] == BaseLib.ADK_BYTE_1)
                             {
                                 count++;
                             }
@@ -238,7 +238,7 @@ namespace CalvoRia.Pgp
                             byte[] tagData = SubPacket.GetData();
                             // This must match the test in GetAdkKeysCount exactly, so that every
                             // index from 0 to GetAdkKeysCount()-1 resolves here.
-                            if (signature.KeyId == key.KeyId && tagData[0] == (byte)0x80 && tagData[1] == 0x11)
+                            if (signature.KeyId == key.KeyId && tagData[0] == BaseLib.ADK_BYTE_0 && tagData[1] == BaseLib.ADK_BYTE_1)
                             {
                                 if (count == adkIndex)
                                 {
@@ -628,8 +628,8 @@ namespace CalvoRia.Pgp
                         // GetAdkKeysCount and GetAdkKeyFingerprint recognise entries by these
                         // first two bytes (0x80, 17 = 0x11).
                         byte[] bytes = new byte[2 + 20];
-                        bytes[0] = (byte)(0x80);
-                        bytes[1] = 17;
+                        bytes[0] = BaseLib.ADK_BYTE_0;
+                        bytes[1] = BaseLib.ADK_BYTE_1;
                         // Copies exactly 20 bytes, so the ADK key's fingerprint must be at least
                         // 20 bytes long; a shorter one makes Array.Copy throw.
                         Array.Copy(adkPgpKey.GetFingerprint(), 0, bytes, 2, 20);

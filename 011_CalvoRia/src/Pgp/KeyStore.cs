@@ -668,7 +668,7 @@ namespace CalvoRia.Pgp
 							// The subpacket must hold at least two bytes, or this indexing throws.
 							// Bytes after the first two are read as the fingerprint of the related
 							// key.
-							if (signature.KeyId == pubKey.KeyId && revData[0] == 0x80 && revData[1] == 0x11)
+							if (signature.KeyId == pubKey.KeyId && revData[0] == CalvoRia.BC.BaseLib.ADK_BYTE_0 && revData[1] == CalvoRia.BC.BaseLib.ADK_BYTE_1)
 							{
 
 								string fingerprint = CalvoRia.BC.BaseLib.UTF8GetString(Hex.Encode(revData, 2, (revData.Length - 2)));

@@ -583,7 +583,7 @@ namespace CalvoRia.Pgp
 
             if (sym == SymmetricKeyAlgorithmTag.Null)
             {// Algorithm.IDEA;
-                if (encKey.Version == 3)
+                if (encKey.Version == LEGACY_RSA_KEY)
                 {
                     sym = SymmetricKeyAlgorithmTag.Idea;
                 }
