@@ -4,7 +4,7 @@ namespace CalvoRia.Pgp
 {
     /// <summary>
     /// The key store's event types, hex id patterns and ElGamal group constants, as named in
-    /// 010 Keystore.3.cs (011 calls them under these names).
+    /// 010 KeyStore.LoadAndIndex.cs (011 calls them under these names).
     /// </summary>
     public partial class KeyStore
     {
