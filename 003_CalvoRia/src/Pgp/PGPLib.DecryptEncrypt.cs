@@ -798,10 +798,8 @@ namespace CalvoRia.Pgp
         /// 	</exception>
         /// <exception cref="System.Security.SecurityException">System.Security.SecurityException
         /// 	</exception>
-        public void EncryptFile(String dataFileName, String[] publicKeyFiles, String outputFileName, bool asciiArmor = false, bool withIntegrityCheck = false)
+        public void EncryptFile(String dataFileName, String[] publicKeyFiles, String outputFileName, bool asciiArmor = false, bool withIntegrityCheck = true)
         {
-            // Here withIntegrityCheck defaults to false, unlike the other EncryptFile overloads,
-            // which default to true.
             CheckEmptyParam(outputFileName, "outputFileName");
 
             IList encryptKeyRings = BaseLib.CreateArrayList();
