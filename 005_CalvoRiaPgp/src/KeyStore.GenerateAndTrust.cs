@@ -854,7 +854,7 @@ namespace CalvoRia.Pgp
         {
             PgpPublicKeyRing ring = FindPublicKeyRing(userId);
             PgpPublicKey publicKey = ring.GetPublicKey();
-            return GetTrustAtDepth(publicKey, 1);
+            return GetKeyTrust(publicKey);
 
         }
 
@@ -865,7 +865,7 @@ namespace CalvoRia.Pgp
         public TrustLevel GetOwnerTrust(long keyId)
         {
             PgpPublicKeyRing ring = GetPublicKeyRingById(keyId);
-            return GetTrustAtDepth(ring.GetPublicKey(), 1);
+            return GetKeyTrust(ring.GetPublicKey());
         }
 
         private TrustLevel GetKeyTrust(PgpPublicKey publicKey)

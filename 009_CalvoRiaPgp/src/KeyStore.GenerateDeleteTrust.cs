@@ -1003,8 +1003,7 @@ namespace CalvoRia.Pgp
             PgpPublicKeyRing publicKeyRing = GetPublicKeyRing(userId);
             PgpPublicKey key = publicKeyRing.GetPublicKey();
 
-            // This runs the same computation as GetOwnerTrust. Derived trust is returned whenever
-            // no owner trust is stored.
+            // Derived trust is returned whenever no owner trust is stored.
             return ComputeKeyTrust(key, 1);
         }
 
@@ -1032,7 +1031,7 @@ namespace CalvoRia.Pgp
             PgpPublicKeyRing publicKeyRing = GetPublicKeyRing(userId);
             PgpPublicKey key = publicKeyRing.GetPublicKey();
 
-            return ComputeKeyTrust(key, 1);
+            return GetKeyTrust(key);
         }
 
         /// <summary>
@@ -1044,7 +1043,7 @@ namespace CalvoRia.Pgp
         {
             PgpPublicKeyRing publicKeyRing = GetPublicKeyRingByKeyId(keyId);
 
-            return ComputeKeyTrust(publicKeyRing.GetPublicKey(), 1);
+            return GetKeyTrust(publicKeyRing.GetPublicKey());
         }
 
         /// <summary>

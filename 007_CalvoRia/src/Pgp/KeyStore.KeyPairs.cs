@@ -935,9 +935,7 @@ namespace CalvoRia.Pgp
             var keyRing = FindPublicKeyRing(userId);
             var key = keyRing.GetPublicKey();
 
-            // This evaluates computed trust the same way GetTrust(userId) does, while the key id
-            // overload returns the stored wrapper value.
-            return GetTrust(key, 1);
+            return GetOwnerTrust(key);
         }
 
         public TrustLevel GetOwnerTrust(long keyId)
