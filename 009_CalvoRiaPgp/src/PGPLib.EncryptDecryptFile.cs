@@ -854,7 +854,7 @@ namespace CalvoRia.Pgp
                     {
                         // The stored name is the archive's name when a folder was packed, otherwise
                         // the original file name.
-                        EncryptStreamPBE(input, fileToEncrypt.Name, passphrase, outputStream, asciiArmor);
+                        EncryptStreamPBE(input, fileToEncrypt.Name, passphrase, outputStream, asciiArmor, withIntegrityCheck);
                     }
                 }
             }

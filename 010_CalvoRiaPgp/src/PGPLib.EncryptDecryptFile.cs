@@ -478,7 +478,7 @@ namespace CalvoRia.Pgp
 				{
 					using (Stream pubKeyStream = outputFile.Create())
 					{
-						EncryptStreamPBE(outFileStream, encFile.Name, passphrase, pubKeyStream, asciiArmor);
+						EncryptStreamPBE(outFileStream, encFile.Name, passphrase, pubKeyStream, asciiArmor, withIntegrityCheck);
 					}
 				}
 			}

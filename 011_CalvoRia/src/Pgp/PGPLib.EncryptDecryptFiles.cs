@@ -1038,9 +1038,8 @@ namespace CalvoRia.Pgp
                     using (Stream encOut = outputFile.Create())
                     {
                         // dataStream.Name is used as the file name stored in the message. For a folder
-                        // this is the tar file's name, not the folder's. This overload passes no
-                        // integrity flag; withIntegrityCheck is not forwarded.
-                        EncryptStreamPBE(dataOut, dataStream.Name, passphrase, encOut, asciiArmor);
+                        // this is the tar file's name, not the folder's.
+                        EncryptStreamPBE(dataOut, dataStream.Name, passphrase, encOut, asciiArmor, withIntegrityCheck);
                     } // encrypted file stream
                 } // data file stream
             }
