@@ -9,8 +9,8 @@ namespace CalvoRia.BC.Cipher.Math.Prime.Generator
             if (Context == null)
                 throw new ArgumentNullException("Context");
 
-            // Context must hold a BigInteger or the cast throws. The loop tests the odd value built
-            // here first, so it is itself returned when it is prime.
+            // Context must hold a BigInteger or the cast throws. The loop adds 2 before its first
+            // test, so the odd value built here is never itself returned.
             BigInteger searchBase = new BigInteger((BigInteger)Context);	// Start at the next number
 
             searchBase.setBit(0);	// Make it odd

@@ -43,6 +43,18 @@ namespace CalvoRia.BC.Cipher.Math.Prime.Generator
 
             while (true)
             {
+                // Determine whether its product with any small prime has a small
+                // remainder
+                modP += 2;
+                if (modP >= primeProd)
+                {
+                    modP -= primeProd;
+                }
+
+                // Update the BigInteger to match (no BigInteger division required)
+                p.Incr2();
+
+
                 // Every prime 3..29 divides primeProd, so modP % q equals p % q for each of them.
                 if (modP % 3 != 0 && modP % 5 != 0 && modP % 7 != 0 && modP % 11 != 0
                     && modP % 13 != 0 && modP % 17 != 0 && modP % 19 != 0 && modP % 23 != 0
@@ -74,17 +86,6 @@ namespace CalvoRia.BC.Cipher.Math.Prime.Generator
                         }
                     }
                 }
-
-                // Determine whether its product with any small prime has a small
-                // remainder
-                modP += 2;
-                if (modP >= primeProd)
-                {
-                    modP -= primeProd;
-                }
-
-                // Update the BigInteger to match (no BigInteger division required)
-                p.Incr2();
             }
             return p;
         }
