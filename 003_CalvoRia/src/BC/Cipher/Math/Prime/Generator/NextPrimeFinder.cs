@@ -10,8 +10,9 @@ namespace CalvoRia.BC.Cipher.Math.Prime.Generator
                 throw new ArgumentNullException("Context");
 
             // Context must hold a BigInteger or the cast throws. The loop adds 2 before its first
-            // test, so the odd value built here is never itself returned.
-            BigInteger searchBase = new BigInteger((BigInteger)Context);	// Start at the next number
+            // test, so the base starts one below the context: the first candidate is the smallest
+            // odd number above it.
+            BigInteger searchBase = new BigInteger((BigInteger)Context - (BigInteger)1);	// Start below the next number
 
             searchBase.setBit(0);	// Make it odd
 
