@@ -14,7 +14,7 @@ namespace ConsoleExamplesCS.Cms
             // matching private key.
             byte[] data = { 1, 2, 3 };
 
-            CmsCipherAlgorithm algorithm = CmsCipherAlgorithm.Des;
+            CmsCipherAlgorithm algorithm = CmsCipherAlgorithm.Aes256;
             // True adds the recipient identification, as in the file example.
             byte[] encrypted = cms.EncryptBytes(data, publicKeyFile, algorithm, true);
             cms.DecryptBytes(encrypted, privateKeyFile);
