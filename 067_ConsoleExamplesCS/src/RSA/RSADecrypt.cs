@@ -15,13 +15,13 @@ namespace ConsoleExamplesCS.RSA
             string encryptedBase64 = osf.EncryptString("Hello world",
                 @"Data\public_key.pem",
                 true, // base64 encode the result or not
-                OpenSslRsa.Padding.Raw
+                OpenSslRsa.Padding.Oaep
                 );
 
             string decryptedText = osf.DecryptString(encryptedBase64,
                 @"Data\private_key.pem",
                 "",
-                 OpenSslRsa.Padding.Raw // You MUST use the same Padding when encrypting and decrypting
+                 OpenSslRsa.Padding.Oaep // You MUST use the same Padding when encrypting and decrypting
                 );
         }
     }

@@ -27,7 +27,7 @@ namespace ConsoleExamplesCS.Rsa
             string encryptedAESKeyB64 = rsa.EncryptString(symmetricKey,     // your string
                 kp.Public, // public key for encryption
                 true, // base64 encode the result or not
-                 OpenSslRsa.Padding.Raw); // You MUST use the same Padding when encrypting and decrypting
+                 OpenSslRsa.Padding.Oaep); // You MUST use the same Padding when encrypting and decrypting
 
             // intialize AES
             OpenSslCipher aes = new OpenSslCipher();
@@ -43,7 +43,7 @@ namespace ConsoleExamplesCS.Rsa
             // now let see how to decrypt this 
 
             // decrypt the symmetric key
-            string decryptedSymmetricKey = rsa.DecryptString(encryptedAESKeyB64, kp.Private, OpenSslRsa.Padding.Raw); 
+            string decryptedSymmetricKey = rsa.DecryptString(encryptedAESKeyB64, kp.Private, OpenSslRsa.Padding.Oaep); 
 
             // decrypt the file using AES
             aes.DecryptFile(CipherAlgorithm.Aes_256,

@@ -22,12 +22,11 @@ namespace ConsoleExamplesCS.SimpleOpenSSL
                 OpenSslUtil.Padding.Oaep);// MUST MATCH the padding of encryption
 
 
-            // With no padding, raw RSA requires the input to be exactly the key length; the result
-            // is also discarded.
+            // The same with a string; the result is discarded.
             OpenSslUtil.PublicEncryptString("Hello World",   // your string
                 @"Data\public_key.pem", // public key
                 true, // base64 encode the result or not
-                OpenSslUtil.Padding.Raw);
+                OpenSslUtil.Padding.Oaep);
         }
     }
 }
