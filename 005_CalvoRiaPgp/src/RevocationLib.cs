@@ -1106,7 +1106,7 @@ namespace CalvoRia.Pgp
             // class, so it is not covered by the signature.
             subpGen.SetIssuerKeyId(false, keyRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(secretKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(secretKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // This is a direct-key signature made with the first secret key of the secret ring,
             // and the password must unlock that key.
             sGen.InitSign(PgpSignature.DirectKey, PgpHelper.ExtractPrivateKey(secretKeyRing.GetSecretKey(), privateKeyPassword));
@@ -1217,7 +1217,7 @@ namespace CalvoRia.Pgp
             subpGen.SetIssuerKeyId(false, secKeyRing.GetSecretKey().KeyId);
 
             // The generator takes the algorithm of the ring's secret key, which does the signing.
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(secKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(secKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
 
             // A primary key gets a key revocation and a subkey gets a subkey revocation. The
             // readers further down look for exactly these two types.
@@ -1265,7 +1265,7 @@ namespace CalvoRia.Pgp
             SubpacketBuilder subpGen = new SubpacketBuilder();
             subpGen.SetIssuerKeyId(false, secKeyRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator tempSignatureGenerator = new PgpSignatureGenerator(secKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator tempSignatureGenerator = new PgpSignatureGenerator(secKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // A revocation certificate always revokes the primary key and is signed with the
             // ring's first secret key.
             tempSignatureGenerator.InitSign(PgpSignature.KeyRevocation, PgpHelper.ExtractPrivateKey(secKeyRing.GetSecretKey(), password));
@@ -1553,7 +1553,7 @@ namespace CalvoRia.Pgp
             // primary key, so the signing secret key must match it.
             subpGen.SetIssuerKeyId(false, keyRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(keyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(keyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             sGen.InitSign(PgpSignature.CertificationRevocation, PgpHelper.ExtractPrivateKey(secretKeyRing.GetSecretKey(), privateKeyPassword));
 
             sGen.SetHashedSubpackets(hashedGen.Generate());
@@ -1618,7 +1618,7 @@ namespace CalvoRia.Pgp
             // signature names a third party as its signer.
             subpGen.SetIssuerKeyId(false, revokerSecretKeyRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(revokerSecretKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(revokerSecretKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // The revoker's first secret key signs, unlocked with the revoker's password. The
             // result is a key revocation over the target's primary key.
             sGen.InitSign(PgpSignature.KeyRevocation, PgpHelper.ExtractPrivateKey(revokerSecretKeyRing.GetSecretKey(), revokerPassword));

@@ -737,8 +737,8 @@ namespace CalvoRia.Pgp
 			// privateKey. The two agree only when privateKey belongs to the target key.
 			unhashedGen.SetIssuerKeyID(false, publicKey.GetPublicKey().KeyId);
 
-			// The signature uses SHA-1 and the algorithm of privateKey's master public key.
-			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+			// The signature uses SHA-256 and the algorithm of privateKey's master public key.
+			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
 
 			// GetSecretKey() returns the ring's first secret key, so that key does the signing.
 			sGen.InitSign(PgpSignature.DirectKey, BaseLib.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
@@ -863,7 +863,7 @@ namespace CalvoRia.Pgp
 
 			// The signature algorithm is taken from privKey's first secret key, which is the
 			// signer.
-			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(privKey.GetSecretKey().PublicKey.Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
+			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(privKey.GetSecretKey().PublicKey.Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256);
 
 			// A master key gets a KeyRevocation signature and a subkey gets a SubkeyRevocation.
 			// Both are made with the first secret key of privKey.
@@ -917,7 +917,7 @@ namespace CalvoRia.Pgp
 			PgpSignatureSubpacketGeneratorExtended unhashedGen = new PgpSignatureSubpacketGeneratorExtended();
 			unhashedGen.SetIssuerKeyID(false, certKey.GetPublicKey().KeyId);
 
-			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(certKey.GetPublicKey().Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
+			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(certKey.GetPublicKey().Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256);
 			// A certificate always revokes the master key of certKey and is signed by its first
 			// secret key. It is built without being attached to any ring.
 			sGen.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(certKey.GetSecretKey(), privateKeyPassword));
@@ -1180,7 +1180,7 @@ namespace CalvoRia.Pgp
 			PgpSignatureSubpacketGeneratorExtended unhashedGen = new PgpSignatureSubpacketGeneratorExtended();
 			unhashedGen.SetIssuerKeyID(false, pubRing.GetPublicKey().KeyId);
 
-			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(pubRing.GetPublicKey().Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
+			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(pubRing.GetPublicKey().Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256);
 
 			// CertificationRevocation is signed by the first secret key of secRing. The issuer id
 			// above is the public ring's master key id.
@@ -1244,7 +1244,7 @@ namespace CalvoRia.Pgp
 			PgpSignatureSubpacketGeneratorExtended unhashedGen = new PgpSignatureSubpacketGeneratorExtended();
 			unhashedGen.SetIssuerKeyID(false, revKey.GetPublicKey().KeyId);
 
-			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(revKey.GetPublicKey().Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha1);
+			PgpSignatureGenerator  sGen = new PgpSignatureGenerator(revKey.GetPublicKey().Algorithm, Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256);
 
 			// The revoker's own first secret key makes a KeyRevocation over the target master key,
 			// as the designated revoker check requires.

@@ -990,7 +990,7 @@ namespace CalvoRia.Pgp
             SubpacketBuilder unhashedSubpacketGenerator = new SubpacketBuilder();
             unhashedSubpacketGenerator.SetIssuerKeyID(false, publicKey.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             publicKeySigGenerator.InitSign(PgpSignature.DirectKey, PgpConversionHelper.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
 
             publicKeySigGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
@@ -1057,7 +1057,7 @@ namespace CalvoRia.Pgp
             SubpacketBuilder unhashedSubpacketGenerator = new SubpacketBuilder();
             unhashedSubpacketGenerator.SetIssuerKeyID(false, privateKey.GetSecretKey().KeyId);
 
-            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
 
             if (keyToRevoke.IsMasterKey)
                 publicKeySigGenerator.InitSign(PgpSignature.KeyRevocation, PgpConversionHelper.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
@@ -1089,7 +1089,7 @@ namespace CalvoRia.Pgp
             SubpacketBuilder unhashedSubpacketGenerator = new SubpacketBuilder();
             unhashedSubpacketGenerator.SetIssuerKeyID(false, privateKey.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             publicKeySigGenerator.InitSign(PgpSignature.KeyRevocation, PgpConversionHelper.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
 
             publicKeySigGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
@@ -1291,7 +1291,7 @@ namespace CalvoRia.Pgp
             SubpacketBuilder unhashedSubpacketGenerator = new SubpacketBuilder();
             unhashedSubpacketGenerator.SetIssuerKeyID(false, publicKey.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(publicKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator publicKeySigGenerator = new PgpSignatureGenerator(publicKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             publicKeySigGenerator.InitSign(PgpSignature.CertificationRevocation, PgpConversionHelper.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
             publicKeySigGenerator.SetHashedSubpackets(subpacketGenerator.Generate());
             publicKeySigGenerator.SetUnhashedSubpackets(unhashedSubpacketGenerator.Generate());
@@ -1337,7 +1337,7 @@ namespace CalvoRia.Pgp
             SubpacketBuilder unhashedSubpacketGenerator = new SubpacketBuilder();
             unhashedSubpacketGenerator.SetIssuerKeyID(false, revokerKey.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator revokerSigGenerator = new PgpSignatureGenerator(revokerKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator revokerSigGenerator = new PgpSignatureGenerator(revokerKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             revokerSigGenerator.InitSign(PgpSignature.KeyRevocation, PgpConversionHelper.ExtractPrivateKey(revokerKey.GetSecretKey(), revokerPassword)); 
  
             revokerSigGenerator.SetHashedSubpackets(subpacketGenerator.Generate());

@@ -27,6 +27,9 @@ namespace Security.Tests.Pgp
 
             Assert.Equal(RevocationLib.RevocationReasonCode.KeySuperseded, rev.GetRevocationReasonCode(file));
             Assert.Equal("new key", rev.GetRevocationReasonDescription(file));
+            using (var armored = File.OpenRead(file))
+                Assert.Equal(HashAlgorithmTag.Sha256, new PgpPublicKeyRing(PgpUtilities.GetDecoderStream(armored)).GetPublicKey()
+                    .GetSignaturesOfType(PgpSignature.KeyRevocation).Cast<PgpSignature>().Single().HashAlgorithm);
         }
 
         /// <summary>The revocation reason read from a certificate in the armor of a signature (as

@@ -1005,7 +1005,7 @@ namespace CalvoRia.Pgp
             subgen2.SetIssuerKeyID(false, publicKey.GetPublicKey().KeyId);            
             
             // initialize the signature generator
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(privateKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // DirectKey is the signature type made over a key alone, with no user ID. It is where
             // OpenPGP places a revocation key designation.
             sGen.InitSign(PgpSignature.DirectKey, BaseLib.ExtractPrivateKey(privateKey.GetSecretKey(), privateKeyPassword));
@@ -1109,7 +1109,7 @@ namespace CalvoRia.Pgp
             subgen2.SetIssuerKeyID(false, privKey.GetSecretKey().KeyId);
             
             // initialize the signature generator
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(privKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(privKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // Primary keys get a KeyRevocation signature and subkeys a SubkeyRevocation signature,
             // which is how GetRevocationReasonCode later tells them apart.
             if (pubKey.IsMasterKey)
@@ -1154,7 +1154,7 @@ namespace CalvoRia.Pgp
             subgen2.SetIssuerKeyID(false, certKey.GetPublicKey().KeyId);            
             
             // initialize the signature generator
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(certKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(certKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // Certificates always use KeyRevocation, so they revoke the primary key, never a
             // subkey.
             sGen.InitSign(PgpSignature.KeyRevocation, BaseLib.ExtractPrivateKey(certKey.GetSecretKey(), privateKeyPassword));
@@ -1370,8 +1370,8 @@ namespace CalvoRia.Pgp
             // The two agree only when the ring revokes its own user ID.
             subgen2.SetIssuerKeyID(false, pubRing.GetPublicKey().KeyId);
             
-            // initialize the signature generator (default 160 bits SHA-1)
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pubRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);            
+            // initialize the signature generator (SHA-256)
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(pubRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);            
             // CertificationRevocation is the OpenPGP signature type that revokes a user ID
             // binding. The key itself stays valid.
             sGen.InitSign(PgpSignature.CertificationRevocation, BaseLib.ExtractPrivateKey(secRing.GetSecretKey(), privateKeyPassword));
@@ -1437,7 +1437,7 @@ namespace CalvoRia.Pgp
             subgen2.SetIssuerKeyID(false, revKey.GetPublicKey().KeyId);            
             
             // initialize the signature generator
-            PgpSignatureGenerator sGen = new PgpSignatureGenerator(revKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);                 
+            PgpSignatureGenerator sGen = new PgpSignatureGenerator(revKey.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);                 
             // The signature type is KeyRevocation, but it is made with the revoker's key. It
             // therefore verifies only against the revoker's public key, not the revoked key, and
             // the certificate-import paths here would reject it.

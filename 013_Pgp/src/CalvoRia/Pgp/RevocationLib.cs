@@ -360,7 +360,7 @@ namespace CalvoRia.Pgp
             var unhashedSubPackets = new SignatureSubpacketBuilder();
             unhashedSubPackets.AddIssuerKeyId(false, keyToAssignRevokerTo.GetPublicKey().KeyId);
             PgpSignatureGenerator signatureGeneratorObj = new PgpSignatureGenerator(signingKeyRing.GetPublicKey().Algorithm,
-                HashAlgorithmTag.Sha1);
+                HashAlgorithmTag.Sha256);
             signatureGeneratorObj.InitSign(PgpSignature.DirectKey, PgpUtilities2.ExtractPrivateKey(signingKey, signingKeyPassword));
             signatureGeneratorObj.SetHashedSubpackets(hashedSubPackets.GenerateVector());
             signatureGeneratorObj.SetUnhashedSubpackets(unhashedSubPackets.GenerateVector());
@@ -393,7 +393,7 @@ namespace CalvoRia.Pgp
             var unhashedSubPackets = new SignatureSubpacketBuilder();
             unhashedSubPackets.AddIssuerKeyId(false, signingKeyRing.GetSecretKey().KeyId);
 
-            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(signingKeyRing.GetSecretKey().PublicKey.Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(signingKeyRing.GetSecretKey().PublicKey.Algorithm, HashAlgorithmTag.Sha256);
             // both master and subkey revocation signatures are the same except
             // the signature type (0x20 for the master key and 0x28 for a subkey)
             if(revokeKey.IsMasterKey)
@@ -437,7 +437,7 @@ namespace CalvoRia.Pgp
             unhashedSubPackets.AddIssuerKeyId(false, revocationKeyRing.GetPublicKey().KeyId);
 
             PgpSignatureGenerator signatureGeneratorObj = new PgpSignatureGenerator(revocationKeyRing.GetPublicKey().Algorithm, 
-                HashAlgorithmTag.Sha1);
+                HashAlgorithmTag.Sha256);
             signatureGeneratorObj.InitSign(PgpSignature.KeyRevocation, PgpUtilities2.ExtractPrivateKey(revocationKeyRing.GetSecretKey(), password));
             signatureGeneratorObj.SetHashedSubpackets(hashedSubPackets.GenerateVector());
             signatureGeneratorObj.SetUnhashedSubpackets(unhashedSubPackets.GenerateVector());
@@ -677,7 +677,7 @@ namespace CalvoRia.Pgp
             SignatureSubpacketBuilder unhashedSubPackets = new SignatureSubpacketBuilder();
             unhashedSubPackets.AddIssuerKeyId(false, keyToRevoke.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(keyToRevoke.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(keyToRevoke.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             pgpSignatureGenerator.InitSign(PgpSignature.CertificationRevocation, PgpUtilities2.ExtractPrivateKey(revocationKeyRing.GetSecretKey(), password));
             pgpSignatureGenerator.SetHashedSubpackets(hashedSubPackets.GenerateVector());
             pgpSignatureGenerator.SetUnhashedSubpackets(unhashedSubPackets.GenerateVector());
@@ -746,7 +746,7 @@ namespace CalvoRia.Pgp
             SignatureSubpacketBuilder unhashedSubPackets = new SignatureSubpacketBuilder();
             unhashedSubPackets.AddIssuerKeyId(false, revocationKeyRing.GetPublicKey().KeyId);
 
-            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(revocationKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator pgpSignatureGenerator = new PgpSignatureGenerator(revocationKeyRing.GetPublicKey().Algorithm, HashAlgorithmTag.Sha256);
             // The issuer is the revoker, not the key owner. Verifying this signature therefore
             // needs the revoker's public key together with the assignment on the target.
             pgpSignatureGenerator.InitSign(PgpSignature.KeyRevocation, PgpUtilities2.ExtractPrivateKey(revocationKeyRing.GetSecretKey(), password));
