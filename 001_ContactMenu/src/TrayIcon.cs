@@ -147,10 +147,13 @@ namespace Contact_Menu
             RegularMenuStrip = CreateMenu();
             RunMenuStrip = CreateRunMenu();
 
-            contactMenuIcon.MouseDown += (s, e) =>
-            {
-                ItemHandler.ShowMenuStrip();
-            };
+            // The icon outlives each refresh: detaching first leaves one handler, not one per refresh.
+            contactMenuIcon.MouseDown -= ContactMenuIcon_MouseDown;
+            contactMenuIcon.MouseDown += ContactMenuIcon_MouseDown;
+        }
+        private static void ContactMenuIcon_MouseDown(object s, MouseEventArgs e)
+        {
+            ItemHandler.ShowMenuStrip();
         }
         public static void UpdateStatus()
         {
@@ -374,13 +377,16 @@ namespace Contact_Menu
         {
             var ctxMenu = new ContextMenuStrip();
             RunButton.Text = RUN_REPORT_TEXT;
-            RunButton.Click += (s, e) =>
-            {
-                ItemHandler.RunReport(s);
-            };
+            // RunButton is shared by every rebuilt menu: detaching first leaves one handler, not one per rebuild.
+            RunButton.Click -= RunButton_Click;
+            RunButton.Click += RunButton_Click;
 
             ctxMenu.Items.Add(RunButton);
             return ctxMenu;
+        }
+        private static void RunButton_Click(object s, EventArgs e)
+        {
+            ItemHandler.RunReport(s);
         }
         public void OnApplicationExit(object sender, EventArgs e)
         {

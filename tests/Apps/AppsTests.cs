@@ -170,6 +170,21 @@ namespace Security.Tests.Apps
         }
 
         [Fact]
+        public void OneRunReportClickAfterTwoMenuRefreshesSetsForceRunOnce()
+        {
+            StartMenu();
+            for (int refreshes = 1; refreshes <= 2; refreshes++)
+            {
+                File.AppendAllText(install.At(".last_status"), " "); // a changed status rebuilds the menus
+                Install.WaitFor(() => Log.Split('\n').Count(l => l.Contains("Status file changed")) >= refreshes, 15);
+            }
+            Xdotool("mousemove 13 13 keydown ctrl click 1 keyup ctrl sleep 1.5 key Down Return");
+            Install.WaitFor(() => install.Value(Install.Client, "ForceRun") == "1", 10);
+            Thread.Sleep(1000);
+            Assert.Equal(1, Log.Split('\n').Count(l => l.Contains("ForceRun : 1")));
+        }
+
+        [Fact]
         public void CloseSetToOneEndsTheMenu()
         {
             StartMenu();
