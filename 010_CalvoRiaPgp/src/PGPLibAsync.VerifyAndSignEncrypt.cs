@@ -121,7 +121,7 @@ namespace CalvoRia.Pgp
 
         public async Task<SignatureCheckResult> VerifyStringAsync(String signedString, KeyStore keyStore)         
         {
-            SignatureCheckResult result = await VerifyStringAsync(signedString, keyStore);
+            SignatureCheckResult result = await Task.Run(() => VerifyString(signedString, keyStore));
 
             return result;
         }
@@ -145,14 +145,14 @@ namespace CalvoRia.Pgp
 
         public async Task<SignatureCheckResult> VerifyFileAsync(String dataFile, KeyStore keyStore, String outputFile)         
         {
-            SignatureCheckResult result = await VerifyFileAsync(dataFile, keyStore, outputFile);
+            SignatureCheckResult result = await Task.Run(() => VerifyFile(dataFile, keyStore, outputFile));
 
             return result;
         }
 
         public async Task<SignatureCheckResult> VerifyFileAsync(String dataFile, KeyStore keyStore)        
         {
-            SignatureCheckResult result = await VerifyFileAsync(dataFile, keyStore);
+            SignatureCheckResult result = await Task.Run(() => VerifyFile(dataFile, keyStore));
 
             return result;
         }
@@ -162,28 +162,28 @@ namespace CalvoRia.Pgp
 
         public async Task<SignatureCheckResult> VerifyStreamAsync(Stream dataStream, Stream publicKeyStream, Stream outputStream)         
         {
-            SignatureCheckResult result = await VerifyStreamAsync(dataStream, publicKeyStream, outputStream);
+            SignatureCheckResult result = await Task.Run(() => VerifyStream(dataStream, publicKeyStream, outputStream));
 
             return result;
         }
 
         public async Task<SignatureCheckResult> VerifyStreamAsync(Stream dataStream, Stream publicKeyStream)         
         {
-            SignatureCheckResult result = await VerifyStreamAsync(dataStream, publicKeyStream);
+            SignatureCheckResult result = await Task.Run(() => VerifyStream(dataStream, publicKeyStream));
 
             return result;
         }
 
         public async Task<SignatureCheckResult> VerifyStreamAsync(Stream dataStream, KeyStore keyStore, Stream outputStream)         
         {
-            SignatureCheckResult result = await VerifyStreamAsync(dataStream, keyStore, outputStream);
+            SignatureCheckResult result = await Task.Run(() => VerifyStream(dataStream, keyStore, outputStream));
 
             return result;
         }
 
         public async Task<SignatureCheckResult> VerifyStreamAsync(Stream dataStream, KeyStore keyStore)         
         {
-            SignatureCheckResult result = await VerifyStreamAsync(dataStream, keyStore);
+            SignatureCheckResult result = await Task.Run(() => VerifyStream(dataStream, keyStore));
 
             return result;
         }
@@ -195,7 +195,7 @@ namespace CalvoRia.Pgp
         #region Strings
         public async Task<String> ExtractSignedStringAsync(String signedString) 
         {
-            String result = await ExtractSignedStringAsync(signedString);
+            String result = await Task.Run(() => ExtractSignedString(signedString));
 
             return result;
         }
@@ -205,14 +205,14 @@ namespace CalvoRia.Pgp
 
         public async Task ExtractSignedFileAsync(String signedFile, String outputFile) 
         {
-            await ExtractSignedFileAsync(signedFile, outputFile);
+            await Task.Run(() => ExtractSignedFile(signedFile, outputFile));
         }
         #endregion
 
         #region Streams
         public async Task ExtractSignedStreamAsync(Stream signedStream, Stream outputStream) 
         {
-            await ExtractSignedStreamAsync(signedStream, outputStream);
+            await Task.Run(() => ExtractSignedStream(signedStream, outputStream));
         }
         #endregion
         #endregion
@@ -409,12 +409,12 @@ namespace CalvoRia.Pgp
 
         public async Task<SignatureCheckResult> VerifyEncryptedAndSignedStreamAsync(Stream encryptedStream, Stream privateKeyStream, String privateKeyPassword, Stream senderPublicKeyStream)        
         {
-            return await VerifyEncryptedAndSignedStreamAsync(encryptedStream, privateKeyStream, privateKeyPassword, senderPublicKeyStream);
+            return await Task.Run(() => DecryptAndVerifyStream(encryptedStream, privateKeyStream, privateKeyPassword, senderPublicKeyStream, new DummyStream()));
         }
 
         public async Task<SignatureCheckResult> VerifyEncryptedAndSignedStreamAsync(Stream encryptedStream, KeyStore keyStore, String privateKeyPassword)         
         {
-            SignatureCheckResult result = await VerifyEncryptedAndSignedStreamAsync(encryptedStream, keyStore, privateKeyPassword);
+            SignatureCheckResult result = await Task.Run(() => DecryptAndVerifyStream(encryptedStream, keyStore, privateKeyPassword, new DummyStream()));
 
             return result;
         }
