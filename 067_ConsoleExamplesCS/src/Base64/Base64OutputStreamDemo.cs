@@ -25,8 +25,9 @@ namespace ConsoleExamplesCS.Base64
                             encStream.Write(buffer, 0, read);
                         }
 
-                        // Printed inside the using block, so any output still held by encStream
-                        // may not appear yet.
+                        // Closing encStream writes the last bytes and their padding before the
+                        // output is printed.
+                        encStream.Close();
                         Console.WriteLine(Encoding.UTF8.GetString(encryptedStream.ToArray()));
                     }
                 }
