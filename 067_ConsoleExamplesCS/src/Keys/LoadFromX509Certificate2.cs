@@ -12,9 +12,8 @@ namespace ConsoleExamplesCS.Keys
     {
         public void Demo()
         {
-            // An empty certificate holds no key, so the loads below need a certificate that has a
-            // private key.
-            X509Certificate2 cert = new X509Certificate2();
+            // The loads below need a certificate that has a private key: the shipped PKCS#12 store.
+            X509Certificate2 cert = new X509Certificate2(@"Data\keystore.p12", "password", X509KeyStorageFlags.Exportable);
             PrivateKey privKey = PrivateKey.Load(cert.PrivateKey);
 
             bool wrapAtChar = true;
