@@ -310,7 +310,7 @@ namespace CalvoRia.Pgp
 
         public async Task SignAndEncryptSreamAsync(Stream dataStream, Stream senderPrivateKeyStream ,String senderPrivateKeyPassword, Stream recipientPublicKeyStream, Stream outputStream, bool asciiArmor)
         {
-            await EncryptStreamAsync(dataStream, recipientPublicKeyStream, outputStream, asciiArmor);
+            await Task.Run(() => SignAndEncryptStream(dataStream, senderPrivateKeyStream, senderPrivateKeyPassword, recipientPublicKeyStream, outputStream, asciiArmor, false));
         }
 
         public async Task SignAndEncryptStreamAsync(Stream dataStream, KeyStore keyStore, String senderPrivateKeyUserIdOrHexKeyId, String senderPrivateKeyPassword, String recipientPublicKeyFileUserIdOrHexKeyId, Stream outputStream, bool asciiArmor)
