@@ -2535,13 +2535,11 @@ namespace CalvoRia.Pgp
                 throw new ArgumentNullException("recipientPublicKeyFile");
             }
 
-            // Both key arguments are taken as literal ASCII key text and turned directly into
-            // streams, with no file lookup. Key file paths are therefore not accepted here, unlike
-            // most other overloads.
+            // Each key argument may be a key file path or ASCII key text, like the other overloads.
             using (MemoryStream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(message)))
             using (MemoryStream outputStream = new MemoryStream(1048576))
-            using (Stream privateKeyStream = new MemoryStream(BaseLib.AsciiGetBytes(senderPrivateKeyFile)))
-            using (Stream publicKeyStream = new MemoryStream(BaseLib.AsciiGetBytes(recipientPublicKeyFile)))
+            using (Stream privateKeyStream = BaseLib.ReadFileOrAsciiString(senderPrivateKeyFile, "senderPrivateKeyFile"))
+            using (Stream publicKeyStream = BaseLib.ReadFileOrAsciiString(recipientPublicKeyFile, "recipientPublicKeyFile"))
             {
                 await SignAndEncryptStreamAsync(inputStream, "text.txt", privateKeyStream, senderPrivateKeyPassword, publicKeyStream, outputStream,
                           true, token);
