@@ -955,18 +955,23 @@ namespace CalvoRia.Pgp
         /// <returns></returns>
         public SignatureCheckResult VerifyFile(String dataFileName, String publicKeyFileName, String outputFileName) 
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream publicKeyStream = PgpHelper.GetStreamFromFileOrString(publicKeyFileName, "publicKeyFile"))
                 using (Stream dataFileStream = PgpHelper.GetStreamFromFileOrString(dataFileName, "dataFileStream"))
                 using (Stream outputStream = System.IO.File.Create(outputFileName))
                 {
+                    outputCreated = true;
                     return VerifyStream(dataFileStream, publicKeyStream, outputStream);
                 }
             }
             catch (Exception ex)
             {                
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw ex;
             }
 
@@ -981,17 +986,22 @@ namespace CalvoRia.Pgp
         /// <returns></returns>
         public SignatureCheckResult VerifyFile(String dataFileName, KeyStore keyStore, String outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream dataFileStream = System.IO.File.OpenRead(dataFileName))
                 using (Stream outputStream = System.IO.File.Create(outputFileName))
                 {
+                    outputCreated = true;
                     return VerifyStream(dataFileStream, keyStore, outputStream);
                 }
             }
             catch (Exception ex)
             {
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw ex;
             }
         }

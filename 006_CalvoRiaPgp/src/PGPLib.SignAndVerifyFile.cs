@@ -294,12 +294,14 @@ namespace CalvoRia.Pgp
         public SignatureCheckResult VerifyFile(String dataFileName, String publicKeyFileName, String outputFileName) {
 
             // outputFileName goes straight to File.Create, so it must be a valid path here.
+            bool outputCreated = false;
             try {
                 // The inputs are opened before the output file is created. A bad input throws, and
-                // then the delete below finds no file to remove.
+                // then the delete below is skipped, so a file already at outputFileName is kept.
                 using (Stream publicKeyStreamIn = CalvoRia.BC.BaseLib.ReadFileOrAsciiString(publicKeyFileName, "publicKeyFileName"))
                 using (Stream dataFile = CalvoRia.BC.BaseLib.ReadFileOrAsciiString(dataFileName, "dataFileName"))
                 using (Stream outputStream = File.Create(outputFileName)) {
+                    outputCreated = true;
                     // The extracted content is written to outputStream while the signature is
                     // checked.
                     return VerifyStream(dataFile, publicKeyStreamIn, outputStream);
@@ -307,7 +309,9 @@ namespace CalvoRia.Pgp
             } catch (Exception e) {
                 // Removes extracted content after a failure, so a failed call never leaves content
                 // behind whose signature was not checked.
-                File.Delete(outputFileName);
+                if (outputCreated) {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
         }
@@ -329,10 +333,12 @@ namespace CalvoRia.Pgp
 
 
             // Here the signer's key comes from the key store and not from a key file.
+            bool outputCreated = false;
             try {
                 // dataFileName must be a real path; armored text is not accepted in this overload.
                 using (Stream dataFile = File.OpenRead(dataFileName))
                 using (Stream outputStream = File.Create(outputFileName)) {
+                    outputCreated = true;
 
                     // The extracted content is written to outputStream while the signature is
                     // checked.
@@ -340,7 +346,9 @@ namespace CalvoRia.Pgp
                 }
             } catch (Exception e) {
                 // A failed verification removes the partly written output file.
-                File.Delete(outputFileName);
+                if (outputCreated) {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
 
