@@ -90,6 +90,23 @@ namespace Security.Tests.OpenSsl
         }
 
         [Fact]
+        public void CertificatePoliciesNameAPolicyAndAnIa5CpsUrl()
+        {
+            Certificate caCert = Certificate.CreateRootCACertificate(CaKeys.Public, CaKeys.Private, new X509Name { CommonName = "Test CA", CountryCode = "US" });
+            CertificateSigningRequest csr = new CertificateSigningRequest(UserKeys.Public, UserKeys.Private, new X509Name { CommonName = "John Doe" });
+            CertificateAuthority ca = new CertificateAuthority(caCert, CaKeys.Private) { UrlOfCertificatePolicies = "https://ca.example.org/cps" };
+            Certificate cert = ca.CreateCertificate(csr, 1000, DateTime.UtcNow.AddYears(1));
+
+            var extension = new X509CertificateParser().ReadCertificate(cert.GetEncoded()).CertificateStructure.TbsCertificate.Extensions.GetExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.CertificatePolicies);
+            var policy = Org.BouncyCastle.Asn1.X509.CertificatePolicies.GetInstance(extension.GetParsedValue()).GetPolicyInformation()[0];
+            var qualifier = Org.BouncyCastle.Asn1.X509.PolicyQualifierInfo.GetInstance(policy.PolicyQualifiers[0]);
+            Assert.Equal("2.5.29.32.0", policy.PolicyIdentifier.Id);
+            Assert.Equal(Org.BouncyCastle.Asn1.X509.PolicyQualifierID.IdQtCps, qualifier.PolicyQualifierId);
+            Assert.IsType<Org.BouncyCastle.Asn1.DerIA5String>(qualifier.Qualifier);
+            Assert.Equal("https://ca.example.org/cps", cert.GetUrlOfCertificatePolicies());
+        }
+
+        [Fact]
         public void Pkcs12StoreKeepsKeyAndCertificateAndNeedsItsPassword()
         {
             Certificate cert = Certificate.CreateSelfSignedCertificate(UserKeys.Public, UserKeys.Private, new X509Name { CommonName = "Stored" });

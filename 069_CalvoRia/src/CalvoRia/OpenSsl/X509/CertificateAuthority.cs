@@ -573,8 +573,8 @@ namespace CalvoRia.OpenSsl.X509
             if (!string.IsNullOrEmpty(this.UrlOfCertificatePolicies))
             {
                 certGenerator.AddExtension(X509Extensions.CertificatePolicies, false, new Org.BouncyCastle.Asn1.X509.CertificatePolicies(
-                    new PolicyInformation(PolicyQualifierID.IdQtCps, new Org.BouncyCastle.Asn1.DerSequence(new Org.BouncyCastle.Asn1.DerSequence(
-                        new Org.BouncyCastle.Asn1.Asn1Encodable[] { PolicyQualifierID.IdQtCps, new Org.BouncyCastle.Asn1.DerUtf8String(this.UrlOfCertificatePolicies) })))));
+                    new PolicyInformation(new Org.BouncyCastle.Asn1.DerObjectIdentifier("2.5.29.32.0"), new Org.BouncyCastle.Asn1.DerSequence(new Org.BouncyCastle.Asn1.DerSequence(
+                        new Org.BouncyCastle.Asn1.Asn1Encodable[] { PolicyQualifierID.IdQtCps, new Org.BouncyCastle.Asn1.DerIA5String(this.UrlOfCertificatePolicies) })))));
             }
 
 
