@@ -1023,6 +1023,7 @@ namespace CalvoRia.Pgp
         /// </summary>
         public SignatureCheckResult VerifyFile(string dataFileName, string publicKeyFileName, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream publicKeyStream = PgpConversionHelper.OpenKeySource(publicKeyFileName, resources.GetString("ErrPublicKeyFileNotFound")))
@@ -1031,6 +1032,7 @@ namespace CalvoRia.Pgp
                     {
                         using (Stream outputStream = File.Create(outputFileName))
                         {
+                            outputCreated = true;
                             // The signed content is written to the output file while the signature
                             // is checked.
                             return VerifyStream(dataStream, publicKeyStream, outputStream);
@@ -1041,7 +1043,10 @@ namespace CalvoRia.Pgp
             catch (Exception e)
             {
                 // Removes the output file on failure so no partial content is left.
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
         }
@@ -1053,12 +1058,14 @@ namespace CalvoRia.Pgp
         /// </summary>
         public SignatureCheckResult VerifyFile(string dataFileName, KeyStore.KeyStore keyStore, string outputFileName)
         {
+            bool outputCreated = false;
             try
             {
                 using (Stream dataStream = File.OpenRead(dataFileName))
                 {
                     using (Stream outputStream = File.Create(outputFileName))
                     {
+                        outputCreated = true;
                         return VerifyStream(dataStream, keyStore, outputStream);
                     }
                 }
@@ -1066,7 +1073,10 @@ namespace CalvoRia.Pgp
             catch (Exception e)
             {
                 // Removes the partial output file on failure.
-                File.Delete(outputFileName);
+                if (outputCreated)
+                {
+                    File.Delete(outputFileName);
+                }
                 throw e;
             }
         }

@@ -276,35 +276,45 @@ namespace CalvoRia.Pgp
 
 		public SignatureCheckResult VerifyFile(String dataFileName, String publicKeyFileName, String outputFileName)
 		{
+			bool outputCreated = false;
 			try
 			{
 				using (Stream publicKey = BaseLib.ReadFileOrAsciiString(publicKeyFileName, "publicKeyFileName"))
 				using (Stream input = BaseLib.ReadFileOrAsciiString(dataFileName, "dataFileName"))
 				using (Stream outStream = File.Create(outputFileName))
 				{
+					outputCreated = true;
 					return VerifyStream(input, publicKey, outStream);
 				}
 			}
 			catch (Exception ex)
 			{
-				File.Delete(outputFileName);
+				if (outputCreated)
+				{
+					File.Delete(outputFileName);
+				}
 				throw ex;
 			}
 		}
 
 		public SignatureCheckResult VerifyFile(String dataFileName, KeyStore keyStore, String outputFileName)
 		{
+			bool outputCreated = false;
 			try
 			{
 				using (Stream input = File.OpenRead(dataFileName))
 				using (Stream outStream = File.Create(outputFileName))
 				{
+					outputCreated = true;
 					return VerifyStream(input, keyStore, outStream);
 				}
 			}
 			catch (Exception ex)
 			{
-				File.Delete(outputFileName);
+				if (outputCreated)
+				{
+					File.Delete(outputFileName);
+				}
 				throw ex;
 			}
 		}
