@@ -452,10 +452,10 @@ namespace WebRoot
             while (!sr.EndOfStream && !newScansInFile)
             {
                 string line = sr.ReadLine();
-                // newScansInFile is only set when no marker is stored. The loop then stops at the
-                // first scan line and both indices stay 0, so the later pass parses the whole
-                // file.
-                if (!foundLKR && !foundPLKR && line.ContainsIgnoreCase("SCAN RESULTS:"))
+                // newScansInFile is set at the first scan line after the last known one, whether
+                // or not the older marker is still in the log, and the loop stops there. With no
+                // marker stored both indices stay 0, so the later pass parses the whole file.
+                if (!foundLKR && line.ContainsIgnoreCase("SCAN RESULTS:"))
                 {
                     newScansInFile = true;
                 }
@@ -472,6 +472,12 @@ namespace WebRoot
                     lastInfo.IndexOfPLKR = sr.Counter;
                     foundPLKR = false;
                 }
+            }
+            // A stored last marker that is no longer in the log means the log was rewritten, so
+            // every scan in it is new and the later pass parses the whole file.
+            if (foundLKR)
+            {
+                newScansInFile = true;
             }
             // The caller reuses this FileStream for a second reader, so it is reset once this pass
             // is done.

@@ -340,6 +340,26 @@ namespace Security.Tests.Plugins2
         }
 
         [Fact]
+        public void WebRootReportsTheScansAfterItsLastKnownScanOnceTheOlderOneIsTrimmedFromItsLog()
+        {
+            string Scan(int hoursAgo, int files) => DateTime.Now.AddHours(-hoursAgo).ToString("ddd yyyy-MM-dd HH:mm:ss.ffff", new System.Globalization.CultureInfo("en-US")) +
+                "\tScan Results: Files Scanned: " + files + ", Duration: 1m 1s, Malicious Files: 0";
+            string Scans(JObject json) => string.Join(",", json["metadata"].Where(m => (string)m["datatype"] == "array").Select(m => (string)m["children"][0]["value"]));
+            var log = HostFolder(Environment.SpecialFolder.CommonApplicationData, @"\WRData") + "/WRLog.log";
+            string known = Scan(4, 400);
+            Write(log, known + "\r\n" + Scan(3, 500) + "\r\n");
+            const string Status = @"HKEY_LOCAL_MACHINE\SOFTWARE\WRData\Status";
+            var machine = new Machine()
+                .Wmi("Win32_Service", new { Name = "WRSVC", DisplayName = "WRSVC", State = "Running", StartMode = "Auto" })
+                .Registry(Status, "Version", "9.0.33.39")
+                .Registry(Plugins + "webroot", "previousRun", JsonConvert.SerializeObject(new { LastKnownRun = known, PreviousLastKnownRun = Scan(5, 300) }));
+
+            Assert.Equal("500", Scans(Run("WebRoot", machine).json));
+            File.AppendAllText(log, Scan(2, 600) + "\r\n");
+            Assert.Equal("600", Scans(Run("WebRoot", machine).json));
+        }
+
+        [Fact]
         public void MacriumReflectReportsAFailedBackupWithItsError()
         {
             var machine = new Machine()
