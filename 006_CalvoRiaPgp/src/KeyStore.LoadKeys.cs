@@ -372,8 +372,8 @@ namespace CalvoRia.Pgp {
 
                 // Only the public part of the certificate key is in the signed result. This
                 // private-key object exists only so that a PgpKeyPair can be built for AddSubKey.
-                RsaPrivateCrtKeyParameters dummyCrtPars = new RsaPrivateCrtKeyParameters (new BigInteger ("1"), new BigInteger ("1"), new BigInteger ("1"),
-                    new BigInteger ("2"), new BigInteger ("3"), new BigInteger ("1"), new BigInteger ("1"), new BigInteger ("1"));
+                RsaPrivateCrtKeyParameters dummyCrtPars = new RsaPrivateCrtKeyParameters (((RsaKeyParameters)publicKey).Modulus, new BigInteger ("1"), new BigInteger ("1"),
+                    new BigInteger ("3"), new BigInteger ("5"), new BigInteger ("1"), new BigInteger ("1"), new BigInteger ("1"));
 
                 PgpKeyPair encryptKp = new PgpKeyPair (pubKey, new PgpPrivateKey (pubKey.KeyId, pubKey.PublicKeyPacket, dummyCrtPars));
 

@@ -403,7 +403,7 @@ namespace CalvoRia.Pgp
 
 				// Create dummy private key
 				AsymmetricKeyParameter priv =
-									new RsaPrivateCrtKeyParameters(new BigInteger("1"), new BigInteger("1"), new BigInteger("1"),
+									new RsaPrivateCrtKeyParameters(((RsaKeyParameters)publicKey).Modulus, new BigInteger("1"), new BigInteger("1"),
 									new BigInteger(StringTable.Get(1487038608)), new BigInteger(StringTable.Get(1487043717)), new BigInteger("1"), new BigInteger("1"),
 									new BigInteger("1"));
 

@@ -437,11 +437,11 @@ namespace CalvoRia.Pgp
                 hashedPcksEnc.SetKeyFlags(true, KeyFlag.SignData | KeyFlag.EncryptCommunications | KeyFlag.EncryptStorage);
 
                 AsymmetricKeyParameter dummyPrivateKey = new RsaPrivateCrtKeyParameters(
+                    ((RsaKeyParameters)certChainTest[0].GetPublicKey()).Modulus,
                     new Org.BouncyCastle.Math.BigInteger("1"),
                     new Org.BouncyCastle.Math.BigInteger("1"),
-                    new Org.BouncyCastle.Math.BigInteger("1"),
-                    new Org.BouncyCastle.Math.BigInteger("2"),
                     new Org.BouncyCastle.Math.BigInteger("3"),
+                    new Org.BouncyCastle.Math.BigInteger("5"),
                     new Org.BouncyCastle.Math.BigInteger("1"),
                     new Org.BouncyCastle.Math.BigInteger("1"),
                     new Org.BouncyCastle.Math.BigInteger("1"));

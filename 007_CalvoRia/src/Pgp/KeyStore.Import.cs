@@ -390,9 +390,9 @@ namespace CalvoRia.Pgp
                         isMasterKey, signSubPackGen.Generate(), null, new SecureRandom());
 
                 AsymmetricKeyParameter rsa = new RsaPrivateCrtKeyParameters(
-                        new BigInteger("1"), new BigInteger("1"),
-                        new BigInteger("1"), new BigInteger("2"),
-                        new BigInteger("3"), new BigInteger("1"),
+                        ((RsaKeyParameters)publicKey).Modulus, new BigInteger("1"),
+                        new BigInteger("1"), new BigInteger("3"),
+                        new BigInteger("5"), new BigInteger("1"),
                         new BigInteger("1"), new BigInteger("1"));
 
                 var dummyKeyPair = new PgpKeyPair(pubKey, new PgpPrivateKey(pubKey.KeyId, pubKey.PublicKeyPacket, rsa));

@@ -350,7 +350,7 @@ namespace CalvoRia.Pgp
                         noPassword, addSubKeys, sGen.Generate(), null, new SecureRandom());
 			    // dummy private key
 			    AsymmetricKeyParameter key2 = new RsaPrivateCrtKeyParameters(
-                        BigInteger.One, BigInteger.One, BigInteger.One, new BigInteger("2"), new BigInteger("3"),
+                        ((RsaKeyParameters)upk).Modulus, BigInteger.One, BigInteger.One, new BigInteger("3"), new BigInteger("5"),
                         BigInteger.One, BigInteger.One, BigInteger.One);
 
                 PgpKeyPair pair = new PgpKeyPair(publicKey, new PgpPrivateKey(publicKey.KeyId, publicKey.PublicKeyPacket, key2));
