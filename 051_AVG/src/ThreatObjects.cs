@@ -113,8 +113,8 @@ namespace AVG
             private uint transferTimeField;
 
             /// <summary>
-            /// Unsigned 16-bit, so an entry larger than 65535 makes Deserialize throw and no
-            /// threats from the file are reported.
+            /// Unsigned 16-bit; FileSize is not read from the index (XmlIgnore), so an entry
+            /// larger than 65535 does not stop Deserialize.
             /// </summary>
             private ushort fileSizeField;
 
