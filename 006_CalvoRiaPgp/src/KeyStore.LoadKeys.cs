@@ -347,10 +347,8 @@ namespace CalvoRia.Pgp {
                 // is 31,449,600 seconds.
                 TimeSpan validity = x509Cert.NotAfter.Subtract (x509Cert.NotBefore);
                 signatureSubpacketGenerator.SetKeyExpirationTime (false, (long)validity.TotalSeconds);
-                // The DER bytes of the certificate are put into a notation through a UTF-8
-                // conversion, so byte sequences that are not valid UTF-8 may not survive
-                // unchanged.
-                signatureSubpacketGenerator.SetNotationData (false, false, "x509certificate@pgp.com", BaseLib.UTF8GetString (x509Cert.GetEncoded()));
+                // The DER bytes of the certificate are put into a notation as they are.
+                signatureSubpacketGenerator.AddCustomSubpacket (BaseLib.CreateBinaryNotationData ("x509certificate@pgp.com", x509Cert.GetEncoded()));
                 signatureSubpacketGenerator.SetKeyFlags (false, KeyFlags.CertifyOther);
                 signatureSubpacketGenerator.SetPrimaryUserId(false, true);
 

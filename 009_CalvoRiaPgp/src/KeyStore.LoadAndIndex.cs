@@ -386,7 +386,7 @@ namespace CalvoRia.Pgp
 
 				// The encoded certificate is stored as a notation named "x509Cert" on the
 				// self-signature.
-				hashedGen.SetNotationData(false, false, "x509Cert", PgpConversionHelper.DecodeUtf8Bytes(x509Cert.GetEncoded()));
+				hashedGen.AddCustomSubpacket(PgpConversionHelper.CreateBinaryNotationData("x509Cert", x509Cert.GetEncoded()));
 
 				hashedGen.SetKeyFlags(false, Org.BouncyCastle.Bcpg.Sig.KeyFlags.CertifyOther);
 

@@ -151,7 +151,7 @@ internal sealed partial class PgpConversionHelper
 		subpacketGenerator.SetPrimaryUserId(false, true);
 		// The encoded certificate is kept as notation data so the original certificate can be
 		// recovered from the key ring.
-		subpacketGenerator.SetNotationData(false, false, "WIN-PGP-CERTIFICATE", DecodeUtf8Bytes(certEntry.Certificate.GetEncoded()));
+		subpacketGenerator.AddCustomSubpacket(CreateBinaryNotationData("WIN-PGP-CERTIFICATE", certEntry.Certificate.GetEncoded()));
 		PgpSignatureSubpacketVector subpacketVector = subpacketGenerator.Generate();
 
 
@@ -1035,6 +1035,18 @@ internal sealed partial class PgpConversionHelper
 	internal static string DecodeUtf8Bytes(byte[] bts)
 	{
 		return Encoding.UTF8.GetString(bts, 0, bts.Length);
+	}
+
+	/// <summary>
+	/// Builds a non-critical notation, not human-readable, whose value is the given bytes as they
+	/// are (4 flag bytes, the name and value lengths, the name, the value), so binary data such as
+	/// a DER certificate is kept intact.
+	/// </summary>
+	internal static Org.BouncyCastle.Bcpg.Sig.NotationData CreateBinaryNotationData(string name, byte[] value)
+	{
+		byte[] nameBytes = Encoding.UTF8.GetBytes(name);
+		byte[] header = { 0, 0, 0, 0, (byte)(nameBytes.Length >> 8), (byte)nameBytes.Length, (byte)(value.Length >> 8), (byte)value.Length };
+		return new Org.BouncyCastle.Bcpg.Sig.NotationData(false, false, Org.BouncyCastle.Utilities.Arrays.ConcatenateAll(header, nameBytes, value));
 	}
 
 	internal static byte[] EncodeAscii(string txtToConvert)

@@ -415,7 +415,7 @@ namespace CalvoRia.Pgp
               
                 hashedPcks.SetKeyExpirationTime(false, (long)validityPeriod.TotalSeconds);
                 // The whole DER certificate is embedded as notation data on the certification.
-                hashedPcks.SetNotationData(false, false, "x509certificate@pgp.com", BaseLib.UTF8GetString(certChainTest[0].GetEncoded()));
+                hashedPcks.AddCustomSubpacket(BaseLib.CreateBinaryNotationData("x509certificate@pgp.com", certChainTest[0].GetEncoded()));
                 hashedPcks.SetKeyFlags(false, KeyFlag.CertifyOther);
                 hashedPcks.SetPrimaryUserId(false, true);
 

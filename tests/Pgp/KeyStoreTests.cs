@@ -2,6 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using CalvoRia.Pgp;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 using static Security.Tests.Pgp.PgpLibraryTests;
 
@@ -182,6 +190,30 @@ namespace Security.Tests.Pgp
             store.ExportKeyRing(Path.Combine(dir, "alice.asc"), alice.KeyId, true);
             store.ExportPublicKey(Path.Combine(dir, "bob.asc"), bob.KeyId, true);
             Assert.ThrowsAny<PGPException>(() => new PGPKeyPair(Path.Combine(dir, "bob.asc"), Path.Combine(dir, "alice.asc")));
+        }
+
+        /// <summary>An X.509 certificate imported as a public key keeps its DER encoding, byte
+        /// for byte, in the ring's certificate notation.</summary>
+        [Fact]
+        public void ImportedCertificateKeepsItsDerBytesInItsNotation()
+        {
+            var rsa = new RsaKeyPairGenerator();
+            rsa.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            var keys = rsa.GenerateKeyPair();
+            var gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
+            gen.SetIssuerDN(new X509Name("CN=Carol"));
+            gen.SetSubjectDN(new X509Name("CN=Carol"));
+            gen.SetNotBefore(DateTime.UtcNow.Date);
+            gen.SetNotAfter(DateTime.UtcNow.Date.AddYears(1));
+            gen.SetPublicKey(keys.Public);
+            var der = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", keys.Private)).GetEncoded();
+
+            KeyPairInformation carol;
+            using (var s = new MemoryStream(der)) carol = KeyStore.OpenInMemory().ImportPublicKey(s);
+            var notation = carol.PublicRing.GetPublicKey().GetSignatures().Cast<PgpSignature>()
+                .SelectMany(sig => sig.GetHashedSubPackets().GetNotationDataOccurrences("x509certificate@pgp.com")).Single();
+            Assert.Equal(der, notation.GetNotationValueBytes());
         }
     }
 }

@@ -374,9 +374,9 @@ namespace CalvoRia.Pgp
                 // validity gives 31,536,000.
                 TimeSpan expTime = certificate.NotAfter.Subtract(certificate.NotBefore);
                 signSubPackGen.SetKeyExpirationTime(false, (long)expTime.TotalSeconds);
-                signSubPackGen.SetNotationData(false, false,
+                signSubPackGen.AddCustomSubpacket(BaseLib.CreateBinaryNotationData(
                         "x509certificate@pgp.com",
-                        BaseLib.UTF8GetString(certificate.GetEncoded()));
+                        certificate.GetEncoded()));
 
                 signSubPackGen.SetKeyFlags(false, KeyFlags.CertifyOther);
 

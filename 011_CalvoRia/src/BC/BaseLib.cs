@@ -111,10 +111,8 @@ namespace CalvoRia.BC {
             TimeSpan keyValid = keyExpires.Subtract(keyValidFrom);
             hashedGen.SetKeyExpirationTime(false, (long)keyValid.TotalSeconds);
             hashedGen.SetPrimaryUserId(false, true);
-            // The DER encoding of the certificate is stored as notation text via UTF-8 decoding.
-            // Bytes that are not valid UTF-8 are replaced during decoding, so this value may not
-            // round-trip.
-            hashedGen.SetNotationData(false, false, CalvoRia.BC.BaseLib.X509_CERT_NOTATION, CalvoRia.BC.BaseLib.UTF8GetString(certificateChain.Certificate.GetEncoded()));
+            // The DER encoding of the certificate is stored as the notation's value, byte for byte.
+            hashedGen.AddCustomSubpacket(CalvoRia.BC.BaseLib.CreateBinaryNotationData(CalvoRia.BC.BaseLib.X509_CERT_NOTATION, certificateChain.Certificate.GetEncoded()));
 
             PgpSignatureSubpacketVector sigSubs = hashedGen.Generate();
             // The secret key is protected with CAST5, using the same password given for the
@@ -814,6 +812,18 @@ namespace CalvoRia.BC {
         internal static String UTF8GetString(byte[] bytes)
         {
             return Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>
+        /// Builds a non-critical notation, not human-readable, whose value is the given bytes as
+        /// they are (4 flag bytes, the name and value lengths, the name, the value), so binary data
+        /// such as a DER certificate is kept intact.
+        /// </summary>
+        internal static Org.BouncyCastle.Bcpg.Sig.NotationData CreateBinaryNotationData(String name, byte[] value)
+        {
+            byte[] nameBytes = UTF8GetBytes(name);
+            byte[] header = { 0, 0, 0, 0, (byte)(nameBytes.Length >> 8), (byte)nameBytes.Length, (byte)(value.Length >> 8), (byte)value.Length };
+            return new Org.BouncyCastle.Bcpg.Sig.NotationData(false, false, Org.BouncyCastle.Utilities.Arrays.ConcatenateAll(header, nameBytes, value));
         }
 
         /// <summary>

@@ -339,7 +339,7 @@ namespace CalvoRia.Pgp
 			    sGen.SetKeyExpirationTime(false, (long)diff.TotalSeconds);
 			    // The full DER encoding of the certificate is kept as notation data so it can be
 			    // recovered from the ring.
-			    sGen.SetNotationData(false, false, "x509certificate@pgp.com", BaseLib.UTF8GetString(certificate.GetEncoded()));
+			    sGen.AddCustomSubpacket(BaseLib.CreateBinaryNotationData("x509certificate@pgp.com", certificate.GetEncoded()));
 			    sGen.SetKeyFlags(false, KeyFlags.CertifyOther);
 			    sGen.SetPrimaryUserId(false, true);
 
