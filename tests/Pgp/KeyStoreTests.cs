@@ -215,5 +215,17 @@ namespace Security.Tests.Pgp
                 .SelectMany(sig => sig.GetHashedSubPackets().GetNotationDataOccurrences("x509certificate@pgp.com")).Single();
             Assert.Equal(der, notation.GetNotationValueBytes());
         }
+
+        /// <summary>A 4096-bit ElGamal subkey is made on the built-in 4096-bit group.</summary>
+        [Fact]
+        public void ElGamalSubkeyOf4096BitsHas4096Bits()
+        {
+            var store = KeyStore.OpenInMemory();
+            var alice = store.GenerateEccKeyPair(EcCurve.P256, "Alice <alice@example.org>", "alice");
+            store.AddEncryptionSubKey(alice.KeyId, "alice", KeyAlgorithm.ELGAMAL, 4096);
+            var subkey = store.GetKey(alice.KeyId).PublicRing.GetPublicKeys().Cast<PgpPublicKey>().Last();
+            Assert.Equal(PublicKeyAlgorithmTag.ElGamalEncrypt, subkey.Algorithm);
+            Assert.Equal(4096, subkey.BitStrength);
+        }
     }
 }
