@@ -168,6 +168,15 @@ namespace Security.Tests.OpenSsl
         }
 
         [Fact]
+        public void LoadedEd25519PrivateKeyNamesItsAlgorithm()
+        {
+            var generator = new Ed25519KeyPairGenerator();
+            generator.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
+            PrivateKey key = PrivateKey.Load(PrivateKeyInfoFactory.CreatePrivateKeyInfo(generator.GenerateKeyPair().Private).GetDerEncoded());
+            Assert.Equal(KeyAlgorithm.EdDsa, key.Algorithm);
+        }
+
+        [Fact]
         public void AesCipherMatchesTheFrameworkAndRoundTrips()
         {
             byte[] key = new byte[32], iv = new byte[16], data = Encoding.UTF8.GetBytes("seventeen bytes!!");

@@ -18,7 +18,9 @@ namespace CalvoRia.OpenSsl
         EcDsa = 4,
 
         EcDh = 5,
-        EcDiffieHellman = 5
+        EcDiffieHellman = 5,
+
+        EdDsa = 6
     }
 
     /// <summary>

@@ -101,8 +101,6 @@ namespace CalvoRia.OpenSsl
         {
             get
             {
-                // Ed25519 and Ed448 keys can be created by FromBouncyCastleKey but fall through to
-                // the default case here, so their Algorithm getter throws.
                 switch (this)
                 {
                     case RsaPrivateKey _:
@@ -113,6 +111,8 @@ namespace CalvoRia.OpenSsl
                         return KeyAlgorithm.Dh;
                     case EcDsaPrivateKey _:
                         return KeyAlgorithm.EcDsa;
+                    case EdDsaPrivateKey _:
+                        return KeyAlgorithm.EdDsa;
                     default:
                         throw new WrongPrivateKeyException("unsupported key " + this);
                 }
