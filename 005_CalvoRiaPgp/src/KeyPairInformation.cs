@@ -652,8 +652,16 @@ namespace CalvoRia.Pgp
             // cast, and a wrong passphrase makes ExtractPrivateKey throw PgpException.
             RsaPrivateCrtKeyParameters key = (RsaPrivateCrtKeyParameters)PrivateRing.GetSecretKey().ExtractPrivateKey(privateKeyPassword.ToCharArray()).Key;
 
-            X509CertificateParser parser = new X509CertificateParser();
-            BC.X509.X509Certificate bcCert = parser.ReadCertificate(new byte[0]);
+            // The certificate is self-signed for the key's first user id and its validity period.
+            X509V3CertificateGenerator certGen = new X509V3CertificateGenerator();
+            BC.Asn1.X509.X509Name subject = new BC.Asn1.X509.X509Name(new[] { BC.Asn1.X509.X509Name.CN }, new[] { UserId });
+            certGen.SetSerialNumber(BC.Math.BigInteger.ValueOf(KeyId).Abs());
+            certGen.SetIssuerDN(subject);
+            certGen.SetSubjectDN(subject);
+            certGen.SetNotBefore(CreationTime);
+            certGen.SetNotAfter(IsValidForever ? new DateTime(9999, 12, 31) : ExpirationTime);
+            certGen.SetPublicKey(PublicRing.GetPublicKey().GetKey());
+            BC.X509.X509Certificate bcCert = certGen.Generate(new BC.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", key));
 
             X509CertificateEntry x509CerteEntry = new X509CertificateEntry(bcCert);
 

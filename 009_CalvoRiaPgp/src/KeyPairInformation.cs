@@ -607,8 +607,16 @@ namespace CalvoRia.Pgp
             // Only RSA keys can be exported. Other algorithms fail this cast with
             // InvalidCastException, and a wrong password fails during extraction.
             RsaPrivateCrtKeyParameters newPrivateKey = (RsaPrivateCrtKeyParameters)(secretKeyRing.GetSecretKey().ExtractPrivateKey(privateKeyPassword.ToCharArray())).Key;
-            X509CertificateParser pgpPrivateKey = new X509CertificateParser();
-            X509Certificate cert = pgpPrivateKey.ReadCertificate(new byte[0]);
+            // The certificate is self-signed for the key's first user id and its validity period.
+            X509V3CertificateGenerator certGen = new X509V3CertificateGenerator();
+            Org.BouncyCastle.Asn1.X509.X509Name subject = new Org.BouncyCastle.Asn1.X509.X509Name(new[] { Org.BouncyCastle.Asn1.X509.X509Name.CN }, new[] { UserId });
+            certGen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(KeyId).Abs());
+            certGen.SetIssuerDN(subject);
+            certGen.SetSubjectDN(subject);
+            certGen.SetNotBefore(CreationTime);
+            certGen.SetNotAfter(IsValidForever ? new DateTime(9999, 12, 31) : ExpirationTime);
+            certGen.SetPublicKey(PublicRing.GetPublicKey().GetKey());
+            X509Certificate cert = certGen.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", newPrivateKey));
             X509CertificateEntry certEntry = new X509CertificateEntry(cert);
             Pkcs12Store store = new Pkcs12Store();
             store.SetKeyEntry(StringTable.GetString(1487039062), new AsymmetricKeyEntry(newPrivateKey), new X509CertificateEntry[] { certEntry });

@@ -712,9 +712,17 @@ namespace CalvoRia.Pgp
             // throws InvalidCastException, and a wrong password makes ExtractPrivateKey throw.
             RsaPrivateCrtKeyParameters crtRsa = (RsaPrivateCrtKeyParameters)privateKeyRing.GetSecretKey().ExtractPrivateKey(privateKeyPassword.ToCharArray()).Key;
 
-            X509CertificateParser cp = new X509CertificateParser();
+            // The certificate is self-signed for the key's first user id and its validity period.
+            X509V3CertificateGenerator certGen = new X509V3CertificateGenerator();
+            X509Name subject = new X509Name(new[] { X509Name.CN }, new[] { UserId });
+            certGen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(KeyId).Abs());
+            certGen.SetIssuerDN(subject);
+            certGen.SetSubjectDN(subject);
+            certGen.SetNotBefore(CreationTime.UtcDateTime);
+            certGen.SetNotAfter(IsValidForever ? new DateTime(9999, 12, 31) : ExpirationTime.UtcDateTime);
+            certGen.SetPublicKey(PublicRing.GetPublicKey().GetKey());
 
-            X509CertificateEntry x509StoreCert = new X509CertificateEntry(cp.ReadCertificate(new byte[] { }));
+            X509CertificateEntry x509StoreCert = new X509CertificateEntry(certGen.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", crtRsa)));
 
             Pkcs12Store store = new Pkcs12Store();
             // The key entry is stored under the fixed alias "alias", with a certificate chain of
