@@ -201,7 +201,9 @@ namespace Security.Tests.Pgp
             rsa.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
             var keys = rsa.GenerateKeyPair();
             var gen = new X509V3CertificateGenerator();
-            gen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
+            // The serial's bytes hold a line break, a dash and a byte that is not UTF-8, as random
+            // serials and key bytes may.
+            gen.SetSerialNumber(new Org.BouncyCastle.Math.BigInteger("0A2DFF", 16));
             gen.SetIssuerDN(new X509Name("CN=Carol"));
             gen.SetSubjectDN(new X509Name("CN=Carol"));
             gen.SetNotBefore(DateTime.UtcNow.Date);

@@ -224,8 +224,17 @@ namespace CalvoRia.Pgp
 
 		    bool mustStop = false;
 		    
-		    Stream decodedStream = CalvoRia.BC.BaseLib.CleanGnuPGBackupKeys(keyStream);
-		    decodedStream = PgpUtilities.GetDecoderStream(decodedStream);
+		    Stream decodedStream;
+		    try {
+			    decodedStream = CalvoRia.BC.BaseLib.CleanGnuPGBackupKeys(keyStream);
+			    decodedStream = PgpUtilities.GetDecoderStream(decodedStream);
+		    } catch (ArmoredInputException) {
+			    // Binary data that does not start with a packet tag, such as DER (0x30) in a
+			    // certificate or PKCS#12 store, is read as armor, whose header check fails when a
+			    // line break and a dash are followed by bytes that are not UTF-8. It holds no
+			    // OpenPGP key, and the X.509 readers below take it.
+			    decodedStream = new MemoryStream();
+		    }
 
 		    if (decodedStream is ArmoredInputStream) {
 			    ArmoredInputStream armoredInputStream = (ArmoredInputStream) decodedStream;
