@@ -230,9 +230,17 @@ namespace CalvoRia.Pgp {
             IList keys = BaseLib.CreateArrayList();
             bool mustStop = false;
 
-            Stream pgpStream = BaseLib.CleanGnuPGBackupKeys(keyStream);
+            Stream pgpStream;
+            try {
+                pgpStream = BaseLib.CleanGnuPGBackupKeys(keyStream);
 
-            pgpStream = PgpUtilities.GetDecoderStream(pgpStream);
+                pgpStream = PgpUtilities.GetDecoderStream(pgpStream);
+            } catch (ArmoredInputException) {
+                // Binary data such as a DER certificate or PKCS#12 store is read as armor, whose
+                // header check fails when a line break and a dash are followed by bytes that are not
+                // UTF-8. It holds no OpenPGP key, and the X.509 readers below take it.
+                pgpStream = new MemoryStream();
+            }
             if (pgpStream is ArmoredInputStream) {
                 ArmoredInputStream ais = (ArmoredInputStream)pgpStream;
                 // Armored input can hold several armor blocks one after another. Each pass reads

@@ -237,8 +237,19 @@ namespace CalvoRia.Pgp
 
 			// The armor header is normalized before the decoder stream is chosen, so the decoder
 			// sees a header it can recognize as armored input.
-			Stream keyInput = PgpConversionHelper.NormalizeArmorHeader(memStream);
-			keyInput = PgpUtilities.GetDecoderStream(keyInput);
+			Stream keyInput;
+			try
+			{
+				keyInput = PgpConversionHelper.NormalizeArmorHeader(memStream);
+				keyInput = PgpUtilities.GetDecoderStream(keyInput);
+			}
+			catch (ArmoredInputException)
+			{
+				// Binary data such as a DER certificate or PKCS#12 store is read as armor, whose
+				// header check fails when a line break and a dash are followed by bytes that are not
+				// UTF-8. It holds no OpenPGP key, and the X.509 readers below take it.
+				keyInput = new MemoryStream();
+			}
 
 			if (keyInput is ArmoredInputStream)
 			{

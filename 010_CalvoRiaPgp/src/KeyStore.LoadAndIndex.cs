@@ -262,11 +262,22 @@ namespace CalvoRia.Pgp
 
 
             // try to clean if this is gnupg backup keys
-            Stream stream = BaseLib.CleanGnuPGBackupKeys(keyStream);
+            Stream stream;
+            try
+            {
+                stream = BaseLib.CleanGnuPGBackupKeys(keyStream);
 
 
-            // decode the stream
-            stream = PgpUtilities.GetDecoderStream(stream);
+                // decode the stream
+                stream = PgpUtilities.GetDecoderStream(stream);
+            }
+            catch (ArmoredInputException)
+            {
+                // Binary data such as a DER certificate or PKCS#12 store is read as armor, whose
+                // header check fails when a line break and a dash are followed by bytes that are not
+                // UTF-8. It holds no OpenPGP key, and the X.509 readers below take it.
+                stream = new MemoryStream();
+            }
 
 
             // check for concatenated armored blocks

@@ -242,11 +242,22 @@ namespace CalvoRia.Pgp
 
 			IList keys = BaseLib.CreateArrayList();
 			bool mustStop = false;
-			Stream clearKeyStream = BaseLib.CleanGnuPGBackupKeys(keyStream);
+			Stream clearKeyStream;
+			try
+			{
+				clearKeyStream = BaseLib.CleanGnuPGBackupKeys(keyStream);
 
-			// Armored input comes back as an ArmoredInputStream and binary input as a plain
-			// stream.
-			clearKeyStream = PgpUtilities.GetDecoderStream(clearKeyStream);
+				// Armored input comes back as an ArmoredInputStream and binary input as a plain
+				// stream.
+				clearKeyStream = PgpUtilities.GetDecoderStream(clearKeyStream);
+			}
+			catch (ArmoredInputException)
+			{
+				// Binary data such as a DER certificate or PKCS#12 store is read as armor, whose
+				// header check fails when a line break and a dash are followed by bytes that are not
+				// UTF-8. It holds no OpenPGP key, and the X.509 readers below take it.
+				clearKeyStream = new MemoryStream();
+			}
 			if (clearKeyStream is ArmoredInputStream)
 			{
 				ArmoredInputStream armoredInputStream = (ArmoredInputStream)clearKeyStream;
