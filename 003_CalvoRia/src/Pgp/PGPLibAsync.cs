@@ -56,7 +56,13 @@ namespace CalvoRia.Pgp
         {
             return await Task.Run(() =>
             {
-                return EncryptString(message, publicKey);
+                // The text is encrypted as the bytes of the given encoding, armored and without an
+                // integrity check, as EncryptString does.
+                using (MemoryStream output = new MemoryStream())
+                {
+                    EncryptStream(new MemoryStream(encoding.GetBytes(message)), "text.txt", publicKey, output, true);
+                    return BaseLib.AsciiGetString(output);
+                }
             });
         }
 
