@@ -68,7 +68,7 @@ namespace CalvoRia.Pgp
 
         public async Task<string> EncryptStringAsync(string message, string publicKey)
         {
-            return await EncryptStringAsync(message, publicKey, Encoding.UTF8);
+            return await Task.Run(() => EncryptString(message, publicKey));
         }
 
         #endregion
