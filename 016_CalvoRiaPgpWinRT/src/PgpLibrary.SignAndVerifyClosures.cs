@@ -9,7 +9,7 @@ using Windows.Storage.Streams;
 
 namespace CalvoRia.Pgp.WinRT
 {
-	internal sealed partial class PgpLibrary : IPGPLibRTClass
+	public sealed partial class PgpLibrary : IPGPLibRTClass
 	{
 		private sealed partial class PendingFileWorker
 		{

@@ -10,7 +10,7 @@ namespace CalvoRia.Pgp.WinJS
     /// <summary>
     /// WinJS interface for Javascript access
     /// </summary>
-    public sealed partial class PgpOperations
+    internal sealed partial class PgpOperations
     {
         private partial class FileOperations
         {
