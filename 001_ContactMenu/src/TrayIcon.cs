@@ -27,7 +27,8 @@ namespace Contact_Menu
         public static NotifyIcon contactMenuIcon = new NotifyIcon();
         /// <summary>
         /// The thread that created the icon. Under Mono the icon and the menus work only from
-        /// there, so RefreshMenu and HideMenu, called from timer and watcher threads, run there.
+        /// there, so RefreshMenu, HideMenu and UpdateButtons, called from timer and watcher
+        /// threads, run there.
         /// </summary>
         static readonly Thread iconThread = Thread.CurrentThread;
         static readonly WindowsFormsSynchronizationContext iconContext = new WindowsFormsSynchronizationContext();
@@ -460,11 +461,12 @@ namespace Contact_Menu
             }
         }
         /// <summary>
-        /// Called from the watcher or polling thread and from RunReport. "1" shows the running
-        /// state; any other value restores the idle label.
+        /// Called from the watcher or polling thread and from RunReport; it runs on the icon thread.
+        /// "1" shows the running state; any other value restores the idle label.
         /// </summary>
         public static void UpdateButtons()
         {
+            if (Thread.CurrentThread != iconThread) { iconContext.Send(s => UpdateButtons(), null); return; }
             if (Settings.Load("ForceRun", false, "") == "1")
             {
                 RunButton.Text = "Running Report";
