@@ -1667,7 +1667,7 @@ namespace CalvoRia.OpenSsl
             
             bool detached = (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached ? true : false;
 
-            smimeProvider.SignFile(fileName, privateKey, signCert, outputFileName, headers, detached, HashAlgorithm.None);
+            smimeProvider.SignFile(fileName, privateKey, signCert, outputFileName, headers, detached, HashAlgorithm.None, extraCertificates);
         }
 
         /// <summary>
@@ -1684,7 +1684,7 @@ namespace CalvoRia.OpenSsl
             string[] headers = null, CalvoRia.OpenSsl.Cms.Pkcs7Options options = CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
             bool detached = (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached ? true : false;
-            smimeProvider.SignFile(fileName, privateKey, certificate, outputFileName, headers, detached, HashAlgorithm.None);
+            smimeProvider.SignFile(fileName, privateKey, certificate, outputFileName, headers, detached, HashAlgorithm.None, extraCertificates);
         }
 
         /// <summary>
@@ -1717,7 +1717,7 @@ namespace CalvoRia.OpenSsl
         public static string SmimeSignString(string message, CalvoRia.OpenSsl.X509.Certificate certificate, CalvoRia.OpenSsl.PrivateKey privateKey, string[] headers = null, CalvoRia.OpenSsl.Cms.Pkcs7Options options = CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
             bool detached = (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached ? true : false;
-            return smimeProvider.SignString(message, privateKey, certificate, headers, detached);
+            return smimeProvider.SignString(message, privateKey, certificate, headers, detached, HashAlgorithm.None, extraCertificates);
         }
 
         /// <summary>
@@ -1913,7 +1913,7 @@ namespace CalvoRia.OpenSsl
         public static void CmsSign(string fileName, string outputFileName, CalvoRia.OpenSsl.X509.Certificate certificate, CalvoRia.OpenSsl.PrivateKey privateKey,
                 CalvoRia.OpenSsl.Cms.Pkcs7Options options = CalvoRia.OpenSsl.Cms.Pkcs7Options.None, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
-            cmsProvider.SignFile(fileName, privateKey, certificate, outputFileName, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, true);
+            cmsProvider.SignFile(fileName, privateKey, certificate, outputFileName, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, true, extraCertificates);
         }
 
 
@@ -1938,7 +1938,7 @@ namespace CalvoRia.OpenSsl
 
             CalvoRia.OpenSsl.PrivateKey privateKey = CalvoRia.OpenSsl.PrivateKey.Load(privateKeyFile);
 
-            cmsProvider.SignFile(fileName, privateKey, x509Cert, outputFileName, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, true);
+            cmsProvider.SignFile(fileName, privateKey, x509Cert, outputFileName, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, true, extraCertificates);
         }
 
         /// <summary>
@@ -1960,7 +1960,7 @@ namespace CalvoRia.OpenSsl
             
             CalvoRia.OpenSsl.PrivateKey privateKey = CalvoRia.OpenSsl.PrivateKey.Load(privateKeyFile, privateKeyPassword);
 
-            cmsProvider.SignFile(fileName, privateKey, x509Cert, outputFileName, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, true);
+            cmsProvider.SignFile(fileName, privateKey, x509Cert, outputFileName, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, true, extraCertificates);
         }
 
         /// <summary>
@@ -1975,7 +1975,7 @@ namespace CalvoRia.OpenSsl
         public static string CmsSignString(string message, CalvoRia.OpenSsl.X509.Certificate certificate, CalvoRia.OpenSsl.PrivateKey privateKey, 
             CalvoRia.OpenSsl.Cms.Pkcs7Options options = CalvoRia.OpenSsl.Cms.Pkcs7Options.None, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
-            return cmsProvider.SignString(message, privateKey, certificate, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1);
+            return cmsProvider.SignString(message, privateKey, certificate, (options & CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached) == CalvoRia.OpenSsl.Cms.Pkcs7Options.Detached, HashAlgorithm.Sha1, extraCertificates);
         }
 
 

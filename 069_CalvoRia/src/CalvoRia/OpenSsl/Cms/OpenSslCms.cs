@@ -1634,12 +1634,12 @@ namespace CalvoRia.OpenSsl.Cms
         /// <param name="privateKey">Private key</param>
         /// <param name="certificate">The certificate</param>
         /// <param name="outputFileName">The result file will be saved here</param>
-        public void SignFile(String fileName, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate certificate, String outputFileName, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.Sha1, bool pemFormat = true)
+        public void SignFile(String fileName, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate certificate, String outputFileName, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.Sha1, bool pemFormat = true, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
 
             CmsProcessableFile csvFile = new CmsProcessableFile(new FileInfo(fileName));
 
-            byte[] signed = this.SignWithKey(csvFile, key, certificate, detached, hashAlgorithm, pemFormat);
+            byte[] signed = this.SignWithKey(csvFile, key, certificate, detached, hashAlgorithm, pemFormat, extraCertificates);
             File.WriteAllBytes(outputFileName, signed);
 
         }
@@ -1819,12 +1819,12 @@ namespace CalvoRia.OpenSsl.Cms
         /// <param name="signatureSchema"></param>
         /// <param name="hashAlgorithm"></param>
         /// <returns></returns>
-        public String SignString(String data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate certificate, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.Sha1)
+        public String SignString(String data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate certificate, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.Sha1, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
 
 
             CmsProcessableByteArray contentBytes = new CmsProcessableByteArray(Encoding.UTF8.GetBytes(data));
-            byte[] signed = this.SignWithKey(contentBytes, key, certificate, detached, hashAlgorithm, true);
+            byte[] signed = this.SignWithKey(contentBytes, key, certificate, detached, hashAlgorithm, true, extraCertificates);
 
             return Encoding.UTF8.GetString(signed);
         }
@@ -2588,10 +2588,11 @@ namespace CalvoRia.OpenSsl.Cms
         }
 
 
-        internal byte[] SignWithKey(Org.BouncyCastle.Cms.CmsProcessable data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate c, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat)
+        internal byte[] SignWithKey(Org.BouncyCastle.Cms.CmsProcessable data, PrivateKey key, CalvoRia.OpenSsl.X509.Certificate c, bool detached, HashAlgorithm hashAlgorithm, bool pemFormat, CalvoRia.OpenSsl.X509.Certificate[] extraCertificates = null)
         {
             List<CalvoRia.OpenSsl.X509.Certificate> certs = new List<X509.Certificate>();
             certs.Add(c);
+            if (extraCertificates != null) certs.AddRange(extraCertificates);
             return this.BuildSignedData(data, key, c, certs, detached, hashAlgorithm, pemFormat, Pkcs7Options.None);
 
         }

@@ -303,12 +303,9 @@ namespace CalvoRia.OpenSsl.Cms
                 output = Sign(input, key, include, headers, detached, hashAlgorithm);
             }
 
-            byte[] prepend = CreateOpaquePreamble();
-
             using (FileStream input = File.OpenRead(fileName))
             using (Stream outputStream = File.Create(outputFileName))
             {
-                outputStream.Write(prepend, 0, prepend.Length);
                 outputStream.Write(output, 0, output.Length);
             }
         }
@@ -361,18 +358,18 @@ namespace CalvoRia.OpenSsl.Cms
         /// <param name="headers">The headers to include in the output file e.g. Subject, From, To etc. When using Subject, From or To OpenSSL does not check whether these are the same as in the certificate.</param>
         /// <param name="detached">Creates a detached S/MIME signature.</param>
         /// <param name="hashAlgorithm">The hash/digest algorithm to use.</param>
-        public void SignFile(string fileName, PrivateKey privateKey, Certificate certificate, string outputFileName, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None)
+        public void SignFile(string fileName, PrivateKey privateKey, Certificate certificate, string outputFileName, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None, Certificate[] extraCertificates = null)
         {
             byte[] output = new byte[0];
             using (FileStream input = File.OpenRead(fileName))
             {
                 if (detached)
                 {
-                    output = Sign(input, certificate, privateKey, headers, hashAlgorithm);
+                    output = Sign(input, certificate, privateKey, headers, hashAlgorithm, extraCertificates);
                 }
                 else
                 {
-                    output = SignOpaque(input, certificate, privateKey, headers, hashAlgorithm);
+                    output = SignOpaque(input, certificate, privateKey, headers, hashAlgorithm, extraCertificates);
                 }
             }
 
@@ -415,8 +412,6 @@ namespace CalvoRia.OpenSsl.Cms
         {
             byte[] output = Sign(dataStream, key, include, headers, detached, hashAlgorithm);
 
-            byte[] prependToSmimeHeaders = CreateOpaquePreamble();
-            outputStream.Write(prependToSmimeHeaders, 0, prependToSmimeHeaders.Length);
             outputStream.Write(output, 0, output.Length);
             outputStream.Flush();
             if (outputStream is MemoryStream)
@@ -491,21 +486,19 @@ namespace CalvoRia.OpenSsl.Cms
         /// <param name="headers">The headers to include in the output file e.g. Subject, From, To etc. When using Subject, From or To OpenSSL does not check whether these are the same as in the certificate.</param>
         /// <param name="detached">Creates a detached S/MIME signature.</param>
         /// <param name="hashAlgorithm">The hash/digest algorithm to use.</param>
-        public void SignStream(System.IO.Stream dataStream, PrivateKey privateKey, Certificate certificate, System.IO.Stream outputStream, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None)
+        public void SignStream(System.IO.Stream dataStream, PrivateKey privateKey, Certificate certificate, System.IO.Stream outputStream, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None, Certificate[] extraCertificates = null)
         {
             byte[] output = new byte[0];
 
             if (detached)
             {
-                output = Sign(dataStream, certificate, privateKey, headers, hashAlgorithm);
+                output = Sign(dataStream, certificate, privateKey, headers, hashAlgorithm, extraCertificates);
             }
             else
             {
-                output = SignOpaque(dataStream, certificate, privateKey, headers, hashAlgorithm);
+                output = SignOpaque(dataStream, certificate, privateKey, headers, hashAlgorithm, extraCertificates);
             }
 
-            byte[] prependToSmimeHeaders = CreateOpaquePreamble();
-            outputStream.Write(prependToSmimeHeaders, 0, prependToSmimeHeaders.Length);
             outputStream.Write(output, 0, output.Length);
             outputStream.Flush();
 
@@ -688,8 +681,6 @@ namespace CalvoRia.OpenSsl.Cms
 
             using (MemoryStream outputStream = new MemoryStream())
             {
-                byte[] prependToSmimeHeaders = CreateOpaquePreamble();
-                outputStream.Write(prependToSmimeHeaders, 0, prependToSmimeHeaders.Length);
                 outputStream.Write(output, 0, output.Length);
                 outputStream.Flush();
 
@@ -849,12 +840,12 @@ namespace CalvoRia.OpenSsl.Cms
         /// <param name="headers">The headers to include in the output file e.g. Subject, From, To etc. When using Subject, From or To OpenSSL does not check whether these are the same as in the certificate.</param>
         /// <param name="detached">Creates a detached S/MIME signature.</param>
         /// <param name="hashAlgorithm">The hash/digest algorithm to use.</param> 
-        public string SignString(string data, PrivateKey privateKey, Certificate certificate, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None)
+        public string SignString(string data, PrivateKey privateKey, Certificate certificate, string[] headers = null, bool detached = false, HashAlgorithm hashAlgorithm = HashAlgorithm.None, Certificate[] extraCertificates = null)
         {
             using (Stream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(data)))
             using (MemoryStream outputStream = new MemoryStream())
             {
-                SignStream(inputStream, privateKey, certificate, outputStream, headers, detached, hashAlgorithm);
+                SignStream(inputStream, privateKey, certificate, outputStream, headers, detached, hashAlgorithm, extraCertificates);
 
                 return Encoding.UTF8.GetString(outputStream.ToArray());
             }
@@ -993,7 +984,7 @@ namespace CalvoRia.OpenSsl.Cms
                     if (secure.SecureMimeType == SecureMimeType.SignedData)
                     {
                         MimeEntity dummy;
-                        foreach (IDigitalSignature signature in secure.Verify(out dummy))
+                        foreach (IDigitalSignature signature in secure.Verify(tmpContext, out dummy))
                         {
                             try
                             {
@@ -2167,7 +2158,7 @@ namespace CalvoRia.OpenSsl.Cms
             }
         }
 
-        private byte[] Sign(System.IO.Stream input, Certificate certificate, PrivateKey pk, string[] headers, HashAlgorithm hashAlgorithm)
+        private byte[] Sign(System.IO.Stream input, Certificate certificate, PrivateKey pk, string[] headers, HashAlgorithm hashAlgorithm, Certificate[] extraCertificates = null)
         {
             MimeMessage data = null;
 
@@ -2242,6 +2233,7 @@ namespace CalvoRia.OpenSsl.Cms
                 {
                     DigestAlgorithm = digestAlgorithm
                 };
+                if (extraCertificates != null) cs.CertificateChain.AddRange(Array.ConvertAll(extraCertificates, c => c.GetInnerCertificate()));
                 data.Body = MultipartSigned.Create(ctxt, cs, data.Body);
             }
 
@@ -2326,7 +2318,7 @@ namespace CalvoRia.OpenSsl.Cms
             }
         }
 
-        private byte[] SignOpaque(Stream input, Certificate certificate, PrivateKey privateKey, string[] headers, HashAlgorithm hashAlgorithm)
+        private byte[] SignOpaque(Stream input, Certificate certificate, PrivateKey privateKey, string[] headers, HashAlgorithm hashAlgorithm, Certificate[] extraCertificates = null)
         {
             MimeMessage data = null;
             try
@@ -2405,8 +2397,9 @@ namespace CalvoRia.OpenSsl.Cms
                 {
                     DigestAlgorithm = digestAlgorithm
                 };
+                if (extraCertificates != null) signer.CertificateChain.AddRange(Array.ConvertAll(extraCertificates, c => c.GetInnerCertificate()));
 
-                data.Body = ApplicationPkcs7Mime.Sign(signer, data.Body);
+                data.Body = ApplicationPkcs7Mime.Sign(ctxt, signer, data.Body);
             }
 
             using (MemoryStream outputStream = new MemoryStream())
