@@ -135,6 +135,15 @@ namespace Security.Tests.OpenSsl
         }
 
         [Fact]
+        public void Pkcs12StoreHoldingOnlyAKeyLoads()
+        {
+            // A P-256 key saved alone by: openssl pkcs12 -export -nocerts -passout pass:secret
+            PfxStore store = PfxStore.Load(Convert.FromBase64String("MIIBfgIBAzCCATQGCSqGSIb3DQEHAaCCASUEggEhMIIBHTCCARkGCSqGSIb3DQEHAaCCAQoEggEGMIIBAjCB/wYLKoZIhvcNAQwKAQKgge8wgewwVwYJKoZIhvcNAQUNMEowKQYJKoZIhvcNAQUMMBwECFjXBTfAeiBTAgIIADAMBggqhkiG9w0CCQUAMB0GCWCGSAFlAwQBAgQQcXULyQO034QOrAD8SBCgnASBkCo7Cz3i9xcv3s2X78QXcYDUcAhoQmADp/0rgMhpByZg+U/Dn9x+8DXD9ITqdozappjxfjxUBfpONMxPhxWYDlMTXrv9qZBm5BlydR0ygf5uACXYeCLh/c9QxwvdEcpH2plVHzihbXeKjOWmKvBg6BA0ANsem5UV9Lxa9+Nydfqob6tz19HbFaHIUalzTyjPgTBBMDEwDQYJYIZIAWUDBAIBBQAEICHMxU0GDTxNRQG0CtJm64E+CWIqe1IueAN/KHcTGJVtBAiKx6glU2yZuAICCAA="), "secret");
+            Assert.Equal(1, store.PrivateKeysCount);
+            Assert.Equal(0, store.CertificatesCount);
+        }
+
+        [Fact]
         public void DigestAndCrc32GiveTheStandardValues()
         {
             Assert.Equal("BA-78-16-BF-8F-01-CF-EA-41-41-40-DE-5D-AE-22-23-B0-03-61-A3-96-17-7A-9C-B4-10-FF-61-F2-00-15-AD",

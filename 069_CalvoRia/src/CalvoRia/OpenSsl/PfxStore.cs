@@ -492,10 +492,9 @@ namespace CalvoRia.OpenSsl
                     store.AddPrivateKey(alias, key);
                 }
 
-                // GetCertificate on an alias with no certificate would leave a null dereference
-                // here, before the null check. The cert != null test cannot be false after a
-                // constructor call.
-                cert = new Certificate(st.GetCertificate(alias).Certificate);
+                // An alias holding only a private key (a store saved without certificates) has no
+                // certificate entry; cert stays null and only the key is kept.
+                cert = st.GetCertificate(alias) != null ? new Certificate(st.GetCertificate(alias).Certificate) : null;
                 if (cert != null)
                 {
                     // add the whole chain
